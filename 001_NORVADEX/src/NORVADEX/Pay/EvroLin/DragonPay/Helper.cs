@@ -1,0 +1,10 @@
+namespace NORVADEX.Pay.EvroLin.DragonPay
+{
+   public class Helper
+    {
+        public Helper()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NORVADEX.Pay.EvroLin.SXXHPay.Model
+{
+    public class CodeRelation
+    {
+        public string Code { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using PayModel.Base;
+
+namespace PayBLL
+{
+    public partial class PayWebSubmit : PayBase
+    {
+    }
+}
