@@ -3,6 +3,7 @@ namespace ZalsaRio.sm3
     using System.IO;
     using System.Text;
     using common.util;
+    using Org.BouncyCastle.Crypto.Digests;
 
     public static class Sm3Util
     {
@@ -23,10 +24,10 @@ namespace ZalsaRio.sm3
 
         public static byte[] Sm3DigestAsBytes(byte[] contentBuffer)
         {
-            Sm3 sm3 = new Sm3();
-            sm3.Update(contentBuffer, 0, contentBuffer.Length);
+            SM3Digest sm3 = new SM3Digest();
+            sm3.BlockUpdate(contentBuffer, 0, contentBuffer.Length);
             byte[] digest = new byte[32];
-            sm3.DoFinal(digest);
+            sm3.DoFinal(digest, 0);
 
             return digest;
         }
@@ -42,15 +43,15 @@ namespace ZalsaRio.sm3
             int progress;
 
             byte[] buffer = new byte[8192];
-            Sm3 sm3 = new Sm3();
+            SM3Digest sm3 = new SM3Digest();
 
             while ((progress = inputStream.Read(buffer, 0, 8192)) > 0)
             {
-                sm3.Update(buffer, 0, progress);
+                sm3.BlockUpdate(buffer, 0, progress);
             }
 
             byte[] digest = new byte[32];
-            sm3.DoFinal(digest);
+            sm3.DoFinal(digest, 0);
 
             return digest;
         }

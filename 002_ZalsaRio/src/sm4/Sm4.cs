@@ -5,6 +5,8 @@ namespace ZalsaRio.sm4
     using System.Security.Cryptography;
     using System.Text;
     using ZalsaRio.common.util;
+    using Org.BouncyCastle.Crypto.Engines;
+    using Org.BouncyCastle.Crypto.Parameters;
 
     public class Sm4
     {
@@ -134,8 +136,8 @@ namespace ZalsaRio.sm4
                 data = Pad(data, true, padding);
             }
 
-            Sm4Engine sm4Engine = new Sm4Engine();
-            sm4Engine.Init(encrypting, key);
+            SM4Engine sm4Engine = new SM4Engine();
+            sm4Engine.Init(encrypting, new KeyParameter(key));
             byte[] resultBytes = new byte[data.Length];
 
             resultBytes = ecb ? EcbProcess(sm4Engine, data, resultBytes) : CbcProcess(sm4Engine, data, resultBytes, encrypting);
@@ -148,7 +150,7 @@ namespace ZalsaRio.sm4
             return resultBytes;
         }
 
-        private static byte[] EcbProcess(Sm4Engine sm4Engine, byte[] data, byte[] resultBytes)
+        private static byte[] EcbProcess(SM4Engine sm4Engine, byte[] data, byte[] resultBytes)
         {
             int totalLen = data.Length;
             int position = 0;
@@ -162,7 +164,7 @@ namespace ZalsaRio.sm4
             return resultBytes;
         }
 
-        private byte[] CbcProcess(Sm4Engine sm4Engine, byte[] data, byte[] resultBytes, bool encrypting)
+        private byte[] CbcProcess(SM4Engine sm4Engine, byte[] data, byte[] resultBytes, bool encrypting)
         {
             int position = 0;
             int totalLen = data.Length;

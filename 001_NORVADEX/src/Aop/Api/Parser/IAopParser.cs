@@ -3,11 +3,9 @@ using Aop.Api.Response;
 using Aop.Api.Util;
 using System;
 using Aop.Api.Domain;
-using Aop.Api.Parser.Converters;
 using System.Collections;
 using Newtonsoft.Json;
 using System.Web;
-using Aop.Api.Utils;
 using Newtonsoft.Json.Linq;
 namespace Aop.Api.Parser
 {

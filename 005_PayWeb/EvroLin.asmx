@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="src/EvroLin.asmx.cs" Class="PayWeb.EvroLin" %>
