@@ -45,12 +45,15 @@ done
 if [ -f "$run/standin/StandIn.dll" ]; then
   echo "== 替身服务 127.0.0.1:$standin_port"
   cd "$top/stubs/StandIn"
-  nohup dotnet "$run/standin/StandIn.dll" --port "$standin_port" </dev/null >"$run/standin.log" 2>&1 &
+  nohup dotnet "$run/standin/StandIn.dll" "$standin_port" </dev/null >"$run/standin.log" 2>&1 &
   echo $! >"$run/standin.pid"
   cd "$top"
 fi
 
 echo "== Web 服务"
+# 演示配置：RefundSpecial 读取程序目录下的 WeiXinRefund{设备号}.config 与其证书
+cp "$top/stubs/StandIn/data/WeiXinRefund0101.config" "$top/005_PayWeb/"
+mkdir -p "$top/005_PayWeb/cert" && cp "$top/stubs/StandIn/data/cert/wx_demo.p12" "$top/005_PayWeb/cert/"
 cd "$top/005_PayWeb"
 nohup fastcgi-mono-server4 /applications=/:"$top/005_PayWeb/" /socket=tcp:127.0.0.1:"$fcgi_port" </dev/null >"$run/fcgi.log" 2>&1 &
 echo $! >"$run/fcgi.pid"

@@ -12,7 +12,7 @@ public class SortCamparer : IComparer<string>
     }
     public int Compare(string obj1, string obj2)
     {
-        if (pse == PaySortEnum.ASC)
+        if (pse == PaySortEnum.Asc)
         {
             if (string.Compare(obj1, obj2, StringComparison.Ordinal) > 0)
                 return 1;

@@ -428,7 +428,7 @@ namespace PayWeb
             {
                 try
                 {
-                    HttpResponseMessage result = httpClient.GetAsync("https://openapi.alipay.com/").Result;
+                    HttpResponseMessage result = httpClient.GetAsync(ConfigurationManager.AppSettings["HandShakeUrl"] ?? "https://openapi.alipay.com/").Result;
                     flag = true;
                 }
                 catch (Exception ex)

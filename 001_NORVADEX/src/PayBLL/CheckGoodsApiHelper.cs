@@ -58,7 +58,7 @@ namespace PayBLL
 
                 if (result.Success && result.code == 0)
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject<CheckGoodsResult>(result.data);
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<CheckGoodsResult>(result.data?.ToString());
                 }
                 else
                 {

@@ -59,7 +59,28 @@ namespace PayBLL
         /// <returns></returns>
         public PayModel.DBPayModel.CpnActMchinRcd RedActToMysql(string orderid, string cpnid, string area,ref string msg)
         {
-            return null;
+            try
+            {
+                var order = new PayRecord().QueryOrderMyswl(cpnid, area, orderid);
+                if (order == null || string.IsNullOrEmpty(order.Act))
+                {
+                    return null;
+                }
+                return new PayModel.DBPayModel.CpnActMchinRcd
+                {
+                    PayTyp = order.PayTyp,
+                    PayChannel = (Common.Enums.Enum_ChannelType)Enum.Parse(typeof(Common.Enums.Enum_ChannelType), order.PayChannel),
+                    ActCfg = order.ActCfg,
+                    Act = order.Act,
+                    CpnID = order.CpnID
+                };
+            }
+            catch (Exception ex)
+            {
+                msg = ex.Message;
+                LoggerHelper.Log("RedActToMysql：", "读取mysql订单异常：" + ex.Message);
+                return null;
+            }
         }
         /// <summary>
         /// Sends at most one notice per Area per minute: the Area key acts as a throttle flag, and
@@ -204,9 +225,130 @@ namespace PayBLL
                 return "发生错误: " + ex.Message + ex.InnerException?.Message;
             }
         }
+        /// <summary>
+        /// 更新 Redis 13 库里订单支付记录的状态（没有记录时不处理）
+        /// </summary>
         public void UpdateOrderstate(string orderno, Common.Enums.Enum_PayStatuss payStatuss)
         {
+            try
+            {
+                Utility.StackExchangeRedis.CsRedisHelper cs = new Utility.StackExchangeRedis.CsRedisHelper(dbnum: 13);
+                PayRecord rec = cs.StringGet<PayRecord>(orderno);
+                if (rec != null)
+                {
+                    rec.Stt = payStatuss;
+                    cs.StringSet<PayRecord>(orderno, rec, TimeSpan.FromMinutes(new Random().Next(1, 10)));
+                }
+            }
+            catch (Exception ex)
+            {
+                LoggerHelper.Log("UpdateOrderstate：", "更新订单状态异常：" + ex.Message);
+            }
         }
+        #region 支付
+        /// <summary>
+        /// 微信付款码支付：按请求选账户并调用渠道（SubmitPay），支付代码取 pr.Auth_type
+        /// </summary>
+        public static string QRcodeSkipWeChatrPay(string IsOnline, string Auth_code, string money, string discountableMoney, string Rec_organ, string Rec_device, string Rec_man, string Subject, string OrderId, string NotifyURL, string Goods_info, string CpnId, string Area, string vercertificate_count, ref string actid, ref string bancrd, ref PayRecord pr, string isasyn, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            var ann = new PayWebSubmit(pr.Auth_type, OrderId, Subject, ToFen(money), ToFen(discountableMoney), Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, CpnId, Area, isasyn ?? "0", vercertificate_count) { NotifyURL = NotifyURL, IsOnline = IsOnline };
+            return SubmitPay(ann, ref actid, ref bancrd, ref pr, ref cpnMchinAcctRlt);
+        }
+        /// <summary>
+        /// 支付宝付款码支付（可优惠金额即订单金额）
+        /// </summary>
+        public static string QRcodeSkipAliPay(string IsOnline, string Auth_code, string money, string Rec_organ, string Rec_device, string Rec_man, string Subject, string OrderId, string NotifyURL, string Goods_info, string CpnId, string Area, ref string actid, ref string bancrd, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            var ann = new PayWebSubmit(pr.Auth_type, OrderId, Subject, ToFen(money), ToFen(money), Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, CpnId, Area) { NotifyURL = NotifyURL, IsOnline = IsOnline };
+            return SubmitPay(ann, ref actid, ref bancrd, ref pr, ref cpnMchinAcctRlt);
+        }
+        /// <summary>
+        /// 其余渠道支付；auth_type 为空时取 pr.Auth_type
+        /// </summary>
+        public static string PayResult(string IsOnline, string Auth_code, string OrderId, string money, string Rec_organ, string Rec_device, string discountableMoney, string Subject, string Goods_info, string Stall_rate, string auth_type, string NotifyURL, string extparms, string Rec_man, string CpnId, string Area, string isasyn, string paykey, string payRcdjson, string certificateID, string RichGoodsCode, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            var ann = new PayWebSubmit(string.IsNullOrEmpty(auth_type) ? pr.Auth_type : auth_type, OrderId, Subject, ToFen(money), ToFen(discountableMoney), Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, CpnId, Area, isasyn ?? "0")
+            {
+                NotifyURL = NotifyURL,
+                Stall_rate = Stall_rate,
+                Extparms = extparms ?? "",
+                Description = extparms,
+                paykey = paykey,
+                payRcdjson = payRcdjson,
+                certificateID = certificateID,
+                RichGoodsCode = RichGoodsCode,
+                IsOnline = IsOnline
+            };
+            string actid = "", bancrd = "";
+            return SubmitPay(ann, ref actid, ref bancrd, ref pr, ref cpnMchinAcctRlt);
+        }
+        /// <summary>
+        /// 在支付上下文里提交渠道支付，带回支付流水、账户和结算卡（失败时也带回，供记录与熔断）
+        /// </summary>
+        private static string SubmitPay(PayWebSubmit ann, ref string actid, ref string bancrd, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            ann.pr = pr ?? new PayRecord();
+            try
+            {
+                return ann.SubmitPay();
+            }
+            finally
+            {
+                pr = ann.pr;
+                cpnMchinAcctRlt = ann.cpnMchinAcctRlt;
+                actid = ann.actid;
+                bancrd = ann.bancrd;
+            }
+        }
+        private static int ToFen(string money)
+        {
+            int fen;
+            return int.TryParse(money, out fen) ? fen : 0;
+        }
+        #endregion
+        #region 刷脸
+        /// <summary>
+        /// 微信刷脸（isFace=false 为静默刷脸），支付代码取 pr.Auth_type
+        /// </summary>
+        public static string FaceCodeWeChatPay(string IsOnline, string Auth_code, string OrderId, string money, string discountableMoney, string Subject, string Goods_info, string Rec_organ, string Rec_device, string Rec_man, Func<string, string, int, int, string, string, string, string, string, string, TipResult> faceInfo, bool isFace, string CpnId, string Area, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            Common.LoggerHelper.PayLog("FaceCodeWeChatPay", "orderid:" + OrderId + (isFace ? "--刷脸" : "--静默刷脸"));
+            return FacePay(faceInfo, OrderId, Subject, money, discountableMoney, Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, pr);
+        }
+        /// <summary>
+        /// 支付宝刷脸
+        /// </summary>
+        public static string FaceCodeAliPay(string IsOnline, string Auth_code, string OrderId, string money, string Subject, string Goods_info, string Rec_organ, string Rec_device, string Rec_man, Func<string, string, int, int, string, string, string, string, string, string, TipResult> faceInfo, string CpnId, string Area, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            return FacePay(faceInfo, OrderId, Subject, money, money, Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, pr);
+        }
+        /// <summary>
+        /// 银联刷脸
+        /// </summary>
+        public static string FaceCodeSZUnPay(string IsOnline, string Auth_code, string OrderId, string money, string Subject, string Goods_info, string Rec_organ, string Rec_device, string Rec_man, Func<string, string, int, int, string, string, string, string, string, string, TipResult> faceInfo, string CpnId, string Area, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            return FacePay(faceInfo, OrderId, Subject, money, money, Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, pr);
+        }
+        /// <summary>
+        /// 其余渠道刷脸
+        /// </summary>
+        public static string FaceCodePay(string IsOnline, string Auth_code, string OrderId, string money, string Subject, string Goods_info, string Rec_organ, string Rec_device, string Rec_man, Func<string, string, int, int, string, string, string, string, string, string, TipResult> faceInfo, string CpnId, string Area, ref PayRecord pr, ref DynamoDB.CpnActMchinRcd cpnMchinAcctRlt)
+        {
+            return FacePay(faceInfo, OrderId, Subject, money, money, Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info, pr);
+        }
+        /// <summary>
+        /// 调用刷脸支付（PayWebSubmit.FaceInfo），返回渠道结果；失败抛出其信息
+        /// </summary>
+        private static string FacePay(Func<string, string, int, int, string, string, string, string, string, string, TipResult> faceInfo, string OrderId, string Subject, string money, string discountableMoney, string Auth_code, string Rec_organ, string Rec_device, string Rec_man, string Goods_info, PayRecord pr)
+        {
+            TipResult tip = faceInfo(OrderId, Subject, ToFen(money), ToFen(discountableMoney), pr.Auth_type, Auth_code, Rec_organ, Rec_device, Rec_man, Goods_info);
+            if (!tip.Success)
+            {
+                throw new Exception(tip.Message);
+            }
+            return tip.Data;
+        }
+        #endregion
         /// <summary>
         /// Loads the DES-encrypted account config stored under the key "cpnid_port"; isonline "0"
         /// refreshes a missing entry through CheckAct, and any other value through CheckActNotMac.

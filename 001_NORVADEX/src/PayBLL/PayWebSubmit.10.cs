@@ -88,7 +88,7 @@ namespace PayBLL
 					else
 					{
                         tx = 0;
-                        cp_result = this.ann.TryCloudCheckGoods(this.ann.Auth_type.Substring(2, 5), this.ann.Goods_info, this.ann.OrderId, payType, this.ann.Money, out cfg, new List<Common.Enums.Enum_ChannelType> { Common.Enums.Enum_ChannelType.嘉联EASY2PAY});
+                        cp_result = this.ann.TryCloudCheckGoods(this.ann.Auth_type.Substring(2, 5), this.ann.Goods_info, this.ann.OrderId, payType, this.ann.Money, ref cfg, new List<Common.Enums.Enum_ChannelType> { Common.Enums.Enum_ChannelType.嘉联EASY2PAY});
 					}
 				}
 			}
@@ -97,7 +97,7 @@ namespace PayBLL
                 tx = 1;
                 // All other companies always go through the cloud goods check, with no channel
                 // restriction.
-                cp_result = this.ann.TryCloudCheckGoods(this.ann.Auth_type.Substring(2, 5), this.ann.Goods_info, this.ann.OrderId, payType, this.ann.Money, out cfg);
+                cp_result = this.ann.TryCloudCheckGoods(this.ann.Auth_type.Substring(2, 5), this.ann.Goods_info, this.ann.OrderId, payType, this.ann.Money, ref cfg);
             }
 			// A cloud result is used only when passAuth_type is false. Otherwise the regular
 			// account for the payment type and channel is looked up, even if the cloud check
@@ -182,7 +182,7 @@ namespace PayBLL
             pr.Area = this.ann.Area;
 			// PayChannel, PayTyp and PID all come from the selected account, so the record shows
 			// where the money was actually routed, not what the request asked for.
-			pr.PayChannel = this.cpnMchinAcctRlt.PayChannel.GetValueToString();//渠道
+			pr.PayChannel = this.cpnMchinAcctRlt.PayChannel.GetValueToString(5);//渠道
 			pr.PayTyp = auth_type;//端口
 			pr.PID = this.cpnMchinAcctRlt.Act;//账户ID
 			pr.Stt = Common.Enums.Enum_PayStatuss.支付中;
@@ -245,24 +245,24 @@ namespace PayBLL
             // Channels differ in units. Some branches divide Money and DiscountableMoney by 100
             // (1234 becomes 12.34), while others pass the raw values. The unit used in each branch
             // must match what that channel's Submit class expects. Most channels also replace pr
-            // through their out parameter, so fields set above survive only if the channel copies
+            // through their ref parameter, so fields set above survive only if the channel copies
             // them.
             switch (this.cpnMchinAcctRlt.PayChannel)
 			{
                 case Common.Enums.Enum_ChannelType.天翔支付:
-					result = new TQPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+					result = new TQPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.盛付通:
                     // The type derived from the auth code is cached under the order ID for one day
                     // before this channel is called.
                     Common.DataCache.SetCache(this.ann.OrderId, NORVADEX.Pay.EvroLin.Untils.GetTyp(this.ann.Auth_code), TimeSpan.FromDays(1));
-					result = new NXPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+					result = new NXPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.睿科共和:
-					result = new MeldeNo.Submit(strCfgs, this.ann.Rec_organ, this.ann.OrderId).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+					result = new MeldeNo.Submit(strCfgs, this.ann.Rec_organ, this.ann.OrderId).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.兴业银码:
-					result = new PRIVONEXPay.Submit(strCfgs, this.ann.Rec_organ, this.ann.Rec_device).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+					result = new PRIVONEXPay.Submit(strCfgs, this.ann.Rec_organ, this.ann.Rec_device).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.金泰LIS:
 					// Only 扫码, 刷脸 and 正扫 payment types are handled here. Any other type leaves
@@ -270,7 +270,7 @@ namespace PayBLL
 					if (this.cpnMchinAcctRlt.PayTyp == Common.Enums.Enum_AuthType.扫码 || this.cpnMchinAcctRlt.PayTyp == Common.Enums.Enum_AuthType.刷脸)
 					{
 						result = new NORVADEX.Pay.EvroLin.WeixinPay.V3Helper(strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-						   this.ann.Money, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						   this.ann.Money, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					}
 					else if (this.cpnMchinAcctRlt.PayTyp == Common.Enums.Enum_AuthType.正扫)
 					{
@@ -280,74 +280,74 @@ namespace PayBLL
 						// string makes LoadXml throw.
 						aluXmlDoc.LoadXml(new NORVADEX.Business.Pay.API.AlipayComV2.Submit(strCfgs
 						   ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code,
-						   this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.paykey, out pr).ToString());
+						   this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.paykey, ref pr).ToString());
 						result = aluXmlDoc.InnerXml;
 					}
 					break;
 				case Common.Enums.Enum_ChannelType.和融融:
 					result = new NORVADEX.Pay.EvroLin.HRZF.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					   this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					   this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.海联支付:
 					result = new NORVADEX.Pay.EvroLin.LordaTor.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					   this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					   this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.富卡:
 					result = new NORVADEX.Pay.EvroLin.GFPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.杏云账户:
 					result = new NORVADEX.Pay.EvroLin.BRIRIMEX.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.江苏银行:
 					result = new NORVADEX.Pay.EvroLin.JYPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.随行信惠:
 					result = new NORVADEX.Pay.EvroLin.SXXHPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.拜银智能:
 					result = new NORVADEX.Pay.EvroLin.BYZNPos.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.农行一网通:
 					result = new NORVADEX.Pay.EvroLin.AgricultureBank.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.光通新生:
 					result = new NORVADEX.Pay.EvroLin.GTXYPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.米收:
 					result = new NORVADEX.Pay.EvroLin.MSPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
-				case Common.Enums.Enum_ChannelType.翼支付:
+				case Common.Enums.Enum_ChannelType.翼富:
 					result = new NORVADEX.Pay.EvroLin.BestPayYF.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.交银跨境:
 					result = new NORVADEX.Pay.EvroLin.JDDPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.中行国际支付:
 					result = new NORVADEX.Pay.EvroLin.BOCPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.融三江:
 					NORVADEX.Pay.EvroLin.NoPay.Submit.Log("RSCard-http", string.Format("支付账户信息：{0}----{1}_{2}_{3}", this.ann.OrderId, this.ann.Area, this.cpnMchinAcctRlt.Act, this.cpnMchinAcctRlt.PayTyp));
 					result = new NORVADEX.Pay.EvroLin.RSCard.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.海科:
 					result = new NORVADEX.Pay.EvroLin.HZPay.Submit(this.ann.Rec_organ, strCfgs, this.ann.Rec_device).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.嘉联:
 					result = new NORVADEX.Pay.EvroLin.JLPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.嘉联EASY2PAY:
 					// "018" is the integer string taken from the account's PayTyp, and it selects
@@ -355,77 +355,77 @@ namespace PayBLL
 					if (auth_type == "018")
 					{
 						result = new NORVADEX.Pay.EvroLin.JLPay.SubmitV2(this.ann.Rec_organ, this.ann.Rec_device, auth_type, strCfgs).PayPos(auth_type, this.ann.OrderId, this.ann.Subject,
-						  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					}
 					else
 					{
 						result = new NORVADEX.Pay.EvroLin.JLPay.SubmitV2(this.ann.Rec_organ, this.ann.Rec_device, auth_type, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-						  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					}
 					break;
 				case Common.Enums.Enum_ChannelType.兴业收钱吧:
 					result = new NORVADEX.Pay.EvroLin.XYSQB.Submit(strCfgs, this.ann.Rec_organ, this.ann.Rec_device).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-						  this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						  this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.重庆银行:
 					result = new NORVADEX.Pay.EvroLin.CQPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.重庆农商行:
 					result = new NORVADEX.Pay.EvroLin.CDRCB.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.建行全渠道:
 					result = new NORVADEX.Pay.EvroLin.CCBQYFSDK.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.长沙银行:
 					result = new NORVADEX.Pay.EvroLin.ZalsaRioPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.云Pos:
 					result = new NORVADEX.Pay.EvroLin.CloudPos.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.PAYCOO:
 					result = new NORVADEX.Pay.EvroLin.PAYCOOPLUS.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.常规中金:
 					result = new NORVADEX.Pay.EvroLin.ChinaTM.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.CpnId, auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.公积金:
 					result = new NORVADEX.Pay.EvroLin.CQRCB.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.YY支付:
 					result = new NORVADEX.Pay.EvroLin.YYPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.建行企业付:
 					result = new NORVADEX.Pay.EvroLin.CCBQYF.Submit(this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.连商银企:
 					result = new NORVADEX.Pay.EvroLin.NORRIVELPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
-				case Common.Enums.Enum_ChannelType.云闪付:
+				case Common.Enums.Enum_ChannelType.AP:
 					result = new NORVADEX.Pay.EvroLin.UnifiedAP.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.聚合支付:
 					result = new NORVADEX.Pay.EvroLin.PolymerizationPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.聚合Mis支付:
 					result = new NORVADEX.Pay.EvroLin.PolymerizationMisPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.联动优势:
 					result = new NORVADEX.Pay.EvroLin.UnionPayOCPay.Submit(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.魔笛:
 					// This branch and the others without an out argument leave pr as it was built
@@ -434,11 +434,11 @@ namespace PayBLL
 					break;
 				case Common.Enums.Enum_ChannelType.瀚华安派:
 					result = new NORVADEX.Pay.EvroLin.HHAPAY.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.安派瀚华V2:
 					result = new NORVADEX.Pay.EvroLin.HHAPAY.SubmitV2(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
-					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					  this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.富友刷卡:
 					result = new NORVADEX.Pay.EvroLin.FshowsPay.Submit(strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info).InnerXml;
@@ -454,24 +454,24 @@ namespace PayBLL
 					break;
 				case Common.Enums.Enum_ChannelType.汇付:
 					result = new NORVADEX.Pay.EvroLin.WxPay.SybWxPayService(strCfgs, this.ann.Rec_organ).payV2(this.ann.Money, this.ann.OrderId, auth_type, this.ann.Subject, this.ann.Goods_info, "", this.ann.Auth_code, "127.0.0.1", "",
-						this.ann.Rec_organ, this.ann.Rec_man, this.ann.Rec_device, out pr).InnerXml;
+						this.ann.Rec_organ, this.ann.Rec_man, this.ann.Rec_device, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.易办事:
-					xmlDoc.LoadXml(new NORVADEX.Pay.EvroLin.YiPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).ToString());
+					xmlDoc.LoadXml(new NORVADEX.Pay.EvroLin.YiPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).ToString());
 					result = xmlDoc.InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.米雅:
-					xmlDoc.LoadXml(new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, out pr).ToString());
+					xmlDoc.LoadXml(new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.CpnId, ref pr).ToString());
 					result = xmlDoc.InnerXml;
 					break;
-				case Common.Enums.Enum_ChannelType.拉卡拉:
-					result = new NORVADEX.Pay.EvroLin.Lamic.Submit(this.ann.Rec_device, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+				case Common.Enums.Enum_ChannelType.LAMIC:
+					result = new NORVADEX.Pay.EvroLin.Lamic.Submit(this.ann.Rec_device, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.杜拉保:
-					result = new NORVADEX.Pay.EvroLin.DoraBao.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.DoraBao.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.银盛支付:
-					result = new NORVADEX.Pay.EvroLin.Ysepay.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.Ysepay.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.抖音支付:
 				case Common.Enums.Enum_ChannelType.快手支付:
@@ -482,51 +482,51 @@ namespace PayBLL
 						this.ann.LogRecod(pr, Common.Enums.Enum_PayTyp.被扫);
 						result = new NORVADEX.Pay.EvroLin.DouYin.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money,
 							Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man,
-							this.ann.Goods_info, this.ann.vercertificate_count, out pr, this.ann.certificateID).InnerXml;
+							this.ann.Goods_info, this.ann.vercertificate_count, ref pr, this.ann.certificateID).InnerXml;
 						break;
 					}
 				case Common.Enums.Enum_ChannelType.抵消券:
 					result = new NORVADEX.Pay.EvroLin.Witeoff.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.Auth_type, this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100,
 						Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info,
-						this.ann.vercertificate_count, out pr).InnerXml;
+						this.ann.vercertificate_count, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.美团点评:
 					result = new NORVADEX.Pay.EvroLin.MeiTuandianping.Submit(this.ann.Rec_organ, strCfgs, pr.CpnID, this.ann.CpnId,this.ann.Area).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code,
-						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.vercertificate_count, out pr).InnerXml;
+						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.vercertificate_count, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.美团点评V1:
 					result = new NORVADEX.Pay.EvroLin.MeiTuandianping.SubmitV2(this.ann.Rec_organ, this.ann.Rec_device, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, 
-						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.vercertificate_count, out pr).InnerXml;
+						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.vercertificate_count, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.搏盾:
-					result = new NORVADEX.Pay.EvroLin.TaiMi.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.TaiMi.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.交银扫码:
-					result = new NORVADEX.Pay.EvroLin.JXNSH.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.JXNSH.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.华兴通:
-					result = new NORVADEX.Pay.EvroLin.HXTPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.HXTPay.Submit(this.ann.Rec_organ, strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.融通支付:
 					result = new NORVADEX.Pay.EvroLin.IxdaNo.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject,
 						Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info,
-						out pr).InnerXml;
+						ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.京东:
-					result = new NORVADEX.Pay.EvroLin.JDPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.JDPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 
 					break;
 				case Common.Enums.Enum_ChannelType.联拓富:
 					result = new NORVADEX.Pay.EvroLin.Liantuofu.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code,
-						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.秦钱支付:
 					result = new NORVADEX.Pay.EvroLin.Cynelin.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney,
-						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.工行下啦:
 					result = new NORVADEX.Pay.EvroLin.QrCodePayICBC.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, auth_type, this.ann.Subject,
-						this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.威富通MIS:
 					{
@@ -536,103 +536,103 @@ namespace PayBLL
 						{
 							this.ann.Subject = "军营超市农产品进出口收款";
 						}
-						result = new NORVADEX.Pay.EvroLin.SwiftpassV2.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						result = new NORVADEX.Pay.EvroLin.SwiftpassV2.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 						break;
 					}
 				case Common.Enums.Enum_ChannelType.数银传输:
 					result = new NORVADEX.Pay.EvroLin.ShuLetterPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money,
-						(decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						(decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.泰富:
 					result = new NORVADEX.Pay.EvroLin.TFBankPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
-						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.唯创龙:
 					result = new NORVADEX.Pay.EvroLin.VellelixPosCard.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject,
-						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.富友新增:
 					result = new NORVADEX.Pay.EvroLin.Fuiou.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
 						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.LCSW:
 					result = new NORVADEX.Pay.EvroLin.Lcsw.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
-						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.中邮信合:
 					result = new NORVADEX.Pay.EvroLin.PRIRODORPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, auth_type, this.ann.Subject,
 						Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.农信扫码:
 					result = new NORVADEX.Pay.EvroLin.HNNXPay.Submit(strCfgs, this.ann.Rec_organ, this.ann.Rec_device).Pay(this.ann.OrderId, this.ann.Subject,
 						Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.中信Mis:
 					result = new NORVADEX.Pay.EvroLin.TrustPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
 						Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, auth_type, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.联动escan:
 					result = new NORVADEX.Pay.EvroLin.ExternalPay.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.越秀支付:
 					result = new NORVADEX.Pay.EvroLin.YNNX.Submit(strCfgs, this.ann.Rec_device).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.招商银行:
 					result = new NORVADEX.Pay.EvroLin.CmbchinaPay.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.交行金融付:
 					result = new NORVADEX.Pay.EvroLin.BankComm.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.酷点VIP:
 					result = new NORVADEX.Pay.EvroLin.KuDianVip.Submit(strCfgs, this.ann.Rec_device, auth_type).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.招行银企:
 					result = new NORVADEX.Pay.EvroLin.CmbPayBtoC.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.宝盟:
 					result = new NORVADEX.Pay.EvroLin.BMPPay.Submit(strCfgs).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.宝盟RSA:
 					result = new NORVADEX.Pay.EvroLin.BMPPayRSA.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.柳州订单式:
 					result = new NORVADEX.Pay.EvroLin.LZBank.Submit(strCfgs, this.ann.Rec_organ).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.广州银商:
-					result = new NORVADEX.Pay.EvroLin.UNBankMerchant.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney,
-						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					result = new NORVADEX.Pay.EvroLin.UNBankMerchant.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, Convert.ToDecimal(this.ann.Money) / 100, Convert.ToDecimal(this.ann.DiscountableMoney) / 100,
+						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.YApi:
 					result = new NORVADEX.Pay.EvroLin.YApi.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney,
 						auth_type, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.北京长沙科技:
 					result = new NORVADEX.Pay.EvroLin.RALVAREN.Submit(strCfgs, this.ann.Rec_device).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.建行村村:
 					result = new NORVADEX.Pay.EvroLin.CCBCPAYMIS.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney,
@@ -640,39 +640,39 @@ namespace PayBLL
 					break;
                 case Common.Enums.Enum_ChannelType.悠联短名模式:
 					result = new NORVADEX.Pay.EvroLin.YouLian.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney, auth_type,
-						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.众云:
 					result = new NORVADEX.Pay.EvroLin.ZYBank.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney,
-					this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.海尔收贝:
 					result = new NORVADEX.Pay.EvroLin.SJPay.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney,
-					this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.平台商户:
 					result = new NORVADEX.Pay.EvroLin.Platform.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, (decimal)this.ann.DiscountableMoney,
-					auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+					auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.新大陆阴阳盒子:
 					result = new NORVADEX.Pay.EvroLin.XYNS.Submit(strCfgs, this.ann.Rec_device).Pay(auth_type, this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.Area, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, this.ann.Area, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.常规中金渠道:
 					result = new NORVADEX.Pay.EvroLin.NorveRia.Submit(strCfgs, this.ann.Rec_device).Pay(this.ann.OrderId, this.ann.Subject,
 						(decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
                 case Common.Enums.Enum_ChannelType.优联卡劵:
                     result = new NORVADEX.Pay.EvroLin.DORTATECGiftCard.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
                         this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_type, this.ann.Auth_code, this.ann.Rec_organ,
-                        this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+                        this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.平安:
 					result = new NORVADEX.Pay.EvroLin.PINGAN.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_type, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.众邦PAYMIS:
 					result = new NORVADEX.Pay.EvroLin.ZXYHPAY.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
@@ -681,11 +681,11 @@ namespace PayBLL
 					break;
 				case Common.Enums.Enum_ChannelType.景瀚:
 					result = new NORVADEX.Pay.EvroLin.JPY.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, (decimal)this.ann.Money, (decimal)this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
                 case Common.Enums.Enum_ChannelType.备用收钱吧:
                     result = new NORVADEX.Pay.EvroLin.BGYTH.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-                        this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+                        this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.翼支付数据中台:
 					result = new NORVADEX.Pay.EvroLin.BestpayOffline.Submit(strCfgs, this.ann.Rec_organ,this.ann.Rec_device).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
@@ -693,17 +693,17 @@ namespace PayBLL
 					break;
 				case Common.Enums.Enum_ChannelType.嘉盟PAYMIS:
 					result = new NORVADEX.Pay.EvroLin.SOLVEFEN.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.新乐山无卡:
 				case Common.Enums.Enum_ChannelType.新乐山卡:
 					result = new NORVADEX.Pay.EvroLin.RennonexPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.通联CARDMIS:
 					result = new NORVADEX.Pay.EvroLin.TongLianCard.Submit(strCfgs, this.ann.Rec_organ, this.ann.Rec_device, null).Pay(this.ann.OrderId, this.ann.Subject,
 						this.ann.Money, this.ann.DiscountableMoney, this.ann.Auth_code, this.ann.Rec_organ,
-						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, out pr).InnerXml;
+						this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info, ref pr).InnerXml;
 					break;
 				case Common.Enums.Enum_ChannelType.浙江爱心券:
 					result = new NORVADEX.Pay.EvroLin.GXHelpCoupon.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject,
@@ -748,10 +748,10 @@ namespace PayBLL
                     result = new NORVADEX.Pay.EvroLin.Cashsell.CashsellMain(strCfgs).Pay(this.ann.OrderId, this.ann.Auth_code, this.ann.Money, this.ann.Rec_organ, this.ann.Rec_device).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.银联刷脸:
-                    result = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(strCfgs).PayOrder(this.ann.Money, this.ann.Auth_code, this.ann.OrderId, this.ann.Subject, this.ann.Subject, "", "", "", this.ann.Rec_device, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Goods_info, out pr).InnerXml;
+                    result = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(strCfgs).PayOrder(this.ann.Money, this.ann.Auth_code, this.ann.OrderId, this.ann.Subject, this.ann.Subject, "", "", "", this.ann.Rec_device, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Goods_info, ref pr).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.浦发刷脸:
-                    result = new NORVADEX.Pay.EvroLin.SwiftPassSpdb.SwiftPassPay(strCfgs).PayOrder(this.ann.Money, this.ann.Auth_code, this.ann.OrderId, this.ann.Subject, "", "", "", this.ann.Rec_device, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Goods_info, out pr).InnerXml;
+                    result = new NORVADEX.Pay.EvroLin.SwiftPassSpdb.SwiftPassPay(strCfgs).PayOrder(this.ann.Money, this.ann.Auth_code, this.ann.OrderId, this.ann.Subject, "", "", "", this.ann.Rec_device, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Goods_info, ref pr).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.度小满:
                     // This channel receives only the auth code and the amount; the order ID,
@@ -773,7 +773,7 @@ namespace PayBLL
                     result = new NORVADEX.Pay.EvroLin.NewGreen.Main(strCfgs).Pay(this.ann.OrderId, this.ann.Auth_code, this.ann.Money, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Goods_info);
                     break;
                 case Common.Enums.Enum_ChannelType.中国银联钱包:
-                    result = new NORVADEX.Pay.EvroLin.ChinaUms.Main(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Auth_code, this.ann.Money, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Rec_device, 0, this.ann.Goods_info, auth_type, out pr);
+                    result = new NORVADEX.Pay.EvroLin.ChinaUms.Main(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Auth_code, this.ann.Money, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Rec_device, 0, this.ann.Goods_info, auth_type, ref pr);
                     break;
                 case Common.Enums.Enum_ChannelType.银联钱包:
                     result = new NORVADEX.Pay.EvroLin.ChinaUmsv2.Main(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Auth_code, this.ann.Money, this.ann.Rec_man, this.ann.Rec_organ, this.ann.Rec_device, 0, this.ann.Goods_info, auth_type);
@@ -800,7 +800,7 @@ namespace PayBLL
                     result = new NORVADEX.Pay.EvroLin.PlutusPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.汇收银:
-                    result = new NORVADEX.Pay.EvroLin.HsPay.Submit(this.ann.Rec_organ, strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info).InnerXml;
+                    result = new NORVADEX.Pay.EvroLin.HsPay.Submit(strCfgs, this.ann.Rec_organ).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info).InnerXml;
                     break;
                 case Common.Enums.Enum_ChannelType.广电运通:
                     result = new NORVADEX.Pay.EvroLin.GRGBankingPay.Submit(strCfgs).Pay(this.ann.OrderId, this.ann.Subject, this.ann.Money, this.ann.DiscountableMoney, auth_type, this.ann.Auth_code, this.ann.Rec_organ, this.ann.Rec_device, this.ann.Rec_man, this.ann.Goods_info).InnerXml;

@@ -11,18 +11,12 @@ using Common;
 
 using System.Text.RegularExpressions;
 using NORVADEX.Pay.EvroLin.WeixinPay;
-using NORVADEX.Pay.EvroLin.Alipay;
-using NORVADEX.Pay.EvroLin.Xft;
 using System.Linq;
 using Common.Enums;
 using NORVADEX.Pay.EvroLin.UnionPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 using NORVADEX.Pay.EvroLin.Lcsw;
-using NORVADEX.Pay.EvroLin.RRDSPost;
-using NORVADEX.Pay.EvroLin.YSTService;
-using NORVADEX.Pay.EvroLin.ShanYin;
 using Newtonsoft.Json;
-using NORVADEX.Pay.EvroLin.YingHangInterface;
 using System.Diagnostics;
 
 namespace PayBLL
@@ -30,7 +24,7 @@ namespace PayBLL
     /// <summary>
     /// 流水日志表 业务逻辑层
     /// </summary>
-    public class PayWebSubmit : PayModel.Base.PayBase
+    public partial class PayWebSubmit : PayModel.Base.PayBase
     {
         #region 条码支付
         /// <summary>
@@ -294,7 +288,8 @@ namespace PayBLL
             pr.TransID = this.GetXmlNode(result, "pay_nd");
             pr.Amt = Money;
             // The returned result always has Success = true. Failures surface only as exceptions,
-            // and the payment outcome is held in pr.
+            // and the channel reply is handed back in Data.
+            x.Data = result;
             return x;
         }
 

@@ -21,6 +21,8 @@ namespace PayBLL
 {
     public partial class PayWebSubmit : PayModel.Base.PayBase
     {
+    private sealed partial class InquireContext
+    {
         private void QueryOrderStatus(TipResult x)
         {
             // Success is set up front. Every failure path below throws instead of clearing it, so
@@ -78,7 +80,7 @@ namespace PayBLL
 
                     string msg = "";
                     //如果本地查询不出来 ，就去Mysql查询
-                    PayModel.DBPayModel.CpnActMchinRcd actCache = new PayLogHelper().RedActToMysql(OrderId, CpnId, Area, out msg);
+                    PayModel.DBPayModel.CpnActMchinRcd actCache = new PayLogHelper().RedActToMysql(OrderId, CpnId, Area, ref msg);
                     // A MySQL hit is used as-is (see the else branch), and the cloud record is
                     // never read.
                     if (actCache == null)
@@ -414,32 +416,32 @@ namespace PayBLL
             // value.
             if (!isteturn)
             {
-                // A channel with no case leaves result unchanged. Branches that take "out pr"
-                // replace pr completely, so only the fields reassigned after the switch are
+                // A channel with no case leaves result unchanged. Branches that take "ref pr"
+                // may replace pr, so only the fields reassigned after the switch are
                 // certain to survive.
                 switch (cpnMchinAcctRlt.PayChannel)
                 {
                     #region 天阤防API
                     case Enum_ChannelType.天阤防API:
-                        result = new PayBLL.TQPay.Submit(filename, Rec_organ).Inquire(OrderId, out pr).InnerXml;
+                        result = new PayBLL.TQPay.Submit(filename, Rec_organ).Inquire(OrderId, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 百胜VPOS
                     case Enum_ChannelType.百胜VPOS:
-                        result = new PayBLL.NXPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, out pr).InnerXml;
+                        result = new PayBLL.NXPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 融科贵生
                     case Enum_ChannelType.融科贵生:
-                        result = new PayBLL.MeldeNo.Submit(filename, Rec_organ, OrderId).Inquire(OrderId, out pr).InnerXml;
+                        result = new PayBLL.MeldeNo.Submit(filename, Rec_organ, OrderId).Inquire(OrderId, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 西邮惠民
                     case Enum_ChannelType.西邮惠民:
-                        result = new PayBLL.PRIVONEXPay.Submit(filename, Rec_organ, Rec_device).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, out pr).InnerXml;
+                        result = new PayBLL.PRIVONEXPay.Submit(filename, Rec_organ, Rec_device).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, ref pr).InnerXml;
                         break;
                     #endregion
 
@@ -452,13 +454,13 @@ namespace PayBLL
                         {
                             // The resolved PayTyp is passed as-is, so it has to be one of the
                             // three codes tested above.
-                            result = new V3Helper(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_man, out pr).InnerXml;
+                            result = new V3Helper(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_man, ref pr).InnerXml;
                         }
                         else if (cpnMchinAcctRlt.PayTyp == "002" || cpnMchinAcctRlt.PayTyp == "00101")
                         {
                             // pr.PayTyp is read as the input before the same call replaces pr
-                            // through out.
-                            XDocument xDoc = new NORVADEX.Business.Pay.API.AlipayComV2.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, out pr);
+                            // through ref.
+                            XDocument xDoc = new NORVADEX.Business.Pay.API.AlipayComV2.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr);
                             XmlDocument xd = new XmlDocument();
                             xd.LoadXml(xDoc.ToString());
                             result = xd.InnerXml;
@@ -468,7 +470,7 @@ namespace PayBLL
 
                     #region 个性化有礼平台
                     case Enum_ChannelType.个性化有礼平台:
-                        result = new NORVADEX.Pay.EvroLin.XYSQB.Submit(filename, Rec_organ, Rec_device).Inquire(OrderId, Pay_nd, payRcdjson, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.XYSQB.Submit(filename, Rec_organ, Rec_device).Inquire(OrderId, Pay_nd, payRcdjson, ref pr).InnerXml;
                         break;
                     #endregion
 
@@ -488,7 +490,7 @@ namespace PayBLL
 
                     #region 畅兴支付
                     case Enum_ChannelType.畅兴支付:
-                        result = new NORVADEX.Pay.EvroLin.XFPay.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.XFPay.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr).InnerXml;
                         break;
                     #endregion
                     #region 嘉易支付
@@ -582,7 +584,7 @@ namespace PayBLL
                         break;
                     #endregion
                     #region 建行企业付
-                    case Enum_ChannelType.建行企业付:
+                    case Enum_ChannelType.建行全渠道:
                         result = new NORVADEX.Pay.EvroLin.CCBQYFSDK.Submit(Rec_organ, Rec_device, filename).Inquire(OrderId, Pay_nd, pr.PayTyp, Rec_organ, false).InnerXml;
                         break;
                     #endregion
@@ -694,7 +696,7 @@ namespace PayBLL
 
                     #region 翰辉通付通
                     case Enum_ChannelType.翰辉通付通:
-                        result = new NORVADEX.Pay.EvroLin.FshowsPay.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.FshowsPay.Submit(filename).Inquire(pr.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr).InnerXml;
                         break;
                     #endregion
 
@@ -718,13 +720,13 @@ namespace PayBLL
 
                     #region 商银信
                     case Enum_ChannelType.商银信:
-                        result = new NORVADEX.Pay.EvroLin.WxPay.SybWxPayService(filename, Rec_organ).query(OrderId, Pay_nd, Money, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.WxPay.SybWxPayService(filename, Rec_organ).query(OrderId, Pay_nd, Money, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 摩宝
                     case Enum_ChannelType.摩宝:
-                        XDocument myresult = new NORVADEX.Pay.EvroLin.YiPay.Submit(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, out pr);
+                        XDocument myresult = new NORVADEX.Pay.EvroLin.YiPay.Submit(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr);
                         XmlDocument xmldoc = new XmlDocument();
                         xmldoc.LoadXml(myresult.ToString());
                         result = xmldoc.InnerXml;
@@ -733,7 +735,7 @@ namespace PayBLL
 
                     #region 苏州米雅
                     case Enum_ChannelType.苏州米雅:
-                        XDocument myresult1 = new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, out pr);
+                        XDocument myresult1 = new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr);
                         XmlDocument xmldoc1 = new XmlDocument();
                         xmldoc1.LoadXml(myresult1.ToString());
                         result = xmldoc1.InnerXml;
@@ -742,13 +744,13 @@ namespace PayBLL
 
                     #region 拉米client
                     case Enum_ChannelType.拉米client:
-                        result = new NORVADEX.Pay.EvroLin.Lamic.Submit(Rec_device, filename).Inquire(OrderId, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.Lamic.Submit(Rec_device, filename).Inquire(OrderId, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 多拉宝
                     case Enum_ChannelType.多拉宝:
-                        result = new NORVADEX.Pay.EvroLin.DoraBao.Submit(Rec_organ, filename).Inquire(OrderId, Pay_nd, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.DoraBao.Submit(Rec_organ, filename).Inquire(OrderId, Pay_nd, ref pr).InnerXml;
                         break;
                     #endregion
                     #region 微众支付
@@ -766,7 +768,7 @@ namespace PayBLL
                     #endregion
                     #region 江西农商
                     case Enum_ChannelType.江西农商:
-                        result = new NORVADEX.Pay.EvroLin.JXNSH.Submit(Rec_organ, filename).Inquire(OrderId, Pay_nd, out pr, false).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.JXNSH.Submit(Rec_organ, filename).Inquire(OrderId, Pay_nd, ref pr, false).InnerXml;
                         break;
                     #endregion
                     #region 汉星通
@@ -781,42 +783,42 @@ namespace PayBLL
                     #endregion
                     #region 京东支付
                     case Enum_ChannelType.京东支付:
-                        result = new NORVADEX.Pay.EvroLin.JDPay.Submit(filename).Inquire(OrderId, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.JDPay.Submit(filename).Inquire(OrderId, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 联拓富
                     case Enum_ChannelType.联拓富_商店宝:
-                        result = new NORVADEX.Pay.EvroLin.Liantuofu.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, Rec_organ, Rec_device, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.Liantuofu.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, Rec_organ, Rec_device, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 钱米
                     case Enum_ChannelType.钱米支付:
-                        result = new NORVADEX.Pay.EvroLin.Cynelin.Submit(filename).Inquire(OrderId, Pay_nd, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.Cynelin.Submit(filename).Inquire(OrderId, Pay_nd, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 工商银行
                     case Enum_ChannelType.工商银行:
-                        result = new NORVADEX.Pay.EvroLin.QrCodePayICBC.Submit(filename, Rec_organ).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.QrCodePayICBC.Submit(filename, Rec_organ).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region swiftpassV2
                     case Enum_ChannelType.威富通V2:
-                        result = new NORVADEX.Pay.EvroLin.SwiftpassV2.Submit(filename).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, out pr, false).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.SwiftpassV2.Submit(filename).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, ref pr, false).InnerXml;
                         break;
                     #endregion
                     #region 商联支付
                     case Enum_ChannelType.商联网络支付:
-                        result = new NORVADEX.Pay.EvroLin.ShuLetterPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.ShuLetterPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, ref pr).InnerXml;
                         break;
                     #endregion
 
                     #region 徽众支付
                     case Enum_ChannelType.徽众支付:
-                        result = new NORVADEX.Pay.EvroLin.TFBankPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.TFBankPay.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, cpnMchinAcctRlt.PayTyp, Rec_organ, ref pr).InnerXml;
                         break;
                     #endregion
 
@@ -963,7 +965,7 @@ namespace PayBLL
                     #endregion
                     #region 乐钱包
                     case Enum_ChannelType.乐钱包:
-                        result = new NORVADEX.Pay.EvroLin.BGYTH.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.BGYTH.Submit(filename, Rec_organ).Inquire(OrderId, Pay_nd, ref pr).InnerXml;
                         break;
                     #endregion
                     #region 翼支付线下
@@ -1009,22 +1011,22 @@ namespace PayBLL
                     #endregion
                     #region 招行API
                     case Enum_ChannelType.招行API:
-                        result = new NORVADEX.Pay.EvroLin.CmbcPay.CmbcMain(filename).SerchOrder(new NORVADEX.Pay.EvroLin.CmbcPay.CmbcSerchEntity() { merchantSeq = OrderId, tradeType = "1", orgvoucherNo = Pay_nd }, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.CmbcPay.CmbcMain(filename).SerchOrder(new NORVADEX.Pay.EvroLin.CmbcPay.CmbcSerchEntity() { merchantSeq = OrderId, tradeType = "1", orgvoucherNo = Pay_nd }, ref pr).InnerXml;
                         break;
                     #endregion
                     #region 联fu
                     case Enum_ChannelType.联通沃支付:
-                        result = new NORVADEX.Pay.EvroLin.UnicomPay.UnicomPayMain(filename).SerchOrdere(Pay_nd, OrderId, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.UnicomPay.UnicomPayMain(filename).SerchOrdere(Pay_nd, OrderId, ref pr).InnerXml;
                         break;
                     #endregion
                     #region 中国移动
                     case Enum_ChannelType.中国移动:
-                        result = new NORVADEX.Pay.EvroLin.ChinaMobilePay.ChinaMobilePayMain(filename).Serch(Pay_nd, OrderId, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.ChinaMobilePay.ChinaMobilePayMain(filename).Serch(Pay_nd, OrderId, ref pr).InnerXml;
                         break;
                     #endregion
                     #region DDPOS
                     case Enum_ChannelType.DD畅乐付:
-                        result = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(filename).SerchPayOrder(OrderId, Pay_nd, false, Rec_organ, true, out pr).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(filename).SerchPayOrder(OrderId, Pay_nd, false, Rec_organ, true, ref pr).InnerXml;
                         break;
                     #endregion
 
@@ -1052,12 +1054,12 @@ namespace PayBLL
                     #endregion
                     #region 微众WEPAY
                     case Enum_ChannelType.微众WEPAY:
-                        result = new NORVADEX.Pay.EvroLin.WeBankPay.Main(filename).Serch(Pay_nd, OrderId, out pr);
+                        result = new NORVADEX.Pay.EvroLin.WeBankPay.Main(filename).Serch(Pay_nd, OrderId, ref pr);
                         break;
                     #endregion
                     #region 和包通联
                     case Enum_ChannelType.和包通联:
-                        result = new NORVADEX.Pay.EvroLin.ChinaUms.Main(filename).Serch(Rec_device, OrderId, Pay_nd, Rec_organ, 0, cpnMchinAcctRlt.PayTyp, out pr);
+                        result = new NORVADEX.Pay.EvroLin.ChinaUms.Main(filename).Serch(Rec_device, OrderId, Pay_nd, Rec_organ, 0, cpnMchinAcctRlt.PayTyp, ref pr);
                         break;
                     #endregion
                     #region 智盛通和包
@@ -1076,8 +1078,8 @@ namespace PayBLL
                         break;
                     #endregion
                     #region SWIFTPASS
-                    case Enum_ChannelType.SWIFTPASS:
-                        result = new NORVADEX.Pay.EvroLin.SwiftPass.MainV2(filename).serch(OrderId, Pay_nd, out pr);
+                    case Enum_ChannelType.SwiftPassMixed:
+                        result = new NORVADEX.Pay.EvroLin.SwiftPass.MainV2(filename).serch(OrderId, Pay_nd, ref pr);
                         break;
                     #endregion
                     #region 翼支付NEW
@@ -1087,7 +1089,7 @@ namespace PayBLL
                     #endregion
                     #region 工行二维码
                     case Enum_ChannelType.工行二维码:
-                        result = new NORVADEX.Pay.EvroLin.QrCodePay.Main(filename).Serch(OrderId, Pay_nd, out pr);
+                        result = new NORVADEX.Pay.EvroLin.QrCodePay.Main(filename).Serch(OrderId, Pay_nd, ref pr);
                         break;
                     #endregion
                     #region 建设银行
@@ -1099,28 +1101,28 @@ namespace PayBLL
                     #endregion
                     #region 普罗图斯POS
                     case Enum_ChannelType.普罗图斯POS:
-                        result = new NORVADEX.Pay.EvroLin.PlutusPay.Submit(filename).Inquire(OrderId, Rec_organ, out pr, Rec_device).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.PlutusPay.Submit(filename).Inquire(OrderId, Rec_organ, ref pr, Rec_device).InnerXml;
                         break;
                     #endregion
                     #region 旌宇支付
                     case Enum_ChannelType.旌宇支付:
-                        result = new NORVADEX.Pay.EvroLin.HsPay.Submit(Rec_organ, filename).Inquire(OrderId, Rec_organ, cpnMchinAcctRlt.PayTyp, out pr, Rec_device).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.HsPay.Submit(filename, Rec_organ).Inquire(OrderId, Rec_organ, cpnMchinAcctRlt.PayTyp, ref pr, Rec_device).InnerXml;
                         break;
                     #endregion
                     #region 广电银通
                     case Enum_ChannelType.广电银通:
-                        result = new NORVADEX.Pay.EvroLin.GRGBankingPay.Submit(filename).Inquire(OrderId, Rec_organ, cpnMchinAcctRlt.PayTyp, out pr, Rec_device).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.GRGBankingPay.Submit(filename).Inquire(OrderId, Rec_organ, cpnMchinAcctRlt.PayTyp, ref pr, Rec_device).InnerXml;
                         break;
                         #endregion
 
                 }
             }
             // The paid/failed status is decided only from the provider's reply text. Whatever
-            // status a provider put into pr through out is overwritten here.
+            // status a provider put into pr through ref is overwritten here.
             pr.Stt = IsBsinessSuccess(result) ? Enum_PayStatuss.已付 : Enum_PayStatuss.支付失败;
             pr.Msg = GetErrorMsg(result);
             // The channel and pay type are reapplied from the resolved record, because
-            // out-returning providers may have replaced pr with their own values.
+            // ref-taking providers may have replaced pr with their own values.
             pr.PayChannel = cpnMchinAcctRlt?.PayChannel.GetValueToString(5);
             pr.PayTyp = cpnMchinAcctRlt?.PayTyp;
             // The transaction number is always taken from the reply's pay_nd node, replacing any
@@ -1136,5 +1138,6 @@ namespace PayBLL
             // config has no bank list or no entry for this account.
             bancrd = actbanks?.FirstOrDefault(c => c.Act == cpnMchinAcctRlt.Act)?.BankCrd;
         }
+    }
     }
 }

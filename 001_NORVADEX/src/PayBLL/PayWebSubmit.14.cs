@@ -342,7 +342,7 @@ namespace PayBLL
                             result = new NORVADEX.Pay.EvroLin.ChinaTM.Submit(aps.app.Rec_device, actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Pay_nd, aps.app.Cancel_Id, aps.app.Money).InnerXml;
                             break;
                         case Enum_ChannelType.NORRIVELPay:
-                            result = new NORVADEX.Pay.EvroLin.NORRIVELPay.Submit(aps.app.Rec_device, actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Pay_nd, aps.app.Cancel_Id, aps.app.Money).InnerXml;
+                            result = new NORVADEX.Pay.EvroLin.NORRIVELPay.Submit(aps.app.Rec_organ, actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Pay_nd, aps.app.Cancel_Id, aps.app.Money).InnerXml;
                             break;
                         case Enum_ChannelType.HHAPAYV2:
                             result = new NORVADEX.Pay.EvroLin.HHAPAY.SubmitV2(aps.app.Rec_organ, aps.app.Rec_device, actCfg).Cancel(aps.app.Auth_type, aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Pay_nd, aps.app.Cancel_Id, aps.app.Money).InnerXml;
@@ -386,7 +386,7 @@ namespace PayBLL
                         case Enum_ChannelType.QrCodePayICBC:
                             result = new NORVADEX.Pay.EvroLin.QrCodePayICBC.Submit(actCfg, aps.app.Rec_organ).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, aps.app.Money, aps.app.Money, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;
                             break;
-                        case Enum_ChannelType.威富通:
+                        case Enum_ChannelType.威富通V2:
                             result = new NORVADEX.Pay.EvroLin.SwiftpassV2.Submit(actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Pay_nd, aps.app.Cancel_Id, aps.app.Money).InnerXml;
                             break;
                         case Enum_ChannelType.ShuLetterPay:
@@ -432,7 +432,7 @@ namespace PayBLL
                             result = new NORVADEX.Pay.EvroLin.PlutusPay.Submit(actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device).InnerXml;
                             break;
                         case Enum_ChannelType.HsPay:
-                            result = new NORVADEX.Pay.EvroLin.HsPay.Submit(aps.app.Rec_organ, actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Cancel_Id, aps.cpnMchinAcctRlt.PayTyp).InnerXml;
+                            result = new NORVADEX.Pay.EvroLin.HsPay.Submit(actCfg, aps.app.Rec_organ).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Cancel_Id, aps.cpnMchinAcctRlt.PayTyp).InnerXml;
                             break;
                         case Enum_ChannelType.GRG:
                             result = new NORVADEX.Pay.EvroLin.GRGBankingPay.Submit(actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Cancel_Id, aps.cpnMchinAcctRlt.PayTyp, aps.app.Money).InnerXml;
@@ -472,7 +472,7 @@ namespace PayBLL
                         case Enum_ChannelType.JDDPay:
                             result = new NORVADEX.Pay.EvroLin.JDDPay.Submit(aps.app.Rec_organ, actCfg).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, aps.app.Money, aps.app.Money, pr.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;
                             break;
-                        case Enum_ChannelType.成都农商银行:
+                        case Enum_ChannelType.BOCZF:
                             result = new NORVADEX.Pay.EvroLin.BOCPay.Submit(aps.app.Rec_organ, actCfg).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, aps.app.Money, aps.app.Money, pr.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;
                             break;
                         case Enum_ChannelType.RSCard:

@@ -2,12 +2,10 @@ using Common;
 using Common.Enums;
 using crypto;
 using Newtonsoft.Json;
-using PayBLL.ProgramCpn;
 using PayModel.DBPayModel;
 using System;
 using System.Diagnostics;
 using System.Xml;
-using UrlPayHelper;
 
 using NORVADEX.Pay.EvroLin.PayRecord;
 
@@ -81,7 +79,7 @@ namespace PayBLL
                 {
                     var response = WebPosPay(CustomParameterHelper.PayUrl, this.Yun, this.Auth_type, this.OrderId, this.Pay_nd, this.Subject, this.Money
                    , this.Auth_code, this.Rec_organ, this.Rec_device, this.Rec_man, this.Goods_info, this.Extparms, CpnId
-                   , this.Area, Terminal, this.tradetype, this.NotifyUrl, this.Returnurl, Ip, ExtensionData);
+                   , this.Area, Terminal, this.tradetype, this.NotifyURL, this.Returnurl, Ip, ExtensionData);
                     cpnmchinacctrlt = response.cpnMchinAcctRlt;
                     retrn_result = response.result;
                     // A non-empty result body is preferred as the error text over errermssage, so
@@ -132,7 +130,7 @@ namespace PayBLL
             {
                 var webres = WxPay(this.Auth_type, this.OrderId, this.Pay_nd, this.Subject, this.Money, this.Auth_code
                     , this.Rec_organ, this.Rec_device, this.Rec_man, this.Goods_info, platform.ONILINEWUERP, CpnId, Area, Terminal,null,
-                    tradetype, NotifyUrl, Returnurl, Ip, ExtensionData);
+                    tradetype, NotifyURL, Returnurl, Ip, ExtensionData);
 
                 //商户银行账户匹配
                 cpnmchinacctrlt = webres.cpnMchinAcctRlt;

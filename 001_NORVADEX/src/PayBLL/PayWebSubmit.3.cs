@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using QuateRo.Domain.Model.Entities;
-using QuateRo.Domain.Model.ViewModel.Payview;
 using System.Xml;
 using System.Xml.Linq;
 using System.Web;
@@ -15,7 +14,6 @@ using NORVADEX.Pay.EvroLin.PayRecord;
 using Newtonsoft.Json;
 using WWPAY = NORVADEX.Pay.EvroLin;
 using Newtonsoft.Json.Linq;
-using PayModel.ViewModel;
 using PayModel.DBPayModel;
 using PayModel.DTOPayModel;
 using Common.Enums;
@@ -1276,7 +1274,7 @@ namespace PayBLL
                                 Pay_nd, Refund_fee, Rec_organ, Rec_device, OrderId).InnerXml;
                             break;
                         case Enum_ChannelType.HSSWIFTPASSPAY:
-                            result = new WWPAY.HsPay.Submit(Rec_organ, filename).Refund(Refund_id,
+                            result = new WWPAY.HsPay.Submit(filename, Rec_organ).Refund(Refund_id,
                                 Pay_nd, Refund_fee, Rec_organ, Rec_device, OrderId, cpnMchinAcctRlt.PayTyp).InnerXml;
                             break;
                         case Enum_ChannelType.GRGTYPAY:

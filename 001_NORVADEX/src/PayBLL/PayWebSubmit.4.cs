@@ -1,11 +1,8 @@
 using Common;
 using Common.Enums;
 using DynamoDB;
-using PayBLL.Lytx;
 using PayModel;
 using PayModel.Base;
-using PayModel.pay.scrcu;
-using PayModel.yst;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -54,7 +51,7 @@ namespace PayBLL
             // The first two characters of Auth_type select the pay type, so Auth_type must hold at
             // least two characters.
             var payType = this.Auth_type.Substring(0, 2);
-            CpnActMchinRcd cpnMchinAcctRlt = null;
+            PayModel.DBPayModel.CpnActMchinRcd cpnMchinAcctRlt = null;
             if (Yun == "1" || Auth_type == "0100092000")
             {
                 var retrn_result = "";
@@ -86,7 +83,18 @@ namespace PayBLL
 
             var tipResult = new TipResult().RunWithTry(new Action<TipResult>((tipResaultVm) =>
             {
-                result = string.Empty;
+                // 找回支付通道、校验加密字并调用渠道撤销（CancelContext）
+                var cancelContext = new CancelContext(this, reqRec_device, pr, prRefund, ls_xmlslm) { isretun = isretun };
+                try
+                {
+                    cancelContext.Execute(tipResaultVm);
+                }
+                finally
+                {
+                    pr = cancelContext.pr;
+                    result = cancelContext.result ?? string.Empty;
+                    cpnMchinAcctRlt = cancelContext.aps.cpnMchinAcctRlt;
+                }
 
                 if (result.Length==0)
                 {
@@ -124,7 +132,7 @@ namespace PayBLL
             // the response fails.
             LogRecod(pr, Enum_PayTyp.刷卡撤销);
             string return_result = "";
-            result = getresult(result, EnumHelper.GetDescription(cpnMchinAcctRlt.PayChannel), "", "","");
+            result = getresult(result, cpnMchinAcctRlt == null ? null : EnumHelper.GetDescription(cpnMchinAcctRlt.PayChannel), "", "","");
             
             if (tipResult.Success)
             {

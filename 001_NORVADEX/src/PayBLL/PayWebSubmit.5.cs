@@ -1,36 +1,20 @@
-using BossBLL;
 using Common;
 using Common.Enums;
 using DynamoDB;
 using Newtonsoft.Json.Linq;
-using LamicWebSdk.Client;
-using LamicWebSdk.Protocol.Wechat.Retailpay;
-using LamicWebSdk.Protocol.Wechat.AppWeChat;
-using LamicWebSdk.Protocol.Wechat.MiniProgram;
-using LamicWebSdk.Protocol;
-using PayBLL.CommonPay.Submit;
-using PayBLL.Http;
 using PayModel;
 using PayModel.Base;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Global;
 using System.Linq;
 using System.Web;
 using Utility.StackExchangeRedis;
 using NORVADEX.Pay.EvroLin.NoPay;
 using Newtonsoft.Json;
 using System.Diagnostics;
-using static Common.RedisConstValue;
-using static Common.CommonHelper;
 using System.Web.Script.Serialization;
-using scrcu.sdk.mobilepay.demo.client;
-using scrcu.sdk.mobilepay.demo.protocol;
 using System.IO;
-using PayModel.PayCore;
-using OmniPay.Core;
-using MsqPay.Api.Payment;
 namespace PayBLL
 {
     public partial class PayWebSubmit : PayBase

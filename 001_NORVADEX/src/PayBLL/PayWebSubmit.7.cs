@@ -7,25 +7,13 @@ using System.Net.Http;
 using Common;
 using Common.Enums;
 using DynamoDB;
-using PayBLL.Pay.EvroLin;
 using PayModel;
 using PayModel.Base;
 using PayModel.DBPayModel;
-using NORVADEX.Business.Pay.YNNX;
 using NORVADEX.Pay.EvroLin;
-using NORVADEX.Pay.EvroLin.CCB_B2CPay_Util;
 using NORVADEX.Pay.EvroLin.CCBQYF;
 using NORVADEX.Pay.EvroLin.NoPay;
-using NORVADEX.Pay.EvroLin.OpenApi;
 using System.Configuration;
-using NORVADEX.Pay.EvroLin.WeixinPay.Config;
-using VALTARO.Component_Props.TrustCom.WxPay;
-using NORVADEX.Pay.EvroLin.LantaVanFact;
-using NORVADEX.Business.Pay.LantaVan;
-using PayBLL.Pay.LLCZui.model;
-using NORVADEX.Pay.EvroLin.LLCZui.Com;
-using PayBLL.Pay.LLCZui.util;
-using PayBLL.Pay.Com.WorthBuy.api;
 
 namespace PayBLL
 {
@@ -650,8 +638,9 @@ namespace PayBLL
                 {
                     actCfgstr = cpnActMchinRcdmodel.ActCfg;
                 }
-                // result is fixed at 0, so this always reports FAIL with the message 冲正失败.
-                var result = 0;
+                // The SwiftPass reversal of the order decides the answer: 1 when it succeeded, 0
+                // otherwise.
+                var result = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(actCfgstr).ReserveOrder(orderID) ? 1 : 0;
                 if (result != 0)
                 {
                     code = "SUCCESS";

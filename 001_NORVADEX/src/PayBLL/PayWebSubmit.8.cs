@@ -8,7 +8,6 @@ using PayModel;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Common;
-using PayModel.BillEasyModel;
 using System.Configuration;
 using NORVADEX.Pay.EvroLin.IxdaNo;
 using NORVADEX.Pay.EvroLin.VellelixPosCard;
@@ -556,7 +555,7 @@ namespace PayBLL
                 x.Success = true;
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start(); //  开始监视代码运行时间
-                var XmlFileName = GetXYfilename(ref cpnMchinAcctRlt);
+                var XmlFileName = GetXYfilename(out cpnMchinAcctRlt);
                 stopwatch.Stop(); //  停止监视
                 result = new PayBLL.XYPay.Submit(XmlFileName).Pay(order_id, money, auth_code).InnerXml;
             });
@@ -598,7 +597,7 @@ namespace PayBLL
                 x.Success = true;
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start(); //  开始监视代码运行时间
-                var XmlFileName = GetXYfilename(ref cpnMchinAcctRlt);
+                var XmlFileName = GetXYfilename(out cpnMchinAcctRlt);
                 stopwatch.Stop(); //  停止监视
                 result = new PayBLL.XYPay.Submit(XmlFileName).Inquire(orderId, mobile, logMonth, balanceType).InnerXml;
             });
@@ -635,7 +634,7 @@ namespace PayBLL
                 x.Success = true;
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start(); //  开始监视代码运行时间
-                var XmlFileName = GetXYfilename(ref cpnMchinAcctRlt);
+                var XmlFileName = GetXYfilename(out cpnMchinAcctRlt);
                 stopwatch.Stop(); //  停止监视
                 result = new PayBLL.XYPay.Submit(XmlFileName).Refund(orderId, amount, mobile, sourceId).InnerXml;
             });

@@ -1,4 +1,3 @@
-using Base;
 using BLL;
 using DynamoDB;
 using Newtonsoft.Json;
@@ -18,7 +17,7 @@ using BLL.Base;
 
 namespace PayBLL
 {
-    public class PayWebSubmit : PayBase
+    public partial class PayWebSubmit : PayBase
     {
         public bool Ispolling = false;
 
@@ -344,13 +343,13 @@ namespace PayBLL
                 {
                     // The local auth_type is still empty on this path and the next one. The
                     // channel helper receives "" as the auth type.
-                    result_1 = PayLogHelper.PayResult(IsOnline, Auth_code, OrderId, Money.ToString(), Rec_organ, Rec_device, Rec_man, Subject, Goods_info, null, auth_type, NotifyURL, null, "", CpnId, Area, null, paykey, payRcdjson, certificateID, null, ref pr, ref cpnMchinAcctRlt);
+                    result_1 = PayLogHelper.PayResult(IsOnline, Auth_code, OrderId, Money.ToString(), Rec_organ, Rec_device, DiscountableMoney.ToString(), Subject, Goods_info, null, auth_type, NotifyURL, null, "", CpnId, Area, null, paykey, payRcdjson, certificateID, null, ref pr, ref cpnMchinAcctRlt);
                 }
                 #endregion
                 #region 卡支付
                 else if ("09".IndexOf(authype_1) != -1)
                 {
-                    result_1 = PayLogHelper.PayResult(IsOnline, Auth_code, OrderId, Money.ToString(), Rec_organ, Rec_device, Rec_man, Subject, Goods_info, null, auth_type, NotifyURL, Description ?? Extparms, "", CpnId, Area, null, null, payRcdjson, certificateID, isasyn, ref pr, ref cpnMchinAcctRlt);
+                    result_1 = PayLogHelper.PayResult(IsOnline, Auth_code, OrderId, Money.ToString(), Rec_organ, Rec_device, DiscountableMoney.ToString(), Subject, Goods_info, null, auth_type, NotifyURL, Description ?? Extparms, "", CpnId, Area, isasyn, null, payRcdjson, certificateID, null, ref pr, ref cpnMchinAcctRlt);
                 }
                 #endregion
                 #region 其余渠道

@@ -142,7 +142,7 @@ namespace PayBLL
                     ? (ConfigurationManager.AppSettings.Get("EvroLinUpLogAddress") ?? "")
                         .Split(',')
                         .FirstOrDefault()
-                    : "http://config-center.example/";
+                    : ConfigurationManager.AppSettings["ConfigCenterAddress"] ?? "http://config-center.example/";
 
                 if (string.IsNullOrWhiteSpace(apiBase))
                 {

@@ -88,9 +88,9 @@ namespace PayBLL
                 }
                 else
                 {
-                    // Outside DEBUG mode the configured address list is ignored and this fixed
-                    // base URL is used instead.
-                    address = "http://payapi.example/";//pay
+                    // Outside DEBUG mode the configured address list is ignored and the
+                    // EvroLinApiAddress setting (default: the pay API host) is used instead.
+                    address = ConfigurationManager.AppSettings["EvroLinApiAddress"] ?? "http://payapi.example/";//pay
                 }
 
                 var refreshRule = address + "xml/PayLog/GetActSwitchRule";

@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using Utils;
 using NORVADEX.Pay.EvroLin.PayRecord;
 using NORVADEX.Pay.EvroLin.MeldeNo.code;
+using EncryptHelper = NORVADEX.Pay.EvroLin.MeldeNo.code.EncryptHelper;
 using NoPaySubmit = NORVADEX.Pay.EvroLin.NoPay.Submit;
 
 namespace PayBLL.MeldeNo

@@ -21,6 +21,13 @@ namespace PayBLL.NXPay
 {
     public class Submit
     {
+        /// <summary>
+        /// 渠道日志, 写入 NoPay 日志
+        /// </summary>
+        public static void Log(string name, string msg)
+        {
+            NoPaySubmit.Log(name, msg);
+        }
 
         private string isacronym;
         private string apiurl;

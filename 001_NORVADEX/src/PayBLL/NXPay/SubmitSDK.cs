@@ -1,7 +1,5 @@
 using Common;
-using Common.Utils;
 using Common.Enums;
-using Common.Log;
 using com.scrcu.opensdk;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -15,7 +13,6 @@ using NORVADEX.Pay.EvroLin.NXPay.code;
 using NORVADEX.Pay.EvroLin.NoPay;
 using System.Threading;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using java.io;
 using System.Web;
 using Utils;
 

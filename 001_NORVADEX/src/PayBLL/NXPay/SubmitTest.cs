@@ -50,9 +50,9 @@ namespace PayBLL.NXPay
         /// </summary>
         public void HandleOnlinepay()
         {
-            // The domain and the key strings are repeated in each method, so a change of
-            // environment has to be made in every copy.
-            string domainname = "https://open-test.scrcu.com.cn:9051";//域名
+            // The key strings are repeated in each method, so a change of credentials has to be
+            // made in every copy. The domain comes from the ScrcuDomainName setting.
+            string domainname = System.Configuration.ConfigurationManager.AppSettings["ScrcuDomainName"] ?? "https://open-test.scrcu.com.cn:9051";//域名
             string appId = "YOUR_APP_ID";//应用ID
             string appSecret = "YOUR_APP_SECRET"; //应用Secret
             string mchntId = "YOUR_MERCHANT_NO";//商户号
@@ -98,7 +98,7 @@ namespace PayBLL.NXPay
         /// <param name="orderid">商户唯一订单流水</param>
         public void HandlePay(string token,string orderid)
         {
-            string domainname = "https://open-test.scrcu.com.cn:9051";//域名
+            string domainname = System.Configuration.ConfigurationManager.AppSettings["ScrcuDomainName"] ?? "https://open-test.scrcu.com.cn:9051";//域名
             string appId = "YOUR_APP_ID";//应用ID
             string appSecret = "YOUR_APP_SECRET"; //应用Secret
             string appEPrikey = "YOUR_APP_ENCRYPT_PRIVATE_KEY"; //应用加密私钥
@@ -144,7 +144,7 @@ namespace PayBLL.NXPay
         public void HandleQueryOpenid(string appId, string appSecret,string appEPrikey,string appSPrikey,
         string openEPubKey,string openSPubkey,string orderid,string mchtNo)
         {
-            string domainname = "https://open-test.scrcu.com.cn:9051";//域名
+            string domainname = System.Configuration.ConfigurationManager.AppSettings["ScrcuDomainName"] ?? "https://open-test.scrcu.com.cn:9051";//域名
            
             ScrcuSdk sdk = ScrcuSdk.getInstance(appId, appSecret, openEPubKey, appEPrikey, openSPubkey, appSPrikey);
             sdk.setDomainName(domainname);
@@ -176,7 +176,7 @@ namespace PayBLL.NXPay
         public void HandleRefund(string appId, string appSecret, string appEPrikey, string appSPrikey,
       string openEPubKey, string openSPubkey, string orderid, string mchtNo)
         {
-            string domainname = "https://open-test.scrcu.com.cn:9051";//域名
+            string domainname = System.Configuration.ConfigurationManager.AppSettings["ScrcuDomainName"] ?? "https://open-test.scrcu.com.cn:9051";//域名
 
             ScrcuSdk sdk = ScrcuSdk.getInstance(appId, appSecret, openEPubKey, appEPrikey, openSPubkey, appSPrikey);
             sdk.setDomainName(domainname);

@@ -5,7 +5,7 @@ using System.Net;
 using Common;
 using Common.Enums;
 using NORVADEX.Pay.EvroLin.NoPay;
-using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 using Newtonsoft.Json;
 
 namespace PayBLL._Base

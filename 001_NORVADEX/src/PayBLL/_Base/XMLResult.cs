@@ -8,7 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Common;
 using Newtonsoft.Json;
-using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace PayBLL._Base
 {

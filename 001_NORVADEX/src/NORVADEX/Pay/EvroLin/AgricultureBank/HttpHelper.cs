@@ -114,7 +114,7 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             {
                 // On any failure this overload logs and returns "", so callers must treat an empty
                 // string as failure.
-                Submit.Log("CQRCB", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
+                NoPay.Submit.Log("CQRCB", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
                 return "";
             }
         }
@@ -169,7 +169,7 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             catch (Exception ex)
             {
                 // Unlike the form overload, this one logs and then rethrows.
-                Submit.Log("AgricultureBank", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
+                NoPay.Submit.Log("AgricultureBank", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
                 throw ex;
             }
         }

@@ -8,12 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.AgricultureBank.Model;
-using NORVADEX.Pay.EvroLin.AgricultureBank.Utils;
-using NORVADEX.Pay.EvroLin.CBC;
-using NORVADEX.Pay.EvroLin.LMPay;
 using NORVADEX.Pay.EvroLin.NoPay;
-using NORVADEX.Pay.EvroLin.PayClass;
-using NORVADEX.Pay.EvroLin.PayConfig;
 using NORVADEX.Pay.EvroLin.PayRecord;
 
 namespace NORVADEX.Pay.EvroLin.AgricultureBank

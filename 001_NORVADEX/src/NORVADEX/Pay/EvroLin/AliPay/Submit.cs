@@ -5,8 +5,6 @@ using NORVADEX.Pay.EvroLin.PayRecord;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using NORVADEX.Pay.EvroLin.Utils;
-using NORVADEX.Pay.EvroLin.Utils.Log;
 
 namespace NORVADEX.Pay.EvroLin.AliPay
 {

@@ -7,10 +7,9 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Utils;
-using NORVADEX.Pay.EvroLin.BMPPay.Model;
+using NORVADEX.Pay.EvroLin.BMPPayRSA.Model;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using static Utils.QRCode;
 
 namespace NORVADEX.Pay.EvroLin.BMPPay
 {
@@ -76,7 +75,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
                 // same file. Any other value, missing included, keeps the MD5-signed flow below.
                 if (isRsa == "true")
                 {
-                    return new SubmitRSA(Filename).Pay(auth_type, order_id, subject, money,discountableMoney, auth_code, rec_organ, rec_device, rec_man,goods_info, ref pr);
+                    return new BMPPayRSA.Submit(Filename, rec_organ).Pay(auth_type, order_id, subject, money,discountableMoney, auth_code, rec_organ, rec_device, rec_man,goods_info, ref pr);
                 }
                 SortedDictionary<string, string> sParaTemp = new SortedDictionary<string, string>();
 
@@ -176,7 +175,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
              // through this branch.
              if (isRsa == "true")
             {
-                return new SubmitRSA(Filename).Inquire(order_id, pay_nd, auth_type, rec_organ);
+                return new BMPPayRSA.Submit(Filename, rec_organ).Inquire(order_id, pay_nd, auth_type, rec_organ);
             }
             XDocument doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'/>" + "</WU_ROOT>");
             XElement bodyxe = new XElement("RETURN_DATA");
@@ -240,7 +239,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
         {
             if (isRsa == "true")
             {
-                return new SubmitRSA(Filename).Refund(refund_id, order_id, pay_nd, money, refund_fee,auth_type, rec_organ, rec_device, rec_man, reason);
+                return new BMPPayRSA.Submit(Filename, rec_organ).Refund(refund_id, order_id, pay_nd, money, refund_fee,auth_type, rec_organ, rec_device, rec_man, reason);
             }
             XDocument doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'/>" + "</WU_ROOT>");
             XElement bodyxe = new XElement("RETURN_DATA");

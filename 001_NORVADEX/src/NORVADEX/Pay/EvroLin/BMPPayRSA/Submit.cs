@@ -9,7 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.BMPPayRSA.Model;
-using NORVADEX.Pay.EvroLin.BMPPayRSA.Utils;
+using Utils;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 

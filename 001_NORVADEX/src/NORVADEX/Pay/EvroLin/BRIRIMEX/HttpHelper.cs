@@ -96,7 +96,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (WebException ex)
             {
-                Submit.Log("XYYFKHTTP", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
+                NoPay.Submit.Log("XYYFKHTTP", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
                 var responseFromServer = ex.Message;
                 using (WebResponse response = ex.Response)
                 {
@@ -118,7 +118,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
                     string resString = responseFromServer;
-                    Submit.Log("BRIRIMEX", "======http请求异常：" + resString);
+                    NoPay.Submit.Log("BRIRIMEX", "======http请求异常：" + resString);
                 }
                 else
                 {
@@ -128,7 +128,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (Exception e)
             {
-                Submit.Log("BRIRIMEX", "======http请求异常：" + e.Message + e.InnerException?.Message);
+                NoPay.Submit.Log("BRIRIMEX", "======http请求异常：" + e.Message + e.InnerException?.Message);
                 return "";
             }
         }

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Linq;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.Utils;
-using NORVADEX.Pay.EvroLin.Utils.Log;
+using Utils;
 using Common;
 using PayModel;
 
@@ -102,7 +101,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
         /*
 * 受理
 */
-        public XmlDocument Pay(string auth_type, string order_id, string subject, int money, decimal discountableMoney, string authCode, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord pr)
+        public XmlDocument Pay(string auth_type, string order_id, string subject, int money, decimal discountableMoney, string authCode, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord.PayRecord pr)
         {
             // This empty success shell is filled in place through body. Every failure branch
             // replaces xdoc as a whole, so a failure result never carries RETURN_DATA.

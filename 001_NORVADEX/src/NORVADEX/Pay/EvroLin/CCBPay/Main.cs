@@ -1,5 +1,4 @@
 using Common.Enums;
-using Common.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PayModel;
@@ -13,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using NORVADEX.Pay.EvroLin.BestPayV2.Entities;
+using ResultInfo = NORVADEX.Pay.EvroLin.BestPayV2.Entities.ResultInfo;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 

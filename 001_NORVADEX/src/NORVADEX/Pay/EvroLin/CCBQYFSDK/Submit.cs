@@ -15,7 +15,6 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
     using System.Globalization;
     using System.Xml.Linq;
     using Utils;
-    using global::CCBQYFSDK.Model;
     using NORVADEX.Pay.EvroLin.CCBQYFSDK.Model;
     public class Submit
     {

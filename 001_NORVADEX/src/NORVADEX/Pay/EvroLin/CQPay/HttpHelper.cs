@@ -26,7 +26,7 @@ namespace NORVADEX.Pay.EvroLin.CQPay
         /// <param name="Url">URL.</param>
         /// <param name="parms">POST的数据.</param>
         /// <param name="parameters">URL参数.</param>
-        public static string HttpPost(string Url, string parms, Dictionary<string, string> parameters)
+        public static string HttpPost(string Url, string parms, Dictionary<string, string> parameters = null)
         {
             try
             {

@@ -118,7 +118,7 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
             {
                 // A null parms, a non-success HTTP status or a timeout all end here, and the
                 // caller gets "" just as for an empty reply.
-                Submit.Log("CQRCB", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
+                NoPay.Submit.Log("CQRCB", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
                 return "";
             }
 

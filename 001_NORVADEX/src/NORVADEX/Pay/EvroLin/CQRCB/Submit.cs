@@ -15,7 +15,6 @@ using System.Xml.Linq;
 using Utility.StackExchangeRedis;
 using Utils;
 using NORVADEX.Pay.EvroLin.CQRCB.Model;
-using NORVADEX.Pay.EvroLin.HZ;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 
@@ -609,7 +608,7 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
         public static string Sign(string prestr, string key, string _input_charset)
         {
            
-            return NORVADEX.Pay.EvroLin.CQRCB.RSAClass.RSAFromPkcs8.signWithRSASHA256(prestr, key, _input_charset);
+            return global::RSAClass.RSAFromPkcs8.signWithRSASHA256(prestr, key, _input_charset);
         }
         /// <summary>
         /// 获取支付方式

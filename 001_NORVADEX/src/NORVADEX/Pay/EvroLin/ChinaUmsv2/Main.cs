@@ -5,11 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
-using NORVADEX.Pay.EvroLin.Entity;
 using NORVADEX.Pay.EvroLin.NoPay;
 
 namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
 {
+    using static NORVADEX.Pay.EvroLin.ChinaUmsv2.Entity;
     public class Main
     {
         /// <summary>

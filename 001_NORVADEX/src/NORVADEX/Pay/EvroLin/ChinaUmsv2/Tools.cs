@@ -1,4 +1,3 @@
-using Entity;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -16,6 +15,7 @@ using System.Runtime.CompilerServices;
 
 namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
 {
+    using static NORVADEX.Pay.EvroLin.ChinaUmsv2.Entity;
     /// <summary>
     /// Static helpers shared by the gateway clients: config loading, hashing and signing, HTTP
     /// posting, and building the result XML that callers receive.

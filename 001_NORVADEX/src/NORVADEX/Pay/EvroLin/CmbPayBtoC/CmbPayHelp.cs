@@ -12,7 +12,6 @@ using System.Xml;
 using System.Xml.Linq;
 using NORVADEX.Pay.EvroLin.CmbPayBtoC.Model;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using WxPaymentAPI;
 
 namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
 {
@@ -750,6 +749,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
         #endregion
 
     }
+#if false // GoodsInfo、GoodsDetail 与 ApiUrl.cs 中同名类重复，编译使用 ApiUrl.cs 的一份
     public class GoodsInfo
     {
         /// <summary>
@@ -781,5 +781,6 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
 
         public List<GoodsInfo> goods_detail { get; set; }
     }
+#endif
 
 }

@@ -10,10 +10,10 @@ using Common.Enums;
 using Newtonsoft.Json;
 using PayBLL._Base;
 using PayBLL.DORTATECGiftCard.Model;
-using PayModel.Model;
 using Utils;
 using Utility.StackExchangeRedis;
 using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace NORVADEX.Pay.EvroLin.DORTATECGiftCard
 {

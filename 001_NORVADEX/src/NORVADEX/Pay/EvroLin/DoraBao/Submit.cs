@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.WeixinPay;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace NORVADEX.Pay.EvroLin.DoraBao
 {
@@ -57,7 +58,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             XElement key_info = null;
             try
             {
-                key_info =NORVADEX.Pay.EvroLin.Utils.FileEncrypt.DecryptFile(filename, Common.GetSystemInfo.GetMacAddress());
+                key_info =global::Utils.FileEncrypt.DecryptFile(filename, Common.GetSystemInfo.GetMacAddress());
                 // If decryption returns null, every setting stays null and later requests go out
                 // without credentials.
                 if (key_info != null)

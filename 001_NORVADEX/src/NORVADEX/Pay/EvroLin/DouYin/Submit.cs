@@ -16,7 +16,6 @@ using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 using System.Threading;
 using System.Data;
-using PayBLL.DouYin.Model;
 using Log = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3.Log;
 
 namespace NORVADEX.Pay.EvroLin.DouYin
@@ -185,7 +184,7 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                             certificate_id = a.certificate_id,
                             verify_id = a.verify_id,
                             groupon_type = ce.FirstOrDefault().groupon_type,
-                            encrypted_codes=parms["encrypted_codes"].ToString(),
+                            encrypted_codes=string.Join(",", (List<string>)parms["encrypted_codes"]),
                             order_id = orderid,
                             origin_code=origincode
                         });

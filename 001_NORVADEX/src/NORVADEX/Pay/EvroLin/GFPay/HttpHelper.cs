@@ -169,7 +169,7 @@ namespace NORVADEX.Pay.EvroLin.GFPay
 
                 // Logs the still-encrypted body before decryption, so the raw reply stays
                 // traceable by order even if decryption fails.
-                Submit.Log("GFPay", order_id + "======HTTP原始响应报文：" + msg);
+                NoPay.Submit.Log("GFPay", order_id + "======HTTP原始响应报文：" + msg);
 
                 // Null when the header is absent, in which case Decrypt fails on the Base64
                 // conversion and the outer catch returns "".
@@ -205,7 +205,7 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                 {
                     throw;
                 }
-                Submit.Log("GFPay", "======http请求异常：" + str2);
+                NoPay.Submit.Log("GFPay", "======http请求异常：" + str2);
                 return str2;
             }
             catch (Exception ex)

@@ -11,7 +11,6 @@ using System.Xml.Linq;
 using Common;
 using log4net.Appender;
 using Newtonsoft.Json;
-using NORVADEX.Pay.EvroLin.GFPay.Model;
 using NORVADEX.Pay.EvroLin.GFPay.SM;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;

@@ -1,5 +1,4 @@
 using Common;
-using Entity;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

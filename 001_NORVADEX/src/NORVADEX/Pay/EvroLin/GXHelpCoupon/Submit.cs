@@ -13,6 +13,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
 {

@@ -118,7 +118,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     }
                 }
                 string r2 = errMsg;
-                Submit.Log("HRZF", "======http请求异常：" + r2);
+                NoPay.Submit.Log("HRZF", "======http请求异常：" + r2);
                 msg = r2;
                 // The new exception carries only the text. The status code and response object are
                 // not passed on.
@@ -126,7 +126,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
             }
             catch (Exception ex)
             {
-                Submit.Log("HRZF", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
+                NoPay.Submit.Log("HRZF", "======http请求异常：" + ex.Message + ex.InnerException?.Message);
                 msg = ex.Message + ex.InnerException?.Message;
                 throw new Exception(msg);
             }

@@ -9,11 +9,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using NORVADEX.Pay.EvroLin.ChinaUmsv2.Entity;
+using static NORVADEX.Pay.EvroLin.ChinaUmsv2.Entity;
 using NORVADEX.Pay.EvroLin.HRZF.Model;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.Utils;
+using Utils;
 
 namespace NORVADEX.Pay.EvroLin.HRZF
 {

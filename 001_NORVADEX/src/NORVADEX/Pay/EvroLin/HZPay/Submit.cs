@@ -1,5 +1,4 @@
 using Common;
-using LantaVan;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using Entity;
+using static NORVADEX.Pay.EvroLin.HsPay.Entity;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

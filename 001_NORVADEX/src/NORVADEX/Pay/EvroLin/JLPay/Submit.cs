@@ -579,7 +579,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
         public string GetSM3WithSM2WithDer(string prestr)
         {
 
-            return CmbPayBtoC.GmUtil.generateSmSign(prestr, SM2PRIVATE_KEY);
+            return Common.GmUtil.generateSmSign(prestr, SM2PRIVATE_KEY);
 
         }
 

@@ -234,11 +234,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                 var signstr = getParamSrc(dic);
                 dic.Add("sign", Sign(Newtonsoft.Json.JsonConvert.SerializeObject(signstr), PRIVATE_KEY, "UTF-8"));
                 string bodyStr = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-                Submit.Log("JLPayV2", order_id + "======支付请求报文：" + bodyStr);
+                NoPay.Submit.Log("JLPayV2", order_id + "======支付请求报文：" + bodyStr);
                 // Every call in this class builds its endpoint by appending a path to the
                 // configured url, so that url must not end with a slash.
                 retMsg = HttpHelper.HttpPost(url + "/order/microPay", bodyStr, null, null);
-                Submit.Log("JLPayV2", order_id + "======支付响应报文：" + retMsg);
+                NoPay.Submit.Log("JLPayV2", order_id + "======支付响应报文：" + retMsg);
                 payResponse payResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<payResponse>(retMsg);
                 // Only code "0" together with status "00" counts as paid. Every other combination
                 // falls through to the status check below.
@@ -275,7 +275,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             }
             catch (WebException ex1)
             {
-                Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
+                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
                 QueryRecord qr = new QueryRecord();
                 return Inquire(order_id, "", auth_type, "", true);
             }
@@ -323,11 +323,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                 var signstr = getParamSrc(dic);
                 dic.Add("sign", Sign(Newtonsoft.Json.JsonConvert.SerializeObject(signstr), PRIVATE_KEY, "UTF-8"));
                 string bodyStr = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-                Submit.Log("JLPayV2", order_id + "======支付请求报文：" + bodyStr);
+                NoPay.Submit.Log("JLPayV2", order_id + "======支付请求报文：" + bodyStr);
                 // Any WebException thrown here lands in the catch that polls through Inquire,
                 // exactly as in Pay.
                 retMsg = HttpHelper.HttpPost(url + "/createOrder", bodyStr, null, null);
-                Submit.Log("JLPayV2", order_id + "======支付响应报文：" + retMsg);
+                NoPay.Submit.Log("JLPayV2", order_id + "======支付响应报文：" + retMsg);
                 payResponse payResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<payResponse>(retMsg);
                 if (payResponse?.code == "0" && payResponse?.data?.status == "00")
                 {
@@ -358,7 +358,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             }
             catch (WebException ex1)
             {
-                Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
+                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
                 QueryRecord qr = new QueryRecord();
                 return Inquire(order_id, "", auth_type, "", true);
             }
@@ -412,9 +412,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     var signstr = getParamSrc(dic);
                     dic.Add("sign", Sign(Newtonsoft.Json.JsonConvert.SerializeObject(signstr), PRIVATE_KEY, "UTF-8"));
                     string bodyStr = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-                    Submit.Log("JLPayV2", order_id + "======查询请求报文：" + bodyStr);
+                    NoPay.Submit.Log("JLPayV2", order_id + "======查询请求报文：" + bodyStr);
                     retMsg = HttpHelper.HttpPost(url + "/order/info", bodyStr, null, null);
-                    Submit.Log("JLPayV2", order_id + "======查询响应报文：" + retMsg);
+                    NoPay.Submit.Log("JLPayV2", order_id + "======查询响应报文：" + retMsg);
                     queryResponse queryResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<queryResponse>(retMsg);
                     // A payment counts as complete only when orderType is "1", so a refund record
                     // under the same merOrderNo is not taken as a paid order.
@@ -506,9 +506,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     var signstr = getParamSrc(dic);
                     dic.Add("sign", Sign(Newtonsoft.Json.JsonConvert.SerializeObject(signstr), PRIVATE_KEY, "UTF-8"));
                     string bodyStr = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-                    Submit.Log("JLPayV2", order_id + "======查询请求报文：" + bodyStr);
+                    NoPay.Submit.Log("JLPayV2", order_id + "======查询请求报文：" + bodyStr);
                     retMsg = HttpHelper.HttpPost(url + "/order/info", bodyStr, null, null);
-                    Submit.Log("JLPayV2", order_id + "======查询响应报文：" + retMsg);
+                    NoPay.Submit.Log("JLPayV2", order_id + "======查询响应报文：" + retMsg);
                     queryResponse queryResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<queryResponse>(retMsg);
                     // A refund succeeds with orderType "2" and status "04" or "05".
                     if (queryResponse?.code == "0" && queryResponse?.data?.orderType == "2" && (queryResponse?.data?.status == "04" || queryResponse?.data?.status == "05"))
@@ -595,11 +595,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                 var signstr = getParamSrc(dic);
                 dic.Add("sign", Sign(Newtonsoft.Json.JsonConvert.SerializeObject(signstr), PRIVATE_KEY, "UTF-8"));
                 string bodyStr = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-                Submit.Log("JLPayV2", order_id + "======退款请求报文：" + bodyStr);
+                NoPay.Submit.Log("JLPayV2", order_id + "======退款请求报文：" + bodyStr);
 
                 retMsg = HttpHelper.HttpPost(url + "/order/refund", bodyStr, null, null);
 
-                Submit.Log("JLPayV2", order_id + "======退款响应报文：" + retMsg);
+                NoPay.Submit.Log("JLPayV2", order_id + "======退款响应报文：" + retMsg);
                 // An empty response leaves the refund outcome unknown, so a single refund query
                 // (isFor false, no polling) decides the result.
                 if (string.IsNullOrEmpty(retMsg))

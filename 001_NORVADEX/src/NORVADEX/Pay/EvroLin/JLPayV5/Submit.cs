@@ -10,6 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml;
 using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace NORVADEX.Pay.EvroLin.JLPayV5
 {

@@ -1,6 +1,5 @@
 using Common;
 using Common.Enums;
-using JXNSH;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -19,6 +18,7 @@ using System.Web;
 using static NORVADEX.Pay.EvroLin.JXNSH.Model.SignUtil;
 using PayBLL;
 using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 using Common_AES;
 using System.Configuration;
 

@@ -12,7 +12,6 @@ using System.ServiceModel;
 using NORVADEX.Pay.EvroLin.JYPay.Model;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
-using MahamudraSHA;
 
 namespace NORVADEX.Pay.EvroLin.JYPay
 {

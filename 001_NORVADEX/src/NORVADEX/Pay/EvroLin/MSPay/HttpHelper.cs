@@ -1,5 +1,3 @@
-using Common.Helper;
-using IKVM.Runtime;
 using LitJson;
 using log4net;
 using Newtonsoft.Json;

@@ -131,7 +131,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     code = RSAClass.Initialize();
                     if (code != 0)
                     {
-                        Submit.Log("MSPay", string.Format("{0}======加密初始化失败Error code{1}", order_id, code));
+                        NoPay.Submit.Log("MSPay", string.Format("{0}======加密初始化失败Error code{1}", order_id, code));
                     }
                     else
                     {
@@ -143,7 +143,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         code = RSAClass.SignData_PKCS1("SM2", Encoding.UTF8.GetBytes(sourceData), str.Length, pszPFXFilePath, pszPFXPassword, "SM3", ref ptrSig);//签名
                         if (code != 0)
                         {
-                            Submit.Log("MSPay", string.Format("{0}======签名SignData_PKCS1失败Error code{1}", order_id, code));
+                            NoPay.Submit.Log("MSPay", string.Format("{0}======签名SignData_PKCS1失败Error code{1}", order_id, code));
                         }
                         else
                         {
@@ -168,7 +168,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                             }
                             else
                             {
-                                Submit.Log("MSPay", string.Format("{0}======加密EncryptDataToCMSEnvelope失败Error code{1}", order_id, code));
+                                NoPay.Submit.Log("MSPay", string.Format("{0}======加密EncryptDataToCMSEnvelope失败Error code{1}", order_id, code));
                             }
                         }
                     }
@@ -191,7 +191,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 }
                 catch (Exception e)
                 {
-                    Submit.Log("MSPay", order_id + "======签名加密失败，异常：" + JsonConvert.SerializeObject(e));
+                    NoPay.Submit.Log("MSPay", order_id + "======签名加密失败，异常：" + JsonConvert.SerializeObject(e));
                     return strBase64CMSEnvelope;
                 }
 
@@ -217,7 +217,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     code = RSAClass.Initialize();
                     if (code != 0)
                     {
-                        Submit.Log("MSPay", string.Format("{0}======解密初始化失败Error code{1}", order_id, code));
+                        NoPay.Submit.Log("MSPay", string.Format("{0}======解密初始化失败Error code{1}", order_id, code));
                     }
                     else
                     {
@@ -237,7 +237,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         }
                         else
                         {
-                            Submit.Log("MSPay", string.Format("{0}======解密DecryptDataFromCMSEnvelope失败Error code{1}", order_id, code));
+                            NoPay.Submit.Log("MSPay", string.Format("{0}======解密DecryptDataFromCMSEnvelope失败Error code{1}", order_id, code));
                         }
                     }
                     if (IntPtr.Zero != ptrSig)
@@ -254,7 +254,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 }
                 catch (Exception e)
                 {
-                    Submit.Log("MSPay", order_id + "======解密失败，异常：" + JsonConvert.SerializeObject(e));
+                    NoPay.Submit.Log("MSPay", order_id + "======解密失败，异常：" + JsonConvert.SerializeObject(e));
                     return strget;
                 }
                 return strget;

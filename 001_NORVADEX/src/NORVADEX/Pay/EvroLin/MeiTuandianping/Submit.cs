@@ -10,7 +10,6 @@ using PayBLL.MeiTuandianping;
 using PayBLL.MeiTuandianping.Model;
 using PayBLL.MeiTuandianpingModel.Model;
 using Newtonsoft.Json.Linq;
-using Utility.Biz;
 using NORVADEX.Pay.EvroLin.MeiTuandianpingModel.Model;
 using System.Collections.Generic;
 

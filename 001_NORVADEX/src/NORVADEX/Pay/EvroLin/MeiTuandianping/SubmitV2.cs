@@ -154,9 +154,9 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 //这个做法的原因是因为每个接口参数都不同，不能写死
                 string mysign = PayBLL.MeiTuandianping.MeituanMD5.getSign(secret, ht);
                 ht.Add("sign", mysign);
-                Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券请求报文：data:" + LogParms(ht));
+                NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券请求报文：data:" + LogParms(ht));
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/consume");
-                Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券响应报文：" + result);
+                NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券响应报文：" + result);
                 var vh = Newtonsoft.Json.JsonConvert.DeserializeObject<Consume>(result);
                 if (vh.code == "OP_SUCCESS")
                 {
@@ -224,10 +224,10 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 //这个做法的原因是因为每个接口参数都不同，不能写死
                 string mysign = PayBLL.MeiTuandianping.MeituanMD5.getSign(secret, ht);
                 ht.Add("sign", mysign);
-                Submit.Log("MeiTuandianpingV2", auth_code + " ======验券券准备请求报文：data:" + LogParms(ht));
+                NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======验券券准备请求报文：data:" + LogParms(ht));
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/prepare");
 
-                Submit.Log("MeiTuandianpingV2", auth_code + " ======验券券准备响应报文：" + result);
+                NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======验券券准备响应报文：" + result);
                 var ph = Newtonsoft.Json.JsonConvert.DeserializeObject<Prepare>(result);
                 if (ph.code == "OP_SUCCESS")
                 {
@@ -311,10 +311,10 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     //这个做法的原因是因为每个接口参数都不同，不能写死
                     string mysign = PayBLL.MeiTuandianping.MeituanMD5.getSign(secret, ht);
                     ht.Add("sign", mysign);
-                    Submit.Log("MeiTuandianpingV2", OrderId + " ======撤销销券请求报文-"+d.receipt_code+"：data:" + LogParms(ht));
+                    NoPay.Submit.Log("MeiTuandianpingV2", OrderId + " ======撤销销券请求报文-"+d.receipt_code+"：data:" + LogParms(ht));
                     result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/reverseconsume");
                     //HTTP协议规定最大并发连接数为2s，要发起大于2个请求，最好间隔1秒钟以上
-                    Submit.Log("MeiTuandianpingV2", OrderId + " ======撤销销券响应报文-" + d.receipt_code + "：" + result);
+                    NoPay.Submit.Log("MeiTuandianpingV2", OrderId + " ======撤销销券响应报文-" + d.receipt_code + "：" + result);
                     if (rfds.Count()>1)
                     {
                         Thread.Sleep(6000);
@@ -380,9 +380,9 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 //这个做法的原因是因为每个接口参数都不同，不能写死
                 string mysign = PayBLL.MeiTuandianping.MeituanMD5.getSign(secret, ht);
                 ht.Add("sign", mysign);
-                Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询请求报文：data:" + LogParms(ht));
+                NoPay.Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询请求报文：data:" + LogParms(ht));
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/getconsumed");
-                Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询响应报文：" + result);
+                NoPay.Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询响应报文：" + result);
                 var vh = Newtonsoft.Json.JsonConvert.DeserializeObject<GetConsumed>(result);
                 if (vh.code == "OP_SUCCESS")
                 {

@@ -35,7 +35,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 			// "&a=1&b=2&KEY=s". The leading "&" and the uppercase "KEY" are part of what gets
 			// hashed, so changing either changes every signature.
 			string text = "&" + builder.ToString() + "KEY=" + appsecret;
-			Submit.Log("QQPayDegParamsSign", "&" + builder.ToString() + "KEY=***");
+			NoPay.Submit.Log("QQPayDegParamsSign", "&" + builder.ToString() + "KEY=***");
 			return GetMD5(text).ToUpper();
 		}
 

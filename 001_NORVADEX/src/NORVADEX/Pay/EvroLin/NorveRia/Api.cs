@@ -58,13 +58,13 @@ namespace NORVADEX.Pay.EvroLin.NorveRia
             url = $"{url}?appId={baseRequest.appId}&timestamp={baseRequest.timestamp}&nonce={baseRequest.nonce}&sign={baseRequest.sign}";
 
             return HttpLogHelper.ExecuteRequest<VCardGetAmoRequest, VCardGetAmoResponse>(
-                pname: "NorveRia",
-                title: "储值卡查询",
-                busNo: request.Qcode,
+                logTag: "NorveRia",
+                operationName: "储值卡查询",
+                out_trade_no: request.Qcode,
                 url: url,
-                request: request,
+                requestData: request,
                 headers: null,
-                filePath: null,
+                _token: null,
                 method: HttpMethodEnums.POST,
                 contentType: ContentType.application_json
             );
@@ -87,13 +87,13 @@ namespace NORVADEX.Pay.EvroLin.NorveRia
             string busNo = requests != null && requests.Count > 0 ? requests[0].SaleNO : "Unknown";
             
             return HttpLogHelper.ExecuteRequest<List<VCardRechargeRequest>, VCardRechargeResponse>(
-                pname: "NorveRia",
-                title: "储值卡增减",
-                busNo: busNo,
+                logTag: "NorveRia",
+                operationName: "储值卡增减",
+                out_trade_no: busNo,
                 url: url,
-                request: requests,
+                requestData: requests,
                 headers: null,
-                filePath: null,
+                _token: null,
                 method: HttpMethodEnums.POST,
                 contentType: ContentType.application_json
             );

@@ -6,7 +6,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
-using sdk_cop.RSAClass;
+using RSAClass;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -16,11 +16,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using NORVADEX.Pay.Common;
+using Common;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PAYCOOPLUS.Model;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.Utils;
+using Utils;
 
 namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
 {

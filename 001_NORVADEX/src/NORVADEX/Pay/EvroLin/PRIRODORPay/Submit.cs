@@ -16,6 +16,7 @@ using QuateRo.Domain.Model.Entities;
 using System.IO;
 using Common;
 using NORVADEX.Pay.EvroLin.WeixinPay;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 
 namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 {

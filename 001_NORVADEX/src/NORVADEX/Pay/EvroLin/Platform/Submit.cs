@@ -58,7 +58,7 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 // The settings file is decrypted with this machine's MAC address. Copying it to
                 // another host makes decryption fail, and the catch turns that into a
                 // configuration error.
-                _Configinfo = NORVADEX.Pay.EvroLin.Utils.FileEncrypt.DecryptFile(filename, NORVADEX.Pay.Common.GetSystemInfo.GetMacAddress());
+                _Configinfo = global::Utils.FileEncrypt.DecryptFile(filename, global::Common.GetSystemInfo.GetMacAddress());
                 if (_Configinfo != null)
                 {
                     //获取配置文件中信息
@@ -327,7 +327,7 @@ namespace NORVADEX.Pay.EvroLin.Platform
             string _rsp = "";
             try {
                 //重复自检
-                if (NORVADEX.Pay.Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
+                if (global::Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
                     return Inquire(order_id, "", auth_type, "");
                 }

@@ -10,7 +10,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using NORVADEX.Pay.EvroLin.PayResponse;
 using NORVADEX.Pay.EvroLin.PayRecord;
 using NORVADEX.Pay.EvroLin.NoPay;
 using System.Threading;

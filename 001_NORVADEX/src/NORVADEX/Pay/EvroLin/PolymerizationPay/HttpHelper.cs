@@ -75,7 +75,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
             catch (Exception err)
             {
                 // Logs the failure, then rethrows so the caller still sees it.
-                Submit.Log("PolymerizationPay", "======http请求异常：" + err.Message + err.InnerException?.Message);
+                NoPay.Submit.Log("PolymerizationPay", "======http请求异常：" + err.Message + err.InnerException?.Message);
                 throw err;
             }
 

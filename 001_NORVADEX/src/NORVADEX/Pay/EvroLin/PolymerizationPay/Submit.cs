@@ -114,7 +114,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
         /// <param name="pr">支付记录</param>
         /// <returns></returns>
         public XmlDocument Pay(string auth_type, string order_id, string subject, int money, decimal discountableMoney,
-            string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord pr)
+            string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord.PayRecord pr)
         {
             // This is the default reply shape: an empty HEAD plus BODY/RETURN_DATA. Success paths
             // rebuild it, and failure paths replace it with a HEAD that carries TYPE, CODE, TITLE

@@ -10,7 +10,7 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using NORVADEX.Pay.EvroLin.RALVAREN.Model;
-using NORVADEX.Pay.EvroLin.RALVAREN.Utils;
+using Utils;
 using NORVADEX.Pay.EvroLin.WeixinPay;
 using NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 

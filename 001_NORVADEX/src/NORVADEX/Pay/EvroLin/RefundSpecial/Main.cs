@@ -42,12 +42,13 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
             this.LOG_LEVENL = int.Parse(xeTemp.Element("loglevenl").Value.Trim());
             this.SubAPPID = xeTemp.Element("sub_appid").Value.Trim();
             this.SubMCHID = xeTemp.Element("sub_mchid").Value.Trim();
+            this.MCHID = xeTemp.Element("mchid")?.Value.Trim() ?? this.MCHID;
         }
 
         private Main() { }
 
         /// <summary>
-        /// Unlike the other settings, MCHID is never read from the config file.
+        /// 服务商商户号，取配置mchid
         /// </summary>
         public string MCHID { get; set; } = "YOUR_MCH_ID";
 
@@ -230,7 +231,7 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
         /// <returns></returns>
         public SortedDictionary<string, object> Refund(SortedDictionary<string, object> inputObj, int timeOut = 6)
         {
-            string url = "https://api.mch.weixin.qq.com/secapi/pay/refund";
+            string url = System.Configuration.ConfigurationManager.AppSettings["RefundSpecialUrl"] ?? "https://api.mch.weixin.qq.com/secapi/pay/refund";
             //检测必填参数
             if (!inputObj.ContainsKey("out_trade_no") && !inputObj.ContainsKey("transaction_id"))
             {

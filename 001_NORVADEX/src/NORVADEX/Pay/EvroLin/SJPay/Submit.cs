@@ -286,7 +286,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                     return xmlDoc;
 
                 }
-
+                {
                 SortedDictionary<string, object> d = new SortedDictionary<string, object>();
                 d.Add("Key", Key);
                 d.Add("CurrencyCode", "156");
@@ -362,7 +362,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                     }
                 }
 
-
+                }
             }
             catch (Exception ex)
             {

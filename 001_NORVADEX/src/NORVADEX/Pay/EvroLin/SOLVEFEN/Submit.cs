@@ -10,7 +10,7 @@ using NORVADEX.Pay.EvroLin.WeixinPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
 using Common;
 using System.Net;
-using PayBLL.Lianmeng;
+using WeixinPayApiV3 = NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3;
 using Newtonsoft.Json;
 using System.Configuration;
 using NORVADEX.Pay.EvroLin.SOLVEFEN;

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using NORVADEX.Pay.EvroLin.Comm.goods;
 using Utils;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.TrxCenter;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.NoPay;
 

@@ -99,12 +99,12 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                 // goods_info must be a JSON array of YGoodsInfo.
                 if (IsUpGoods) {
                     List<YGoodsInfo> goodsInfos = JsonConvert.DeserializeObject<List<YGoodsInfo>>(goods_info);
-                    List<GoodsInfo> goodinfos = new List<GoodsInfo>();
+                    List<V2.GoodsInfo> goodinfos = new List<V2.GoodsInfo>();
                     goodsInfos.ToList().ForEach(x => {
                         // Items are added only while pr.ActGoods is non-empty. Otherwise
                         // goods_detail is sent with an empty list.
                         if (!string.IsNullOrEmpty(ActGoods)) {
-                            goodinfos.Add(new GoodsInfo
+                            goodinfos.Add(new V2.GoodsInfo
                             {
                                 goods_id = x.goods_id,
                                 goods_name = x.goods_name,

@@ -309,7 +309,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             catch (Exception ex)
             {
                 str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}{ex.InnerException?.Message}{Result}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
             var doc = new XmlDocument();
             doc.LoadXml(str.ToString());
@@ -353,7 +353,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             catch (Exception ex)
             {
                 str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
             var doc = new XmlDocument();
             doc.LoadXml(str.ToString());
@@ -519,7 +519,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             catch (Exception ex)
             {
                 str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
 
             var doc = new XmlDocument();
@@ -617,7 +617,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             catch (Exception ex)
             {
                 str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}{ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", str.ToString());
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", str.ToString());
             }
             var doc = new XmlDocument();
             doc.LoadXml(str.ToString());

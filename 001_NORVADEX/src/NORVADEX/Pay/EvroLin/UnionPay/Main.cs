@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data.Odbc;
 using NORVADEX.Pay.EvroLin.XMEasyPay;
+using NORVADEX.Pay.EvroLin.XMEasyPay.Model;
 using NORVADEX.Pay.EvroLin.NoPay;
 using Org.BouncyCastle.Security;
 using System.Web;

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.WeBankPay;
+using PayModel;
 
 namespace NORVADEX.Pay.EvroLin.UnionWest
 {

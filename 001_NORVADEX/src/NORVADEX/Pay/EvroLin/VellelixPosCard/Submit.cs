@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PayBLL.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,10 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using NORVADEX.Pay.EvroLin.NewPayRecord;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.PayTotal;
 using NORVADEX.Pay.EvroLin.WeixinPay;
 using NORVADEX.Pay.EvroLin.VellelixPosCard.Model;
 
@@ -37,7 +34,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
         public Submit(string filename)
         {
             wuServiceSoapClient = new PayBLL.WuService.WuServiceSoapClient();
-            WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "初始化终端连接");
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "初始化终端连接");
             XElement xml;
             try
             {
@@ -68,7 +65,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             var doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
             XElement RETURN_DATA = new XElement("RETURN_DATA");
             doc.Root.Add(new XElement("BODY", RETURN_DATA));
-            WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "添加body");
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "添加body");
             string oper = "";
             try
             {
@@ -128,7 +125,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     cardid = crdn[0];
                     oldpwd = crdn[1];
                 }
-                WeixinPayApiV3.Log.Info2("devo", devo);
+                WeixinPay.WeixinPayApiV3.Log.Info2("devo", devo);
 
                 CardInfo cardInfopwd = new CardInfo();
                 string integralMessage = string.Empty;
@@ -306,11 +303,11 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
-            WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "往xml写数据");
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "往xml写数据");
 
             return mydoc;
         }
@@ -321,7 +318,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             XDocument doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
             XElement RETURN_DATA = new XElement("RETURN_DATA");
             doc.Root.Add(new XElement("BODY", RETURN_DATA));
-            WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "添加body");
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "添加body");
             string oper = "";
             try
             {
@@ -376,7 +373,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     cardid = crdn[0];
                     oldpwd = crdn[1];
                 }
-                WeixinPayApiV3.Log.Info2("devo", devo);
+                WeixinPay.WeixinPayApiV3.Log.Info2("devo", devo);
 
                 CardInfo cardInfopwd = new CardInfo();
                 string integralMessage = string.Empty;
@@ -557,11 +554,11 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
-            WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "往xml写数据");
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", "往xml写数据");
 
             return mydoc;
         }
@@ -664,7 +661,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
                     List<AccInfo> acc = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
-                    WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-BalanceQuery", "查询余额返回--accxml:" + tmpCardInfoXml2);
+                    WeixinPay.WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-BalanceQuery", "查询余额返回--accxml:" + tmpCardInfoXml2);
 
                     RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                     RETURN_DATA.Add(new XElement("MESSAGE", ""));
@@ -685,7 +682,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -770,18 +767,18 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     List<AccInfo> accobjlst = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
 
                     var tmpCardInfoXml3 = DesHelper.DecryptByBase64(tmpCardInfoXml, BASE64_KEY, Encoding.Default);
-                    WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardCrdInfo", tmpCardInfoXml3);
+                    WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardCrdInfo", tmpCardInfoXml3);
                     crdInfo = (CardInfo)xmlUtil.XmlStringToStruct(tmpCardInfoXml3);
                     return accobjlst.OrderBy(x => x.CashBala).ThenBy(x => x.TokenBala).ToList();
                    
                 }
-                WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", errmsg);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", errmsg);
                 return null;
             }
             catch (Exception ex)
             {
                 errmsg = ex.Message;
-                WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", ex.Message + ex.InnerException?.Message);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", ex.Message + ex.InnerException?.Message);
                 return null;
             }
         }
@@ -820,7 +817,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     devo = "";
                 }
 
-                WeixinPayApiV3.Log.Info2("devo", devo);
+                WeixinPay.WeixinPayApiV3.Log.Info2("devo", devo);
 
                 HDR hdrObj = new HDR();
                 hdrObj.Command = 33;
@@ -902,7 +899,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -964,7 +961,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 string integralInfo = string.Empty;
                 string errmsg = string.Empty;
                 int result = this.wuServiceSoapClient.VellelixPos(tmpHeaderXml, ref tmpCardInfoXml, ref tmpAccInfoXml, ref integralInfo, ref errmsg);
-                WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-Cancel", integralInfo);
+                WeixinPay.WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-Cancel", integralInfo);
                 if (result == 0)
                 {
                     string tmpHeaderXml2 = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
@@ -990,7 +987,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());

@@ -366,7 +366,7 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
             payData.SetValue("nonce_str", Guid.NewGuid().ToString().Replace("-", ""));	//随机字符串
             payData.SetValue("sign", payData.MakeSign());	//签名
             // The logged request includes the computed sign.
-            Submit.Log("WeixinPay", payData.ToXml());
+            NoPay.Submit.Log("WeixinPay", payData.ToXml());
             // Both settings are process-wide and affect every outgoing request in the AppDomain,
             // not just this gateway.
             ServicePointManager.DefaultConnectionLimit = 200;
@@ -404,13 +404,13 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
                 string result = reader.ReadToEnd().Trim();
                 reader.Close();
 
-                Submit.Log("WeixinPay", result);
+                NoPay.Submit.Log("WeixinPay", result);
 
                 return result;
             }
             catch (Exception ex)
             {
-                Submit.Log("WeixinPay", "<xml><return_code><![CDATA[FAIL]]></return_code><MESSAGE><![CDATA[远程服务器无响应" + ex.Message + "]]></MESSAGE></xml>");
+                NoPay.Submit.Log("WeixinPay", "<xml><return_code><![CDATA[FAIL]]></return_code><MESSAGE><![CDATA[远程服务器无响应" + ex.Message + "]]></MESSAGE></xml>");
                 return "<xml><return_code><![CDATA[FAIL]]></return_code><return_msg><![CDATA[远程服务器无响应" + ex.Message + "]]></return_msg></xml>";
             }
             finally

@@ -39,6 +39,6 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
             return domainname;
         }
 
-        public static string facename = "payapp.weixin.qq.com";
+        public static string facename = System.Configuration.ConfigurationManager.AppSettings["WxFaceHost"] ?? "payapp.weixin.qq.com";
     }
 }

@@ -333,7 +333,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             catch (Exception E)
             {
                 XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + E.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPayApiV3.Log.Error2("MicroPay-Writeoff", XDResult.ToString());
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-Writeoff", XDResult.ToString());
             }
             XmlDocument xdResult = new XmlDocument();
             xdResult.LoadXml(XDResult.ToString());
@@ -404,7 +404,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
                     if (content_list.data.error_code == 0)
                     {
                         //now_status: used_paid 已使用并已结算，used_not_paid 已核销待结算，unused 未使用
-                        string status = content_list.data.certificate.status;
+                        string status = content_list.data.certificate.status.ToString();
                     }
                 }
                 return new Witeoff.Model.QueryRoot
@@ -418,7 +418,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception E)
             {
-                WeixinPayApiV3.Log.Error2("MicroPay-Writeoff", "查询异常" + E.Message + encrypted_code);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-Writeoff", "查询异常" + E.Message + encrypted_code);
                 throw new Exception(E.Message);
             }
         }

@@ -1,4 +1,3 @@
-using ACQUOpenSDKCsharp;
 using Common;
 using Newtonsoft.Json;
 using Utils;

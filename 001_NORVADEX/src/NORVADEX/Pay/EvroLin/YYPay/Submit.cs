@@ -9,7 +9,7 @@ using System.Text;
 using System.Configuration;
 using System.Collections.Generic;
 using NORVADEX.Pay.EvroLin.PayRecord;
-using NORVADEX.Pay.EvroLin.Utils;
+using Utils;
 using Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

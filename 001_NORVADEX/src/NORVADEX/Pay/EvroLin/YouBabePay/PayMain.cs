@@ -1,4 +1,4 @@
-using Entities;
+using static NORVADEX.Pay.EvroLin.YouBabePay.Entities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

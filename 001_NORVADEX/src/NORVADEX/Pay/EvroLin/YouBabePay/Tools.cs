@@ -1,5 +1,4 @@
 using Common;
-using Entities;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -17,9 +16,9 @@ namespace NORVADEX.Pay.EvroLin.YouBabePay
 {
     public class Tools
     {
-        public static Config GetInitConfig(string filename)
+        public static Entities.Config GetInitConfig(string filename)
         {
-            Config config = new Config();
+            Entities.Config config = new Entities.Config();
             XElement root = null;
             try
             {

@@ -1,5 +1,4 @@
 using Com.Alipay.Model;
-using CommLib;
 using LitJson;
 using Newtonsoft.Json;
 using System;

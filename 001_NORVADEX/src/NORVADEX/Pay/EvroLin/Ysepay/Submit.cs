@@ -5,7 +5,6 @@ using NORVADEX.Pay.EvroLin.NoPay;
 using System.Web;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.Ysepay.Model;
-using NORVADEX.Pay.EvroLin.Ysepay.LianHangTongLu;
 using Utility.StackExchangeRedis;
 using System.Xml;
 using System.Xml.Linq;
@@ -34,7 +33,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
             try
             {
                 //如果使用的商户信息配置文件有密文需求，可以在此进行解密
-                XElement configs = FileEncrypt.DecryptFile(filename, "");
+                XElement configs = global::Utils.FileEncrypt.DecryptFile(filename, "");
                 if (configs != null)
                 {
                     partner_id = configs.Element("partner_id")?.Value.Trim();

@@ -1,7 +1,6 @@
 using Common;
 using Newtonsoft.Json;
 using PayBLL.ZYBank;
-using PayBLL.ZYBank.Model;
 using System;
 using System.Configuration;
 using System.Security.Cryptography;

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using System.Xml.Linq;
-using NORVADEX.Pay.Utils;
+using Utils;
 using NORVADEX.Pay.EvroLin.ZalsaRioPay.Model;
 using NORVADEX.Pay.EvroLin.NoPay;
 using NORVADEX.Pay.EvroLin.PayRecord;

@@ -4,10 +4,10 @@ using Newtonsoft.Json;
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Utility.StackExchangeRedis;
 using QuateRo.Domain.Model.Entities;
-using DAL.Base;
 using DAL;
 
 namespace NORVADEX.Pay.EvroLin.PayRecord
@@ -239,6 +239,18 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
         /// 订单的商品信息包
         /// </summary>
         public string GodsInfo { get; set; }
+        /// <summary>
+        /// 渠道密钥信息(退款、撤销时使用)
+        /// </summary>
+        public string MK { get; set; }
+        /// <summary>
+        /// 渠道请求报文
+        /// </summary>
+        public string ReqMessage { get; set; }
+        /// <summary>
+        /// 渠道应答报文
+        /// </summary>
+        public string RepMessage { get; set; }
 
         /// <summary>
         /// 记录一条支付信息
@@ -326,6 +338,37 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
             //使用System.Convert
             var bt = Convert.ToBase64String(Encoding.Default.GetBytes(encryptStr));
             return bt;
+        }
+        /// <summary>
+        /// 当前记录写入订单库(后台执行，失败只记日志)
+        /// </summary>
+        public void TaskRecordToMysql()
+        {
+            System.Threading.Tasks.Task.Run(() => LogToMySql(this));
+        }
+
+        /// <summary>
+        /// 订单库中该企业、区域、订单号的最新一条记录；没有或出错时为 null
+        /// </summary>
+        public CpnHafYearOrder QueryOrderMyswl(string cpnId, string area, string orderId)
+        {
+            try
+            {
+                string conn = Const.MySqlConstr;
+                if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings.Get("mysqlconn")))
+                {
+                    conn = ConfigurationManager.AppSettings.Get("mysqlconn");
+                }
+                using (var db = new DbContextTools().DbContext(conn))
+                {
+                    return db.CpnHafYearOrders.Find(new System.Collections.Generic.Dictionary<string, object> { { "CpnID", cpnId }, { "Area", area }, { "PayID", orderId } }, "Dt", 1).FirstOrDefault();
+                }
+            }
+            catch (Exception ex)
+            {
+                LoggerHelper.Log("mysql订单查询失败:" + ex.Message + ex.InnerException?.Message);
+                return null;
+            }
         }
         /// <summary>
         /// 订单数据插入mySql

@@ -21,7 +21,7 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay.Model
             string sinurl = GetParamSrc(parms);
             // The string is logged before the merchant key is appended, so the key never reaches
             // the log; appending it earlier would write it there.
-            Submit.Log("CmbchinaPay", "======请求报文sinurl：" + sinurl);
+            NoPay.Submit.Log("CmbchinaPay", "======请求报文sinurl：" + sinurl);
 
 
             // The key is joined with "&" after the last pair, as one more segment with no name, so

@@ -61,7 +61,7 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3
                 // Line format is a millisecond timestamp, the type, the class name and a colon,
                 // then the content.
                 String text = curTimeStr + " " + type + " " + className + ": " + content;
-                Submit.Log(type, text);
+                NoPay.Submit.Log(type, text);
             }
         }
 

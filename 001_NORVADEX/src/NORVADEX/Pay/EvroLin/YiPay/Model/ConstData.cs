@@ -35,7 +35,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay.Model
             }
             string a = sb.ToString() + "appsecret=" + appsecret;
             // The secret is masked in the log; only the sorted parameter part is written out.
-            Submit.Log("YIPayDegParamsSign", sb.ToString() + "appsecret=***");
+            NoPay.Submit.Log("YIPayDegParamsSign", sb.ToString() + "appsecret=***");
             return GetMD5(a).ToUpper();
         }
 
@@ -78,7 +78,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay.Model
                 builder.AppendFormat("{0}={1}", item.Key, item.Value);
                 i++;
             }
-            Submit.Log("YIPayDegParams", builder.ToString());
+            NoPay.Submit.Log("YIPayDegParams", builder.ToString());
             byte[] data = Encoding.UTF8.GetBytes(builder.ToString());
             // ContentLength is the UTF-8 byte count, not the character count, so multi-byte names
             // are measured correctly.

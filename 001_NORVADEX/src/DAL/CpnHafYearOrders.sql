@@ -1,0 +1,32 @@
+-- 订单记录表(DAL.DbContextTools / PayRecordHelp.LogToMySql 写入，QueryOrderMyswl 读取)
+-- MariaDB/MySQL: mysql -u payweb -p payweb < CpnHafYearOrders.sql
+CREATE TABLE IF NOT EXISTS `CpnHafYearOrders` (
+  `ID` varchar(64) NOT NULL,
+  `CpnID` varchar(64) DEFAULT NULL,
+  `Area` varchar(32) DEFAULT NULL,
+  `PayID` varchar(128) DEFAULT NULL,
+  `Act` varchar(128) DEFAULT NULL,
+  `Dt` datetime NOT NULL,
+  `PayTyp` varchar(16) DEFAULT NULL,
+  `PayChannel` varchar(16) DEFAULT NULL,
+  `OrgID` varchar(64) DEFAULT NULL,
+  `RecDevice` varchar(64) DEFAULT NULL,
+  `RecMan` varchar(64) DEFAULT NULL,
+  `TransID` varchar(128) DEFAULT NULL,
+  `Stt` int NOT NULL DEFAULT 0,
+  `Typ` int NOT NULL DEFAULT 0,
+  `Auth_type` varchar(16) DEFAULT NULL,
+  `PID` varchar(128) DEFAULT NULL,
+  `UID` varchar(128) DEFAULT NULL,
+  `Price` varchar(32) DEFAULT NULL,
+  `Amt` int NOT NULL DEFAULT 0,
+  `ResDt` datetime NOT NULL,
+  `Msg` text,
+  `AuthCode` varchar(256) DEFAULT NULL,
+  `LocalPort` varchar(32) DEFAULT NULL,
+  `IP` varchar(64) DEFAULT NULL,
+  `ActCfg` text,
+  `Mac` varchar(64) DEFAULT NULL,
+  PRIMARY KEY (`ID`),
+  KEY `IX_CpnHafYearOrders_Order` (`CpnID`,`Area`,`PayID`,`Dt`)
+) DEFAULT CHARSET=utf8mb4;

@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web;
+using System.Xml.Linq;
+using NORVADEX.Pay.EvroLin.BestPayV2.Entities;
+
+namespace NORVADEX.Pay.EvroLin.CCBPay
+{
+    /// <summary>
+    /// 建行支付帮助类：配置加载、报文加密、请求与结果构建
+    /// </summary>
+    public class Tools
+    {
+        /// <summary>
+        /// 加载配置文件（节点名同 Model.Config 属性名）
+        /// </summary>
+        /// <param name="filename">配置文件名</param>
+        public static Model.Config Init(string filename)
+        {
+            XElement xe = null;
+            try
+            {
+                // 配置文件以本机MAC地址解密
+                xe = Utils.FileEncrypt.DecryptFile(filename, Common.GetSystemInfo.GetMacAddress());
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("加载配置出错,请检查" + ex.Message + ex.InnerException?.Message);
+            }
+            if (xe == null)
+            {
+                throw new Exception("加载配置出错,请检查配置文件" + filename);
+            }
+            Func<string, string> get = name => xe.Element(name)?.Value.Trim();
+            Model.Config c = new Model.Config
+            {
+                URL = get("URL"),
+                MERCHANTID = get("MERCHANTID"),
+                POSID = get("POSID"),
+                BRANCHID = get("BRANCHID"),
+                KEY = get("KEY"),
+                SBKEY = get("SBKEY"),
+                POSIDs = get("POSIDs"),
+                POSIDType = get("POSIDType"),
+                MERFLAG = get("MERFLAG"),
+                GROUPMCH = get("GROUPMCH"),
+                GROUPMCHPOSD = get("GROUPMCHPOSD"),
+                GROUPMCHBRANCHID = get("GROUPMCHBRANCHID"),
+                GROUPMCHKEY = get("GROUPMCHKEY"),
+                GROUPMCHUSER_ID = get("GROUPMCHUSER_ID"),
+                GROUPMCHPASSWORD = get("GROUPMCHPASSWORD"),
+                GROUPMCHPort = get("GROUPMCHPort"),
+                USER_ID = get("USER_ID"),
+                PASSWORD = get("PASSWORD"),
+                Port = get("Port"),
+                SBTYPE = get("SBTYPE"),
+                Gds = get("Gds"),
+                // 未配置时：不限付款码、渠道全称、不上送商品明细
+                codetype = string.IsNullOrEmpty(get("codetype")) ? "0" : get("codetype"),
+                isacronym = string.IsNullOrEmpty(get("isacronym")) ? "0" : get("isacronym"),
+                isupload = string.IsNullOrEmpty(get("isupload")) ? "1" : get("isupload")
+            };
+            return c;
+        }
+
+        /// <summary>
+        /// 表单方式提交，返回应答报文；TimeOut取自配置（秒），缺省20
+        /// </summary>
+        public static string PostMoths(string url, string param)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            int TimeOut = 20;
+            try
+            {
+                TimeOut = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
+            }
+            catch { }
+            request.Timeout = TimeOut * 1000;
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            byte[] data = Encoding.UTF8.GetBytes(param);
+            request.ContentLength = data.Length;
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(data, 0, data.Length);
+            }
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                return sr.ReadToEnd().Trim();
+            }
+        }
+
+        /// <summary>
+        /// 构建返回结果集
+        /// </summary>
+        public static string BuildResult(ResultInfo result)
+        {
+            StringBuilder Sb = new StringBuilder();
+            Sb.Append("<WU_ROOT>");
+            Sb.Append("<HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"></HEAD>");
+            Sb.Append("<BODY>");
+            Sb.Append("<RETURN_DATA>");
+            Sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : result.company));
+            Sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : result.payment));
+            Sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : result.pay_nd));
+            Sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : result.return_code));
+            Sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : result.return_msg));
+            Sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : result.order_id));
+            Sb.Append("</RETURN_DATA>");
+            Sb.Append("</BODY>");
+            Sb.Append("</WU_ROOT>");
+            return Sb.ToString();
+        }
+
+        /// <summary>
+        /// 建行报文加密：以公钥后30位的前8位为密钥，DES(ECB,PKCS7)加密UTF-8报文，
+        /// Base64后将'+'换成','，再做URL编码，作为 ccbParam 上送
+        /// </summary>
+        public class MCipherEncryptor
+        {
+            private readonly byte[] keyBytes;
+
+            public MCipherEncryptor(string key)
+            {
+                keyBytes = Encoding.UTF8.GetBytes(key.Substring(0, 8));
+            }
+
+            public string doEncrypt(string strToEncrypt)
+            {
+                using (System.Security.Cryptography.DES des = System.Security.Cryptography.DES.Create())
+                {
+                    des.Mode = CipherMode.ECB;
+                    des.Padding = PaddingMode.PKCS7;
+                    des.Key = keyBytes;
+                    byte[] src = Encoding.UTF8.GetBytes(strToEncrypt);
+                    byte[] enc = des.CreateEncryptor().TransformFinalBlock(src, 0, src.Length);
+                    string strEnc = Convert.ToBase64String(enc).Replace("+", ",");
+                    return HttpUtility.UrlEncode(strEnc, Encoding.UTF8);
+                }
+            }
+        }
+    }
+}
