@@ -101,10 +101,10 @@ namespace PayBLL.NXPay
             string domainname = System.Configuration.ConfigurationManager.AppSettings["ScrcuDomainName"] ?? "https://open-test.scrcu.com.cn:9051";//域名
             string appId = "YOUR_APP_ID";//应用ID
             string appSecret = "YOUR_APP_SECRET"; //应用Secret
-            string appEPrikey = "YOUR_APP_ENCRYPT_PRIVATE_KEY"; //应用加密私钥
-            string appSPrikey = "YOUR_APP_SIGN_PRIVATE_KEY";//应用签名私钥
-            string openEPubKey = "3A743B476533D137EAA130F266501CAAE6D0870B1CAF0934D1CA5566F90B763F5B11C4A57B402C102C956ADF0DFDA3BD91F2843C648EAF159A9B08C0C8ACF541";//开放平台加密公钥
-            string openSPubkey = "7EAFB55A843DCBB33E07E4E59D3AF14216768CC0C8055985633AC753E29F9A5C07586CDBC9806CD31F66B17B12B07193B3C471C3A707C07E793D42B676AF80B1";//开放平台签名公钥
+            string appEPrikey = System.Configuration.ConfigurationManager.AppSettings["ScrcuAppEPriKey"] ?? "YOUR_APP_ENCRYPT_PRIVATE_KEY"; //应用加密私钥
+            string appSPrikey = System.Configuration.ConfigurationManager.AppSettings["ScrcuAppSPriKey"] ?? "YOUR_APP_SIGN_PRIVATE_KEY";//应用签名私钥
+            string openEPubKey = System.Configuration.ConfigurationManager.AppSettings["ScrcuOpenEPubKey"] ?? "3A743B476533D137EAA130F266501CAAE6D0870B1CAF0934D1CA5566F90B763F5B11C4A57B402C102C956ADF0DFDA3BD91F2843C648EAF159A9B08C0C8ACF541";//开放平台加密公钥
+            string openSPubkey = System.Configuration.ConfigurationManager.AppSettings["ScrcuOpenSPubKey"] ?? "7EAFB55A843DCBB33E07E4E59D3AF14216768CC0C8055985633AC753E29F9A5C07586CDBC9806CD31F66B17B12B07193B3C471C3A707C07E793D42B676AF80B1";//开放平台签名公钥
             string terminalOrderNo = "YOUR_TERMINAL_MERCHANT_NO";
             
             ScrcuSdk sdk = ScrcuSdk.getInstance(appId, appSecret, openEPubKey, appEPrikey, openSPubkey, appSPrikey);

@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Web;
+
+namespace PayWeb.Tests
+{
+    /// <summary>像收银机一样调用已启动的服务（./start.sh）：POST /EvroLin.asmx/方法，返回 string 结果的内容。</summary>
+    static class Service
+    {
+        static readonly HttpClient Http = new HttpClient { Timeout = System.TimeSpan.FromMinutes(3) };
+        public static readonly string Url = (System.Environment.GetEnvironmentVariable("PAYWEB_URL") ?? "http://127.0.0.1:8080") + "/EvroLin.asmx/";
+
+        public static string Call(string method, params (string name, object value)[] args)
+        {
+            var form = new List<KeyValuePair<string, string>>();
+            foreach (var a in args) form.Add(new KeyValuePair<string, string>(a.name, a.value?.ToString() ?? ""));
+            var res = Http.PostAsync(Url + method, new FormUrlEncodedContent(form)).Result;
+            string body = res.Content.ReadAsStringAsync().Result;
+            var m = Regex.Match(body, @"<(string|boolean)[^>]*>(.*)</\1>", RegexOptions.Singleline);
+            return m.Success ? HttpUtility.HtmlDecode(m.Groups[2].Value) : body;
+        }
+
+        /// <summary>结果 XML 中第一个该名元素的值</summary>
+        public static string Field(string xml, string name)
+        {
+            var m = Regex.Match(xml, "<" + name + @"(?:\s[^>]*)?>(.*?)</" + name + ">", RegexOptions.Singleline);
+            return m.Success ? m.Groups[1].Value : null;
+        }
+    }
+}
