@@ -3,8 +3,30 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Web;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: PayWeb.Tests.KeepAppConfig]
+
 namespace PayWeb.Tests
 {
+    /// <summary>
+    /// Mono 的 JavaScriptSerializer 首次使用时把 ConfigurationManager 换成 Web 配置系统，测试进程里之后就读不到 App.config：
+    /// 每个测试之后换回测试进程自己的配置系统。
+    /// </summary>
+    sealed class KeepAppConfigAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+    {
+        static readonly System.Reflection.FieldInfo ConfigSystem = typeof(System.Configuration.ConfigurationManager)
+            .GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        static object clientSystem;
+
+        public override void Before(System.Reflection.MethodInfo methodUnderTest)
+        {
+            System.Configuration.ConfigurationManager.AppSettings.Get("DEBUG");
+            if (clientSystem == null) clientSystem = ConfigSystem?.GetValue(null);
+        }
+
+        public override void After(System.Reflection.MethodInfo methodUnderTest) => ConfigSystem?.SetValue(null, clientSystem);
+    }
+
     /// <summary>像收银机一样调用已启动的服务（./start.sh）：POST /EvroLin.asmx/方法，返回 string 结果的内容。</summary>
     static class Service
     {

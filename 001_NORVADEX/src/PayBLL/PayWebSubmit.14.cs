@@ -642,6 +642,7 @@ namespace PayBLL
                 pr.ResDt = DateTime.Now;
                 pr.PayChannel = aps.cpnMchinAcctRlt == null ? null : EnumHelper.GetValueToString(aps.cpnMchinAcctRlt.PayChannel, 5);
                 pr.PayTyp = aps.cpnMchinAcctRlt?.PayTyp;
+                pr.ActCfg = aps.cpnMchinAcctRlt?.ActCfg;
             }
         }
         #endregion

@@ -1091,7 +1091,7 @@ namespace PayBLL
                             break;
                         case Enum_ChannelType.YouLian: //优联
                             result = new WWPAY.YouLian.Submit(filename).Refund(Refund_id,
-                               OrderId, cpnMchinAcctRlt.PayTyp, Money, Rec_device).InnerXml;
+                               OrderId, cpnMchinAcctRlt.PayTyp, Refund_fee, Rec_device).InnerXml;
                             break;
                         case Enum_ChannelType.CCBCPAYMIS: //建设银行企业开放平台
                             result = new WWPAY.CCBCPAYMIS.Submit(Rec_organ, filename)

@@ -122,7 +122,7 @@ namespace PayBLL
                     // starting 25–30 must be 16 to 24 characters long. If either matches,
                     // Auth_type is forced to a fixed code. Length is checked before Substring(0,
                     // 2) so short codes do not throw.
-                    if ((Auth_code.Length >= 18 && "10,11,12,13,14,15,16,17,18,19".IndexOf(Auth_code.Substring(0, 2) + ",") != -1) || (Auth_code.Length > 15 && Auth_code.Length < 25 && "25,26,27,28,29,30,".IndexOf(Auth_code.Substring(0, 2) + ",") != -1))
+                    if ((Auth_code.Length >= 18 && "10,11,12,13,14,15,16,17,18,19,".IndexOf(Auth_code.Substring(0, 2) + ",") != -1) || (Auth_code.Length > 15 && Auth_code.Length < 25 && "25,26,27,28,29,30,".IndexOf(Auth_code.Substring(0, 2) + ",") != -1))
                     {
                         passAuth_type = true;
                         Auth_type = "0100001000";
