@@ -43,6 +43,10 @@ namespace PayWeb.Tests
             return m.Success ? HttpUtility.HtmlDecode(m.Groups[2].Value) : body;
         }
 
+        /// <summary>替身服务器（stubs/StandIn）记下的状态 /state/{path}：看作业在外部服务留下的结果</summary>
+        public static Newtonsoft.Json.Linq.JToken StandIn(string path) => Newtonsoft.Json.Linq.JToken.Parse(
+            Http.GetStringAsync((System.Environment.GetEnvironmentVariable("STANDIN_URL") ?? "http://127.0.0.1:8090") + "/state/" + path).Result);
+
         /// <summary>结果 XML 中第一个该名元素的值</summary>
         public static string Field(string xml, string name)
         {

@@ -1000,7 +1000,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 newStream.Write(postData, 0, postData.Length);
                 newStream.Close();
                 // The reply is decoded as GB2312, not UTF-8.
-                strBPay = new StreamReader(myReq.GetResponse().GetResponseStream(), Encoding.GetEncoding("GB2312")).ReadToEnd().Trim();
+                using (WebResponse res = myReq.GetResponse()) strBPay = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding("GB2312")).ReadToEnd().Trim();
                 // The length header here is the character count of the reply plus 14 for
                 // "AttachedVerify". It counts characters, not UTF-8 bytes as the signing frames
                 // do, so non-ASCII replies give a different figure.

@@ -4,7 +4,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay.Model
     /// <summary>
     /// 扫码付款部分字段
     /// </summary>
-    public class RequestRoot
+    public partial class RequestRoot
     {
         /// <summary>
         ///  商户订单号
