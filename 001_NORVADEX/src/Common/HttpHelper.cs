@@ -210,6 +210,36 @@ namespace Common
         }
 
         /// <summary>
+        /// 通道报文提交：内容类型原样上送，请求与应答按 encoding(默认 UTF-8)编解码；非 2xx 照常抛出 WebException
+        /// </summary>
+        public static string PostText(string url, string body, string contentType, Dictionary<string, string> headers = null, Encoding encoding = null)
+        {
+            encoding = encoding ?? Encoding.UTF8;
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "POST";
+            request.Timeout = TimeOutSeconds * 1000;
+            request.ContentType = contentType;
+            if (headers != null)
+            {
+                foreach (var h in headers)
+                {
+                    request.Headers[h.Key] = h.Value;
+                }
+            }
+            var bytes = encoding.GetBytes(body ?? "");
+            request.ContentLength = bytes.Length;
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(bytes, 0, bytes.Length);
+            }
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream(), encoding))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// 拼接 key=value&amp;...(值做 URL 编码)
         /// </summary>
         public static string BuildQuery(IEnumerable<KeyValuePair<string, string>> parameters)

@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -264,7 +262,7 @@ namespace PayBLL.TQPay
             string sign = RsaSign(SignString(JObject.FromObject(message)), privateKey);
             string body = Tools.fillFullRequestMessage(sign, message);
             NoPaySubmit.Log("TQPay", order_id + "======" + title + "请求报文：" + body);
-            string res = HttpPost(apiurl.TrimEnd('/') + path, body);
+            string res = Common.HttpHelper.PostText(apiurl.TrimEnd('/') + path, body, "application/json;charset=UTF-8");
             NoPaySubmit.Log("TQPay", order_id + "======" + title + "响应报文：" + res);
             JObject response = JObject.Parse(res);
             if (!string.IsNullOrEmpty(publicKey) && !RsaVerify(SignString(response), response["sign"]?.ToString(), publicKey))
@@ -317,36 +315,6 @@ namespace PayBLL.TQPay
             byte[] data = Encoding.UTF8.GetBytes(content);
             signer.BlockUpdate(data, 0, data.Length);
             return signer.VerifySignature(Convert.FromBase64String(sign));
-        }
-
-        /// <summary>
-        /// JSON报文POST，超时取TimeOut配置（秒，默认20）
-        /// </summary>
-        private static string HttpPost(string url, string data)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = "POST";
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch
-            {
-            }
-            request.Timeout = timeOut * 1000;
-            request.ContentType = "application/json;charset=UTF-8";
-            byte[] bytes = Encoding.UTF8.GetBytes(data);
-            request.ContentLength = bytes.Length;
-            using (Stream s = request.GetRequestStream())
-            {
-                s.Write(bytes, 0, bytes.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return sr.ReadToEnd();
-            }
         }
 
         private void AddSuccess(XElement re, string order_id, string pay_nd, decimal money, string pay_info, string payType)

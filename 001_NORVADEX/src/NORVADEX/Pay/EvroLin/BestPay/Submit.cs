@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -11,6 +10,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using static NORVADEX.Pay.EvroLin.PayXml;
 
 namespace NORVADEX.Pay.EvroLin.BestPay
 {
@@ -99,7 +99,7 @@ namespace NORVADEX.Pay.EvroLin.BestPay
                 string status = rsp["result"]?["transStatus"]?.ToString();
                 if (IsOk(rsp) && status == "B")
                 {
-                    return Success(order_id, rsp["result"]?["ourTransNo"]?.ToString(), money.ToString(), "翼支付_支付");
+                    return Success(order_id, rsp["result"]?["ourTransNo"]?.ToString(), money.ToString(), GetPayType(), "翼支付_支付");
                 }
                 if (IsOk(rsp) && status == "A")
                 {
@@ -151,7 +151,7 @@ namespace NORVADEX.Pay.EvroLin.BestPay
                     string status = rsp["result"]?["transStatus"]?.ToString();
                     if (IsOk(rsp) && status == "B")
                     {
-                        return Success(order_id, rsp["result"]?["ourTransNo"]?.ToString(), rsp["result"]?["transAmt"]?.ToString(), "翼支付_查询");
+                        return Success(order_id, rsp["result"]?["ourTransNo"]?.ToString(), rsp["result"]?["transAmt"]?.ToString(), GetPayType(), "翼支付_查询");
                     }
                     message = IsOk(rsp) ? "交易状态:" + status : Message(rsp);
                     if (!IsOk(rsp) || status != "A")
@@ -191,7 +191,7 @@ namespace NORVADEX.Pay.EvroLin.BestPay
                 JObject rsp = Request("/refund/commonRefund", parms, order_id, "退款");
                 if (IsOk(rsp))
                 {
-                    return Success(refund_id, rsp["result"]?["ourTransNo"]?.ToString() ?? pay_nd, refund_fee.ToString(), "翼支付_退款");
+                    return Success(refund_id, rsp["result"]?["ourTransNo"]?.ToString() ?? pay_nd, refund_fee.ToString(), GetPayType(), "翼支付_退款");
                 }
                 return Fail("退款交易", "退款失败:" + Message(rsp));
             }
@@ -222,28 +222,7 @@ namespace NORVADEX.Pay.EvroLin.BestPay
         {
             string body = string.Join("&", parms.Select(x => x.Key + "=" + HttpUtility.UrlEncode(x.Value ?? "", Encoding.UTF8)));
             NoPay.Submit.Log("BestPay", order_id + "======" + title + "请求报文：" + string.Join("&", parms.Where(x => x.Key != "merchantPwd").Select(x => x.Key + "=" + x.Value)));
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + path);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = timeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            string text;
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                text = reader.ReadToEnd();
-            }
+            string text = Common.HttpHelper.PostText(url + path, body, "application/x-www-form-urlencoded;charset=UTF-8");
             NoPay.Submit.Log("BestPay", order_id + "======" + title + "响应报文：" + text);
             return JObject.Parse(text);
         }
@@ -264,34 +243,6 @@ namespace NORVADEX.Pay.EvroLin.BestPay
         private string GetPayType()
         {
             return isacronym == "0" || isacronym == "1" || isacronym == "2" ? "翼支付" : isacronym;
-        }
-
-        private XmlDocument Success(string order_id, string pay_nd, string money, string payInfo)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement data = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", data));
-            data.Add(new XElement("return_code", "SUCCESS"));
-            data.Add(new XElement("return_msg", ""));
-            data.Add(new XElement("order_id", order_id));
-            data.Add(new XElement("pay_detail", ""));
-            data.Add(new XElement("pay_nd", pay_nd));
-            data.Add(new XElement("money_type", "CNY"));
-            data.Add(new XElement("money", money));
-            data.Add(new XElement("pay_info", payInfo));
-            data.Add(new XElement("payment", GetPayType()));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
-        }
-
-        private static XmlDocument Fail(string title, string message)
-        {
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(new XDocument(new XElement("WU_ROOT",
-                new XElement("HEAD", new XElement("TYPE", "REMOTEACCESS"), new XElement("CODE", "200"), new XElement("TITLE", title), new XElement("MESSAGE", message)),
-                new XElement("BODY"))).ToString());
-            return xml;
         }
     }
 }

@@ -9,6 +9,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using NORVADEX.Pay.EvroLin.CCBCPAYMIS.Model;
 using PayBLL.CCBCPAYMIS;
+using static NORVADEX.Pay.EvroLin.PayXml;
 
 namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS
 {
@@ -261,34 +262,6 @@ namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS
             if (isacronym == "2")
                 return "建行支付";
             return isacronym;
-        }
-
-        private static XmlDocument Success(string order_id, string pay_nd, string money, string payment, string payInfo)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement data = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", data));
-            data.Add(new XElement("return_code", "SUCCESS"));
-            data.Add(new XElement("return_msg", ""));
-            data.Add(new XElement("order_id", order_id));
-            data.Add(new XElement("pay_detail", ""));
-            data.Add(new XElement("pay_nd", pay_nd));
-            data.Add(new XElement("money_type", "CNY"));
-            data.Add(new XElement("money", money));
-            data.Add(new XElement("pay_info", payInfo));
-            data.Add(new XElement("payment", payment));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
-        }
-
-        private static XmlDocument Fail(string title, string message)
-        {
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(new XDocument(new XElement("WU_ROOT",
-                new XElement("HEAD", new XElement("TYPE", "REMOTEACCESS"), new XElement("CODE", "200"), new XElement("TITLE", title), new XElement("MESSAGE", message)),
-                new XElement("BODY"))).ToString());
-            return xml;
         }
     }
 }

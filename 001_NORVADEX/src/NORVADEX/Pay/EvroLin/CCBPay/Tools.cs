@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -71,27 +69,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
         /// </summary>
         public static string PostMoths(string url, string param)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int TimeOut = 20;
-            try
-            {
-                TimeOut = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = TimeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded";
-            byte[] data = Encoding.UTF8.GetBytes(param);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return sr.ReadToEnd().Trim();
-            }
+            return Common.HttpHelper.PostText(url, param, "application/x-www-form-urlencoded").Trim();
         }
 
         /// <summary>
@@ -99,21 +77,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
         /// </summary>
         public static string BuildResult(ResultInfo result)
         {
-            StringBuilder Sb = new StringBuilder();
-            Sb.Append("<WU_ROOT>");
-            Sb.Append("<HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"></HEAD>");
-            Sb.Append("<BODY>");
-            Sb.Append("<RETURN_DATA>");
-            Sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : result.company));
-            Sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : result.payment));
-            Sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : result.pay_nd));
-            Sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : result.return_code));
-            Sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : result.return_msg));
-            Sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : result.order_id));
-            Sb.Append("</RETURN_DATA>");
-            Sb.Append("</BODY>");
-            Sb.Append("</WU_ROOT>");
-            return Sb.ToString();
+            return Helper.BuildResult(result);
         }
 
         /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -62,27 +60,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
         /// </summary>
         public static string PostMoths(string url, string xml)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int TimeOut = 20;
-            try
-            {
-                TimeOut = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = TimeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "text/xml; charset=utf-8";
-            byte[] data = Encoding.UTF8.GetBytes(xml);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return sr.ReadToEnd();
-            }
+            return Common.HttpHelper.PostText(url, xml, "text/xml; charset=utf-8");
         }
 
         /// <summary>

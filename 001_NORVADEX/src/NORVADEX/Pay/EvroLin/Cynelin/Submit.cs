@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -10,6 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using NORVADEX.Pay.EvroLin.PayRecord;
+using static NORVADEX.Pay.EvroLin.PayXml;
 
 namespace NORVADEX.Pay.EvroLin.Cynelin
 {
@@ -225,30 +225,8 @@ namespace NORVADEX.Pay.EvroLin.Cynelin
             }
             string body = CynelinHelper.ParseDictionary(parms);
             NoPay.Submit.Log("Cynelin", order_id + "======" + title + "请求报文：" + body);
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + path);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = timeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
-            request.Headers.Add("X-QF-APPCODE", appcode ?? "");
-            request.Headers.Add("X-QF-SIGN", sign);
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            string text;
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                text = reader.ReadToEnd();
-            }
+            string text = Common.HttpHelper.PostText(url + path, body, "application/x-www-form-urlencoded;charset=UTF-8",
+                new Dictionary<string, string> { { "X-QF-APPCODE", appcode ?? "" }, { "X-QF-SIGN", sign } });
             NoPay.Submit.Log("Cynelin", order_id + "======" + title + "响应报文：" + text);
             return JObject.Parse(text);
         }
@@ -308,34 +286,6 @@ namespace NORVADEX.Pay.EvroLin.Cynelin
             if (isacronym == "2")
                 return "钱方支付";
             return isacronym;
-        }
-
-        private static XmlDocument Success(string order_id, string pay_nd, string money, string payment, string payInfo)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement data = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", data));
-            data.Add(new XElement("return_code", "SUCCESS"));
-            data.Add(new XElement("return_msg", ""));
-            data.Add(new XElement("order_id", order_id));
-            data.Add(new XElement("pay_detail", ""));
-            data.Add(new XElement("pay_nd", pay_nd));
-            data.Add(new XElement("money_type", "CNY"));
-            data.Add(new XElement("money", money));
-            data.Add(new XElement("pay_info", payInfo));
-            data.Add(new XElement("payment", payment));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
-        }
-
-        private static XmlDocument Fail(string title, string message)
-        {
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(new XDocument(new XElement("WU_ROOT",
-                new XElement("HEAD", new XElement("TYPE", "REMOTEACCESS"), new XElement("CODE", "200"), new XElement("TITLE", title), new XElement("MESSAGE", message)),
-                new XElement("BODY"))).ToString());
-            return xml;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -11,6 +10,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NORVADEX.Pay.EvroLin.PayRecord;
+using static NORVADEX.Pay.EvroLin.PayXml;
 
 namespace NORVADEX.Pay.EvroLin.FshowsPay
 {
@@ -203,7 +203,7 @@ namespace NORVADEX.Pay.EvroLin.FshowsPay
             }
             string body = JsonConvert.SerializeObject(parms);
             NoPay.Submit.Log("FshowsPay", order_id + "======" + title + "请求报文：" + body);
-            string text = Post(url, body);
+            string text = Common.HttpHelper.PostText(url, body, "application/json;charset=UTF-8");
             NoPay.Submit.Log("FshowsPay", order_id + "======" + title + "响应报文：" + text);
             return JObject.Parse(text);
         }
@@ -216,31 +216,6 @@ namespace NORVADEX.Pay.EvroLin.FshowsPay
         private static string Message(JObject rsp)
         {
             return rsp?["result_code"] + "；" + rsp?["result_message"];
-        }
-
-        private static string Post(string url, string json)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = timeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/json;charset=UTF-8";
-            byte[] data = Encoding.UTF8.GetBytes(json);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         private static string ToFen(string yuan)
@@ -276,34 +251,6 @@ namespace NORVADEX.Pay.EvroLin.FshowsPay
             if (isacronym == "2")
                 return "付呗支付";
             return isacronym;
-        }
-
-        private static XmlDocument Success(string order_id, string pay_nd, string money, string payment, string payInfo)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement data = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", data));
-            data.Add(new XElement("return_code", "SUCCESS"));
-            data.Add(new XElement("return_msg", ""));
-            data.Add(new XElement("order_id", order_id));
-            data.Add(new XElement("pay_detail", ""));
-            data.Add(new XElement("pay_nd", pay_nd));
-            data.Add(new XElement("money_type", "CNY"));
-            data.Add(new XElement("money", money));
-            data.Add(new XElement("pay_info", payInfo));
-            data.Add(new XElement("payment", payment));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
-        }
-
-        private static XmlDocument Fail(string title, string message)
-        {
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(new XDocument(new XElement("WU_ROOT",
-                new XElement("HEAD", new XElement("TYPE", "REMOTEACCESS"), new XElement("CODE", "200"), new XElement("TITLE", title), new XElement("MESSAGE", message)),
-                new XElement("BODY"))).ToString());
-            return xml;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -12,6 +11,7 @@ using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 using NORVADEX.Pay.EvroLin.PayRecord;
+using static NORVADEX.Pay.EvroLin.PayXml;
 
 namespace NORVADEX.Pay.EvroLin.Fuiou
 {
@@ -96,7 +96,7 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
                     pr.Stt = Common.Enums.Enum_PayStatuss.Success;
                     pr.Payment = GetPayType(rsp.Element("order_type")?.Value ?? orderType);
                     pr.ResDt = DateTime.Now;
-                    return Success("支付交易", order_id, rsp.Element("reserved_fy_order_no")?.Value ?? pr.TransID,
+                    return Success(order_id, rsp.Element("reserved_fy_order_no")?.Value ?? pr.TransID,
                         rsp.Element("total_amount")?.Value ?? Convert.ToInt32(money).ToString(), pr.Payment, "富友_支付");
                 }
                 if (code == "030010" || code == "010002" || code == "2002")
@@ -153,7 +153,7 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
                     string stat = rsp.Element("trans_stat")?.Value;
                     if (code == "000000" && stat == "SUCCESS")
                     {
-                        return Success("支付查询", order_id, rsp.Element("reserved_fy_order_no")?.Value ?? rsp.Element("transaction_id")?.Value,
+                        return Success(order_id, rsp.Element("reserved_fy_order_no")?.Value ?? rsp.Element("transaction_id")?.Value,
                             rsp.Element("order_amt")?.Value, GetPayType(rsp.Element("order_type")?.Value), "富友_查询");
                     }
                     message = code + "；" + rsp.Element("result_msg")?.Value + (string.IsNullOrEmpty(stat) ? "" : "；" + stat);
@@ -189,7 +189,7 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
                 string code = rsp.Element("result_code")?.Value;
                 if (code == "000000")
                 {
-                    return Success("退款交易", refund_id, rsp.Element("refund_id")?.Value ?? rsp.Element("transaction_id")?.Value,
+                    return Success(refund_id, rsp.Element("refund_id")?.Value ?? rsp.Element("transaction_id")?.Value,
                         refund_fee.ToString(), GetPayType(rsp.Element("order_type")?.Value), "富友_退款");
                 }
                 return Fail("退款交易", "退款失败:" + code + "；" + rsp.Element("result_msg")?.Value);
@@ -216,7 +216,7 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
                 string code = rsp.Element("result_code")?.Value;
                 if (code == "000000")
                 {
-                    return Success("撤销交易", order_id, rsp.Element("transaction_id")?.Value ?? pay_nd, money.ToString(),
+                    return Success(order_id, rsp.Element("transaction_id")?.Value ?? pay_nd, money.ToString(),
                         GetPayType(rsp.Element("order_type")?.Value), "富友_撤销");
                 }
                 return Fail("撤销交易", "撤销失败:" + code + "；" + rsp.Element("result_msg")?.Value);
@@ -249,7 +249,7 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
             xml.Add(new XElement("sign", Sign(src)));
             string body = "<?xml version=\"1.0\" encoding=\"GBK\" standalone=\"yes\"?>" + xml.ToString(SaveOptions.DisableFormatting);
             NoPay.Submit.Log("Fuiou", order_id + "======" + title + "请求报文：" + body);
-            string text = Post(url + path, "req=" + HttpUtility.UrlEncode(HttpUtility.UrlEncode(body, GBK), GBK));
+            string text = Common.HttpHelper.PostText(url + path, "req=" + HttpUtility.UrlEncode(HttpUtility.UrlEncode(body, GBK), GBK), "application/x-www-form-urlencoded;charset=GBK", null, GBK);
             text = HttpUtility.UrlDecode(text, GBK);
             NoPay.Submit.Log("Fuiou", order_id + "======" + title + "响应报文：" + text);
             int start = text.IndexOf("<xml>", StringComparison.Ordinal);
@@ -264,31 +264,6 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
             byte[] data = GBK.GetBytes(src);
             signer.BlockUpdate(data, 0, data.Length);
             return Convert.ToBase64String(signer.GenerateSignature());
-        }
-
-        private static string Post(string url, string body)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = timeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded;charset=GBK";
-            byte[] data = GBK.GetBytes(body);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream(), GBK))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         /// <summary>
@@ -346,39 +321,6 @@ namespace NORVADEX.Pay.EvroLin.Fuiou
             if (isacronym == "2")
                 return "富友支付";
             return isacronym;
-        }
-
-        private static XmlDocument Success(string title, string order_id, string pay_nd, string money, string payment, string payInfo)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement data = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", data));
-            data.Add(new XElement("return_code", "SUCCESS"));
-            data.Add(new XElement("return_msg", ""));
-            data.Add(new XElement("order_id", order_id));
-            data.Add(new XElement("pay_detail", ""));
-            data.Add(new XElement("pay_nd", pay_nd));
-            data.Add(new XElement("money_type", "CNY"));
-            data.Add(new XElement("money", money));
-            data.Add(new XElement("pay_info", payInfo));
-            data.Add(new XElement("payment", payment));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
-        }
-
-        private static XmlDocument Fail(string title, string message)
-        {
-            XDocument doc = new XDocument(new XElement("WU_ROOT",
-                new XElement("HEAD",
-                    new XElement("TYPE", "REMOTEACCESS"),
-                    new XElement("CODE", "200"),
-                    new XElement("TITLE", title),
-                    new XElement("MESSAGE", message)),
-                new XElement("BODY")));
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml(doc.ToString());
-            return xml;
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -243,7 +241,7 @@ namespace NORVADEX.Pay.EvroLin.IxdaNo
             param.Add("sign", Sign(param, key));
             string body = JsonConvert.SerializeObject(param);
             NoPay.Submit.Log("IxdaNo", order_id + "======" + title + "请求报文：" + body);
-            res = HttpPost(url + path, body);
+            res = Common.HttpHelper.PostText(url + path, body, "application/json; charset=UTF-8");
             NoPay.Submit.Log("IxdaNo", order_id + "======" + title + "响应报文：" + res);
             return JObject.Parse(res);
         }
@@ -254,29 +252,6 @@ namespace NORVADEX.Pay.EvroLin.IxdaNo
             using (var md5 = MD5.Create())
             {
                 return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(src)).Select(b => b.ToString("X2")));
-            }
-        }
-
-        private static string HttpPost(string url, string body)
-        {
-            var req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = "POST";
-            int timeout = 20;
-            try
-            {
-                // TimeOut 单位为秒
-                timeout = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
-            }
-            catch { }
-            req.Timeout = timeout * 1000;
-            req.ContentType = "application/json; charset=UTF-8";
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            req.ContentLength = data.Length;
-            using (Stream reqStream = req.GetRequestStream()) { reqStream.Write(data, 0, data.Length); }
-            using (var rsp = (HttpWebResponse)req.GetResponse())
-            using (var sr = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
-            {
-                return sr.ReadToEnd();
             }
         }
 

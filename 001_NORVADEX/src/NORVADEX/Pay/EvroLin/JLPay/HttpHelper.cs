@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -42,32 +41,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     postorg = Url + "?" + string.Join("&", parameters.Where(x => !string.IsNullOrEmpty(x.Value))
                         .Select(x => x.Key + "=" + System.Web.HttpUtility.UrlEncode(x.Value, Encoding.UTF8)));
                 }
-                var req = (HttpWebRequest)WebRequest.Create(postorg);
-                req.Method = "POST";
-                int timeout = 20;
-                try
-                {
-                    // TimeOut 单位为秒
-                    timeout = int.Parse(System.Configuration.ConfigurationManager.AppSettings["TimeOut"]);
-                }
-                catch { }
-                req.Timeout = timeout * 1000;
-                req.ContentType = "application/json; charset=UTF-8";
-                if (headers != null)
-                {
-                    foreach (var h in headers)
-                    {
-                        req.Headers[h.Key] = h.Value;
-                    }
-                }
-                byte[] data = Encoding.UTF8.GetBytes(parms ?? "");
-                req.ContentLength = data.Length;
-                using (Stream reqStream = req.GetRequestStream()) { reqStream.Write(data, 0, data.Length); }
-                using (HttpWebResponse rsp = (HttpWebResponse)req.GetResponse())
-                using (StreamReader readStream = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
-                {
-                    return readStream.ReadToEnd();
-                }
+                return Common.HttpHelper.PostText(postorg, parms, "application/json; charset=UTF-8", headers);
             }
             catch (Exception ex)
             {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -229,28 +227,9 @@ namespace NORVADEX.Pay.EvroLin.NORRIVELPay
             signer.BlockUpdate(srcBytes, 0, srcBytes.Length);
             string signature = Convert.ToBase64String(signer.GenerateSignature());
             NoPay.Submit.Log("NORRIVELPay", order_id + "======" + title + "请求报文：" + body);
-            var req = (HttpWebRequest)WebRequest.Create(url + path);
-            req.Method = "POST";
-            int timeout = 20;
-            try
-            {
-                // TimeOut 单位为秒
-                timeout = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
-            }
-            catch { }
-            req.Timeout = timeout * 1000;
-            req.ContentType = "application/json; charset=UTF-8";
-            req.Headers["Authorization"] = string.Format("LKLAPI-SHA256withRSA appid=\"{0}\",serial_no=\"{1}\",timestamp=\"{2}\",nonce_str=\"{3}\",signature=\"{4}\"",
+            string authorization = string.Format("LKLAPI-SHA256withRSA appid=\"{0}\",serial_no=\"{1}\",timestamp=\"{2}\",nonce_str=\"{3}\",signature=\"{4}\"",
                 appId, serial_no, timestamp, nonce, signature);
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            req.ContentLength = data.Length;
-            using (Stream reqStream = req.GetRequestStream()) { reqStream.Write(data, 0, data.Length); }
-            string res;
-            using (var rsp = (HttpWebResponse)req.GetResponse())
-            using (var sr = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
-            {
-                res = sr.ReadToEnd();
-            }
+            string res = Common.HttpHelper.PostText(url + path, body, "application/json; charset=UTF-8", new Dictionary<string, string> { { "Authorization", authorization } });
             NoPay.Submit.Log("NORRIVELPay", order_id + "======" + title + "响应报文：" + res);
             return res;
         }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -129,25 +127,7 @@ namespace NORVADEX.Pay.EvroLin.NewGreen
             }
             string body = JsonConvert.SerializeObject(param.Where(x => !string.IsNullOrEmpty(x.Value)).ToDictionary(x => x.Key, x => x.Value));
             NoPay.Submit.Log("NewGreen", orderId + "======" + title + "请求报文：" + body);
-            var req = (HttpWebRequest)WebRequest.Create(url + path);
-            req.Method = "POST";
-            int timeout = 20;
-            try
-            {
-                // TimeOut 单位为秒
-                timeout = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
-            }
-            catch { }
-            req.Timeout = timeout * 1000;
-            req.ContentType = "application/json; charset=UTF-8";
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            req.ContentLength = data.Length;
-            using (Stream reqStream = req.GetRequestStream()) { reqStream.Write(data, 0, data.Length); }
-            using (var rsp = (HttpWebResponse)req.GetResponse())
-            using (var sr = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
-            {
-                res = sr.ReadToEnd();
-            }
+            res = Common.HttpHelper.PostText(url + path, body, "application/json; charset=UTF-8");
             NoPay.Submit.Log("NewGreen", orderId + "======" + title + "响应报文：" + res);
             return JObject.Parse(res);
         }

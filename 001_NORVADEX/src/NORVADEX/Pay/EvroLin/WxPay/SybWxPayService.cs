@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Web;
 using System.Xml;
@@ -129,7 +126,7 @@ namespace NORVADEX.Pay.EvroLin.WxPay
                 send["sign"] = MakeSign(send);
                 string request = string.Join("&", send.Select(p => p.Key + "=" + HttpUtility.UrlEncode(p.Value, Encoding.UTF8)));
                 NoPay.Submit.Log("SybWxPay", order_id + "======" + title + "请求：" + request);
-                response = Post(url + "/" + method, request);
+                response = Common.HttpHelper.PostText(url + "/" + method, request, "application/x-www-form-urlencoded;charset=UTF-8");
                 NoPay.Submit.Log("SybWxPay", order_id + "======" + title + "响应：" + response);
                 var res = JObject.Parse(response).Properties().ToDictionary(p => p.Name, p => p.Value.ToString());
                 if (Get(res, "retcode") != "SUCCESS")
@@ -195,32 +192,6 @@ namespace NORVADEX.Pay.EvroLin.WxPay
             using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
                 return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(str)).Select(b => b.ToString("X2")));
-            }
-        }
-
-        private static string Post(string url, string form)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeout = 20;
-            try
-            {
-                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch
-            {
-            }
-            request.Timeout = timeout * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
-            byte[] bytes = Encoding.UTF8.GetBytes(form);
-            request.ContentLength = bytes.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
-            using (StreamReader reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
             }
         }
 

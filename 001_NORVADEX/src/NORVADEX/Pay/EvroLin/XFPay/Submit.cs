@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -19,7 +16,7 @@ namespace NORVADEX.Pay.EvroLin.XFPay
      * 应答 return_code=SUCCESS 为通信成功；result_code：SUCCESS 成功，USERPAYING 处理中，其余失败(err_msg)
      */
     /// <summary>
-    /// 讯飞支付（刷卡支付、查询、退款）
+    /// 讯飞支付（刷卡支付、查询、退款）；51买单、银联聚合为同一接口协议，由此派生，只换名称
     /// </summary>
     public class Submit
     {
@@ -28,12 +25,36 @@ namespace NORVADEX.Pay.EvroLin.XFPay
         private string key;
         private string isacronym;
 
-        public Submit(string filename)
+        /// <summary>
+        /// 门店号：请求未带 store_id 时上送（银联聚合）
+        /// </summary>
+        protected string organ;
+
+        private readonly string logName;
+        private readonly string payName;
+        private readonly string shortName;
+        private readonly string wxName;
+        private readonly string aliName;
+
+        public Submit(string filename) : this(filename, "XFPay", "讯飞支付", "讯飞支付", "讯飞", "讯飞微信", "讯飞支付宝")
         {
+        }
+
+        /// <summary>
+        /// logName 日志名；configName 配置出错时的名称；payName 全称（pay_info 前缀、isacronym 为 "0" 时的支付方式）；
+        /// shortName、wxName、aliName 为 isacronym 为 "1" 时的简称
+        /// </summary>
+        protected Submit(string filename, string logName, string configName, string payName, string shortName, string wxName, string aliName)
+        {
+            this.logName = logName;
+            this.payName = payName;
+            this.shortName = shortName;
+            this.wxName = wxName;
+            this.aliName = aliName;
             XElement xe = Utils.FileEncrypt.DecryptFile(filename, Common.GetSystemInfo.GetMacAddress());
             if (xe == null)
             {
-                throw new Exception("讯飞支付配置读取失败");
+                throw new Exception(configName + "配置读取失败");
             }
             url = xe.Element("url")?.Value.Trim().TrimEnd('/');
             mchid = xe.Element("mchid")?.Value.Trim();
@@ -91,7 +112,7 @@ namespace NORVADEX.Pay.EvroLin.XFPay
             return Call("/pay/refund", data, order_id, auth_type, "退款");
         }
 
-        private XmlDocument Call(string path, SortedDictionary<string, string> data, string order_id, string auth_type, string title)
+        protected XmlDocument Call(string path, SortedDictionary<string, string> data, string order_id, string auth_type, string title)
         {
             XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement body = new XElement("RETURN_DATA");
@@ -100,12 +121,16 @@ namespace NORVADEX.Pay.EvroLin.XFPay
             try
             {
                 data["mch_id"] = mchid;
+                if (!data.ContainsKey("store_id"))
+                {
+                    data["store_id"] = organ;
+                }
                 data["nonce_str"] = Guid.NewGuid().ToString("N");
                 data["sign"] = MakeSign(data);
                 string request = JsonConvert.SerializeObject(data.Where(p => !string.IsNullOrEmpty(p.Value)).ToDictionary(p => p.Key, p => p.Value));
-                NoPay.Submit.Log("XFPay", order_id + "======" + title + "请求：" + request);
-                response = Post(url + path, request);
-                NoPay.Submit.Log("XFPay", order_id + "======" + title + "响应：" + response);
+                NoPay.Submit.Log(logName, order_id + "======" + title + "请求：" + request);
+                response = Common.HttpHelper.PostText(url + path, request, "application/json;charset=UTF-8");
+                NoPay.Submit.Log(logName, order_id + "======" + title + "响应：" + response);
                 var res = JObject.Parse(response).Properties().ToDictionary(p => p.Name, p => p.Value.ToString());
                 if (res.ContainsKey("sign") && res["sign"] != MakeSign(res))
                 {
@@ -125,7 +150,7 @@ namespace NORVADEX.Pay.EvroLin.XFPay
                     body.Add(new XElement("pay_nd", Get(res, "out_refund_no") ?? Get(res, "transaction_id")));
                     body.Add(new XElement("money_type", "CNY"));
                     body.Add(new XElement("money", Get(res, "refund_fee") ?? Get(res, "total_fee")));
-                    body.Add(new XElement("pay_info", "讯飞支付_" + title));
+                    body.Add(new XElement("pay_info", payName + "_" + title));
                     body.Add(new XElement("payment", GetPayType(auth_type)));
                 }
                 else if (result == "USERPAYING" || status == "USERPAYING" || status == "NOTPAY")
@@ -149,12 +174,12 @@ namespace NORVADEX.Pay.EvroLin.XFPay
             return xd;
         }
 
-        private static XDocument Error(string title, string message)
+        private XDocument Error(string title, string message)
         {
             XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE></TITLE><MESSAGE></MESSAGE></HEAD><BODY/></WU_ROOT>");
             doc.Root.Element("HEAD").Element("TITLE").Value = title;
             doc.Root.Element("HEAD").Element("MESSAGE").Value = message ?? "";
-            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-XFPay", doc.ToString());
+            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-" + logName, doc.ToString());
             return doc;
         }
 
@@ -172,32 +197,6 @@ namespace NORVADEX.Pay.EvroLin.XFPay
             }
         }
 
-        private static string Post(string url, string json)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeout = 20;
-            try
-            {
-                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch
-            {
-            }
-            request.Timeout = timeout * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/json;charset=UTF-8";
-            byte[] bytes = Encoding.UTF8.GetBytes(json);
-            request.ContentLength = bytes.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
-            using (StreamReader reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
         /// <summary>
         /// 支付方式名称：isacronym 为 "1" 时显示简称，否则显示配置值
         /// </summary>
@@ -205,13 +204,13 @@ namespace NORVADEX.Pay.EvroLin.XFPay
         {
             if (isacronym != "1")
             {
-                return isacronym == "0" ? "讯飞支付" : isacronym;
+                return isacronym == "0" ? payName : isacronym;
             }
             if (string.IsNullOrEmpty(auth_type))
             {
-                return "讯飞";
+                return shortName;
             }
-            return auth_type.EndsWith("001") ? "讯飞微信" : auth_type.EndsWith("002") ? "讯飞支付宝" : "讯飞";
+            return auth_type.EndsWith("001") ? wxName : auth_type.EndsWith("002") ? aliName : shortName;
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -174,7 +172,7 @@ namespace NORVADEX.Pay.EvroLin.YApi
             data["sign"] = MakeSign(data);
             string request = JsonConvert.SerializeObject(data.Where(p => !string.IsNullOrEmpty(p.Value)).ToDictionary(p => p.Key, p => p.Value));
             NoPay.Submit.Log("YApi", order_id + "======" + title + "请求：" + request);
-            string response = Post(url + path, request);
+            string response = Common.HttpHelper.PostText(url + path, request, "application/json;charset=UTF-8");
             NoPay.Submit.Log("YApi", order_id + "======" + title + "响应：" + response);
             var res = JObject.Parse(response).Properties().ToDictionary(p => p.Name, p => p.Value.ToString());
             if (res.ContainsKey("sign") && res["sign"] != MakeSign(res))
@@ -213,32 +211,6 @@ namespace NORVADEX.Pay.EvroLin.YApi
             using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
                 return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(str)).Select(b => b.ToString("X2")));
-            }
-        }
-
-        private static string Post(string url, string json)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeout = 20;
-            try
-            {
-                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch
-            {
-            }
-            request.Timeout = timeout * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/json;charset=UTF-8";
-            byte[] bytes = Encoding.UTF8.GetBytes(json);
-            request.ContentLength = bytes.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
-            using (StreamReader reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
             }
         }
 

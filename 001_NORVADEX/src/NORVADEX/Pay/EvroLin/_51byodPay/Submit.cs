@@ -1,62 +1,15 @@
-using System;
-using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Text;
 using System.Xml;
-using System.Xml.Linq;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
+using NORVADEX.Pay.EvroLin.PayRecord;
 
 namespace NORVADEX.Pay.EvroLin._51byodPay
 {
-    /*
-     * 配置：<url>接口地址</url><mchid>商户号</mchid><key>签名密钥</key><isacronym>0</isacronym>
-     * 报文：JSON，非空参数按名排序 key=value&…&key=密钥 取MD5大写为 sign；应答同样验签。
-     * 应答 return_code=SUCCESS 为通信成功；result_code：SUCCESS 成功，USERPAYING 处理中，其余失败(err_msg)
-     */
     /// <summary>
-    /// 51买单（刷卡支付、查询、退款）
+    /// 51买单（刷卡支付、查询、退款）：与讯飞支付同一接口协议（配置、签名、报文、应答均相同），查询不带支付记录
     /// </summary>
-    public class Submit
+    public class Submit : XFPay.Submit
     {
-        private string url;
-        private string mchid;
-        private string key;
-        private string isacronym;
-
-        public Submit(string filename)
+        public Submit(string filename) : base(filename, "51byodPay", "51买单", "51买单", "51买单", "51微信", "51支付宝")
         {
-            XElement xe = Utils.FileEncrypt.DecryptFile(filename, Common.GetSystemInfo.GetMacAddress());
-            if (xe == null)
-            {
-                throw new Exception("51买单配置读取失败");
-            }
-            url = xe.Element("url")?.Value.Trim().TrimEnd('/');
-            mchid = xe.Element("mchid")?.Value.Trim();
-            key = xe.Element("key")?.Value.Trim();
-            isacronym = string.IsNullOrEmpty(xe.Element("isacronym")?.Value) ? "0" : xe.Element("isacronym").Value.Trim();
-        }
-
-        /// <summary>
-        /// 刷卡支付（money单位：分）
-        /// </summary>
-        public XmlDocument Pay(string auth_type, string order_id, string subject, int money, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info)
-        {
-            var data = new SortedDictionary<string, string>
-            {
-                { "out_trade_no", order_id },
-                { "total_fee", money.ToString() },
-                { "body", subject },
-                { "auth_code", auth_code },
-                { "store_id", rec_organ },
-                { "terminal_id", rec_device },
-                { "operator_id", rec_man },
-                { "goods_detail", goods_info }
-            };
-            return Call("/pay/micropay", data, order_id, auth_type, "支付");
         }
 
         /// <summary>
@@ -64,153 +17,8 @@ namespace NORVADEX.Pay.EvroLin._51byodPay
         /// </summary>
         public XmlDocument Inquire(string auth_type, string order_id, string pay_nd, string rec_organ)
         {
-            var data = new SortedDictionary<string, string>
-            {
-                { "out_trade_no", order_id },
-                { "transaction_id", pay_nd }
-            };
-            return Call("/pay/query", data, order_id, auth_type, "查询");
-        }
-
-        /// <summary>
-        /// 退款（金额单位：分）
-        /// </summary>
-        public XmlDocument Refund(string auth_type, string refund_id, string order_id, string pay_nd, int money, int refund_fee, string rec_organ, string rec_device, string rec_man, string reason)
-        {
-            var data = new SortedDictionary<string, string>
-            {
-                { "out_trade_no", order_id },
-                { "transaction_id", pay_nd },
-                { "out_refund_no", refund_id },
-                { "total_fee", money.ToString() },
-                { "refund_fee", refund_fee.ToString() },
-                { "operator_id", rec_man },
-                { "refund_reason", reason }
-            };
-            return Call("/pay/refund", data, order_id, auth_type, "退款");
-        }
-
-        private XmlDocument Call(string path, SortedDictionary<string, string> data, string order_id, string auth_type, string title)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement body = new XElement("RETURN_DATA");
-            doc.Root.Add(new XElement("BODY", body));
-            string response = string.Empty;
-            try
-            {
-                data["mch_id"] = mchid;
-                data["nonce_str"] = Guid.NewGuid().ToString("N");
-                data["sign"] = MakeSign(data);
-                string request = JsonConvert.SerializeObject(data.Where(p => !string.IsNullOrEmpty(p.Value)).ToDictionary(p => p.Key, p => p.Value));
-                NoPay.Submit.Log("51byodPay", order_id + "======" + title + "请求：" + request);
-                response = Post(url + path, request);
-                NoPay.Submit.Log("51byodPay", order_id + "======" + title + "响应：" + response);
-                var res = JObject.Parse(response).Properties().ToDictionary(p => p.Name, p => p.Value.ToString());
-                if (res.ContainsKey("sign") && res["sign"] != MakeSign(res))
-                {
-                    throw new Exception("应答验签失败");
-                }
-                if (Get(res, "return_code") != "SUCCESS")
-                {
-                    throw new Exception(Get(res, "return_msg"));
-                }
-                string result = Get(res, "result_code");
-                string status = Get(res, "trade_state");
-                if (result == "SUCCESS" && (string.IsNullOrEmpty(status) || status == "SUCCESS"))
-                {
-                    body.Add(new XElement("return_code", "SUCCESS"));
-                    body.Add(new XElement("MESSAGE", ""));
-                    body.Add(new XElement("order_id", order_id));
-                    body.Add(new XElement("pay_nd", Get(res, "out_refund_no") ?? Get(res, "transaction_id")));
-                    body.Add(new XElement("money_type", "CNY"));
-                    body.Add(new XElement("money", Get(res, "refund_fee") ?? Get(res, "total_fee")));
-                    body.Add(new XElement("pay_info", "51买单_" + title));
-                    body.Add(new XElement("payment", GetPayType(auth_type)));
-                }
-                else if (result == "USERPAYING" || status == "USERPAYING" || status == "NOTPAY")
-                {
-                    body.Add(new XElement("return_code", "USER_PAYING"));
-                    body.Add(new XElement("MESSAGE", "需要查询"));
-                    body.Add(new XElement("order_id", order_id));
-                    body.Add(new XElement("pay_nd", Get(res, "transaction_id") ?? ""));
-                }
-                else
-                {
-                    doc = Error("远程错误", title + "失败：" + (Get(res, "err_msg") ?? status));
-                }
-            }
-            catch (Exception ex)
-            {
-                doc = Error(title + "内部错误", ex.Message + response);
-            }
-            XmlDocument xd = new XmlDocument();
-            xd.LoadXml(doc.ToString());
-            return xd;
-        }
-
-        private static XDocument Error(string title, string message)
-        {
-            XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE></TITLE><MESSAGE></MESSAGE></HEAD><BODY/></WU_ROOT>");
-            doc.Root.Element("HEAD").Element("TITLE").Value = title;
-            doc.Root.Element("HEAD").Element("MESSAGE").Value = message ?? "";
-            WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-51byodPay", doc.ToString());
-            return doc;
-        }
-
-        private static string Get(Dictionary<string, string> res, string name)
-        {
-            return res.ContainsKey(name) && !string.IsNullOrEmpty(res[name]) ? res[name] : null;
-        }
-
-        private string MakeSign(IDictionary<string, string> data)
-        {
-            string str = string.Join("&", data.Where(p => p.Key != "sign" && !string.IsNullOrEmpty(p.Value)).OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)) + "&key=" + key;
-            using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
-            {
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(str)).Select(b => b.ToString("X2")));
-            }
-        }
-
-        private static string Post(string url, string json)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeout = 20;
-            try
-            {
-                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch
-            {
-            }
-            request.Timeout = timeout * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/json;charset=UTF-8";
-            byte[] bytes = Encoding.UTF8.GetBytes(json);
-            request.ContentLength = bytes.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
-            using (StreamReader reader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
-        /// <summary>
-        /// 支付方式名称：isacronym 为 "1" 时显示简称，否则显示配置值
-        /// </summary>
-        private string GetPayType(string auth_type)
-        {
-            if (isacronym != "1")
-            {
-                return isacronym == "0" ? "51买单" : isacronym;
-            }
-            if (string.IsNullOrEmpty(auth_type))
-            {
-                return "51买单";
-            }
-            return auth_type.EndsWith("001") ? "51微信" : auth_type.EndsWith("002") ? "51支付宝" : "51买单";
+            QueryRecord pr = null;
+            return Inquire(auth_type, order_id, pay_nd, rec_organ, ref pr);
         }
     }
 }

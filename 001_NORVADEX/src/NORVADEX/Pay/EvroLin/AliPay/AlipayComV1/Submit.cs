@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -173,7 +172,7 @@ namespace NORVADEX.Pay.EvroLin.AliPay.AlipayComV1
             string body = string.Join("&", parms.Where(x => !string.IsNullOrEmpty(x.Value)).Select(x => x.Key + "=" + HttpUtility.UrlEncode(x.Value, Encoding.UTF8)))
                 + "&sign=" + Md5(content + _key) + "&sign_type=MD5";
             NoPay.Submit.Log("AlipayComV1", order_id + "======" + title + "请求报文：" + content);
-            string text = Post(_url, body);
+            string text = Common.HttpHelper.PostText(_url, body, "application/x-www-form-urlencoded;charset=utf-8");
             NoPay.Submit.Log("AlipayComV1", order_id + "======" + title + "响应报文：" + text);
             XElement root = XElement.Parse(text);
             if (root.Element("is_success")?.Value != "T")
@@ -192,31 +191,6 @@ namespace NORVADEX.Pay.EvroLin.AliPay.AlipayComV1
                 }
             }
             return rsp;
-        }
-
-        private static string Post(string url, string body)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            request.Timeout = timeOut * 1000;
-            request.Method = "POST";
-            request.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         private static string Md5(string text)

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Web;
 using System.Xml;
@@ -304,7 +303,7 @@ namespace NORVADEX.Pay.EvroLin.TrustPay.Model
             string messageText = message.ToString(Newtonsoft.Json.Formatting.None);
             string request = "{\"MSG\":{\"Message\":" + messageText + ",\"Signature\":\"" + SignUtil.Sign(messageText, keyPath, keyPwd) + "\"}}";
             NoPay.Submit.Log("TrustPay", order_id + "======请求报文：" + request);
-            string res = Post(url, request);
+            string res = Common.HttpHelper.PostText(url, request, "application/json;charset=UTF-8");
             NoPay.Submit.Log("TrustPay", order_id + "======响应报文：" + res);
             JObject msg = (JObject)JObject.Parse(res)["MSG"];
             string certFile = Setting("TrustPayCertFile");
@@ -313,34 +312,6 @@ namespace NORVADEX.Pay.EvroLin.TrustPay.Model
                 throw new Exception("返回数据验签失败");
             }
             return msg["Message"]?["TrxResponse"] as JObject ?? new JObject();
-        }
-
-        /// <summary>
-        /// POST报文，超时取TimeOut配置（秒，默认20）
-        /// </summary>
-        private static string Post(string url, string data)
-        {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            int timeOut = 20;
-            try
-            {
-                timeOut = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
-            }
-            catch { }
-            req.Timeout = timeOut * 1000;
-            req.Method = "POST";
-            req.ContentType = "application/json;charset=UTF-8";
-            byte[] postData = Encoding.UTF8.GetBytes(data);
-            req.ContentLength = postData.Length;
-            using (Stream stream = req.GetRequestStream())
-            {
-                stream.Write(postData, 0, postData.Length);
-            }
-            using (WebResponse response = req.GetResponse())
-            using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                return sr.ReadToEnd();
-            }
         }
 
         private static int ToFen(string yuan)
