@@ -86,8 +86,8 @@ namespace PayLantavanSign4_6_1
             byte[] s = new byte[32];
             Array.Copy(signature, 0, r, 0, 32);
             Array.Copy(signature, 32, s, 0, 32);
-            var R = new DerInteger(r);
-            var S = new DerInteger(s);
+            var R = new DerInteger(new BigInteger(1, r));
+            var S = new DerInteger(new BigInteger(1, s));
             var serialNumber = certificate.SerialNumber;
             var issuer = certificate.IssuerDN;
             IssuerAndSerialNumber ias = new IssuerAndSerialNumber(issuer, serialNumber);

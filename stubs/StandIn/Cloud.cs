@@ -1,8 +1,12 @@
 // Stand-in for the project's own cloud back end (not the real one): account verification with the demo
-// merchant's accounts (data/accounts.json), the channel configuration content that AwsHelper.GetAWSContent
-// fetches (data/configs.json), the half-year order lookup, switch rules, company system config, version
-// registration, payment-record and flow uploads, notices and the cloud goods check. Answers use the
-// APITipResult shape {Success, code, Message, data}; data is sent as a JSON string.
+// merchant's accounts from data/accounts.json (xml/PayLog/ActVerification), the channel configuration content
+// that AwsHelper.GetAWSContent fetches, with its demo keys, from data/configs.json (config/…), the half-year
+// order lookup (xml/PayLog/GetCpnHafYearOrderToEs), switch rules (xml/PayLog/GetActSwitchRule), company system
+// config (xml/CpnSysConfig/Get), version registration (api/v1/register), payment-record uploads
+// (xml/PayLog/WriteToEs), machine reports (xml/PayLog/PayMachineReport), flow uploads
+// (xml/PayLog/PayflowToClound, xml/PayLog/PayflowToCloundLst), notices (xml/Offline/SendUpdateNotice), the
+// cloud goods check (xml/CheckGoods/Check) and state/cloud. Answers use the APITipResult shape
+// {Success, code, Message, data}; data is sent as a JSON string.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,9 @@
 // Stand-in server for the PayWeb demo (not a real service). It plays, on 127.0.0.1, the outside servers
 // the demo runs need: the project's cloud back end (Cloud.cs) and the payment providers' APIs (Wallets.cs,
-// Cards.cs, Members.cs). It keeps orders, refunds, balances and coupons in memory, checks and makes
-// signatures with the keys of the demo configuration (data/configs.json) and answers from that state.
+// Cards.cs, Members.cs); README.md lists every route. It keeps orders, refunds, balances and coupons in memory,
+// checks and makes signatures with the demo keys and answers from that state. The keys were generated for the
+// demo: shared keys in data/configs.json (the configuration PayWeb gets from config/…, so both ends use them),
+// RSA PEM files and the scrcu SM2 pairs in data/keys/, the WeChat certificate data/cert/wx_demo.p12.
 // This file: start-up, router, request parsing, data loading and small signing helpers.
 using System.Collections.Specialized;
 using System.Net;

@@ -196,7 +196,7 @@ public static class Wallets
         return new XElement("xml", d.Select(p => new XElement(p.Key, new XCData(p.Value ?? "")))).ToString(SaveOptions.DisableFormatting);
     }
 
-    /// <summary>The WeChat merchant of a request: a configuration with ssl_key whose mchid or appid is the request's.</summary>
+    /// <summary>The WeChat merchant of a request: a configuration with ssl_key whose mchid or appid is the request's (RefundSpecial and V3Helper send the fixed MCHID of their code, so theirs is found by appid).</summary>
     static string WxKey(Dictionary<string, string> f)
     {
         string cfg = Program.Configs.Keys.FirstOrDefault(n => Program.Cfg(n, "ssl_key") != null && Program.Cfg(n, "mchid") == f.GetValueOrDefault("mch_id"))

@@ -1,5 +1,4 @@
 using System;
-using Common.Enums;
 using PayBLL;
 using Xunit;
 
@@ -9,22 +8,22 @@ namespace PayWeb.Tests
     public class AuthTypeRulesTests
     {
         [Theory]
-        [InlineData("134567890123456789", Enum_AuthType.WX)]                     // 10–19 开头且不少于 18 位
-        [InlineData("284567890123456789", Enum_AuthType.ALIPAY)]                 // 25–30 开头 16–24 位
-        [InlineData("fp123456789012345678901234567890123", Enum_AuthType.ALIPAY)] // 35 位 fp 开头
-        [InlineData("0112345678", Enum_AuthType.UPCPOS)]                         // 00/01 开头，不论长度
-        [InlineData("6241234567890123456", Enum_AuthType.UPCPOS_BXLP)]           // 624 先于 19 位 62 规则
-        [InlineData("6211234567890123456", Enum_AuthType.BXLP)]
-        [InlineData("911234567890123456", Enum_AuthType.JF)]
-        [InlineData("511234567890123456", Enum_AuthType.CFT)]
-        [InlineData("881234567890123456", Enum_AuthType.ZYT)]
-        [InlineData("6827342011234567890", Enum_AuthType.ZYT)]
-        [InlineData("AAAlsavex0001", Enum_AuthType.WX)]
-        public void AuthCodeGivesThePayType(string code, Enum_AuthType expected)
+        [InlineData("134567890123456789", "WX")]                     // 10–19 开头且不少于 18 位
+        [InlineData("284567890123456789", "ALIPAY")]                 // 25–30 开头 16–24 位
+        [InlineData("fp123456789012345678901234567890123", "ALIPAY")] // 35 位 fp 开头
+        [InlineData("0112345678", "UPCPOS")]                         // 00/01 开头，不论长度
+        [InlineData("6241234567890123456", "UPCPOS_BXLP")]           // 624 先于 19 位 62 规则
+        [InlineData("6211234567890123456", "BXLP")]
+        [InlineData("911234567890123456", "JF")]
+        [InlineData("511234567890123456", "CFT")]
+        [InlineData("881234567890123456", "ZYT")]
+        [InlineData("6827342011234567890", "ZYT")]
+        [InlineData("AAAlsavex0001", "WX")]
+        public void AuthCodeGivesThePayType(string code, string expected)
         {
             string xml = new PayWebSubmit().GetPayTyp(code).InnerXml;
             Assert.Equal("true", Service.Field(xml, "IsTrue"));
-            Assert.Equal(expected, (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), Service.Field(xml, "Auth_type")));
+            Assert.Equal(expected, Service.Field(xml, "Auth_type"));
         }
 
         [Fact]

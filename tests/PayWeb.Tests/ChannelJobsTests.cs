@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Common.Enums;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -65,7 +64,7 @@ namespace PayWeb.Tests
         {
             string xml = Service.Call("GetPayTyp", ("Auth_code", "284567890123456789"));
             Assert.Equal("true", Service.Field(xml, "IsTrue"));
-            Assert.Equal(Enum_AuthType.ALIPAY, (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), Service.Field(xml, "Auth_type")));
+            Assert.Equal("ALIPAY", Service.Field(xml, "Auth_type"));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Reflection;
 
 namespace Common
@@ -25,6 +26,15 @@ namespace Common
             }
             var attr = value.GetType().GetField(name).GetCustomAttribute<DescriptionAttribute>();
             return attr == null ? name : attr.Description;
+        }
+
+        /// <summary>
+        /// 枚举值的名称：同值别名中先声明的一个（ToString 在同值别名中任取其一）
+        /// </summary>
+        public static string GetName(this Enum value)
+        {
+            var field = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null).Equals(value));
+            return field == null ? value.ToString() : field.Name;
         }
 
         /// <summary>

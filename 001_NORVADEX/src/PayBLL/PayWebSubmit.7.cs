@@ -155,7 +155,7 @@ namespace PayBLL
                     string message = "";
                     try
                     {
-                        message = GetPayTyp().ToString();
+                        message = GetPayTyp().GetName();
                         if (!string.IsNullOrWhiteSpace(message))
                         {
                             state = true;

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Aop.Api.Domain;
 using Aop.Api.Parser;
@@ -74,7 +73,6 @@ namespace Aop.Api.Response
     public class AlipayTradeRefundResponse : AopResponse
     {
         [JsonProperty("trade_no")] public string TradeNo { get; set; }
-        [JsonProperty("out_trade_no")] public string OutTradeNo { get; set; }
         [JsonProperty("buyer_logon_id")] public string BuyerLogonId { get; set; }
         [JsonProperty("refund_fee")] public string RefundFee { get; set; }
         [JsonProperty("refund_detail_item_list")] public List<TradeFundBill> RefundDetailItemList { get; set; } = new List<TradeFundBill>();
@@ -163,26 +161,7 @@ namespace Aop.Api.Parser
             return new SignItem { SignSourceData = source, Sign = sign == null ? null : sign.ToString() };
         }
 
-        /// <summary>AES/CBC/PKCS7、零向量加密业务报文，密钥为 Base64。</summary>
-        public string EncryptSourceData(IAopRequest<T> request, string body, string encryptType, string encryptKey, string charset)
-        {
-            if (!"AES".Equals(encryptType, StringComparison.OrdinalIgnoreCase))
-            {
-                throw new NotSupportedException("不支持的加密类型：" + encryptType);
-            }
-            using (var aes = Aes.Create())
-            {
-                aes.Key = Convert.FromBase64String(encryptKey);
-                aes.IV = new byte[16];
-                aes.Mode = CipherMode.CBC;
-                aes.Padding = PaddingMode.PKCS7;
-                byte[] data = Encoding.GetEncoding(string.IsNullOrEmpty(charset) ? "UTF-8" : charset).GetBytes(body);
-                using (var enc = aes.CreateEncryptor())
-                {
-                    return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
-                }
-            }
-        }
+        public string EncryptSourceData(IAopRequest<T> request, string body, string encryptType, string encryptKey, string charset) => throw new NotSupportedException();
 
         /// <summary>原样截取 "name": 后的 JSON 对象文本（验签要求与报文逐字一致）。</summary>
         private static string RawValue(string body, string name)
@@ -244,10 +223,7 @@ namespace Aop.Api
             return Execute(request, null, null);
         }
 
-        public T Execute<T>(IAopRequest<T> request, string session) where T : AopResponse
-        {
-            return Execute(request, session, null);
-        }
+        public T Execute<T>(IAopRequest<T> request, string session) where T : AopResponse => throw new NotSupportedException();
 
         public T Execute<T>(IAopRequest<T> request, string session, string appAuthToken) where T : AopResponse
         {
@@ -265,40 +241,11 @@ namespace Aop.Api
             return rsp;
         }
 
-        public T pageExecute<T>(IAopRequest<T> request) where T : AopResponse
-        {
-            return pageExecute(request, null, "POST");
-        }
+        public T pageExecute<T>(IAopRequest<T> request) where T : AopResponse => throw new NotSupportedException();
 
-        /// <summary>不发请求：Body 为 GET 跳转地址或自动提交的 POST 表单。</summary>
-        public T pageExecute<T>(IAopRequest<T> request, string session, string reqMethod) where T : AopResponse
-        {
-            var fields = SignedFields(request, session, null);
-            T rsp = (T)Activator.CreateInstance(typeof(T));
-            if ("GET".Equals(reqMethod, StringComparison.OrdinalIgnoreCase))
-            {
-                rsp.Body = serverUrl + "?" + SdkHttp.Form(fields, Enc);
-            }
-            else
-            {
-                var sb = new StringBuilder("<form id='alipaysubmit' name='alipaysubmit' action='" + serverUrl + "?charset=" + charset + "' method='POST'>");
-                foreach (var f in fields)
-                {
-                    sb.Append("<input type='hidden' name='" + f.Key + "' value='" + System.Web.HttpUtility.HtmlAttributeEncode(f.Value) + "'/>");
-                }
-                sb.Append("<input type='submit' style='display:none;'></form><script>document.forms['alipaysubmit'].submit();</script>");
-                rsp.Body = sb.ToString();
-            }
-            return rsp;
-        }
+        public T pageExecute<T>(IAopRequest<T> request, string session, string reqMethod) where T : AopResponse => throw new NotSupportedException();
 
-        /// <summary>不发请求：Body 为签好名的请求串。</summary>
-        public T SdkExecute<T>(IAopRequest<T> request) where T : AopResponse
-        {
-            T rsp = (T)Activator.CreateInstance(typeof(T));
-            rsp.Body = SdkHttp.Form(SignedFields(request, null, null), Enc);
-            return rsp;
-        }
+        public T SdkExecute<T>(IAopRequest<T> request) where T : AopResponse => throw new NotSupportedException();
 
         /// <summary>公共参数 + 业务参数，按键排序拼 "k=v&..."（去空值）后签名，sign 放最后。</summary>
         private List<KeyValuePair<string, string>> SignedFields<T>(IAopRequest<T> request, string session, string appAuthToken) where T : AopResponse

@@ -11,21 +11,17 @@ namespace CmbPayBtoC
     /// </summary>
     public class Sm4Crypto
     {
-        public const string DefaultKey = "1234567890123456";
-
-        public string Key { get; }
-        public string Data { get; }
+        private readonly string data;
 
         public Sm4Crypto(string data)
         {
-            Key = DefaultKey;
-            Data = data;
+            this.data = data;
         }
 
         public static string EncryptCBC(Sm4Crypto crypto)
         {
-            byte[] key = Encoding.UTF8.GetBytes(crypto.Key);
-            return System.Convert.ToBase64String(SdkCrypto.Sm4(true, key, key, Encoding.UTF8.GetBytes(crypto.Data ?? string.Empty)));
+            byte[] key = Encoding.UTF8.GetBytes("1234567890123456");
+            return System.Convert.ToBase64String(SdkCrypto.Sm4(true, key, key, Encoding.UTF8.GetBytes(crypto.data ?? string.Empty)));
         }
     }
 

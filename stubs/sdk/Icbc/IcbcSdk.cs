@@ -36,7 +36,6 @@ namespace sdk_cop
     {
         [JsonProperty("return_code")] public int return_code { get; set; }
         [JsonProperty("return_msg")] public string return_msg { get; set; }
-        [JsonProperty("msg_id")] public string msg_id { get; set; }
 
         /// <summary>网关返回的 response_biz_content 原始 JSON 文本</summary>
         [JsonIgnore] public string respnosestr { get; set; }

@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace Common.Enums
 {
     /// <summary>
-    /// 支付方式：值为支付代码 Auth_type 第 8-10 位(如 0100061018 中的 018)，同一方式的不同写法为同值别名
+    /// 支付方式：值为支付代码 Auth_type 第 8-10 位(如 0100061018 中的 018)，同一方式的不同写法为同值别名，应答用先写的名称(EnumHelper.GetName)
     /// </summary>
     public enum Enum_AuthType
     {
@@ -41,16 +41,16 @@ namespace Common.Enums
         /// 银联
         /// </summary>
         [Description("银联")]
-        银联二维码 = 3,
+        UPCPOS = 3,
         [Description("银联")]
-        UPCPOS = 银联二维码,
+        银联二维码 = UPCPOS,
         /// <summary>
         /// 京东
         /// </summary>
         [Description("京东")]
-        京东买码付 = 4,
+        JF = 4,
         [Description("京东")]
-        JF = 京东买码付,
+        京东买码付 = JF,
         /// <summary>
         /// 云闪付
         /// </summary>

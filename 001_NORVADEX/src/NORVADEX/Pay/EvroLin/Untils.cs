@@ -1,3 +1,4 @@
+using Common;
 using Common.Enums;
 
 namespace NORVADEX.Pay.EvroLin
@@ -19,15 +20,15 @@ namespace NORVADEX.Pay.EvroLin
             string code2 = auth_code.Substring(0, 2);
             if (code2 == "01" || code2 == "00")
             {
-                return Enum_AuthType.UPCPOS.ToString();
+                return Enum_AuthType.UPCPOS.GetName();
             }
             if (auth_code.Length >= 18 && "10,11,12,13,14,15,16,17,18,19,".IndexOf(code2 + ",") != -1)
             {
-                return Enum_AuthType.WX.ToString();
+                return Enum_AuthType.WX.GetName();
             }
             if (auth_code.Length > 15 && auth_code.Length < 25 && "25,26,27,28,29,30,".IndexOf(code2 + ",") != -1)
             {
-                return Enum_AuthType.ALIPAY.ToString();
+                return Enum_AuthType.ALIPAY.GetName();
             }
             return "";
         }

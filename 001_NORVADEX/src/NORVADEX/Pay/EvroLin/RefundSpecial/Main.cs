@@ -42,13 +42,12 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
             this.LOG_LEVENL = int.Parse(xeTemp.Element("loglevenl").Value.Trim());
             this.SubAPPID = xeTemp.Element("sub_appid").Value.Trim();
             this.SubMCHID = xeTemp.Element("sub_mchid").Value.Trim();
-            this.MCHID = xeTemp.Element("mchid")?.Value.Trim() ?? this.MCHID;
         }
 
         private Main() { }
 
         /// <summary>
-        /// 服务商商户号，取配置mchid
+        /// Unlike the other settings, MCHID is never read from the config file.
         /// </summary>
         public string MCHID { get; set; } = "YOUR_MCH_ID";
 

@@ -41,7 +41,6 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3
             KEY = weixinconfig.Element("ssl_key").Value.Trim();
             SSLCERT_PATH = weixinconfig.Element("sslcert").Value.Trim();
             SSLCERT_PASSWORD = weixinconfig.Element("sslcertpassword").Value.Trim();
-            MCHID = weixinconfig.Element("mchid") == null ? SSLCERT_PASSWORD : weixinconfig.Element("mchid").Value.Trim();
             IP = weixinconfig.Element("ip")==null?"": weixinconfig.Element("ip").Value.Trim();
             // int.Parse throws FormatException on a non-numeric level.
             REPORT_LEVENL = int.Parse(weixinconfig.Element("reportlevenl").Value.Trim());
