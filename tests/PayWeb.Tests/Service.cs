@@ -9,8 +9,8 @@ using System.Web;
 namespace PayWeb.Tests
 {
     /// <summary>
-    /// Mono 的 JavaScriptSerializer 首次使用时把 ConfigurationManager 换成 Web 配置系统，测试进程里之后就读不到 App.config：
-    /// 每个测试之后换回测试进程自己的配置系统。
+    /// Mono 的 HttpRuntime 初始化时（JavaScriptSerializer、StackExchange.Redis 等首次用到 System.Web）把 ConfigurationManager 换成 Web
+    /// 配置系统，测试进程里之后就读不到 App.config：第一个测试之前先让它初始化，再换回测试进程自己的配置系统。
     /// </summary>
     sealed class KeepAppConfigAttribute : Xunit.Sdk.BeforeAfterTestAttribute
     {
@@ -21,10 +21,11 @@ namespace PayWeb.Tests
         public override void Before(System.Reflection.MethodInfo methodUnderTest)
         {
             System.Configuration.ConfigurationManager.AppSettings.Get("DEBUG");
-            if (clientSystem == null) clientSystem = ConfigSystem?.GetValue(null);
+            if (clientSystem != null) return;
+            clientSystem = ConfigSystem?.GetValue(null);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+            ConfigSystem?.SetValue(null, clientSystem);
         }
-
-        public override void After(System.Reflection.MethodInfo methodUnderTest) => ConfigSystem?.SetValue(null, clientSystem);
     }
 
     /// <summary>像收银机一样调用已启动的服务（./start.sh）：POST /EvroLin.asmx/方法，返回 string 结果的内容。</summary>
