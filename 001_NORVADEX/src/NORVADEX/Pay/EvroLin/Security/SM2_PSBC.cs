@@ -168,11 +168,11 @@ namespace NORVADEX.Pay.EvroLin.Security
             bytes = gy.ToByteArray();
             sm3.BlockUpdate(bytes, bytes.Length - 32, 32);
             //同理取XCoord.ToBigInteger()值存放到sm3中
-            bytes = userKey.Normalize().XCoord.ToBigInteger().ToByteArray();
+            bytes = userKey.Normalize().XCoord.GetEncoded();
             // Normalize first so that affine coordinates are hashed, not projective ones.
             sm3.BlockUpdate(bytes, bytes.Length - 32, 32);
             //同理取YCoord.ToBigInteger()值存放到sm3中
-            bytes = userKey.Normalize().YCoord.ToBigInteger().ToByteArray();
+            bytes = userKey.Normalize().YCoord.GetEncoded();
             sm3.BlockUpdate(bytes, bytes.Length - 32, 32);
             //创建一个空的byte数组，用来存放摘要结果
             byte[] md = new byte[sm3.GetDigestSize()];
