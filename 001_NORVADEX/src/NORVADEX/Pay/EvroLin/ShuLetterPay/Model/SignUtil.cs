@@ -116,8 +116,8 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay.Model
             foreach (KeyValuePair<string, string> kv in vDic)
             {
                 string pkey = kv.Key;
-                // A null value throws here, before the null checks below are reached.
-                string pvalue = kv.Value.ToString();
+                // A null value is left to the null checks below.
+                string pvalue = kv.Value;
                 if (!string.IsNullOrEmpty(pvalue) && !("null".Equals(pvalue)) && pvalue != null
                     && !("".Equals(pvalue)) && !("sign".Equals(pkey)) && !("sign_type".Equals(pkey)))
                 {
