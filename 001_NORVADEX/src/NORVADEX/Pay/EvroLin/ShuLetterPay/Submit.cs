@@ -194,7 +194,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
             }
             catch (Exception ex)
             {
-                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + log + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + log) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-ShuLetterPay", XDocument_.ToString());
             }
             XmlDocument xml = new XmlDocument();
@@ -262,7 +262,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
 
             catch (Exception ex)
             {
-                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + log + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + log) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-ShuLetterPay", XDocument_.ToString());
             }
             XmlDocument xml = new XmlDocument();
@@ -324,7 +324,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
             }
             catch (Exception ex)
             {
-                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + log + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XDocument_ = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + log) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-ShuLetterPay", XDocument_.ToString());
             }
             XmlDocument xml = new XmlDocument();
@@ -391,9 +391,9 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
                     
                     resultInfo = JsonConvert.DeserializeObject<RequestRoot>(resData);
                     string code= resultInfo.respCode.Substring(resultInfo.respCode.Length - 4);
-                    // Keeps polling on a pending code or on order state 11 or 12; any other result
+                    // Keeps polling on a pending code or on order state 10; any other result
                     // ends the loop.
-                    if (cuowus.Contains(code) || resultInfo.orderState=="11" || resultInfo.orderState == "12")
+                    if (cuowus.Contains(code) || resultInfo.orderState=="10")
                     {                      
                         System.Threading.Thread.Sleep(2000);
                     }
