@@ -221,15 +221,14 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                 else
                 {
                     // The raw response body is concatenated into the XML, so characters such as <
-                    // or & in it make Parse throw, and that exception escapes this method.
+                    // or & in it make Parse throw, and the catch below returns the error document.
                     doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>" + result.ResDecryBody + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                // The exception text is spliced into the XML unescaped; markup characters in it
-                // make this Parse throw out of PayOrder.
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + apiget + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // The exception text is escaped before it is spliced into the XML.
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + apiget) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回数据
             XmlDocument ret2 = new XmlDocument();
@@ -304,11 +303,12 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                 {
                     if (string.IsNullOrEmpty(refundDate))
                     {
-                        // Same date rule as in Query: the refund's original order date always ends
-                        // up as today, whether or not the order number contains a date.
+                        // Same date rule as in Query: the refund's original order date is read from
+                        // the order number, falling back to today when no valid date is found.
                         int n = tbout_trade_no.IndexOf(DateTime.Now.Year.ToString());
                         refundDate = tbout_trade_no.Substring(n, 8);
-                        if (refundDate != DateTime.Now.ToString("yyyyMMdd"))
+                        DateTime origDate;
+                        if (!DateTime.TryParseExact(refundDate, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out origDate))
                             refundDate = DateTime.Now.ToString("yyyyMMdd");
                     }
                 }
@@ -377,7 +377,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + apiget + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + apiget) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回数据
             XmlDocument ret = new XmlDocument();
@@ -429,7 +429,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
             catch (Exception ex)
             {
                
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + apiget + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + apiget) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回数据
             XmlDocument ret = new XmlDocument();
@@ -468,10 +468,10 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                         // to today.
                         int n = tbout_trade_no.IndexOf(DateTime.Now.Year.ToString());
                         refundDate = tbout_trade_no.Substring(n, 8);
-                        // Any extracted date other than today is replaced with today, so
-                        // mrchOrigDt always ends up as today's date in yyyyMMdd form; an order
-                        // from an earlier day is sent with today's date.
-                        if (refundDate != DateTime.Now.ToString("yyyyMMdd"))
+                        // An extracted value that is not a valid yyyyMMdd date is replaced with
+                        // today.
+                        DateTime origDate;
+                        if (!DateTime.TryParseExact(refundDate, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out origDate))
                             refundDate = DateTime.Now.ToString("yyyyMMdd");
                     }
                 }
