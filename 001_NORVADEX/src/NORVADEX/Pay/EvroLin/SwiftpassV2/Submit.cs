@@ -269,7 +269,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                 // Every failure path still reports CODE 200. Callers tell outcomes apart by TITLE
                 // and by the presence of return_code "SUCCESS" in RETURN_DATA.
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
             // The LINQ document is serialized and reloaded, because the public methods return
@@ -322,7 +322,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
             XmlDocument ret_2 = new XmlDocument();
@@ -422,7 +422,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
             XmlDocument ret_2 = new XmlDocument();
@@ -511,7 +511,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
             XmlDocument ret_2 = new XmlDocument();
