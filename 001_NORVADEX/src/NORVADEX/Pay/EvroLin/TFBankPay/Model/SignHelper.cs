@@ -64,8 +64,8 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay.Model
             foreach (KeyValuePair<string, object> pair in vDic)
             {
                 string key = pair.Key;
-                // A null value throws here, before the emptiness checks on the next line.
-                string val = pair.Value.ToString();
+                // A null value gives a null string here, which the emptiness checks on the next line skip.
+                string val = pair.Value?.ToString();
 
                 // Empty values and the literal text "null" are left out of the signed string.
                 if (System.String.IsNullOrEmpty(val) == false && !"null".Equals(val) && null != val && !val.Equals(""))
