@@ -218,7 +218,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
             {
                 // The error details go into the returned MESSAGE, which the caller sees.
                 LoggerHelper.PayLog("ww", e.Message + e.InnerException?.Message);
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + e.Message + e + e.InnerException?.Message + log_begin_time + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e + e.InnerException?.Message + log_begin_time) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             XmlDocument result = new XmlDocument();
@@ -240,8 +240,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
             {
                 // pay_no is not passed on; the lookup is by out_trade_no only.
                 var response = Query(out_trade_no, "", isFor);
-                // When errCode is non-zero nothing is added, and the caller gets a HEAD with no
-                // TYPE and an empty RETURN_DATA.
+                // When errCode is non-zero the caller gets a REMOTEACCESS HEAD carrying errMsg.
                 if (response.errCode == 0)
                 {
                     if (response?.tradeInfo?.payStatus == "SUCCESS")
@@ -275,11 +274,15 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
                         }
                     }
                 }
+                else
+                {
+                    xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败,错误信息:" + response.errMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                }
 
             }
             catch (Exception e)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + e.Message + e + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TaiMi", xdoc.ToString());
             }
             XmlDocument result = new XmlDocument();
@@ -349,7 +352,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
             }
             catch (Exception e)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + e.Message + e + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NORVADEX.Pay.EvroLin.WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TaiMi", xdoc.ToString());
             }
             XmlDocument result = new XmlDocument();
