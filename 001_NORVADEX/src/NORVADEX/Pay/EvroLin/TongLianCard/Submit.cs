@@ -130,7 +130,15 @@ namespace NORVADEX.Pay.EvroLin.TongLianCard
             catch (WebException e)
             {
                 Log.Error2("TongLianCard", string.Format("{0}======支付请求网络异常：{1}", order_id, e.Status));
-                return this.QueryOrder(order_id, 3);
+                try
+                {
+                    return this.QueryOrder(order_id, 3);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error2("TongLianCard", order_id + "======支付查询异常：" + ex.Message);
+                    return XMLResult.Faild(ex.Message + ex.InnerException?.Message, "支付查询内部错误");
+                }
             }
             catch (Exception e)
             {
@@ -237,13 +245,22 @@ namespace NORVADEX.Pay.EvroLin.TongLianCard
                 };
                 var mk = new MK_Info { Dt = DateTime.Now.ToString("MMdd"), RecDevice = rec_device };
                 cache.StringSet(mkKey(refund_id), mk);
+                orderDt = mk.Dt;
                 RefundResponse response = api.Refund(request);
                 return this.ValidateResponse(order_id, response, response?.RSP_DATA, "退款");
             }
             catch (WebException e)
             {
                 Log.Error2("TongLianCard", string.Format("{0}======退款请求网络异常：{1}", refund_id, e.Status));
-                return this.QueryOrder(refund_id, order_id, 3);
+                try
+                {
+                    return this.QueryOrder(refund_id, order_id, 3);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error2("TongLianCard", refund_id + "======退款查询异常：" + ex.Message);
+                    return XMLResult.Faild(ex.Message + ex.InnerException?.Message, "退款查询内部错误");
+                }
             }
             catch (Exception e)
             {
@@ -322,6 +339,11 @@ namespace NORVADEX.Pay.EvroLin.TongLianCard
         private XmlDocument QueryOrder(string refund_id, string order_id, int queryCount = 1)
         {
             var response = this.QueryOrder(refund_id);
+            if (response != null && response.RSP_CODE == "E0002" && queryCount > 1)
+            {
+                Thread.Sleep(3000);
+                return this.QueryOrder(refund_id, order_id, queryCount - 1);
+            }
             return this.ValidateResponse(order_id, response, response?.RSP_DATA, "退款查询", queryCount);
         }
 
