@@ -164,15 +164,15 @@ namespace NORVADEX.Pay.EvroLin.TrustPay
 
             catch (WebException ex)
             {
-                // The exception text is joined into the XML unescaped, so a message holding '<' or
-                // '&' makes this Parse throw.
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + ex.Message + ex + ex.InnerException?.Message + apptrace + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // The exception text is escaped before it is joined into the XML, so characters
+                // such as '<' or '&' stay plain text.
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex + ex.InnerException?.Message + apptrace) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-TrustPay", doc.ToString());
             }
             catch (Exception ex)
             {
                 // CODE 200 marks an internal error here, and 400 a network error.
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex + ex.InnerException?.Message + apptrace + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex + ex.InnerException?.Message + apptrace) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-TrustPay", doc.ToString());
             }
             XmlDocument xml = new XmlDocument();
@@ -202,12 +202,12 @@ namespace NORVADEX.Pay.EvroLin.TrustPay
             }
             catch (WebException ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + ex.Message + ex + ex.InnerException?.Message + apptrace + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex + ex.InnerException?.Message + apptrace) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-TrustPay", doc.ToString());
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex + ex.InnerException?.Message + apptrace + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex + ex.InnerException?.Message + apptrace) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-TrustPay", doc.ToString());
             }
             XmlDocument xml = new XmlDocument();
@@ -245,7 +245,7 @@ namespace NORVADEX.Pay.EvroLin.TrustPay
 
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex + ex.InnerException?.Message + apptrace + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex + ex.InnerException?.Message + apptrace) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-TrustPay", doc.ToString());
             }
             XmlDocument xml = new XmlDocument();
