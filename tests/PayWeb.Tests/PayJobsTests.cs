@@ -21,5 +21,15 @@ namespace PayWeb.Tests
             Assert.Equal(payment, Service.Field(xml, "payment"));
             Assert.False(string.IsNullOrEmpty(Service.Field(xml, "pay_nd")));
         }
+
+        /// <summary>储值卡通道的表单按 URL 编码提交：商品编号含 + 与 &amp; 时签名仍对得上</summary>
+        [Fact]
+        public void CardPayCarriesGoodsWithFormCharacters()
+        {
+            string xml = Service.Call("PayV2", ("order_id", NewOrder("TG")), ("subject", "test"), ("money", 1), ("discountableMoney", 1),
+                ("auth_type", "0100061018"), ("auth_code", "6288800100000001"), ("rec_organ", "0001"), ("rec_device", "0101"), ("rec_man", "001"),
+                ("goods_info", "[{\"goods_id\":\"SKU+1&A\",\"goods_name\":\"t\",\"quantity\":1,\"price\":0.01}]"), ("cpnId", "8001"), ("area", "01"));
+            Assert.Equal("SUCCESS", Service.Field(xml, "return_code"));
+        }
     }
 }

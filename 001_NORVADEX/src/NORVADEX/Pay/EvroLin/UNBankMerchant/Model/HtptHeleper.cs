@@ -54,9 +54,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant.Model
                 {
                     postDataStr.Append("&");
                 }
-                // Keys and values go in as given, with no URL encoding, so callers must pass
-                // values that contain no '&', '=' or non-form characters.
-                postDataStr.AppendFormat("{0}={1}", item.Key, item.Value);
+                // Keys and values are form URL-encoded, so '&', '=', '+' and other reserved
+                // characters reach the server intact.
+                postDataStr.AppendFormat("{0}={1}", WebUtility.UrlEncode(item.Key), WebUtility.UrlEncode(item.Value));
                 i++;
             }
             var postData = Encoding.UTF8.GetBytes(postDataStr.ToString());
