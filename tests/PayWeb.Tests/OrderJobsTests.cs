@@ -69,6 +69,15 @@ namespace PayWeb.Tests
             Assert.Equal(Yuan(Service.Field(paid, "balance")) + 0.01m, Balance());
         }
 
+        /// <summary>未知卡的余额查询：通道异常（Mono 的堆栈含 &lt;…&gt;）也答错误报文</summary>
+        [Fact]
+        public void BalanceQueryOfAnUnknownCardAnswersAnError()
+        {
+            string xml = Service.Call("BalanceQuery", ("order_id", NewOrder("BU")), ("rec_organ", "0001"), ("CardId", "6288800199999999"),
+                ("OldPwd", ""), ("cpnId", "8001"), ("area", "01"), ("auth_type", Card));
+            Assert.Equal("余额查询内部错误", Service.Field(xml, "TITLE"));
+        }
+
         [Fact]
         public void CancelReversesThePayment()
         {

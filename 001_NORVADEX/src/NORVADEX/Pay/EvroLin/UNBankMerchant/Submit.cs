@@ -268,9 +268,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 // "mac" must be added after the hash is computed, because the signature covers
                 // every other parameter but not itself.
                 _params.Add("mac", key);
-                // The secret key is filtered out of the logged list, but the endpoint URL and
-                // every other value, including any voucher number, are written to the log.
-                NoPay.Submit.Log("UNBankMerchant", order_id + " 支付======请求报文：" + JsonConvert.SerializeObject(sortlist.Where(x => x != secretKey)));
+                // The secret key and any value carrying the voucher number are filtered out of the
+                // logged list, but the endpoint URL and every other value are written to the log.
+                NoPay.Submit.Log("UNBankMerchant", order_id + " 支付======请求报文：" + JsonConvert.SerializeObject(sortlist.Where(x => x != secretKey && (string.IsNullOrEmpty(payPassword) || x?.Contains(payPassword) != true))));
                 Result = HtptHeleper.HttpPost(Api_url + create_url, _params);
                 NoPay.Submit.Log("UNBankMerchant", order_id + " 支付======返回报文：" + Result);
                 var Root = JsonConvert.DeserializeObject<CardRoot>(Result);
@@ -308,7 +308,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}{ex.InnerException?.Message}{Result}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message + Result)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
             var doc = new XmlDocument();
@@ -352,7 +352,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
             var doc = new XmlDocument();
@@ -501,14 +501,21 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 else if (Root.code == "PU")
                 {
                     var result = RefundQuery(out_trade_no, refund_id);
-                    xe.Add(new XElement("return_code", "SUCCESS"));
-                    xe.Add(new XElement("MESSAGE", ""));
-                    xe.Add(new XElement("order_id", out_trade_no));
-                    xe.Add(new XElement("pay_nd", result.txnId));
-                    xe.Add(new XElement("money_type", "CNY"));
-                    xe.Add(new XElement("money", money));
-                    xe.Add(new XElement("pay_info", "银商_支付"));
-                    xe.Add(new XElement("payment", "预付卡"));
+                    if (result?.code == "00" && result.status == "Y")
+                    {
+                        xe.Add(new XElement("return_code", "SUCCESS"));
+                        xe.Add(new XElement("MESSAGE", ""));
+                        xe.Add(new XElement("order_id", out_trade_no));
+                        xe.Add(new XElement("pay_nd", result.txnId));
+                        xe.Add(new XElement("money_type", "CNY"));
+                        xe.Add(new XElement("money", money));
+                        xe.Add(new XElement("pay_info", "银商_支付"));
+                        xe.Add(new XElement("payment", "预付卡"));
+                    }
+                    else
+                    {
+                        str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{result?.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    }
                 }
                 else
                 {
@@ -518,7 +525,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
             }
 
@@ -616,7 +623,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{ex.Message}{ex.ToString()}{ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", str.ToString());
             }
             var doc = new XmlDocument();
