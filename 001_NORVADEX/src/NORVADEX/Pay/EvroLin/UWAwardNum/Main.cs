@@ -85,8 +85,14 @@ namespace NORVADEX.Pay.EvroLin.UWAwardNum
         {
             try
             {
-                // Called for its argument checks, which throw before any number is drawn.
-                CountCombinations(request);
+                // The argument checks throw before any number is drawn. The count of stored
+                // tickets for this id must stay below the number of combinations.
+                double combinations = CountCombinations(request);
+                string storedSql = @"select count(1) from sell_waste_lottery  where id = :id";
+                if (Convert.ToInt32(OdbcHelper.ExecuteScalar(tran, CommandType.Text, storedSql, new OdbcParameter[] { new OdbcParameter("id", request.id) })) >= combinations)
+                {
+                    throw new ArgumentOutOfRangeException("count");
+                }
                 while (true)
                 {
                     HashSet<int> nums = new HashSet<int>();
