@@ -257,8 +257,8 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             var array = retStr.Split('&');
             foreach (string s in array)
             {
-                var ret = s.Split('=');
-                retDic.Add(ret[0], ret[1]);
+                var ret = s.Split(new char[] { '=' }, 2);
+                retDic[ret[0]] = ret.Length > 1 ? ret[1] : "";
             }
             return retDic;
         }
