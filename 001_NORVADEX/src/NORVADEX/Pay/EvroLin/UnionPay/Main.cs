@@ -182,7 +182,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPay
                     }
                     else if (resData["respCode"] == "03" || resData["respCode"] == "05" || resData["respCode"] == "42" || resData["respCode"] == "74" || resData["respCode"] == "75")
                     {//USERPAYING -- 用户需要输入密码支付
-                        return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "USER_PAYING", return_msg = resData["origRespMsg"], pay_nd = resData["queryId"] });
+                        return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "USER_PAYING", return_msg = resData["respMsg"], pay_nd = resData["queryId"] });
                     }
                     else
                     {
@@ -243,7 +243,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPay
                     {
                         return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "FAIL", return_msg = "验签错误" });
                     }
-                    if (resData["respCode"] != "00")
+                    if (resData["respCode"] != "00" && !new[] { "03", "05", "42", "74", "75" }.Contains(resData["respCode"]))
                     {
                         return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "FAIL", return_msg = resData["respMsg"] });
                     }
@@ -251,9 +251,9 @@ namespace NORVADEX.Pay.EvroLin.UnionPay
                     {//返回交易成功
                         return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "SUCCESS", return_msg = resData["respMsg"], pay_nd = resData["queryId"] });
                     }
-                    else if (resData["respCode"] == "03" || resData["RespCode"] == "05" || resData["RespCode"] == "42" || resData["RespCode"] == "74" || resData["RespCode"] == "75")
+                    else if (resData["respCode"] == "03" || resData["respCode"] == "05" || resData["respCode"] == "42" || resData["respCode"] == "74" || resData["respCode"] == "75")
                     {//USERPAYING -- 用户需要输入密码支付
-                        return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "USER_PAYING", return_msg = resData["RespCode"], pay_nd = resData["queryId"] });
+                        return Tools.BuildResult(new Entities.ResultInfo() { company = "银联", return_code = "USER_PAYING", return_msg = resData["respMsg"], pay_nd = resData["queryId"] });
                     }
                     else
                     {
