@@ -137,7 +137,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             doc1.LoadXml(xresult1.ToString());
             return doc1;
@@ -249,11 +249,11 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                     }
                 }
                 
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + querymsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + querymsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var docxml12 = new XmlDocument();
             docxml12.LoadXml(xresult1.ToString());
@@ -300,7 +300,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + refundmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + refundmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             doc.LoadXml(xresult1.ToString());
             return doc;
@@ -378,10 +378,11 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             string sign = Tools.GetMD5(getParamSrc(paramsMap) + config.Secretkey, "UTF-8").ToUpper();
             paramsMap.Add("sign", sign);
             NoPay.Submit.Log("GetUserInfo",
-                "支付请求报文：" + JsonConvert.SerializeObject(paramsMap));
+                "支付请求报文：timestamp=" + paramsMap["timestamp"]);
             string returnmsg = Tools.PostMoths(config.userinfourl, JsonConvert.SerializeObject(paramsMap), "");
-            NoPay.Submit.Log("GetUserInfo", "支付响应报文：" + returnmsg);
-            return JObject.Parse(returnmsg);
+            JObject result = JObject.Parse(returnmsg);
+            NoPay.Submit.Log("GetUserInfo", "支付响应报文：code=" + result["code"] + " message=" + result["message"]);
+            return result;
         }
         /// <summary>
         /// 参数排序拼接
