@@ -45,7 +45,7 @@ namespace NORVADEX.Pay.EvroLin.UnionWest
                 Org_code = xmlInfo.Element("Org_code").Value;
                 Key = xmlInfo.Element("Key").Value;
                 ZWurl = xmlInfo.Element("ZWurl").Value;
-                Url = xmlInfo.Element("Url").Value;
+                Url = (string)xmlInfo.Element("Url");
             }
         }
 
