@@ -255,13 +255,12 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard.Model
             // relied on.
             foreach (PropertyInfo P in typeof(CardInfo).GetProperties())
             {
-                // Values are appended without escaping, so a value containing "<" or "&" is
-                // written into the output as raw text.
+                // Values are XML-escaped, so a value containing "<" or "&" is written as entities.
                 StrXml.Append("<" + P.Name + ">");
-                // StringBuilder.Append(object) writes nothing for null. Numbers and dates use the
+                // A null value writes nothing. Numbers and dates use the
                 // current culture's ToString, so a decimal UseMax of 12.5 may come out as "12,5"
                 // under some cultures.
-                StrXml.Append(P.GetValue(cardInfo, null));
+                StrXml.Append(System.Security.SecurityElement.Escape(Convert.ToString(P.GetValue(cardInfo, null))));
                 StrXml.Append("</" + P.Name + ">");
             }
             StrXml.Append("</row>");
