@@ -63,7 +63,14 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             HttpWebRequest request = CreateHttpRequest(url, "POST", isLoadCert);
             if (!string.IsNullOrEmpty(sendMsg))
             {
-                AddHttpRequestParams(request, sendMsg);
+                try
+                {
+                    AddHttpRequestParams(request, sendMsg);
+                }
+                catch (Exception ex)
+                {
+                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
+                }
             }
             return CreateHttpResponse(request);
         }
@@ -73,7 +80,14 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             HttpWebRequest request = CreateHttpRequest(url, "PUT", isLoadCert);
             if (!string.IsNullOrEmpty(sendMsg))
             {
-                AddHttpRequestParams(request, sendMsg);
+                try
+                {
+                    AddHttpRequestParams(request, sendMsg);
+                }
+                catch (Exception ex)
+                {
+                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
+                }
             }
             return CreateHttpResponse(request);
         }
@@ -83,7 +97,14 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             HttpWebRequest request = CreateHttpRequest(url, "DELETE", isLoadCert);
             if (!string.IsNullOrEmpty(sendMsg))
             {
-                AddHttpRequestParams(request, sendMsg);
+                try
+                {
+                    AddHttpRequestParams(request, sendMsg);
+                }
+                catch (Exception ex)
+                {
+                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
+                }
             }
             return CreateHttpResponse(request);
         }
@@ -94,6 +115,7 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
         /// </summary>
         private void AddHttpRequestParams(HttpWebRequest request, string sendData)
         {
+            if (request == null) return;
             byte[] data = Encoding.UTF8.GetBytes(sendData);
             request.ContentLength = data.Length;
             using (Stream stream = request.GetRequestStream())
@@ -186,6 +208,7 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             string result = null;
             IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(socketServerIP), socketServerPort);
             byte[] buffer = new byte[104857600];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             int length = 0;
             Socket socket = null;
             try
@@ -200,7 +223,9 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                     {
                         break;
                     }
-                    result += Encoding.UTF8.GetString(buffer, 0, length).Trim();
+                    char[] chars = new char[decoder.GetCharCount(buffer, 0, length)];
+                    decoder.GetChars(buffer, 0, length, chars, 0);
+                    result += new string(chars).Trim();
                 }
                 socket.Shutdown(SocketShutdown.Both);
             }
