@@ -101,7 +101,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             string[] paraKey = source.Remove(source.Length - 1, 1).Split(new Char[] { '|' });
             if (paraKey[0] == "0")
             {
-                if (paraKey[paraKey.Length] == BuildCheckSign(paraKey, key))
+                if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
                     senddets0.Add(new XElement("return_code", "FAIL"));
                     senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
@@ -167,7 +167,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             string[] paraKey = source.Remove(source.Length - 1, 1).Split(new Char[] { '|' });
             if (paraKey[0] == "0")
             {
-                if (paraKey[paraKey.Length] == BuildCheckSign(paraKey, key))
+                if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
                     senddets0.Add(new XElement("return_code", "FAIL"));
                     senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
@@ -242,7 +242,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             string[] paraKey = source.Remove(source.Length - 1, 1).Split(new Char[] { '|' });
             if (paraKey[0] == "0")
             {
-                if (paraKey[paraKey.Length] == BuildCheckSign(paraKey, key))
+                if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
                     senddets0.Add(new XElement("return_code", "FAIL"));
                     senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
