@@ -43,8 +43,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             Req.Timeout = timeOut * 1000;
             Req.Method = "POST";//使用post方法提交  
             Req.ContentType = "application/json";
-            // The body is written as GB2312 while the reply is read as UTF-8.
-            StreamWriter stOut = new StreamWriter(Req.GetRequestStream(), Encoding.GetEncoding("gb2312"));
+            // The body is written and the reply is read as UTF-8.
+            StreamWriter stOut = new StreamWriter(Req.GetRequestStream(), new UTF8Encoding(false));
             stOut.Write(parms);//写入参数  
             stOut.Close();
             Stream RespStream = ((HttpWebResponse)Req.GetResponse()).GetResponseStream();
@@ -99,7 +99,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             Req.Method = "POST";//使用post方法提交  
             Req.ContentType = "application/json";
             Req.Headers["access-token"]=accesstoken;
-            StreamWriter stOut = new StreamWriter(Req.GetRequestStream(), Encoding.GetEncoding("gb2312"));
+            StreamWriter stOut = new StreamWriter(Req.GetRequestStream(), new UTF8Encoding(false));
             stOut.Write(parms);//写入参数  
             stOut.Close();
             Stream RespStream = ((HttpWebResponse)Req.GetResponse()).GetResponseStream();
