@@ -173,9 +173,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception ex)
             {
-                // ex.Message is pasted into XML text unescaped; a message holding '<' or '&' makes
-                // this Parse throw out of Pay.
-                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // ex.Message is escaped before it is pasted into XML text.
+                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(shuchudoc.ToString());
@@ -280,7 +279,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception ex)
             {
-                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(shuchudoc.ToString());
@@ -350,7 +349,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception ex)
             {
-                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-Writeoff", shuchudoc.ToString());
             }
             XmlDocument xdoc = new XmlDocument();
