@@ -145,7 +145,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             }
             catch (Exception ex)
             {
-                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + responseString}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseString)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ds = new XmlDocument();
@@ -247,7 +247,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             }
             catch (Exception ex)
             {
-                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + responseString}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseString)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ds = new XmlDocument();
@@ -333,7 +333,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             }
             catch (Exception ex)
             {
-                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + responseString}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseString)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ds = new XmlDocument();
@@ -410,7 +410,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             }
             catch (Exception ex)
             {
-                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ds = new XmlDocument();
