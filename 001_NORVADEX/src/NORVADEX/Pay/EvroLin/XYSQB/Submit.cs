@@ -393,9 +393,14 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                             xdoc = BuildErrorXml("远程错误", $"退款超时,{refundQuery?.Status ?? "未确认"}");
                         }
                     }
-                    else
+                    else if (resp.IsRefunded)
                     {
                         BuildRefundSuccessXml(xe, refund_id, resp);
+                    }
+                    else
+                    {
+                        string failReason = !string.IsNullOrEmpty(resp.Reason) ? resp.Reason : resp.Status;
+                        xdoc = BuildErrorXml("远程错误", $"退款失败,{failReason}");
                     }
                 }
             }
