@@ -200,7 +200,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                                                     <TYPE>REMOTEACCESS</TYPE>
                                                     <CODE>200</CODE>
                                                     <TITLE>支付内部错误</TITLE>
-                                                    <MESSAGE>" + ex.Message + ex.InnerException?.Message + responseStr + @"</MESSAGE>
+                                                    <MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseStr) + @"</MESSAGE>
                                                 </HEAD>
                                                 <BODY />
                                               </WU_ROOT>");
@@ -255,7 +255,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                                                     <TYPE>REMOTEACCESS</TYPE>
                                                     <CODE>200</CODE>
                                                     <TITLE>查询内部错误</TITLE>
-                                                    <MESSAGE>" + ex.Message + ex.InnerException?.Message + responseStr + @"</MESSAGE>
+                                                    <MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseStr) + @"</MESSAGE>
                                                 </HEAD>
                                                 <BODY />
                                               </WU_ROOT>");
@@ -332,10 +332,10 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                 NoPay.Submit.Log("YNNXPay", order_id + "======退款响应：" + responseStr);
                 YNNXRoot resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
-                if (resobj.response.code == "000000" && resobj.response.state == "0")
+                if (resobj.response.code == "000000" && (resobj.response.state == "0" || resobj.response.state == "1"))
                 {
                     //受理中，需要查询
-                    YNNXRoot queryResult = RfdQuery(refund_id, pay_nd);
+                    YNNXRoot queryResult = resobj.response.state == "1" ? resobj : RfdQuery(refund_id, pay_nd);
                     if (queryResult.response.code == "000000" && queryResult.response.state == "1")
                     {
 
@@ -367,7 +367,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                                                     <TYPE>REMOTEACCESS</TYPE>
                                                     <CODE>200</CODE>
                                                     <TITLE>退款内部错误</TITLE>
-                                                    <MESSAGE>" + ex.Message + ex.InnerException?.Message + responseStr + @"</MESSAGE>
+                                                    <MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseStr) + @"</MESSAGE>
                                                 </HEAD>
                                                 <BODY />
                                               </WU_ROOT>");
@@ -416,7 +416,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                 NoPay.Submit.Log("YNNXPay", order_id + "======撤销响应：" + responseStr);
                 YNNXRoot resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
-                if (resobj.response.code == "000000" && resobj.response.state == "0")
+                if (resobj.response.code == "000000" && resobj.response.state == "1")
                 {
                     re_body.Add(new XElement("return_code", "SUCCESS"));
                     re_body.Add(new XElement("MESSAGE", ""));
@@ -440,7 +440,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                                                     <TYPE>REMOTEACCESS</TYPE>
                                                     <CODE>200</CODE>
                                                     <TITLE>撤销内部错误</TITLE>
-                                                    <MESSAGE>" + ex.Message + ex.InnerException?.Message + responseStr + @"</MESSAGE>
+                                                    <MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseStr) + @"</MESSAGE>
                                                 </HEAD>
                                                 <BODY />
                                               </WU_ROOT>");
