@@ -140,9 +140,9 @@ namespace NORVADEX.Pay.EvroLin.YSTPay
                             foreach (var i in listdetail)
                             {
                                 // Promotion amounts arrive in yuan and are converted to fen with
-                                // truncation, for example "1.50" becomes 150. Type "d" maps to 2
+                                // rounding, for example "1.50" becomes 150. Type "d" maps to 2
                                 // and everything else to 3. id and name are inserted unescaped.
-                                js_detail.Append(", \"" + k.ToString() + "\" : { \"type\" : " + (i.type.ToLower().Equals("d") ? "2" : "3") + ", \"code\" : \"" + i.id + "\", \"name\" : \"" + i.name + "\", \"money\" : " + ((int)(double.Parse(i.amount) * 100)).ToString() + " } ");
+                                js_detail.Append(", \"" + k.ToString() + "\" : { \"type\" : " + (i.type.ToLower().Equals("d") ? "2" : "3") + ", \"code\" : \"" + i.id + "\", \"name\" : \"" + i.name + "\", \"money\" : " + ((int)Math.Round(double.Parse(i.amount) * 100)).ToString() + " } ");
                                 k++;
                             }
 
