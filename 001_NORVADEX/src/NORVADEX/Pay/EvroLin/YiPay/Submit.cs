@@ -218,9 +218,9 @@ namespace NORVADEX.Pay.EvroLin.YiPay
         {
             #region MyRegion
 
-            // The recorded amount is the discountable amount, not the order total.
+            // The recorded amount is the order total, not the discountable amount.
             pr.PID = appid;
-            pr.Amt = discountableMoney;
+            pr.Amt = money;
 
             //设置上传设备位置
 
