@@ -189,7 +189,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
             }
             catch (Exception ex)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>系统异常：" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("系统异常：" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xml.ToString());
@@ -228,7 +228,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
             }
             catch (Exception ex)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + text + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + text) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-VellelixPosCardError", xml.ToString());
             }
             XmlDocument xmlDocument = new XmlDocument();
@@ -386,7 +386,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
             }
             catch (Exception ex)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>系统异常：" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("系统异常：" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xml.ToString());
@@ -394,7 +394,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
         }
 
         /// <summary>
-        /// The service is taken from GetService type 2. Unlike the other calls, the body is posted
+        /// The service is taken from GetService type 4. Unlike the other calls, the body is posted
         /// as JSON that includes the sign, rather than as a form string.
         /// </summary>
         public XmlDocument Cancel(string orderid, string auth_type, string rec_device)
@@ -404,7 +404,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
             xml.Root.Add(new XElement("BODY", parent));
             try
             {
-                string service = GetService(2, servicetype);
+                string service = GetService(4, servicetype);
                 string payDate = GetPayDate(orderid, rec_device);
                 SortedDictionary<string, object> sortedDictionary = new SortedDictionary<string, object>
                 {
@@ -458,7 +458,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
             }
             catch (Exception ex)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>系统异常：" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("系统异常：" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xml.ToString());
