@@ -190,7 +190,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                             {
                                 if (Convert.ToInt32((x.quantity * 10000) / 10000) > 0)
                                 {
-                                    aligoodinfos.Add(new GoodsInfo() { goods_id = x.goods_id, goods_name = x.goods_name, quantity = Convert.ToInt32((x.quantity * 10000) / 10000), price = Convert.ToInt32((x.quantity) * 100) });
+                                    aligoodinfos.Add(new GoodsInfo() { goods_id = x.goods_id, goods_name = x.goods_name, quantity = Convert.ToInt32((x.quantity * 10000) / 10000), price = Convert.ToInt32((x.price) * 100) });
                                 }
                             });
                             dicin.Add("aliGoodsDetails", aligoodinfos);
@@ -270,7 +270,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
             }
             catch (Exception ex)
             {
-                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument _xml = new XmlDocument();
@@ -333,7 +333,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
             }
             catch (Exception ex)
             {
-                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
 
@@ -436,7 +436,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
             }
             catch (Exception ex)
             {
-                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument _xml = new XmlDocument();
