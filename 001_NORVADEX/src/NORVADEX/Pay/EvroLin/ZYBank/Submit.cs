@@ -141,7 +141,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
             catch (Exception ex)
             {
                 result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
-                                       + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + ex.Message + (ex.InnerException?.Message) + ResstatusDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                                       + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + (ex.InnerException?.Message) + ResstatusDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDt = new XmlDocument();
             xmlDt.LoadXml(result.ToString());
@@ -177,7 +177,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
             catch (Exception ex)
             {
                 result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
-                                         + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                                         + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDt = new XmlDocument();
             xmlDt.LoadXml(result.ToString());
@@ -287,7 +287,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
             catch (Exception ex)
             {
                 result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
-                                   + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                                   + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDt2 = new XmlDocument();
             xmlDt2.LoadXml(result.ToString());
@@ -375,6 +375,10 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                     {
                         return paymentQueryRes;
                     }
+                    else
+                    {
+                        return paymentQueryRes;
+                    }
                 }
                 return paymentQueryRes;
             }
@@ -422,6 +426,10 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                         System.Threading.Thread.Sleep(2000);
                     }
                     else if (paymentQueryRes.State == 253 || paymentQueryRes.State == 254)
+                    {
+                        return paymentQueryRes;
+                    }
+                    else
                     {
                         return paymentQueryRes;
                     }
