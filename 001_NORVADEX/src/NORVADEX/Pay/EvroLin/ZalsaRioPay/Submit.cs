@@ -236,13 +236,14 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
             {
                 NoPay.Submit.Log("YYPayRSA_Echase", order_id + "======客户端网络异常：" + webe.Message + webe.InnerException?.Message);
                 QueryRecord bps = new QueryRecord();
+                return Inquire(order_id, "", auth_type, "", true);
             }
             catch (Exception e)
             {
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>"
-                    + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ali = new XmlDocument();
@@ -362,7 +363,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>"
-                    + webe.Message + webe.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + System.Security.SecurityElement.Escape(webe.Message + webe.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
@@ -370,7 +371,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE>"
-                    + "<MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + "<MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument abc = new XmlDocument();
@@ -454,7 +455,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>"
-                    + webe.Message + webe.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + System.Security.SecurityElement.Escape(webe.Message + webe.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
@@ -462,7 +463,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>"
-                    + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             ro.LoadXml(xd.ToString());
@@ -573,7 +574,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>"
-                    + webe.Message + webe.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + System.Security.SecurityElement.Escape(webe.Message + webe.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
@@ -581,7 +582,7 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\""
                     + " xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\""
                     + "><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE>"
-                    + "<MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    + "<MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument ro = new XmlDocument();
@@ -618,6 +619,10 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                 // Bank identifier header sent on every request.
                 header["x-aob-bankID"] = "BCS";
                 return oClient.Post<object>(Url, "null", dataObjDic, header).ToString();
+            }
+            catch (WebException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
