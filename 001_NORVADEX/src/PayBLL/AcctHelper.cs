@@ -19,6 +19,16 @@ namespace PayBLL
         public static object _lock = new object();
 
         /// <summary>
+        /// 生成可放入XML注释的文本
+        /// </summary>
+        internal static string XmlComment(string text)
+        {
+            var s = text ?? string.Empty;
+            while (s.Contains("--")) s = s.Replace("--", "- -");
+            return s.EndsWith("-") ? s + " " : s;
+        }
+
+        /// <summary>
         /// 安全写入配置文件，处理文件权限和隐藏属性
         /// </summary>
         /// <param name="filePath">文件路径</param>
@@ -152,8 +162,8 @@ namespace PayBLL
                                     var actCfg = JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(x.ActCfg));
                                     actCfg.ToList().ForEach(a =>
                                     {
-                                        sw.AppendLine($"<!--{a.Comment}-->");
-                                        sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                                        sw.AppendLine($"<!--{XmlComment(a.Comment)}-->");
+                                        sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                                     });
                                     sw.AppendLine("</configuration>");
                                     x.ActCfg = sw.ToString();
@@ -168,8 +178,8 @@ namespace PayBLL
                                     var actCfg = JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(x.ActCfg));
                                     actCfg.ToList().ForEach(a =>
                                     {
-                                        sw.AppendLine($"<!--{a.Comment}-->");
-                                        sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                                        sw.AppendLine($"<!--{XmlComment(a.Comment)}-->");
+                                        sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                                     });
                                     sw.AppendLine("</configuration>");
                                     x.ActCfg = sw.ToString();
@@ -248,8 +258,8 @@ namespace PayBLL
                                     var actCfg = JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(x.ActCfg));
                                     actCfg.ToList().ForEach(a =>
                                     {
-                                        sw.AppendLine($"<!--{a.Comment}-->");
-                                        sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                                        sw.AppendLine($"<!--{XmlComment(a.Comment)}-->");
+                                        sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                                     });
                                     sw.AppendLine("</configuration>");
                                     x.ActCfg = sw.ToString();
@@ -264,8 +274,8 @@ namespace PayBLL
                                     var actCfg = JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(x.ActCfg));
                                     actCfg.ToList().ForEach(a =>
                                     {
-                                        sw.AppendLine($"<!--{a.Comment}-->");
-                                        sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                                        sw.AppendLine($"<!--{XmlComment(a.Comment)}-->");
+                                        sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                                     });
                                     sw.AppendLine("</configuration>");
                                     x.ActCfg = sw.ToString();
