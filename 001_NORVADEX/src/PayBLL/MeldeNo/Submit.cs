@@ -221,7 +221,7 @@ namespace PayBLL.MeldeNo
                     // Any exception, including a malformed response, marks the payment as failed.
                     // The raw response text, if any, is kept in the message.
                     pr.Stt = Enum_PayStatuss.支付失败;
-                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + json + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + System.Security.SecurityElement.Escape(json) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     NoPaySubmit.Log("RenlaVan", "下单异常:" + doc.ToString() + ex.Message + ex.InnerException?.Message);
             }
             // The result is built with LINQ to XML and returned as an XmlDocument by reparsing its
@@ -283,7 +283,7 @@ namespace PayBLL.MeldeNo
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.支付失败;
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPaySubmit.Log("RenlaVan", "查询异常：" + doc.ToString());
             }
 
@@ -344,7 +344,7 @@ namespace PayBLL.MeldeNo
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.支付失败;
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                 NoPaySubmit.Log("RenlaVan", "退款异常:" + doc.ToString());
             }
@@ -464,6 +464,7 @@ namespace PayBLL.MeldeNo
                 {
                     pay_detail += ",\"3\" : { \"type\" : 3, \"code\" : \"0\", \"name\" : \"其他补贴金额\", \"money\" : " + other_contribute.ToString("F0") + " }";
                 }
+                int dindex = 1;
                 promotiondatietails.ForEach(x =>
                 {
 
@@ -480,20 +481,19 @@ namespace PayBLL.MeldeNo
                         goodsdetils = new List<Goods_detailItem>();
                     }
 
-                    // Numbering starts at 1 for each promotion entry.
-                    int dindex = 1;
+                    // Numbering starts at 1 and continues across promotion entries.
                     foreach (Goods_detailItem godetail in goodsdetils)
                     {
                         pay_goods_detail += "\"" + dindex.ToString() + "\" : {\"code\" : \"" + godetail.goods_id + "\", \"name\" : \"" + godetail.goods_remark + "\", \"discountAmount\" :" + godetail.discount_amount.ToString() + " }, ";
                         dindex++;
                     }
-                    if (string.Empty != pay_goods_detail)
-                    {
-                        // The trailing ", " left by the loop is trimmed before the object is
-                        // wrapped in braces.
-                        pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
-                    }
                 });
+                if (string.Empty != pay_goods_detail)
+                {
+                    // The trailing ", " left by the loop is trimmed before the object is
+                    // wrapped in braces.
+                    pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
+                }
             }
             // With no promotion_detail, both outputs stay empty strings. Callers then skip the
             // pay_detail and pay_goods_detail elements.
