@@ -205,13 +205,13 @@ namespace PayBLL.NXPay
                 ((PayRecordHelp)pr).Stt = Enum_PayStatuss.FAIL;
                 // res holds whatever response text was received before the failure, and it is
                 // empty if the post itself failed.
-                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + "Micropay API interface call failure, return_msg :" + res + wex.Message + wex.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("Micropay API interface call failure, return_msg :" + res + wex.Message + wex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPaySubmit.Log("NXPay", "网络错误:" + return_xml.ToString());
             }
             catch (Exception ex)
             {
                 ((PayRecordHelp)pr).Stt = Enum_PayStatuss.FAIL;
-                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + "Micropay API interface call failure, return_msg :" + res + ex.Message + ex.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("Micropay API interface call failure, return_msg :" + res + ex.Message + ex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPaySubmit.Log("NXPay", "下单异常:" + return_xml.ToString());
             }
             XmlDocument doc = new XmlDocument();
@@ -254,7 +254,7 @@ namespace PayBLL.NXPay
             catch (Exception ex)
             {
                 ((PayRecordHelp)pr).Stt = Enum_PayStatuss.FAIL;
-                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPaySubmit.Log("NXPay", "查询异常：" + return_xml.ToString());
             }
 
@@ -341,7 +341,7 @@ namespace PayBLL.NXPay
             catch (Exception ex)
             {
                 ((PayRecordHelp)pr).Stt = Enum_PayStatuss.FAIL;
-                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                return_xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPaySubmit.Log("NXPay", "退款异常:" + return_xml.ToString());
             }
             XmlDocument doc = new XmlDocument();
