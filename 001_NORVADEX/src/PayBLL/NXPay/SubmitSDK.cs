@@ -202,13 +202,13 @@ namespace PayBLL.NXPay
             catch (System.Net.WebException e)
             {
                 pr.Stt = Enum_PayStatuss.支付异常;
-                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + result_code + e.Message + e.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>400</CODE><TITLE>网络错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + System.Security.SecurityElement.Escape(result_code + e.Message + e.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Submit.Log("NXPay", "网络错误:" + XD.ToString());
             }
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.支付异常;
-                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + result_code + ex.Message + ex.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + System.Security.SecurityElement.Escape(result_code + ex.Message + ex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Submit.Log("NXPay", "下单异常:" + XD.ToString());
             }
             XmlDocument resultXmldoc = new XmlDocument();
@@ -263,7 +263,7 @@ namespace PayBLL.NXPay
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.支付异常;
-                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + ex + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Submit.Log("NXPay", "查询异常：" + XD.ToString());
             }
             XmlDocument resultXmldoc = new XmlDocument();
@@ -352,7 +352,7 @@ namespace PayBLL.NXPay
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.支付异常;
-                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XD = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Submit.Log("NXPay", "退款异常:" + XD.ToString());
             }
             XmlDocument resultXmldoc = new XmlDocument();
@@ -564,8 +564,7 @@ namespace PayBLL.NXPay
         }
         /// <summary>
         /// Repeatedly strips the given character from both ends until neither end has it.
-        /// Substring's second argument is a length, so a quote at both ends takes two passes:
-        /// "\"abc\"" becomes "abc\"" and then "abc".
+        /// A quote at both ends is removed in one pass: "\"abc\"" becomes "abc".
         /// </summary>
         public string trimFirstAndLastChar(string source, string element)
         {
@@ -578,14 +577,14 @@ namespace PayBLL.NXPay
                 int beginIndex = source.IndexOf(element) == 0 ? 1 : 0;
 
                 // 去除 source 尾部的指定字符
-                int endIndex = source.LastIndexOf(element) + 1 == source.Length ? source.LastIndexOf(element) : source.Length;
+                int endIndex = source.Length > 0 && source.LastIndexOf(element) + 1 == source.Length ? source.LastIndexOf(element) : source.Length;
 
-                source = source.Substring(beginIndex, endIndex);
+                source = source.Substring(beginIndex, Math.Max(endIndex - beginIndex, 0));
 
                 // The checks are recomputed on the shortened string, so any number of leading or
                 // trailing quotes is removed.
                 beginIndexHasChar = (source.IndexOf(element) == 0);
-                endIndexHasChar = (source.LastIndexOf(element) + 1 == source.Length);
+                endIndexHasChar = source.Length > 0 && (source.LastIndexOf(element) + 1 == source.Length);
             } while (beginIndexHasChar || endIndexHasChar);
 
             return source;
