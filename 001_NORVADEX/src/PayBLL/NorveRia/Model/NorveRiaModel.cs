@@ -21,8 +21,6 @@ namespace PayBLL.NorveRia.Model
             // must not be changed after construction.
             requestBody = Newtonsoft.Json.JsonConvert.SerializeObject(_body);
 
-            _secrectKey = "YOUR_SECRET_KEY";
-
             // The timestamp is set before signing because it is part of the signed string.
             timestamp = GetCurrentTimestamp();
             // 生成签名
