@@ -111,7 +111,7 @@ namespace PayBLL.PRIVONEXPay
                     //支付失败
                     pr.Stt = Enum_PayStatuss.进入异常;
                     // The service message is pasted unescaped into the XML text, so a '<' in it
-                    // makes Parse throw here and escape the method.
+                    // makes Parse throw here; the catch below then reports the raw reply.
                     xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + joResult["msg"].ToString().Replace("&", "") + ",支付状态："+ joResult["code"].ToString() + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("PRIVONEXPay", "支付失败:"+xml.ToString());
                 }
@@ -121,7 +121,7 @@ namespace PayBLL.PRIVONEXPay
                 pr.Stt = Enum_PayStatuss.进入异常;
                 // response is still empty if the failure came before the reply arrived, for
                 // example in the HTTP call.
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + "Micropay API interface call failure, return_msg :" + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + "Micropay API interface call failure, return_msg :" + System.Security.SecurityElement.Escape(response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("PRIVONEXPay", "下单异常:" + xml.ToString());
             }
             XmlDocument xDoEnd = new XmlDocument();
@@ -182,9 +182,8 @@ namespace PayBLL.PRIVONEXPay
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.进入异常;
-                // ex.Message goes into the XML unescaped, so a message holding '<' or '&' makes
-                // this Parse throw.
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // ex.Message is escaped before it goes into the XML text.
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("PRIVONEXPay", "查询异常："+ xml.ToString());
             }
             XmlDocument xDoEnd = new XmlDocument();
@@ -245,7 +244,7 @@ namespace PayBLL.PRIVONEXPay
             catch (Exception ex)
             {
                 pr.Stt = Enum_PayStatuss.进入异常;
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("PRIVONEXPay", "退款异常:" + xml.ToString());
             }
             XmlDocument xDoEnd = new XmlDocument();
