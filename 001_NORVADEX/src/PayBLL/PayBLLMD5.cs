@@ -13,12 +13,13 @@ namespace PayBLL
         private static List<KeyValuePair<char, char>> MappingList;
         public string Encrypt(string str)
         {
-            MappingList = new List<KeyValuePair<char, char>>();
+            var mappingList = new List<KeyValuePair<char, char>>();
 
             for (var value = '0'; value <= '9'; value++)
-                MappingList.Add(new KeyValuePair<char, char>(value, (char)(value - 48 + 97))); // a - j
+                mappingList.Add(new KeyValuePair<char, char>(value, (char)(value - 48 + 97))); // a - j
             for (var value = 'a'; value <= 'f'; value++)
-                MappingList.Add(new KeyValuePair<char, char>(value, (char)(value - 97 + 117))); // u - z
+                mappingList.Add(new KeyValuePair<char, char>(value, (char)(value - 97 + 117))); // u - z
+            MappingList = mappingList;
 
             return Encoding.ASCII.GetBytes(str)
                 .Select((b, i) => ((byte)(b ^ (byte)(0xa0 + i))).ToString("x2"))
