@@ -167,8 +167,8 @@ namespace PayBLL
 						// Each entry becomes a comment line plus one element. For example, Keyname
 						// "mch_id", Keyval "100" and Comment "merchant" produce <!--merchant-->
 						// followed by <mch_id>100</mch_id>.
-						sb.AppendLine("<!--" + a.Comment + "-->");
-						sb.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+						sb.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+						sb.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
 					});
 					sb.AppendLine("</configuration>");
 					strCfgs = sb.ToString();
