@@ -164,10 +164,10 @@ namespace PayBLL
                                     pr.TransID = "";
                                     pr.OrgID = Rec_organ;
                                     var defActMchin = actCfg.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == cpayway);
-                                    // The first two chars of Auth_type are parsed as an
+                                    // Chars 7–9 of Auth_type are parsed as an
                                     // Enum_AuthType. The default value means "no pay type given",
                                     // and then the channel alone chooses the merchant record.
-                                    Enum_AuthType paytype = (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), Auth_type.Substring(0, 2));
+                                    Enum_AuthType paytype = (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), Auth_type.Substring(7, 3));
                                     if (paytype != default(Enum_AuthType))
                                     {
                                         // A non-default pay type narrows the match to channel plus
@@ -399,8 +399,8 @@ namespace PayBLL
                     sw.AppendLine("<configuration>");
                     JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a =>
                     {
-                        sw.AppendLine("<!--"+a.Comment+"-->");
-                        sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                        sw.AppendLine("<!--"+AcctHelper.XmlComment(a.Comment)+"-->");
+                        sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                     });
 
                     
