@@ -204,7 +204,7 @@ namespace PayBLL
                                         if (cfglist != null)
                                         {
                                             cfg = cfglist.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == ty);
-
+                                            if (cfg != null)
                                              alicfg =new DynamoDB.CpnActMchinRcd()
                                             {
                                                 PayChannel = cfg.PayChannel,
@@ -214,6 +214,12 @@ namespace PayBLL
                                             };
                                              if (alicfg == null)
                                                  throw new Exception(apb.aoy.OrderId + "退款失败，暂未获取到订单信息，请等待30秒后尝试，");
+                                             cpnMchinAcctRlt = new PayModel.DBPayModel.CpnActMchinRcd()
+                                             {
+                                                 PayTyp = Common.EnumHelper.GetValueToString(alicfg.PayTyp, 3),
+                                                 PayChannel = paychannlcode,
+                                                 ActCfg = alicfg.ActCfg, Act = alicfg.Act
+                                             };
 
                                         }
                                         else
@@ -285,6 +291,13 @@ namespace PayBLL
                                                 };
                                             if (cfg == null)
                                                 throw new Exception(apb.aoy.OrderId + "当前订单无可用查询活动支付通道,无法进行退款操作");
+                                            cpnMchinAcctRlt = new PayModel.DBPayModel.CpnActMchinRcd()
+                                            {
+                                                PayTyp = Common.EnumHelper.GetValueToString(cfg.PayTyp, 3),
+                                                PayChannel = paychannlcode,
+                                                ActCfg = cfg.ActCfg,
+                                                Act = cfg.Act
+                                            };
 
                                         }
                                         else
@@ -541,8 +554,8 @@ namespace PayBLL
                                  // Each item becomes a comment line followed by an element named
                                  // after its key. For example, Keyname "mchid" with Keyval "123"
                                  // gives <mchid>123</mchid>.
-                                 sw.AppendLine($"<!--{a.Comment}-->");
-                                 sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                                 sw.AppendLine($"<!--{AcctHelper.XmlComment(a.Comment)}-->");
+                                 sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                              });
                          sw.AppendLine("</configuration>");
                          apb.filename = sw.ToString();
