@@ -242,7 +242,7 @@ namespace PayBLL
                 }
                 #endregion
 
-                if (!string.IsNullOrEmpty(pr.PayID))
+                if (string.IsNullOrEmpty(pr.PayID))
                 {
                     pr = new NORVADEX.Pay.EvroLin.PayRecord.CancelRecord { Dt = DateTime.Now };
                     pr.H = pr.Dt.Hour;
