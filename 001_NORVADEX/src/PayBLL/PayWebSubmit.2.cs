@@ -170,14 +170,17 @@ namespace PayBLL
             stopwatchx.Stop(); //  停止监视
 
             // prrx is assigned inside the delegate; if WxPay throws before that assignment, prrx
-            // is still null here and this line throws outside RunWithTry.
-            prrx.ResTimes = Convert.ToInt32(stopwatchx.ElapsedMilliseconds);
-            //保存支付记录
-            prrx.Stt = resultMessx.Success ? prrx.Stt : Enum_PayStatuss.Exception;
-            // On success an existing record message is kept and the raw result fills it only when
-            // empty; on failure the captured error message replaces it.
-            prrx.Msg = resultMessx.Success ? (String.IsNullOrEmpty(prrx.Msg) ? webresult : prrx.Msg) : resultMessx?.Message;
-            prrx.ActCfg = filemingcg;
+            // is still null here and the record fields are skipped.
+            if (prrx != null)
+            {
+                prrx.ResTimes = Convert.ToInt32(stopwatchx.ElapsedMilliseconds);
+                //保存支付记录
+                prrx.Stt = resultMessx.Success ? prrx.Stt : Enum_PayStatuss.Exception;
+                // On success an existing record message is kept and the raw result fills it only when
+                // empty; on failure the captured error message replaces it.
+                prrx.Msg = resultMessx.Success ? (String.IsNullOrEmpty(prrx.Msg) ? webresult : prrx.Msg) : resultMessx?.Message;
+                prrx.ActCfg = filemingcg;
+            }
 
             var result = "";
 
