@@ -309,6 +309,7 @@ namespace PayBLL
                                             if (act3 != null)
                                             {
                                                 z = act3.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == authType);
+                                                if (z != null)
                                                 axx = new DynamoDB.CpnActMchinRcd()
                                                 {
                                                     PayChannel = z.PayChannel,
@@ -326,7 +327,7 @@ namespace PayBLL
                                                 throw new Exception(OrderId + "退款失败，暂未获取到订单信息，请等待30秒后尝试，");
                                             }
                                         }
-                                        else
+                                        if (axx != null)
                                         {
                                             cpnMchinAcctRlt = new CpnActMchinRcd()
                                             {
@@ -1327,7 +1328,8 @@ namespace PayBLL
                 pr.Payinfo = GetXmlNode(result, "pay_info");
                 pr.Payment = GetXmlNode(result, "payment");
                 PayLogHelper helper = new PayLogHelper();
-                helper.UpdateOrderstate(OrderId, Enum_PayStatuss.已退款);
+                if (pr.Stt == Enum_PayStatuss.已退款)
+                    helper.UpdateOrderstate(OrderId, Enum_PayStatuss.已退款);
                 reresult = result;
             }
             else
