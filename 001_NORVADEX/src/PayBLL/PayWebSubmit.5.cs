@@ -258,9 +258,8 @@ namespace PayBLL
             {
                 return CheckGoods(goods_info, order_id, paytype, money, ref actCfg, enum_ChannelTypes);
             }
-            // Reached only when Check returns null. The caller then gets null, with no local
-            // fallback.
-            return null;
+            // Reached only when Check returns null. The local check is used then.
+            return CheckGoods(goods_info, order_id, paytype, money, ref actCfg, enum_ChannelTypes);
         }
 
     }
