@@ -48,9 +48,8 @@ namespace PayBLL
                 //process Act list
                 var availablechannels = wx.Where(x => ((x.ActStdt <= now && x.ActEdt >= now)) || (x.ActStdt == null));
 
-                // Grouping uses every configured channel, including expired ones, not just the
-                // currently active ones.
-                var dataGroup = wx.GroupBy(a => a.ActTyp).ToList(); // 按活动类型分组
+                // Grouping uses only the currently active channels.
+                var dataGroup = availablechannels.GroupBy(a => a.ActTyp).ToList(); // 按活动类型分组
                 int cishu = 1;
 
                 foreach (var group in dataGroup)
@@ -178,19 +177,20 @@ namespace PayBLL
                         // 微信小程序 优先匹配两种类型
                         if (paytype == Enum_AuthType.Wx_Applet)
                         {
-                            // If the highest-priced candidates all have another pay type, the
+                            // If the highest-priced candidates all have another pay type, an
+                            // account already taken by a catch-all rule is kept; otherwise the
                             // result is null, even if a cheaper candidate would fit.
                             cpnActMchinRcd = listchannels.Where(x => x.Price == maxprice)
                                 .Where(x => x.PayTyp == Enum_AuthType.Wx_MiniApp || x.PayTyp == Enum_AuthType.WxSmall)
-                                .FirstOrDefault();
+                                .FirstOrDefault() ?? cpnActMchinRcd;
                         }
                         else
                         {
-                            cpnActMchinRcd = listchannels.Where(x => x.Price == maxprice).Where(x => x.PayTyp == paytype).FirstOrDefault();
+                            cpnActMchinRcd = listchannels.Where(x => x.Price == maxprice).Where(x => x.PayTyp == paytype).FirstOrDefault() ?? cpnActMchinRcd;
                         }
                         Submit.Log("Systemerrorlog-CK", $"单品活动匹配: OrderId={order_id}, 匹配商品数={listchannels.Count()}, 最高金额={maxprice}, 选中账户={cpnActMchinRcd?.Act ?? "无(支付类型不匹配)"}, PayType={paytype}");
                     }
-                    else if (availablechannels_good != null)
+                    else if (cpnActMchinRcd == null && availablechannels_good != null)
                     {
                         Submit.Log("Systemerrorlog-CK", $"单品活动未匹配: OrderId={order_id}, 活动={availablechannels_good.ActName}, 规则数={abc?.Count ?? 0}, 商品未命中任何规则");
                     }
@@ -269,7 +269,7 @@ namespace PayBLL
 
                                 //( Convert.ToDecimal(value3)/ 100 / contCount) --- 上线比例
                                 // 池子容量 X 上线比例 = 需要对应的分账数量 通道配置
-                                decimal value = nowCont * (Convert.ToDecimal(value3) / 100 / (decimal)contCount);
+                                decimal value = contCount > 0 ? nowCont * (Convert.ToDecimal(value3) / 100 / (decimal)contCount) : 0;
                                 for (int i = 0; i < value; i++)
                                 {
                                     list.AddRange(conts);
