@@ -18,6 +18,7 @@ namespace PayWeb.Tests
         [InlineData("511234567890123456", "CFT")]
         [InlineData("881234567890123456", "ZYT")]
         [InlineData("6827342011234567890", "ZYT")]
+        [InlineData("7112345678901234567", "ZYT")]                  // 19 或 32 位 71 开头
         [InlineData("AAAlsavex0001", "WX")]
         public void AuthCodeGivesThePayType(string code, string expected)
         {
@@ -33,6 +34,7 @@ namespace PayWeb.Tests
             Assert.Equal("false", Service.Field(bad, "IsTrue"));
             Assert.Contains("付款码错误", Service.Field(bad, "MESSAGE"));
             Assert.Null(Service.Field(new PayWebSubmit().GetPayTyp("").InnerXml, "return_code"));
+            Assert.Equal("当前支付未传递付款码", Service.Field(new PayWebSubmit().GetPayTyp(null).InnerXml, "MESSAGE"));
         }
 
         /// <summary>"code:1" 让钱包付款码按码自选通道（非钱包码保持所传代码）；含 00122 的代码改为 0100122018（储值卡类）</summary>

@@ -108,7 +108,7 @@ namespace PayBLL
                     }
                     // Each length test comes before its Substring call, so Substring cannot run
                     // past the end of a shorter code.
-                    if ((lenght == 19 && "682734201,".IndexOf(this.Auth_code.Substring(0, 9) + ",") != -1) || ((lenght == 19 || lenght == 32) && "71,".IndexOf(this.Auth_code.Substring(0, 1) + ",") != -1))
+                    if ((lenght == 19 && "682734201,".IndexOf(this.Auth_code.Substring(0, 9) + ",") != -1) || ((lenght == 19 || lenght == 32) && "71,".IndexOf(this.Auth_code.Substring(0, 2) + ",") != -1))
                     {
                         return Enum_AuthType.ZYT; //中原通
                     }
@@ -144,9 +144,10 @@ namespace PayBLL
             // This sets the instance's Auth_code, which the private GetPayTyp reads, so the
             // instance state remains changed after the call.
             this.Auth_code = Auth_code;
-            int lenght = Auth_code.Length;
+            int lenght = 0;
             try
             {
+                lenght = Auth_code.Length;
                 // For an empty code, no branch runs, and the reply has an empty RETURN_DATA with
                 // no return_code.
                 if (lenght != 0)//支付宝、微信
