@@ -196,9 +196,8 @@ namespace PayBLL
         /// <param name="goods">商品编号</param>
         public string XYgoodsCouponCal(string storeId, string mobile, string verifyCode, string goods)
         {
-            // verifyCode is written to both the entry and the result logs together with the mobile
-            // number.
-            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYgoodsCouponCal_Params_InStr", "禾润优惠券计算--storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + verifyCode + "--goods:" + goods);
+            // verifyCode is masked in both the entry and the result logs.
+            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYgoodsCouponCal_Params_InStr", "禾润优惠券计算--storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + "******" + "--goods:" + goods);
 
 
             DynamoDB.CpnActMchinRcd cpnMchinAcctRlt = null;
@@ -231,7 +230,7 @@ namespace PayBLL
                 return_result_wuFormat = "<WU_ROOT><BODY><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + tipResult.Message + "</MESSAGE></HEAD></BODY></WU_ROOT>";
             }
 
-            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYgoodsCouponCal_Result_OutStr", "--storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + verifyCode + "--goods:" + goods + "---\n result:" + return_result_wuFormat + "\n" + tipResult.Message + "\n支付时间：" + w_submit.ElapsedMilliseconds.ToString());
+            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYgoodsCouponCal_Result_OutStr", "--storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + "******" + "--goods:" + goods + "---\n result:" + return_result_wuFormat + "\n" + tipResult.Message + "\n支付时间：" + w_submit.ElapsedMilliseconds.ToString());
 
             return return_result_wuFormat;
         }
