@@ -229,7 +229,7 @@ namespace PayBLL
                 #region 微信支付
                 // Membership is tested with a trailing comma so "1" cannot match inside "10". The
                 // list string must end each code with "," too, or its last entry would not match.
-                if ("00,10,11,12,13,14,15,16,17,18,19,20,21,22,27,28".IndexOf(authype_1 + ",") != -1)
+                if ("00,10,11,12,13,14,15,16,17,18,19,20,21,22,27,28,".IndexOf(authype_1 + ",") != -1)
                 {
                     // Type "00" with "125" in Auth_type is the refund-code path. Goods_info must
                     // then be a JSON object that has global_code.
