@@ -290,7 +290,7 @@ namespace PayBLL.TongLianCard.Model
                 {
                     // The first exact device match wins when several entries share the same organ
                     // and device.
-                    var first = tmp.FirstOrDefault(x => x.rec_device.Equals(recDevice));
+                    var first = tmp.FirstOrDefault(x => x.rec_device != null && x.rec_device.Equals(recDevice));
                     if(first == null)
                     {
                         // Entries with a blank rec_device serve as the fallback for every device
