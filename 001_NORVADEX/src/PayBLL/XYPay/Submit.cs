@@ -133,7 +133,7 @@ namespace PayBLL.XYPay
               "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
               "<CODE>200</CODE>" +
               "<TITLE>系统错误</TITLE>" +
-              "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+              "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
                "</HEAD>" +
               "<BODY/>" +
               "</WU_ROOT>");
@@ -214,7 +214,7 @@ namespace PayBLL.XYPay
          "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
          "<CODE>200</CODE>" +
          "<TITLE>系统错误</TITLE>" +
-         "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+         "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
           "</HEAD>" +
          "<BODY/>" +
          "</WU_ROOT>");
@@ -292,7 +292,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
@@ -366,7 +366,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
@@ -446,7 +446,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
@@ -560,7 +560,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
@@ -633,7 +633,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
@@ -734,7 +734,7 @@ namespace PayBLL.XYPay
           "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" + "<TYPE>REMOTEACCESS</TYPE>" +
           "<CODE>200</CODE>" +
           "<TITLE>系统错误</TITLE>" +
-          "<MESSAGE>" + err.Message + err?.ToString() + "</MESSAGE>" +
+          "<MESSAGE>" + System.Security.SecurityElement.Escape(err.Message + err?.ToString()) + "</MESSAGE>" +
            "</HEAD>" +
           "<BODY/>" +
           "</WU_ROOT>");
