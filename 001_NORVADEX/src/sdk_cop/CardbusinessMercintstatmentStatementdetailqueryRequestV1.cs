@@ -54,7 +54,7 @@ namespace sdk_cop
 		public override Type getBizContentClass(){
 			// With both flags true, an unresolved name throws instead of returning null, and case
 			// is ignored; the plus sign marks a nested type.
-			return Type.GetType("sdk_cop.QrcodePayRequestV2+QrcodePayRequestV2Biz", true, true);
+			return Type.GetType("sdk_cop.CardbusinessMercintstatmentStatementdetailqueryRequestV1Biz", true, true);
 		}
 
 		[DataContract]
