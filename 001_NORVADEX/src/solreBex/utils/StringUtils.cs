@@ -43,7 +43,7 @@ namespace solreBex.utils
                /// <returns></returns>
         public static string getAsciiSort(Dictionary<string, string> paramsMap)
         {
-            var result = paramsMap.OrderBy(objDic => objDic.Key);
+            var result = paramsMap.OrderBy(objDic => objDic.Key, StringComparer.Ordinal);
             var sb = new StringBuilder();
             foreach (KeyValuePair<string, string> param in result)
             {
@@ -56,7 +56,7 @@ namespace solreBex.utils
 
         public static string getAsciiSort2(Dictionary<string, object> paramsMap)
         {
-            var result = paramsMap.OrderBy(objDic => objDic.Key);
+            var result = paramsMap.OrderBy(objDic => objDic.Key, StringComparer.Ordinal);
 
             var sb = new StringBuilder();
             foreach (KeyValuePair<string, object> param in result)
