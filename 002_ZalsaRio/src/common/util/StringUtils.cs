@@ -30,7 +30,7 @@ namespace ZalsaRio.common.util
 
 		public static byte[] Str2Bytes(string str)
 		{
-			return Encoding.Default.GetBytes(str);
+			return Encoding.UTF8.GetBytes(str);
 		}
 
 		public static string Bytes2Str(byte[] bytes)
