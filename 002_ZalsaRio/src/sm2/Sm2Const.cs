@@ -26,7 +26,7 @@ namespace ZalsaRio.sm2
         protected static ECFieldElement GY = G.AffineYCoord;
         protected static readonly ECDomainParameters EccBcSpec = new ECDomainParameters(curve, G, N);
         protected static readonly SecureRandom SecureRandom = new SecureRandom();
-        private static readonly int W = (int)Math.Ceiling(N.ToByteArray().Length * 8d / 2d) - 1;
+        private static readonly int W = (int)Math.Ceiling(N.BitLength / 2d) - 1;
         public static readonly BigInteger _2W = new BigInteger("2").Pow(W);
 
         protected const int DigestLength = 32;
