@@ -74,7 +74,7 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
                         if (position >= fs.Length)
                         {
                             fs.Lock(position, len);
-                            lockDic[position] = len;
+                            lock (lockDic) { lockDic[position] = len; }
                             isLock = false;
                         }
                         else
@@ -88,9 +88,12 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
                         // the lengths recorded for those ranges to reach the next free offset. For
                         // example, a lock of 40 bytes at 0 and one of 25 at 40 move the position
                         // from 0 to 65.
-                        while (lockDic.ContainsKey(position))
+                        lock (lockDic)
                         {
-                            position += lockDic[position];
+                            while (lockDic.ContainsKey(position))
+                            {
+                                position += lockDic[position];
+                            }
                         }
                     }
                 }
