@@ -385,9 +385,8 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
                     lock (Locker)
                     {
                         // The row's CpnID comes from ERPCpnId. Price is stored as text and Amt
-                        // also takes Price, so Amt equals the price and not the amount actually
-                        // paid.
-                        CpnHafYearOrder co = new CpnHafYearOrder() { ID = Guid.NewGuid().ToString(), CpnID = ob.ERPCpnId, Area = ob.Area, PayID = ob.PayID, Act = ob.PID, Dt = DateTime.Now, PayTyp = ob.PayTyp, PayChannel = ob.PayChannel, OrgID = ob.OrgID, RecDevice = ob.RecDevice, RecMan = ob.RecMan, TransID = ob.TransID, Stt = ob.Stt, Typ = ob.Typ, Auth_type = ob.Auth_type, PID = ob.PID, UID = ob.UID, Price = ob.Price.ToString(), Amt = ob.Price, ResDt = ob.ResDt, Msg = ob.Msg, AuthCode = ob.AuthCode, LocalPort = ob.LocalPort, IP = ob.IP, ActCfg = ob.ActCfg, Mac = ob.Mac };
+                        // takes the amount actually paid.
+                        CpnHafYearOrder co = new CpnHafYearOrder() { ID = Guid.NewGuid().ToString(), CpnID = ob.ERPCpnId, Area = ob.Area, PayID = ob.PayID, Act = ob.PID, Dt = DateTime.Now, PayTyp = ob.PayTyp, PayChannel = ob.PayChannel, OrgID = ob.OrgID, RecDevice = ob.RecDevice, RecMan = ob.RecMan, TransID = ob.TransID, Stt = ob.Stt, Typ = ob.Typ, Auth_type = ob.Auth_type, PID = ob.PID, UID = ob.UID, Price = ob.Price.ToString(), Amt = ob.Amt, ResDt = ob.ResDt, Msg = ob.Msg, AuthCode = ob.AuthCode, LocalPort = ob.LocalPort, IP = ob.IP, ActCfg = ob.ActCfg, Mac = ob.Mac };
                         var out1 = JsonConvert.SerializeObject(co);
                         string conn = Const.MySqlConstr;
 
