@@ -85,7 +85,7 @@ namespace PayBLL
                 // The whole document is replaced, so a partly built BODY is dropped. The message
                 // includes the full exception text, stack trace included.
                 doc = XDocument.Parse("<WU_ROOT>" +
-                       "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>FwtCongz内部错误</TITLE><MESSAGE>" + ex.Message + ex.ToString() + "</MESSAGE></HEAD>" +
+                       "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>FwtCongz内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.ToString()) + "</MESSAGE></HEAD>" +
                        "<BODY/>" +
                    "</WU_ROOT>");
             }
@@ -528,7 +528,7 @@ namespace PayBLL
                 // On error the result keeps the same WU_ROOT shape. HEAD carries the message and
                 // BODY is empty, and CODE stays 200 even though this is an error.
                 doc = XDocument.Parse("<WU_ROOT>" +
-                       "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD>" +
+                       "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD>" +
                        "<BODY/>" +
                    "</WU_ROOT>");
                 XmlDocument r = new XmlDocument();

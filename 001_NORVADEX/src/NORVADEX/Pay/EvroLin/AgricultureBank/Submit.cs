@@ -166,9 +166,8 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             catch (Exception e)
             {
                 // The raw bank response is appended to the message to help diagnose it. It is
-                // spliced into XML text unescaped, so characters like '<' in it make this Parse
-                // throw.
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // escaped before it is spliced into the XML text.
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc1 = new XmlDocument();
             // Callers expect System.Xml's XmlDocument, so the LINQ document is converted by
@@ -254,11 +253,11 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             }
             catch (System.Net.WebException e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc1 = new XmlDocument();
             doc1.LoadXml(doc.ToString());
@@ -329,11 +328,11 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             }
             catch (System.Net.WebException e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc1 = new XmlDocument();
             doc1.LoadXml(doc.ToString());
@@ -401,11 +400,11 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             }
             catch (System.Net.WebException e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc1 = new XmlDocument();
             doc1.LoadXml(doc.ToString());
@@ -461,7 +460,7 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             }
             catch (Exception e)
             {
-                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + returnStr + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnStr) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc1 = new XmlDocument();
             doc1.LoadXml(doc.ToString());

@@ -152,7 +152,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseMessage + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseMessage) + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(doc.ToString());
@@ -212,11 +212,11 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
             }
             catch (WebException ex)
             {
-                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message  + ""+ "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message  + "")+ "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + ""+ "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + "")+ "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(doc.ToString());
@@ -297,11 +297,11 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
             }
             catch (WebException ex)
             {
-                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseMessage + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseMessage) + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseMessage + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseMessage) + "</MESSAGE></HEAD>" + "<BODY/>" + "</WU_ROOT>");
             }
             xmlDoc.LoadXml(doc.ToString());
             return xmlDoc;

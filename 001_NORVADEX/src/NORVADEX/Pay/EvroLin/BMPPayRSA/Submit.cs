@@ -169,7 +169,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
             {
                 xmlresponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE><TITLE>支付内部错误</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/>" +
+                    "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/>" +
                     "</WU_ROOT>");
             }
             var doc = new XmlDocument();
@@ -233,14 +233,14 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
             {
                 xmlresponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE>" +
                                 "<CODE>200</CODE><TITLE>客户端网络异常</TITLE>" +
-                                "<MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/>" +
+                                "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/>" +
                                 "</WU_ROOT>");
             }
             catch (Exception ex)
             {
                 xmlresponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE><TITLE>查询内部错误</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/>" +
+                    "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/>" +
                     "</WU_ROOT>");
             }
             var doc = new XmlDocument();
@@ -323,14 +323,14 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
             {
                 xmlresponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE>" +
                                 "<CODE>200</CODE><TITLE>客户端网络异常</TITLE>" +
-                                "<MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/>" +
+                                "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/>" +
                                 "</WU_ROOT>");
             }
             catch (Exception ex)
             {
                 xmlresponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE><TITLE>退款内部错误</TITLE>" +
-                    "<MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/>" +
+                    "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/>" +
                     "</WU_ROOT>");
             }
             var doc = new XmlDocument();

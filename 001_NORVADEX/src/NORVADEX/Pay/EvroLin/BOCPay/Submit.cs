@@ -244,7 +244,7 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
             {
                 // Any other error, such as a response that is not valid JSON, is reported with the
                 // raw response text appended. This helps trace an order whose state is unclear.
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             // The reply is converted to XmlDocument because that is the return type callers
@@ -366,11 +366,11 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
             catch (WebException ex)
             {
                 // A network error during polling ends the loop. No further attempts are made.
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(doc.ToString());
@@ -478,11 +478,11 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
             }
             catch (WebException ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(doc.ToString());
@@ -599,11 +599,11 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
             }
             catch (WebException ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respon + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respon) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(doc.ToString());

@@ -261,7 +261,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (Exception ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 NoPay.Submit.Log("XYYFKRSA_Echase", string.Format("{0}======{1}", order_id, dom));
             }
             XmlDocument DomResult = new XmlDocument();
@@ -350,7 +350,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (Exception ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument DomResult = new XmlDocument();
             DomResult.LoadXml(dom.ToString());
@@ -450,7 +450,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (Exception ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument DomResult = new XmlDocument();
             DomResult.LoadXml(dom.ToString());
@@ -527,7 +527,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (Exception ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument DomResult = new XmlDocument();
             DomResult.LoadXml(dom.ToString());
@@ -631,12 +631,12 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             }
             catch (WebException ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             catch (Exception ex)
             {
-                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument DomResult = new XmlDocument();
             DomResult.LoadXml(dom.ToString());

@@ -180,7 +180,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + sProduct_ID + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sProduct_ID) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument rs = new XmlDocument();
             rs.LoadXml(xdoc.ToString());
@@ -229,7 +229,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + sProductID + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sProductID) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument rs = new XmlDocument();
             rs.LoadXml(xdoc.ToString());
@@ -340,7 +340,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             {
                 // There is no WebException branch here, so network errors are reported as an
                 // internal refund error rather than TIME_OUT.
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + sProductID + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sProductID) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", xdoc.ToString());
             }
             XmlDocument rs = new XmlDocument();

@@ -209,7 +209,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
             {
                 // The raw response text is appended to the message so the till shows what the
                 // service returned.
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             xmlDoc.LoadXml(responseDoc.ToString());
             return xmlDoc;
@@ -313,11 +313,11 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
             }
             catch (System.Net.WebException wex)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(responseDoc.ToString());
@@ -405,11 +405,11 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
             }
             catch (System.Net.WebException wex)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(responseDoc.ToString());
@@ -497,11 +497,11 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
             }
             catch (System.Net.WebException wex)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                responseDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(responseDoc.ToString());

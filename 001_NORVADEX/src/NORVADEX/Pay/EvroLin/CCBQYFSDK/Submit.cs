@@ -250,7 +250,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                             "<WU_ROOT>" +
                             "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                           "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                           "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                             "<BODY />" +
                             "</WU_ROOT>");
             }
@@ -384,7 +384,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }
@@ -393,7 +393,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }
@@ -501,7 +501,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }
@@ -510,7 +510,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }
@@ -642,7 +642,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }
@@ -651,7 +651,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 xmlBody = XDocument.Parse(
                     "<WU_ROOT>" +
                     "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + r + "</MESSAGE></HEAD>" +
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + r) + "</MESSAGE></HEAD>" +
                     "<BODY />" +
                     "</WU_ROOT>");
             }

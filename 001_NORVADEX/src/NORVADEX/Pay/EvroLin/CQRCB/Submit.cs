@@ -184,7 +184,7 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
             }
             catch (Exception xx)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + xx.Message + xx.InnerException?.Message + retString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());
@@ -292,12 +292,12 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
             }
             catch (WebException exap)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + exap.Message + exap.InnerException?.Message + retString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exap.Message + exap.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             catch (Exception xx)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + xx.Message + xx.InnerException?.Message + retString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());
@@ -376,12 +376,12 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
             }
             catch (WebException exap)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + exap.Message + exap.InnerException?.Message + retString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exap.Message + exap.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             catch (Exception xx)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + xx.Message + xx.InnerException?.Message + retString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());

@@ -145,7 +145,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             {
                 // The raw response content is appended so the caller can see what the acquirer
                 // returned before the error.
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + error.Message + error.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(error.Message + error.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             // The result is built with LINQ to XML and handed back as an XmlDocument by
@@ -296,11 +296,11 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             }
             catch (WebException exp)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + exp.Message + exp.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exp.Message + exp.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception error)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + error.Message + error.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(error.Message + error.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument cur = new XmlDocument();
@@ -378,11 +378,11 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             }
             catch (WebException exp)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + exp.Message + exp.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exp.Message + exp.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception error)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + error.Message + error.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(error.Message + error.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             cur.LoadXml(doc.ToString());
@@ -484,11 +484,11 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             }
             catch (WebException exp)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + exp.Message + exp.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exp.Message + exp.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception error)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + error.Message + error.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(error.Message + error.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument cur = new XmlDocument();
             cur.LoadXml(doc.ToString());
@@ -559,7 +559,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             }
             catch (Exception error)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + error.Message + error.InnerException?.Message + content + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(error.Message + error.InnerException?.Message + content) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument cur = new XmlDocument();

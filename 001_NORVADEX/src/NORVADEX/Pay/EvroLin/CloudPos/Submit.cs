@@ -189,7 +189,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + resp + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resp) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             wDoc.LoadXml(doc.ToString());
@@ -274,14 +274,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + resp + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + resp) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + resp + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resp) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument wDoc = new XmlDocument();
@@ -360,14 +360,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 xDoc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + respText + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + respText) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
                 xDoc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respText + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respText) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             doc.LoadXml(xDoc.ToString());
@@ -445,14 +445,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + resp + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + resp) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + resp + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resp) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument wDoc = new XmlDocument();
@@ -517,7 +517,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + respText + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + respText) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument wDoc = new XmlDocument();
@@ -592,14 +592,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + resp + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + resp) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + resp + "</MESSAGE>" +
+                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resp) + "</MESSAGE>" +
                  "</HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument wDoc = new XmlDocument();

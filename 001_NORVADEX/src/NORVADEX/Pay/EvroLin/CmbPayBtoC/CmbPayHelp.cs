@@ -252,7 +252,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
             catch (Exception w)
             {
 
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{w.Message}{w.InnerException?.Message}{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());
@@ -311,7 +311,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
             catch (Exception w)
             {
 
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{w.Message}{w.InnerException?.Message}{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());
@@ -452,14 +452,14 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 }
                 else
                 {
-                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 xmlDocs.LoadXml(result.ToString());
                 return xmlDocs;
             }
             catch (Exception w)
             {
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{w.Message}{w.InnerException?.Message}{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());

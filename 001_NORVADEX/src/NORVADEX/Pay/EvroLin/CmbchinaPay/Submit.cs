@@ -173,7 +173,7 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
             }
             catch (Exception ex)
             {
-                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + errmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + errmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xd.ToString());
@@ -229,11 +229,11 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
             }
                 catch (WebException wex)
                 {
-                    xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + errmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + errmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 catch (Exception ex)
                 {
-                    xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + errmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + errmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.LoadXml(xd.ToString());
@@ -325,11 +325,11 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
             }
             catch (WebException wex)
             {
-                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + wex.Message + wex.InnerException?.Message + errmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + errmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + errmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + errmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xd.ToString());

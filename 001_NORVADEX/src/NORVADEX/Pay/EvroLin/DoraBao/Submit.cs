@@ -193,7 +193,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
             }
             XmlDocument xmldoc = new XmlDocument();
@@ -247,7 +247,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
             }
             XmlDocument xmldoc = new XmlDocument();
@@ -301,7 +301,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
             }
             XmlDocument xmldoc = new XmlDocument();
@@ -352,7 +352,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
             }
             XmlDocument xmldoc = new XmlDocument();

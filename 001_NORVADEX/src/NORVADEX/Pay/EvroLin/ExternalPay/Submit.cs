@@ -148,7 +148,7 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
             }
             catch (Exception ex)
             {
-                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(docc.ToString());
@@ -190,11 +190,11 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
             }
             catch (System.Net.WebException ex)
             {
-                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(docc.ToString());
@@ -275,11 +275,11 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
             }
             catch (System.Net.WebException ex)
             {
-                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + response + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                docc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + response) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-ShuLetterPay", docc.ToString());
             }
             XmlDocument doc = new XmlDocument();

@@ -173,7 +173,7 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             {
                 // Any other exception is returned as a failure document that carries the raw
                 // response text for diagnosis.
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlresult.ToString());
@@ -263,11 +263,11 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             }
             catch (WebException webEx)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + webEx.Message + webEx.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(webEx.Message + webEx.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlresult.ToString());
@@ -342,11 +342,11 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             }
             catch (WebException webEx)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + webEx.Message + webEx.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(webEx.Message + webEx.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlresult.ToString());
@@ -451,11 +451,11 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             }
             catch (WebException webEx)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + webEx.Message + webEx.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(webEx.Message + webEx.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlresult.ToString());
@@ -513,7 +513,7 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             }
             catch (Exception ex)
             {
-                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + dataString + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlresult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + dataString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlresult.ToString());

@@ -213,7 +213,7 @@ namespace NORVADEX.Pay.EvroLin.HZPay
             catch (System.Exception ex)
             {
                 Log("HZPay_Err", order_id + "======支付请求异常报文" + JsonConvert.SerializeObject(ex));
-                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseData + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseData) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());
@@ -303,12 +303,12 @@ namespace NORVADEX.Pay.EvroLin.HZPay
             }
             catch (System.Net.WebException ex)
             {
-                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseData + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseData) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (System.Exception ex)
             {
                 Log("HZPay_Err", order_id + "======查询请求异常报文" + JsonConvert.SerializeObject(ex));
-                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseData + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseData) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());
@@ -382,11 +382,11 @@ namespace NORVADEX.Pay.EvroLin.HZPay
             }
             catch (System.Net.WebException ex)
             {
-                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseData + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseData) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (System.Exception ex)
             {
-                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + responseData + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseData) + @"</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());

@@ -172,7 +172,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + "Micropay API interface call failure, return_msg :" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("Micropay API interface call failure, return_msg :" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
             }
             XmlDocument xmlDoc=new XmlDocument();
@@ -240,7 +240,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();
@@ -303,7 +303,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();
@@ -361,7 +361,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();

@@ -269,7 +269,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             }
             catch (Exception ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
 
@@ -358,11 +358,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
 
             catch (WebException ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -441,11 +441,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             }
             catch (WebException ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -525,12 +525,12 @@ namespace NORVADEX.Pay.EvroLin.JLPay
 
             catch (WebException ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             catch (Exception ee)
             {
-                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ee.Message + ee.InnerException?.Message + body + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmlroot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ee.Message + ee.InnerException?.Message + body) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();

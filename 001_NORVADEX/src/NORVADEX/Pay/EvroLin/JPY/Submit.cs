@@ -457,14 +457,14 @@ namespace NORVADEX.Pay.EvroLin.JPY
         /// </summary>
         private XDocument BuildErrorXml(string title, string message)
         {
-            // The title and message are joined into the markup without escaping, so a message
-            // containing "<" or "&" makes Parse throw.
+            // The message is escaped before it is joined into the markup; the title is always a
+            // fixed text.
             var xDoc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                 "<TYPE>REMOTEACCESS</TYPE>" +
                 "<CODE>200</CODE>" +
                 "<TITLE>" + title + "</TITLE>" +
-                "<MESSAGE>" + message + "</MESSAGE>" +
+                "<MESSAGE>" + System.Security.SecurityElement.Escape(message) + "</MESSAGE>" +
                 "</HEAD>" +
                 "<BODY/>" +
                 "</WU_ROOT>");

@@ -217,7 +217,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
             }
             catch (Exception e)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + stt + "</MESSAGE></HEAD><BODY/></WU_ROOT>");               
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + stt) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");               
                 WeixinPayApiV3.Log.Error2("MicroPay-JXNSH", xml.ToString());
             }
             // The XDocument is reserialized into an XmlDocument because callers receive the older
@@ -286,7 +286,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
             }
             catch (Exception e)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + e.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");                
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");                
                 WeixinPayApiV3.Log.Error2("MicroPay-JXNSH", xml.ToString());
             }
             XmlDocument xd = new XmlDocument();
@@ -362,7 +362,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
             }
             catch (Exception e)
             {
-                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + e.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");                
+                xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");                
                 WeixinPayApiV3.Log.Error2("MicroPay-JXNSH", xml.ToString());
             }
 

@@ -291,7 +291,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{ex.Message}{ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回xml
             var result_xml = new XmlDocument();
@@ -384,7 +384,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>获取凭证内部错误</TITLE><MESSAGE>{ex.Message}{ex.InnerException?.Message}{wxGds}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>获取凭证内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + wxGds)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回xml
             var result_xml = new XmlDocument();
@@ -431,11 +431,11 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             }
             catch (WebException wex)//如果是客户端异常
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{wex.Message}{wex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{ex.Message}{ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回xml
             var result_xml = new XmlDocument();
@@ -553,11 +553,11 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             }
             catch (WebException wex)//如果是客户端异常
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{wex.Message}{wex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{ex.Message}{ex.InnerException?.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回xml
             var result_xml = new XmlDocument();

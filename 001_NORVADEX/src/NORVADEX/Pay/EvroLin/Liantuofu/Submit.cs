@@ -355,7 +355,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                              "<TYPE>REMOTEACCESS</TYPE>" +
                              "<CODE>200</CODE>" +
                              "<TITLE>Pay方法内部错误</TITLE>" +
-                             "<MESSAGE>" + ex.InnerException?.Message + ex.Message + msg + "</MESSAGE>" +
+                             "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message + msg) + "</MESSAGE>" +
                          "</HEAD>" +
                          "<BODY/>" +
                          "</WU_ROOT>");
@@ -446,7 +446,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                              "<TYPE>REMOTEACCESS</TYPE>" +
                              "<CODE>200</CODE>" +
                              "<TITLE>Inquire方法内部错误</TITLE>" +
-                             "<MESSAGE>" + ex.InnerException?.Message + ex.Message + "</MESSAGE>" +
+                             "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE>" +
                          "</HEAD>" +
                          "<BODY/>" +
                          "</WU_ROOT>");
@@ -680,7 +680,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                              "<TYPE>REMOTEACCESS</TYPE>" +
                              "<CODE>200</CODE>" +
                              "<TITLE>Refund方法内部错误</TITLE>" +
-                             "<MESSAGE>" + ex.InnerException?.Message + ex.Message + msg + "</MESSAGE>" +
+                             "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message + msg) + "</MESSAGE>" +
                          "</HEAD>" +
                          "<BODY/>" +
                          "</WU_ROOT>");
@@ -754,7 +754,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     "<TYPE>REMOTEACCESS</TYPE>" +
                     "<CODE>200</CODE>" +
                     "<TITLE>Cancel方法内部错误</TITLE>" +
-                    "<MESSAGE>" + ex.InnerException?.Message + ex.Message + "</MESSAGE>" +
+                    "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE>" +
                 "</HEAD>" +
                 "<BODY/>" +
                 "</WU_ROOT>");

@@ -184,11 +184,11 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                 NoPay.Submit.Log("CQRCBRSA_Echase", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
                 #endregion
                 PayRecord.QueryRecord query = new PayRecord.QueryRecord();
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>客户端网络异常:{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>客户端网络异常:{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             // Each method builds the reply with LINQ to XML and returns it as an XmlDocument by
             // reparsing the text.
@@ -280,7 +280,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                 // On a network failure the payment may still have gone through. The reply is
                 // replaced by an order-status query with polling enabled, so the register receives
                 // the provider's view of the order rather than this error document.
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>刷卡支付内部错误</TITLE><MESSAGE>客户端网络异常:{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>刷卡支付内部错误</TITLE><MESSAGE>客户端网络异常:{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 PayRecord.QueryRecord query = new PayRecord.QueryRecord();
                 // The store id is passed empty, so the query identifies the order by order_id
                 // alone.
@@ -288,7 +288,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>刷卡支付内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>刷卡支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());
@@ -369,11 +369,11 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
             }
             catch (WebException ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());
@@ -486,11 +486,11 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
             }
             catch (WebException ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());
@@ -584,7 +584,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
             }
             catch (Exception ex)
             {
-                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(xdoc.ToString());

@@ -243,9 +243,8 @@ namespace NORVADEX.Pay.EvroLin.MSPay
             catch (Exception e)
             {
 
-                // Exception text and raw response are placed into XML by string concatenation, so
-                // a message containing markup makes Parse throw outside this try.
-                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // Exception text and raw response are escaped before they are placed into the XML.
+                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(XmlDoc.ToString());
@@ -375,11 +374,11 @@ namespace NORVADEX.Pay.EvroLin.MSPay
             catch (System.Net.WebException e)
             {
                 // Unlike Pay, a network error during refund is reported directly without polling.
-                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(XmlDoc.ToString());
@@ -500,11 +499,11 @@ namespace NORVADEX.Pay.EvroLin.MSPay
             }
             catch (System.Net.WebException e)
             {
-                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + s + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xml = new XmlDocument();
             xml.LoadXml(XmlDoc.ToString());

@@ -246,7 +246,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>" +
-                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + des + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + des) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-HNNXPay", doc.ToString());
             }
 
@@ -312,7 +312,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>" +
-                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + des + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + des) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-HNNXPay", doc.ToString());
 
             }
@@ -452,7 +452,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             catch (Exception ex)
             {
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>" +
-                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + des + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    "REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + des) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPayApiV3.Log.Error2("MicroPay-HNNXPay", doc.ToString());
 
             }

@@ -272,7 +272,7 @@ namespace NORVADEX.Pay.EvroLin.Platform
             }
             catch (Exception ex)
             {
-                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + _rsp + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + _rsp) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument _xmlDocument = new XmlDocument();
             _xmlDocument.LoadXml(_Return_Data.ToString());
@@ -309,11 +309,11 @@ namespace NORVADEX.Pay.EvroLin.Platform
             }
             catch (System.Net.WebException ex)
             {
-                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + _rsp + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + _rsp) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + _rsp + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + _rsp) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument _xmlDocument = new XmlDocument();
             _xmlDocument.LoadXml(_Return_Data.ToString());
@@ -419,7 +419,7 @@ namespace NORVADEX.Pay.EvroLin.Platform
             }
             catch (Exception ex)
             {
-                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + _rsp + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + _rsp) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument _xmlDocument = new XmlDocument();
             _xmlDocument.LoadXml(_Return_Data.ToString());

@@ -250,7 +250,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             }
             catch (Exception ex)
             {
-                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Pay方法内部错误</TITLE><MESSAGE>{ex.InnerException?.Message}{ex.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Pay方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             // The reply is built with LINQ to XML and converted to XmlDocument only at the end,
             // because callers expect XmlDocument.
@@ -290,7 +290,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             }
             catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Inquire方法内部错误</TITLE><MESSAGE>" + ex.InnerException?.Message + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Inquire方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xml = new XmlDocument();
             xml.LoadXml(xDoc.ToString());
@@ -345,7 +345,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             }
             catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Refund方法内部错误</TITLE><MESSAGE>" + ex.InnerException?.Message + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Refund方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xml = new XmlDocument();
             xml.LoadXml(xDoc.ToString());
@@ -396,7 +396,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             }
             catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Cancel方法内部错误</TITLE><MESSAGE>" + ex.InnerException?.Message + ex.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Cancel方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xml = new XmlDocument();
             xml.LoadXml(xDoc.ToString());

@@ -179,7 +179,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + payinfo + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + payinfo) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-RALVAREN", xmldoc.ToString());
             }
             XmlDocument docs = new XmlDocument();
@@ -227,7 +227,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + payinfo + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + payinfo) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-RALVAREN", xmldoc.ToString());
             }
             XmlDocument docs = new XmlDocument();
@@ -310,7 +310,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + payinfo + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + payinfo) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 Log.Error2("MicroPay-RALVAREN", xmldoc.ToString());
             }
             docs.LoadXml(xmldoc.ToString());

@@ -195,7 +195,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + PayInfo}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + PayInfo)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString());
 
             }
@@ -243,7 +243,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + PayInfo}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + PayInfo)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString());
 
             }
@@ -322,7 +322,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{ex.Message + ex.InnerException?.Message + PayInfo}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + PayInfo)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString());
             }
             xmlDoc1.LoadXml(doc.ToString());

@@ -149,7 +149,7 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
             {
                 // Any exception, including parse or signature failure, ends up here with its
                 // message.
-                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + ee.Message + "</MESSAGE></HEAD><BODY /></WU_ROOT>");
+                xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>Micropay API interface call failure, return_msg :" + System.Security.SecurityElement.Escape(ee.Message) + "</MESSAGE></HEAD><BODY /></WU_ROOT>");
                 doc.LoadXml(xd.ToString());
                 return doc;
             }

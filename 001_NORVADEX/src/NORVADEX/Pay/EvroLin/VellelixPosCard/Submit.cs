@@ -303,7 +303,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + oper) + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -554,7 +554,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + oper) + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -682,7 +682,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + oper) + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -899,7 +899,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + oper) + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());
@@ -987,7 +987,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
             }
             catch (Exception ex)
             {
-                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + oper + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
+                doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + oper) + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", doc.ToString());
             }
             XmlDocument mydoc = new XmlDocument();
             mydoc.LoadXml(doc.ToString());

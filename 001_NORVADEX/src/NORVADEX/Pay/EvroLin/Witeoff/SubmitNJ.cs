@@ -155,9 +155,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception E)
             {
-                // E.Message is concatenated into the XML text. Characters like < or & in the
-                // message make Parse throw here, outside any handler.
-                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + E.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                // E.Message is escaped before it is concatenated into the XML text.
+                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(E.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             XmlDocument xdResult = new XmlDocument();
@@ -269,7 +268,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception E)
             {
-                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + E.Message + E.InnerException?.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(E.Message + E.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xdResult = new XmlDocument();
             xdResult.LoadXml(XDResult.ToString());
@@ -332,7 +331,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
             }
             catch (Exception E)
             {
-                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + E.Message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                XDResult = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(E.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-Writeoff", XDResult.ToString());
             }
             XmlDocument xdResult = new XmlDocument();

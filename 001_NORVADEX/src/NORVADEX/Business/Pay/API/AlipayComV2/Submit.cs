@@ -379,7 +379,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
             {
                 // Any other exception replaces the whole document with an error HEAD and an empty
                 // BODY. Callers that look for RETURN_DATA/return_code will then find nothing.
-                result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Inquire方法内部错误</TITLE><MESSAGE>" + (ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Inquire方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             return result;
@@ -710,7 +710,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
             {
                 // Any other exception returns an error HEAD with an empty BODY, and RETURN_DATA is
                 // dropped.
-                result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Pay方法内部错误</TITLE><MESSAGE>" + (ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>Pay方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             return result;
         }
@@ -1304,7 +1304,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 XElement xEReturn_DATA = new XElement("RETURN_DATA");
                 result.Root.Add(new XElement("BODY", xEReturn_DATA));
                 // Errors, including bad manyAct JSON, return an error HEAD with an empty BODY.
-                return XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + (ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                return XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
         }
 
