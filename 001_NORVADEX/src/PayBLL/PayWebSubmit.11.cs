@@ -187,7 +187,7 @@ namespace PayBLL
                     StringBuilder sw = new StringBuilder();
                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                     sw.AppendLine("<configuration>");
-                    JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a => { sw.AppendLine("<!--" + a.Comment + "-->"); sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">"); });
+                    JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a => { sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->"); sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">"); });
                     sw.AppendLine("</configuration>");
                     webconfig = sw.ToString();
                 }
@@ -204,7 +204,7 @@ namespace PayBLL
                     StringBuilder sw = new StringBuilder();
                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                     sw.AppendLine("<configuration>");
-                    JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a => { sw.AppendLine("<!--" + a.Comment + "-->"); sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">"); });
+                    JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a => { sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->"); sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">"); });
                     sw.AppendLine("</configuration>");
                     webconfig = sw.ToString();
                 }

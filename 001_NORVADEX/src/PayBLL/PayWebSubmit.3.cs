@@ -576,8 +576,8 @@ namespace PayBLL
                         sw.AppendLine($"<configuration>");
                         JsonConvert.DeserializeObject<List<PayconfigDTO>>(AwsHelper.GetAWSContent(cpnMchinAcctRlt.ActCfg)).ToList().ForEach(a =>
                         {
-                            sw.AppendLine($"<!--{a.Comment}-->");
-                            sw.AppendLine($"<{a.Keyname}>{a.Keyval}</{a.Keyname}>");
+                            sw.AppendLine($"<!--{AcctHelper.XmlComment(a.Comment)}-->");
+                            sw.AppendLine($"<{a.Keyname}>{System.Security.SecurityElement.Escape(a.Keyval)}</{a.Keyname}>");
                         });
                         sw.AppendLine($"</configuration>");
                         filename = sw.ToString();

@@ -378,8 +378,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
@@ -402,8 +402,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
@@ -426,8 +426,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
@@ -450,8 +450,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
@@ -477,8 +477,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
@@ -503,8 +503,8 @@ namespace PayBLL
                                 sw.AppendLine("<configuration>");
                                 JsonConvert.DeserializeObject<List<PayModel.DTOPayModel.PayconfigDTO>>(Common.AwsHelper.GetAWSContent(file)).ForEach(a =>
                                 {
-                                    sw.AppendLine("<!--" + a.Comment + "-->");
-                                    sw.AppendLine("<" + a.Keyname + ">" + a.Keyval + "</" + a.Keyname + ">");
+                                    sw.AppendLine("<!--" + AcctHelper.XmlComment(a.Comment) + "-->");
+                                    sw.AppendLine("<" + a.Keyname + ">" + System.Security.SecurityElement.Escape(a.Keyval) + "</" + a.Keyname + ">");
                                 });
                                 sw.AppendLine("</configuration>");
                                 file = sw.ToString();
