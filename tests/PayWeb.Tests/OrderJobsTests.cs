@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Common;
+using Common.Enums;
 using Xunit;
 
 namespace PayWeb.Tests
@@ -67,6 +68,20 @@ namespace PayWeb.Tests
                 ("auth_type", Card), ("rec_organ", "0001"), ("rec_device", "0101"), ("rec_man", "001"), ("reason", "t"), ("rfkey", Rfkey(order)), ("cpnId", "8001"), ("area", "01"));
             Assert.Equal("SUCCESS", Service.Field(xml, "return_code"));
             Assert.Equal(Yuan(Service.Field(paid, "balance")) + 0.01m, Balance());
+        }
+
+        /// <summary>通道拒绝的退款、撤销不把订单记成已退款、已撤销：重试被拒的退款单号仍去通道，退款后被拒的撤销不记已撤销（Redis 13 库）</summary>
+        [Fact]
+        public void RefusedRefundOrCancelKeepsTheOrderState()
+        {
+            string order = NewOrder("OF"), payNd = Service.Field(Pay("Pay", order, 2, WX, WxCode), "pay_nd");
+            string Refund(string id, int fee) => Service.Call("Refund", ("refund_id", id), ("order_id", order), ("pay_nd", payNd), ("money", 5), ("refund_fee", fee),
+                ("auth_type", WX), ("rec_organ", "0001"), ("rec_device", "0101"), ("rec_man", "001"), ("reason", "t"), ("rfkey", Rfkey(order)), ("cpnId", "8001"), ("area", "01"));
+            Assert.NotEqual("SUCCESS", Service.Field(Refund("RA" + order, 3), "return_code"));
+            Assert.NotEqual("SUCCESS", Service.Field(Refund("RA" + order, 3), "return_code"));
+            Assert.Equal("SUCCESS", Service.Field(Refund("RB" + order, 1), "return_code"));
+            Assert.NotEqual("SUCCESS", Service.Field(Cancel("Cancel", WX, order, payNd, 2), "return_code"));
+            Assert.NotEqual(Enum_PayStatuss.已撤销, new PayBLL.PayLogHelper().ReadLocalPaylogs(order).Stt);
         }
 
         /// <summary>未知卡的余额查询：通道异常（Mono 的堆栈含 &lt;…&gt;）也答错误报文</summary>

@@ -137,7 +137,8 @@ namespace PayBLL
             if (tipResult.Success)
             {
                 // The order is marked cancelled only on success, and after the record is written.
-                new PayLogHelper().UpdateOrderstate(OrderId, Enum_PayStatuss.已撤销);
+                if (pr.Stt == Enum_PayStatuss.已退款)
+                    new PayLogHelper().UpdateOrderstate(OrderId, Enum_PayStatuss.已撤销);
                 return_result = result;
             }
             else
