@@ -627,7 +627,7 @@ namespace PayWeb
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Systemerrorlog", "蓝湾收银请求---XYCouponRollback---storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + verifyCode + "--goods:" + goods+ "--cpnId:" + cpnId + "--area:" + area);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Systemerrorlog", "蓝湾收银请求---XYCouponRollback---storeId:" + storeId + "--mobile:" + mobile + "--verifyCode:" + "******" + "--goods:" + goods+ "--cpnId:" + cpnId + "--area:" + area);
                 string text = HttpContext.Current.Request.QueryString["extparms"];
                 return new PayWebSubmit(cpnId, area).XYgoodsCouponCal(storeId, mobile, verifyCode, goods);
             }

@@ -697,7 +697,7 @@ namespace PayBLL.XYPay
                 xrm.body = body_query;
                 HttpUtil http = new HttpUtil();
                 var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", verifyCode + "优惠券计算响应：" + reseponse);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", "优惠券计算响应：" + reseponse);
                 RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
                 if (rm.code == "200")
                 {
