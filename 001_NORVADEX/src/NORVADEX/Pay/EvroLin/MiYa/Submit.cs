@@ -144,14 +144,14 @@ namespace NORVADEX.Pay.EvroLin.MiYa
         }
         /// <summary>
         /// Sends transaction code 11 to pay a whole order with the scanned code. The record amount
-        /// is discountableMoney, but money is what goes into the request.
+        /// and the request both use money.
         /// </summary>
         public XDocument Pay(string order_id, string subject, int money, int discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref NORVADEX.Pay.EvroLin.PayRecord.PayRecord pr)
         {
             // These pr fields are set before the call, so the caller's record carries them even
             // when the payment fails.
             pr.PID = ReceivablesAccount;
-            pr.Amt = discountableMoney;
+            pr.Amt = money;
             string storeno = rec_organ;
             #region 使用传入的openid，否则从配置文件里面获取openid
             if (openidlst != null && openidlst.Count > 0)

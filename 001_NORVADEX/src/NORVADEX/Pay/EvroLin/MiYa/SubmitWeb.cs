@@ -712,12 +712,12 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 //现金金额通道优惠活动金额平台优惠活动金额
                 //C10   [1960]|[0.8][0][0]     [现金]|[渠道活动优惠]|[平台活动优惠]
                 string[] arr = pay.Element("C10").Value.Trim().Split('|');
-                // Here amounts are multiplied by 100 before truncation. For example, a discount
+                // Here amounts are multiplied by 100 and rounded. For example, a discount
                 // part of "0.8" becomes 80. The first part only has its leading "[" trimmed.
                 string detail = "{";
-                detail = detail + "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((arr[0] == null) ? "0" : ((int)(double.Parse((arr[0]).TrimStart('[')) * 100)).ToString("F0")) + " }";
-                detail = detail + ",{ \"1\" : { \"type\" : 2, \"code\" : \"1\", \"name\" : \"商户优惠金额\", \"money\" : " + ((arr[1] == null) ? "0" : ((int)(double.Parse(arr[1]) * 100)).ToString("F0")) + "  }";
-                detail = detail + ",{ \"2\" : { \"type\" : 3, \"code\" : \"2\", \"name\" : \"平台优惠金额\", \"money\" : " + ((arr[2] == null) ? "0" : ((int)(double.Parse(arr[2]) * 100)).ToString("F0")) + "  }";
+                detail = detail + "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((arr[0] == null) ? "0" : ((int)Math.Round(double.Parse((arr[0]).TrimStart('[')) * 100)).ToString("F0")) + " }";
+                detail = detail + ",{ \"1\" : { \"type\" : 2, \"code\" : \"1\", \"name\" : \"商户优惠金额\", \"money\" : " + ((arr[1] == null) ? "0" : ((int)Math.Round(double.Parse(arr[1]) * 100)).ToString("F0")) + "  }";
+                detail = detail + ",{ \"2\" : { \"type\" : 3, \"code\" : \"2\", \"name\" : \"平台优惠金额\", \"money\" : " + ((arr[2] == null) ? "0" : ((int)Math.Round(double.Parse(arr[2]) * 100)).ToString("F0")) + "  }";
                 if (string.Empty != detail)
                 {
                     detail += "}";

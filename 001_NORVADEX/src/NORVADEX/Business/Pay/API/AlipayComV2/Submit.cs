@@ -293,7 +293,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                                     // parts follow with types 2 (merchant-funded) and 3
                                     // (other-funded), then fund channels with type 4. All amounts
                                     // are in fen.
-                                    strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
+                                    strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
                                     if (response.response.VoucherDetailList != null && response.response.VoucherDetailList.Count > 0)
                                     {
                                         int i = 1;
@@ -304,19 +304,19 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                                             // advances for entries that are actually written.
                                             if (double.Parse(item.MerchantContribute) > 0)
                                             {
-                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
+                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
                                                 i++;
                                             }
                                             if (double.Parse(item.OtherContribute) > 0)
                                             {
-                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
+                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
                                                 i++;
                                             }
                                         }
                                     }
                                     foreach (TradeFundBill item in response.response.FundBillList)
                                     {
-                                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
                                     }
                                 }
                                 // The closing brace is only added when the opening entry was
@@ -350,7 +350,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                                     int i = 1;
                                     foreach (var item in discount)
                                     {
-                                        strGoodsDetail += "\"" + i.ToString() + "\" : {\"code\" : \"" + item.goods_id + "\", \"name\" : \"" + item.goods_name + "\", \"discount_amount\" :" + ((int)(double.Parse(item.discount_amount.ToString()) * 100)).ToString("F0") + ", \"voucher_id\" : \"" + item.voucher_id + "\" }, ";
+                                        strGoodsDetail += "\"" + i.ToString() + "\" : {\"code\" : \"" + item.goods_id + "\", \"name\" : \"" + item.goods_name + "\", \"discount_amount\" :" + ((int)Math.Round(double.Parse(item.discount_amount.ToString()) * 100)).ToString("F0") + ", \"voucher_id\" : \"" + item.voucher_id + "\" }, ";
                                         i++;
                                     }
                                 }
@@ -396,7 +396,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
         /// <returns></returns>
         public XDocument Pay(string order_id, string subject, int money,int discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, string paykey, ref PayRecord pr)
         {
-            // money is the full amount in fen. discountableMoney is only written into pr.Amt and
+            // money is the full amount in fen and is also written into pr.Amt. discountableMoney
             // is not sent to the service.
             XDocument result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
 
@@ -412,7 +412,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 }
 
                 pr.PID = _pid;
-                pr.Amt = discountableMoney;
+                pr.Amt = money;
 
                 string scenetype = "bar_code";
                 // A code that starts with "fp" and is exactly 35 characters long is sent with the
@@ -634,7 +634,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 string strPayDetail = string.Empty;
                 if (!string.IsNullOrEmpty(response.response.BuyerPayAmount))
                 {
-                    strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
+                    strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
                     if (response.response.VoucherDetailList != null && response.response.VoucherDetailList.Count > 0)
                     {
                         int i = 1;
@@ -644,19 +644,19 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                             // Any reader must accept the shape each method writes.
                             if (double.Parse(item.MerchantContribute) > 0)
                             {
-                                strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
+                                strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
                                 i++;
                             }
                             if (double.Parse(item.OtherContribute) > 0)
                             {
-                                strPayDetail += ", \"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
+                                strPayDetail += ", \"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
                                 i++;
                             }
                         }
                     }
                     foreach (TradeFundBill item in response.response.FundBillList)
                     {
-                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
                     }
                 }
                 if (string.Empty != strPayDetail)
@@ -685,7 +685,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                     int i = 0;
                     foreach (var item in discount)
                     {
-                        strGoodsDetail += "\"" + i.ToString() + "\" : {\"code\" : \"" + item.goods_id + "\", \"name\" : \"" + item.goods_name + "\", \"discount_amount\" :" + ((int)(double.Parse(item.discount_amount.ToString()) * 100)).ToString("F0") + ", \"voucher_id\" : \"" + item.voucher_id + "\" }, ";
+                        strGoodsDetail += "\"" + i.ToString() + "\" : {\"code\" : \"" + item.goods_id + "\", \"name\" : \"" + item.goods_name + "\", \"discount_amount\" :" + ((int)Math.Round(double.Parse(item.discount_amount.ToString()) * 100)).ToString("F0") + ", \"voucher_id\" : \"" + item.voucher_id + "\" }, ";
                         i++;
                     }
                 }
