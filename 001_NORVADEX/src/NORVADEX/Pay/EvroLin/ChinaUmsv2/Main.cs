@@ -207,6 +207,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                         }
                         // Goods discounts from every promotion go into a single numbered object. A
                         // null goods list is treated as empty.
+                        int r = 1;
                         promotionLists.ForEach(x =>
                         {
                             List<GoodsList> goods;
@@ -222,18 +223,17 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                             {
                                 goods = new List<GoodsList>();
                             }
-                            int r = 1;
                             foreach (var item in goods)
                             {
                                 pay_goods_detail += "\"" + r.ToString() + "\" : {\"code\" : \"" + item.goodsId + "\", \"name\" : \"" + item.goodsRemark + "\", \"discountAmount\" :" + item.discountAmount + " }, ";
                                 ++r;
                             }
-                            if (string.Empty != pay_goods_detail)
-                            {
-                                pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
-                            }
 
                         });
+                        if (string.Empty != pay_goods_detail)
+                        {
+                            pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
+                        }
 
                     }
                     // pay_detail is built as an open JSON object, so the closing brace is added
@@ -400,6 +400,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                                 // 商户优惠补贴
                                 pay_detail += ",\"2\" : { \"type\" : 2, \"code\" : \"0\", \"name\" : \"商户补贴金额\", \"money\" : " + merchantAllowance.ToString("F0") + " }";
                             }
+                            int r = 1;
                             promotionLists.ForEach(x =>
                             {
                                 List<GoodsList> goods;
@@ -415,18 +416,17 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                                 {
                                     goods = new List<GoodsList>();
                                 }
-                                int r = 1;
                                 foreach (var item in goods)
                                 {
                                     pay_goods_detail += "\"" + r.ToString() + "\" : {\"code\" : \"" + item.goodsId + "\", \"name\" : \"" + item.goodsRemark + "\", \"discountAmount\" :" + item.discountAmount + " }, ";
                                     ++r;
                                 }
-                                if (string.Empty != pay_goods_detail)
-                                {
-                                    pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
-                                }
 
                             });
+                            if (string.Empty != pay_goods_detail)
+                            {
+                                pay_goods_detail = "{" + pay_goods_detail.TrimEnd(' ', ',') + "}";
+                            }
                         }
                         if (string.Empty != pay_detail)
                         {
