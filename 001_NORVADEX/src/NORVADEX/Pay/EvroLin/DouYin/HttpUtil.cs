@@ -47,9 +47,8 @@ namespace NORVADEX.Pay.EvroLin.DouYin
 
             request.Method = "POST";
             request.ContentType = "application/json";
-            // The body is written as GB2312 while the response is read as UTF-8; non-ASCII JSON
-            // sent this way is not UTF-8.
-            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), Encoding.GetEncoding("gb2312"));
+            // The body is written and the response is read as UTF-8.
+            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             requestStream.Write(parms);
             requestStream.Close();
             // GetResponse throws WebException on non-2xx statuses, so error bodies never reach the
@@ -152,7 +151,7 @@ namespace NORVADEX.Pay.EvroLin.DouYin
             if (!string.IsNullOrEmpty(sandbox))
                 request.Headers["x-sandbox-token"] = "1";
 
-            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), Encoding.GetEncoding("gb2312"));
+            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             requestStream.Write(parms);
             requestStream.Close();
             Stream responseStream = request.GetResponse().GetResponseStream();
@@ -179,7 +178,7 @@ namespace NORVADEX.Pay.EvroLin.DouYin
 
             // The sorted dictionary is serialized as a flat JSON object with keys in sorted order.
             var requestObject = Newtonsoft.Json.JsonConvert.SerializeObject(dic);
-            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), Encoding.GetEncoding("gb2312"));
+            StreamWriter requestStream = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             requestStream.Write(requestObject);
             requestStream.Close();
             Stream responseStream = request.GetResponse().GetResponseStream();
