@@ -218,11 +218,11 @@ namespace PayBLL.NXPay
                 int beginIndex = source.IndexOf(element) == 0 ? 1 : 0;
                 // The end index is the last occurrence only when that occurrence ends the string.
                 // Otherwise the whole length is kept.
-                int endIndex = source.LastIndexOf(element) + 1 == source.Length ? source.LastIndexOf(element) : source.Length;
+                int endIndex = source.Length > 0 && source.LastIndexOf(element) + 1 == source.Length ? source.LastIndexOf(element) : source.Length;
                 //trimFirstAndLastChar
-                source = source.Substring(beginIndex, endIndex - beginIndex);
+                source = source.Substring(beginIndex, Math.Max(endIndex - beginIndex, 0));
                 beginIndexExists = (source.IndexOf(element) == 0);
-                endIndexExists = (source.LastIndexOf(element) + 1 == source.Length);
+                endIndexExists = source.Length > 0 && (source.LastIndexOf(element) + 1 == source.Length);
             } while (beginIndexExists || endIndexExists);
 
             return source;
