@@ -14,7 +14,7 @@ namespace ZalsaRio.sm3
 
         public static byte[] Sm3DigestAsBytes(string content)
         {
-            return Sm3DigestAsBytes(Encoding.Default.GetBytes(content));
+            return Sm3DigestAsBytes(Encoding.UTF8.GetBytes(content));
         }
         
         public static string Sm3DigestAsString(byte[] contentBuffer)
