@@ -18,15 +18,16 @@ namespace PayBLL.Witeoff
         public string Encrypt(string str)
         {
             // Maps hex digits 0-9 to a-j and a-f to u-z.
-            MappingList = new List<KeyValuePair<char, char>>();
+            var mappingList = new List<KeyValuePair<char, char>>();
             for (char c = '0'; c <= '9'; c++)
             {
-                MappingList.Add(new KeyValuePair<char, char>(c, (char)(c - '0' + 'a')));
+                mappingList.Add(new KeyValuePair<char, char>(c, (char)(c - '0' + 'a')));
             }
             for (char c = 'a'; c <= 'f'; c++)
             {
-                MappingList.Add(new KeyValuePair<char, char>(c, (char)(c - 'a' + 'u')));
+                mappingList.Add(new KeyValuePair<char, char>(c, (char)(c - 'a' + 'u')));
             }
+            MappingList = mappingList;
             // Each byte is XORed with 160 plus its index, written as two hex digits and remapped;
             // e.g. an input of n bytes gives 2n letters.
             return (from b in (from b in Encoding.ASCII.GetBytes(str).Select((byte b, int i) => (byte)(b ^ (byte)(160 + i))) select b.ToString("x2")).Aggregate("", (string s, string c) => s + c).ToCharArray()
