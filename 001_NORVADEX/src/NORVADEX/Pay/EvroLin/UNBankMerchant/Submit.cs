@@ -487,6 +487,12 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 Result = HtptHeleper.HttpPost(Api_url + refund_url, _params);
                 NoPay.Submit.Log("UNBankMerchant", out_trade_no + " 退款======返回报文：" + Result);
                 var Root = JsonConvert.DeserializeObject<QueryRoot>(Result);
+                if (Root.code == "PU")
+                {
+                    // 退款处理中：按退款查询作答，查到 00、Y 才算退款成功，否则带查询的信息答退款失败
+                    var result = RefundQuery(out_trade_no, refund_id);
+                    Root = result?.code == "00" && result.status == "Y" ? result : new QueryRoot { code = "PU", msg = result?.msg };
+                }
                 if (Root.code == "00")
                 {
                     xe.Add(new XElement("return_code", "SUCCESS"));
@@ -497,25 +503,6 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                     xe.Add(new XElement("money", money));
                     xe.Add(new XElement("pay_info", "银商_支付"));
                     xe.Add(new XElement("payment", "预付卡"));
-                }
-                else if (Root.code == "PU")
-                {
-                    var result = RefundQuery(out_trade_no, refund_id);
-                    if (result?.code == "00" && result.status == "Y")
-                    {
-                        xe.Add(new XElement("return_code", "SUCCESS"));
-                        xe.Add(new XElement("MESSAGE", ""));
-                        xe.Add(new XElement("order_id", out_trade_no));
-                        xe.Add(new XElement("pay_nd", result.txnId));
-                        xe.Add(new XElement("money_type", "CNY"));
-                        xe.Add(new XElement("money", money));
-                        xe.Add(new XElement("pay_info", "银商_支付"));
-                        xe.Add(new XElement("payment", "预付卡"));
-                    }
-                    else
-                    {
-                        str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{result?.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                    }
                 }
                 else
                 {

@@ -61,52 +61,19 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
         public string CreateHttpPost(string url, string sendMsg, bool isLoadCert)
         {
             HttpWebRequest request = CreateHttpRequest(url, "POST", isLoadCert);
-            if (!string.IsNullOrEmpty(sendMsg))
-            {
-                try
-                {
-                    AddHttpRequestParams(request, sendMsg);
-                }
-                catch (Exception ex)
-                {
-                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
-                }
-            }
-            return CreateHttpResponse(request);
+            return CreateHttpResponse(request, sendMsg);
         }
 
         public string CreateHttpPut(string url, string sendMsg, bool isLoadCert)
         {
             HttpWebRequest request = CreateHttpRequest(url, "PUT", isLoadCert);
-            if (!string.IsNullOrEmpty(sendMsg))
-            {
-                try
-                {
-                    AddHttpRequestParams(request, sendMsg);
-                }
-                catch (Exception ex)
-                {
-                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
-                }
-            }
-            return CreateHttpResponse(request);
+            return CreateHttpResponse(request, sendMsg);
         }
 
         public string CreateHttpDelete(string url, string sendMsg, bool isLoadCert)
         {
             HttpWebRequest request = CreateHttpRequest(url, "DELETE", isLoadCert);
-            if (!string.IsNullOrEmpty(sendMsg))
-            {
-                try
-                {
-                    AddHttpRequestParams(request, sendMsg);
-                }
-                catch (Exception ex)
-                {
-                    return "{\"rescode\":\"0\",\"resmsg\":\"通信失败。原因：" + ex.Message + "\"}";
-                }
-            }
-            return CreateHttpResponse(request);
+            return CreateHttpResponse(request, sendMsg);
         }
 
         /// <summary>
@@ -115,7 +82,6 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
         /// </summary>
         private void AddHttpRequestParams(HttpWebRequest request, string sendData)
         {
-            if (request == null) return;
             byte[] data = Encoding.UTF8.GetBytes(sendData);
             request.ContentLength = data.Length;
             using (Stream stream = request.GetRequestStream())
@@ -129,7 +95,7 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
         /// with rescode "0" instead of an exception. Callers must inspect the text rather than rely
         /// on catch.
         /// </summary>
-        private string CreateHttpResponse(HttpWebRequest request)
+        private string CreateHttpResponse(HttpWebRequest request, string sendData = null)
         {
             string result;
             HttpWebResponse response = null;
@@ -137,6 +103,11 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             StreamReader reader = null;
             try
             {
+                // 请求正文也在这里写出：写正文时连不上同样答 rescode "0"
+                if (!string.IsNullOrEmpty(sendData))
+                {
+                    AddHttpRequestParams(request, sendData);
+                }
                 response = (HttpWebResponse)request.GetResponse();
                 stream = response.GetResponseStream();
                 reader = new StreamReader(stream, Encoding.UTF8);

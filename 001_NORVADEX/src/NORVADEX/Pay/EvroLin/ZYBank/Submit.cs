@@ -371,11 +371,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                         loop--;
                         System.Threading.Thread.Sleep(2000);
                     }
-                    else if (paymentQueryRes.State == 253 || paymentQueryRes.State == 254)
-                    {
-                        return paymentQueryRes;
-                    }
-                    else
+                    else // 253、254 及其他状态不再轮询
                     {
                         return paymentQueryRes;
                     }
@@ -425,11 +421,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                         loop--;
                         System.Threading.Thread.Sleep(2000);
                     }
-                    else if (paymentQueryRes.State == 253 || paymentQueryRes.State == 254)
-                    {
-                        return paymentQueryRes;
-                    }
-                    else
+                    else // 253、254 及其他状态不再轮询
                     {
                         return paymentQueryRes;
                     }
