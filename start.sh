@@ -20,7 +20,7 @@ if [ "${1:-}" = stop ]; then stop; exit 0; fi
 stop
 
 echo "== 构建"
-dotnet build "$top/005_PayWeb/PayWeb.csproj" -nologo -v q
+dotnet build "$top/src/PayWeb/PayWeb.csproj" -nologo -v q
 [ -d "$top/stubs/StandIn" ] && dotnet build "$top/stubs/StandIn" -nologo -v q -o "$run/standin"
 
 echo "== Redis"
@@ -38,7 +38,7 @@ if ! mariadb-admin --protocol=tcp -h127.0.0.1 -P"$db_port" -upayweb -ppayweb pin
     CREATE USER IF NOT EXISTS 'payweb'@'127.0.0.1' IDENTIFIED BY 'payweb'; CREATE USER IF NOT EXISTS 'payweb'@'localhost' IDENTIFIED BY 'payweb';
     GRANT ALL ON payweb.* TO 'payweb'@'127.0.0.1'; GRANT ALL ON payweb.* TO 'payweb'@'localhost'; FLUSH PRIVILEGES;"
 fi
-for f in "$top"/001_NORVADEX/src/DAL/*.sql; do
+for f in "$top"/src/DAL/*.sql; do
   [ -f "$f" ] && mariadb --protocol=tcp -h127.0.0.1 -P"$db_port" -upayweb -ppayweb payweb < "$f"
 done
 
@@ -52,10 +52,10 @@ fi
 
 echo "== Web 服务"
 # 演示配置：RefundSpecial 读取程序目录下的 WeiXinRefund{设备号}.config 与其证书
-cp "$top/stubs/StandIn/data/WeiXinRefund0101.config" "$top/005_PayWeb/"
-mkdir -p "$top/005_PayWeb/cert" && cp "$top/stubs/StandIn/data/cert/wx_demo.p12" "$top/005_PayWeb/cert/"
-cd "$top/005_PayWeb"
-nohup fastcgi-mono-server4 /applications=/:"$top/005_PayWeb/" /socket=tcp:127.0.0.1:"$fcgi_port" </dev/null >"$run/fcgi.log" 2>&1 &
+cp "$top/stubs/StandIn/data/WeiXinRefund0101.config" "$top/src/PayWeb/"
+mkdir -p "$top/src/PayWeb/cert" && cp "$top/stubs/StandIn/data/cert/wx_demo.p12" "$top/src/PayWeb/cert/"
+cd "$top/src/PayWeb"
+nohup fastcgi-mono-server4 /applications=/:"$top/src/PayWeb/" /socket=tcp:127.0.0.1:"$fcgi_port" </dev/null >"$run/fcgi.log" 2>&1 &
 echo $! >"$run/fcgi.pid"
 cd "$top"
 cat >"$run/nginx.conf" <<NGINX
@@ -68,7 +68,7 @@ http {
     location / {
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
-      fastcgi_param SCRIPT_FILENAME $top/005_PayWeb\$fastcgi_script_name;
+      fastcgi_param SCRIPT_FILENAME $top/src/PayWeb\$fastcgi_script_name;
       fastcgi_pass 127.0.0.1:$fcgi_port;
     }
   }

@@ -4,7 +4,7 @@ using System;
 namespace QuateRo.Domain.Model.Entities
 {
     /// <summary>
-    /// 订单记录(MariaDB 表 CpnHafYearOrders，建表见 001_NORVADEX/src/DAL/CpnHafYearOrders.sql)
+    /// 订单记录(MariaDB 表 CpnHafYearOrders，建表见 src/DAL/CpnHafYearOrders.sql)
     /// </summary>
     public class CpnHafYearOrder
     {

@@ -1,1 +1,0 @@
-<%@ WebService Language="C#" CodeBehind="src/EvroLin.asmx.cs" Class="PayWeb.EvroLin" %>

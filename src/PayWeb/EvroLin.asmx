@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="EvroLin.asmx.cs" Class="PayWeb.EvroLin" %>
