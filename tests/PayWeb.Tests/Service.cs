@@ -22,6 +22,8 @@ namespace PayWeb.Tests
         {
             System.Configuration.ConfigurationManager.AppSettings.Get("DEBUG");
             if (clientSystem != null) return;
+            // Mono 的线程池扩得慢：进程内的 StackExchange.Redis 同步调用在忙时等不到线程，5 秒后超时
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             clientSystem = ConfigSystem?.GetValue(null);
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
             ConfigSystem?.SetValue(null, clientSystem);
