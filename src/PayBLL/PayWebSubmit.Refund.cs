@@ -43,7 +43,7 @@ namespace PayBLL
             catch (Exception)
             {
             }
-            var tt = "--Refund_id：" + Refund_id + "--OrderId：" + OrderId + "--Pay_nd:" + Pay_nd +
+            var refundInput = "--Refund_id：" + Refund_id + "--OrderId：" + OrderId + "--Pay_nd:" + Pay_nd +
                 "---Auth_type:" + Auth_type +
                  "--Money:" + Money +
                  "--Refund_fee:" + Refund_fee +
@@ -52,7 +52,7 @@ namespace PayBLL
                  "--organ:" + Rec_organ +
                  "--reason:" + Reason +
                  "--payRcdjson:" + payRcdjson + "---Port:" + Area + "--CpnId:" + CpnId + "--GoodsInfo:" + Goods_info;
-            LoggerHelper.PayLog("Refund_Int：" , tt);
+            LoggerHelper.PayLog("Refund_Int：" , refundInput);
             var reqRec_device = Rec_device;
             var autype = Auth_type.Substring(0, 2);
             string filename = "", ordertime = "";
@@ -255,18 +255,18 @@ namespace PayBLL
                                 if (!string.IsNullOrEmpty(payRcdjson))
                                 {
                                     var payjson = JsonConvert.DeserializeObject<PayRcdjson>(payRcdjson);
-                                    var add = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.Act == payjson.AC);
-                                    if (add == null)
+                                    var mchinRcd = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.Act == payjson.AC);
+                                    if (mchinRcd == null)
                                     {
-                                        var kkll = modelcache.actChannelCfgRul.FirstOrDefault(a => a.Act == payjson.AC);
-                                        if (kkll != null)
+                                        var channelRule = modelcache.actChannelCfgRul.FirstOrDefault(a => a.Act == payjson.AC);
+                                        if (channelRule != null)
                                         {
                                             cpnMchinAcctRlt = new CpnActMchinRcd()
                                             {
                                                 PayTyp = payjson.EA.GetValueToString(3),
                                                 PayChannel = payjson.EC,
-                                                ActCfg = kkll.ActCfg,
-                                                Act = kkll.Act
+                                                ActCfg = channelRule.ActCfg,
+                                                Act = channelRule.Act
                                             };
                                         }
                                         else
@@ -280,8 +280,8 @@ namespace PayBLL
                                         {
                                             PayTyp = payjson.EA.GetValueToString(3),
                                             PayChannel = payjson.EC,
-                                            ActCfg = add.ActCfg,
-                                            Act = add.Act
+                                            ActCfg = mchinRcd.ActCfg,
+                                            Act = mchinRcd.Act
                                         };
                                     }
 
@@ -300,24 +300,24 @@ namespace PayBLL
                                             authType = Enum_AuthType.WECHAT_NATIVE;
                                         }
 
-                                        var axx = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode);
-                                        axx = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == authType );
-                                        if (axx == null)
+                                        var mchinRcd = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode);
+                                        mchinRcd = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == authType );
+                                        if (mchinRcd == null)
                                         {
-                                            var act3 = modelcache.actChannelCfgRul;
-                                            DynamoDB.ActChannelCfgRul z = null;
-                                            if (act3 != null)
+                                            var channelRules = modelcache.actChannelCfgRul;
+                                            DynamoDB.ActChannelCfgRul channelRule = null;
+                                            if (channelRules != null)
                                             {
-                                                z = act3.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == authType);
-                                                if (z != null)
-                                                axx = new DynamoDB.CpnActMchinRcd()
+                                                channelRule = channelRules.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == authType);
+                                                if (channelRule != null)
+                                                mchinRcd = new DynamoDB.CpnActMchinRcd()
                                                 {
-                                                    PayChannel = z.PayChannel,
-                                                    PayTyp = z.PayTyp,
-                                                    Act = z.Act,
-                                                    ActCfg = z.ActCfg,
+                                                    PayChannel = channelRule.PayChannel,
+                                                    PayTyp = channelRule.PayTyp,
+                                                    Act = channelRule.Act,
+                                                    ActCfg = channelRule.ActCfg,
                                                 };
-                                                if (axx == null)
+                                                if (mchinRcd == null)
                                                 {
                                                     throw new Exception(OrderId + "退款失败，暂未获取到订单信息，请等待30秒后尝试，");
                                                 }
@@ -327,14 +327,14 @@ namespace PayBLL
                                                 throw new Exception(OrderId + "退款失败，暂未获取到订单信息，请等待30秒后尝试，");
                                             }
                                         }
-                                        if (axx != null)
+                                        if (mchinRcd != null)
                                         {
                                             cpnMchinAcctRlt = new CpnActMchinRcd()
                                             {
-                                                PayTyp = axx.PayTyp.GetValueToString(3),
+                                                PayTyp = mchinRcd.PayTyp.GetValueToString(3),
                                                 PayChannel = paychannlcode,
-                                                ActCfg = axx.ActCfg,
-                                                Act = axx.Act
+                                                ActCfg = mchinRcd.ActCfg,
+                                                Act = mchinRcd.Act
                                             };
                                         }
                                     }
@@ -362,22 +362,22 @@ namespace PayBLL
                                         }
                                         if (block == null)
                                         {
-                                            var act3 = modelcache.actChannelCfgRul;
-                                            DynamoDB.ActChannelCfgRul z = null;
-                                            if (act3 != null)
+                                            var channelRules = modelcache.actChannelCfgRul;
+                                            DynamoDB.ActChannelCfgRul channelRule = null;
+                                            if (channelRules != null)
                                             {
                                                 if (paytype != Enum_AuthType.WECHAT_JSAPI)
                                                 {
-                                                    z = act3.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == paytype);
+                                                    channelRule = channelRules.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == paytype);
                                                 }
-                                                if (z != null)
+                                                if (channelRule != null)
                                                 {
                                                     block = new DynamoDB.CpnActMchinRcd()
                                                     {
-                                                        PayChannel = z.PayChannel,
-                                                        PayTyp = z.PayTyp,
-                                                        Act = z.Act,
-                                                        ActCfg = z.ActCfg,
+                                                        PayChannel = channelRule.PayChannel,
+                                                        PayTyp = channelRule.PayTyp,
+                                                        Act = channelRule.Act,
+                                                        ActCfg = channelRule.ActCfg,
                                                     };
                                                 }
                                                 if (block == null)
