@@ -264,7 +264,7 @@ namespace PayBLL
                 if (aps.app.Rfkey != "-1")
                 {
                     #region 加密字验证
-                    string aa = $"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}_{aps.app.Rfkey}";
+                    string keyInfo = $"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}_{aps.app.Rfkey}";
                     if (string.IsNullOrEmpty(aps.app.Rfkey)) throw new Exception($"撤销失败,未传递撤销key");
                     string key = DESEncrypt.EncryptByBase64($"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}", act?.Deskey);
                     #region 临时兼容
@@ -275,7 +275,7 @@ namespace PayBLL
                     #endregion
                     if (aps.app.Rfkey != key)
                     {
-                        throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致,{aa},[收银机Rfkey：{aps.app.Rfkey}]");
+                        throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致,{keyInfo},[收银机Rfkey：{aps.app.Rfkey}]");
                     }
                     #endregion
                 }

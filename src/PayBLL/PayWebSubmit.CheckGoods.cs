@@ -75,12 +75,12 @@ namespace PayBLL
 
                     // With no single-item activity, the ID is null and this selects rules whose
                     // ActID is null.
-                    List<ActChannelCfgRul> abc = modelcache.actChannelCfgRul.Where(x => x.ActID == availablechannels_good?.ID).ToList();
+                    List<ActChannelCfgRul> goodRules = modelcache.actChannelCfgRul.Where(x => x.ActID == availablechannels_good?.ID).ToList();
                     List<CpnActMchinRcd> listchannels = new List<CpnActMchinRcd>();
                     //单品活动独占！
-                    if (abc != null && abc.Count > 0 && goodList != null && goodList.Count > 0)
+                    if (goodRules != null && goodRules.Count > 0 && goodList != null && goodList.Count > 0)
                     {
-                        foreach (var item in abc)
+                        foreach (var item in goodRules)
                         {
                             List<string> guiz = item.Rule.Split(',').ToList();
                             // A rule whose first comma-separated token is "1" applies to every
@@ -192,7 +192,7 @@ namespace PayBLL
                     }
                     else if (cpnActMchinRcd == null && availablechannels_good != null)
                     {
-                        Submit.Log("Systemerrorlog-CK", $"单品活动未匹配: OrderId={order_id}, 活动={availablechannels_good.ActName}, 规则数={abc?.Count ?? 0}, 商品未命中任何规则");
+                        Submit.Log("Systemerrorlog-CK", $"单品活动未匹配: OrderId={order_id}, 活动={availablechannels_good.ActName}, 规则数={goodRules?.Count ?? 0}, 商品未命中任何规则");
                     }
 
                     #endregion
