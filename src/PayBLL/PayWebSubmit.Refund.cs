@@ -596,12 +596,12 @@ namespace PayBLL
                             break;
                         case Enum_ChannelType.NX:
                             result = new NXPay.Submit(filename, Rec_organ).Refund(Refund_id, OrderId,
-                                (decimal)(Convert.ToDecimal(Refund_fee) / 100), pr.PayTyp, Reason, ref pr).InnerXml;
+                                Convert.ToDecimal(Refund_fee) / 100, pr.PayTyp, Reason, ref pr).InnerXml;
                             break;
                         case Enum_ChannelType.JFT:
                             result = new MeldeNo.Submit(filename, Rec_organ, OrderId).Refund(Refund_id,
                                   OrderId,
-                                  (int)Refund_fee, ref pr).InnerXml;
+                                  Refund_fee, ref pr).InnerXml;
                             break;
                         case Enum_ChannelType.WSPAY:
                             result = new PRIVONEXPay.Submit(filename, Rec_organ, Rec_device).Refund(Refund_id,
