@@ -299,8 +299,7 @@ namespace PayBLL
             cpnMchinAcctRlt = GetCpnActMchinRcd(authtype, channelType);
             // ActCfg is the account configuration file name handed to XYPay.Submit. The record
             // itself is also returned through the out parameter.
-            string actcfg_xyFilename = cpnMchinAcctRlt.ActCfg;
-            return actcfg_xyFilename;
+            return cpnMchinAcctRlt.ActCfg;
         }
         #endregion
     }
