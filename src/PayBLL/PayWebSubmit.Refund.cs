@@ -122,19 +122,19 @@ namespace PayBLL
             ActCfg modelcache = PayLogHelper.GetActCfg(this.CpnId, Area, IsOnline);
             if (Rfkey != "-1")
             {
-                var cc = reqRec_device + "_" + Rec_organ + "_" + OrderId + "_" + Rfkey;
+                var keyInfo = reqRec_device + "_" + Rec_organ + "_" + OrderId + "_" + Rfkey;
                 if (string.IsNullOrEmpty(Rfkey))
                 {
                     throw new Exception("退款失败,未传递退款key");
                 }
-                string q = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey);
-                if (Rfkey != q)
+                string key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey);
+                if (Rfkey != key)
                 {
-                    q = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey.ToLower());
-                    if (Rfkey != q)
+                    key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey.ToLower());
+                    if (Rfkey != key)
                     {
                         throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致," +
-                            $"{cc}," +
+                            $"{keyInfo}," +
                             $"[收银机Rfkey：{Rfkey}]");
                     }
                 }
@@ -157,10 +157,10 @@ namespace PayBLL
                 xtheader.Add(new XElement("pay_info", refundCache.pay_info));
                 xtheader.Add(new XElement("payment", refundCache.payment));
 
-                var xtheaderttt = new XmlDocument();
-                xtheaderttt.LoadXml(xdr.ToString());
+                var xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xdr.ToString());
                 LoggerHelper.PayLog("Refund_Out_Cache：" , Refund_id + xdr.ToString());
-                return xtheaderttt.InnerXml;
+                return xmlDoc.InnerXml;
             }
             if (Auth_type != "0100086018" && Auth_type != "0100080018" && Auth_type != "0100087018" && Auth_type != "0100103018")
             {
@@ -182,10 +182,10 @@ namespace PayBLL
                         xtheader.Add(new XElement("pay_info", refundCache2.pay_info));
                         xtheader.Add(new XElement("payment", refundCache2.payment));
 
-                        var xtheaderttt = new XmlDocument();
-                        xtheaderttt.LoadXml(xdr.ToString());
+                        var xmlDoc = new XmlDocument();
+                        xmlDoc.LoadXml(xdr.ToString());
                         LoggerHelper.PayLog("Refund_Out_Cache：" , Refund_id + xdr.ToString());
-                        return xtheaderttt.InnerXml;
+                        return xmlDoc.InnerXml;
                     }
                     else if (Refund_fee != Money && refundCache2.stt != 1)
                     {
@@ -202,10 +202,10 @@ namespace PayBLL
                         xtheader.Add(new XElement("pay_info", ""));
                         xtheader.Add(new XElement("payment", ""));
 
-                        var xtheaderttt = new XmlDocument();
-                        xtheaderttt.LoadXml(xdr.ToString());
+                        var xmlDoc = new XmlDocument();
+                        xmlDoc.LoadXml(xdr.ToString());
                         LoggerHelper.PayLog("Refund_Out_Cache：" , Refund_id + xdr.ToString());
-                        return xtheaderttt.InnerXml;
+                        return xmlDoc.InnerXml;
                     }
                 }
             }
