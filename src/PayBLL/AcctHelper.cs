@@ -147,14 +147,14 @@ namespace PayBLL
                         }
                         else
                         {
-                            var tempaw = JsonConvert.DeserializeObject<ActCfg>(res_main.data.ToString());
-                            if (tempaw == null || tempaw.cpnActMchinRcd.Count <= 0)
+                            var remoteCfg = JsonConvert.DeserializeObject<ActCfg>(res_main.data.ToString());
+                            if (remoteCfg == null || remoteCfg.cpnActMchinRcd.Count <= 0)
                             {
                                 throw new Exception("未获取到相关配置,请检查企业代码或支付区域代码是否正确！");
                             }
                             else
                             {
-                                tempaw.cpnActMchinRcd.ForEach(x =>
+                                remoteCfg.cpnActMchinRcd.ForEach(x =>
                                 {
                                     StringBuilder sw = new StringBuilder();
                                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -170,7 +170,7 @@ namespace PayBLL
                                 });
 
 
-                                tempaw.actChannelCfgRul.ForEach(x =>
+                                remoteCfg.actChannelCfgRul.ForEach(x =>
                                 {
                                     StringBuilder sw = new StringBuilder();
                                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -186,7 +186,7 @@ namespace PayBLL
                                 });
 
 
-                                var cpnJson = DESEncrypt.EncryptByDES(JsonConvert.SerializeObject(tempaw), Const.DESKEY);
+                                var cpnJson = DESEncrypt.EncryptByDES(JsonConvert.SerializeObject(remoteCfg), Const.DESKEY);
                                 CsRedisHelper redisHelper = new CsRedisHelper(13); // 获取账户配置 redis数据库
 
                                 redisHelper.StringSet(CpnID + "_" + Port, cpnJson, null);
@@ -243,14 +243,14 @@ namespace PayBLL
                         }
                         else
                         {
-                            var tempaw = JsonConvert.DeserializeObject<ActCfg>(res_main.data.ToString());
-                            if (tempaw == null || tempaw.cpnActMchinRcd.Count <= 0)
+                            var remoteCfg = JsonConvert.DeserializeObject<ActCfg>(res_main.data.ToString());
+                            if (remoteCfg == null || remoteCfg.cpnActMchinRcd.Count <= 0)
                             {
                                 throw new PayModel.CommonPayModel.CustomException($"未获取到相关配置,请检查企业代码或支付区域代码是否正确{data}");
                             }
                             else
                             {
-                                tempaw.cpnActMchinRcd.ForEach(x =>
+                                remoteCfg.cpnActMchinRcd.ForEach(x =>
                                 {
                                     StringBuilder sw = new StringBuilder();
                                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -266,7 +266,7 @@ namespace PayBLL
                                 });
 
 
-                                tempaw.actChannelCfgRul.ForEach(x =>
+                                remoteCfg.actChannelCfgRul.ForEach(x =>
                                 {
                                     StringBuilder sw = new StringBuilder();
                                     sw.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -282,7 +282,7 @@ namespace PayBLL
                                 });
 
 
-                                  var cpnJson = DESEncrypt.EncryptByDES(JsonConvert.SerializeObject(tempaw), Const.DESKEY);
+                                  var cpnJson = DESEncrypt.EncryptByDES(JsonConvert.SerializeObject(remoteCfg), Const.DESKEY);
                                 CsRedisHelper redisHelper = new CsRedisHelper(13); // 获取账户配置 redis数据库
 
                                 redisHelper.StringSet(CpnID + "_" + Port, cpnJson, null);
