@@ -388,11 +388,11 @@ namespace PayBLL
                             //开始分账选择
                             var hashlimit = $"{cpnActMchinRcd.Act}_limitMnykey";
                             //检查最新缓存,是否清理
-                            var massesc = DateTime.Now.Hour;
+                            var hour = DateTime.Now.Hour;
 
                             // Caps are only reset when a call arrives during hours 7, 8 or 11. If
                             // no payment comes in those hours, the previous total carries over.
-                            if (massesc == 7 || massesc == 8 || massesc == 11)
+                            if (hour == 7 || hour == 8 || hour == 11)
                             {
                                 //处理每日清缓存
                                 if (rul?.LimitCyl == 1)
@@ -411,7 +411,7 @@ namespace PayBLL
                                 }
                             }
 
-                            if (massesc == 7 || massesc == 8 || massesc == 11)
+                            if (hour == 7 || hour == 8 || hour == 11)
                             {
                                 //处理每月1日清缓存
                                 if (now.Day == 1 && rul?.LimitCyl == 2)

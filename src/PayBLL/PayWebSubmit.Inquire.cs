@@ -58,7 +58,7 @@ namespace PayBLL
 
             // Substring throws if Auth_type has fewer than two characters, and this sits outside
             // any try block.
-            var authtypexx = Auth_type.Substring(0, 2);
+            var autype = Auth_type.Substring(0, 2);
 
             //添加支付配置文件名
             var filemingcg = "";

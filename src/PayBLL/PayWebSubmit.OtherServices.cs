@@ -191,11 +191,11 @@ namespace PayBLL
                 {
                     this.Goods_info = System.Text.RegularExpressions.Regex.Replace(this.Goods_info, @"(?<=(goods_name))[.\s\S]*?(?=(price))", "\":\"商品名称\", \"", System.Text.RegularExpressions.RegexOptions.Singleline); ;
                 }
-                PayModel.ActCfg ctgtat = new PayModel.ActCfg();
+                PayModel.ActCfg actCfg = new PayModel.ActCfg();
                 // The cloud goods check is tried first. A non-null result marks the order with
                 // IsLkdrw = 1 and carries its goods flags. Only when it returns null does the
                 // configured record for the pay type and channel decide.
-                var cpnMchinAcctRlt = TryCloudCheckGoods(this.Auth_type.Substring(2, 5), this.Goods_info, this.OrderId, enum_AuthType, this.Money, ref ctgtat, null);
+                var cpnMchinAcctRlt = TryCloudCheckGoods(this.Auth_type.Substring(2, 5), this.Goods_info, this.OrderId, enum_AuthType, this.Money, ref actCfg, null);
                 if (cpnMchinAcctRlt != null)
                 {
                     payChanneAct.cpnMchinAcctRlt = cpnMchinAcctRlt;

@@ -213,7 +213,7 @@ namespace PayBLL
             PayRecord oldorder = null;
             string trid = "";
 
-            var mok = new TipResult().RunWithTry(x =>
+            var tipResult = new TipResult().RunWithTry(x =>
             {
 
                 x.Success = true;
@@ -232,8 +232,8 @@ namespace PayBLL
                     if (oldorder == null)
                     {
                         string msg = "";
-                        var rftodekrs = payloghelp.RedActToMysql(OrderId, CpnId, Area, ref msg);
-                        if (rftodekrs == null)
+                        var mysqlRcd = payloghelp.RedActToMysql(OrderId, CpnId, Area, ref msg);
+                        if (mysqlRcd == null)
                         {
                             QuateRo.Domain.Model.Entities.CpnHafYearOrder paymodel = null;
                             if (Auth_type.Contains("00080")
@@ -432,17 +432,17 @@ namespace PayBLL
                                     var combin = GetCpnActMchinRcd(paymodel.Act);
                                     if (combin == null)  //当为活动配置时走以下分支
                                     {
-                                        CpnActMchinRcd pmppmp = GetCpnActMchinRcdCh(paymodel.PayChannel, paymodel.PayTyp);
-                                        if (pmppmp == null) //当为活动配置且活动失效或不存在时
+                                        CpnActMchinRcd channelRcd = GetCpnActMchinRcdCh(paymodel.PayChannel, paymodel.PayTyp);
+                                        if (channelRcd == null) //当为活动配置且活动失效或不存在时
                                         {
                                             throw new Exception(paymodel.PayChannel + ",当前订单账户为活动账户，请检查活动是否还生效");
                                         }
                                         cpnMchinAcctRlt = new CpnActMchinRcd()
                                         {
                                             PayTyp = paymodel.PayTyp,
-                                            PayChannel = pmppmp.PayChannel,
-                                            ActCfg = pmppmp.ActCfg,
-                                            Act = pmppmp.Act
+                                            PayChannel = channelRcd.PayChannel,
+                                            ActCfg = channelRcd.ActCfg,
+                                            Act = channelRcd.Act
                                         };
                                     }
                                     else
@@ -460,7 +460,7 @@ namespace PayBLL
                         }
                         else
                         {
-                            cpnMchinAcctRlt = rftodekrs;
+                            cpnMchinAcctRlt = mysqlRcd;
                         }
                     }
                     else
@@ -1314,8 +1314,8 @@ namespace PayBLL
 
             pr.ResDt = DateTime.Now;
 
-            pr.Stt = mok.Success ? pr.Stt : Enum_PayStatuss.失败;
-            pr.Msg = mok.Success ? string.IsNullOrEmpty(pr.Msg) ? result : pr.Msg : mok?.Message;
+            pr.Stt = tipResult.Success ? pr.Stt : Enum_PayStatuss.失败;
+            pr.Msg = tipResult.Success ? string.IsNullOrEmpty(pr.Msg) ? result : pr.Msg : tipResult?.Message;
             pr.ActCfg = filename;
             LogRecod(pr, Enum_PayTyp.REFUND);
             var reresult = "";
@@ -1323,7 +1323,7 @@ namespace PayBLL
 
             result = getresult(reresult, cpnMchinAcctRlt?.PayChannel.GetDescription());
 
-            if (mok.Success)
+            if (tipResult.Success)
             {
                 pr.Payinfo = GetXmlNode(result, "pay_info");
                 pr.Payment = GetXmlNode(result, "payment");
@@ -1334,7 +1334,7 @@ namespace PayBLL
             }
             else
             {
-                reresult = mok.Data;
+                reresult = tipResult.Data;
             }
 
             LoggerHelper.PayLog("Refund_Out："  , Refund_id + "--OrderId：" + OrderId + "--Pay_nd:" + Pay_nd +
@@ -1343,8 +1343,8 @@ namespace PayBLL
                  "--device:" + Rec_device +
                  "--man;" + Rec_man +
                  "--organ:" + Rec_organ
-                 + "---\n result:" + reresult + "\n" + mok.Message + "退款耗时：" + stopwatch.ElapsedMilliseconds);
-            var reponsemsg = $"{GetXmlNode(reresult, "MESSAGE")}{GetXmlNode(reresult, "return_msg")}{mok.Message}";
+                 + "---\n result:" + reresult + "\n" + tipResult.Message + "退款耗时：" + stopwatch.ElapsedMilliseconds);
+            var reponsemsg = $"{GetXmlNode(reresult, "MESSAGE")}{GetXmlNode(reresult, "return_msg")}{tipResult.Message}";
             if (GetXmlNode(result, "return_code") == "SUCCESS")
             {
                 new CsRedisHelper(13).StringSet(Refund_id, new Common.RefundCache
