@@ -662,8 +662,8 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
                 map.Remove("signature");
                 if (Tools.VerifySign(Convert.FromBase64String(content), Convert.FromBase64String(sign2), PubKey, "SHA256"))
                 {
-                    var aa = AesDecrypt(Convert.FromBase64String(content), strToHexByte(aesKey));
-                    map["content"] = Encoding.UTF8.GetString(aa);
+                    var plainContent = AesDecrypt(Convert.FromBase64String(content), strToHexByte(aesKey));
+                    map["content"] = Encoding.UTF8.GetString(plainContent);
                     return map;
                 }
                 else
