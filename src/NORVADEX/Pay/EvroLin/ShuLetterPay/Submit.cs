@@ -143,7 +143,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
                 // Last four digits of respCode that mean the result is not final yet; Query polls
                 // on these same codes.
                 List<string> cuowus = new List<string>() { "0010", "0011", "0012", "0020", "0021", "0022", "0045", "0002" };
-                string ffds= resultInfo.respCode.Substring(resultInfo.respCode.Length - 4);
+                string respCodeTail= resultInfo.respCode.Substring(resultInfo.respCode.Length - 4);
                 // Success needs both the all-zero response code and order state 00.
                 if (resultInfo.respCode == "0000000000" && resultInfo.orderState == "00")
                 {
@@ -156,7 +156,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
                     RETURN_DATA.Add(new XElement("pay_info", "蜀信e_支付"));
                     RETURN_DATA.Add(new XElement("payment", "蜀信支付"));
                 }
-                else if (cuowus.Contains(ffds) || resultInfo.respCode == "0000000000")
+                else if (cuowus.Contains(respCodeTail) || resultInfo.respCode == "0000000000")
                 {
                     RequestRoot resultInf = Query(order_id, resultInfo.respSsn, true);
                     if (resultInf.respCode == "0000000000" && resultInf.orderState == "00")

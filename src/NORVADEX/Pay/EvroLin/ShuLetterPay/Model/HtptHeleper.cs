@@ -31,13 +31,13 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay.Model
             request.Timeout = nTimeOutSecs * 1000; //设置连接超时时间
             request.Method = "GET";
 
-            Stream aa = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
-            StreamReader sr = new StreamReader(aa, Encoding.GetEncoding("utf-8"));
-            string strPartnerKey = sr.ReadToEnd();
+            Stream responseStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+            StreamReader sr = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
+            string responseText = sr.ReadToEnd();
 
             sr.Close();
-            aa.Close();
-            return strPartnerKey;
+            responseStream.Close();
+            return responseText;
         }
 
     }
