@@ -51,7 +51,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay.Model
                 Stream s = response.GetResponseStream();
 
                 StreamReader readStream = new StreamReader(s, Encoding.GetEncoding("utf-8"));
-                string stra1 = readStream.ReadToEnd();
+                string responseText = readStream.ReadToEnd();
                 readStream.Close();
                 s.Close();
 
@@ -66,7 +66,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay.Model
                     myRequest.Abort();
                     myRequest = null;
                 }
-                return stra1;
+                return responseText;
             }
             catch (Exception ex)
             {
