@@ -42,17 +42,17 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                 cfg.Add("mch_id", xe.Element("mch_id").Value.Trim());
                 cfg.Add("version", xe.Element("version").Value.Trim());
                 _isupload = xe.Element("isupload") != null ? xe.Element("isupload").Value.Trim() : "0";
-                var Istup = xe.Element("Isup") == null || string.IsNullOrEmpty(xe.Element("Isup").Value) ? "0": xe.Element("Isup").Value.Trim();
-                cfg.Add("Isup", Istup);
+                var isUp = xe.Element("Isup") == null || string.IsNullOrEmpty(xe.Element("Isup").Value) ? "0": xe.Element("Isup").Value.Trim();
+                cfg.Add("Isup", isUp);
                 cfg.Add("SwiftGds", xe.Element("SwiftGds")?.Value.Trim());
                 cfg.Add("notify_url", " ");
                 cfg.Add("mchPrivateKey", xe.Element("mchPrivateKey")?.Value.Trim());
                 cfg.Add("platPublicKey", xe.Element("platPublicKey")?.Value.Trim());
                 if (xe.Element("MerInfo") != null && !string.IsNullOrEmpty(xe.Element("MerInfo").Value.Trim()))
                     merInfo = xe.Element("MerInfo").Value;
-                var aa = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
+                var pollingSetting = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
 
-                lunxun = Convert.ToInt32(string.IsNullOrEmpty(aa) ? "30" : aa);
+                lunxun = Convert.ToInt32(string.IsNullOrEmpty(pollingSetting) ? "30" : pollingSetting);
             }
         }
 
@@ -175,13 +175,13 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                         quantity = Convert.ToInt32((x.quantity * 10000) / 10000),
                         price = Convert.ToInt32(x.price * 100)
                     }));
-                    var cdb = JsonConvert.SerializeObject(new GoodsDetail()
+                    var goodsDetailJson = JsonConvert.SerializeObject(new GoodsDetail()
                     {
                         cost_price = TotleMoney,
                         goods_detail = goodinfos
                     });
 
-                    reqHandler.setParameter("goods_detail", cdb);
+                    reqHandler.setParameter("goods_detail", goodsDetailJson);
                 }
             }
             reqHandler.setParameter("op_user_id", uid);
