@@ -126,7 +126,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             XElement nodeReturn = new XElement("RETURN_DATA");
             doc_reponse.Root.Add(new XElement("BODY", nodeReturn));
 
-            string sPaey = "";
+            string responseJson = "";
 
             try
             {
@@ -166,10 +166,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
 
                 string req_data = JsonConvert.SerializeObject(parameters);
                 NoPay.Submit.Log("RSCard", Cardid + "======余额查询请求报文：" + req_data);
-                sPaey = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/query/balance", req_data, null);
-                NoPay.Submit.Log("RSCard", Cardid + "======余额查询响应报文：" + sPaey);
+                responseJson = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/query/balance", req_data, null);
+                NoPay.Submit.Log("RSCard", Cardid + "======余额查询响应报文：" + responseJson);
 
-                var respSale = JsonConvert.DeserializeObject<DataResponse<balanceResponse>>(sPaey);
+                var respSale = JsonConvert.DeserializeObject<DataResponse<balanceResponse>>(responseJson);
                 if (respSale?.code == "200")
                 {
                     if (respSale?.data?.balanceInfo?.Count > 0)
@@ -204,7 +204,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             }
             catch (Exception ex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -233,7 +233,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             XElement nodeReturn = new XElement("RETURN_DATA");
             doc_reponse.Root.Add(new XElement("BODY", nodeReturn));
 
-            string sPaey = "";
+            string responseJson = "";
 
             try
             {
@@ -287,10 +287,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
 
                 string req_data = JsonConvert.SerializeObject(parameters);
                 NoPay.Submit.Log("RSCard", order_id + "======支付请求报文：" + req_data);
-                sPaey = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/pay", req_data, null);
-                NoPay.Submit.Log("RSCard", order_id + "======支付响应报文：" + sPaey);
+                responseJson = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/pay", req_data, null);
+                NoPay.Submit.Log("RSCard", order_id + "======支付响应报文：" + responseJson);
 
-                var respSale = JsonConvert.DeserializeObject<DataResponse<payResponse>>(sPaey);
+                var respSale = JsonConvert.DeserializeObject<DataResponse<payResponse>>(responseJson);
                 if (respSale?.code == "200")
                 {
                     if (respSale?.data?.tradeStatus == "trade_success")
@@ -339,7 +339,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             }
             catch (Exception ex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -362,7 +362,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             XElement nodeReturn = new XElement("RETURN_DATA");
             doc_reponse.Root.Add(new XElement("BODY", nodeReturn));
 
-            string sPaey = "";
+            string responseJson = "";
 
             try
             {
@@ -403,10 +403,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
 
                     string req_data = JsonConvert.SerializeObject(parameters);
                     NoPay.Submit.Log("RSCard", order_id + "======查询请求报文：" + req_data);
-                    sPaey = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/query", req_data, null);
-                    NoPay.Submit.Log("RSCard", order_id + "======查询响应报文：" + sPaey);
+                    responseJson = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/query", req_data, null);
+                    NoPay.Submit.Log("RSCard", order_id + "======查询响应报文：" + responseJson);
 
-                    var respSale = JsonConvert.DeserializeObject<DataResponse<queryResponse>>(sPaey);
+                    var respSale = JsonConvert.DeserializeObject<DataResponse<queryResponse>>(responseJson);
                     if (respSale?.code == "200")
                     {
                         if (respSale?.data?.tradeStatus == "trade_success" || respSale?.data?.tradeStatus == "trade_finished")
@@ -462,11 +462,11 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             }
             catch (WebException wex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -497,7 +497,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             XElement nodeReturn = new XElement("RETURN_DATA");
             doc_reponse.Root.Add(new XElement("BODY", nodeReturn));
 
-            string sPaey = "";
+            string responseJson = "";
 
             try
             {
@@ -538,10 +538,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
 
                 string req_data = JsonConvert.SerializeObject(parameters);
                 NoPay.Submit.Log("RSCard", order_id + "======退款请求报文：" + req_data);
-                sPaey = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/refund", req_data, null);
-                NoPay.Submit.Log("RSCard", order_id + "======退款响应报文：" + sPaey);
+                responseJson = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/refund", req_data, null);
+                NoPay.Submit.Log("RSCard", order_id + "======退款响应报文：" + responseJson);
 
-                var respSale = JsonConvert.DeserializeObject<DataResponse<refundResponse>>(sPaey);
+                var respSale = JsonConvert.DeserializeObject<DataResponse<refundResponse>>(responseJson);
                 if (respSale?.code == "200")
                 {
                     if (respSale?.data?.refundStatus == "refund_success")
@@ -577,11 +577,11 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             }
             catch (WebException wex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
@@ -604,7 +604,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             XElement nodeReturn = new XElement("RETURN_DATA");
             doc_reponse.Root.Add(new XElement("BODY", nodeReturn));
 
-            string sPaey = "";
+            string responseJson = "";
 
             try
             {
@@ -638,10 +638,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
 
                     string req_data = JsonConvert.SerializeObject(parameters);
                     NoPay.Submit.Log("RSCard", refund_id + "======查询请求报文：" + req_data);
-                    sPaey = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/refund/query", req_data, null);
-                    NoPay.Submit.Log("RSCard", refund_id + "======查询响应报文：" + sPaey);
+                    responseJson = HttpHelper.HttpPost(url + "/account-pay-api/v2/account/trade/refund/query", req_data, null);
+                    NoPay.Submit.Log("RSCard", refund_id + "======查询响应报文：" + responseJson);
 
-                    var respSale = JsonConvert.DeserializeObject<DataResponse<refundqueryResponse>>(sPaey);
+                    var respSale = JsonConvert.DeserializeObject<DataResponse<refundqueryResponse>>(responseJson);
                     if (respSale?.code == "200")
                     {
                         if (respSale?.data?.refundStatus == "refund_success" || respSale?.data?.refundStatus == "trade_finished")
@@ -683,11 +683,11 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             }
             catch (WebException wex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(wex.Message + wex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
-                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + sPaey) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                doc_reponse = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + responseJson) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
             XmlDocument doc = new XmlDocument();
