@@ -30,15 +30,15 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
 
                 Post = WebRequest.Create(Url) as HttpWebRequest;
                 Post.Method = "POST";
-                int tomout = 20;
+                int timeOut = 20;
                 try
                 {
-                    tomout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
+                    timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
                 }
                 catch
                 {
                 }
-                Post.Timeout = tomout * 1000;
+                Post.Timeout = timeOut * 1000;
                 Post.ReadWriteTimeout = 30000;
                 Post.ContentType = "application/x-www-form-urlencoded";
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
@@ -93,15 +93,15 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
             }
             var webRequest = (HttpWebRequest)WebRequest.Create(Url + ((parms == "") ? "" : "/") + parms);
-            int tomout = 20;
+            int timeOut = 20;
             try
             {
-                tomout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
+                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
             }
             catch
             {
             }
-            webRequest.Timeout = tomout * 1000;
+            webRequest.Timeout = timeOut * 1000;
             webRequest.Method = "GET";
             webRequest.ContentType = "application/json";
             webRequest.Headers["accessKey"] = accessKey;
