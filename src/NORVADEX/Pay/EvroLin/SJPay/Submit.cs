@@ -475,8 +475,8 @@ namespace NORVADEX.Pay.EvroLin.SJPay
             int forNumber = 1;
             if (isFor)
             {
-                string timeOut = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
-                forNumber = Convert.ToInt32(string.IsNullOrEmpty(timeOut) ? "45" : timeOut);
+                string pollingTimes = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
+                forNumber = Convert.ToInt32(string.IsNullOrEmpty(pollingTimes) ? "45" : pollingTimes);
             }
             string result = "";
             BackData backData = null;
@@ -561,8 +561,8 @@ namespace NORVADEX.Pay.EvroLin.SJPay
         /// </summary>
         public BackData RefundQuery(string out_trade_no, string money)
         {
-            string timeOut = System.Configuration.ConfigurationManager.AppSettings["RFDLMPollingTimes"];
-            int forNumber = Convert.ToInt32(string.IsNullOrEmpty(timeOut) ? "45" : timeOut);
+            string pollingTimes = System.Configuration.ConfigurationManager.AppSettings["RFDLMPollingTimes"];
+            int forNumber = Convert.ToInt32(string.IsNullOrEmpty(pollingTimes) ? "45" : pollingTimes);
             string result = "";
             BackData backData = null;
 
