@@ -187,14 +187,14 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
                 // The signing service answers with its own 8-character length header; the reply is
                 // sent on without those first 8 characters.
-                string str1 = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
+                string signed = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
 
                 #endregion
 
                 #region 采用http post效验交易结果
                 // RspCode MAPIPY0000 only means the bank accepted the request. Whether the money
                 // moved is decided by the status query that follows.
-                var responeXml = PRIRODORPayHttp(order_id, str1.Substring(8));
+                var responeXml = PRIRODORPayHttp(order_id, signed.Substring(8));
 
                 if (responeXml.Element("Head").Element("RspCode").Value != "MAPIPY0000")
                 {
@@ -407,13 +407,13 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
 
 
-                string str1 = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
+                string signed = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
 
                 #endregion
 
                 #region 采用http post效验交易结果
                 // typ 3 only changes the log label to refund.
-                var responeXml = PRIRODORPayHttp(order_id, str1.Substring(8), 3);
+                var responeXml = PRIRODORPayHttp(order_id, signed.Substring(8), 3);
 
                 // PRIRODORPayHttp either returns a parsed element or throws, so this null branch is
                 // never reached by the code shown.
@@ -512,7 +512,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             {
                 NoPay.Submit.Log("PRIRODORPay", "账单开始");
                 // The header row uses the same column order as the bank file, so indexes such as
-                // ss[5] and ss[12] match these names.
+                // columns[5] and columns[12] match these names.
                 string tag = "交行批次号,商户编号,交易类型（PAY/REFUND）,商户交易编号,交易状态（SUCCESS）,交易终态时间（20191231595959）,交易金额（永远为正）,手续费金额（收手续费为正/返手续费为负）,币种（RMB）,交易内容,商户内部备注,交易场景（如ALL-PC或者B2C-API-DISPLAYCODE）,第三方渠道（仅有BOCOM/UNIONPAY/WECHAT/ALIPAY四种）,银行端交易流水号,第三方渠道交易流水号,第三方渠道账号（交行和银联渠道返回带掩码卡号/微信渠道返回SubOpenID/支付宝渠道返回带掩码的支付宝用户名）,第三方渠道付款所用银行账户的发卡行,第三方渠道付款所用银行账户的账户类型（仅有DEBITCARD 借记卡/CREDITCARD 信用卡两种）,终端号";
                 List<string> bcPaydata = new List<string> { tag };
                 try
@@ -549,8 +549,8 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                     }
                     plainlenths += plainlenth.ToString();
 
-                    string str1 = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
-                    var rcd = PRIRODORPayHttp("", str1.Substring(8));
+                    string signed = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
+                    var rcd = PRIRODORPayHttp("", signed.Substring(8));
                     #endregion
 
                     #region 账单处理
@@ -568,44 +568,44 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                                     if (item1.Length > 0)
                                     {
 
-                                        var ritm = billDate + "\t" + item1;
-                                        string[] ss = (ritm).Split('\t');
-                                        var tb_str = ritm.Replace("\t", ",");
+                                        var billLine = billDate + "\t" + item1;
+                                        string[] columns = (billLine).Split('\t');
+                                        var tb_str = billLine.Replace("\t", ",");
                                         bcPaydata.Add(tb_str);
 
                                         var rcds = new OthpayRecord
                                         {
                                             Dt = Convert.ToDateTime(Convert.ToDateTime(endTime).ToString("yyyy-MM-dd HH:mm:ss")),
-                                            ReqDt = DateTime.ParseExact(ss[5], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
-                                            ResDt = DateTime.ParseExact(ss[5], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
+                                            ReqDt = DateTime.ParseExact(columns[5], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
+                                            ResDt = DateTime.ParseExact(columns[5], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
                                             H = Convert.ToDateTime(endTime).Hour,
                                             CpnID = cpnid,
                                             PID = MerPtcId,
                                             PayChannel = "00050",
-                                            PayTyp = GetTypeForName(ss[12]),
-                                            PayID = ss.Length > 3 ? ss[3] : "",
-                                            TransID = ss.Length > 14 ? ss[14] : "",
+                                            PayTyp = GetTypeForName(columns[12]),
+                                            PayID = columns.Length > 3 ? columns[3] : "",
+                                            TransID = columns.Length > 14 ? columns[14] : "",
                                             OrgID = "0000",
-                                            Amt = ss.Length > 6 ? Convert.ToInt32(Convert.ToDecimal(ss[6]) * 100) : 0,
-                                            Price = ss.Length > 6 ? Convert.ToInt32(Convert.ToDecimal(ss[6]) * 100) : 0,
+                                            Amt = columns.Length > 6 ? Convert.ToInt32(Convert.ToDecimal(columns[6]) * 100) : 0,
+                                            Price = columns.Length > 6 ? Convert.ToInt32(Convert.ToDecimal(columns[6]) * 100) : 0,
                                         };
-                                        var stt = ss.Length > 4 ? ss[4] : "";
+                                        var status = columns.Length > 4 ? columns[4] : "";
                                         // Only a successful PAY counts as a sale. Any other
                                         // successful type is treated as a reversal. A row that is
                                         // not SUCCESS keeps the default Typ and Stt.
-                                        if (((ss.Length > 2 ? ss[2] : "").Trim() == "PAY") && (stt.Trim() == "SUCCESS"))
+                                        if (((columns.Length > 2 ? columns[2] : "").Trim() == "PAY") && (status.Trim() == "SUCCESS"))
                                         {
                                             rcds.Typ = (int)PayTransType.Sale;
                                             rcds.Stt = 1;
                                         }
-                                        else if (stt.Trim() == "SUCCESS")
+                                        else if (status.Trim() == "SUCCESS")
                                         {
                                             rcds.Typ = (int)PayTransType.Reverse;
                                             rcds.Stt = 2;
                                         }
                                         // The fee keeps its sign, so a returned fee becomes
                                         // negative cents.
-                                        rcds.ServiceCharge = ss.Length > 7 ? Convert.ToInt32(Convert.ToDecimal(ss[7]) * 100) : 0;
+                                        rcds.ServiceCharge = columns.Length > 7 ? Convert.ToInt32(Convert.ToDecimal(columns[7]) * 100) : 0;
 
 
 
@@ -665,7 +665,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             int times = Convert.ToInt32(ConfigurationManager.AppSettings["LMPollingTimes"] ?? "45");
 
 
-            XElement str1 = null;
+            XElement response = null;
 
             try
             {
@@ -716,10 +716,10 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 // The same signed request is sent again on every poll, so ReqTime stays at the
                 // moment of the first sign.
                 string signed = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
-                str1 = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
+                response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
                 // When the first query reply is already an error, the loop is skipped and that
                 // error reply is returned.
-                if (str1.Element("Head").Element("RspCode").Value != "MAPIPY0000")
+                if (response.Element("Head").Element("RspCode").Value != "MAPIPY0000")
                 {
                     times = -1;//当查询支付失败直接终止轮训
                 }
@@ -728,10 +728,10 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 // the loop and is returned as is.
                 while (times-- > 0)
                 {
-                    str1 = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
-                    var ss = str1.Element("Body").Element("TranState").Value;
+                    response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
+                    var tranState = response.Element("Body").Element("TranState").Value;
 
-                    if (ss == "PROCESS" || ss == "INITIAL")
+                    if (tranState == "PROCESS" || tranState == "INITIAL")
                     {
                         times--;
                         System.Threading.Thread.Sleep(10000);
@@ -750,7 +750,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
 
 
-            return str1;
+            return response;
         }
 
         /// <summary>功能：  查询
@@ -765,7 +765,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             int times = 1;
 
 
-            XElement str1 = null;
+            XElement response = null;
 
             try
             {
@@ -814,18 +814,18 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
 
                 string signed = SocketTest.Send("127.0.0.1", Port, plainlenths + "AttachedSign" + SignMerPtcId + s);
-                str1 = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
-                if (str1.Element("Head").Element("RspCode").Value != "MAPIPY0000")
+                response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
+                if (response.Element("Head").Element("RspCode").Value != "MAPIPY0000")
                 {
                     times = -1;//当查询支付失败直接终止轮训
                 }
 
                 while (times-- > 0)
                 {
-                    str1 = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
-                    var ss = str1.Element("Body").Element("TranState").Value;
+                    response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
+                    var tranState = response.Element("Body").Element("TranState").Value;
 
-                    if (ss == "PROCESS" || ss == "INITIAL")
+                    if (tranState == "PROCESS" || tranState == "INITIAL")
                     {
                         times--;
                         System.Threading.Thread.Sleep(10000);
@@ -843,7 +843,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
 
 
-            return str1;
+            return response;
         }
         /// <summary>
         /// 获取Xml结构体模型
