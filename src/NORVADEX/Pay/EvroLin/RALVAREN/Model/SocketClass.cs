@@ -19,22 +19,22 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
         byte[] res = new byte[1024];
 
         /// <summary>
-        /// Connects at construction: textBox1 must parse as an IP address and textBox2 as an int
+        /// Connects at construction: ip must parse as an IP address and port as an int
         /// port, or an exception escapes.
         /// </summary>
-        public SocketClass(string textBox1, string textBox2)
+        public SocketClass(string ip, string port)
         {
-            button1_Click(textBox1, textBox2);
+            Connect(ip, port);
         }
 
-        private void button1_Click(string textBox1, string textBox2)
+        private void Connect(string ip, string port)
         {
             //ip地址
-            IPAddress ipaddress = System.Net.IPAddress.Parse(textBox1);
+            IPAddress ipaddress = System.Net.IPAddress.Parse(ip);
             //连接服务器
             try
             {
-                s.Connect(ipaddress, Convert.ToInt32(textBox2));
+                s.Connect(ipaddress, Convert.ToInt32(port));
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("RALVAREN", "服务器连接中");
             }
             catch (Exception ex)
@@ -64,9 +64,9 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
         /// <summary>
         /// 向服务器发送数据并接收返回数据
         /// </summary>
-        public string SocketSend(string textBox3)
+        public string SocketSend(string message)
         {
-            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("RALVAREN", "请求报文：" + textBox3);
+            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("RALVAREN", "请求报文：" + message);
             string rev = "";
             //向服务器发送指定字符串
             if (s.Connected)
@@ -74,7 +74,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
                 try
                 {
                     //发送字符串
-                    string s1 = textBox3;
+                    string s1 = message;
                     // The request goes out as UTF-8 but the reply is decoded as GBK.
                     s.Send(System.Text.Encoding.UTF8.GetBytes(s1));
 
