@@ -585,7 +585,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
         }
 
 
-        public void dd()
+        public void QueryStatementDetail()
         {
             DefaultIcbcClient client = new DefaultIcbcClient
             (
@@ -597,24 +597,24 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             CardbusinessMercintstatmentStatementdetailqueryRequestV1 req = new CardbusinessMercintstatmentStatementdetailqueryRequestV1();
             req.setServiceUrl("https://gw.open.icbc.com.cn/api/cardbusiness/mercintstatment/statementdetailquery/V1");
             CardbusinessMercintstatmentStatementdetailqueryRequestV1Biz biz = new CardbusinessMercintstatmentStatementdetailqueryRequestV1Biz();
-            Dictionary<String, String> send = new Dictionary<string, string>();
-            send.Add("code", "29133");
-            send.Add("zone", "510000");
-            send.Add("fr", "0");
-            send.Add("dt", "2025-02-18");
-            Dictionary<String, String> resp = new Dictionary<string, string>();
-            resp.Add("zoneno", "510000");
-            resp.Add("agreeno", "");
-            resp.Add("dateb", "2025-02-18");
-            resp.Add("datee", "2025-02-18");
+            Dictionary<String, String> pubParams = new Dictionary<string, string>();
+            pubParams.Add("code", "29133");
+            pubParams.Add("zone", "510000");
+            pubParams.Add("fr", "0");
+            pubParams.Add("dt", "2025-02-18");
+            Dictionary<String, String> inParams = new Dictionary<string, string>();
+            inParams.Add("zoneno", "510000");
+            inParams.Add("agreeno", "");
+            inParams.Add("dateb", "2025-02-18");
+            inParams.Add("datee", "2025-02-18");
 
-            resp.Add("querytype", "1");
-            resp.Add("querycount", "50000");
-            resp.Add("page", "1");
-            resp.Add("seqno", "");
-            resp.Add("sadlindate", "");
-            biz.setIN(JsonConvert.SerializeObject(resp));
-            biz.setPUB(JsonConvert.SerializeObject(send));
+            inParams.Add("querytype", "1");
+            inParams.Add("querycount", "50000");
+            inParams.Add("page", "1");
+            inParams.Add("seqno", "");
+            inParams.Add("sadlindate", "");
+            biz.setIN(JsonConvert.SerializeObject(inParams));
+            biz.setPUB(JsonConvert.SerializeObject(pubParams));
 
             req.setBizContent(biz);
             try
