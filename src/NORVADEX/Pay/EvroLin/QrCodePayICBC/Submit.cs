@@ -619,7 +619,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
             req.setBizContent(biz);
             try
             {
-                BaseResponse rsp = (BaseResponse)client.execute<BaseResponse>(req, Guid.NewGuid().ToString().Replace("-", ""));
+                BaseResponse rsp = client.execute<BaseResponse>(req, Guid.NewGuid().ToString().Replace("-", ""));
             }
             catch (Exception)
             {

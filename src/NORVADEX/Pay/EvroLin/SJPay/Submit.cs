@@ -81,7 +81,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 d.Add("QRCode", auth_code);//公司内置条码信息
                 // money arrives in the smallest currency unit and is sent in whole units, for
                 // example 1250 becomes "12.5". Decimal division keeps the fraction exact.
-                d.Add("TxnAmt", ((decimal)money / 100).ToString());
+                d.Add("TxnAmt", (money / 100).ToString());
                 // Invariant culture keeps the slashes and 24-hour clock fixed whatever the
                 // machine's regional settings are.
                 d.Add("TxnReqTime", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo));
@@ -297,7 +297,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 d.Add("RefundTxnNo", refund_id);//退款申请流水号
                 // This uses the same minor-unit to whole-unit conversion as Pay, for example 500
                 // becomes "5".
-                d.Add("RefundAmt", ((decimal)refund_amount / 100).ToString());
+                d.Add("RefundAmt", (refund_amount / 100).ToString());
                 d.Add("AccTypeFlag", "1");
                 d.Add("OrgTxnNo", out_trade_no);
                 d.Add("PartnerID", PartnerID);
