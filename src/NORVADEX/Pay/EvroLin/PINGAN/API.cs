@@ -178,8 +178,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
             request.sSignature = this.SignRequest(jsonData);
             var data = Common.DictionaryHelper.GetDictionary(request, false, false);
             var resposeStr = PayBLL._Base.HttpLogHelper.ExecuteRequest<Dictionary<string, object>>("PINGAN", operationName, orderId, this.api_url, data);
-            var response = JsonConvert.DeserializeObject<TResponse>(JsonConvert.SerializeObject(resposeStr));
-            return response;
+            return JsonConvert.DeserializeObject<TResponse>(JsonConvert.SerializeObject(resposeStr));
         }
     }
 

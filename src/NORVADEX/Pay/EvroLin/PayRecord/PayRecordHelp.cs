@@ -336,8 +336,7 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
             if (encryptStr == null)
                 return encryptStr;
             //使用System.Convert
-            var bt = Convert.ToBase64String(Encoding.Default.GetBytes(encryptStr));
-            return bt;
+            return Convert.ToBase64String(Encoding.Default.GetBytes(encryptStr));
         }
         /// <summary>
         /// 当前记录写入订单库(后台执行，失败只记日志)

@@ -33,8 +33,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             RSA.FromXmlString(UnicomPay.RSAKeyConvert.RSAPrivateKeyJava2DotNet(strPrivateKey));
             SHA256CryptoServiceProvider sha = new SHA256CryptoServiceProvider();
             byte[] result = RSA.SignData(strContent, halg);
-            string pszSignature = Convert.ToBase64String(result);
-            return pszSignature; ;
+            return Convert.ToBase64String(result);
         }
 
         /// <summary>
@@ -56,8 +55,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
                     rsa.ImportParameters(RSAParameterKey);
-                    bool bVerify = rsa.VerifyData(data, halg, signature);
-                    return bVerify;
+                    return rsa.VerifyData(data, halg, signature);
                 }
             }
             catch

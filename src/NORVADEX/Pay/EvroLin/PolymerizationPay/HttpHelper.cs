@@ -118,8 +118,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
             // Whole seconds since the Unix epoch in UTC; Convert.ToInt64 rounds to the nearest
             // value, so 59.7 seconds gives "60".
             TimeSpan cha = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0));
-            string t = Convert.ToInt64(cha.TotalSeconds).ToString();
-            return t;
+            return Convert.ToInt64(cha.TotalSeconds).ToString();
         }
     }
 }

@@ -748,8 +748,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
                 prestr.Append(strPara + "=" + strArgs + "&");
             }
             // Drops the trailing "&": "a=1&b=2&" becomes "a=1&b=2".
-            string result = prestr.ToString().Substring(0, prestr.ToString().Length - 1);
-            return result;
+            return prestr.ToString().Substring(0, prestr.ToString().Length - 1);
         }
         /// <summary>
         /// _input_charset is not used. The RSA signature is always percent-encoded as UTF-8 with

@@ -31,8 +31,7 @@ namespace NORVADEX.Pay.EvroLin.Security
             sm3digest.BlockUpdate(sourceData, 0, sourceData.Length);
             var hash = new byte[sm3digest.GetDigestSize()];
             sm3digest.DoFinal(hash, 0);
-            string hash16Str = Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(hash);
-            return hash16Str;
+            return Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(hash);
         }
 
 
@@ -274,8 +273,7 @@ namespace NORVADEX.Pay.EvroLin.Security
             int slen = der[5 + rlen];
             byte[] sBytes = new byte[slen];
             Array.Copy(der, 6 + rlen, sBytes, 0, slen);
-            BigInteger[] retbigint = new BigInteger[] { new BigInteger(1, rbytes), new BigInteger(1, sBytes) };
-            return retbigint;
+            return new BigInteger[] { new BigInteger(1, rbytes), new BigInteger(1, sBytes) };
         }
         /// <summary>
         /// d is the big-endian private key. The public key d*G is needed only for Z. The signed

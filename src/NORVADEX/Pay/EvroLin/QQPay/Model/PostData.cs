@@ -63,8 +63,7 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
 
                 sb.Append(string.Format("<{0}>{1}</{0}>", key, value));
             }
-            var xml = "<xml>" + sb.ToString() + "</xml>";
-            return xml;
+            return "<xml>" + sb.ToString() + "</xml>";
         }
 
         /// <summary>

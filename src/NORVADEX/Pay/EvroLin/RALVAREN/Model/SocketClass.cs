@@ -74,9 +74,8 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
                 try
                 {
                     //发送字符串
-                    string s1 = message;
                     // The request goes out as UTF-8 but the reply is decoded as GBK.
-                    s.Send(System.Text.Encoding.UTF8.GetBytes(s1));
+                    s.Send(System.Text.Encoding.UTF8.GetBytes(message));
 
                     //接收服务器返回数据
                     rev = socket_rev();

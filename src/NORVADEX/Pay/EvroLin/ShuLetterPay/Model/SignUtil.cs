@@ -54,8 +54,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay.Model
             var byteSign = System.Text.Encoding.UTF8.GetBytes(publicSrc);
 
             // Signs the UTF-8 bytes of "a=1&b=2" with SHA-256 and returns Base64.
-            var ans = System.Convert.ToBase64String(csp.SignData(byteSign, "SHA256"));
-            return ans;
+            return System.Convert.ToBase64String(csp.SignData(byteSign, "SHA256"));
         }
 
         public static string base64Decode(string txt)
