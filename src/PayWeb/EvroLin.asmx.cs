@@ -633,8 +633,7 @@ namespace PayWeb
             }
             catch (Exception ex)
             {
-                string str = @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
-                return str;
+                return @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
             }
         }
     }
