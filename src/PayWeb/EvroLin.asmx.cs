@@ -420,9 +420,9 @@ namespace PayWeb
         public string HandShake(string authType, string authCode)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            XDocument xmlDoc2 = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
+            XDocument xmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
             XElement xElement = new XElement("RETURN_DATA");
-            xmlDoc2.Root.Add(new XElement("BODY", xElement));
+            xmlDoc.Root.Add(new XElement("BODY", xElement));
             bool flag = false;
             using (HttpClient httpClient = new HttpClient())
             {
@@ -448,9 +448,9 @@ namespace PayWeb
                 xElement.Add(new XElement("return_code", "TIME_OUT"));
                 xElement.Add(new XElement("MESSAGE", "握手失败,网络连接异常"));
             }
-            XmlDocument xmlDocument2 = new XmlDocument();
-            xmlDocument2.LoadXml(xmlDoc2.ToString());
-            return xmlDocument2.InnerXml;
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.LoadXml(xmlDoc.ToString());
+            return xmlDocument.InnerXml;
         }
         [WebMethod(Description = "一键更新账号信息")]
         public string UptAct(string cpnId, string area)
