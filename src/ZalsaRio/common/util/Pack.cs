@@ -10,7 +10,7 @@ namespace ZalsaRio.common.util
 		{
 			uint num = (uint)((int)bs[off++] << 24);
 			num |= (uint)(((int)bs[off++] & 0xFF) << 16);
-			num |= (uint)((uint)((int)bs[off++] & 0xFF) << 8);
+			num |= (uint)((int)bs[off++] & 0xFF) << 8;
 			return num | ((uint)bs[off] & 0xFFu);
 		}
 
