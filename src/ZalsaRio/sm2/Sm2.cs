@@ -229,9 +229,7 @@ namespace ZalsaRio.sm2
 
             byte[] entlA = { (byte)((entlABits >> 8) & 0xFF), (byte)(entlABits & 0xFF) };
 
-            byte[] ZA = Sm3Hash(new[] { entlA, ida, A.GetEncoded(), B.GetEncoded(), GX.GetEncoded(), GY.GetEncoded(), aPublicKey.XCoord.GetEncoded(), aPublicKey.YCoord.GetEncoded()});
-
-            return ZA;
+            return Sm3Hash(new[] { entlA, ida, A.GetEncoded(), B.GetEncoded(), GX.GetEncoded(), GY.GetEncoded(), aPublicKey.XCoord.GetEncoded(), aPublicKey.YCoord.GetEncoded()});
         }
 
         /// <summary>
