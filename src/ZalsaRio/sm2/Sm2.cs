@@ -78,7 +78,7 @@ namespace ZalsaRio.sm2
 
             // Plaintext length is the total minus 65 bytes of C1 and 32 of C3; for 120 bytes of
             // input, C2 is 23 bytes.
-            var c2Len = encryptData.Length - 65 - 32;
+            var c2Len = encryptData.Length - 65 - DigestLength;
             byte[] kdf = KDF(encodedC2, c2Len);
             // Unlike Encrypt there is no new k to draw, so an all-zero key stream can only fail.
             if (AllZero(kdf)) throw new Exception("All zero");
@@ -87,8 +87,8 @@ namespace ZalsaRio.sm2
             for (int i = 0; i < c2.Length; i++)
                 c2[i] = (byte)(encryptData[c1Bytes.Length + i] ^ kdf[i]);
 
-            byte[] c3Bytes = new byte[32];
-            Array.Copy(encryptData, encryptData.Length - 32, c3Bytes, 0, 32);
+            byte[] c3Bytes = new byte[DigestLength];
+            Array.Copy(encryptData, encryptData.Length - DigestLength, c3Bytes, 0, DigestLength);
 
             if (!Sm3Hash(c2C1.XCoord.ToBigInteger().ToByteArray(), c2, c2C1.YCoord.ToBigInteger().ToByteArray()).SequenceEqual(c3Bytes))
                 return null;
@@ -239,7 +239,7 @@ namespace ZalsaRio.sm2
         public byte[] KDF(byte[] Z, int klen)
         {
             uint ct = 1;
-            var times = (int)Math.Ceiling(klen * 1.0 / 32);
+            var times = (int)Math.Ceiling(klen * 1.0 / DigestLength);
             var ms = new System.IO.MemoryStream();
 
             for (var i = 0; i < times; i++, ct++)
