@@ -145,11 +145,11 @@ namespace ZalsaRio.common
             }
         }
 
-        private T DecryptData<T>(string decryptedData)
+        private T DecryptData<T>(string encryptedData)
         {
             try
             {
-                return SmHelper.DecryptJsonObject<T>(decryptedData, this.encryptKey, this.encryptIV);
+                return SmHelper.DecryptJsonObject<T>(encryptedData, this.encryptKey, this.encryptIV);
             }
             catch (System.IO.IOException)
             {

@@ -22,10 +22,10 @@ namespace ZalsaRio.common.util
             return Sm2.SignWithEncode(src, keyPair);
         }
 
-        public static bool Verify(string src, String signDate, string pubKey)
+        public static bool Verify(string src, String signData, string pubKey)
         {
             var ecPoint = sm2.Sm2Util.GetPubKeyFromHexString(pubKey);
-            return Sm2.VerifyWithEncoded(src, signDate, ecPoint);
+            return Sm2.VerifyWithEncoded(src, signData, ecPoint);
         }
 
         public static string EncryptJsonObject(object obj, string key, string iv)
