@@ -32,7 +32,7 @@ namespace ZalsaRio.sm2
         /// </summary>
         public static string PublicKey2HexString(ECPoint publicKey) => StringUtils.Bytes2Hex(publicKey.GetEncoded(false));
 
-        public static string PublicKey2HexString(BigInteger privateKey) => privateKey.ToString(16);
+        public static string PrivateKey2HexString(BigInteger privateKey) => privateKey.ToString(16);
 
         public static BigInteger GetPrivateKeyFromHexString(string hexString) => new BigInteger(hexString, 16);
 
@@ -96,7 +96,7 @@ namespace ZalsaRio.sm2
         /// Returns true only for a well-formed 130-character uncompressed key that is a valid curve
         /// point.
         /// </summary>
-        public static bool CheckPubKeyIllegal(string hexString)
+        public static bool CheckPubKeyLegal(string hexString)
         {
             var upper = hexString.ToUpper().ToCharArray();
             if (upper.Length != 130) return false;
