@@ -137,18 +137,18 @@ namespace PayLantavanSign4_6_1
             Asn1OctetString s2 = (Asn1OctetString)s1[2];
             byte[] d1 = s2.GetOctets();
 
-            byte[] byte1 = KDF(Encoding.UTF8.GetBytes(password));
-            byte[] key = new byte[16], iv = new byte[16];
-            Array.Copy(byte1, 0, key, 0, 16);
-            Array.Copy(byte1, 16, iv, 0, 16);
+            byte[] derivedBytes = KDF(Encoding.UTF8.GetBytes(password));
+            byte[] iv = new byte[16], key = new byte[16];
+            Array.Copy(derivedBytes, 0, iv, 0, 16);
+            Array.Copy(derivedBytes, 16, key, 0, 16);
 
 
             // 创建cbc类型的SM4。
             PaddedBufferedBlockCipher cipher = new PaddedBufferedBlockCipher(new CbcBlockCipher(new SM4Engine()), new Pkcs7Padding());
 
-            var keyParam = new KeyParameter(iv);
+            var keyParam = new KeyParameter(key);
             // 指定加密时使用的iv和key。
-            ParametersWithIV ivAndKey = new ParametersWithIV(keyParam, key);
+            ParametersWithIV ivAndKey = new ParametersWithIV(keyParam, iv);
 
 
             // 指定为解密
