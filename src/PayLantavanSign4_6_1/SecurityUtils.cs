@@ -159,7 +159,7 @@ namespace PayLantavanSign4_6_1
             var final = cipher.DoFinal(tempBytes, processLength);
             var length = processLength + final;
 
-            byte[] cipherBytes;
+            byte[] privateKeyBytes;
             if (length < outputSize)
             {
                 int prefix = 0;
@@ -167,20 +167,20 @@ namespace PayLantavanSign4_6_1
                 {
                     prefix = 1;
                 }
-                cipherBytes = new byte[prefix + length];
-                Array.Copy(tempBytes, 0, cipherBytes, prefix, length);
+                privateKeyBytes = new byte[prefix + length];
+                Array.Copy(tempBytes, 0, privateKeyBytes, prefix, length);
             }
             else if (tempBytes[0] >= 128)
             {
-                cipherBytes = new byte[tempBytes.Length + 1];
-                Array.Copy(tempBytes, 0, cipherBytes, 1, tempBytes.Length);
+                privateKeyBytes = new byte[tempBytes.Length + 1];
+                Array.Copy(tempBytes, 0, privateKeyBytes, 1, tempBytes.Length);
             }
             else
             {
-                cipherBytes = tempBytes;
+                privateKeyBytes = tempBytes;
             }
 
-            return new ECPrivateKeyParameters(new BigInteger(cipherBytes), domainParams);
+            return new ECPrivateKeyParameters(new BigInteger(privateKeyBytes), domainParams);
         }
 
         public static X509Certificate GetCertFromSM2(byte[] sm2)
