@@ -19,14 +19,14 @@ public static class DES
         try
         {
             byte[] rgbKey = Encoding.UTF8.GetBytes(MerchantNo.Substring(0,8));
-            byte[] rgbIV = Encoding.UTF8.GetBytes(encryptString);
+            byte[] inputBytes = Encoding.UTF8.GetBytes(encryptString);
 
             DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
             dCSP.Key = rgbKey;
             dCSP.Mode = CipherMode.ECB;
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, dCSP.CreateEncryptor(), CryptoStreamMode.Write);
-            cs.Write(rgbIV, 0, rgbIV.Length);
+            cs.Write(inputBytes, 0, inputBytes.Length);
             cs.FlushFinalBlock();
             return Convert.ToBase64String(ms.ToArray());
         }
@@ -46,13 +46,13 @@ public static class DES
         try
         {
             byte[] rgbKey = Key;
-            byte[] rgbIV = Convert.FromBase64String(decryptString);
+            byte[] inputBytes = Convert.FromBase64String(decryptString);
             DESCryptoServiceProvider DCSP = new DESCryptoServiceProvider();
             DCSP.Key = rgbKey;
             DCSP.Mode = CipherMode.ECB;
             MemoryStream mStream = new MemoryStream();
             CryptoStream cStream = new CryptoStream(mStream, DCSP.CreateDecryptor(), CryptoStreamMode.Write);
-            cStream.Write(rgbIV, 0, rgbIV.Length);
+            cStream.Write(inputBytes, 0, inputBytes.Length);
             cStream.FlushFinalBlock();
             return Encoding.UTF8.GetString(mStream.ToArray());
         }
