@@ -28,8 +28,8 @@ namespace sdk_cop
 		public string getPUB() {
 			return pub;
 		}
-		public void setPUB(string IN) {
-			this.pub = IN;
+		public void setPUB(string pub) {
+			this.pub = pub;
 		}
 	}
 
