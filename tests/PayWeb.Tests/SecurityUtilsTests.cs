@@ -21,7 +21,7 @@ using Xunit;
 
 namespace PayWeb.Tests
 {
-    /// <summary>003 部分：SM2 签名（PKCS#7 包装）与验签</summary>
+    /// <summary>PayLantavanSign4_6_1.SecurityUtils：SM2 签名（PKCS#7 包装）与验签</summary>
     public class SecurityUtilsTests
     {
         /// <summary>按 SecurityUtils 读取的布局写一个 .sm2 文件：私钥 d 以口令派生的 SM4-CBC 加密，另附证书。</summary>

@@ -13,7 +13,7 @@ using ZalsaRio.common.util;
 
 namespace PayWeb.Tests
 {
-    /// <summary>002 ZalsaRio 客户端的国密（SmHelper）：SM2 签名/验签（默认用户 ID）、SM4-CBC、SM3，须与标准实现（BouncyCastle）互通</summary>
+    /// <summary>ZalsaRio 客户端的国密（SmHelper）：SM2 签名/验签（默认用户 ID）、SM4-CBC、SM3，须与标准实现（BouncyCastle）互通</summary>
     public class ZalsaRioClientTests
     {
         [Fact]
