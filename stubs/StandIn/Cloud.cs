@@ -70,7 +70,6 @@ public static class Cloud
             Registered[key] = r.Json;
             return Resp.Json(new { code = 0, message = isNew ? "注册成功" : "更新成功", data = new { key, count = Registered.Count } });
         });
-        // LoggerHelper.writeToEs(cpnId, erpCpnId, area, payId, payChannel, json, index): one payment record.
         // LoggerHelper.writeToEs: payment records (index payrecord, with PayID) are kept as orders; other indexes as log lines.
         Program.Route("xml/PayLog/WriteToEs", r =>
         {
