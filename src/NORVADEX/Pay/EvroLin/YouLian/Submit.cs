@@ -137,19 +137,19 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                 // name percent-escaped for transport, so the gateway must verify against the
                 // unescaped value. Moving the escape before MakeSign would change the signature.
                 string text = ToUrl(sortedDictionary);
-                string text2 = MakeSign(text);
+                string sign = MakeSign(text);
                 if (sortedDictionary.ContainsKey("goods_name"))
                 {
                     sortedDictionary["goods_name"] = Uri.EscapeDataString(sortedDictionary["goods_name"].ToString());
                 }
 
                 text = ToUrl(sortedDictionary);
-                text = text + "&sign=" + text2;
+                text = text + "&sign=" + sign;
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======开始支付：" + text);
                
-                string text3 = new HttpUtil().HttpPost(url+ payUrl, text);
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======支付响应：" + text3);
-                PayResponse payResponse = JsonConvert.DeserializeObject<PayResponse>(text3);
+                string response = new HttpUtil().HttpPost(url+ payUrl, text);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======支付响应：" + response);
+                PayResponse payResponse = JsonConvert.DeserializeObject<PayResponse>(response);
                 // If the response body deserializes to null, this check is skipped and the next
                 // branch dereferences null. The NullReferenceException is reported by the catch.
                 if (payResponse != null && payResponse.status != "10000")
@@ -262,7 +262,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                 // converting to UTC. It is computed once per outer pass, so every request in that
                 // pass shares it.
                 TimeSpan timeSpan = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                string text = Convert.ToInt64(timeSpan.TotalSeconds).ToString();
+                string orderTime = Convert.ToInt64(timeSpan.TotalSeconds).ToString();
                 for (int j = 0; j < num; j++)
                 {
                     string service = GetService(2, this.servicetype);
@@ -282,21 +282,21 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                         },
                         {
                             "order_time",
-                            text
+                            orderTime
                         },
                         {
                             "nonce_str",
                             Guid.NewGuid().ToString().Replace("-", "")
                         }
                     };
-                    string text2 = ToUrl(sortedDictionary);
-                    string text3 = MakeSign(text2);
-                    text2 = text2 + "&sign=" + text3;
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======开始查询：" + text2);
-                    string text4 = new HttpUtil().HttpPost(url+ orderQuery, text2);
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======查询响应：" + text4);
+                    string text = ToUrl(sortedDictionary);
+                    string sign = MakeSign(text);
+                    text = text + "&sign=" + sign;
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======开始查询：" + text);
+                    string response = new HttpUtil().HttpPost(url+ orderQuery, text);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", order_id + "======查询响应：" + response);
 
-                    result = JsonConvert.DeserializeObject<PayResponse>(text4);
+                    result = JsonConvert.DeserializeObject<PayResponse>(response);
                     if (result.paystatus == 0)
                     {
                         continue;
@@ -355,13 +355,13 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                     }
                 };
                 string text = ToUrl(sortedDictionary);
-                string text2 = MakeSign(text);
-                text = text + "&sign=" + text2;
+                string sign = MakeSign(text);
+                text = text + "&sign=" + sign;
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======开始退款：" + text);
                
-                string text3 = new HttpUtil().HttpPost(url+ refundUrl, text);
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======退款响应：" + text3);
-                RefundResponse refundResponse = JsonConvert.DeserializeObject<RefundResponse>(text3);
+                string response = new HttpUtil().HttpPost(url+ refundUrl, text);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======退款响应：" + response);
+                RefundResponse refundResponse = JsonConvert.DeserializeObject<RefundResponse>(response);
                 if (refundResponse != null && refundResponse.status != "10000")
                 {
                     xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>远程返回：" + refundResponse.message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
@@ -438,9 +438,9 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                 text = JsonConvert.SerializeObject(sortedDictionary);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======开始撤销：" + text);
                
-                string text2 = new HttpUtil().HttpPost(url+ cancelUrl, text);
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======撤销响应：" + text2);
-                RefundResponse refundResponse = JsonConvert.DeserializeObject<RefundResponse>(text2);
+                string response = new HttpUtil().HttpPost(url+ cancelUrl, text);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("YouLian", orderid + "======撤销响应：" + response);
+                RefundResponse refundResponse = JsonConvert.DeserializeObject<RefundResponse>(response);
                 if (refundResponse != null && refundResponse.status != "10000")
                 {
                     xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>远程返回：" + refundResponse.message + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
