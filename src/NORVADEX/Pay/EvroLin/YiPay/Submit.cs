@@ -392,21 +392,21 @@ namespace NORVADEX.Pay.EvroLin.YiPay
                 if (record.trade_state == TradeState.Unpaid.GetHashCode().ToString())
                 {
                     QueryRecord prr = new QueryRecord();
-                    string tiems = ConfigurationManager.AppSettings["LMPollingTimes"];
-                    int f = Convert.ToInt32(string.IsNullOrEmpty(tiems) ? "60" : tiems);
-                    for (int i = 0; i < f; i++)
+                    string times = ConfigurationManager.AppSettings["LMPollingTimes"];
+                    int maxTimes = Convert.ToInt32(string.IsNullOrEmpty(times) ? "60" : times);
+                    for (int i = 0; i < maxTimes; i++)
                     {
-                        var rdxl = Inquire(String.Empty, order_id, string.Empty, rec_organ, ref prr);
+                        var queryDoc = Inquire(String.Empty, order_id, string.Empty, rec_organ, ref prr);
 
                         XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(rdxl.ToString());
+                        xmlDoc.LoadXml(queryDoc.ToString());
 
                         string return_code = GetXmlNode(xmlDoc.InnerXml, "return_code");
                         // The whole reply text is searched for "SUCCESS", not just return_code.
                         if (xmlDoc.InnerXml.IndexOf("SUCCESS") != -1)
                         {
                             pr.TransID = record.trade_id;
-                            return rdxl;
+                            return queryDoc;
                         }
                         // Inquire returns the raw trade_state as return_code, so only unpaid ("0")
                         // keeps the loop going. Any other state or error code ends polling and
@@ -414,7 +414,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay
                         if (return_code != "0")
                         {
                             pr.TransID = record.trade_id;
-                            return rdxl;
+                            return queryDoc;
                         }
                         System.Threading.Thread.Sleep(1000);//1秒查询1次
                     }
