@@ -31,11 +31,11 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
         public XmlDocument Pay(string auth_type, string order_id, string subject, int money, decimal discountableMoney, string auth_code,
             string rec_organ, string rec_device, string rec_man, string goods_info, string cpnid, ref PayRecord.PayRecord pr)
         {
-            var xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            var xElementNew1 = new XElement("RETURN_DATA");
-            var xElement1 = new XElement("BODY", xElementNew1);
-            xresult1.Root.Add(xElement1);
-            var doc1 = new XmlDocument();
+            var xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            var returnData = new XElement("RETURN_DATA");
+            var body = new XElement("BODY", returnData);
+            xDoc.Root.Add(body);
+            var doc = new XmlDocument();
             string returnmsg = "";
             try
             {
@@ -47,9 +47,9 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                 }
                 catch (WebException we)
                 {
-                    xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>500</CODE>" + we.Message + @"<TITLE></TITLE><MESSAGE>支付失败,错误信息:未获取到用户信息</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                    doc1.LoadXml(xresult1.ToString());
-                    return doc1;
+                    xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>500</CODE>" + we.Message + @"<TITLE></TITLE><MESSAGE>支付失败,错误信息:未获取到用户信息</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc.LoadXml(xDoc.ToString());
+                    return doc;
                 }
 
 
@@ -59,7 +59,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                     string.IsNullOrWhiteSpace(jobject["data"]?["ip"]?.ToString()) ||
                     string.IsNullOrWhiteSpace(jobject["data"]?["signNo"]?.ToString()))
                 {
-                    xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>500</CODE>" + jobject["message"].ToString() + @"<TITLE></TITLE><MESSAGE>支付失败,错误信息:未获取到用户信息</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>500</CODE>" + jobject["message"].ToString() + @"<TITLE></TITLE><MESSAGE>支付失败,错误信息:未获取到用户信息</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 else
                 {
@@ -137,28 +137,28 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + returnmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
-            doc1.LoadXml(xresult1.ToString());
-            return doc1;
+            doc.LoadXml(xDoc.ToString());
+            return doc;
         }
         /// <summary>
         /// 支付状态查询
         /// </summary>
         public XmlDocument Inquire(string order_id, string pay_nd, string auth_type, string rec_organ, string orderTransType = "pay", bool isFor = false)
         {
-            var xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            var xElementNew1 = new XElement("RETURN_DATA");
-            var xElement1 = new XElement("BODY", xElementNew1);
-            xresult1.Root.Add(xElement1);
+            var xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            var returnData = new XElement("RETURN_DATA");
+            var body = new XElement("BODY", returnData);
+            xDoc.Root.Add(body);
             string querymsg = "";
             try
             {
                 int timeout = 1;
                 if (isFor)
                 {
-                    string isfor = ConfigurationManager.AppSettings["LMPollingTimes"];
-                    timeout = Convert.ToInt32(string.IsNullOrEmpty(isfor) ? "45" : isfor);
+                    string times = ConfigurationManager.AppSettings["LMPollingTimes"];
+                    timeout = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
                 }
                 while (timeout > 0)
                 {
@@ -206,30 +206,30 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                                 paydetail = paydetail + "}";
                             }
                         }
-                        xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                        xElementNew1 = new XElement("RETURN_DATA");
-                        xElement1 = new XElement("BODY", xElementNew1);
-                        xresult1.Root.Add(xElement1);
-                        xElementNew1.Add(new XElement("return_code", "SUCCESS"));
-                        xElementNew1.Add(new XElement("return_msg", ""));
-                        xElementNew1.Add(new XElement("order_id", order_id));
-                        xElementNew1.Add(new XElement("pay_detail", paydetail));
-                        xElementNew1.Add(new XElement("pay_nd", response?.transOrderId));
-                        xElementNew1.Add(new XElement("money_type", "CNY"));
-                        xElementNew1.Add(new XElement("money", (Convert.ToDecimal(response?.amount) / 100).ToString()));
-                        xElementNew1.Add(new XElement("pay_info", "银联一码付_查询"));
-                        xElementNew1.Add(new XElement("payment", GetPayType()));
+                        xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+                        returnData = new XElement("RETURN_DATA");
+                        body = new XElement("BODY", returnData);
+                        xDoc.Root.Add(body);
+                        returnData.Add(new XElement("return_code", "SUCCESS"));
+                        returnData.Add(new XElement("return_msg", ""));
+                        returnData.Add(new XElement("order_id", order_id));
+                        returnData.Add(new XElement("pay_detail", paydetail));
+                        returnData.Add(new XElement("pay_nd", response?.transOrderId));
+                        returnData.Add(new XElement("money_type", "CNY"));
+                        returnData.Add(new XElement("money", (Convert.ToDecimal(response?.amount) / 100).ToString()));
+                        returnData.Add(new XElement("pay_info", "银联一码付_查询"));
+                        returnData.Add(new XElement("payment", GetPayType()));
                         timeout = -1;
                     }
                     else if (response?.respCode == "000000" && response?.orderStatus == "1")
                     {
-                        xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.orderStatus + "；" + response?.respDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.orderStatus + "；" + response?.respDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         timeout = -1;
                     }
                     else
                     {
                         timeout -= 5;
-                        xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.respDesc + @";" + response?.respCode + "-" + response?.orderStatus + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.respDesc + @";" + response?.respCode + "-" + response?.orderStatus + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         System.Threading.Thread.Sleep(2000);
                     }
 
@@ -249,15 +249,15 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                     }
                 }
                 
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + s) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + querymsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + querymsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
-            var docxml12 = new XmlDocument();
-            docxml12.LoadXml(xresult1.ToString());
-            return docxml12;
+            var doc = new XmlDocument();
+            doc.LoadXml(xDoc.ToString());
+            return doc;
         }
         /// <summary>
         /// 退款
@@ -265,10 +265,10 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
         public XmlDocument Refund(string refund_id, string order_id, string pay_nd, int money, int refund_fee, string auth_type, string rec_organ, string rec_device, string rec_man, string reason)
         {
             var doc = new XmlDocument();
-            var xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            var xElementNew1 = new XElement("RETURN_DATA");
-            var xElement1 = new XElement("BODY", xElementNew1);
-            xresult1.Root.Add(xElement1);
+            var xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            var returnData = new XElement("RETURN_DATA");
+            var body = new XElement("BODY", returnData);
+            xDoc.Root.Add(body);
             string refundmsg = "";
             try
             {
@@ -296,26 +296,26 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             }
             catch (WebException e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + refundmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + e.Message + e.InnerException?.Message + refundmsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception e)
             {
-                xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + refundmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + refundmsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
-            doc.LoadXml(xresult1.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
 
         public XmlDocument Cancel(string order_id, string rec_organ, string rec_device, string rec_man, string pay_nd, string cancel_Id, int money)
         {
-            var xresult1 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            var xElementNew1 = new XElement("RETURN_DATA");
-            var xElement1 = new XElement("BODY", xElementNew1);
-            xresult1.Root.Add(xElement1);
+            var xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            var returnData = new XElement("RETURN_DATA");
+            var body = new XElement("BODY", returnData);
+            xDoc.Root.Add(body);
             
-            var docxml12 = new XmlDocument();
-            docxml12.LoadXml(xresult1.ToString());
-            return docxml12;
+            var doc = new XmlDocument();
+            doc.LoadXml(xDoc.ToString());
+            return doc;
         }
         /// <summary>
         /// 获得平台标志
