@@ -108,8 +108,8 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
                 var len = auth_code.Length;
                 string json = "";
                 var lst = new List<PostGoods>();
-                var getg = pr.ActGoods;
-                new GoodSHelper().Isup(goods_info, getg, ref lst);
+                var actGoods = pr.ActGoods;
+                new GoodSHelper().Isup(goods_info, actGoods, ref lst);
                 if (len != 0)
                 {
                     // A wallet is chosen from the shape of the auth code. An 18-character code
@@ -271,22 +271,22 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
             var money_info = "";
             try
             {
-                var Wmodel = Query(order_id, pay_nd);
-                if (Wmodel.trade_state == "0")
+                var quResult = Query(order_id, pay_nd);
+                if (quResult.trade_state == "0")
                 {
                     bodyData.Add(new XElement("return_code", "SUCCESS"));
                     bodyData.Add(new XElement("MESSAGE", ""));
                     bodyData.Add(new XElement("order_id", order_id));
-                    bodyData.Add(new XElement("pay_nd", Wmodel.transaction_id));
+                    bodyData.Add(new XElement("pay_nd", quResult.transaction_id));
                     bodyData.Add(new XElement("money_type", "RMB"));
-                    bodyData.Add(new XElement("money", Wmodel.total_fee));
+                    bodyData.Add(new XElement("money", quResult.total_fee));
                     bodyData.Add(new XElement("pay_info", "天府银行_支付"));
-                    string paytype = GetPayType(Wmodel.trans_channel);
+                    string paytype = GetPayType(quResult.trans_channel);
                     bodyData.Add(new XElement("payment", paytype));
                 }
                 else
                 {
-                    doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>错误代码：{XmlText(Wmodel.retCode)},错误信息：{XmlText(Wmodel.pay_info)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>错误代码：{XmlText(quResult.retCode)},错误信息：{XmlText(quResult.pay_info)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
 
             }
@@ -377,7 +377,7 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
                 // Cancel first polls the order to learn its trans_channel, which the cancel
                 // request has to carry. This can wait through the full polling period while the
                 // order is still pending.
-                var yQModel = Query(order_id, pay_nd, true);
+                var quResult = Query(order_id, pay_nd, true);
                 var dic = BaseParams();
                 dic.Add("service", "cancel_order");
                 dic.Add("partner", partner);
@@ -386,7 +386,7 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
                 dic.Add("transaction_id", pay_nd);
                 dic.Add("total_fee", (Convert.ToDecimal(money) / 100).ToString());
                 dic.Add("fee_type", "1");
-                dic.Add("trans_channel", yQModel?.trans_channel);
+                dic.Add("trans_channel", quResult?.trans_channel);
                 string sign = SignHelper.Getsign(dic, key);
                 dic.Add("sign", sign.ToLower());
                 var rData = HttpUtil.HttpPost(req_url + cancel_url, JsonConvert.SerializeObject(dic), order_id);
