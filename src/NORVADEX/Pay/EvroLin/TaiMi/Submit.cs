@@ -162,7 +162,6 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
                 }
 
 
-                string rturn = null;
               
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("TaiMi", order_id + "======支付请求报文：" + JsonConvert.SerializeObject(dic, Newtonsoft.Json.Formatting.None));
                 // This goes through doPost2 because dic holds an object value; doPost accepts only
