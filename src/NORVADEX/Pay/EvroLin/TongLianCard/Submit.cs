@@ -161,8 +161,7 @@ namespace NORVADEX.Pay.EvroLin.TongLianCard
         {
             try
             {
-                var response = this.QueryOrder(order_id, 1);
-                return response;
+                return this.QueryOrder(order_id, 1);
             }
             catch (Exception e)
             {
@@ -184,8 +183,7 @@ namespace NORVADEX.Pay.EvroLin.TongLianCard
                 {
                     orderDt = mk.Dt;
                 }
-                var response = this.QueryOrder(refund_id);
-                return response;
+                return this.QueryOrder(refund_id);
             }
             catch (Exception)
             {

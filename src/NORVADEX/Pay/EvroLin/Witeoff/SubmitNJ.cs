@@ -434,8 +434,7 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
         {
             if (this.isacronym == "0" || string.IsNullOrEmpty(this.isacronym))
             {
-                var payType = autype == "0100114025" ? "商场抵用券" : "商场团购券";
-                return payType;
+                return autype == "0100114025" ? "商场抵用券" : "商场团购券";
             }
             else
             {

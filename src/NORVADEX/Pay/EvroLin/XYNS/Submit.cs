@@ -433,8 +433,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             // Random.Next's upper bound is exclusive, so length 9 gives 000000000 to 999999998. A
             // new Random per call seeded in the same tick can repeat numbers. Lengths of 10 or
             // more overflow int.Parse.
-            string noStr = new Random().Next(int.Parse(maxnum)).ToString().PadLeft(length, '0');
-            return noStr;
+            return new Random().Next(int.Parse(maxnum)).ToString().PadLeft(length, '0');
         }
 
         private string GetPayType(string auth_type)
