@@ -44,10 +44,10 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                     // A missing or empty isacronym defaults to "1", which makes GetPayType return
                     // the plain channel name.
                     isacronym = configs.Element("isacronym") == null || string.IsNullOrEmpty(configs.Element("isacronym").Value) ? "1" : configs.Element("isacronym").Value.Trim();
-                    var csarrs = configs.Element("CodeRelation") == null ? null : JsonConvert.DeserializeObject<List<YsepayCodeRelation>>(configs.Element("CodeRelation").Value.Trim());
+                    var codeRelations = configs.Element("CodeRelation") == null ? null : JsonConvert.DeserializeObject<List<YsepayCodeRelation>>(configs.Element("CodeRelation").Value.Trim());
                     // CodeRelation lets one config serve several stores. A store whose code
                     // matches rec_organ gets its own seller_id in place of the file-wide one.
-                    YsepayCodeRelation yscode = csarrs?.FirstOrDefault(x => x.Code == rec_organ);
+                    YsepayCodeRelation yscode = codeRelations?.FirstOrDefault(x => x.Code == rec_organ);
                     if (yscode != null)
                     {
                         seller_id = yscode.Seller_id;
@@ -403,10 +403,10 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                 {
                     // The refund_id sent with the refund is needed again here as out_request_no to
                     // find the refund.
-                    var nmstr = REFUNDInquire(ordertime, out_trade_no, refund_id);
+                    var refundQuery = REFUNDInquire(ordertime, out_trade_no, refund_id);
                     // Only a confirmed "success" counts. An "in_process" answer on this single
                     // check is reported as a refund failure.
-                    if (nmstr.ysepay_online_trade_refund_query_response.code == "10000" && nmstr.ysepay_online_trade_refund_query_response.refund_state == "success")
+                    if (refundQuery.ysepay_online_trade_refund_query_response.code == "10000" && refundQuery.ysepay_online_trade_refund_query_response.refund_state == "success")
                     {
                         // A fresh document is built so the success reply does not carry anything
                         // added to the earlier one.
@@ -425,7 +425,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                     }
                     else
                     {
-                        reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + nmstr.ysepay_online_trade_refund_query_response.sub_msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        reDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + refundQuery.ysepay_online_trade_refund_query_response.sub_msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
 
                 }
