@@ -63,8 +63,8 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
 
             XDocument xXmlXDocument = null;
             xXmlXDocument = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement senddets0 = new XElement("RETURN_DATA");
-            xXmlXDocument.Root.Add(new XElement("BODY", senddets0));
+            XElement data = new XElement("RETURN_DATA");
+            xXmlXDocument.Root.Add(new XElement("BODY", data));
             #region 支付宝，微信，百度
             // The checks run in this order, so when authType holds more than one code, the last
             // match wins ("77" over "99" over "88"). The "ico" entry below always gets "baidu",
@@ -103,23 +103,23 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             {
                 if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
-                    senddets0.Add(new XElement("return_code", "FAIL"));
-                    senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
+                    data.Add(new XElement("return_code", "FAIL"));
+                    data.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
                     XmlDocument xXmlDoc = new XmlDocument();
                     xXmlDoc.LoadXml(xXmlXDocument.ToString());
                     return xXmlDoc;
                 }
-                senddets0.Add(new XElement("return_code", "SUCCESS"));
-                senddets0.Add(new XElement("pay_nd", paraKey[1]));
-                senddets0.Add(new XElement("MESSAGE", string.Format("交易成功")));
+                data.Add(new XElement("return_code", "SUCCESS"));
+                data.Add(new XElement("pay_nd", paraKey[1]));
+                data.Add(new XElement("MESSAGE", string.Format("交易成功")));
                 XmlDocument xXmlDoc2 = new XmlDocument();
                 xXmlDoc2.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc2;
             }
             else
             {
-                senddets0.Add(new XElement("return_code", "FAIL"));
-                senddets0.Add(new XElement("MESSAGE", string.Format("交易失败")));
+                data.Add(new XElement("return_code", "FAIL"));
+                data.Add(new XElement("MESSAGE", string.Format("交易失败")));
                 XmlDocument xXmlDoc = new XmlDocument();
                 xXmlDoc.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc;
@@ -135,8 +135,8 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
 
             XDocument xXmlXDocument = null;
             xXmlXDocument = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement senddets0 = new XElement("RETURN_DATA");
-            xXmlXDocument.Root.Add(new XElement("BODY", senddets0));
+            XElement data = new XElement("RETURN_DATA");
+            xXmlXDocument.Root.Add(new XElement("BODY", data));
             #region 支付宝，微信，百度
             if (authType.Contains("88"))
             {
@@ -169,32 +169,32 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             {
                 if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
-                    senddets0.Add(new XElement("return_code", "FAIL"));
-                    senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
+                    data.Add(new XElement("return_code", "FAIL"));
+                    data.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
                     XmlDocument xXmlDoc = new XmlDocument();
                     xXmlDoc.LoadXml(xXmlXDocument.ToString());
                     return xXmlDoc;
                 }
-                senddets0.Add(new XElement("return_code", "SUCCESS"));
-                senddets0.Add(new XElement("pay_nd", paraKey[1]));
-                senddets0.Add(new XElement("MESSAGE", string.Format("查询成功")));
+                data.Add(new XElement("return_code", "SUCCESS"));
+                data.Add(new XElement("pay_nd", paraKey[1]));
+                data.Add(new XElement("MESSAGE", string.Format("查询成功")));
                 XmlDocument xXmlDoc2 = new XmlDocument();
                 xXmlDoc2.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc2;
             }
             else if (paraKey[0] == "3")
             {
-                senddets0.Add(new XElement("return_code", "USER"));
-                senddets0.Add(new XElement("pay_nd", paraKey[1]));
-                senddets0.Add(new XElement("MESSAGE", string.Format("正在支付")));
+                data.Add(new XElement("return_code", "USER"));
+                data.Add(new XElement("pay_nd", paraKey[1]));
+                data.Add(new XElement("MESSAGE", string.Format("正在支付")));
                 XmlDocument xXmlDoc2 = new XmlDocument();
                 xXmlDoc2.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc2;
             }
             else
             {
-                senddets0.Add(new XElement("return_code", "FAIL"));
-                senddets0.Add(new XElement("MESSAGE", string.Format("交易失败")));
+                data.Add(new XElement("return_code", "FAIL"));
+                data.Add(new XElement("MESSAGE", string.Format("交易失败")));
                 XmlDocument xXmlDoc = new XmlDocument();
                 xXmlDoc.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc;
@@ -210,8 +210,8 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
 
             XDocument xXmlXDocument = null;
             xXmlXDocument = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement senddets0 = new XElement("RETURN_DATA");
-            xXmlXDocument.Root.Add(new XElement("BODY", senddets0));
+            XElement data = new XElement("RETURN_DATA");
+            xXmlXDocument.Root.Add(new XElement("BODY", data));
             #region 支付宝，微信，百度
             if (authType.Contains("88"))
             {
@@ -244,23 +244,23 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             {
                 if (paraKey[paraKey.Length - 1] != BuildCheckSign(paraKey, key))
                 {
-                    senddets0.Add(new XElement("return_code", "FAIL"));
-                    senddets0.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
+                    data.Add(new XElement("return_code", "FAIL"));
+                    data.Add(new XElement("MESSAGE", string.Format("sign校验失败")));
                     XmlDocument xXmlDoc = new XmlDocument();
                     xXmlDoc.LoadXml(xXmlXDocument.ToString());
                     return xXmlDoc;
                 }
-                senddets0.Add(new XElement("return_code", "SUCCESS"));
-                senddets0.Add(new XElement("pay_nd", paraKey[1]));
-                senddets0.Add(new XElement("MESSAGE", string.Format("退款成功")));
+                data.Add(new XElement("return_code", "SUCCESS"));
+                data.Add(new XElement("pay_nd", paraKey[1]));
+                data.Add(new XElement("MESSAGE", string.Format("退款成功")));
                 XmlDocument xXmlDoc2 = new XmlDocument();
                 xXmlDoc2.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc2;
             }
             else
             {
-                senddets0.Add(new XElement("return_code", "FAIL"));
-                senddets0.Add(new XElement("MESSAGE", string.Format("退款失败")));
+                data.Add(new XElement("return_code", "FAIL"));
+                data.Add(new XElement("MESSAGE", string.Format("退款失败")));
                 XmlDocument xXmlDoc = new XmlDocument();
                 xXmlDoc.LoadXml(xXmlXDocument.ToString());
                 return xXmlDoc;
