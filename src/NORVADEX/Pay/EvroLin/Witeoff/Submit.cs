@@ -87,8 +87,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
         public XmlDocument Pay(string autype, string order_id, string subject, decimal money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, string vercertificate_count, ref PayRecord.PayRecord pr)
         {
             XDocument shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retMsgXml2 = new XElement("RETURN_DATA");
-            shuchudoc.Root.Add(new XElement("BODY", retMsgXml2));
+            XElement retMsgXml = new XElement("RETURN_DATA");
+            shuchudoc.Root.Add(new XElement("BODY", retMsgXml));
             try
             {
                 // apitype "1" switches the whole call to SubmitNJ, and none of the logic below
@@ -155,14 +155,14 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
                     pr.Stt = Enum_PayStatuss.Paysuccess;
                     pr.Record();
                     LoggerHelper.writeToEs(pr.CpnID, pr.ERPCpnId, pr.Area, pr.PayID, pr.PayChannel, JsonConvert.SerializeObject(pr), "payrecord");
-                    retMsgXml2.Add(new XElement("return_code", "SUCCESS"));
-                    retMsgXml2.Add(new XElement("MESSAGE", ""));
-                    retMsgXml2.Add(new XElement("order_id", order_id));
-                    retMsgXml2.Add(new XElement("pay_nd", string.Join(",", pay_nd_list.ToArray()) ?? ""));
-                    retMsgXml2.Add(new XElement("money_type", "CNY"));
-                    retMsgXml2.Add(new XElement("money", money));
-                    retMsgXml2.Add(new XElement("pay_info", "恒远_核销"));
-                    retMsgXml2.Add(new XElement("payment", GetPayType(autype)));
+                    retMsgXml.Add(new XElement("return_code", "SUCCESS"));
+                    retMsgXml.Add(new XElement("MESSAGE", ""));
+                    retMsgXml.Add(new XElement("order_id", order_id));
+                    retMsgXml.Add(new XElement("pay_nd", string.Join(",", pay_nd_list.ToArray()) ?? ""));
+                    retMsgXml.Add(new XElement("money_type", "CNY"));
+                    retMsgXml.Add(new XElement("money", money));
+                    retMsgXml.Add(new XElement("pay_info", "恒远_核销"));
+                    retMsgXml.Add(new XElement("payment", GetPayType(autype)));
                 }
                 else
                 {
@@ -191,8 +191,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
         public XmlDocument Prepare(string auth_code, string mobile,int money,string autype , string receipt)
         {
             XDocument shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retMsgXml2 = new XElement("RETURN_DATA");
-            shuchudoc.Root.Add(new XElement("BODY", retMsgXml2));
+            XElement retMsgXml = new XElement("RETURN_DATA");
+            shuchudoc.Root.Add(new XElement("BODY", retMsgXml));
             try
             {
                 if(apitype == "1")
@@ -254,21 +254,21 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
                 var data =JsonConvert.DeserializeObject<PrepareRoot>(response);
                 if (data != null && data.result == 1)
                 {
-                    retMsgXml2.Add(new XElement("return_code", "SUCCESS"));
-                    retMsgXml2.Add(new XElement("MESSAGE", ""));
-                    retMsgXml2.Add(new XElement("order_id", ""));
-                    retMsgXml2.Add(new XElement("pay_nd", ""));
-                    retMsgXml2.Add(new XElement("grouptype", data.query.groupon_type));
-                    retMsgXml2.Add(new XElement("money_type", "CNY"));
-                    retMsgXml2.Add(new XElement("money", data.query.original_amount));
+                    retMsgXml.Add(new XElement("return_code", "SUCCESS"));
+                    retMsgXml.Add(new XElement("MESSAGE", ""));
+                    retMsgXml.Add(new XElement("order_id", ""));
+                    retMsgXml.Add(new XElement("pay_nd", ""));
+                    retMsgXml.Add(new XElement("grouptype", data.query.groupon_type));
+                    retMsgXml.Add(new XElement("money_type", "CNY"));
+                    retMsgXml.Add(new XElement("money", data.query.original_amount));
                     // ss_id goes back to the till encrypted; Pay decrypts it, so both sides must
                     // use the same DESEncrypt key.
-                    retMsgXml2.Add(new XElement("certificate_code", DESEncrypt.EncryptBase64(data.query.ss_id)));
-                    retMsgXml2.Add(new XElement("certificate_count", data.query.certificate_count));
-                    retMsgXml2.Add(new XElement("pay_amount", data.query.original_amount));
-                    retMsgXml2.Add(new XElement("sku_id", data.query.sku_id));
-                    retMsgXml2.Add(new XElement("pay_info", "恒远_验券"));
-                    retMsgXml2.Add(new XElement("payment", "恒远券"));
+                    retMsgXml.Add(new XElement("certificate_code", DESEncrypt.EncryptBase64(data.query.ss_id)));
+                    retMsgXml.Add(new XElement("certificate_count", data.query.certificate_count));
+                    retMsgXml.Add(new XElement("pay_amount", data.query.original_amount));
+                    retMsgXml.Add(new XElement("sku_id", data.query.sku_id));
+                    retMsgXml.Add(new XElement("pay_info", "恒远_验券"));
+                    retMsgXml.Add(new XElement("payment", "恒远券"));
                 }
                 else
                 {
@@ -296,8 +296,8 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
         public XmlDocument Inquire(string autype, string out_trade_no, string pay_no)
         {
             XDocument shuchudoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retMsgXml2 = new XElement("RETURN_DATA");
-            shuchudoc.Root.Add(new XElement("BODY", retMsgXml2));
+            XElement retMsgXml = new XElement("RETURN_DATA");
+            shuchudoc.Root.Add(new XElement("BODY", retMsgXml));
             try
             {
                 if (apitype == "1")
@@ -332,14 +332,14 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
                 // A null data or query also ends in the catch, which logs the error document.
                 if (data.result == 1)
                 {
-                    retMsgXml2.Add(new XElement("return_code", "SUCCESS"));
-                    retMsgXml2.Add(new XElement("MESSAGE", ""));
-                    retMsgXml2.Add(new XElement("order_id", out_trade_no));
-                    retMsgXml2.Add(new XElement("pay_nd", ""));
-                    retMsgXml2.Add(new XElement("money_type", "CNY"));
-                    retMsgXml2.Add(new XElement("money", data.query.totalAmount));
-                    retMsgXml2.Add(new XElement("pay_info", "恒远_核销"));
-                    retMsgXml2.Add(new XElement("payment", GetPayType(autype)));
+                    retMsgXml.Add(new XElement("return_code", "SUCCESS"));
+                    retMsgXml.Add(new XElement("MESSAGE", ""));
+                    retMsgXml.Add(new XElement("order_id", out_trade_no));
+                    retMsgXml.Add(new XElement("pay_nd", ""));
+                    retMsgXml.Add(new XElement("money_type", "CNY"));
+                    retMsgXml.Add(new XElement("money", data.query.totalAmount));
+                    retMsgXml.Add(new XElement("pay_info", "恒远_核销"));
+                    retMsgXml.Add(new XElement("payment", GetPayType(autype)));
 
                 }
                 else
