@@ -263,11 +263,11 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 Common.DataCache.SetCache(order_id+"_accinfo", tmpAccInfoXml);
                 if (i == 0)
                 {
-                    string tmpHeaderXml2 = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
+                    string headerXml = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    HDR objHdr = (HDR)xmlUtil.XmlStringToStruct(tmpHeaderXml2);
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
-                    List<AccInfo> crdInfo_return = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
+                    HDR objHdr = (HDR)xmlUtil.XmlStringToStruct(headerXml);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    List<AccInfo> crdInfo_return = (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
                     RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                     RETURN_DATA.Add(new XElement("MESSAGE", ""));
                     RETURN_DATA.Add(new XElement("order_id", order_id));
@@ -280,8 +280,8 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                    
                     string blalance = string.Empty;
                     var xml_return = BalanceQuery(order_id,rec_device, crdType+"|"+cardid, oldpwd);
-                    XmlNode reCode1 = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
-                    if (reCode1 != null && reCode1.InnerText == "SUCCESS")
+                    XmlNode returnCode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
+                    if (returnCode != null && returnCode.InnerText == "SUCCESS")
                     {
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
@@ -511,12 +511,12 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 Common.DataCache.SetCache(order_id + "_accinfo", tmpAccInfoXml);
                 if (rescode == 1)
                 {
-                    string tmpHeaderXml2 = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
+                    string headerXml = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    HDR objHdr = (HDR)xmlUtil.XmlStringToStruct(tmpHeaderXml2);
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    HDR objHdr = (HDR)xmlUtil.XmlStringToStruct(headerXml);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
                     //查询返回Acc
-                    List<AccInfo> crdInfo_return = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
+                    List<AccInfo> crdInfo_return = (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
 
                     RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                     RETURN_DATA.Add(new XElement("MESSAGE", ""));
@@ -530,8 +530,8 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
 
                     string blalance = string.Empty;
                     var xml_return = BalanceQuery(order_id, rec_device, crdType + "|" + cardid, oldpwd);
-                    XmlNode reCode1 = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
-                    if (reCode1 != null && reCode1.InnerText == "SUCCESS")
+                    XmlNode returnCode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
+                    if (returnCode != null && returnCode.InnerText == "SUCCESS")
                     {
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
@@ -626,9 +626,9 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 hdrObj.Credential = credential;
                 hdrObj.KeyID = "";
                 hdrObj.Op = 0;
-                string strHdrObj2 = hdrObj.StructToXmlString(hdrObj);
-                NoPay.Submit.Log("VellelixPosCard", "查询余额请求参数:" + strHdrObj2);
-                string tmpHeaderXml = DesHelper.EncryptByBase64(strHdrObj2, BASE64_KEY, Encoding.Default);
+                string hdrXml = hdrObj.StructToXmlString(hdrObj);
+                NoPay.Submit.Log("VellelixPosCard", "查询余额请求参数:" + hdrXml);
+                string tmpHeaderXml = DesHelper.EncryptByBase64(hdrXml, BASE64_KEY, Encoding.Default);
                 CardInfo cardInfopwd = new CardInfo
                 {
                     OldPwd = OldPwd,
@@ -658,10 +658,10 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     {
                         throw new Exception("acc为空,未获取到余额信息");
                     }
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    List<AccInfo> acc = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
-                    WeixinPay.WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-BalanceQuery", "查询余额返回--accxml:" + tmpCardInfoXml2);
+                    List<AccInfo> acc = (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
+                    WeixinPay.WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-BalanceQuery", "查询余额返回--accxml:" + accInfoXml);
 
                     RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                     RETURN_DATA.Add(new XElement("MESSAGE", ""));
@@ -762,13 +762,13 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
 
                 if (this.wuServiceSoapClient.VellelixPos(tmpHeaderXml, ref tmpCardInfoXml, ref tmpAccInfoXml, ref integralInfo, ref errmsg) == 0)
                 {
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    List<AccInfo> accobjlst = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
+                    List<AccInfo> accobjlst = (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
 
-                    var tmpCardInfoXml3 = DesHelper.DecryptByBase64(tmpCardInfoXml, BASE64_KEY, Encoding.Default);
-                    WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardCrdInfo", tmpCardInfoXml3);
-                    crdInfo = (CardInfo)xmlUtil.XmlStringToStruct(tmpCardInfoXml3);
+                    var cardInfoXml = DesHelper.DecryptByBase64(tmpCardInfoXml, BASE64_KEY, Encoding.Default);
+                    WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardCrdInfo", cardInfoXml);
+                    crdInfo = (CardInfo)xmlUtil.XmlStringToStruct(cardInfoXml);
                     return accobjlst.OrderBy(x => x.CashBala).ThenBy(x => x.TokenBala).ToList();
                    
                 }
@@ -856,9 +856,9 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 string errmsg = string.Empty;
                 if (wuServiceSoapClient.VellelixPos(tmpHeaderXml, ref tmpCardInfoXml, ref tmpAccInfoXml, ref integralInfo, ref errmsg) == 0)
                 {
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    List<AccInfo> accobjlst= (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
+                    List<AccInfo> accobjlst= (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
                     NoPay.Submit.Log("VellelixPosCard", "退款accilst响应:"+ JsonConvert.SerializeObject(accobjlst));
 
 
@@ -879,8 +879,8 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     }
 
                     var xml_return = BalanceQuery(order_id, rec_device,  pay_nd, cardId);
-                    XmlNode reCode1 = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
-                    if (reCode1 != null && reCode1.InnerText == "SUCCESS")
+                    XmlNode returnCode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
+                    if (returnCode != null && returnCode.InnerText == "SUCCESS")
                     {
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
@@ -964,11 +964,11 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 WeixinPay.WeixinPayApiV3.Log.Info2("MicroPay-integralInfo-Cancel", integralInfo);
                 if (result == 0)
                 {
-                    string tmpHeaderXml2 = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
+                    string headerXml = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
-                    HDR hdrinstruct = (HDR)xmlUtil.XmlStringToStruct(tmpHeaderXml2);
-                    string tmpCardInfoXml2 = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
-                    List<AccInfo> accobjlst = (List<AccInfo>)xmlUtil.XmlStringToStruct(tmpCardInfoXml2);
+                    HDR hdrinstruct = (HDR)xmlUtil.XmlStringToStruct(headerXml);
+                    string accInfoXml = DesHelper.DecryptByBase64(tmpAccInfoXml, BASE64_KEY, Encoding.Default);
+                    List<AccInfo> accobjlst = (List<AccInfo>)xmlUtil.XmlStringToStruct(accInfoXml);
                     RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                     RETURN_DATA.Add(new XElement("MESSAGE", ""));
                     RETURN_DATA.Add(new XElement("order_id", order_id));
