@@ -257,8 +257,8 @@ namespace NORVADEX.Pay.EvroLin.YiPay.Model
         {
             // int.Parse throws on a null or non-numeric trade_state. A number that is not defined
             // in TradeState maps to TradeState.None.
-            Enum blm = EnumOperator.GetEnumByID(typeof(TradeState), int.Parse(trade_state), TradeState.None);
-            return EnumOperator.GetEnumDescription(blm);
+            Enum tradeState = EnumOperator.GetEnumByID(typeof(TradeState), int.Parse(trade_state), TradeState.None);
+            return EnumOperator.GetEnumDescription(tradeState);
         }
     }
 
