@@ -537,9 +537,9 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                 // it as "status still unknown after all polls" rather than as a failure.
                 return new PayResponsequery { ysepay_online_trade_order_query_response = new Ysepay_online_barcodepay_response { code = "3501", sub_msg = "查询次数超限" } };
             }
-            catch (Exception emsbd)
+            catch (Exception ex)
             {
-                throw new Exception(emsbd.Message);
+                throw new Exception(ex.Message);
             }
 
         }
@@ -608,9 +608,9 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
 
                 return new PayResponserfdquery { ysepay_online_trade_refund_query_response = new Ysepay_online_barcodepay_response { code = "3501", sub_msg = "查询次数超限" } };
             }
-            catch (Exception emsbd)
+            catch (Exception ex)
             {
-                throw new Exception(emsbd.Message);
+                throw new Exception(ex.Message);
             }
 
         }
