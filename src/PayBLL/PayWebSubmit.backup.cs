@@ -1,8 +1,0 @@
-using PayModel.Base;
-
-namespace PayBLL
-{
-    public partial class PayWebSubmit : PayBase
-    {
-    }
-}
