@@ -567,14 +567,14 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                         polling = 6;
                     }
 
-                    var quy = new QueryRecord();
+                    var queryRecord = new QueryRecord();
                     watch = new Stopwatch();
                     watch.Start();
                     for (int i = 0; i < polling; i++)
                     {
                         // Each poll goes through Inquire. In multi-account mode that runs
                         // HandleManyAct and may switch serviceClient to another account.
-                        var res = Inquire(string.Empty, order_id, string.Empty, rec_organ, ref quy);
+                        var res = Inquire(string.Empty, order_id, string.Empty, rec_organ, ref queryRecord);
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(res.ToString());
                         // The whole XML text is searched, so "USER_PAYING" appearing anywhere,
@@ -703,8 +703,8 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 xEReturn_DATA.Add(new XElement("pay_nd", ""));
 
                 //查询
-                var quy = new QueryRecord();
-                return Inquire("", order_id, "", rec_organ, ref quy);
+                var queryRecord = new QueryRecord();
+                return Inquire("", order_id, "", rec_organ, ref queryRecord);
             }
             catch (Exception ex)
             {
@@ -1203,9 +1203,9 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
             {
                 // Each account takes a share of 1000 slots set by its proportion percentage. For
                 // example, 70 and 30 give 700 and 300 slots, which are then shuffled.
-                var objss = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ManyAct>>(_manyAct);
+                var manyActs = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ManyAct>>(_manyAct);
                 cachemanyActList = new List<ManyAct>();
-                objss.ForEach(x =>
+                manyActs.ForEach(x =>
                 {
                     // count is a decimal and the loop runs while i < count, so 33.5% gives 335
                     // slots and 33.25% gives 333.
@@ -1215,8 +1215,8 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                         cachemanyActList.Add(x);
                     }
                 });
-                var lisss = RandomSortList(cachemanyActList);
-                DataCache.SetCache("manyActList", lisss);
+                var shuffledActs = RandomSortList(cachemanyActList);
+                DataCache.SetCache("manyActList", shuffledActs);
             }
 
             // The order's position in the list picks a slot. A repeated order_id resolves to its
@@ -1262,13 +1262,13 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 // Once set, this flag makes nested calls skip multi-account dispatch and run
                 // against the account selected in the loop.
                 isdigui = true;
-                var objss = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ManyAct>>(_manyAct);
+                var manyActs = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ManyAct>>(_manyAct);
                 QueryRecord qr = new QueryRecord();
                 RefundRecord rr = new RefundRecord();
                 bool isSuccess = false;
                 XDocument xdoc = new XDocument();
                 //测试渠道
-                foreach (var item in objss)
+                foreach (var item in manyActs)
                 {
                     // The instance keeps the last account tried, so later calls on this object use
                     // that account's pid and token.
@@ -1317,16 +1317,16 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
         private bool IsBsinessSuccess(string xmlresult)
         {
 
-            XmlDocument xx = new XmlDocument();
-            xx.LoadXml(xmlresult);
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlresult);
             // A document without RETURN_DATA/return_code, such as an error document, counts as not
             // successful. This lets the caller move on to the next account.
-            var xxs = xx.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
-            if (xxs == null)
+            var returnCode = xmlDoc.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
+            if (returnCode == null)
             {
                 return false;
             }
-            return xxs.InnerText == "SUCCESS";
+            return returnCode.InnerText == "SUCCESS";
         }
     }
 }
