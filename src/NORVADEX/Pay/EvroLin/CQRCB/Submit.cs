@@ -176,15 +176,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 }
                 return Inquire(order_id, "", auth_type, "", true);
             }
-            catch (WebException exap)
+            catch (WebException webEx)
             {
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCBRSA_Echase", order_id + "======客户端网络异常：" + exap.Message + exap.InnerException?.Message);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCBRSA_Echase", order_id + "======客户端网络异常：" + webEx.Message + webEx.InnerException?.Message);
                 QueryRecord qr = new QueryRecord();
                 return Inquire(order_id, "", auth_type, "", true);
             }
-            catch (Exception xx)
+            catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());
@@ -290,14 +290,14 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                     }
                 }
             }
-            catch (WebException exap)
+            catch (WebException webEx)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exap.Message + exap.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(webEx.Message + webEx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
-            catch (Exception xx)
+            catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());
@@ -374,14 +374,14 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======退款响应报文：" + retString);
                 return Inquire(refund_id, "", auth_type, "", false);
             }
-            catch (WebException exap)
+            catch (WebException webEx)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(exap.Message + exap.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(webEx.Message + webEx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
-            catch (Exception xx)
+            catch (Exception ex)
             {
-                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(xx.Message + xx.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retString) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             var xdcmt = new XmlDocument();
             xdcmt.LoadXml(xDoc.ToString());
