@@ -116,15 +116,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                     new CsRedisHelper(13).StringSet(order_id + "_CQRCB", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 }
                 #region 拼接参数
-                Dictionary<string, string> dparsm = new Dictionary<string, string>();
-                dparsm.Add("appId", appid);
-                dparsm.Add("method", "PAYI1SM0001");
-                dparsm.Add("format", "JSON");
-                dparsm.Add("charSet", "UTF-8");
-                dparsm.Add("signType", "RSA2");
-                dparsm.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                dparsm.Add("ver", "0.0.1");
-                dparsm.Add("seq", order_id);//根据业务定义唯一
+                Dictionary<string, string> parameters = new Dictionary<string, string>();
+                parameters.Add("appId", appid);
+                parameters.Add("method", "PAYI1SM0001");
+                parameters.Add("format", "JSON");
+                parameters.Add("charSet", "UTF-8");
+                parameters.Add("signType", "RSA2");
+                parameters.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                parameters.Add("ver", "0.0.1");
+                parameters.Add("seq", order_id);//根据业务定义唯一
                 #endregion
 
                 #region 业务参数
@@ -138,14 +138,14 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 bizInfo.Add("devCode", auth_code);
                 bizInfo.Add("noteAmt", money.ToString());//支付的微信或者支付宝未扣除优惠的金额值为实际订单金额
                 bizInfo.Add("txAmt", money.ToString());
-                dparsm.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
+                parameters.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
                 #endregion
-                string resultPrestr = getParamSrc(dparsm);
-                dparsm.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
-                string requestJson = JsonConvert.SerializeObject(dparsm);
+                string resultPrestr = getParamSrc(parameters);
+                parameters.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
+                string requestJson = JsonConvert.SerializeObject(parameters);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======支付请求报文：" + requestJson);
-                dparsm.Remove("bizInfo");
-                retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), dparsm);
+                parameters.Remove("bizInfo");
+                retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), parameters);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======支付响应报文：" + retString);
                 queryResponse queryResponses = JsonConvert.DeserializeObject<queryResponse>(retString);
                 if (!string.IsNullOrWhiteSpace(queryResponses?.bizInfo))
@@ -213,15 +213,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 while (times > 0)
                 {
                     #region 拼接参数
-                    Dictionary<string, string> dparsm = new Dictionary<string, string>();
-                    dparsm.Add("appId", appid);
-                    dparsm.Add("method", "PAYI1SM0004");
-                    dparsm.Add("format", "JSON");
-                    dparsm.Add("charSet", "UTF-8");
-                    dparsm.Add("signType", "RSA2");
-                    dparsm.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    dparsm.Add("ver", "0.0.1");
-                    dparsm.Add("seq", "Inquire" + order_id);//根据业务定义唯一
+                    Dictionary<string, string> parameters = new Dictionary<string, string>();
+                    parameters.Add("appId", appid);
+                    parameters.Add("method", "PAYI1SM0004");
+                    parameters.Add("format", "JSON");
+                    parameters.Add("charSet", "UTF-8");
+                    parameters.Add("signType", "RSA2");
+                    parameters.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                    parameters.Add("ver", "0.0.1");
+                    parameters.Add("seq", "Inquire" + order_id);//根据业务定义唯一
                     #endregion
 
                     #region 业务参数
@@ -235,15 +235,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                     bizInfo.Add("origTellerSeq", order_id);
                     bizInfo.Add("qryEndTm", oldOrderTime);
 
-                    dparsm.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
+                    parameters.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
                     #endregion
 
-                    string resultPrestr = getParamSrc(dparsm);
-                    dparsm.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
-                    string requestJson = JsonConvert.SerializeObject(dparsm);
+                    string resultPrestr = getParamSrc(parameters);
+                    parameters.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
+                    string requestJson = JsonConvert.SerializeObject(parameters);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======查询请求报文：" + requestJson);
-                    dparsm.Remove("bizInfo");
-                    retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), dparsm);
+                    parameters.Remove("bizInfo");
+                    retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), parameters);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======查询响应报文：" + retString);
                     queryResponse queryResponses = JsonConvert.DeserializeObject<queryResponse>(retString);
                     if (!string.IsNullOrWhiteSpace(queryResponses?.bizInfo))
@@ -338,15 +338,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                     new CsRedisHelper(13).StringSet(refund_id + "_CQRCB", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 }
                 #region 拼接参数
-                Dictionary<string, string> dparsm = new Dictionary<string, string>();
-                dparsm.Add("appId", appid);
-                dparsm.Add("method", "PAYI1SM0003");
-                dparsm.Add("format", "JSON");
-                dparsm.Add("charSet", "UTF-8");
-                dparsm.Add("signType", "RSA2");
-                dparsm.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                dparsm.Add("ver", "0.0.1");
-                dparsm.Add("seq", refund_id);//根据业务定义唯一
+                Dictionary<string, string> parameters = new Dictionary<string, string>();
+                parameters.Add("appId", appid);
+                parameters.Add("method", "PAYI1SM0003");
+                parameters.Add("format", "JSON");
+                parameters.Add("charSet", "UTF-8");
+                parameters.Add("signType", "RSA2");
+                parameters.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                parameters.Add("ver", "0.0.1");
+                parameters.Add("seq", refund_id);//根据业务定义唯一
                 #endregion
 
                 #region 业务参数
@@ -361,16 +361,16 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 bizInfo.Add("origTellerSeq", order_id);
                 bizInfo.Add("noteAmt", refund_fee.ToString());//需要退款的金额，只支持全额退款，退款金额一定要和订单的交易的实际支付金额一致
 
-                dparsm.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
+                parameters.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
                 #endregion
 
 
-                string resultPrestr = getParamSrc(dparsm);
-                dparsm.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
-                string requestJson = JsonConvert.SerializeObject(dparsm);
+                string resultPrestr = getParamSrc(parameters);
+                parameters.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
+                string requestJson = JsonConvert.SerializeObject(parameters);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======退款请求报文：" + requestJson);
-                dparsm.Remove("bizInfo");
-                retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), dparsm);
+                parameters.Remove("bizInfo");
+                retString = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), parameters);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("CQRCB", order_id + "======退款响应报文：" + retString);
                 return Inquire(refund_id, "", auth_type, "", false);
             }
@@ -402,30 +402,30 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
         {
             var textfpass = "0000000000000000";
             #region 拼接参数
-            Dictionary<string, string> dparsm = new Dictionary<string, string>();
-            dparsm.Add("appId", appid);
-            dparsm.Add("method", "PAYI1SM0019");
-            dparsm.Add("format", "JSON");
-            dparsm.Add("charSet", "UTF-8");
-            dparsm.Add("signType", "RSA2");
-            dparsm.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
-            dparsm.Add("ver", "0.0.1");
-            dparsm.Add("seq", GetTimeStamp());//根据业务定义唯一
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            parameters.Add("appId", appid);
+            parameters.Add("method", "PAYI1SM0019");
+            parameters.Add("format", "JSON");
+            parameters.Add("charSet", "UTF-8");
+            parameters.Add("signType", "RSA2");
+            parameters.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
+            parameters.Add("ver", "0.0.1");
+            parameters.Add("seq", GetTimeStamp());//根据业务定义唯一
             #endregion
 
             #region 业务参数
             Dictionary<string, string> bizInfo = new Dictionary<string, string>();
             bizInfo.Add("attachFile", DateTime.Now.AddDays(-3).ToString("yyyyMMdd") + "_10007000_check.zip");
             bizInfo.Add("bizMsg", RSASign(JsonConvert.SerializeObject(bizInfo), textfpass, "UTF-8"));
-            dparsm.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
+            parameters.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
 
             #endregion
                         
-            string resultPrestr = getParamSrc(dparsm);
-            dparsm.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
-            string requestJson = JsonConvert.SerializeObject(dparsm);
-            dparsm.Remove("bizInfo");
-            string resultms = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), dparsm);
+            string resultPrestr = getParamSrc(parameters);
+            parameters.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
+            string requestJson = JsonConvert.SerializeObject(parameters);
+            parameters.Remove("bizInfo");
+            string resultms = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), parameters);
             AccountStatementResponse accountStatementResponse = JsonConvert.DeserializeObject<AccountStatementResponse>(resultms);
             if (accountStatementResponse?.code == "00000000")
             {
@@ -447,15 +447,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
             {
                 var textfpass = "0000000000000000";
                 #region 拼接参数
-                Dictionary<string, string> dparsm = new Dictionary<string, string>();
-                dparsm.Add("appId", appid);
-                dparsm.Add("method", "PAYI1SM0019");
-                dparsm.Add("format", "JSON");
-                dparsm.Add("charSet", "UTF-8");
-                dparsm.Add("signType", "RSA2");
-                dparsm.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                dparsm.Add("ver", "0.0.1");
-                dparsm.Add("seq", GetTimeStamp());//根据业务定义唯一
+                Dictionary<string, string> parameters = new Dictionary<string, string>();
+                parameters.Add("appId", appid);
+                parameters.Add("method", "PAYI1SM0019");
+                parameters.Add("format", "JSON");
+                parameters.Add("charSet", "UTF-8");
+                parameters.Add("signType", "RSA2");
+                parameters.Add("time", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                parameters.Add("ver", "0.0.1");
+                parameters.Add("seq", GetTimeStamp());//根据业务定义唯一
                 string FileName = DateTime.Now.AddDays(-3).ToString("yyyyMMdd") + "_10007000" + string.Format("_0{0}.zip", i);
 
                 #endregion
@@ -464,15 +464,15 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                 Dictionary<string, string> bizInfo = new Dictionary<string, string>();
                 bizInfo.Add("attachFile", FileName);
                 bizInfo.Add("bizMsg", RSASign(JsonConvert.SerializeObject(bizInfo), textfpass, "UTF-8"));
-                dparsm.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
+                parameters.Add("bizInfo", JsonConvert.SerializeObject(bizInfo));
 
                 #endregion
 
-                string resultPrestr = getParamSrc(dparsm);
-                dparsm.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
-                string requestJson = JsonConvert.SerializeObject(dparsm);
-                dparsm.Remove("bizInfo");
-                string resultms = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), dparsm);
+                string resultPrestr = getParamSrc(parameters);
+                parameters.Add("sign", Sign(resultPrestr, Privatekey, "UTF-8"));
+                string requestJson = JsonConvert.SerializeObject(parameters);
+                parameters.Remove("bizInfo");
+                string resultms = NORVADEX.Pay.EvroLin.CQRCB.HttpHelper.HttpPost(url, JsonConvert.SerializeObject(bizInfo), parameters);
                 AccountStatementResponse accountStatementResponse = JsonConvert.DeserializeObject<AccountStatementResponse>(resultms);
                 if (accountStatementResponse?.code == "00000000")
                 {
