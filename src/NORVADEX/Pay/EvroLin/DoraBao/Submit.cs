@@ -115,17 +115,17 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 dic.Add("version", "1.0");
                 // tableNum is sent empty.
                 dic.Add("tableNum", "");
-                List<Common.PostGoods> ggs = new List<Common.PostGoods>();
+                List<Common.PostGoods> postGoods = new List<Common.PostGoods>();
                 string actGoods = pr.ActGoods;
-                // Isup fills ggs with the goods to report. Its return value, or isupload being
+                // Isup fills postGoods with the goods to report. Its return value, or isupload being
                 // "1", decides whether goodsInfo is added at all.
-                var goodsbool = new GoodSHelper().Isup(goods_info, actGoods, ref ggs);
+                var goodsbool = new GoodSHelper().Isup(goods_info, actGoods, ref postGoods);
                 if (goodsbool || _isupload == "1")
                 {
                     List<GoodsInfo> goodinfos = new List<GoodsInfo>();
-                    if (ggs != null)
+                    if (postGoods != null)
                     {
-                        ggs.ToList().ForEach(x =>
+                        postGoods.ToList().ForEach(x =>
                         {
                             goodinfos.Add(new GoodsInfo()
                             {
@@ -136,22 +136,22 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                             });
                         });
                     }
-                    var gdd = JsonConvert.SerializeObject(new GoodsDetail() { goods_detail = goodinfos });
-                    NoPay.Submit.Log("DoraBao", "单品优惠：" + gdd);
-                    dic.Add("goodsInfo", gdd);
+                    var goodsDetail = JsonConvert.SerializeObject(new GoodsDetail() { goods_detail = goodinfos });
+                    NoPay.Submit.Log("DoraBao", "单品优惠：" + goodsDetail);
+                    dic.Add("goodsInfo", goodsDetail);
                 }
                 string par = JsonConvert.SerializeObject(dic);
                 string timestamp = new HttpUtil().GetTimeStamp();
                 // The token covers the exact JSON body and path for this timestamp, so par must
                 // not change after this line.
                 string token = Gettoken(par,create_url, timestamp);
-                Stopwatch sth = new Stopwatch();
-                sth.Start();
+                Stopwatch stopwatch = new Stopwatch();
+                stopwatch.Start();
                 NoPay.Submit.Log("DoraBao", order_id + "======开始支付：" + par);
                 result = new HttpUtil().HttpPost(Api_url + create_url, timestamp, AccessKey, token, par);
                 NoPay.Submit.Log("DoraBao", order_id + "======支付响应：" + result);
-                var objv = JsonConvert.DeserializeObject<Model.CreateResponse.Root>(result);
-                if (objv.result == "success")
+                var createResponse = JsonConvert.DeserializeObject<Model.CreateResponse.Root>(result);
+                if (createResponse.result == "success")
                 {
                     // The create timestamp is reused for polling. "success" here only means the
                     // order was accepted, not that it was paid.
@@ -375,8 +375,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             string result = "";
             try
             {
-                Stopwatch sth = new Stopwatch();
-                sth.Start();
+                Stopwatch stopwatch = new Stopwatch();
+                stopwatch.Start();
                 
                 // GET parameters are encoded with ParseDictionaryget, and the token is signed over
                 // path + "/" + par, so the two must stay in step.
@@ -397,8 +397,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                     }
                     else
                     {
-                        sth.Stop();
-                        NoPay.Submit.Log("DoraBao", requestNum+"----" + sth.ElapsedMilliseconds.ToString());
+                        stopwatch.Stop();
+                        NoPay.Submit.Log("DoraBao", requestNum+"----" + stopwatch.ElapsedMilliseconds.ToString());
                         sum = -1;
                         return obj;
                     }
