@@ -44,10 +44,10 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                     this.sku_id = config.Element("sku_id") == null || string.IsNullOrEmpty(config.Element("sku_id").Value) ? "" : config.Element("sku_id").Value.Trim();
                     this.sandbox_access_token = config.Element("sandbox_access_token") == null || string.IsNullOrEmpty(config.Element("sandbox_access_token").Value) ? "" : config.Element("sandbox_access_token").Value.Trim();
                     this.dyiscancel = config.Element("iscancel") == null || string.IsNullOrEmpty(config.Element("iscancel").Value) ? "0" : config.Element("iscancel").Value.Trim();
-                    string dmrel = config.Element("CodeRelation")?.Value.Trim();
-                    if (!string.IsNullOrEmpty(dmrel))
+                    string codeRelation = config.Element("CodeRelation")?.Value.Trim();
+                    if (!string.IsNullOrEmpty(codeRelation))
                     {
-                        var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CodeRelation>>(dmrel);
+                        var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CodeRelation>>(codeRelation);
                         if (list.Count() != 0)
                         {
                             var first = list.FirstOrDefault(x => x.Code == rec_organ);
@@ -351,7 +351,7 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                         throw new Exception($"当前券类型暂不支持,{firstobj.sku.groupon_type}");
                     }
 
-                    decimal ptmy = 0;
+                    decimal platform_discount_amount = 0;
                     decimal coupon_pay_amount = 0;
                     decimal pay_amount = 0;
                     prepareRootData.data.certificates.ForEach(a =>
@@ -360,18 +360,18 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                         {
                             if (!string.IsNullOrEmpty(a.amount.platform_discount_amount))
                             {
-                                ptmy += Convert.ToDecimal(a.amount.platform_discount_amount);
+                                platform_discount_amount += Convert.ToDecimal(a.amount.platform_discount_amount);
                             }
                         }
                         catch (Exception)
                         {
-                            ptmy = 0;
+                            platform_discount_amount = 0;
                         }
 
                         //是否团购满减券
                         if (a.sku.groupon_type == 7)
                         {
-                            ptmy = 0;
+                            platform_discount_amount = 0;
                             coupon_pay_amount = 0;
                             if (a.book_info != null)
                             {
@@ -390,20 +390,20 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                     });
                     if (firstobj.sku.groupon_type == 3)
                     {
-                        ptmy = 0;
+                        platform_discount_amount = 0;
                         coupon_pay_amount = 0;
                         Time_cardAmount sm = firstobj.time_card.serial_amount_list.FirstOrDefault().amount;
 
                         if (sm.platform_discount_amount != 0)
                         {
-                            ptmy += Convert.ToDecimal(sm.platform_discount_amount);
+                            platform_discount_amount += Convert.ToDecimal(sm.platform_discount_amount);
                         }
                         coupon_pay_amount += sm.coupon_pay_amount;
                         pay_amount += coupon_pay_amount;
                     }
                     if (firstobj.sku.groupon_type == 8)
                     {
-                        ptmy = 0;
+                        platform_discount_amount = 0;
                         coupon_pay_amount =Convert.ToDecimal(firstobj.benefit_Card_Info.left_amount.principal_amount);
                         pay_amount +=coupon_pay_amount;
                     }
@@ -424,7 +424,7 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                     elem.Add(new XElement("certificate_code", DESEncrypt.EncryptBase64(JsonConvert.SerializeObject(certificates))));
                     elem.Add(new XElement("certificate_count", certificate_count));//团购套餐,N选M，传此字段为2 （1:普通团购，2:团购套餐，3:次卡，5:酒店券，6:电影票券团购, 8:权益券:首期版上线）
                     elem.Add(new XElement("certificatesList", JsonConvert.SerializeObject(certificatesList)));//券规格
-                    elem.Add(new XElement("pay_amount", Convert.ToDecimal((ptmy + coupon_pay_amount) / 100)));
+                    elem.Add(new XElement("pay_amount", Convert.ToDecimal((platform_discount_amount + coupon_pay_amount) / 100)));
                     elem.Add(new XElement("user_pay_amount", Convert.ToDecimal(pay_amount / 100)));
                     elem.Add(new XElement("sku_id", firstobj.sku.sku_id));
                     elem.Add(new XElement("pay_info", "抖音_验券"));
