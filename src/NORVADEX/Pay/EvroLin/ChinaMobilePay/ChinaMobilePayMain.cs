@@ -163,11 +163,11 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
 
             Submit.Log("ChinaMobilePayMain", "response-----" + orderid + "----" + JsonConvert.SerializeObject(str));
 
-            System.IO.StringReader xsrd = new System.IO.StringReader(str);
+            System.IO.StringReader reader = new System.IO.StringReader(str);
             XmlDocument xmls = new XmlDocument();
             // Load throws XmlException on an empty or non-XML response, and the exception is
             // passed to the caller.
-            xmls.Load(xsrd);
+            xmls.Load(reader);
             // The reply root must be MESSAGE; any other root makes node null.
             var node = xmls.SelectSingleNode("MESSAGE");
             // The signature check comes before RCODE is read, so unsigned or tampered replies are
@@ -177,9 +177,9 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", "签名认证失败"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             // Only RCODE "000000" counts as success. pay_nd carries the gateway's MID from the
             // reply and not the local one.
@@ -189,21 +189,21 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
                 returnElement.Add(new XElement("pay_nd", node.SelectSingleNode("MID").InnerText));
                 returnElement.Add(new XElement("MESSAGE", "支付成功"));
                 returnElement.Add(new XElement("payment", "和包支付"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
 
                 Submit.Log("ChinaMobilePay", str);
-                return mmix;
+                return xmlDoc;
             }
             else
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
 
                 Submit.Log("ChinaMobilePay", str);
-                return mmix;
+                return xmlDoc;
             }
         }
 
@@ -238,18 +238,18 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
 
             Submit.Log("ChinaMobilePay", str);
 
-            System.IO.StringReader xsrd = new System.IO.StringReader(str);
+            System.IO.StringReader reader = new System.IO.StringReader(str);
             XmlDocument xmls = new XmlDocument();
-            xmls.Load(xsrd);
+            xmls.Load(reader);
             var node = xmls.SelectSingleNode("MESSAGE");
             var rs = ChinaMobilePayTools.CheckSign(node, conKEY);
             if (!rs)
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", "签名认证失败"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             if (node.SelectSingleNode("RCODE").InnerText == "000000")
             {
@@ -278,13 +278,13 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
-            XmlDocument mix = new XmlDocument();
-            mix.LoadXml(xml.ToString());
-            return mix;
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(xml.ToString());
+            return result;
         }
 
         /// <summary>
@@ -312,18 +312,18 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
             string sign = ChinaMobilePayTools.Sign(Dictionary, conKEY);
             Dictionary.Add("SIGN", sign);
             // The response is parsed directly without logging, unlike Pay, Serch and Refund.
-            System.IO.StringReader xsrd = new System.IO.StringReader(ChinaMobilePayTools.PostMoths(conURL ?? "", ChinaMobilePayTools.BuilderXml(Dictionary)));
+            System.IO.StringReader reader = new System.IO.StringReader(ChinaMobilePayTools.PostMoths(conURL ?? "", ChinaMobilePayTools.BuilderXml(Dictionary)));
             XmlDocument xmls = new XmlDocument();
-            xmls.Load(xsrd);
+            xmls.Load(reader);
             var node = xmls.SelectSingleNode("MESSAGE");
             var rs = ChinaMobilePayTools.CheckSign(node, conKEY);
             if (!rs)
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", "签名认证失败"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             if (node.SelectSingleNode("RCODE").InnerText == "000000")
             {
@@ -331,17 +331,17 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
                 returnElement.Add(new XElement("pay_nd", node.SelectSingleNode("MID").InnerText));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
                 returnElement.Add(new XElement("payment", "和包支付"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             else
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
         }
 
@@ -382,18 +382,18 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
 
             string str = ChinaMobilePayTools.PostMoths(conURL ?? "", ChinaMobilePayTools.BuilderXml(Dictionary));
             Submit.Log("ChinaMobilePayRe", str);
-            System.IO.StringReader xsrd = new System.IO.StringReader(str);
+            System.IO.StringReader reader = new System.IO.StringReader(str);
             XmlDocument xmls = new XmlDocument();
-            xmls.Load(xsrd);
+            xmls.Load(reader);
             var node = xmls.SelectSingleNode("MESSAGE");
             var rs = ChinaMobilePayTools.CheckSign(node, conKEY);
             if (!rs)
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", "签名认证失败"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             if (node.SelectSingleNode("RCODE").InnerText == "000000")
             {
@@ -401,17 +401,17 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
                 returnElement.Add(new XElement("pay_nd", node.SelectSingleNode("MID").InnerText));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
                 returnElement.Add(new XElement("payment", "和包支付"));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
             else
             {
                 returnElement.Add(new XElement("return_code", "FAIL"));
                 returnElement.Add(new XElement("MESSAGE", node.SelectSingleNode("DESC").InnerText));
-                XmlDocument mmix = new XmlDocument();
-                mmix.LoadXml(xml.ToString());
-                return mmix;
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.LoadXml(xml.ToString());
+                return xmlDoc;
             }
         }
     }
