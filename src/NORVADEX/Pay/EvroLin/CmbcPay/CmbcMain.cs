@@ -441,8 +441,8 @@ namespace NORVADEX.Pay.EvroLin.CmbcPay
                 text2 = JsonConvert.SerializeObject(new { sen = Marshal.PtrToStringAnsi(ppszBase64PKCS1Signature), requestContext = jsonData });
                 myByte = Encoding.UTF8.GetBytes(text2);
                 plainDataSize = myByte.Length;
-                int zz = EncryptDataToCMSEnvelope("SM2", myByte, plainDataSize, PublicCertificateHeard, "SM4", ref ppszBase64CMSEnvelope);
-                if (zz != 0)
+                int encryptResult = EncryptDataToCMSEnvelope("SM2", myByte, plainDataSize, PublicCertificateHeard, "SM4", ref ppszBase64CMSEnvelope);
+                if (encryptResult != 0)
                 {
                     return "加密报文失败";
                 }
@@ -486,8 +486,8 @@ namespace NORVADEX.Pay.EvroLin.CmbcPay
                     return "初始化失败";
                 }
 
-                int zz = DecryptDataFromCMSEnvelope("SM2", encrpytionData, PublicCertificateUrl, certificateCode, ref ppbyPlainData, ref pnPlainDataSize);
-                if (zz != 0)
+                int decryptResult = DecryptDataFromCMSEnvelope("SM2", encrpytionData, PublicCertificateUrl, certificateCode, ref ppbyPlainData, ref pnPlainDataSize);
+                if (decryptResult != 0)
                 {
                     return "解密失败";
                 }
