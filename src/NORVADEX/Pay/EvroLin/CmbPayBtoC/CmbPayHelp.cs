@@ -101,10 +101,10 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                     }
                 }
             }
-            catch (Exception w)
+            catch (Exception ex)
             {
 
-                throw new Exception("加载配置出错,请检查" + w.Message + w.InnerException?.Message);
+                throw new Exception("加载配置出错,请检查" + ex.Message + ex.InnerException?.Message);
             }
         }
 
@@ -153,21 +153,21 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 codes += cbcgoods;
                 bool isP = new Common.GoodSHelper().Isup(goods_info, codes, ref postGoods);
                 if (((PayRecordHelp)pr).IsUpGoods || _isupload == "1") { isP = true; }
-                var cpbcgod = codes?.Split(',')?.ToList();
+                var codeList = codes?.Split(',')?.ToList();
                 if (isP)
                 {
                     List<GoodsInfo> goodinfos = new List<GoodsInfo>();
                     goodInfos.ToList().ForEach(x =>
                     {
-                        if (cpbcgod.Exists(c => c == x.goods_id))
+                        if (codeList.Exists(c => c == x.goods_id))
                         {
-                            int me = Convert.ToInt32(x.quantity * 10000 / 10000);
-                            me = me == 0 ? 1 : me;
+                            int goodsQuantity = Convert.ToInt32(x.quantity * 10000 / 10000);
+                            goodsQuantity = goodsQuantity == 0 ? 1 : goodsQuantity;
                             goodinfos.Add(new GoodsInfo()
                             {
                                 goods_id = x.goods_id,
                                 goods_name = x.goods_name,
-                                quantity = me,
+                                quantity = goodsQuantity,
                                 price = Convert.ToInt32(x.price * 100)
                             });
                         }
@@ -249,10 +249,10 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 System.Threading.Thread.Sleep(2000);
                 return Inquire(order_id, "", auth_type, rec_organ);
             }
-            catch (Exception w)
+            catch (Exception ex)
             {
 
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());
@@ -308,10 +308,10 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 rdate.Add(new XElement("order_id", order_id));
                 rdate.Add(new XElement("pay_nd", ""));
             }
-            catch (Exception w)
+            catch (Exception ex)
             {
 
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());
@@ -457,9 +457,9 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 xmlDocs.LoadXml(result.ToString());
                 return xmlDocs;
             }
-            catch (Exception w)
+            catch (Exception ex)
             {
-                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(w.Message + w.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result.ToString());
