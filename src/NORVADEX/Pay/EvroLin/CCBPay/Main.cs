@@ -110,13 +110,13 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                     var posids = JsonConvert.DeserializeObject<List<CodeRelation>>(this.config.POSIDs);
                     if (this.config.POSIDType == "0")
                     {
-                        var posid112 = posids.FirstOrDefault(x => x.Code == organ);
-                        if (posid112 != null)
+                        var posid = posids.FirstOrDefault(x => x.Code == organ);
+                        if (posid != null)
                         {
-                            this.config.POSID = posid112.POSID;
-                            if (!string.IsNullOrEmpty(posid112.KEY))
+                            this.config.POSID = posid.POSID;
+                            if (!string.IsNullOrEmpty(posid.KEY))
                             {
-                                this.config.KEY = posid112.KEY;
+                                this.config.KEY = posid.KEY;
                             }
                         }
                     }
