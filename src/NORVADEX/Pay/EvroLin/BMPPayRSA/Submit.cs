@@ -290,17 +290,17 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                 var resp = JsonConvert.DeserializeObject<BMPResponseRoot>(result);
                 if (resp.code == "SUCCESS")
                 {
-                    var rfsp = QueryRfund(refund_id);
-                    if (rfsp.trade_state == "SUCCESS")
+                    var refundQuery = QueryRfund(refund_id);
+                    if (refundQuery.trade_state == "SUCCESS")
                     {
                         body.Add(new XElement("return_code", "SUCCESS"));
                         body.Add(new XElement("MESSAGE", ""));
                         body.Add(new XElement("order_id", order_id));
-                        body.Add(new XElement("pay_nd", rfsp.transaction_id));
+                        body.Add(new XElement("pay_nd", refundQuery.transaction_id));
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", Convert.ToDecimal(refund_fee) / 100));
                         body.Add(new XElement("pay_info", "农行_支付"));
-                        string payType = GetPayType(rfsp.trade_type);
+                        string payType = GetPayType(refundQuery.trade_type);
                         body.Add(new XElement("payment", payType));
                     }
                     else
