@@ -83,9 +83,9 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
 
             if (!string.IsNullOrEmpty(detail))
             {
-                var pgs = JsonConvert.DeserializeObject<List<MiYa.PostGood>>(detail);
+                var postGoods = JsonConvert.DeserializeObject<List<MiYa.PostGood>>(detail);
                 string t = config.ChimsGds;
-                if (!string.IsNullOrEmpty(t) && pgs != null && pgs.Count > 0)
+                if (!string.IsNullOrEmpty(t) && postGoods != null && postGoods.Count > 0)
                 {
                     string[] details = t.Split(',');
                     if (details != null && details.Length > 0)
@@ -93,7 +93,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                         List<string> chims = new List<string>(details);
                         foreach (var item in chims)
                         {
-                            if (pgs.Exists(i => i.goods_id == item))
+                            if (postGoods.Exists(i => i.goods_id == item))
                             {
                                 break;
                             }
@@ -151,10 +151,10 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                     {
                         // A configured entry for this auth type replaces the name derived from the
                         // response. The result is then passed through GetPayType.
-                        var tmpP = this.config.PayMent.Where(x => x.AuthType == authType).FirstOrDefault();
-                        if (tmpP != null)
+                        var payMentEntry = this.config.PayMent.Where(x => x.AuthType == authType).FirstOrDefault();
+                        if (payMentEntry != null)
                         {
-                            payment = tmpP.PayName;
+                            payment = payMentEntry.PayName;
                         }
                     }
 
@@ -369,10 +369,10 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                         payment = json.thirdPartyName.Replace("钱包", "").Replace("二维码", "").Contains("银联") ? "云闪付" : json.thirdPartyName.Replace("钱包", "").Replace("二维码", "");
                         if (this.config.PayMent != null && this.config.PayMent.Count > 0)
                         {
-                            var tmpP = this.config.PayMent.Where(x => x.AuthType == authType).FirstOrDefault();
-                            if (tmpP != null)
+                            var payMentEntry = this.config.PayMent.Where(x => x.AuthType == authType).FirstOrDefault();
+                            if (payMentEntry != null)
                             {
-                                payment = tmpP.PayName;
+                                payment = payMentEntry.PayName;
                             }
                         }
                         payment = GetPayType(payment);
