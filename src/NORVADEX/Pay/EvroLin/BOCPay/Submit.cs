@@ -76,18 +76,18 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
 
                     if (!string.IsNullOrEmpty(data))
                     {
-                        var xy = JsonConvert.DeserializeObject<List<Model.CodeRelation>>(data);
-                        CodeRelationList = xy;
-                        var dy = xy.FirstOrDefault(x => x.Code == recorgan);
-                        if (dy == null)
+                        var relations = JsonConvert.DeserializeObject<List<Model.CodeRelation>>(data);
+                        CodeRelationList = relations;
+                        var relation = relations.FirstOrDefault(x => x.Code == recorgan);
+                        if (relation == null)
                         {
                             // A store missing from a non-empty CodeRelation list stops
                             // construction. Using the file-level merchant id instead would charge
                             // under the wrong merchant. The catch below wraps this message again.
                             throw new Exception($"前置机未找到当前门店 {recorgan} 的商户配置信息,请检查支付配置");
                         }
-                        this.mer_ptc_id = dy.mer_ptc_id;
-                        this.appid = dy.appid;
+                        this.mer_ptc_id = relation.mer_ptc_id;
+                        this.appid = relation.appid;
                     }
                 }
             }
