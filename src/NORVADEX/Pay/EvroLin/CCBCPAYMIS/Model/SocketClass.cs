@@ -20,21 +20,21 @@ namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS.Model
         /// Single 1024-byte receive buffer; any reply longer than this is cut at 1024 bytes.
         /// </summary>
         byte[] res = new byte[1024];
-        public SocketClass(string textBox1, string textBox2)
+        public SocketClass(string address, string port)
         {
             // Connects at construction, so a bad address or refused port throws from the
             // constructor itself.
-            button1_Click(textBox1, textBox2);
+            Connect(address, port);
         }
-        private void button1_Click(string textBox1, string textBox2)
+        private void Connect(string address, string port)
         {
             // IPAddress.Parse throws FormatException before the try block for a malformed address,
             // so that case is not logged.
-            IPAddress ip = IPAddress.Parse(textBox1);
+            IPAddress ip = IPAddress.Parse(address);
 
             try
             {
-                s.Connect(ip, Convert.ToInt32(textBox2));
+                s.Connect(ip, Convert.ToInt32(port));
                 EvroLin.NoPay.Submit.Log("CCBCPAYMIS", "服务器连接中");
 
             }
@@ -69,7 +69,7 @@ namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS.Model
         /// Sends the whole buffer and reads one reply; returns an empty string without sending if
         /// the socket is not connected.
         /// </summary>
-        public string SocketSend(byte[] textBox3)
+        public string SocketSend(byte[] data)
         {
 
             string str = "";
@@ -77,7 +77,7 @@ namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS.Model
             {
                 try
                 {
-                    s.Send(textBox3);
+                    s.Send(data);
                     str = socket_rev();
                 }
                 catch (Exception ex1)
