@@ -239,8 +239,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 { "signMerchantNo", _signMerchantNo }
             };
 
-            var resStr = SendRequest(url, parameters, "撤销");
-            return resStr;
+            return SendRequest(url, parameters, "撤销");
         }
     }
 }

@@ -1020,8 +1020,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 // The connector replies in GB2312, matching the declared request encoding, while
                 // the request body is written as UTF-8.
                 StreamReader responseStream = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.GetEncoding("GB2312"));
-                string responseString = responseStream.ReadToEnd().Trim();
-                return responseString;
+                return responseStream.ReadToEnd().Trim();
             }
             catch (WebException webError)
             {

@@ -109,8 +109,7 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
             {
                 this.AddHttpRequestParams(request, sendMsg);
             }
-            var respJson = CreateHttpResponse(request);
-            return respJson;
+            return CreateHttpResponse(request);
         }
 
         /// <summary>

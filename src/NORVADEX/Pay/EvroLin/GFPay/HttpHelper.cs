@@ -278,8 +278,7 @@ namespace NORVADEX.Pay.EvroLin.GFPay
             TimeSpan ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
             // Convert.ToInt64 rounds to the nearest second rather than truncating, so 12.6 seconds
             // gives 13.
-            string ret = Convert.ToInt64(ts.TotalSeconds).ToString();
-            return ret;
+            return Convert.ToInt64(ts.TotalSeconds).ToString();
         }
     }
 }
