@@ -240,10 +240,10 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
                 int Polling = 1;
                 if (isFor)
                 {
-                    var Polling2 = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
+                    var pollingSetting = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
                     // A non-numeric LMPollingTimes throws here and ends in the internal-error
                     // reply.
-                    Polling = Convert.ToInt32(string.IsNullOrEmpty(Polling2) ? "45" : Polling2);
+                    Polling = Convert.ToInt32(string.IsNullOrEmpty(pollingSetting) ? "45" : pollingSetting);
                 }
                 while (Polling > 0)
                 {
