@@ -296,9 +296,9 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                     return_code = "USER_PAYING"
                 });
             }
-            catch (Exception dd)
+            catch (Exception ex)
             {
-                throw dd;
+                throw ex;
             }
 
         }
