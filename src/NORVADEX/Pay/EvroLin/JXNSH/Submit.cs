@@ -168,8 +168,8 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 data.Add("auth_code", auth_code);//传递条码刷卡 
                 // The business fields travel only inside this AES ciphertext, keyed by open_key.
                 // The response data is decrypted with the same key.
-                string o = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
-                param.Add("data", o);
+                string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
+                param.Add("data", encryptedData);
                 string s = SignUtil.Sha1Sign(param);
                 param.Add("sign", s);
                 string str = SignUtil.GetParamSrc(param);
@@ -177,11 +177,11 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 // keeps the real value.
                 NoPay.Submit.Log("JXNSH", order_id + " ======支付请求报文：data:" + JsonConvert.SerializeObject(data) + ",base:" + JsonConvert.SerializeObject(new SortedDictionary<string, object>(param) { ["open_key"] = "***" }) + "");
                 string result = HttpWebUtil.PostForEntity(url + "/payorder", str, null);
-                PayResponse tt = JsonConvert.DeserializeObject<PayResponse>(result);
-                NoPay.Submit.Log("JXNSH", order_id + " ======支付响应报文：" + JsonConvert.SerializeObject(tt) + "");
-                if (tt.errcode == 0)
+                PayResponse payResult = JsonConvert.DeserializeObject<PayResponse>(result);
+                NoPay.Submit.Log("JXNSH", order_id + " ======支付响应报文：" + JsonConvert.SerializeObject(payResult) + "");
+                if (payResult.errcode == 0)
                 {  //先解密再返回。
-                    string re_note = Common_AES.AES.Decrypt(tt.data, open_key);
+                    string re_note = Common_AES.AES.Decrypt(payResult.data, open_key);
                     NoPay.Submit.Log("JXNSH", order_id + " ======支付响应报文 data：" + re_note + "");
                     DataRoot droot = JsonConvert.DeserializeObject<DataRoot>(re_note);
                     // Any status other than 1 falls through to polling, because a wallet may still
@@ -212,7 +212,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 {                   
                     // On a remote failure the whole document is replaced, so BODY is empty and the
                     // error is carried in HEAD.
-                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单失败," + tt.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); 
+                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单失败," + payResult.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>"); 
                 }
             }
             catch (Exception e)
@@ -236,10 +236,10 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
             {
                 // isFor is passed through, so the polling happens only when this is called from
                 // Pay.
-                PayResponse tt = Query(out_trade_no, "", isFor);
-                if (tt.errcode == 0)
+                PayResponse queryResult = Query(out_trade_no, "", isFor);
+                if (queryResult.errcode == 0)
                 {
-                    DataRoot droot = JsonConvert.DeserializeObject<DataRoot>(Common_AES.AES.Decrypt(tt.data, open_key));
+                    DataRoot droot = JsonConvert.DeserializeObject<DataRoot>(Common_AES.AES.Decrypt(queryResult.data, open_key));
                     switch (droot.status)
                     {
                         // Only status 1 marks the order paid in both the record and the pay log.
@@ -281,7 +281,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 }
                 else
                 {                
-                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败," + tt.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败," + queryResult.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception e)
@@ -315,18 +315,18 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 // The shop password is sent only as a hash. The log copy replaces even that hash
                 // with ***.
                 data.Add("shop_pass", SignUtil.Sha1SignPwd(shop_pass));
-                string o = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
-                param.Add("data", o);
+                string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
+                param.Add("data", encryptedData);
                 string s = SignUtil.Sha1Sign(param);
                 param.Add("sign", s);
                 string str = SignUtil.GetParamSrc(param);
                 NoPay.Submit.Log("JXNSH", out_trade_no + " ======退款请求报文：data:" + JsonConvert.SerializeObject(new Dictionary<string, string>(data) { ["shop_pass"] = "***" }) + ",base:" + JsonConvert.SerializeObject(new SortedDictionary<string, object>(param) { ["open_key"] = "***" }) + "");
                 string result = HttpWebUtil.PostForEntity(url + "/payrefund", str, null);
-                PayResponse tt = JsonConvert.DeserializeObject<PayResponse>(result);
-                NoPay.Submit.Log("JXNSH", out_trade_no + " ======退款响应报文：" + JsonConvert.SerializeObject(tt) + "");
-                if (tt.errcode == 0)
+                PayResponse refundResult = JsonConvert.DeserializeObject<PayResponse>(result);
+                NoPay.Submit.Log("JXNSH", out_trade_no + " ======退款响应报文：" + JsonConvert.SerializeObject(refundResult) + "");
+                if (refundResult.errcode == 0)
                 {  //先解密再返回。
-                    string re_note = Common_AES.AES.Decrypt(tt.data, open_key);
+                    string re_note = Common_AES.AES.Decrypt(refundResult.data, open_key);
                     NoPay.Submit.Log("JXNSH", refund_id + " ======退款响应报文 data：" + re_note + "");
                     DataRoot droot = JsonConvert.DeserializeObject<DataRoot>(re_note);
                     if (droot.status == "1")
@@ -352,12 +352,12 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                     }
                     else
                     {
-                        xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + tt.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + refundResult.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {                  
-                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + tt.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xml = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + refundResult.msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception e)
@@ -405,8 +405,8 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 //业务参数集合
                 data.Add("out_no", requestNum);
                 data.Add("ord_no", "");
-                string o = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
-                param.Add("data", o);
+                string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
+                param.Add("data", encryptedData);
                 string s = SignUtil.Sha1Sign(param);
                 param.Add("sign", s);
                 string str = SignUtil.GetParamSrc(param);
