@@ -127,10 +127,10 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 // After the prefix is stripped, the app code must be Base64 of UTF-8 JSON. Invalid
                 // Base64 throws FormatException, which the general catch reports as an internal
                 // error.
-                byte[] bb = Convert.FromBase64String(auth_code);
-                string aa = Encoding.UTF8.GetString(bb);
-                NoPay.Submit.Log("JYPay", order_id + "======支付解析支付码：" + aa);
-                CodePay jobj = JsonConvert.DeserializeObject<CodePay>(aa);
+                byte[] codeBytes = Convert.FromBase64String(auth_code);
+                string codeJson = Encoding.UTF8.GetString(codeBytes);
+                NoPay.Submit.Log("JYPay", order_id + "======支付解析支付码：" + codeJson);
+                CodePay jobj = JsonConvert.DeserializeObject<CodePay>(codeJson);
                 if (jobj != null)
                 {
                     transactionToken = jobj.tk;
@@ -183,15 +183,15 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 // trailing zeros here.
                 param.Add("unpaidAmount", (Convert.ToDecimal(discountableMoney) / 100).ToString());
                 param.Add("offlineDiscountsAmount", (Convert.ToDecimal(Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
-                var en = JsonConvert.SerializeObject(param);
-                var bodyEncrypt = AES.Encrypt(en, pdk);
+                var requestJson = JsonConvert.SerializeObject(param);
+                var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
                 header.Add("secret", secret);
                 // The signature is computed over the AES-encrypted body, not the plain JSON.
                 // Encryption must therefore happen before signing, and the body sent must be
                 // exactly the one that was signed.
                 header.Add("signature", Convert.ToBase64String(RSAFromPkcs8.SignData(bodyEncrypt, privateKey)));
-                NoPay.Submit.Log("JYPay", order_id + "======支付二维码请求原始报文：" + en);
+                NoPay.Submit.Log("JYPay", order_id + "======支付二维码请求原始报文：" + requestJson);
                 resultstr = HttpHelper.HttpPost(url + "/api/v1/transaction/requestMerchant", bodyEncrypt, header,pdk,out EncryptKey);
                 NoPay.Submit.Log("JYPay", order_id + "======支付二维码响应报文：" + resultstr);
                 var jobjresult = JsonConvert.DeserializeObject<payResponse>(resultstr);
@@ -308,13 +308,13 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 param.Add("staticQr", auth_code);
                 param.Add("unpaidAmount", (Convert.ToDecimal(discountableMoney) / 100).ToString());
                 param.Add("offlineDiscountsAmount", (Convert.ToDecimal(Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
-                var en = JsonConvert.SerializeObject(param);
-                var bodyEncrypt = AES.Encrypt(en, pdk);
+                var requestJson = JsonConvert.SerializeObject(param);
+                var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
                 string EncryptKey;
                 header.Add("secret", secret);
                 header.Add("signature", Convert.ToBase64String(RSAFromPkcs8.SignData(bodyEncrypt, privateKey)));
-                NoPay.Submit.Log("JYPay", order_id + "======支付实体卡请求原始报文：" + en);
+                NoPay.Submit.Log("JYPay", order_id + "======支付实体卡请求原始报文：" + requestJson);
                 resultstr = HttpHelper.HttpPost(url + "/api/v1/transaction/requestMerchant/static", bodyEncrypt, header, pdk, out EncryptKey);
                 NoPay.Submit.Log("JYPay", order_id + "======支付实体卡响应报文：" + resultstr);
                 var jobjresult = JsonConvert.DeserializeObject<payResponse>(resultstr);
@@ -390,12 +390,12 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                     {"requestId",order_id+DateTime.Now.Millisecond},
                     {"sync","1"},
                 };
-                    var en = JsonConvert.SerializeObject(param);
-                    var bodyEncrypt = AES.Encrypt(en, pdk);
+                    var requestJson = JsonConvert.SerializeObject(param);
+                    var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                     var header = new Dictionary<string, string> { };
                     header.Add("secret", secret);
                     header.Add("signature", Convert.ToBase64String(RSAFromPkcs8.SignData(bodyEncrypt, privateKey)));
-                    NoPay.Submit.Log("JYPay", order_id + "======查询请求原始报文：" + en);
+                    NoPay.Submit.Log("JYPay", order_id + "======查询请求原始报文：" + requestJson);
                     resultstr = HttpHelper.HttpPost(url + "/api/v1/transaction/request/query", bodyEncrypt, header, pdk, out EncryptKey);
                     NoPay.Submit.Log("JYPay", order_id + "======查询响应报文：" + resultstr);
                     var jobjresult = JsonConvert.DeserializeObject<payResponse>(resultstr);
@@ -499,12 +499,12 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                     {"requestId",refund_id+DateTime.Now.Millisecond},
                     {"sync","1"},
                 };
-                var en = JsonConvert.SerializeObject(param);
-                var bodyEncrypt = AES.Encrypt(en, pdk);
+                var requestJson = JsonConvert.SerializeObject(param);
+                var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
                 header.Add("secret", secret);
                 header.Add("signature", Convert.ToBase64String(RSAFromPkcs8.SignData(bodyEncrypt, privateKey)));
-                NoPay.Submit.Log("JYPay", refund_id + "======退款查询请求原始报文：" + en);
+                NoPay.Submit.Log("JYPay", refund_id + "======退款查询请求原始报文：" + requestJson);
                 resultstr = HttpHelper.HttpPost(url + "/api/v1/refund/request/query", bodyEncrypt, header, pdk, out EncryptKey);
                 NoPay.Submit.Log("JYPay", refund_id + "======退款查询响应报文：" + resultstr);
                 var jobjresult = JsonConvert.DeserializeObject<refundRelation>(resultstr);
@@ -613,13 +613,13 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 // carries a fixed value.
                 param.Add("signature", "Refund");
 
-                var en = JsonConvert.SerializeObject(param);
-                var bodyEncrypt = AES.Encrypt(en, pdk);
+                var requestJson = JsonConvert.SerializeObject(param);
+                var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
                 header.Add("secret", secret);
                 header.Add("signature", Convert.ToBase64String(RSAFromPkcs8.SignData(bodyEncrypt, privateKey)));
                 string EncryptKey;
-                NoPay.Submit.Log("JYPay", order_id + "======退款请求原始报文：" + en);
+                NoPay.Submit.Log("JYPay", order_id + "======退款请求原始报文：" + requestJson);
                 resultstr = HttpHelper.HttpPost(url + "/api/v1/refund/request", bodyEncrypt, header, pdk, out EncryptKey);
                 NoPay.Submit.Log("JYPay", order_id + "======退款响应报文：" + resultstr);
                 var jobjresult = JsonConvert.DeserializeObject<refundRelation>(resultstr);
