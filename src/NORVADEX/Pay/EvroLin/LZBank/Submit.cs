@@ -239,13 +239,13 @@ namespace NORVADEX.Pay.EvroLin.LZBank
                 {
                     foreach (string line in (rsp["content"]?.ToString() ?? "").Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string[] ss = line.Split(',');
-                        if (ss.Length < 9)
+                        string[] fields = line.Split(',');
+                        if (fields.Length < 9)
                         {
                             continue;
                         }
                         bcPaydata.Add(line);
-                        DateTime tradeTime = DateTime.ParseExact(ss[0], "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                        DateTime tradeTime = DateTime.ParseExact(fields[0], "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                         var rcd = new OthpayRecord
                         {
                             Dt = end,
@@ -253,21 +253,21 @@ namespace NORVADEX.Pay.EvroLin.LZBank
                             ResDt = tradeTime,
                             H = end.Hour,
                             CpnID = cpnid,
-                            PID = ss[1],
+                            PID = fields[1],
                             PayChannel = payChannel,
-                            PayTyp = GetTypeForName(ss[7]),
-                            PayID = ss[3],
-                            TransID = ss[4],
+                            PayTyp = GetTypeForName(fields[7]),
+                            PayID = fields[3],
+                            TransID = fields[4],
                             OrgID = "0000",
-                            Amt = Convert.ToInt32(Convert.ToDecimal(ss[5]) * 100),
-                            Price = Convert.ToInt32(Convert.ToDecimal(ss[5]) * 100),
-                            ServiceCharge = Convert.ToInt32(Convert.ToDecimal(ss[6]) * 100)
+                            Amt = Convert.ToInt32(Convert.ToDecimal(fields[5]) * 100),
+                            Price = Convert.ToInt32(Convert.ToDecimal(fields[5]) * 100),
+                            ServiceCharge = Convert.ToInt32(Convert.ToDecimal(fields[6]) * 100)
                         };
-                        if (ss[8].Trim() == "SUCCESS")
+                        if (fields[8].Trim() == "SUCCESS")
                         {
                             // 支付记为 0-支付/1-已支付, 其余成功交易记为 3-退款/2-已退款
-                            rcd.Typ = ss[2].Trim() == "PAY" ? 0 : 3;
-                            rcd.Stt = ss[2].Trim() == "PAY" ? 1 : 2;
+                            rcd.Typ = fields[2].Trim() == "PAY" ? 0 : 3;
+                            rcd.Stt = fields[2].Trim() == "PAY" ? 1 : 2;
                         }
                         datas.Add(rcd);
                     }
