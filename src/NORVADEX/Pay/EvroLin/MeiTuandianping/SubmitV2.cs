@@ -157,12 +157,12 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券请求报文：data:" + LogParms(ht));
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/consume");
                 NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======核销券响应报文：" + result);
-                var vh = Newtonsoft.Json.JsonConvert.DeserializeObject<Consume>(result);
-                if (vh.code == "OP_SUCCESS")
+                var payResult = Newtonsoft.Json.JsonConvert.DeserializeObject<Consume>(result);
+                if (payResult.code == "OP_SUCCESS")
                 {
                     List<PayBLL.MeiTuandianping.Model.VerifyReqRFD> verifyReqRFDs = new List<PayBLL.MeiTuandianping.Model.VerifyReqRFD>();
 
-                    vh.data.result.ForEach(a =>
+                    payResult.data.result.ForEach(a =>
                     {
                         verifyReqRFDs.Add(new PayBLL.MeiTuandianping.Model.VerifyReqRFD {
                             dealId=a.dealId,
@@ -179,7 +179,7 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     retElem_RetrunData.Add(new XElement("order_id", order_id));
                     // Only the first result's orderId is reported as pay_nd, even when several
                     // vouchers were redeemed together.
-                    retElem_RetrunData.Add(new XElement("pay_nd", vh.data.result.FirstOrDefault().orderId));
+                    retElem_RetrunData.Add(new XElement("pay_nd", payResult.data.result.FirstOrDefault().orderId));
                     retElem_RetrunData.Add(new XElement("money_type", "CNY"));
                     retElem_RetrunData.Add(new XElement("money", money));
                     retElem_RetrunData.Add(new XElement("pay_info", "美团_核销"));
@@ -187,7 +187,7 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 }
                 else
                 {                    
-                    throw new Exception("核销失败：" + vh.msg);
+                    throw new Exception("核销失败：" + payResult.msg);
                 }
             }
             catch (Exception ex)
@@ -228,13 +228,13 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/prepare");
 
                 NoPay.Submit.Log("MeiTuandianpingV2", auth_code + " ======验券券准备响应报文：" + result);
-                var ph = Newtonsoft.Json.JsonConvert.DeserializeObject<Prepare>(result);
-                if (ph.code == "OP_SUCCESS")
+                var prepareResult = Newtonsoft.Json.JsonConvert.DeserializeObject<Prepare>(result);
+                if (prepareResult.code == "OP_SUCCESS")
                 {
                     //受平台校验逻辑影响，skuId 应取返回参数中的 dealGroupId，不能用dealId
-                    var verreq = new PayBLL.MeiTuandianping.Model.VerifyReq() {count=        ph.data.count };
-                    verreq.receipt_code = ph?.data?.receiptCode;
-                    verreq.sku_id = ph.data?.dealId;
+                    var verreq = new PayBLL.MeiTuandianping.Model.VerifyReq() {count=        prepareResult.data.count };
+                    verreq.receipt_code = prepareResult?.data?.receiptCode;
+                    verreq.sku_id = prepareResult.data?.dealId;
 
                     retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
                     retElem_RetrunData.Add(new XElement("MESSAGE", ""));
@@ -245,19 +245,19 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     // The market price and the deal price are both multiplied by the voucher
                     // count; with dealMarketPrice 89, dealPrice 44.5 and count 2, money is 178 and
                     // pay_amount is 89.
-                    retElem_RetrunData.Add(new XElement("money", Convert.ToDecimal(ph.data.dealMarketPrice) * ph.data.count));
+                    retElem_RetrunData.Add(new XElement("money", Convert.ToDecimal(prepareResult.data.dealMarketPrice) * prepareResult.data.count));
               
                     retElem_RetrunData.Add(new XElement("certificate_code", Common.DESEncrypt.EncryptBase64(Newtonsoft.Json.JsonConvert.SerializeObject(verreq))));
-                    retElem_RetrunData.Add(new XElement("pay_amount", ph?.data?.dealPrice * ph.data.count));
+                    retElem_RetrunData.Add(new XElement("pay_amount", prepareResult?.data?.dealPrice * prepareResult.data.count));
                     // sku_id is reported from dealGroupId, while the certificate carries dealId.
-                    retElem_RetrunData.Add(new XElement("sku_id", ph.data?.dealGroupId));
-                    retElem_RetrunData.Add(new XElement("certificate_count", ph.data.count));
+                    retElem_RetrunData.Add(new XElement("sku_id", prepareResult.data?.dealGroupId));
+                    retElem_RetrunData.Add(new XElement("certificate_count", prepareResult.data.count));
                     retElem_RetrunData.Add(new XElement("pay_info", "美团_验券"));
                     retElem_RetrunData.Add(new XElement("payment", "美团券"));
                 }
                 else
                 {
-                    throw new Exception("当前无可用券信息,错误描述：" + ph.msg);
+                    throw new Exception("当前无可用券信息,错误描述：" + prepareResult.msg);
                 }
             }
             catch (Exception ex)
@@ -324,8 +324,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 
                 // Only the last reversal's response decides success; an earlier voucher's failure
                 // is visible only in the log.
-                var vh = Newtonsoft.Json.JsonConvert.DeserializeObject<ReverseConsume>(result);
-                if (vh.code == "OP_SUCCESS")
+                var remoteResult = Newtonsoft.Json.JsonConvert.DeserializeObject<ReverseConsume>(result);
+                if (remoteResult.code == "OP_SUCCESS")
                 {
                     retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
                     retElem_RetrunData.Add(new XElement("MESSAGE", ""));
@@ -338,7 +338,7 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 }
                 else
                 {
-                    throw new Exception("核销失败：" + vh.msg);
+                    throw new Exception("核销失败：" + remoteResult.msg);
                 }
 
             }
@@ -383,21 +383,21 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 NoPay.Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询请求报文：data:" + LogParms(ht));
                 var result = new HttpUtil().HttpPost(ht, "https://api-open-cater.meituan.com/ddzh/tuangou/receipt/getconsumed");
                 NoPay.Submit.Log("MeiTuandianpingV2", out_trade_no + " ======核销券查询响应报文：" + result);
-                var vh = Newtonsoft.Json.JsonConvert.DeserializeObject<GetConsumed>(result);
-                if (vh.code == "OP_SUCCESS")
+                var remoteResult = Newtonsoft.Json.JsonConvert.DeserializeObject<GetConsumed>(result);
+                if (remoteResult.code == "OP_SUCCESS")
                 {
                     retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
                     retElem_RetrunData.Add(new XElement("MESSAGE", ""));
                     retElem_RetrunData.Add(new XElement("order_id", out_trade_no));                    
                     retElem_RetrunData.Add(new XElement("pay_nd", ""));
                     retElem_RetrunData.Add(new XElement("money_type", "CNY"));
-                    retElem_RetrunData.Add(new XElement("money", vh?.data?.dealPrice));                
+                    retElem_RetrunData.Add(new XElement("money", remoteResult?.data?.dealPrice));                
                     retElem_RetrunData.Add(new XElement("pay_info", "美团_核销"));
                     retElem_RetrunData.Add(new XElement("payment", GetPayType()));
                 }
                 else
                 {
-                    throw new Exception("查询失败：" + vh.msg);
+                    throw new Exception("查询失败：" + remoteResult.msg);
                 }
 
             }
