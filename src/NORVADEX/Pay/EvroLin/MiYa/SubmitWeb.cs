@@ -113,19 +113,19 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 ReceivablesAccount = codeRelation.ReceivablesAccount;
                 appsecret = codeRelation.appsecret;
             }
-            Dictionary<string, string> dic1 = new Dictionary<string, string>();
-            Dictionary<string, string> dic2 = new Dictionary<string, string>();
-            Dictionary<string, string> dic3 = new Dictionary<string, string>();
-            dic1.Add("A1", "A");
-            dic1.Add("A2", ReceivablesAccount);
-            dic1.Add("A3", rec_organ);
-            dic1.Add("A4", rec_device);
-            dic1.Add("A5", rec_man);
-            dic1.Add("A6", "A");
-            dic1.Add("A7", "1.5");
-            // dic2 is the same dictionary object as dic1, not a copy. The B fields and A8 added
-            // later through dic1 therefore also appear inside the request element.
-            dic2 = dic1;
+            Dictionary<string, string> signParams = new Dictionary<string, string>();
+            Dictionary<string, string> requestParams = new Dictionary<string, string>();
+            Dictionary<string, string> dataParams = new Dictionary<string, string>();
+            signParams.Add("A1", "A");
+            signParams.Add("A2", ReceivablesAccount);
+            signParams.Add("A3", rec_organ);
+            signParams.Add("A4", rec_device);
+            signParams.Add("A5", rec_man);
+            signParams.Add("A6", "A");
+            signParams.Add("A7", "1.5");
+            // requestParams is the same dictionary object as signParams, not a copy. The B fields and A8 added
+            // later through signParams therefore also appear inside the request element.
+            requestParams = signParams;
 
             var postGoods = new List<Common.PostGoods>();
             var actGoods = string.IsNullOrEmpty(migds) ? pr.ActGoods : migds;
@@ -164,42 +164,42 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 }
             }
             #region 是否上送优惠商品
-            dic1.Add("B1", order_id);
-            dic1.Add("B2", auth_code);
-            dic1.Add("B3", subject);
-            dic1.Add("B4", money.ToString());
+            signParams.Add("B1", order_id);
+            signParams.Add("B2", auth_code);
+            signParams.Add("B3", subject);
+            signParams.Add("B4", money.ToString());
             // B5 goes into both the signed set and the data element, so the two must be added
             // under the same condition. It is left out whenever goods_info is exactly "[]".
             if (isup || _isupload == "1")
             {
                 if (goods_info != "[]")
                 {
-                    dic1.Add("B5", Newtonsoft.Json.JsonConvert.SerializeObject(goods));
+                    signParams.Add("B5", Newtonsoft.Json.JsonConvert.SerializeObject(goods));
                 }
             }
-            dic3.Add("B1", order_id);
-            dic3.Add("B2", auth_code);
-            dic3.Add("B3", subject);
-            dic3.Add("B4", money.ToString());
+            dataParams.Add("B1", order_id);
+            dataParams.Add("B2", auth_code);
+            dataParams.Add("B3", subject);
+            dataParams.Add("B4", money.ToString());
             if (isup || _isupload == "1")
             {
                 if (goods_info != "[]")
                 {
-                    dic3.Add("B5", Newtonsoft.Json.JsonConvert.SerializeObject(goods));
+                    dataParams.Add("B5", Newtonsoft.Json.JsonConvert.SerializeObject(goods));
                 }
             }
 
             #endregion
             MiYaTools tool = new MiYaTools();
-            // The signature covers every entry in dic1, both A and B fields. It is computed before
+            // The signature covers every entry in signParams, both A and B fields. It is computed before
             // A8 exists, so the signature never signs itself.
-            string signStr = tool.GetSign(dic1, appsecret);
-            dic2.Add("A8", signStr);
-            string str2 = tool.ToXml(dic2, "request");
-            string str3 = tool.ToXml(dic3, "data");
+            string signStr = tool.GetSign(signParams, appsecret);
+            requestParams.Add("A8", signStr);
+            string requestXml = tool.ToXml(requestParams, "request");
+            string dataXml = tool.ToXml(dataParams, "data");
             // The body is an XML declaration followed by a request element (header plus A8) and a
             // data element (business fields), both wrapped in one xml root.
-            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + str2 + str3 + "</xml>";
+            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
             NoPay.Submit.Log("QQPayDegParamsSign", "request：" + sendstr);
             string result = tool.Post(url, sendstr);
             NoPay.Submit.Log("QQPayDegParamsSign", result);
@@ -447,9 +447,9 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 ReceivablesAccount = codeRelation.ReceivablesAccount;
                 appsecret = codeRelation.appsecret;
             }
-            Dictionary<string, string> dic1 = new Dictionary<string, string>();
-            Dictionary<string, string> dic2 = new Dictionary<string, string>();
-            Dictionary<string, string> dic3 = new Dictionary<string, string>();
+            Dictionary<string, string> signParams = new Dictionary<string, string>();
+            Dictionary<string, string> requestParams = new Dictionary<string, string>();
+            Dictionary<string, string> dataParams = new Dictionary<string, string>();
             List<PostGood> dxxList = JsonConvert.DeserializeObject<List<PostGood>>(goods_info);
 
             var postGoods = new List<Common.PostGoods>();
@@ -490,40 +490,40 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             }
 
 
-            dic1.Add("A1", "A");
-            dic1.Add("A2", ReceivablesAccount);
-            dic1.Add("A3", rec_organ);
-            dic1.Add("A4", rec_device);
+            signParams.Add("A1", "A");
+            signParams.Add("A2", ReceivablesAccount);
+            signParams.Add("A3", rec_organ);
+            signParams.Add("A4", rec_device);
 
-            dic1.Add("A5", rec_man);
-            dic1.Add("A6", "H");
-            dic1.Add("A7", "1.5");
-            dic2 = dic1;
-            dic1.Add("B1", order_id);
-            dic1.Add("B2", auth_code);
-            dic1.Add("B3", subject);
-            dic1.Add("B4", money.ToString());
+            signParams.Add("A5", rec_man);
+            signParams.Add("A6", "H");
+            signParams.Add("A7", "1.5");
+            requestParams = signParams;
+            signParams.Add("B1", order_id);
+            signParams.Add("B2", auth_code);
+            signParams.Add("B3", subject);
+            signParams.Add("B4", money.ToString());
             // B5 is always present in both the signed set and the data element, as an empty string
             // when nothing is uploaded.
-            dic1.Add("B5", isup ? good : "");
-            dic3.Add("B1", order_id);
-            dic3.Add("B2", auth_code);
-            dic3.Add("B3", subject);
-            dic3.Add("B4", money.ToString());
-            dic3.Add("B5", isup ? good : "");
+            signParams.Add("B5", isup ? good : "");
+            dataParams.Add("B1", order_id);
+            dataParams.Add("B2", auth_code);
+            dataParams.Add("B3", subject);
+            dataParams.Add("B4", money.ToString());
+            dataParams.Add("B5", isup ? good : "");
             MiYaTools tool = new MiYaTools();
-            string signStr = tool.GetSign(dic1, appsecret);
-            // dic2 aliases dic1, so the B fields are removed after signing. This leaves only the A
+            string signStr = tool.GetSign(signParams, appsecret);
+            // requestParams aliases signParams, so the B fields are removed after signing. This leaves only the A
             // fields and A8 in the request element.
-            dic2.Remove("B1");
-            dic2.Remove("B2");
-            dic2.Remove("B3");
-            dic2.Remove("B4");
-            dic2.Remove("B5");
-            dic2.Add("A8", signStr);
-            string str2 = tool.ToXml(dic2, "request");
-            string str3 = tool.ToXml(dic3, "data");
-            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + str2 + str3 + "</xml>";
+            requestParams.Remove("B1");
+            requestParams.Remove("B2");
+            requestParams.Remove("B3");
+            requestParams.Remove("B4");
+            requestParams.Remove("B5");
+            requestParams.Add("A8", signStr);
+            string requestXml = tool.ToXml(requestParams, "request");
+            string dataXml = tool.ToXml(dataParams, "data");
+            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
             NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付请求" + sendstr);
             string result = tool.Post(url, sendstr);
             NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付响应" + result);
@@ -644,28 +644,28 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 ReceivablesAccount = codeRelation.ReceivablesAccount;
                 appsecret = codeRelation.appsecret;
             }
-            Dictionary<string, string> dic1 = new Dictionary<string, string>();
-            Dictionary<string, string> dic2 = new Dictionary<string, string>();
-            Dictionary<string, string> dic3 = new Dictionary<string, string>();
-            dic1.Add("A1", "A");
-            dic1.Add("A2", ReceivablesAccount);
-            dic1.Add("A3", rec_organ);
-            dic1.Add("A4", rec_organ);
-            dic1.Add("A5", rec_organ);
-            dic1.Add("A6", "B");
-            dic1.Add("A7", "1.5");
-            dic2 = dic1;
-            dic1.Add("B1", order_id);
-            dic3.Add("B1", order_id);
+            Dictionary<string, string> signParams = new Dictionary<string, string>();
+            Dictionary<string, string> requestParams = new Dictionary<string, string>();
+            Dictionary<string, string> dataParams = new Dictionary<string, string>();
+            signParams.Add("A1", "A");
+            signParams.Add("A2", ReceivablesAccount);
+            signParams.Add("A3", rec_organ);
+            signParams.Add("A4", rec_organ);
+            signParams.Add("A5", rec_organ);
+            signParams.Add("A6", "B");
+            signParams.Add("A7", "1.5");
+            requestParams = signParams;
+            signParams.Add("B1", order_id);
+            dataParams.Add("B1", order_id);
             MiYaTools tool = new MiYaTools();
-            string signStr = tool.GetSign(dic1, appsecret);
+            string signStr = tool.GetSign(signParams, appsecret);
             // Removing B1 after signing keeps the request element to the A fields plus A8. B1
             // travels only in the data element.
-            dic2.Remove("B1");
-            dic2.Add("A8", signStr);
-            string str2 = tool.ToXml(dic2, "request");
-            string str3 = tool.ToXml(dic3, "data");
-            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + str2 + str3 + "</xml>";
+            requestParams.Remove("B1");
+            requestParams.Add("A8", signStr);
+            string requestXml = tool.ToXml(requestParams, "request");
+            string dataXml = tool.ToXml(dataParams, "data");
+            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
             NoPay.Submit.Log("QQPayDegParamsSign", order_id + "-查询请求" + sendstr);
             string result = tool.Post(url, sendstr);
             NoPay.Submit.Log("QQPayDegParamsSign", order_id + "-查询响应" + result);
@@ -774,34 +774,34 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 ReceivablesAccount = codeRelation.ReceivablesAccount;
                 appsecret = codeRelation.appsecret;
             }
-            Dictionary<string, string> dic1 = new Dictionary<string, string>();
-            Dictionary<string, string> dic2 = new Dictionary<string, string>();
-            Dictionary<string, string> dic3 = new Dictionary<string, string>();
-            dic1.Add("A1", "A");
-            dic1.Add("A2", ReceivablesAccount);
-            dic1.Add("A3", rec_organ);
-            dic1.Add("A4", rec_device);
-            dic1.Add("A5", rec_man);
-            dic1.Add("A6", "C");
-            dic1.Add("A7", "1.5");
-            dic2 = dic1;
-            dic1.Add("B1", order_id);
-            dic1.Add("B2", refund_id);
-            dic1.Add("B4", refund_fee.ToString());
-            dic3.Add("B1", order_id);
-            dic3.Add("B2", refund_id);
-            dic3.Add("B4", refund_fee.ToString());
+            Dictionary<string, string> signParams = new Dictionary<string, string>();
+            Dictionary<string, string> requestParams = new Dictionary<string, string>();
+            Dictionary<string, string> dataParams = new Dictionary<string, string>();
+            signParams.Add("A1", "A");
+            signParams.Add("A2", ReceivablesAccount);
+            signParams.Add("A3", rec_organ);
+            signParams.Add("A4", rec_device);
+            signParams.Add("A5", rec_man);
+            signParams.Add("A6", "C");
+            signParams.Add("A7", "1.5");
+            requestParams = signParams;
+            signParams.Add("B1", order_id);
+            signParams.Add("B2", refund_id);
+            signParams.Add("B4", refund_fee.ToString());
+            dataParams.Add("B1", order_id);
+            dataParams.Add("B2", refund_id);
+            dataParams.Add("B4", refund_fee.ToString());
             MiYaTools tool = new MiYaTools();
-            string signStr = tool.GetSign(dic1, appsecret);
-            // dic2 aliases dic1, so the refund fields are removed after signing to keep them out
+            string signStr = tool.GetSign(signParams, appsecret);
+            // requestParams aliases signParams, so the refund fields are removed after signing to keep them out
             // of the request element.
-            dic2.Remove("B1");
-            dic2.Remove("B2");
-            dic2.Remove("B4");
-            dic2.Add("A8", signStr);
-            string str2 = tool.ToXml(dic2, "request");
-            string str3 = tool.ToXml(dic3, "data");
-            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + str2 + str3 + "</xml>";
+            requestParams.Remove("B1");
+            requestParams.Remove("B2");
+            requestParams.Remove("B4");
+            requestParams.Add("A8", signStr);
+            string requestXml = tool.ToXml(requestParams, "request");
+            string dataXml = tool.ToXml(dataParams, "data");
+            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
             NoPay.Submit.Log("QQPayDegParamsSign", order_id + "-退款请求" + sendstr);
             string result = tool.Post(url, sendstr);
             NoPay.Submit.Log("QQPayDegParamsSign", order_id + "-退款响应" + result);
@@ -858,27 +858,27 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 ReceivablesAccount = codeRelation.ReceivablesAccount;
                 appsecret = codeRelation.appsecret;
             }
-            Dictionary<string, string> dic1 = new Dictionary<string, string>();
-            Dictionary<string, string> dic2 = new Dictionary<string, string>();
-            Dictionary<string, string> dic3 = new Dictionary<string, string>();
-            dic1.Add("A1", "A");
-            dic1.Add("A2", ReceivablesAccount);
-            dic1.Add("A3", organ);
-            dic1.Add("A4", device);
-            dic1.Add("A5", man);
-            dic1.Add("A6", "E");
-            dic1.Add("A7", "1.5");
-            dic2 = dic1;
-            dic1.Add("B1", order_id);
-            dic3.Add("B1", order_id);
+            Dictionary<string, string> signParams = new Dictionary<string, string>();
+            Dictionary<string, string> requestParams = new Dictionary<string, string>();
+            Dictionary<string, string> dataParams = new Dictionary<string, string>();
+            signParams.Add("A1", "A");
+            signParams.Add("A2", ReceivablesAccount);
+            signParams.Add("A3", organ);
+            signParams.Add("A4", device);
+            signParams.Add("A5", man);
+            signParams.Add("A6", "E");
+            signParams.Add("A7", "1.5");
+            requestParams = signParams;
+            signParams.Add("B1", order_id);
+            dataParams.Add("B1", order_id);
             MiYaTools tool = new MiYaTools();
-            string signStr = tool.GetSign(dic1, appsecret);
+            string signStr = tool.GetSign(signParams, appsecret);
             // B1 is not removed before A8 is added. Through the alias it also stays in the request
             // element.
-            dic2.Add("A8", signStr);
-            string str2 = tool.ToXml(dic2, "request");
-            string str3 = tool.ToXml(dic3, "data");
-            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + str2 + str3 + "</xml>";
+            requestParams.Add("A8", signStr);
+            string requestXml = tool.ToXml(requestParams, "request");
+            string dataXml = tool.ToXml(dataParams, "data");
+            string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
             string result = tool.Post(url, sendstr);
             XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement body = new XElement("RETURN_DATA");
