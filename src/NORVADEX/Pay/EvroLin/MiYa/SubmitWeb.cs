@@ -368,7 +368,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
         {
             try
             {
-                int num1 = 0, num2 = 0;
+                int evenSum = 0, oddSum = 0;
                 for (int i = 1; i <= code.Length; i++)
                 {
                     int j;
@@ -376,16 +376,16 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                     {
                         if (i % 2 == 0)
                         {
-                            num1 = num1 += j;
+                            evenSum = evenSum += j;
                         }
                         else
                         {
-                            num2 = num2 += j;
+                            oddSum = oddSum += j;
                         }
                     }
                 }
-                int mum3 = (num1 + (num2 * 3)) % 10;
-                var checkcode = (10 - mum3);
+                int remainder = (evenSum + (oddSum * 3)) % 10;
+                var checkcode = (10 - remainder);
                 if (checkcode == 10)
                 {
                     checkcode = 0;
@@ -411,12 +411,12 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 string iso = code.Substring(0, code.Length - 13);
                 decimal num = Convert.ToDecimal(iso);//金额
                 decimal chk = Convert.ToDecimal(code.Substring(code.Length - 13, 10));//校验
-                decimal newStr = num - chk;
-                // The padding width comes from the length of num, not newStr. If the subtraction
+                decimal difference = num - chk;
+                // The padding width comes from the length of num, not difference. If the subtraction
                 // shortens the number, the result is shorter than iso.
                 int m = (iso.Length - num.ToString().Length);
                 int n = 0;
-                string str4 = (n.ToString().PadLeft(m, '0') + newStr.ToString()).Substring(erpCode.Length);
+                string str4 = (n.ToString().PadLeft(m, '0') + difference.ToString()).Substring(erpCode.Length);
                 return str4;
             }
             catch (Exception)
