@@ -376,11 +376,11 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                     {
                         if (i % 2 == 0)
                         {
-                            evenSum = evenSum += j;
+                            evenSum += j;
                         }
                         else
                         {
-                            oddSum = oddSum += j;
+                            oddSum += j;
                         }
                     }
                 }
@@ -416,8 +416,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 // shortens the number, the result is shorter than iso.
                 int m = (iso.Length - num.ToString().Length);
                 int n = 0;
-                string str4 = (n.ToString().PadLeft(m, '0') + difference.ToString()).Substring(erpCode.Length);
-                return str4;
+                return (n.ToString().PadLeft(m, '0') + difference.ToString()).Substring(erpCode.Length);
             }
             catch (Exception)
             {
