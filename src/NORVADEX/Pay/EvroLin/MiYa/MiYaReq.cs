@@ -92,8 +92,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
         {
             // The field order and widths must match the service's record layout. Changing either
             // shifts every later field.
-            string req = this.TransactionCode + CompletionLen(this.StoreNo, 15) + CompletionLen(this.OperatorNo, 15) + CompletionLen(this.PosNo, 15) + CompletionLen(this.OrderNo, 64) + CompletionLen(this.PaymentCode, 30) + CompletionLen(this.AmountMoney, 12) + CompletionLen(this.PosSerial, 64) + CompletionLen(this.ReturnOrderNo, 64) + CompletionLen(this.HeavyCodeClassification, 12) + CompletionLen(this.Spare, 808) + CompletionLen(this.CommodityInformation, 1);
-            return req;
+            return this.TransactionCode + CompletionLen(this.StoreNo, 15) + CompletionLen(this.OperatorNo, 15) + CompletionLen(this.PosNo, 15) + CompletionLen(this.OrderNo, 64) + CompletionLen(this.PaymentCode, 30) + CompletionLen(this.AmountMoney, 12) + CompletionLen(this.PosSerial, 64) + CompletionLen(this.ReturnOrderNo, 64) + CompletionLen(this.HeavyCodeClassification, 12) + CompletionLen(this.Spare, 808) + CompletionLen(this.CommodityInformation, 1);
         }
         /// <summary>
         /// 字符串补全
