@@ -580,7 +580,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                 string key = string.Empty;
                 // Uses the device cached by Pay for this order. When nothing is cached and lookup
                 // is by device, the first configkey entry's oran stands in as the device.
-                string rec_device = ((object)DataCache.GetCache(order_id + "pay"))?.ToString();
+                string rec_device = DataCache.GetCache(order_id + "pay")?.ToString();
                 if (string.IsNullOrEmpty(rec_device) && type == "1")
                 {
                     rec_device = configkey.FirstOrDefault().oran;
