@@ -117,12 +117,11 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         }
                     }
                 }
-                string r2 = errMsg;
-                NoPay.Submit.Log("HRZF", "======http请求异常：" + r2);
-                msg = r2;
+                NoPay.Submit.Log("HRZF", "======http请求异常：" + errMsg);
+                msg = errMsg;
                 // The new exception carries only the text. The status code and response object are
                 // not passed on.
-                throw new WebException(r2);
+                throw new WebException(errMsg);
             }
             catch (Exception ex)
             {
