@@ -40,7 +40,7 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
 
                 Encoding.GetEncoding("UTF-8");
-                string ua = Url;
+                string requestUrl = Url;
                 if (parameters != null && parameters.Count != 0)
                 {
                     StringBuilder buffer = new StringBuilder();
@@ -61,10 +61,10 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                             i++;
                         }
                     }
-                    ua = Url + "?" + buffer.ToString();
+                    requestUrl = Url + "?" + buffer.ToString();
                 }
 
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ua);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(requestUrl);
                 req.Method = "POST";
 
                 int timeout = 20;
@@ -133,11 +133,11 @@ namespace NORVADEX.Pay.EvroLin.HZPay
             req.Headers["accessKey"] = accessKey;
             req.Headers["timestamp"] = timestamp;
             req.Headers["token"] = token;
-            Stream s2 = req.GetResponse().GetResponseStream();
-            StreamReader sr2 = new StreamReader(s2, Encoding.GetEncoding("utf-8"));
-            string strRevert = sr2.ReadToEnd();
-            sr2.Close();
-            s2.Close();
+            Stream stream = req.GetResponse().GetResponseStream();
+            StreamReader reader = new StreamReader(stream, Encoding.GetEncoding("utf-8"));
+            string strRevert = reader.ReadToEnd();
+            reader.Close();
+            stream.Close();
             return strRevert;
 
         }
