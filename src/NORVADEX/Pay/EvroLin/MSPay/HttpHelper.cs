@@ -48,7 +48,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CheckValidationResult);
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
 
-                string parameters1 = Url;
+                string requestUrl = Url;
                 if ((parameters != null) && parameters.Count != 0)
                 {
                     var builder = new StringBuilder();
@@ -73,9 +73,9 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     }
                     // Assumes Url has no query string yet. A Url that already contains "?" would
                     // end up with two of them.
-                    parameters1 = Url + "?" + builder.ToString();
+                    requestUrl = Url + "?" + builder.ToString();
                 }
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(parameters1);
+                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(requestUrl);
                 req.Method = "POST";
                 int timeout = 20;
                 try
@@ -91,11 +91,11 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 req.ContentType = "application/json";
                 req.Headers.Add("charset", "UTF-8");
                 //发送POST数据
-                byte[] data1 = new UTF8Encoding().GetBytes(parms);
-                req.ContentLength = data1.Length;
+                byte[] data = new UTF8Encoding().GetBytes(parms);
+                req.ContentLength = data.Length;
                 using (Stream reqStream = req.GetRequestStream())
                 {
-                    reqStream.Write(data1, 0, data1.Length);
+                    reqStream.Write(data, 0, data.Length);
                 }
                 using (Stream stream = req.GetResponse().GetResponseStream())
                 {
