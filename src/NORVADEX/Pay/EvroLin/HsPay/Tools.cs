@@ -15,11 +15,11 @@ namespace NORVADEX.Pay.EvroLin.HsPay
         public static string SHA256(string str)
         {
             byte[] buffer= Encoding.UTF8.GetBytes(str);
-            byte[] aa =  System.Security.Cryptography.SHA256.Create().ComputeHash(buffer); 
+            byte[] hash =  System.Security.Cryptography.SHA256.Create().ComputeHash(buffer); 
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < aa.Length; i++)
+            for (int i = 0; i < hash.Length; i++)
             {
-                sb.Append(aa[i].ToString("X2"));
+                sb.Append(hash[i].ToString("X2"));
             }
             return sb.ToString();
         }
@@ -43,14 +43,14 @@ namespace NORVADEX.Pay.EvroLin.HsPay
             string urlostr = param;
             byte[] buf = Encoding.UTF8.GetBytes(urlostr);
             httpWebRequest.ContentLength = buf.Length;
-            Stream stream2 = httpWebRequest.GetRequestStream();
-            stream2.Write(buf, 0, buf.Length);
-            stream2.Close();
-            stream2.Dispose();
-            Stream myStreamd = ((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream();
+            Stream requestStream = httpWebRequest.GetRequestStream();
+            requestStream.Write(buf, 0, buf.Length);
+            requestStream.Close();
+            requestStream.Dispose();
+            Stream responseStream = ((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream();
             string html = "";
             string line = "";
-            StreamReader reader = new StreamReader(myStreamd, Encoding.UTF8);
+            StreamReader reader = new StreamReader(responseStream, Encoding.UTF8);
             // ReadLine drops line breaks, so a multi-line reply is joined without them. That is
             // harmless for JSON, but it alters any newline inside a string value.
             while ((line = reader.ReadLine()) != null)
