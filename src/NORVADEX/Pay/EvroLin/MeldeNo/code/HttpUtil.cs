@@ -58,14 +58,14 @@ namespace NORVADEX.Pay.EvroLin.MeldeNo.code
                 streamWriter.Write(parms);
                 streamWriter.Close();
 
-                Stream aa = ((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream();
-                StreamReader sr = new StreamReader(aa, Encoding.GetEncoding("utf-8"));
-                string strPartnerKey = sr.ReadToEnd();
+                Stream responseStream = ((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream();
+                StreamReader sr = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
+                string responseText = sr.ReadToEnd();
 
                 sr.Close();
-                aa.Close();
+                responseStream.Close();
                 System.GC.Collect();
-                return strPartnerKey;
+                return responseText;
             }
             catch (Exception e)
             {
