@@ -22,13 +22,13 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 			StringBuilder builder = new StringBuilder();
 			foreach (KeyValuePair<string, string> pair in source)
 			{
-				string str = pair.Key;
-				string str2 = pair.Value;
+				string key = pair.Key;
+				string value = pair.Value;
 				// Empty values are left out of the signature, but null values are not, so a null
 				// value still adds "key=&".
-				if (str2 != string.Empty)
+				if (value != string.Empty)
 				{
-					builder.Append(str + "=" + str2 + "&");
+					builder.Append(key + "=" + value + "&");
 				}
 			}
 			// String is "&" + "k1=v1&k2=v2&" + "KEY=" + secret, e.g. {b:"2", a:"1"} gives
@@ -45,10 +45,10 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 			foreach (KeyValuePair<string, string> pair in paramlst)
 			{
 				string key = pair.Key;
-				string str2 = pair.Value;
-				if (str2 != string.Empty)
+				string value = pair.Value;
+				if (value != string.Empty)
 				{
-					builder.Append(string.Format("<{0}>{1}</{0}>", key, str2));
+					builder.Append(string.Format("<{0}>{1}</{0}>", key, value));
 				}
 			}
 			return ("<" + jName + ">" + builder.ToString() + "</" + jName + ">");
@@ -104,10 +104,10 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 					writer.Close();
 				}
 			}
-			using (StreamReader reader2 = new StreamReader(webRequest.GetResponse().GetResponseStream()))
+			using (StreamReader reader = new StreamReader(webRequest.GetResponse().GetResponseStream()))
 			{
-				str = reader2.ReadToEnd();
-				reader2.Close();
+				str = reader.ReadToEnd();
+				reader.Close();
 			}
 			return str;
 		}
