@@ -40,8 +40,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
             {
                 httpWebRequest.Timeout = timeout;
             }
-            string urlostr = param;
-            byte[] buf = Encoding.UTF8.GetBytes(urlostr);
+            byte[] buf = Encoding.UTF8.GetBytes(param);
             httpWebRequest.ContentLength = buf.Length;
             Stream requestStream = httpWebRequest.GetRequestStream();
             requestStream.Write(buf, 0, buf.Length);
