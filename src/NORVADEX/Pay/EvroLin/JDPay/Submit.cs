@@ -82,10 +82,10 @@ namespace NORVADEX.Pay.EvroLin.JDPay
         /// </summary>
         public XmlDocument Pay(String order_id, String subject, int money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, String pay_type, ref PayRecord.PayRecord pr)
         {
-            XDocument dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
 
             XElement RETURN_DATA = new XElement("RETURN_DATA");
-            dox2.Root.Add(new XElement("BODY", RETURN_DATA));
+            xdoc.Root.Add(new XElement("BODY", RETURN_DATA));
 
             try
             {
@@ -145,7 +145,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                         {
                             // Once polling ends without FINISH, the caller gets a failure result
                             // even if the payment is still pending at the provider.
-                            dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + resultModel1.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + resultModel1.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
                     }
                     else if (resultModel.payStatus == "FINISH")
@@ -161,22 +161,22 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                     }
                     else
                     {
-                         dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                         xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {
-                    dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>" +  "Micropay API interface call failure, return_msg :" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                    WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString() + result);
+                    xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>" +  "Micropay API interface call failure, return_msg :" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", xdoc.ToString() + result);
                 }
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("Micropay API interface call failure, return_msg :" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape("Micropay API interface call failure, return_msg :" + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", xdoc.ToString());
             }
             XmlDocument xmlDoc=new XmlDocument();
-            xmlDoc.LoadXml(dox2.ToString());
+            xmlDoc.LoadXml(xdoc.ToString());
             return xmlDoc;
         }
 
@@ -186,9 +186,9 @@ namespace NORVADEX.Pay.EvroLin.JDPay
         /// </summary>
         public XmlDocument Inquire(String out_trade_no, ref QueryRecord pr)
         {
-            XDocument dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
             XElement RETURN_DATA = new XElement("RETURN_DATA");
-            dox2.Root.Add(new XElement("BODY", RETURN_DATA));
+            xdoc.Root.Add(new XElement("BODY", RETURN_DATA));
             try
             {
                 cipherJsonModel resultModel = Query(out_trade_no);
@@ -230,21 +230,21 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                     {
                         // PROCESSING, CLOSE and REFUND also land here, so a "查询失败" title does not
                         // always mean the query failed.
-                        dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>" + "订单状态："+ resultModel.payStatus + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>" + "订单状态："+ resultModel.payStatus + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {
-                   dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                   xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", xdoc.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.LoadXml(dox2.ToString());
+            xmlDoc.LoadXml(xdoc.ToString());
             return xmlDoc;
         }
 
@@ -254,10 +254,10 @@ namespace NORVADEX.Pay.EvroLin.JDPay
         /// </summary>
         public XmlDocument Refund(String out_trade_no, String outRefundNo, int refund_amount, ref RefundRecord pr)
         {
-            XDocument dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
 
             XElement RETURN_DATA = new XElement("RETURN_DATA");
-            dox2.Root.Add(new XElement("BODY", RETURN_DATA));
+            xdoc.Root.Add(new XElement("BODY", RETURN_DATA));
 
             try
             {
@@ -293,21 +293,21 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                     }
                     else
                     {
-                        dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {
-                    dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", xdoc.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.LoadXml(dox2.ToString());
+            xmlDoc.LoadXml(xdoc.ToString());
             return xmlDoc;
         }
 
@@ -318,10 +318,10 @@ namespace NORVADEX.Pay.EvroLin.JDPay
         /// </summary>
         public XmlDocument Close(String out_trade_no)
         {
-            XDocument dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
+            XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
 
             XElement RETURN_DATA = new XElement("RETURN_DATA");
-            dox2.Root.Add(new XElement("BODY", RETURN_DATA));
+            xdoc.Root.Add(new XElement("BODY", RETURN_DATA));
 
             try
             {
@@ -351,21 +351,21 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                     }
                     else
                     {
-                        dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销失败</TITLE><MESSAGE>" + resultModel.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {
-                    dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销失败</TITLE><MESSAGE>" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销失败</TITLE><MESSAGE>" + pResponse.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                dox2 = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", dox2.ToString());
+                xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-JD", xdoc.ToString());
             }
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.LoadXml(dox2.ToString());
+            xmlDoc.LoadXml(xdoc.ToString());
             return xmlDoc;
         }
 
