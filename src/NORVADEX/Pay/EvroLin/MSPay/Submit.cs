@@ -157,7 +157,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
 
                 // This inner dictionary is the business body; it is serialised and signed, and the
                 // result is put into the outer envelope as businessContext.
-                var dictionary2 = new Dictionary<string, string>
+                var businessBody = new Dictionary<string, string>
                 {
                     { "platformId", platformId },
                     { "merchantNo", merchantNo },
@@ -170,33 +170,33 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     { "transTime", DateTime.Now.ToString("yyyyMMddHHmmssSSS") },
                     { "remark", auth_code.ToBase64() }
                 };
-                NoPay.Submit.Log("MSPay", order_id + "======支付请求原始报文：" + JsonConvert.SerializeObject(dictionary2));
+                NoPay.Submit.Log("MSPay", order_id + "======支付请求原始报文：" + JsonConvert.SerializeObject(businessBody));
                 // 请求加签串
-                string businessContext1 = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(dictionary2), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                string businessContext = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(businessBody), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
                 // An empty signature means the request is never sent, and the cashier gets a
                 // REMOTEACCESS error.
-                if (string.IsNullOrWhiteSpace(businessContext1))
+                if (string.IsNullOrWhiteSpace(businessContext))
                 {
                     XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>签名加密失败！</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 else
                 {
-                    dictionary.Add("businessContext", businessContext1);
+                    dictionary.Add("businessContext", businessContext);
                     string payload = JsonConvert.SerializeObject(dictionary);
 
                     NoPay.Submit.Log("MSPay", order_id + "======支付请求报文：" + payload);
                     s = HttpHelper.HttpPost(url + "/appserver/lcbpPay.do", payload, null);
                     NoPay.Submit.Log("MSPay", order_id + "======支付响应报文：" + s);
-                    PayBLL.MSPay.Model.ResponseModel response1 = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
+                    PayBLL.MSPay.Model.ResponseModel response = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
                     // A reply without businessContext is a gateway-level rejection; only the
                     // gateway message and transCode are reported.
-                    if (string.IsNullOrWhiteSpace(response1?.businessContext))
+                    if (string.IsNullOrWhiteSpace(response?.businessContext))
                     {
-                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + response1?.gateReturnMessage + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + response?.gateReturnMessage + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     else
                     {
-                        string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response1?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                        string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
                         NoPay.Submit.Log("MSPay", order_id + "======支付响应报文解密：" + returnSign);
                         // The decrypted text is JSON whose body field holds a second JSON string,
                         // so it is deserialised twice.
@@ -227,7 +227,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         }
                         else
                         {
-                            XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + returnSignData?.remark + "_" + response1?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + returnSignData?.remark + "_" + response?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
                     }
                 }
@@ -310,7 +310,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 dictionary.Add("transCode", "");
                 dictionary.Add("securityType", "SM2");
 
-                var dictionary2 = new Dictionary<string, string>
+                var businessBody = new Dictionary<string, string>
                 {
                     { "platformId", platformId },
                     { "merchantNo", merchantNo },
@@ -318,28 +318,28 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     { "mchSeqNo", refund_id },  //平台商户订单号
                     { "orderAmount", refund_fee.ToString() }
                 };
-                NoPay.Submit.Log("MSPay", order_id + "======退款请求原始报文：" + JsonConvert.SerializeObject(dictionary2));
+                NoPay.Submit.Log("MSPay", order_id + "======退款请求原始报文：" + JsonConvert.SerializeObject(businessBody));
 
-                string businessContext1 = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(dictionary2), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
-                if (string.IsNullOrWhiteSpace(businessContext1))
+                string businessContext = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(businessBody), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                if (string.IsNullOrWhiteSpace(businessContext))
                 {
                     XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>签名加密失败！</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 else
                 {
-                    dictionary.Add("businessContext", businessContext1);
+                    dictionary.Add("businessContext", businessContext);
                     string payload = JsonConvert.SerializeObject(dictionary);
                     NoPay.Submit.Log("MSPay", order_id + "======退款请求报文：" + payload);
                     s = HttpHelper.HttpPost(url + "/appserver/cancelTrans.do", payload, null);
                     NoPay.Submit.Log("MSPay", order_id + "======退款响应报文：" + s);
-                    PayBLL.MSPay.Model.ResponseModel response1 = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
-                    if (string.IsNullOrWhiteSpace(response1?.businessContext))
+                    PayBLL.MSPay.Model.ResponseModel response = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
+                    if (string.IsNullOrWhiteSpace(response?.businessContext))
                     {
-                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + response1?.gateReturnMessage + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + response?.gateReturnMessage + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     else
                     {
-                        string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response1?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                        string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
                         NoPay.Submit.Log("MSPay", order_id + "======退款响应报文解密：" + returnSign);
                         PayBLL.MSPay.Model.paymentResultSelectNew returnSignData = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.paymentResultSelectNew>(JsonConvert.DeserializeObject<PayBLL.MSPay.Model.paymentResultSelectNewStr>(returnSign)?.body);
 
@@ -366,7 +366,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         }
                         else
                         {
-                            XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + returnSignData?.remark + "_" + response1?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + returnSignData?.remark + "_" + response?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
                     }
                 }
@@ -424,7 +424,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     dictionary.Add("transCode", "");
                     dictionary.Add("securityType", "SM2");
 
-                    var dictionary2 = new Dictionary<string, string>
+                    var businessBody = new Dictionary<string, string>
                     {
                         { "platformId", platformId },
                         { "merchantNo", merchantNo },
@@ -432,10 +432,10 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         { "mchSeqNo", order_id }  //平台商户订单号
                 };
 
-                    NoPay.Submit.Log("MSPay", order_id + "======查询请求原始报文：" + JsonConvert.SerializeObject(dictionary2));
+                    NoPay.Submit.Log("MSPay", order_id + "======查询请求原始报文：" + JsonConvert.SerializeObject(businessBody));
 
-                    string businessContext1 = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(dictionary2), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
-                    if (string.IsNullOrWhiteSpace(businessContext1))
+                    string businessContext = RSAClass.RSAFromPkcs8.Sign(order_id, JsonConvert.SerializeObject(businessBody), pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                    if (string.IsNullOrWhiteSpace(businessContext))
                     {
                         XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>签名加密失败！</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         // Setting reO to -1 alongside break marks the loop as finished on every
@@ -443,23 +443,23 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         reO = -1;
                         break;
                     }
-                    dictionary.Add("businessContext", businessContext1);
+                    dictionary.Add("businessContext", businessContext);
                     string payload = JsonConvert.SerializeObject(dictionary);
                     NoPay.Submit.Log("MSPay", order_id + "======查询请求报文：" + payload);
 
                     s = HttpHelper.HttpPost(url + "/appserver/paymentResultSelectNew.do", payload, null);
                     NoPay.Submit.Log("MSPay", order_id + "======查询响应报文：" + s);
-                    PayBLL.MSPay.Model.ResponseModel response1 = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
-                    if (string.IsNullOrWhiteSpace(response1?.businessContext))
+                    PayBLL.MSPay.Model.ResponseModel response = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.ResponseModel>(s);
+                    if (string.IsNullOrWhiteSpace(response?.businessContext))
                     {
                         // This reply is labelled as a refund failure even when a payment is being
                         // queried.
-                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + response1?.gateReturnMessage + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + response?.gateReturnMessage + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         reO = -1;
                         break;
                     }
 
-                    string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response1?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
+                    string returnSign = RSAClass.RSAFromPkcs8.DecryptData(order_id, response?.businessContext, pszBase64CertEncryptContent, pszPFXFilePath, pszPFXPassword);
                     NoPay.Submit.Log("MSPay", order_id + "======查询响应报文解密：" + returnSign);
                     PayBLL.MSPay.Model.paymentResultSelectNew returnSignData = JsonConvert.DeserializeObject<PayBLL.MSPay.Model.paymentResultSelectNew>(JsonConvert.DeserializeObject<PayBLL.MSPay.Model.paymentResultSelectNewStr>(returnSign)?.body);
 
@@ -486,12 +486,12 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         // Each pending reply uses one attempt; when attempts run out, the last
                         // pending error document is returned.
                         reO--;
-                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response1?.gateReturnMessage + "_" + response1?.transCode + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.gateReturnMessage + "_" + response?.transCode + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         System.Threading.Thread.Sleep(2000);
                     }
                     else
                     {
-                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + returnSignData?.remark + "_" + response1?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response1?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + returnSignData?.remark + "_" + response?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         reO = -1;
                         break;
                     }
