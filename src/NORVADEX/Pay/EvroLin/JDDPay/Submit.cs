@@ -265,7 +265,7 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
 
             }
             string response = "";
-            queryResponse outdata1 = null;
+            queryResponse outdata = null;
             try
             {
                 while (tryCount > 0)
@@ -294,13 +294,13 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                     response = HttpHelper.HttpPost(url, JsonConvert.SerializeObject(form), obj);
                     NoPay.Submit.Log("JDDPay", orderid + "======查询响应报文：" + response);
 
-                    outdata1 = JsonConvert.DeserializeObject<queryResponse>(response);
-                    if (outdata1?.code == "10000")
+                    outdata = JsonConvert.DeserializeObject<queryResponse>(response);
+                    if (outdata?.code == "10000")
                     {
                         queryModel myInfo = new queryModel();
-                        if (!string.IsNullOrWhiteSpace(outdata1.biz_content))
+                        if (!string.IsNullOrWhiteSpace(outdata.biz_content))
                         {
-                            myInfo = JsonConvert.DeserializeObject<queryModel>(outdata1.biz_content);
+                            myInfo = JsonConvert.DeserializeObject<queryModel>(outdata.biz_content);
                         }
                         // Only WAIT_BUYER_PAY keeps the loop going. Every other outcome sets
                         // tryCount to -1 to leave at once.
@@ -328,7 +328,7 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                 }
                 // Returns the last reply received. When attempts run out this is still the
                 // WAIT_BUYER_PAY reply, so callers must check trade_status themselves.
-                return outdata1;
+                return outdata;
 
             }
             catch (Exception ex)
@@ -386,13 +386,13 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                     response = HttpHelper.HttpPost(url, JsonConvert.SerializeObject(form), obj);
                     NoPay.Submit.Log("JDDPay", order_id + "======退款查询响应报文：" + response);
 
-                    var outdata1 = JsonConvert.DeserializeObject<refundQueryRelation>(response);
-                    if (outdata1?.code == "10000")
+                    var outdata = JsonConvert.DeserializeObject<refundQueryRelation>(response);
+                    if (outdata?.code == "10000")
                     {
                         refundQueryModel refundQuery = new refundQueryModel();
-                        if (!string.IsNullOrWhiteSpace(outdata1?.biz_content))
+                        if (!string.IsNullOrWhiteSpace(outdata?.biz_content))
                         {
-                            refundQuery = JsonConvert.DeserializeObject<refundQueryModel>(outdata1?.biz_content);
+                            refundQuery = JsonConvert.DeserializeObject<refundQueryModel>(outdata?.biz_content);
                         }
                         // Only REFUND_SUCCESS ends the loop with a success reply. The money
                         // element takes refund_amount from the platform, not a local value.
@@ -416,7 +416,7 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                         else if (refundQuery?.refund_status == "REFUNDING" || refundQuery?.refund_status == "REFUND_CREATE")
                         {
                             tryCount--;
-                            doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata1?.msg + "；" + outdata1?.code + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata?.msg + "；" + outdata?.code + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             Thread.Sleep(2000);
 
                         }
@@ -424,13 +424,13 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                         {
                             // Any other refund status stops polling at once and is returned as a
                             // failure.
-                            doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata1?.msg + "；" + outdata1?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata?.msg + "；" + outdata?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             tryCount = -1;
                         }
                     }
                     else
                     {
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata1?.msg + "；" + outdata1?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:" + outdata?.msg + "；" + outdata?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         tryCount = -1;
                     }
                 }
