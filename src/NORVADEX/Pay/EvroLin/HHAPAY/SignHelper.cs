@@ -34,21 +34,21 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
                 //将编码转为base64编码
                 ToBase64Transform transform = new ToBase64Transform();
                 byte[] inputArray = signedBytes;
-                byte[] array2 = new byte[transform.OutputBlockSize];
+                byte[] outputBlock = new byte[transform.OutputBlockSize];
                 int num = 0;
-                int num2 = transform.InputBlockSize;
+                int inputBlockSize = transform.InputBlockSize;
 
                 MemoryStream ms = new MemoryStream();
                 // Converts the CMS bytes to Base64 block by block; the final block adds any "="
                 // padding, and the result contains no line breaks.
-                while (inputArray.Length - num > num2)
+                while (inputArray.Length - num > inputBlockSize)
                 {
-                    transform.TransformBlock(inputArray, num, inputArray.Length - num, array2, 0);
+                    transform.TransformBlock(inputArray, num, inputArray.Length - num, outputBlock, 0);
                     num += transform.InputBlockSize;
-                    ms.Write(array2, 0, transform.OutputBlockSize);
+                    ms.Write(outputBlock, 0, transform.OutputBlockSize);
                 }
-                array2 = transform.TransformFinalBlock(inputArray, num, inputArray.Length - num);
-                ms.Write(array2, 0, array2.Length);
+                outputBlock = transform.TransformFinalBlock(inputArray, num, inputArray.Length - num);
+                ms.Write(outputBlock, 0, outputBlock.Length);
                 ms.Position = 0;
                 byte[] tempByte = new byte[ms.Length];
                 ms.Read(tempByte, 0, (int)ms.Length);
@@ -79,11 +79,11 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
             int inputCount = 4;
             while (bytes.Length - inputOffset > inputCount)
             {
-                int num3 = transform.TransformBlock(bytes, inputOffset, inputCount, inputArray, 0);
+                int bytesWritten = transform.TransformBlock(bytes, inputOffset, inputCount, inputArray, 0);
                 inputOffset += inputCount;
-                if (num3 > 0)
+                if (bytesWritten > 0)
                 {
-                    ms.Write(inputArray, 0, num3);
+                    ms.Write(inputArray, 0, bytesWritten);
                 }
             }
             // The last group of at most four characters goes through the final block, which
