@@ -875,28 +875,28 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                     // The high nibble is written first, as uppercase hex, so byte 0xAB becomes
                     // "AB". A null array gives an empty string.
                     byte byte_left = (byte)(((byte)(255 & baSrc[loop]) & ((byte)(240))) >> 4);
-                    char char1;
+                    char hexDigit;
                     if (byte_left < 10)
                     {
-                        char1 = (char)(48 + byte_left);
+                        hexDigit = (char)(48 + byte_left);
                     }
                     else
                     {
-                        char1 = (char)(65 + (byte_left - 10));
+                        hexDigit = (char)(65 + (byte_left - 10));
                     }
 
-                    sb.Append(char1);
+                    sb.Append(hexDigit);
                     byte byte_right = (byte)(((byte)(255 & baSrc[loop])) & ((byte)(15)));
                     if (byte_right < 10)
                     {
-                        char1 = (char)(48 + byte_right);
+                        hexDigit = (char)(48 + byte_right);
                     }
                     else
                     {
-                        char1 = (char)(65 + (byte_right - 10));
+                        hexDigit = (char)(65 + (byte_right - 10));
                     }
 
-                    sb.Append(char1);
+                    sb.Append(hexDigit);
                 }
                 return sb.ToString();
             }
