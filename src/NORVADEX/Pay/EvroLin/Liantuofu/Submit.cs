@@ -779,13 +779,13 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
         {
             // Without isFor the loop runs exactly once, so a USER_PAYING status is returned after
             // one attempt.
-            int p = 1;
+            int attemptsLeft = 1;
             if (isFor)
             {
                 string times = ConfigurationManager.AppSettings["LMPollingTimes"];
                 // LMPollingTimes must parse as an integer, otherwise Convert throws. A missing or
                 // empty setting gives 45 attempts.
-                p = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times); ;  //无密状态查询次数
+                attemptsLeft = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times); ;  //无密状态查询次数
             }
 
             Model.PayResponse pay = new Model.PayResponse();
@@ -813,7 +813,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     { "outTransactionId", transactionId},
                 };
 
-                while (p-- > 0)
+                while (attemptsLeft-- > 0)
                 {
                     Dictionary<string, object> headerStr = new Dictionary<string, object>();
                     string httpStatusCode = "0";
@@ -836,7 +836,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                         continue;
                     }
                     //查询成功
-                    p = -1;
+                    attemptsLeft = -1;
                     // The whole raw JSON is placed in subMsg, which overwrites the provider's own
                     // subMsg, so that callers can deserialize the detailed model from it.
                     pay.subMsg = responseMsg;
@@ -864,7 +864,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
             string times = ConfigurationManager.AppSettings["RFDLMPollingTimes"];
             // Only a missing setting falls back to 45 here. An empty string throws in Convert,
             // unlike LMPollingTimes, which also treats an empty string as missing.
-            int p =Convert.ToInt32(times == null ? "45" : times); ;  //无密状态查询次数
+            int attemptsLeft =Convert.ToInt32(times == null ? "45" : times); ;  //无密状态查询次数
             Model.PayResponse pay = new Model.PayResponse();
             string msg = "退款查询异常";
             try
@@ -878,7 +878,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     {"returnRefundType","1"} 
                 };
 
-                while (p-- > 0)
+                while (attemptsLeft-- > 0)
                 {
                     Dictionary<string, object> headerStr = new Dictionary<string, object>();
                     string httpStatusCode = "0";
@@ -899,7 +899,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                         continue;
                     }
                     //查询成功
-                    p = -1;
+                    attemptsLeft = -1;
                     pay.subMsg = responseMsg;
                 }
             }
