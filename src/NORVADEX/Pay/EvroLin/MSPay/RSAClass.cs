@@ -121,12 +121,12 @@ namespace NORVADEX.Pay.EvroLin.MSPay
 
                 try
                 {
-                    byte[] str = Encoding.UTF8.GetBytes(data);
+                    byte[] plainBytes = Encoding.UTF8.GetBytes(data);
                     IntPtr ptrSig = IntPtr.Zero;
                     IntPtr ptrEnv = IntPtr.Zero;
                     IntPtr ppbyPlainData = IntPtr.Zero;
 
-                    string str64 = "";
+                    string signature = "";
                     // 初始化
                     code = RSAClass.Initialize();
                     if (code != 0)
@@ -140,7 +140,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
 
                         // The length passed in is the UTF-8 byte count of data, which matches the
                         // bytes produced from sourceData because both encode the same text.
-                        code = RSAClass.SignData_PKCS1("SM2", Encoding.UTF8.GetBytes(sourceData), str.Length, pszPFXFilePath, pszPFXPassword, "SM3", ref ptrSig);//签名
+                        code = RSAClass.SignData_PKCS1("SM2", Encoding.UTF8.GetBytes(sourceData), plainBytes.Length, pszPFXFilePath, pszPFXPassword, "SM3", ref ptrSig);//签名
                         if (code != 0)
                         {
                             NoPay.Submit.Log("MSPay", string.Format("{0}======签名SignData_PKCS1失败Error code{1}", order_id, code));
@@ -149,18 +149,18 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         {
                             // The library returns the Base64 signature as an ANSI C string. It
                             // must be copied out before ptrSig is freed below.
-                            str64 = Marshal.PtrToStringAnsi(ptrSig);
+                            signature = Marshal.PtrToStringAnsi(ptrSig);
 
                             var keyvalueignidata = new Dictionary<string, string>()
                             {
-                                {"sign",str64},
+                                {"sign",signature},
                                 {"body",data }
                             };
                             // The peer expects exactly the keys "sign" and "body", and the body is
                             // the same string that was signed.
                             string signdata = JsonConvert.SerializeObject(keyvalueignidata);
-                            str = Encoding.UTF8.GetBytes(signdata);
-                            code = RSAClass.EncryptDataToCMSEnvelope("SM2", str, str.Length, pszBase64CertEncryptContent, "SM4", ref ptrEnv);//加密
+                            plainBytes = Encoding.UTF8.GetBytes(signdata);
+                            code = RSAClass.EncryptDataToCMSEnvelope("SM2", plainBytes, plainBytes.Length, pszBase64CertEncryptContent, "SM4", ref ptrEnv);//加密
                             if (code == 0)
                             {
                                 strBase64CMSEnvelope = Marshal.PtrToStringAnsi(ptrEnv);
@@ -208,7 +208,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 var strget = "";
                 try
                 {
-                    byte[] str = Encoding.UTF8.GetBytes(data);
+                    byte[] plainBytes = Encoding.UTF8.GetBytes(data);
                     IntPtr ptrSig = IntPtr.Zero;
                     IntPtr ptrEnv = IntPtr.Zero;
                     IntPtr ppbyPlainData = IntPtr.Zero;
