@@ -217,13 +217,13 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                 stopWatch.Start();
                 string httpStatusCode = "0";
                 string responseMsg = "";
-                Dictionary<string, object> headerStr = new Dictionary<string, object>();
+                Dictionary<string, object> headers = new Dictionary<string, object>();
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", order_id + "支付请求：" + Newtonsoft.Json.JsonConvert.SerializeObject(dir));
 
                 //保存1天过期时间
                 Common.DataCache.SetCache(order_id, rec_device, TimeSpan.FromDays(1));
                 //支付15秒超时
-                LiantuofuHelper.Doing(Api_url + _pay, dir, key, ref httpStatusCode, ref headerStr, ref msg, ref responseMsg, 15000);
+                LiantuofuHelper.Doing(Api_url + _pay, dir, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
                 stopWatch.Stop();
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", string.Format("{0}支付响应：{1},响应时间：{2}", order_id, responseMsg, stopWatch.ElapsedMilliseconds));
                 
@@ -235,7 +235,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     // The stopwatch is started again without a reset, so the second logged time
                     // includes the first attempt as well.
                     stopWatch.Start();
-                    LiantuofuHelper.Doing(Api_url + _pay, dir, key, ref httpStatusCode, ref headerStr, ref msg, ref responseMsg, 15000);
+                    LiantuofuHelper.Doing(Api_url + _pay, dir, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
                     stopWatch.Stop();
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", string.Format("{0}支付响应：{1},响应时间：{2}", order_id, responseMsg, stopWatch.ElapsedMilliseconds));
                 }
@@ -544,11 +544,11 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     {"returnRefundType","1"}  //1原路退款 2退回余额
 
                 };
-                Dictionary<string, object> headerStr = new Dictionary<string, object>();
+                Dictionary<string, object> headers = new Dictionary<string, object>();
                 string httpStatusCode = "0";
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", refund_id + "退款请求：" + Newtonsoft.Json.JsonConvert.SerializeObject(dic));
                 string responseMsg = "";
-                LiantuofuHelper.Doing(Api_url + _refund, dic, key, ref httpStatusCode, ref headerStr, ref msg, ref responseMsg, 15000);
+                LiantuofuHelper.Doing(Api_url + _refund, dic, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", refund_id + "退款响应：" + responseMsg + "," + msg);
 
                 //当超时
@@ -713,11 +713,11 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     {"outTradeNo",order_id},
                        {"random",NewNonce()} 
                 };
-                Dictionary<string, object> headerStr = new Dictionary<string, object>();
+                Dictionary<string, object> headers = new Dictionary<string, object>();
                 string httpStatusCode = "0";
                 string responseMsg = "支付异常";
                 string msg = "";
-                LiantuofuHelper.Doing(Api_url + _cancel, dic, key, ref httpStatusCode, ref headerStr, ref responseMsg, ref msg, 15000);
+                LiantuofuHelper.Doing(Api_url + _cancel, dic, key, ref httpStatusCode, ref headers, ref responseMsg, ref msg, 15000);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", order_id + "撤销响应：" + msg);
                 Model.PayResponse pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(msg);
                 if (pay.code == "SUCCESS")
@@ -815,7 +815,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
 
                 while (attemptsLeft-- > 0)
                 {
-                    Dictionary<string, object> headerStr = new Dictionary<string, object>();
+                    Dictionary<string, object> headers = new Dictionary<string, object>();
                     string httpStatusCode = "0";
                     string responseMsg = "";
 
@@ -824,7 +824,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     dir["random"] = NewNonce();
 
                     //msg 超时    15秒超时
-                    LiantuofuHelper.Doing(Api_url + _query, dir, key, ref httpStatusCode, ref headerStr, ref msg, ref responseMsg, 15000);
+                    LiantuofuHelper.Doing(Api_url + _query, dir, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", out_trade_no + "查询响应：" + responseMsg);
                     pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(responseMsg);
 
@@ -880,14 +880,14 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
 
                 while (attemptsLeft-- > 0)
                 {
-                    Dictionary<string, object> headerStr = new Dictionary<string, object>();
+                    Dictionary<string, object> headers = new Dictionary<string, object>();
                     string httpStatusCode = "0";
                     string responseMsg = "";
 
                     dir["random"] = NewNonce();
 
                     //msg 超时    15秒超时
-                    LiantuofuHelper.Doing(Api_url + _refundquery, dir, key, ref httpStatusCode, ref headerStr, ref msg, ref responseMsg, 15000);
+                    LiantuofuHelper.Doing(Api_url + _refundquery, dir, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", out_trade_no + "退款查询响应：" + responseMsg);
                     pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(responseMsg);
 
