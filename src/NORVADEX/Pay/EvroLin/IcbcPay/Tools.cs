@@ -126,12 +126,12 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
             WebResponse webresponse = webrequest.GetResponse();
             //从HTTP响应中获取数据流
             Stream responseStream = ((HttpWebResponse)webresponse).GetResponseStream();
-            string temp = "";
+            string line = "";
             StreamReader responseStreamReader = new StreamReader(responseStream, Encoding.UTF8);
             // ReadLine drops line breaks, so a multi-line reply is concatenated into one string.
-            while ((temp = responseStreamReader.ReadLine()) != null)
+            while ((line = responseStreamReader.ReadLine()) != null)
             {
-                result += temp;
+                result += line;
             }
             responseStreamReader.Close();
             responseStreamReader.Dispose();
