@@ -464,7 +464,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 sPara.Add("MerTransDateTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 sPara.Add("OrigMerSeqNbr", order_id);
                 sPara.Add("OrigMerDate", DateTime.Now.ToString("yyyyMMdd"));
-                sPara.Add("OrigTransAmt", money.ToString()); ;
+                sPara.Add("OrigTransAmt", money.ToString());
 
                 sPara.Add("SubMerchantId", SubMerchantId);
                 sPara.Add("SubMerSeqNo", refund_id);

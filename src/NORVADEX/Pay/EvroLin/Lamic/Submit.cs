@@ -52,7 +52,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
                 refund_pwd = b.Element("refund_pwd")?.Value.Trim();
                 // A missing or empty isacronym element falls back to "0", which GetPayment treats
                 // as the default label style.
-                isacronym = b.Element("isacronym") == null || string.IsNullOrEmpty(b.Element("isacronym").Value) ? "0" : b.Element("isacronym").Value.Trim(); ;
+                isacronym = b.Element("isacronym") == null || string.IsNullOrEmpty(b.Element("isacronym").Value) ? "0" : b.Element("isacronym").Value.Trim();
                 // Only the exact value "1" turns on sending goods detail with every payment.
                 _isupload = b.Element("isupload")!=null? b.Element("isupload").Value.Trim():"0";
                 uidparm = new LamicHelper(postId, filename).uidparm;

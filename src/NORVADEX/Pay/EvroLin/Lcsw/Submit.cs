@@ -55,7 +55,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                 // and type stay null.
                 if (elements != null)
                 {
-                    merchantno = elements.Element("merchantno")?.Value.Trim(); ;
+                    merchantno = elements.Element("merchantno")?.Value.Trim();
                     configkey = elements.Element("configkey") == null ? null : JsonConvert.DeserializeObject<List<ConfigKey>>(elements.Element("configkey").Value.Trim());
                     url = (elements.Element("url"))?.Value.Trim();
                     goodstag = elements.Element("goodstag")?.Value.Trim();

@@ -785,7 +785,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                 string times = ConfigurationManager.AppSettings["LMPollingTimes"];
                 // LMPollingTimes must parse as an integer, otherwise Convert throws. A missing or
                 // empty setting gives 45 attempts.
-                attemptsLeft = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times); ;  //无密状态查询次数
+                attemptsLeft = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);  //无密状态查询次数
             }
 
             Model.PayResponse pay = new Model.PayResponse();
@@ -864,7 +864,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
             string times = ConfigurationManager.AppSettings["RFDLMPollingTimes"];
             // Only a missing setting falls back to 45 here. An empty string throws in Convert,
             // unlike LMPollingTimes, which also treats an empty string as missing.
-            int attemptsLeft =Convert.ToInt32(times == null ? "45" : times); ;  //无密状态查询次数
+            int attemptsLeft =Convert.ToInt32(times == null ? "45" : times);  //无密状态查询次数
             Model.PayResponse pay = new Model.PayResponse();
             string msg = "退款查询异常";
             try
