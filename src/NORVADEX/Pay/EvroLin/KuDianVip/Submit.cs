@@ -181,12 +181,12 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
 
                 List<PostGoods> actgds = new List<PostGoods>();
                 var wxGoods = pr.ActGoods;
-                bool fg = new GoodSHelper().Isup(goods_info, wxGoods, ref actgds);
+                bool isup = new GoodSHelper().Isup(goods_info, wxGoods, ref actgds);
                 wxGds = wxGoods;
 
                 // goods_detail and goods_tag are mutually exclusive. The configured goods_tag is
                 // sent only when the single-item discount check does not apply.
-                if (fg)
+                if (isup)
                 {
                     var goods = JsonConvert.DeserializeObject<List<YGoodsInfo>>(goods_info);
                     var goodinfos = new List<GoodsInfo>();
