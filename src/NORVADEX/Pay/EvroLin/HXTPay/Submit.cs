@@ -107,8 +107,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 if (jResult != null && jResult.code == 0)
                 {
                     DataCache.SetCache(order_id, new CardInfo { cardNo = "", password = "" });
-                    string Tmpmk = JsonConvert.SerializeObject(new CardInfo { cardNo = "", password = "" });
-                    pr.MK = Tmpmk;
+                    pr.MK = JsonConvert.SerializeObject(new CardInfo { cardNo = "", password = "" });
                     var resultbak = Query(order_id, 0);
                     if (resultbak.code == 0)
                     {
@@ -199,8 +198,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 sParaTemp.Add("cardNo", cardNo);
                 string password = Sm4Sign.EncryptECB(new Sm4Sign(mk, Sm4CryptoEnum.ENCRYPT, true, oldPwd));
                 DataCache.SetCache(order_id + "hxt", new CardInfo { cardNo = cardNo, password = password });
-                string Tmpmk = JsonConvert.SerializeObject(new CardInfo { cardNo = cardNo, password = password });
-                pr.MK = Tmpmk;
+                pr.MK = JsonConvert.SerializeObject(new CardInfo { cardNo = cardNo, password = password });
                 pr.AuthCode = pr.AuthCode;
                 sParaTemp.Add("password", password);
                 sParaTemp.Add("amount", money);
