@@ -199,7 +199,6 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 string password = Sm4Sign.EncryptECB(new Sm4Sign(mk, Sm4CryptoEnum.ENCRYPT, true, oldPwd));
                 DataCache.SetCache(order_id + "hxt", new CardInfo { cardNo = cardNo, password = password });
                 pr.MK = JsonConvert.SerializeObject(new CardInfo { cardNo = cardNo, password = password });
-                pr.AuthCode = pr.AuthCode;
                 sParaTemp.Add("password", password);
                 sParaTemp.Add("amount", money);
                 sParaTemp.Add("store", rec_organ);
