@@ -65,14 +65,14 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                     {
                         List<CodeRelation> models = JsonConvert.DeserializeObject<List<CodeRelation>>(CodeRelation);
                         this.CodeRelationList = models;
-                        CodeRelation CodeRelation1 = models.FirstOrDefault(item => item.Code == recorgan);
-                        if (CodeRelation1 == null)
+                        CodeRelation relation = models.FirstOrDefault(item => item.Code == recorgan);
+                        if (relation == null)
                         {
                             throw new Exception("前置机未找到当前门店 " + recorgan + " 的商户配置信息,请检查支付配置");
                         }
-                        certId = CodeRelation1.certId;
-                        merId = CodeRelation1.merId;
-                        offlineNo = CodeRelation1.offlineNo;
+                        certId = relation.certId;
+                        merId = relation.merId;
+                        offlineNo = relation.offlineNo;
 
                     }
 
