@@ -68,9 +68,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     // request is ever sent under the wrong merchant.
                     if (!string.IsNullOrEmpty(CodeRelation))
                     {
-                        List<CodeRelation> List = JsonConvert.DeserializeObject<List<CodeRelation>>(CodeRelation);
-                        this.CodeRelationList = List;
-                        var Redata = List.FirstOrDefault(x => x.Code == recorgan);
+                        List<CodeRelation> relations = JsonConvert.DeserializeObject<List<CodeRelation>>(CodeRelation);
+                        this.CodeRelationList = relations;
+                        var Redata = relations.FirstOrDefault(x => x.Code == recorgan);
                         if (Redata == null)
                             throw new Exception("前置机未找到当前门店 " + recorgan + " 的商户配置信息,请检查支付配置");
                         org_code = Redata.org_code;
