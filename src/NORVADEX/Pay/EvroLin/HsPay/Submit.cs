@@ -572,21 +572,21 @@ namespace NORVADEX.Pay.EvroLin.HsPay
             NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HsPay",JsonConvert.SerializeObject(new { url=URL + url, param = param, sign = sign}));
             // sign is added only after hashing so that it is excluded from its own input.
             param.Add("sign", sign);
-            string str2 = Tools.PostMoths(URL + url, JsonConvert.SerializeObject(param));
-            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HsPay", str2);
+            string responseText = Tools.PostMoths(URL + url, JsonConvert.SerializeObject(param));
+            NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HsPay", responseText);
             // The reply must be a flat JSON object of string values; a nested object makes
             // deserialization throw.
-            var dic = (Dictionary<string, string>)JsonConvert.DeserializeObject(str2, typeof(Dictionary<string, string>));
+            var dic = (Dictionary<string, string>)JsonConvert.DeserializeObject(responseText, typeof(Dictionary<string, string>));
             // A reply without a sign field throws here, so an unsigned reply never reaches the
             // callers' respcd checks.
-            string sign2 = dic["sign"];
+            string replySign = dic["sign"];
             dic.Remove("sign");
             // The reply is verified with the same recipe as the request, with sign removed first.
             // Only a verified dictionary, sorted and without sign, is returned.
             dic = dic.OrderBy(x => x.Key).ToDictionary(x => x.Key, y => y.Value);
-            var _d_ = string.Join("&", dic.Select(p => p.Key + "=" + p.Value));
-            _d_ += Key;
-            if (sign2 == Tools.SHA256(_d_).ToLower())
+            var signText = string.Join("&", dic.Select(p => p.Key + "=" + p.Value));
+            signText += Key;
+            if (replySign == Tools.SHA256(signText).ToLower())
             {
                 return dic;
             }
