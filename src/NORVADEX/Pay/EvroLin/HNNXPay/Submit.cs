@@ -159,9 +159,9 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 var hss = JsonConvert.SerializeObject(jsonRe.header);
 
                 NoPay.Submit.Log("HNNXPay", "======" + order_id + "支付报文：" + jsonRe.body);
-                string Res1 = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
-                NoPay.Submit.Log("HNNXPay", order_id + "支付响应:" + Res1);
-                Model.PayResponse response = JsonConvert.DeserializeObject<Model.PayResponse>(Res1);
+                string responseText = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
+                NoPay.Submit.Log("HNNXPay", order_id + "支付响应:" + responseText);
+                Model.PayResponse response = JsonConvert.DeserializeObject<Model.PayResponse>(responseText);
                 // The payload is itself a JSON string inside the response. Its fields are read as
                 // a flat string dictionary, so TransSeqNbr and PayTypCd must exist on success or
                 // KeyNotFoundException goes to the internal-error branch.
@@ -476,9 +476,9 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 sPara.Add("OrderNbr", order_id);
                 NXRequestModel jsonRe = Tools.getJsonParam(sPara);
                 var hs = JsonConvert.SerializeObject(jsonRe.header);
-                string Res1 = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
-                NoPay.Submit.Log("HNNXPay", "======退款响应：" + Res1);
-                Model.PayResponse entity = JsonConvert.DeserializeObject<Model.PayResponse>(Res1);
+                string responseText = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
+                NoPay.Submit.Log("HNNXPay", "======退款响应：" + responseText);
+                Model.PayResponse entity = JsonConvert.DeserializeObject<Model.PayResponse>(responseText);
                 // Only code 000000 means the refund request was accepted. The final result still
                 // depends on the follow-up status query, not on this response alone.
                 if (entity.code == "000000")
