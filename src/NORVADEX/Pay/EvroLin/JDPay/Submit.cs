@@ -126,18 +126,18 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                     {
                         // Polling only settles the outcome. The payment label still comes from the
                         // first response's piType.
-                        cipherJsonModel resultModel1 = Query(order_id, true);
+                        cipherJsonModel queryResult = Query(order_id, true);
 
-                        if (resultModel1.payStatus == "FINISH")
+                        if (queryResult.payStatus == "FINISH")
                         {
                             RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                             RETURN_DATA.Add(new XElement("MESSAGE", ""));
                             RETURN_DATA.Add(new XElement("order_id", order_id));
-                            RETURN_DATA.Add(new XElement("pay_nd", resultModel1.tradeNo));
+                            RETURN_DATA.Add(new XElement("pay_nd", queryResult.tradeNo));
                             RETURN_DATA.Add(new XElement("money_type", "RMB"));
                             // Reports piAmount, the amount actually paid, rather than the
                             // requested money.
-                            RETURN_DATA.Add(new XElement("money", resultModel1.piAmount));
+                            RETURN_DATA.Add(new XElement("money", queryResult.piAmount));
                             RETURN_DATA.Add(new XElement("pay_info", "京东支付"));
                             RETURN_DATA.Add(new XElement("payment", GetPayType(resultModel.piType)));
                         }
@@ -145,7 +145,7 @@ namespace NORVADEX.Pay.EvroLin.JDPay
                         {
                             // Once polling ends without FINISH, the caller gets a failure result
                             // even if the payment is still pending at the provider.
-                            xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + resultModel1.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + queryResult.errCodeDes + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
                     }
                     else if (resultModel.payStatus == "FINISH")
