@@ -195,7 +195,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     logDic["data"] = JsonConvert.SerializeObject(data);
                 }
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======支付请求报文：" + JsonConvert.SerializeObject(logDic));
-                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/code", strData, null, out string strMessage1);
+                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/code", strData, null, out string strMessage);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======支付响应报文：" + responseStr);
                 Response<payResponseModel> response = JsonConvert.DeserializeObject<Response<payResponseModel>>(responseStr);
                 // Status "2" is the only status treated as paid at once; any other status with
@@ -225,7 +225,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                 }
                 else
                 {
-                    m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + response?.code + "；" + response?.msg + "_" + response?.message + "_" + strMessage1 + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + response?.code + "；" + response?.msg + "_" + response?.message + "_" + strMessage + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException webEx)
