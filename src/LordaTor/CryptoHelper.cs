@@ -17,10 +17,10 @@ namespace LordaTor
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.PKCS7;
                 
-                // 确保密钥长度为16字节 (128位)
+                // 确保密钥长度为16、24或32字节
                 byte[] keyBytes = Encoding.UTF8.GetBytes(key);
-                byte[] aesKey = new byte[16];
-                Array.Copy(keyBytes, aesKey, Math.Min(keyBytes.Length, 16));
+                byte[] aesKey = new byte[keyBytes.Length <= 16 ? 16 : keyBytes.Length <= 24 ? 24 : 32];
+                Array.Copy(keyBytes, aesKey, Math.Min(keyBytes.Length, aesKey.Length));
                 
                 aes.Key = aesKey;
                 
