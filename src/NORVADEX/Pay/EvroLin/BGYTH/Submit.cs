@@ -200,7 +200,7 @@ namespace NORVADEX.Pay.EvroLin.BGYTH
                     Amt = giftCardUsed.ToString("0.00"),
                     UpdateType = "2",
                     BranId = BranId,
-                    PosNo = string.IsNullOrEmpty(rec_device) ? PosNo : rec_device,
+                    PosNo = string.IsNullOrEmpty(PosNo) ? rec_device : PosNo,
                     BillNo = order_id
                 };
                 // The debit must identify the card the same way the trial did, so it uses the same
