@@ -57,6 +57,8 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
                 {
                     result = result + tempStr;
                 }
+                reader.Close();
+                res.Close();
             }
             catch (Exception e)
             {
