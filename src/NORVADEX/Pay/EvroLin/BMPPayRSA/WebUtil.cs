@@ -36,15 +36,17 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                 newStream.Write(b1, 0, b1.Length);
                 newStream.Close();
 
-                System.IO.Stream responseStream = ((HttpWebResponse)request1.GetResponse()).GetResponseStream();
-
-                String res = "";
-                System.IO.StreamReader sr = new System.IO.StreamReader(responseStream, System.Text.Encoding.UTF8);
-                // ReadLine drops line breaks, so a multi-line response comes back joined into one
-                // line.
-                while ((res = sr.ReadLine()) != null)
+                using (HttpWebResponse response1 = (HttpWebResponse)request1.GetResponse())
+                using (System.IO.Stream responseStream = response1.GetResponseStream())
+                using (System.IO.StreamReader sr = new System.IO.StreamReader(responseStream, System.Text.Encoding.UTF8))
                 {
-                    strResult += res;
+                    String res = "";
+                    // ReadLine drops line breaks, so a multi-line response comes back joined into one
+                    // line.
+                    while ((res = sr.ReadLine()) != null)
+                    {
+                        strResult += res;
+                    }
                 }
             }
             catch (System.Exception ex)
