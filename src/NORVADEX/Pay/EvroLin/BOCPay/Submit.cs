@@ -220,7 +220,7 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                     }
                     else
                     {
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + payRes?.rsp_biz_content?.rsp_msg + "；" + payRes?.rsp_biz_content?.rsp_head?.response_msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        return Inquire(order_id, "", auth_type, "", true);
                     }
                 }
                 else if (payRes?.rsp_biz_content?.rsp_head?.response_status == "F")
