@@ -195,9 +195,6 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                 Req.Add("sign_type", "SHA256WithRSA");
 
                 string data = JsonConvert.SerializeObject(SortDictionary(Req));
-                NoPay.Submit.Log("BRIRIMEX", order_id + "======支付请求报文：" + MaskCardPwd(data));
-                result = HttpHelper.HttpPost(url, data, null);
-                NoPay.Submit.Log("BRIRIMEX", order_id + "======支付响应报文：" + result);
                 if (channel == "upcard.card")
                 {
                     pr.MK = CardId + "|" + channel;
@@ -206,6 +203,9 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                 {
                     pr.MK = auth_code + "|" + channel;
                 }
+                NoPay.Submit.Log("BRIRIMEX", order_id + "======支付请求报文：" + MaskCardPwd(data));
+                result = HttpHelper.HttpPost(url, data, null);
+                NoPay.Submit.Log("BRIRIMEX", order_id + "======支付响应报文：" + result);
 
 
 
@@ -444,9 +444,9 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                     dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + presult?.errmsg + "_；" + presult?.errcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
-                return Inquire(order_id, "", auth_type, rec_organ, rec_man, channel, payRcdjson);
+                dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
