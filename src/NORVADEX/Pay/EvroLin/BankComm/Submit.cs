@@ -305,9 +305,9 @@ namespace NORVADEX.Pay.EvroLin.BankComm
                 string result = WebUtilsBankComm.GetResponseJson(api_url + Method, param, "UTF-8");
                 NoPay.Submit.Log("BankComm", order_id + "======退款请求响应：" + result);
                 BankReponse bankRes = JsonConvert.DeserializeObject<BankReponse>(result);
-                // Unlike Pay, only this one response code moves on to the refund query. Any other
+                // As in Pay, either accepted response code moves on to the refund query. Any other
                 // code is reported as a failure with the bank's message.
-                if (bankRes.rsp_biz_content.rsp_head.response_code == "CIPP0004PY0000")//处理中和成功
+                if (bankRes.rsp_biz_content.rsp_head.response_code == "CIPP0004PY0000" || bankRes.rsp_biz_content.rsp_head.response_code == "CIPP0004PY0001")//处理中和成功
                 {
                     //查询
                     BankReponse res = RefundQuery(order_id);
