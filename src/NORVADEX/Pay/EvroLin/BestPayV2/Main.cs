@@ -126,7 +126,18 @@ namespace NORVADEX.Pay.EvroLin.BestPayV2
             }
             else
             {
-                return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "退款成功", pay_nd = htmlText["haipay_refund_id"].ToString() });
+                if (htmlText["trade_state"].ToString() == "1")
+                {
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = htmlText["trade_id"].ToString() });
+                }
+                else if (htmlText["trade_state"].ToString() == "0")
+                {
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = htmlText["trade_id"].ToString() });
+                }
+                else
+                {
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(htmlText["trade_state"].ToString()), pay_nd = htmlText["trade_id"].ToString() });
+                }
 
             }
         }
