@@ -181,7 +181,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                     // Blank fragments from input such as "a,,b," are removed so they cannot match
                     // an empty goods_id.
                     arrGoods.RemoveAll(c => string.IsNullOrWhiteSpace(c.Trim()));
-                    var payGoods = JsonConvert.DeserializeObject<List<PayGoodsInfo>>(goods_info);
+                    var payGoods = goods_info == null ? null : JsonConvert.DeserializeObject<List<PayGoodsInfo>>(goods_info);
 
                     var uploadGoods = new List<Dictionary<string, object>>();
                     if (arrGoods != null && payGoods != null)
@@ -317,9 +317,8 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
         {
             try
             {
-                // This check allows only the "62" and "63" prefixes, which is a shorter list than
-                // Pay allows.
-                if (this.config.codetype == "1" && authCode.Length != 19 && "62,63,".IndexOf(authCode.Substring(0, 2) + ",") == -1)
+                // This check allows the same "62", "63" and "65" prefixes that Pay allows.
+                if (this.config.codetype == "1" && authCode.Length != 19 && "62,63,65,".IndexOf(authCode.Substring(0, 2) + ",") == -1)
                 {
                     throw new Exception("当前支付只限用龙支付,请出示龙支付付款码");
                 }
@@ -455,8 +454,8 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
         }
         /// <summary>
         /// This is the PAY102 lookup by order id and QR type; no QR code is sent. POSIDs are
-        /// matched by organ only, and a matched entry always replaces KEY, even when the entry's
-        /// KEY is empty.
+        /// matched by organ only, and a matched entry replaces KEY only when the entry's KEY is
+        /// not empty.
         /// </summary>
         public string Serch2(string authCode, string orderId, string authType, string deviceId, string rec_organ)
         {
@@ -491,7 +490,10 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                     if (posid != null)
                     {
                         this.config.POSID = posid.POSID;
-                        this.config.KEY = posid.KEY;
+                        if (!string.IsNullOrEmpty(posid.KEY))
+                        {
+                            this.config.KEY = posid.KEY;
+                        }
                     }
                 }
                 var sourceStringDic = new Dictionary<string, string>();
@@ -602,11 +604,14 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
             if (!string.IsNullOrEmpty(this.config.POSIDs))
             {
                 var posids = JsonConvert.DeserializeObject<List<CodeRelation>>(this.config.POSIDs);
-                var posid = posids.FirstOrDefault(x => x.Code == rec_orgn);
+                var posid = posids.FirstOrDefault(x => x.Code == (this.config.POSIDType == "0" ? rec_orgn : deviceId));
                 if (posid != null)
                 {
                     this.config.POSID = posid.POSID;
-                    this.config.KEY = posid.KEY;
+                    if (!string.IsNullOrEmpty(posid.KEY))
+                    {
+                        this.config.KEY = posid.KEY;
+                    }
                 }
             }
             var sourceStringDic = new Dictionary<string, string>();
