@@ -1055,11 +1055,11 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
         public string GetRspDataStr(string data, string key)
         {
             IntPtr outDataPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(2048);
-            // When decryption returns non-zero, the buffer is freed here and then still copied and
-            // freed below.
+            // When decryption returns non-zero, the buffer is freed here and an exception is thrown.
             if (CCBMisSdk_DataDecrypt(data, key, outDataPtr, 2048) != 0)
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(outDataPtr);
+                throw new Exception("数据解密失败！");
             }
             byte[] byte2048 = new byte[2048];
             Marshal.Copy(outDataPtr, byte2048, 0, 2048);
@@ -1079,21 +1079,22 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
         {
             string dataStr = Newtonsoft.Json.JsonConvert.SerializeObject(data, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             IntPtr outDataPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(2048);
-            // When encryption returns non-zero, the buffer is freed here but then read and freed
-            // again below. The cipher therefore comes from memory that was just released.
+            // When encryption returns non-zero, the buffer is freed here and an exception is thrown.
             if (CCBMisSdk_DataEncrypt(dataStr, key, outDataPtr, 2048) != 0)
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(outDataPtr);
+                throw new Exception("数据加密失败！");
             }
             cipher = PtrToStringUTF8(outDataPtr, 2048);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(outDataPtr);
             IntPtr outSignPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128); //sign
             string txt = timeStamp.ToString() + cipher;
-            // When signing returns non-zero, the buffer is freed here and then read and freed
-            // again below, the same as for the cipher.
+            // When signing returns non-zero, the buffer is freed here and an exception is thrown,
+            // the same as for the cipher.
             if (CCBMisSdk_DataSign(txt, key, outSignPtr, 128) != 0)
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(outSignPtr);
+                throw new Exception("数据签名失败！");
             }
             string sign = PtrToStringUTF8(outSignPtr, 64);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(outSignPtr);
