@@ -122,6 +122,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
             var returnElement = new XElement("RETURN_DATA");
             xml.Root.Add(new XElement("BODY", returnElement));
 
+            Dictionary.Clear();
             Dictionary.Add("MCODE", "101439");
             // MID is a timestamp at one-second resolution, for example 20240101120000, so two
             // requests in the same second carry the same MID.
@@ -222,6 +223,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
 
             // The query sends only header fields and ORDERID, so the whole set signed here is
             // MCODE, MID, DATE, TIME, MERID and ORDERID.
+            Dictionary.Clear();
             Dictionary.Add("MCODE", "101457");
             Dictionary.Add("MID", DateTime.Now.ToString("yyyyMMddHHmmss"));
             Dictionary.Add("DATE", DateTime.Now.ToString("yyyyMMdd"));
@@ -302,6 +304,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
 
             // Cancels the order by its original id; ORDERDATE is today's date, not the date of the
             // original order.
+            Dictionary.Clear();
             Dictionary.Add("MCODE", "201440");
             Dictionary.Add("MID", DateTime.Now.ToString("yyyyMMddHHmmss"));
             Dictionary.Add("DATE", DateTime.Now.ToString("yyyyMMdd"));
@@ -360,6 +363,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaMobilePay
             var returnElement = new XElement("RETURN_DATA");
             xml.Root.Add(new XElement("BODY", returnElement));
 
+            Dictionary.Clear();
             Dictionary.Add("MCODE", "101456");
             Dictionary.Add("MID", DateTime.Now.ToString("yyyyMMddHHmmss"));
             Dictionary.Add("DATE", DateTime.Now.ToString("yyyyMMdd"));
