@@ -127,7 +127,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                 {
                     // A non-"00" errCode, or a reply that would not deserialize (re is null), ends
                     // up here. The message then carries empty errInfo and errCode.
-                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + re?.errInfo + "；" + re?.errCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + System.Security.SecurityElement.Escape(re?.errInfo + "；" + re?.errCode) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException exp)
@@ -279,7 +279,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                             num--;
                             #region 查询中
 
-                            doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + recontent?.errCode + ";" + recontent?.errInfo + "-" + recontent?.orderStatus + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(recontent?.errCode + ";" + recontent?.errInfo + "-" + recontent?.orderStatus) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             Thread.Sleep(2000);
                             #endregion
                             continue;
@@ -289,7 +289,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                     #region 查询失败
                     // Any other reply ends the polling at once, including a non-"00" errCode or a
                     // reply that would not deserialize.
-                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + recontent?.orderStatus + "；" + recontent?.errInfo + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(recontent?.orderStatus + "；" + recontent?.errInfo) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     num = -1;
                     #endregion
                 }
@@ -466,7 +466,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                           recontent?.queryResCode == "FF")
                         {
                             #region 退款失败
-                            doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询</TITLE><MESSAGE>查询失败:" + recontent?.errInfo + "；" + recontent.errCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(recontent?.errInfo + "；" + recontent.errCode) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             num = -1;
                             #endregion
                             continue;
@@ -478,7 +478,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                     #region 退款失败
                     // errInfo and errCode are read without a null check here. A reply that
                     // deserializes to null therefore throws, and the general catch handles it.
-                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询</TITLE><MESSAGE>查询失败:" + recontent.errInfo + "；" + recontent.errCode + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(recontent.errInfo + "；" + recontent.errCode) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     #endregion
                 }
             }
@@ -554,7 +554,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                 }
                 else
                 {
-                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + recontent?.errInfo + "；" + recontent?.errCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + System.Security.SecurityElement.Escape(recontent?.errInfo + "；" + recontent?.errCode) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception error)
@@ -616,10 +616,9 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
                             string resp = reader.ReadToEnd();
                             CancelEntity entity = JsonConvert.DeserializeObject<CancelEntity>(resp);
                             bool isOK = entity.errCode == "1000";
-                            // When the failed token call returns an HTTP error body, this returns
-                            // a result string in place of a token. The caller then stores that
-                            // string in Token.
-                            return Tools.BuildResult(new ResultInfo { order_id = "", return_msg = entity.errInfo, return_code = "EXCEPTION", payment = "" });
+                            // When the failed token call returns an HTTP error body, its error
+                            // text is thrown to the caller, so nothing is stored in Token.
+                            throw new Exception(entity.errInfo, exp);
                         }
                     }
                 }
