@@ -296,13 +296,13 @@ namespace NORVADEX.Pay.EvroLin.ChinaUms
 
             //加入响应参数
             sb.Append("<RETURN_DATA>");
-            sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : result.company));
-            sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : result.payment));
-            sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : result.pay_nd));
-            sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : result.return_code));
+            sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : System.Security.SecurityElement.Escape(result.company)));
+            sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : System.Security.SecurityElement.Escape(result.payment)));
+            sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : System.Security.SecurityElement.Escape(result.pay_nd)));
+            sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : System.Security.SecurityElement.Escape(result.return_code)));
             // return_msg is written under the tag MESSAGE, not return_msg.
-            sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : result.return_msg));
-            sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : result.order_id));
+            sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : System.Security.SecurityElement.Escape(result.return_msg)));
+            sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : System.Security.SecurityElement.Escape(result.order_id)));
             sb.Append("</RETURN_DATA>");
             sb.Append("</BODY>");
 
