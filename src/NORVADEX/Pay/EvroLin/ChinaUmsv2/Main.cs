@@ -327,7 +327,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                 // For non-"0" types the device comes from the cache entry written by Pay for this
                 // order id.
                 string device = orderid.Substring(0, Convert.ToInt32(orderid.Substring(orderid.Length - 1, 1)));
-                device = DataCache.GetCache(orderid).ToString();
+                device = DataCache.GetCache(orderid)?.ToString() ?? device;
                 mer dmer = this.config.mers.Where(p => p.organ == device).FirstOrDefault();
                 if (dmer != null)
                     terminalCode = dmer.terminalCode;
