@@ -77,7 +77,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
             {
                 AppId = element.Element("AppId").Value.ToString(),
                 Key = element.Element("Key").Value.ToString(),
-                terminalCode = element.Element("terminalCode").Value.ToString(),
+                terminalCode = element.Element("terminalCode") == null ? "" : element.Element("terminalCode").Value.ToString(),
                 payMode = element.Element("payMode").Value.ToString(),
                 url = element.Element("url").Value.ToString(),
                 ChimsGds = element.Element("ChimsGds") == null ? "" : element.Element("ChimsGds").Value.ToString(),
