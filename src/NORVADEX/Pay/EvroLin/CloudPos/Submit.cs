@@ -172,7 +172,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                     // even here, so callers tell success from failure by return_code in BODY.
                     doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                 }
             }
@@ -255,7 +255,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                         YLPollingTimes--;
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + ";" + respobj?.respMsg + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + ";" + respobj?.respMsg) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                         Thread.Sleep(2000);
                     }
@@ -263,7 +263,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                     {
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                         // Any other code is final, so polling stops and this failure is returned.
                         YLPollingTimes = -1;
@@ -352,7 +352,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                 {
                     xDoc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                 }
             }
@@ -428,14 +428,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                         YLPollingTimes--;
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + ";" + respobj?.respMsg + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + ";" + respobj?.respMsg) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                     }
                     else
                     {
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                         YLPollingTimes = -1;
                     }
@@ -509,7 +509,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                 {
                     doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>撤销失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>撤销失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                 }
             }
@@ -543,7 +543,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                 {
                     Thread.Sleep(2000); //查询退资源方一次间隔2秒钟
                     Dictionary<string, string> paramDic = new Dictionary<string, string>();
-                    paramDic.Add("posNo", posNo);
+                    paramDic.Add("posNo", rec_organ);
                     paramDic.Add("tranType", "Z");
                     paramDic.Add("mid", mid);
                     // The first parameter is sent as merTradeNo, so it must be the order number
@@ -575,14 +575,14 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                         YLPollingTimes--;
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + ";" + respobj?.respMsg + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + ";" + respobj?.respMsg) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                     }
                     else
                     {
                         doc = XDocument.Parse("<WU_ROOT>" +
                 "<HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + respobj?.respCode + "；" + respobj?.respMsg + "</MESSAGE>" +
+                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(respobj?.respCode + "；" + respobj?.respMsg) + "</MESSAGE>" +
                 "</HEAD><BODY/></WU_ROOT>");
                         YLPollingTimes = -1;
                     }
