@@ -218,7 +218,7 @@ namespace NORVADEX.Pay.EvroLin.CmbcPay
                     XmlDocument xdr = new XmlDocument();
                     xdr.LoadXml(xdoc.ToString());
                     ((PayRecordHelp)pr).Stt = Enum_PayStatuss.支付成功;
-                    new PayLogHelper().UpdateOrderstate(cse.merchantNo, Enum_PayStatuss.支付成功);
+                    new PayLogHelper().UpdateOrderstate(cse.merchantSeq, Enum_PayStatuss.支付成功);
                     return xdr;
                 }
             }
