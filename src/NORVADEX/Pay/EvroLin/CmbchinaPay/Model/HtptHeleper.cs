@@ -40,9 +40,9 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay.Model
             {
                 if (i > 0)
                     builder.Append("&");
-                // Keys and values are sent without URL encoding. So a '&', '=' or '+' inside the
-                // JSON would change how the server splits the form.
-                builder.AppendFormat("{0}={1}", item.Key, item.Value);
+                // Keys and values are URL encoded, so a '&', '=' or '+' inside the JSON does not
+                // change how the server splits the form.
+                builder.AppendFormat("{0}={1}", WebUtility.UrlEncode(item.Key), WebUtility.UrlEncode(item.Value));
                 i++;
             }
             byte[] data = Encoding.UTF8.GetBytes(builder.ToString());
