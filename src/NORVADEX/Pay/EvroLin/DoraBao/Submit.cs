@@ -214,12 +214,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
             {
                 string timestamp = new HttpUtil().GetTimeStamp();
                 var obj = Query(timestamp, out_trade_no == "" ? pay_no : out_trade_no,pay_no,false);
-                if (obj.result != "success")
-                {
-                    xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>接口调用失败："+obj.result+ "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                    WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
-                }
-                else if (obj.data != null && obj.data.status == "SUCCESS")
+                if (obj.result == "success" && obj.data != null)
                 {
                     switch (obj.data.status)
                     {
@@ -230,6 +225,14 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                         case "REFUNDING": pr.Stt = Enum_PayStatuss.REFUNDING; new PayLogHelper().UpdateOrderstate(out_trade_no, Enum_PayStatuss.REFUNDING); break;
                         case "REFUNDFAIL": pr.Stt = Enum_PayStatuss.REFUNDFAIL; new PayLogHelper().UpdateOrderstate(out_trade_no, Enum_PayStatuss.REFUNDFAIL); break;
                     }
+                }
+                if (obj.result != "success")
+                {
+                    xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>接口调用失败："+obj.result+ "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    WeixinPayApiV3.Log.Error2("MicroPay-DoraBao", xdoc.ToString());
+                }
+                else if (obj.data != null && obj.data.status == "SUCCESS")
+                {
                     xBODYLR.Add(new XElement("return_code", "SUCCESS"));
                     xBODYLR.Add(new XElement("MESSAGE", ""));
                     xBODYLR.Add(new XElement("order_id", obj.data.requestNum));
