@@ -60,8 +60,8 @@ namespace NORVADEX.Pay.EvroLin.DragonPay
             parms.Add("ORDERID","");
             parms.Add("QRYTIME", "");
             // SortedDictionary.Add throws ArgumentException on a duplicate key, so this second
-            // QRYTIME add makes Serch always throw.
-            parms.Add("QRYTIME", "");
+            // QRYTIME write uses the indexer.
+            parms["QRYTIME"] = "";
             parms.Add("QRCODETYPE","");
             parms.Add("TXCODE", "PAY101");
             return "";
