@@ -217,11 +217,11 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
             try
             {
                 // If a refund with these ids is already cached, no second refund is sent and the
-                // current order state is returned instead.
+                // current state of that refund is returned instead.
                 if (Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
                     //已存在退款信息
-                    return Inquire(order_id, "", auth_type, "");
+                    return Inquire(refund_id, "", auth_type, "");
                 }
                 SortedDictionary<string, string> sParams = new SortedDictionary<string, string>();
                 sParams.Add("channelId", channelId);
@@ -261,7 +261,7 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
                     else if (encryptDataRootMData.orderStatus == 3)
                     {//查询
                         // This is a single query with no polling, because isFor defaults to false.
-                        return Inquire(order_id, "", auth_type, "");
+                        return Inquire(refund_id, "", auth_type, "");
                     }
                     else
                     {
