@@ -257,10 +257,11 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     else
                     {
-                        // InquireCount is an instance field that is never reset, so the six
-                        // retries are shared by every Inquire call on this object. A nested
+                        // InquireCount is an instance field shared with the nested Inquire calls,
+                        // and the outermost call restores it once its retries finish. A nested
                         // Inquire that also misses can use up the remaining count. Each pass waits
                         // one second before trying again.
+                        bool outermost = InquireCount == 6;
                         while (InquireCount-- > 0)
                         {
                             // The recursive call passes no rec_device, but that does not matter
@@ -268,10 +269,14 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                             XmlDocument xmlDocument = Inquire(order_id, rec_organ, auth_type, ref pr);
                             if (IsBsinessSuccess(xmlDocument.InnerXml))
                             {
+                                if (outermost)
+                                    InquireCount = 6;
                                 return xmlDocument;
                             }
                             Thread.Sleep(1000);
                         }
+                        if (outermost)
+                            InquireCount = 6;
                     }
                 }
                 xElement.Add(new XElement("return_code", "FAIL"));
