@@ -397,6 +397,7 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
                     case "015":
                         type = "12";
                         break;
+                    case "045":
                     case "005":
                         type = "9";
                         break;
