@@ -105,7 +105,15 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
                 // A network error can happen after the platform has taken the charge, so this also
                 // polls the order rather than failing.
                 WeixinPayApiV3.Log.Error2(this.channelConfig.channelName, order_id + "======支付请求网络异常：" + ex.Status.ToString() + "，启动查询");
-                return QueryPayment(order_id, GetQueryNum());
+                try
+                {
+                    return QueryPayment(order_id, GetQueryNum());
+                }
+                catch (Exception qex)
+                {
+                    WeixinPayApiV3.Log.Error2(this.channelConfig.channelName, order_id + "======支付查询异常：" + qex.Message);
+                    return XMLResult.Faild(qex.Message + qex.InnerException?.Message, "支付方法内部错误");
+                }
             }
             catch (Exception ex)
             {
@@ -159,8 +167,8 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
                 if (response == null)
                 {
                     WeixinPayApiV3.Log.Error2(this.channelConfig.channelName, order_id + "======退款响应为空，启动查询");
-                    // The status check looks up refund_id as the external order number under the
-                    // refund query type, not order_id.
+                    // The status check looks up order_id as the external order number under the
+                    // refund query type, since that is what the cancel request sent.
                     return QueryRefund(refund_id, order_id, refund_fee, GetQueryNum());
                 }
 
@@ -171,7 +179,15 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
             catch (WebException ex)
             {
                 WeixinPayApiV3.Log.Error2(this.channelConfig.channelName, order_id + "======退款请求网络异常：" + ex.Status.ToString() + "，启动查询");
-                return QueryRefund(refund_id, order_id, refund_fee, GetQueryNum());
+                try
+                {
+                    return QueryRefund(refund_id, order_id, refund_fee, GetQueryNum());
+                }
+                catch (Exception qex)
+                {
+                    WeixinPayApiV3.Log.Error2(this.channelConfig.channelName, order_id + "======退款查询异常：" + qex.Message);
+                    return XMLResult.Faild(qex.Message, "退款方法内部错误");
+                }
             }
             catch (Exception ex)
             {
@@ -278,8 +294,8 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
         {
             try
             {
-                // Looks up the refund id, not the original order id.
-                var response = api.QueryOrderDetail(new OrderQueryDetailRequest { externalOrderNo = refundId }, OrderQueryType.Refund);
+                // Looks up the original order id, which is the one the cancel request sent.
+                var response = api.QueryOrderDetail(new OrderQueryDetailRequest { externalOrderNo = orderId }, OrderQueryType.Refund);
 
                 if (queryNum > 1 && NeedContinueRefundQuery(response))
                 {
