@@ -71,9 +71,8 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                     // CodeTyp defaults to 0 when missing or blank. 0 looks up the store code
                     // (rec_organ); any other value looks up the device code (rec_devices).
                     CodeTyp = string.IsNullOrWhiteSpace(req.Element("CodeTyp")?.Value.Trim()) ? "0" : req.Element("CodeTyp")?.Value.Trim();
-                    // CodeRelation has no null check, so a config without this element fails the
-                    // whole load with NullReferenceException, rewrapped as 加载配置出错.
-                    if (!string.IsNullOrEmpty(req.Element("CodeRelation").Value.Trim()))
+                    // A config without CodeRelation, or with it empty, keeps the values read above.
+                    if (!string.IsNullOrEmpty(req.Element("CodeRelation")?.Value.Trim()))
                     {
                         ///CodeTyp替换模式 0 按门店替换 9按账套替换
                         if (CodeTyp == "0")
