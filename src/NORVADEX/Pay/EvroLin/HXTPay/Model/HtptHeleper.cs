@@ -6,8 +6,8 @@ namespace NORVADEX.Pay.EvroLin.HXTPay.Model
     public class HtptHeleper
     {
         /// <summary>
-        /// Returns the response body on success, but on any failure returns the exception message
-        /// instead, so callers cannot tell an error from a body by type.
+        /// Returns the response body on success; on any failure the exception propagates to the
+        /// caller, so an error is never mistaken for a body.
         /// </summary>
         public static string HttpPost(string Url, string parms)
         {
@@ -64,9 +64,9 @@ namespace NORVADEX.Pay.EvroLin.HXTPay.Model
                 }
                 return result;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                return e.Message;
+                throw;
             }
         }
     }
