@@ -29,7 +29,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay.Model
 
             foreach (var key in @params.Keys)
             {
-                if (!string.IsNullOrEmpty(@params[key].ToString()))
+                if (!string.IsNullOrEmpty(@params[key]?.ToString()))
                 {
                     s += string.Format("{0}={1}&", key, @params[key]);
                 }
