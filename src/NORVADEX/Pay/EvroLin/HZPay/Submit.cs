@@ -340,7 +340,7 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                 bool is_success = RefundCache.GetRefundRedis(refund_id, order_id, pay_nd);
                 if (is_success)
                 {
-                    return Inquire(order_id, pay_nd, auth_type, "", true);
+                    return Inquire(refund_id, pay_nd, auth_type, "", false);
                 }
                 #endregion 相同退款单号跳过调用接口
                 string orig_txn_time = new CsRedisHelper(13).StringGet(order_id + "_HZPay");
@@ -372,7 +372,14 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                 payResponse model = JsonConvert.DeserializeObject<payResponse>(responseData);
                 if (model?.respCode == "0000")
                 {
-                    return Inquire(order_id, pay_nd, auth_type, "", true);
+                    xx.Add(new XElement("return_code", "SUCCESS"));
+                    xx.Add(new XElement("return_msg", ""));
+                    xx.Add(new XElement("order_id", order_id));
+                    xx.Add(new XElement("refund_id", refund_id));
+                    xx.Add(new XElement("pay_nd", pay_nd));
+                    xx.Add(new XElement("money_type", "CNY"));
+                    xx.Add(new XElement("money", refund_fee.ToString()));
+                    xx.Add(new XElement("pay_info", "杭州银行_退款"));
                 }
                 else
                 {
