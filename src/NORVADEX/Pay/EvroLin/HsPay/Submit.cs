@@ -120,9 +120,9 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         gl.goodsNum = i.quantity.ToString();
                         gl.goodsId = i.goods_id;
                         // Item prices come in as decimal strings and are scaled by 100, e.g.
-                        // "12.5" becomes "1250". Because this goes through double, a value such as
-                        // "0.29" can print as "28.999999999999996".
-                        gl.price = (Convert.ToDouble(i.price)*100).ToString();
+                        // "12.5" becomes "1250". The scaled value is computed in decimal and printed
+                        // with no decimal places.
+                        gl.price = (Convert.ToDecimal(i.price)*100).ToString("0");
                         gl.goodsName = i.goods_name;
                         gs.Add(gl);
                     }
@@ -153,10 +153,8 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "SUCCESS"));
                         retele.Add(new XElement("MESSAGE", "交易成功"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        // The Dictionary indexer throws on a missing key rather than returning
-                        // null, so a reply without chcd is caught below instead of skipping this
-                        // line.
-                        if (r["chcd"] != null)
+                        // A reply without chcd simply skips this line.
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -179,7 +177,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "USER_PAYING"));
                         retele.Add(new XElement("MESSAGE", "等待支付"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -196,7 +194,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "FAIL"));
                         retele.Add(new XElement("MESSAGE", r["errorDetail"].ToString()));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -272,7 +270,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "SUCCESS"));
                         retele.Add(new XElement("MESSAGE", "交易成功"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -290,7 +288,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "USER_PAYING"));
                         retele.Add(new XElement("MESSAGE", "需要查询"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -309,7 +307,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "FAIL"));
                         retele.Add(new XElement("MESSAGE", r["errorDetail"].ToString()));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -382,7 +380,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "SUCCESS"));
                         retele.Add(new XElement("MESSAGE", "撤销成功"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -399,7 +397,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "USER_PAYING"));
                         retele.Add(new XElement("MESSAGE", "需要查询"));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
@@ -416,7 +414,7 @@ namespace NORVADEX.Pay.EvroLin.HsPay
                         retele.Add(new XElement("return_code", "FAIL"));
                         retele.Add(new XElement("MESSAGE", r["errorDetail"].ToString()));
                         retele.Add(new XElement("pay_nd", r["orderNum"].ToString()));
-                        if (r["chcd"] != null)
+                        if (r.ContainsKey("chcd") && r["chcd"] != null)
                         {
                             retele.Add(new XElement("payment", TypeName(r["chcd"].ToString())));
                         }
