@@ -80,7 +80,8 @@ namespace NORVADEX.Pay.EvroLin.JDPay
 
                 CryptoStream DESDecrypt = new CryptoStream(ms, DES.CreateDecryptor(key, iv), CryptoStreamMode.Read);
                 byte[] result = new byte[data.Length];
-                DESDecrypt.Read(result, 0, result.Length);
+                int total = 0, n;
+                while ((n = DESDecrypt.Read(result, total, result.Length - total)) > 0) total += n;
 
                 // Return the decrypted data.
                 return result;
@@ -147,7 +148,8 @@ namespace NORVADEX.Pay.EvroLin.JDPay
 
                 CryptoStream DESDecrypt = new CryptoStream(ms, DES.CreateDecryptor(key, iv), CryptoStreamMode.Read);
                 byte[] result = new byte[data.Length];
-                DESDecrypt.Read(result, 0, result.Length);
+                int total = 0, n;
+                while ((n = DESDecrypt.Read(result, total, result.Length - total)) > 0) total += n;
 
                 // Return the decrypted data.
                 return result;
