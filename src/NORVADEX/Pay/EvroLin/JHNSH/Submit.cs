@@ -285,11 +285,11 @@ namespace NORVADEX.Pay.EvroLin.JHNSH
             {
                 result = api.QueryPayStatus(new PayStatusRequest { out_no = orderId });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (queryNum <= 1)
                 {
-                    throw;
+                    return XMLResult.Faild(ex.Message, "查询方法内部错误");
                 }
 
                 System.Threading.Thread.Sleep(3000);
