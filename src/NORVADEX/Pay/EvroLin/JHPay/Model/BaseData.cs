@@ -27,10 +27,10 @@ namespace NORVADEX.Pay.EvroLin.JHPay.Model
                     try
                     {
                         string name = Property.Name;
-                        string value = Property.GetValue(this, null).ToString();
+                        string value = Convert.ToString(Property.GetValue(this, null));
                         if (!string.IsNullOrEmpty(value))
                         {
-                            xmlString += string.Format("<{0}>{1}</{0}>", name, value);
+                            xmlString += string.Format("<{0}>{1}</{0}>", name, System.Security.SecurityElement.Escape(value));
                         }
                         else if (att.Necessary == NecessaryEnum.M || att.Necessary == NecessaryEnum.ME)
                         {
@@ -39,6 +39,7 @@ namespace NORVADEX.Pay.EvroLin.JHPay.Model
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
