@@ -576,11 +576,11 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             try
             {
                 // When the refund cache reports this refund as already seen, no new refund is
-                // sent. The method returns the polled query of the original order instead.
+                // sent. The method returns the polled query of this refund instead.
                 if (Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
                     //进入查询逻辑
-                    return Inquire(order_id, "", auth_type, "", true);
+                    return RefundInquire(refund_id, "", auth_type, "", true);
                 }
 
                 // oriMerOrderNo names the payment being refunded, and merOrderNo is the new refund
