@@ -59,6 +59,7 @@ namespace NORVADEX.Pay.EvroLin.JLPayV5
 		public XmlDocument Pay(string order_id, string subject, int money, int discountableMoney, string pay_Type, string auth_code,
 			string rec_organ, string rec_device, string rec_man, string goods_info)
 		{
+			string pay_type = null;
 			try
 			{
 				if (money <= 0)
@@ -77,7 +78,7 @@ namespace NORVADEX.Pay.EvroLin.JLPayV5
 				}
 
 				// 支付方式：优先用传入的 pay_Type(001微信/002支付宝/005银联)，否则按付款码前缀判别
-				string pay_type = MapPayType(pay_Type);
+				pay_type = MapPayType(pay_Type);
 				if (string.IsNullOrEmpty(pay_type))
 				{
 					pay_type = DetectPayType(auth_code.Trim());
@@ -111,7 +112,7 @@ namespace NORVADEX.Pay.EvroLin.JLPayV5
 				if (data.status == "1")
 				{
 					// 支付中：条码被扫后需轮询查询最终结果
-					return QueryPayment(order_id, pay_Type, GetQueryNum());
+					return QueryPayment(order_id, pay_type ?? pay_Type, GetQueryNum());
 				}
 				else if (data.status == "2")
 				{
@@ -122,7 +123,7 @@ namespace NORVADEX.Pay.EvroLin.JLPayV5
 						pay_nd = string.IsNullOrWhiteSpace(data.transaction_id) ? order_id : data.transaction_id,
 						money = string.IsNullOrWhiteSpace(data.total_fee) ? money.ToString(CultureInfo.InvariantCulture) : data.total_fee,
 						pay_info = channelConfig.channelName,
-						payment = GetPaymentName(pay_Type),
+						payment = GetPaymentName(pay_type ?? pay_Type),
 					});
 				}
 				else
@@ -133,7 +134,15 @@ namespace NORVADEX.Pay.EvroLin.JLPayV5
 			catch (WebException ex)
 			{
 				WeixinPayApiV3.Log.Error2(channelConfig.channelName, order_id + "======支付请求网络异常：" + ex.Status.ToString() + "，启动查询");
-				return QueryPayment(order_id, pay_Type, GetQueryNum());
+				try
+				{
+					return QueryPayment(order_id, pay_type ?? pay_Type, GetQueryNum());
+				}
+				catch (Exception qex)
+				{
+					WeixinPayApiV3.Log.Error2(channelConfig.channelName, order_id + "======支付查询异常：" + qex.Message);
+					return XMLResult.Faild("支付请求网络异常，支付结果请稍后查询", "远程错误");
+				}
 			}
 			catch (Exception ex)
 			{
