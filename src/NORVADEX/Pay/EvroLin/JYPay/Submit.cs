@@ -436,7 +436,7 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                         bodyxml.Add(new XElement("pay_detail", BalanceStr));
                         break;
                     }
-                    else if (jobjresult?.code == "202" || jobjresult?.code == "408")
+                    else if ((jobjresult?.code == "200" && jobjresult?.deductionResult != "success") || jobjresult?.code == "202" || jobjresult?.code == "408")
                     {
                         // Each pending result waits 2 seconds before the next query. The default
                         // 45 attempts therefore wait about 90 seconds in total, plus request time.
