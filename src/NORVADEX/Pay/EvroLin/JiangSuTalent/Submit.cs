@@ -252,7 +252,7 @@ namespace NORVADEX.Pay.EvroLin.JiangSuTalent
 
                 if (!IsSuccess(response) || response.data == null)
                 {
-                    return PlatformFailure(response.errorMessage);
+                    return PlatformFailure(response?.errorMessage);
                 }
                 // Only payStatus 1 counts as paid. A 0 left over after the last try is reported as
                 // unfinished.
@@ -294,7 +294,7 @@ namespace NORVADEX.Pay.EvroLin.JiangSuTalent
 
                 if (!IsSuccess(response) || response.data == null)
                 {
-                    return PlatformFailure(response.errorMessage);
+                    return PlatformFailure(response?.errorMessage);
                 }
                 // Status 2 means refunded, 1 means still in progress, and any other value is
                 // reported together with its number.
