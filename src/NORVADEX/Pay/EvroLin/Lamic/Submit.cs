@@ -24,7 +24,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
     public class Submit
     {
         //退款密码
-        static string refund_pwd { get; set; }
+        string refund_pwd { get; set; }
         //卖家标识
         string _postId { get; set; }
         //络米支付用户唯一标识
@@ -47,8 +47,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
             b = FileEncrypt.DecryptFile(filename, GetSystemInfo.GetMacAddress());
             if (b != null)
             {
-                // refund_pwd is static, so the most recently constructed Submit sets it for every
-                // instance in the process.
+                // refund_pwd belongs to this instance and comes from its own config file.
                 refund_pwd = b.Element("refund_pwd")?.Value.Trim();
                 // A missing or empty isacronym element falls back to "0", which GetPayment treats
                 // as the default label style.
