@@ -144,6 +144,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                 // throws when no matching device entry exists, and that exception ends up in the
                 // catch block below as an internal-error document.
                 GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                DataCache.SetCache(order_id + "pay", rec_device);
                 //装载请求数据
                 Dictionary<string, string> dic_pay = new Dictionary<string, string>()
                 {
