@@ -478,6 +478,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                 var ok = Common.RefundCache.GetRefundRedis(refund_id, order_id,pay_nd);
                 if (ok)
                 {
+                    GetmerchantCode(rec_organ, rec_device);
                     //已经退款   查询退款
                     XmlDocument doc1 = new XmlDocument();
                     // RefundQuery polls while the status is REFUNDING, up to RFDLMPollingTimes
@@ -554,9 +555,9 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                 //当超时
                 if (string.IsNullOrEmpty(responseMsg))
                 {
-                    Model.PayResponse pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(responseMsg);
+                    Model.PayResponse pay = string.IsNullOrEmpty(responseMsg) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(responseMsg);
 
-                    if (pay.code == "SUCCESS")
+                    if (pay == null || pay.code == "SUCCESS")
                     {
 
                         var rec = RefundQuery(refund_id);
