@@ -250,7 +250,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                 // than serialized directly.
                 NoPay.Submit.Log("LordaTor", $"{order_id}===========刷卡支付请求参数：{MaskPasswordForLog(request, cardPwd)}");
                 #endregion
-                var response = client.CardPayAsync(request).Result;
+                var response = client.CardPayAsync(request).GetAwaiter().GetResult();
                 #region 记录日志
                 NoPay.Submit.Log("LordaTor", $"{order_id}===========刷卡支付响应参数：{JsonConvert.SerializeObject(response)}");
                 #endregion
@@ -272,7 +272,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                     xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>刷卡支付错误</TITLE><MESSAGE>支付失败,三方接口报错:{response.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
-            catch (WebException ex)
+            catch (Exception ex) when (ex is WebException || ex is System.Net.Http.HttpRequestException)
             {
                 #region 记录日志
                 NoPay.Submit.Log("CQRCBRSA_Echase", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
@@ -453,6 +453,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                         //交易时间（时间戳 Unix 时间戳, 以 1970 年 1 月 1 日为起点, 到交易时刻所经历的总秒数）
                         Timestamp = DateTimeOffset.Now.ToUnixTimeSeconds().ToString()
                     };
+                    queryrequest.Sign = this.GenerateSign(queryrequest);
                     #region 记录日志
                     NoPay.Submit.Log("LordaTor", $"{order_id}===========退款查询请求参数：{JsonConvert.SerializeObject(queryrequest)}");
                     #endregion
