@@ -237,9 +237,9 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping.ModelV2
     }
 
     /// <summary>
-    /// Declares a single key and value pair, not a dictionary.
+    /// Entries keyed by receipt code; the single key and value properties are not filled from the reply.
     /// </summary>
-    public class HashMap
+    public class HashMap : Dictionary<string, ReceiptPrepareResult>
     {
         public string key { get; set; }
         public ReceiptPrepareResult value { get; set; }
