@@ -68,7 +68,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 // The date is read through LitJson to keep its raw text. Newtonsoft would turn it
                 // into a DateTime and reformat it, and then the rebuilt signed text would not
                 // match.
-                string TradeValue = JsonMapper.ToObject(Result)["result"]?["tradeFinishedDate"].ToString();
+                string TradeValue = JsonMapper.ToObject(Result)["result"]?["tradeFinishedDate"]?.ToString();
                 SortedDictionary<string, Object> resultDic = JsonConvert.DeserializeObject<SortedDictionary<string, Object>>(Result);
                 if (!resultDic.ContainsKey("sign"))
                 {
@@ -183,8 +183,8 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 JsonData jsonresult = JsonMapper.ToObject(Result);
                 // Both date fields are taken as raw text, for the same signature-matching reason
                 // as in Pay.
-                string TradeValue = jsonresult["result"]?["tradeFinishedDate"].ToString();
-                string PayValue = jsonresult["result"]?["payFinishedDate"].ToString();
+                string TradeValue = jsonresult["result"]?["tradeFinishedDate"]?.ToString();
+                string PayValue = jsonresult["result"]?["payFinishedDate"]?.ToString();
                 SortedDictionary<string, Object> resultDic = JsonConvert.DeserializeObject<SortedDictionary<string, Object>>(Result);
                 if (!resultDic.ContainsKey("sign"))
                 {
