@@ -39,8 +39,8 @@ namespace NORVADEX.Pay.EvroLin.NoPay
         public XmlDocument NoPay(string auth_type)
         {
             XmlDocument root = new XmlDocument();
-            // auth_type is inserted into the XML as it is; markup characters make LoadXml throw.
-            root.LoadXml("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方式错误</TITLE><MESSAGE>不支持本支付方式代码:" + auth_type + "</MESSAGE></HEAD><BODY /></WU_ROOT>");
+            // auth_type is escaped before it is inserted into the XML.
+            root.LoadXml("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方式错误</TITLE><MESSAGE>不支持本支付方式代码:" + System.Security.SecurityElement.Escape(auth_type) + "</MESSAGE></HEAD><BODY /></WU_ROOT>");
             return root;
         }
 
