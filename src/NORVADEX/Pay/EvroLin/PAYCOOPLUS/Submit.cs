@@ -250,7 +250,7 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                             //指定次数内查询成功
                             times = -1;
                         }
-                        else if (status == "PREORDER" || status == "PROCESSING")
+                        else if (status == "PREORDER" || status == "USERPAYING" || status == "PROCESSING")
                         {
                             times--;
                             xRoot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
