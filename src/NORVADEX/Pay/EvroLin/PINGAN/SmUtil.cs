@@ -169,7 +169,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         {
             // DecodePoint needs the 0x04 uncompressed-point prefix; keys stored as bare X||Y hex
             // get it added here.
-            if (!pubKey.StartsWith("04"))
+            if (pubKey.Length == RS_LEN * 4)
             {
                 pubKey = "04" + pubKey;
             }
