@@ -105,19 +105,19 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         {
             // MK is six characters cut from a GUID hash string; it is stored on the pay record and
             // later used to query the same trade.
-            string MK = Guid.NewGuid().GetHashCode().ToString().Substring(1, 6);
+            string MK = Guid.NewGuid().GetHashCode().ToString().PadLeft(7, '0').Substring(1, 6);
             try
             {
                 string sIpAddress = "127.0.0.1";
-                ConsumeResponse consumeResponse = api.Consume(MK, money.ToString(), auth_code, sIpAddress, order_id);
-                // Set only after Consume returns; on a network exception the record does not
-                // receive the MK even though polling uses it.
+                // Set before Consume so the record holds the MK even if the call fails with a
+                // network exception.
                 pr.MK = MK;
+                ConsumeResponse consumeResponse = api.Consume(MK, money.ToString(), auth_code, sIpAddress, order_id);
                 if (consumeResponse.sRespCode == "00000000")
                 {
                     // Even an accepted consume is confirmed by one status query before reporting
                     // success.
-                    return INQuery(order_id, null, rec_device, MK, "pay");
+                    return INQuery(order_id, null, rec_device, "pay", MK);
                 }
                 else if (consumeResponse.sRespCode == "TX000004" || consumeResponse.sRespCode == "AL000004" || consumeResponse.sRespCode == "YE000004" || consumeResponse.sRespCode.Contains("000025") || consumeResponse.sRespCode.Contains("000096") || consumeResponse.sRespCode.Contains("000098"))
                 {
@@ -126,7 +126,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
                     // Pending-type codes poll up to LMPollingTimes times, defaulting to 45, at
                     // about one second apart.
                     int retryCount = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
-                    return INQuery(order_id, null, rec_device, MK, "pay", retryCount);
+                    return INQuery(order_id, null, rec_device, "pay", MK, retryCount);
                 }
                 else
                 {
@@ -139,7 +139,14 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
                     , order_id, e.Status));
                 // A network error leaves the charge outcome unknown, so the order is queried
                 // instead of reported as failed.
-                return INQuery(order_id, null, rec_device, MK, "pay");
+                try
+                {
+                    return INQuery(order_id, null, rec_device, "pay", MK);
+                }
+                catch (Exception qe)
+                {
+                    return PayBLL._Base.XMLResult.Faild(qe.Message, "查询方法内部错误");
+                }
             }
             catch (Exception ex)
             {
@@ -183,7 +190,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
                 if (refundResponse?.sRespCode == "00000000")
                 {
                     // An accepted refund is confirmed by querying with the refund id.
-                    return RefnQuery(refund_id, pay_nd, rec_device, MK, "refund");
+                    return RefnQuery(refund_id, pay_nd, rec_device, "refund", MK);
                 }
                 else
                 {
@@ -195,7 +202,14 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
                 Log.Error2("PINGAN", string.Format("{0}======退款请求网络异常：{1}，启动查询---"
                     , order_id, e.Status));
                 // Network failure on refund falls back to querying the original order.
-                return INQuery(order_id, pay_nd, rec_device, MK, "refund");
+                try
+                {
+                    return INQuery(order_id, pay_nd, rec_device, "refund", MK);
+                }
+                catch (Exception qe)
+                {
+                    return PayBLL._Base.XMLResult.Faild(qe.Message, "查询方法内部错误");
+                }
             }
             catch (Exception e)
             {
