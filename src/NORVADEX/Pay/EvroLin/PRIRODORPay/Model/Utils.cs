@@ -32,6 +32,8 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay.Model
             foreach (string key in map.Keys)
             {
                 string value = map[key];
+                if (string.IsNullOrEmpty(value))
+                    continue;
                 // The signature field is left out, so it is never part of the text that gets
                 // signed.
                 if (key.Equals("sign", StringComparison.CurrentCultureIgnoreCase))
@@ -52,8 +54,8 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay.Model
         public static String createLinkstring(Dictionary<string, string> map)
         {
             List<String> keys = new List<string>(map.Keys);
-            // The default string comparer follows the current culture, not ordinal order.
-            keys.Sort();
+            // Keys are sorted in ordinal order, independent of the current culture.
+            keys.Sort(StringComparer.Ordinal);
 
             string prestr = "";
 
