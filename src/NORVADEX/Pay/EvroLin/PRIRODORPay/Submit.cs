@@ -639,9 +639,8 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                     BcPaydata = bcPaydata
                 };
                 re.data = RecModeldatas;
-                // Success is set to true even after the catch block, so a failed fetch still looks
-                // successful. The partial data and the Message field are the only signs of it.
-                re.Success = true;
+                // Success is true only when the catch block did not set Message.
+                re.Success = string.IsNullOrEmpty(re.Message);
                 return Newtonsoft.Json.JsonConvert.SerializeObject(re);
             }
             re.Message = "当前渠道无需获取账单数据";
@@ -1001,10 +1000,9 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 newStream.Close();
                 // The reply is decoded as GB2312, not UTF-8.
                 using (WebResponse res = myReq.GetResponse()) strBPay = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding("GB2312")).ReadToEnd().Trim();
-                // The length header here is the character count of the reply plus 14 for
-                // "AttachedVerify". It counts characters, not UTF-8 bytes as the signing frames
-                // do, so non-ASCII replies give a different figure.
-                int lenth = strBPay.Length + 14;
+                // The length header here is the UTF-8 byte count of the reply plus 14 for
+                // "AttachedVerify", as the signing frames do.
+                int lenth = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strBPay).Length + 14;
                 var l = 8 - lenth.ToString().Length;
                 string strLen = "";
                 for (int i = 0; i < l; i++)
@@ -1020,10 +1018,9 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             }
             catch (System.Net.WebException)
             {
-                // Any WebException, including a timeout from the bank's HTTP endpoint, is turned
-                // into this CustomException. That means the WebException handlers in Pay and
-                // Inquire do not see it.
-                throw new CustomException("无法链接到Socket监听程序,请检查Socket监听程序是否启动");
+                // Any WebException, including a timeout from the bank's HTTP endpoint, is passed
+                // on so the WebException handlers in Pay and Inquire see it.
+                throw;
             }
             catch (Exception ex)
             {
