@@ -82,10 +82,15 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 GC.Collect(); //主动垃圾回收，一定程度上避免 too many files open 
                 return str;
             }
+            catch (WebException)
+            {
+                // A network error keeps its type, so the callers' WebException handlers see it.
+                throw;
+            }
             catch (Exception ex)
             {
-                // Callers get a plain Exception whose message joins the outer and inner messages.
-                // The original exception is not attached as InnerException.
+                // Other errors reach callers as a plain Exception whose message joins the outer and
+                // inner messages. The original exception is not attached as InnerException.
                 throw new Exception("网络异常：" + ex.Message + ex.InnerException?.Message);
             }
         }

@@ -412,9 +412,9 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
                 //1.查询记录表
                 var qrd = new QueryRecord();
-                // On a network error the result comes from a payment-status query of the original
-                // order, not from a refund query.
-                return this.Inquire(order_id, "", auth_type, "");
+                // On a network error the refund outcome is unknown, so an error document is
+                // returned.
+                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
             }
             catch (Exception ex)
@@ -507,6 +507,10 @@ namespace NORVADEX.Pay.EvroLin.Platform
                     }
                 }
                 return queryModel;
+            }
+            catch (System.Net.WebException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
