@@ -362,7 +362,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationMisPay
                 else if (response?.code == "0" && response?.data?.orderStatus == "0")
                 {
                     //轮询查询
-                    return Inquire(order_id, tradeNo, auth_type, rec_organ, true);
+                    return Inquire(refund_id, tradeNo, auth_type, rec_organ, true);
                 }
                 else
                 {
@@ -432,7 +432,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationMisPay
                 else if (response?.code == "0" && response?.data?.orderStatus == "0")
                 {
                     //轮询查询
-                    return Inquire(order_id, tradeNo, "", rec_organ, true);
+                    return Inquire(cancel_Id, tradeNo, "", rec_organ, true);
                 }
                 else
                 {
