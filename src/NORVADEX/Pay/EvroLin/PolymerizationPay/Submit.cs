@@ -382,10 +382,10 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                 // 0交易开始，需要受理
                 else if (Refund_order_response?.code == "0" && Refund_order_response?.data?.orderStatus == "0")
                 {
-                    // A pending refund is polled through Inquire using the original order_id. The
-                    // reply that comes back is therefore that order's query result, labelled
-                    // "聚合_查询".
-                    return Inquire(order_id, charge_id, auth_type, rec_organ, true);
+                    // A pending refund is polled through Inquire using the refund's own refund_id.
+                    // The reply that comes back is therefore the refund order's query result,
+                    // labelled "聚合_查询".
+                    return Inquire(refund_id, charge_id, auth_type, rec_organ, true);
                 }
                 else
                 {
@@ -466,7 +466,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                 // 0交易开始，需要受理
                 else if (cancel_response?.code == "0" && cancel_response?.data?.orderStatus == "0")
                 {
-                    return Inquire(order_id, charge_id, "", rec_organ, true);
+                    return Inquire(cancel_Id, charge_id, "", rec_organ, true);
                 }
                 else
                 {
