@@ -61,7 +61,7 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
 
                 if (value == string.Empty) continue;
 
-                sb.Append(string.Format("<{0}>{1}</{0}>", key, value));
+                sb.Append(string.Format("<{0}>{1}</{0}>", key, System.Security.SecurityElement.Escape(value)));
             }
             return "<xml>" + sb.ToString() + "</xml>";
         }
