@@ -112,6 +112,16 @@ namespace NORVADEX.Pay.EvroLin.QQPay
                 return xd;
             }
 
+            // An order that is not paid is written as result_code holding its trade_state.
+            string trade_state = ((string)reqData.Element("trade_state") ?? "").Trim();
+            if (trade_state != "SUCCESS")
+            {
+                RETURN_DATA.Add(new XElement("result_code", trade_state));
+                RETURN_DATA.Add(new XElement("MESSAGE", ((string)reqData.Element("trade_state_desc") ?? "").Trim()));
+
+                return xd;
+            }
+
             RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
             RETURN_DATA.Add(new XElement("MESSAGE", ""));
             RETURN_DATA.Add(new XElement("order_id", order_id));
@@ -301,14 +311,16 @@ namespace NORVADEX.Pay.EvroLin.QQPay
                 return xd;
             }
 
-            // Same SYSTEMERROR/USERPAYING handling as Pay. The document returned then comes from
-            // an order query on order_id and describes the order, not the refund.
+            // SYSTEMERROR is reported as the refund error. USERPAYING is handled as in Pay; the
+            // document returned then comes from an order query on order_id and describes the order, not the refund.
             if (reqData.Element("result_code").Value.Trim() != "SUCCESS")
             {
                 NORVADEX.Pay.EvroLin.PayRecord.QueryRecord par = new NORVADEX.Pay.EvroLin.PayRecord.QueryRecord();
                 if (reqData.Element("err_code").Value.Trim() == "SYSTEMERROR")
                 {
-                    return this.Inquire(string.Empty, order_id, string.Empty, rec_organ, ref par);
+                    RETURN_DATA.Add(new XElement("result_code", reqData.Element("err_code").Value.Trim()));
+                    RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("err_code_des").Value.Trim()));
+                    return xd;
                 }
                 else if (reqData.Element("err_code").Value.Trim() == "USERPAYING")
                 {
