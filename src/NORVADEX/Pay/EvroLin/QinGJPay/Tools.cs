@@ -8,6 +8,7 @@ using System.Text;
 using System.IO;
 using System.Configuration;
 using System.Security.Cryptography;
+using System.Security;
 
 namespace NORVADEX.Pay.EvroLin.QinGJPay
 {
@@ -80,8 +81,8 @@ namespace NORVADEX.Pay.EvroLin.QinGJPay
             myRequest.Method = "POST";
             myRequest.ContentType = "application/x-www-form-urlencoded";
             // Same joining rule as Sign, so the body holds exactly the signed fields. Values are
-            // not URL-encoded.
-            var postString = string.Join("&", dictionary.Where(p => !string.IsNullOrEmpty(p.Value)).Select(p => p.Key + "=" + p.Value).ToArray());
+            // URL-encoded.
+            var postString = string.Join("&", dictionary.Where(p => !string.IsNullOrEmpty(p.Value)).Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)).ToArray());
             byte[] postData = Encoding.UTF8.GetBytes(postString); ;
             myRequest.ContentLength = postData.Length;
             Stream newStream = myRequest.GetRequestStream();
@@ -163,19 +164,18 @@ namespace NORVADEX.Pay.EvroLin.QinGJPay
         /// <param name="result">返回结果实体</param>
         public static string BuildResult(Entities.ResultInfo result)
         {
-            // Values are inserted without XML escaping, so a message containing < or & makes the
-            // reply invalid XML.
+            // Values are XML-escaped before they are inserted.
             StringBuilder sb = new StringBuilder();
             sb.Append("<WU_ROOT>");
             sb.Append("<HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"></HEAD>");
             sb.Append("<BODY>");
             sb.Append("<RETURN_DATA>");
-            sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : result.company));
-            sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : result.payment));
-            sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : result.pay_nd));
-            sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : result.return_code));
-            sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : result.return_msg));
-            sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : result.order_id));
+            sb.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : SecurityElement.Escape(result.company)));
+            sb.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : SecurityElement.Escape(result.payment)));
+            sb.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : SecurityElement.Escape(result.pay_nd)));
+            sb.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : SecurityElement.Escape(result.return_code)));
+            sb.Append(string.Format("<MESSAGE>{0}</MESSAGE>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : SecurityElement.Escape(result.return_msg)));
+            sb.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : SecurityElement.Escape(result.order_id)));
             sb.Append("</RETURN_DATA>");
             sb.Append("</BODY>");
             sb.Append("</WU_ROOT>");
