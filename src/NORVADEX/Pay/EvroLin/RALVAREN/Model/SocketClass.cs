@@ -92,16 +92,23 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
         private string socket_rev()
         {
             string rev = "";
-            // A single Receive of at most 1024 bytes; a longer reply or one split across packets
-            // is cut at whatever the first read returns.
-            int bytes = s.Receive(res, res.Length, 0);
+            // Reads until the reply holds as many characters as its six-digit length prefix says
+            // (or the server closes its side), so a longer reply or one split across packets is
+            // gathered whole.
+            System.IO.MemoryStream ms = new System.IO.MemoryStream();
+            int bytes, len;
+            while ((bytes = s.Receive(res, res.Length, 0)) > 0)
+            {
+                ms.Write(res, 0, bytes);
+                rev = Encoding.GetEncoding("GBK").GetString(ms.ToArray());
+                if (rev.Length >= 6 && int.TryParse(rev.Substring(0, 6), out len) && rev.Length - 6 >= len)
+                {
+                    break;
+                }
+            }
             // Closed straight after the read, so a second SocketSend on this instance finds it
             // disconnected and returns "".
             s.Close();
-            if (bytes > 0)
-            {
-                rev = Encoding.GetEncoding("GBK").GetString(res, 0, bytes);
-            }
             return rev;
         }
     }
