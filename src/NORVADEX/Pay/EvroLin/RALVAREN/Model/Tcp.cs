@@ -32,7 +32,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
                 //等待服务器返回消息  
                 var buffer = new byte[2 * 1024];
                 bytes = clientSocket.Receive(recv);
-                string str = Encoding.UTF8.GetString(buffer, 0, bytes);
+                string str = Encoding.UTF8.GetString(recv, 0, bytes);
                 return bytes;
             }
             catch (Exception ex)
