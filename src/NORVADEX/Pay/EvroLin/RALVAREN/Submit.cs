@@ -95,7 +95,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 {
                     channelno = "2";
                 }
-                else if (authCode.Length == 19 && "62,63,64".IndexOf(authCode.Substring(0, 2) + ",") != -1)
+                else if (authCode.Length == 19 && "62,63,64,".IndexOf(authCode.Substring(0, 2) + ",") != -1)
                 {
                     channelno = "4";
 
@@ -159,21 +159,21 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                         importNode.Add(new XElement("return_code", "SUCCESS"));
                         importNode.Add(new XElement("MESSAGE", ""));
                         importNode.Add(new XElement("order_id", order_id));
-                        importNode.Add(new XElement("pay_nd", rootdata.orderid));
+                        importNode.Add(new XElement("pay_nd", rootqdata.orderid));
                         importNode.Add(new XElement("money_type", "CNY"));
-                        importNode.Add(new XElement("money", Convert.ToDecimal(rootdata.payamount).ToString()));
+                        importNode.Add(new XElement("money", Convert.ToDecimal(rootqdata.payamount).ToString()));
                         importNode.Add(new XElement("pay_info", "农行_支付"));
-                        importNode.Add(new XElement("payment", GetPayType(rootdata.channelno)));
+                        importNode.Add(new XElement("payment", GetPayType(rootqdata.channelno)));
                     }
                     else
                     {
-                        xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + rootqdata.result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + System.Security.SecurityElement.Escape(rootqdata.result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         Log.Error2("MicroPay-RALVAREN", xmldoc.ToString() + payinfo);
                     }
                 }
                 else
                 {
-                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + rootdata.result + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + System.Security.SecurityElement.Escape(rootdata.result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     Log.Error2("MicroPay-RALVAREN", xmldoc.ToString() + payinfo);
                 }
             }
@@ -221,7 +221,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 }
                 else
                 {
-                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>远程返回：" + rootdata.result + ",状态：" + rootdata.respcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>远程返回：" + System.Security.SecurityElement.Escape(rootdata.result) + ",状态：" + rootdata.respcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     Log.Error2("MicroPay-RALVAREN", xmldoc.ToString() + payinfo);
                 }
             }
@@ -304,7 +304,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 }
                 else
                 {
-                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>远程返回：" + rootdata.result + ",状态：" + rootqdata.respcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xmldoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>远程返回：" + System.Security.SecurityElement.Escape(rootdata.result) + ",状态：" + rootqdata.respcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     Log.Error2("MicroPay-RALVAREN", xmldoc.ToString() + payinfo);
                 }
             }
@@ -380,7 +380,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 byte[] buf = new byte[6024];
                 // The loop sleeps two seconds after each NP or RB reply, and any other code ends
                 // it. The last reply is returned even if it is still pending.
-                while (LMPollingTimes-- > 0)
+                while (LMPollingTimes > 0)
                 {
                     string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
                     string json = recData.Substring(6);
@@ -435,7 +435,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr.ToString());
                 NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询报文：" + slenstr + gbkStr.ToString());
                 byte[] buf = new byte[6024];
-                while (RFDLMPollingTimes-- > 0)
+                while (RFDLMPollingTimes > 0)
                 {
                     string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
                     string json = recData.Substring(6);
