@@ -165,31 +165,31 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 }
                 else if (serializeRet.respcode== "NP" || serializeRet.respcode=="RB")
                 {
-                    // On a settled "00", the output still takes orderid, payamount and channelno
-                    // from the first payment reply, not from the query reply.
+                    // On a settled "00", the output takes orderid, payamount and channelno
+                    // from the query reply.
                     var MicroQuery = Query(order_id, serializeRet.orderid, true);
                     if (MicroQuery.respcode == "00")
                     {
                         RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
                         RETURN_DATA.Add(new XElement("MESSAGE", ""));
                         RETURN_DATA.Add(new XElement("order_id", order_id));
-                        RETURN_DATA.Add(new XElement("pay_nd", serializeRet.orderid));
+                        RETURN_DATA.Add(new XElement("pay_nd", MicroQuery.orderid));
                         RETURN_DATA.Add(new XElement("money_type", "CNY"));
-                        RETURN_DATA.Add(new XElement("money", Convert.ToDecimal(serializeRet.payamount).ToString()));
+                        RETURN_DATA.Add(new XElement("money", Convert.ToDecimal(MicroQuery.payamount).ToString()));
                         RETURN_DATA.Add(new XElement("pay_info", ("农行_支付" )));
-                        RETURN_DATA.Add(new XElement("payment", GetPayType(serializeRet.channelno)));
+                        RETURN_DATA.Add(new XElement("payment", GetPayType(MicroQuery.channelno)));
                     }
                     else
                     {
                         // Replaces the prepared document entirely, so the caller sees no
                         // return_code element on failure.
-                        doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：{MicroQuery.result}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：{System.Security.SecurityElement.Escape(MicroQuery.result)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString() + PayInfo);
                     }
                 }
                 else
                 {
-                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：{serializeRet.result}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：{System.Security.SecurityElement.Escape(serializeRet.result)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString() + PayInfo);
                 }
             }
@@ -237,7 +237,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 }
                 else
                 {
-                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>远程返回：{serializeRet.result},状态：{serializeRet.respcode}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询失败</TITLE><MESSAGE>远程返回：{System.Security.SecurityElement.Escape(serializeRet.result)},状态：{serializeRet.respcode}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString() + PayInfo);
                 }
             }
@@ -315,7 +315,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 }
                 else
                 {
-                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>远程返回：{serializeRet.result},状态：{serializeRet.respcode}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>远程返回：{System.Security.SecurityElement.Escape(serializeRet.result)},状态：{serializeRet.respcode}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-RALVAREN", doc.ToString() + PayInfo);
                 }
 
@@ -393,9 +393,9 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 xieyi.Add("sendPackage", sendPackage);
                 NoPay.Submit.Log("RALVAREN", "======" + orderno + "查询报文：" + JsonConvert.SerializeObject(dic));
                 // The package is built once and reposted unchanged on each attempt. A pending
-                // reply decrements the counter a second time and waits two seconds, so 45 allows
-                // at most 23 posts, about 46 seconds of waiting.
-                while (times-- > 0)
+                // reply decrements the counter and waits two seconds, so 45 allows at most 45
+                // posts, about 90 seconds of waiting.
+                while (times > 0)
                 {
                     var res = Model.Tcp.Post(req_url, xieyi);
                     XmlDocument xmlDoc = new XmlDocument();
@@ -442,7 +442,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 var sendPackage = Convert.ToBase64String(Encoding.UTF8.GetBytes("0004" + JsonConvert.SerializeObject(dic)));
                 xieyi.Add("sendPackage", sendPackage);
                 NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询报文：" + JsonConvert.SerializeObject(dic));
-                while (times-- > 0)
+                while (times > 0)
                 {
                     var res = Model.Tcp.Post(req_url, xieyi);
                     XmlDocument xmlDoc = new XmlDocument();
@@ -451,8 +451,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     string ret = Encoding.GetEncoding("GBK").GetString(b).Substring(4);
                     NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询响应报文：" + ret);
                     serializeRet = JsonConvert.DeserializeObject<ApiRoot>(ret);
-                    // Same pending test and double decrement as in Query: 45 attempts give at most
-                    // 23 posts.
+                    // Same pending test as in Query: 45 attempts give at most 45 posts.
                     if ((new[] { "NP", "RB" }).Contains(serializeRet.respcode))
                     {
                         times--;
