@@ -176,8 +176,8 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
                 return false;
             }
 
-            // True only when the business result failed and no recall was asked for.
-            if (result["result_code"].ToString() != "SUCCESS" && result["recall"].ToString() == "N")
+            // True only when the business result succeeded and no recall was asked for.
+            if (result["result_code"].ToString() == "SUCCESS" && result["recall"].ToString() == "N")
             {
                 return true;
             }
@@ -188,7 +188,7 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
                 return Cancel(out_trade_no, out funmessage, depth: depth + 1);
             }
 
-            // A SUCCESS result with recall N returns false.
+            // A failed result with recall N returns false.
             return false;
         }
 
