@@ -68,11 +68,10 @@ namespace NORVADEX.Pay.EvroLin.SJPay.Model
                 }
                 return responseText;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // Failures return the exception message as if it were the response body, so
-                // callers cannot tell an error from a reply by type.
-                return ex.Message;
+                // Failures are passed on to the caller so they are never mistaken for a reply.
+                throw;
             }
 
         }
