@@ -84,7 +84,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay.Model
 
            foreach (string key in @params.Keys)
            {
-               if (string.IsNullOrEmpty(@params[key].ToString()))
+               if (@params[key] == null || string.IsNullOrEmpty(@params[key].ToString()))
                    continue;
 
                signParams += string.Format("{0}={1}&", key, @params[key]);
