@@ -109,7 +109,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 if (result.RespCode == "XX")
                 {
 
-                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                 }
                 else if (result.RespCode == "X0")
@@ -137,7 +137,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                     }
                     else
                     {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + query.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + System.Security.SecurityElement.Escape(query.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                     }
 
@@ -163,7 +163,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                     }
                     else
                     {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + query.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>支付失败" + System.Security.SecurityElement.Escape(query.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                     }
 
@@ -217,7 +217,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 }
                 else
                 {
-                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败," + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败," + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                 }
 
@@ -277,10 +277,10 @@ namespace NORVADEX.Pay.EvroLin.SJPay
 
                     }else if (result.RespCode == "XX")
                     {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     else {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     xmlDoc.LoadXml(xDoc.ToString());
                     return xmlDoc;
@@ -328,7 +328,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 }
                 else if (result.RespCode == "XX")
                 {
-                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 else
                 {
@@ -352,12 +352,12 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                     }
                     else if (query.RespCode == "XX")
                     {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + query.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + System.Security.SecurityElement.Escape(query.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                     }
                     else
                     {
-                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + query.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败," + System.Security.SecurityElement.Escape(query.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                     }
                 }
@@ -427,7 +427,7 @@ namespace NORVADEX.Pay.EvroLin.SJPay
                 }
                 else
                 {
-                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>撤销失败," + result.RespDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>撤销失败," + System.Security.SecurityElement.Escape(result.RespDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                 }
 
