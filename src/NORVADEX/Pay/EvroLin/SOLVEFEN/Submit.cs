@@ -303,12 +303,13 @@ namespace NORVADEX.Pay.EvroLin.SOLVEFEN
                     nonce_str = RandomHelper.GetRandomNumber(32),
                 };
                 ReverseResponse response = api.Reverse(req);
-                // A FAIL code is sent again after 3 s with the same calcelId and order ids, so the
-                // gateway receives the same reversal number each time.
+                // A FAIL code is sent once more after 3 s with the same calcelId and order ids, so
+                // the gateway receives the same reversal number each time.
                 if (response != null && response.code == "FAIL")
                 {
                     System.Threading.Thread.Sleep(3000);
-                    return Cancel(calcelId, orderId, pay_nd);
+                    req.nonce_str = RandomHelper.GetRandomNumber(32);
+                    response = api.Reverse(req);
                 }
 
                 if (response == null || response.code != "SUCCESS")
@@ -335,7 +336,14 @@ namespace NORVADEX.Pay.EvroLin.SOLVEFEN
                 System.Threading.Thread.Sleep(3000);
                 // After a network error only one order query is made, and its result reports the
                 // order's payment state, not the reversal.
-                return QueryOrder(orderId, pay_nd);
+                try
+                {
+                    return QueryOrder(orderId, pay_nd);
+                }
+                catch (Exception qex)
+                {
+                    return PayBLL._Base.XMLResult.Faild(qex.Message, "撤销内部错误");
+                }
             }
             catch (Exception ex)
             {
