@@ -407,7 +407,7 @@ namespace NORVADEX.Pay.EvroLin.SXXHPay
                     string[] arr_request = data.Split('&');
                     for (int i = 0; i < arr_request.Length; i++)
                     {
-                        string[] arr_parameters = arr_request[i].Split('=');
+                        string[] arr_parameters = arr_request[i].Split(new[] { '=' }, 2);
                         for (int j = 0; j < arr_parameters.Length; j++)
                         {
                             string str_temp = arr_parameters[j].Replace("\"", "'");
