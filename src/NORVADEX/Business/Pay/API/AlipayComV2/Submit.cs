@@ -294,9 +294,9 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                                     // (other-funded), then fund channels with type 4. All amounts
                                     // are in fen.
                                     strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
+                                    int i = 1;
                                     if (response.response.VoucherDetailList != null && response.response.VoucherDetailList.Count > 0)
                                     {
-                                        int i = 1;
                                         foreach (VoucherDetail item in response.response.VoucherDetailList)
                                         {
                                             // A voucher can add up to two entries, one per
@@ -304,19 +304,20 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                                             // advances for entries that are actually written.
                                             if (double.Parse(item.MerchantContribute) > 0)
                                             {
-                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
+                                                strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
                                                 i++;
                                             }
                                             if (double.Parse(item.OtherContribute) > 0)
                                             {
-                                                strPayDetail += ",{ \"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
+                                                strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 3, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.OtherContribute) * 100)).ToString("F0") + "  }";
                                                 i++;
                                             }
                                         }
                                     }
                                     foreach (TradeFundBill item in response.response.FundBillList)
                                     {
-                                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                                        strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                                        i++;
                                     }
                                 }
                                 // The closing brace is only added when the opening entry was
@@ -572,9 +573,12 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                     watch.Start();
                     for (int i = 0; i < polling; i++)
                     {
-                        // Each poll goes through Inquire. In multi-account mode that runs
-                        // HandleManyAct and may switch serviceClient to another account.
+                        // Each poll goes through Inquire against the account this payment was
+                        // sent to, without trying the other accounts.
+                        bool wasdigui = isdigui;
+                        isdigui = true;
                         var res = Inquire(string.Empty, order_id, string.Empty, rec_organ, ref queryRecord);
+                        isdigui = wasdigui;
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(res.ToString());
                         // The whole XML text is searched, so "USER_PAYING" appearing anywhere,
@@ -635,13 +639,12 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 if (!string.IsNullOrEmpty(response.response.BuyerPayAmount))
                 {
                     strPayDetail += "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(response.response.BuyerPayAmount) * 100)).ToString("F0") + " }";
+                    int i = 1;
                     if (response.response.VoucherDetailList != null && response.response.VoucherDetailList.Count > 0)
                     {
-                        int i = 1;
                         foreach (VoucherDetail item in response.response.VoucherDetailList)
                         {
-                            // The voucher entries here have no inner braces, unlike in Inquire.
-                            // Any reader must accept the shape each method writes.
+                            // The voucher entries here have no inner braces, as in Inquire.
                             if (double.Parse(item.MerchantContribute) > 0)
                             {
                                 strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 2, \"code\" : \"" + item.Id + "\", \"name\" : \"" + item.Name + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.MerchantContribute) * 100)).ToString("F0") + "  }";
@@ -656,7 +659,8 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                     }
                     foreach (TradeFundBill item in response.response.FundBillList)
                     {
-                        strPayDetail += ",{ \"" + 1.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                        strPayDetail += ",\"" + i.ToString() + "\" : { \"type\" : 4, \"code\" : \"" + 0.ToString() + "\", \"name\" : \"" + item.FundChannel + "\", \"money\" : " + ((int)Math.Round(double.Parse(item.Amount) * 100)).ToString("F0") + "  }";
+                        i++;
                     }
                 }
                 if (string.Empty != strPayDetail)
@@ -702,9 +706,13 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 xEReturn_DATA.Add(new XElement("order_id", order_id));
                 xEReturn_DATA.Add(new XElement("pay_nd", ""));
 
-                //查询
+                //查询，只查本次支付所用的账户
                 var queryRecord = new QueryRecord();
-                return Inquire("", order_id, "", rec_organ, ref queryRecord);
+                bool wasdigui = isdigui;
+                isdigui = true;
+                var res = Inquire("", order_id, "", rec_organ, ref queryRecord);
+                isdigui = wasdigui;
+                return res;
             }
             catch (Exception ex)
             {
@@ -853,7 +861,7 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
             request.BizContent = "{\"out_trade_no\":\"" + order_id + "\",  }";
 
             //请求 
-            AlipayTradeCancelResponse response = client.Execute(request);
+            AlipayTradeCancelResponse response = client.Execute(request, "", _usrToken);
             // Only code 10000 counts as success. On failure the raw SubCode becomes return_code
             // without going through toEvrolinCode_.
             if (response.Code == "10000")
@@ -1305,6 +1313,10 @@ namespace NORVADEX.Business.Pay.API.AlipayComV2
                 result.Root.Add(new XElement("BODY", xEReturn_DATA));
                 // Errors, including bad manyAct JSON, return an error HEAD with an empty BODY.
                 return XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.InnerException?.Message + ex.Message) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+            }
+            finally
+            {
+                isdigui = false;
             }
         }
 
