@@ -282,8 +282,8 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                 else
                 {
                     // Failure details are concatenated straight into the XML text. A message
-                    // containing '<' or '&' would make Parse throw, and that throw would escape
-                    // this catch block.
+                    // containing '<' or '&' makes Parse throw, and the catch below then reports it
+                    // as an internal error with the text escaped.
                     doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + TradeCreate?.errorMsg + "_" + TradeCreate?.result?.tradeResultDesc + "；" + TradeCreate?.errorCode + "_" + TradeCreate?.result?.tradeResultCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
