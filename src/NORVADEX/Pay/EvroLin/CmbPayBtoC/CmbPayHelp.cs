@@ -221,6 +221,13 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                             string p = GetPayType(data.payType);
                             rdate.Add(new XElement("payment", p));
                         }
+                        else if (data.tradeState == "P")
+                        {
+                            rdate.Add(new XElement("return_code", "TIME_OUT"));
+                            rdate.Add(new XElement("MESSAGE", "用户支付中,请稍后查询"));
+                            rdate.Add(new XElement("order_id", order_id));
+                            rdate.Add(new XElement("pay_nd", ""));
+                        }
                         else
                         {
                             result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,支付状态为:{data.tradeState}</MESSAGE></HEAD><BODY/></WU_ROOT>");
@@ -228,7 +235,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                     }
                     else
                     {
-                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单成功 支付失败,{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单成功 支付失败,{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                     }
 
@@ -236,7 +243,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 }
                 else
                 {
-                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单失败 :{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>下单失败 :{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException ex)
@@ -290,6 +297,13 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                         rdate.Add(new XElement("pay_info", "招行_支付"));
                         string p = GetPayType(data.payType);
                         rdate.Add(new XElement("payment", p));
+                    }
+                    else if (data.tradeState == "P")
+                    {
+                        rdate.Add(new XElement("return_code", "TIME_OUT"));
+                        rdate.Add(new XElement("MESSAGE", "用户支付中,请稍后查询"));
+                        rdate.Add(new XElement("order_id", order_id));
+                        rdate.Add(new XElement("pay_nd", ""));
                     }
                     else
                     {
@@ -366,7 +380,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                     }
                     else
                     {
-                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     xmlDocs.LoadXml(result.ToString());
                     return xmlDocs;
@@ -417,17 +431,19 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                     }
                     else
                     {
-                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
                 {
-                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败 :{resultstr}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败 :{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException)
             {
                 XmlDocument xmlDocs = new XmlDocument();
+                try
+                {
                 var msg = QueryRfund(refund_id);
                 if (msg.respCode == "SUCCESS")
                 {
@@ -453,6 +469,11 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
                 else
                 {
                     result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{System.Security.SecurityElement.Escape(resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                }
+                }
+                catch (Exception ex)
+                {
+                    result = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + resultstr)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 xmlDocs.LoadXml(result.ToString());
                 return xmlDocs;
