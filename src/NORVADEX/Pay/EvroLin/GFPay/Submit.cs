@@ -150,7 +150,7 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                 }
                 else
                 {
-                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (System.Net.WebException ex)
@@ -241,12 +241,12 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                     else if (ReturnObj?.Body?.errorCode == "SUCCESS" && ReturnObj?.Body?.txnState == "USERPAYING")
                     {
                         number--;
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + ReturnObj?.Body?.txnState + ";" + ReturnObj?.Body?.txnStateDesc + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.txnState + ";" + ReturnObj?.Body?.txnStateDesc) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         Thread.Sleep(2000);
                     }
                     else
                     {
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + ReturnObj?.Body?.txnState + "；" + ReturnObj?.Body?.errorMsg + "_" + ReturnObj?.Body?.txnStateDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.txnState + "；" + ReturnObj?.Body?.errorMsg + "_" + ReturnObj?.Body?.txnStateDesc) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         number = -1;
                     }
                 }
@@ -341,7 +341,7 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                 }
                 else
                 {
-                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (System.Net.WebException ex)
@@ -427,12 +427,12 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                     else if (ReturnObj?.Body?.errorCode == "SUCCESS" && mchref?.refundState == "PROCESSING")
                     {
                         number--;
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + ReturnObj?.Body?.errorCode + ";" + ReturnObj?.Body?.errorMsg + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.errorCode + ";" + ReturnObj?.Body?.errorMsg) + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         Thread.Sleep(2000);
                     }
                     else
                     {
-                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(ReturnObj?.Body?.errorCode + "；" + ReturnObj?.Body?.errorMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         number = -1;
                     }
                 }
