@@ -43,7 +43,7 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
                 // padding, and the result contains no line breaks.
                 while (inputArray.Length - num > inputBlockSize)
                 {
-                    transform.TransformBlock(inputArray, num, inputArray.Length - num, outputBlock, 0);
+                    transform.TransformBlock(inputArray, num, inputBlockSize, outputBlock, 0);
                     num += transform.InputBlockSize;
                     ms.Write(outputBlock, 0, transform.OutputBlockSize);
                 }
