@@ -148,15 +148,14 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     foreach (var item in goods_list)
                     {
                         i++;
-                        // Each line's share is rounded to whole yuan, not cents, because
-                        // Math.Round has no digits argument here; e.g. price 3.30 x 2 x 0.90 =
-                        // 5.94 rounds to 6.
-                        var sone = Math.Round(item.price * item.quantity * percentValue);
+                        // Each line's share is rounded to cents; e.g. price 3.30 x 2 x 0.90 =
+                        // 5.94 stays 5.94.
+                        var sone = Math.Round(item.price * item.quantity * percentValue, 2);
                         allMoney += sone;
                         // Only the last line absorbs the rounding difference, so the product
-                        // prices sum exactly to the paid amount; e.g. shares 6 + 84 = 90 against
-                        // 90.00 paid leave nothing to adjust, while 6 + 85 would take 1 off the
-                        // last line.
+                        // prices sum exactly to the paid amount; e.g. shares 5.94 + 84.06 = 90.00
+                        // against 90.00 paid leave nothing to adjust, while 5.94 + 85.06 would
+                        // take 1.00 off the last line.
                         if (i == CountMoney)
                         {
                             if (allMoney > convertMoney)
@@ -428,7 +427,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         foreach (var item in goods_list)
                         {
                             i++;
-                            var sone = Math.Round(item.price * item.quantity * percentValue);
+                            var sone = Math.Round(item.price * item.quantity * percentValue, 2);
                             allMoney += sone;
                             if (i == CountMoney)
                             {
