@@ -182,9 +182,9 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 // twice.
                 if (Common.RefundCache.GetRefundRedis(refund_id, out_trade_no, ""))
                 {
-                    // The refund query uses out_trade_no, while the refund request uses refund_id
-                    // and orderid as its order numbers.
-                    var refundQueryResp = RefundQuery(out_trade_no);
+                    // The refund query uses refund_id, the same order number as the refund
+                    // request.
+                    var refundQueryResp = RefundQuery(refund_id);
                     if (refundQueryResp != null && refundQueryResp.IsSuccess)
                     {
                         BuildRefundSuccessXml(xe, out_trade_no, refundQueryResp);
@@ -226,7 +226,7 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 else if (resp.IsPending)
                 {
                     // 轮询查询退款结果
-                    var refundQueryResp = RefundQuery(out_trade_no);
+                    var refundQueryResp = RefundQuery(refund_id);
                     if (refundQueryResp != null && refundQueryResp.IsSuccess)
                     {
                         BuildRefundSuccessXml(xe, out_trade_no, refundQueryResp);
