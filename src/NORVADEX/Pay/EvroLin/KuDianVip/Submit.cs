@@ -280,7 +280,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                 else
                 {
                     //支付失败
-                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,失败原因:{payrespons.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,失败原因:{System.Security.SecurityElement.Escape(payrespons.msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException wex)//如果是客户端异常
@@ -374,7 +374,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                 else
                 {
                     //支付失败
-                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>获取凭证失败,失败原因:{payrespons.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>获取凭证失败,失败原因:{System.Security.SecurityElement.Escape(payrespons.msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException wex)//如果是客户端异常
@@ -548,7 +548,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                 }
                 else
                 {
-                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,错误原因:{payrespons.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,错误原因:{System.Security.SecurityElement.Escape(payrespons.msg)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException wex)//如果是客户端异常
