@@ -48,7 +48,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 				string value = pair.Value;
 				if (value != string.Empty)
 				{
-					builder.Append(string.Format("<{0}>{1}</{0}>", key, value));
+					builder.Append(string.Format("<{0}>{1}</{0}>", key, System.Security.SecurityElement.Escape(value)));
 				}
 			}
 			return ("<" + jName + ">" + builder.ToString() + "</" + jName + ">");
