@@ -269,13 +269,13 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             //C10   [1960]|[0.8][0][0]     [现金]|[渠道活动优惠]|[平台活动优惠]
             string[] arr = pay.Element("C10")?.Value.Trim().Split('|');
             string detail = "";
-            // C10 holds cash | channel discount | platform discount. Each part is truncated to an
-            // int with no scaling. For example, "0.8" gives 0 here, while Inquire would give 80.
-            detail = detail + "{\"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)double.Parse(arr[0].TrimStart('[')) * 1).ToString("F0") + " }";
+            // C10 holds cash | channel discount | platform discount. Each part is multiplied by 100
+            // and rounded, as in Inquire. For example, "0.8" gives 80.
+            detail = detail + "{\"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(arr[0].TrimStart('[')) * 100)).ToString("F0") + " }";
             // Entry 1 (platform subsidy) is read from the third part of C10, and entry 2 (merchant
             // subsidy) from the second part.
-            detail = detail + ",\"1\" : { \"type\" : 1, \"code\" : \"1\", \"name\" : \"平台补贴金额\", \"money\" : " + ((int)double.Parse(arr[2]) * 1).ToString("F0") + "  }";
-            detail = detail + ",\"2\" : { \"type\" : 2, \"code\" : \"2\", \"name\" : \"商户补贴金额\", \"money\" : " + ((int)double.Parse(arr[1]) * 1).ToString("F0") + "  }";
+            detail = detail + ",\"1\" : { \"type\" : 1, \"code\" : \"1\", \"name\" : \"平台补贴金额\", \"money\" : " + ((int)Math.Round(double.Parse(arr[2]) * 100)).ToString("F0") + "  }";
+            detail = detail + ",\"2\" : { \"type\" : 2, \"code\" : \"2\", \"name\" : \"商户补贴金额\", \"money\" : " + ((int)Math.Round(double.Parse(arr[1]) * 100)).ToString("F0") + "  }";
             // detail is never empty at this point, so the closing brace is always appended.
             if (string.Empty != detail)
             {
@@ -314,7 +314,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             }
             if (string.Empty != goodDetail)
             {
-                goodDetail = "{" + goodDetail.TrimEnd(',') + "}";
+                goodDetail = "{" + goodDetail.TrimEnd(',', ' ') + "}";
             }
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
@@ -412,11 +412,9 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 decimal num = Convert.ToDecimal(iso);//金额
                 decimal chk = Convert.ToDecimal(code.Substring(code.Length - 13, 10));//校验
                 decimal difference = num - chk;
-                // The padding width comes from the length of num, not difference. If the subtraction
-                // shortens the number, the result is shorter than iso.
-                int m = (iso.Length - num.ToString().Length);
-                int n = 0;
-                return (n.ToString().PadLeft(m, '0') + difference.ToString()).Substring(erpCode.Length);
+                // The result is padded with zeros back to the length of iso.
+                int m = iso.Length;
+                return difference.ToString().PadLeft(m, '0').Substring(erpCode.Length);
             }
             catch (Exception)
             {
@@ -434,9 +432,9 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             auth_code = WkqErpDecryption(cpnid, auth_code);//解密
             NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付请求解密卡号");
             auth_code = EncryptBase64(auth_code);//base64加密
-            // Unlike the other methods, this does not check that the first mapping entry has a
-            // Code. Any non-empty mapping list requires a match for the store.
-            if (codeRelations != null && codeRelations.Count > 0)
+            // As in the other methods, store matching only applies when the first mapping entry
+            // has a Code.
+            if (codeRelations != null && codeRelations.Count > 0 && codeRelations.FirstOrDefault().Code != null)
             {
                 CodeRelation codeRelation = codeRelations.FirstOrDefault(x => x.Code == rec_organ);
                 if (codeRelation == null)
@@ -523,7 +521,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             string requestXml = tool.ToXml(requestParams, "request");
             string dataXml = tool.ToXml(dataParams, "data");
             string sendstr = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><xml>" + requestXml + dataXml + "</xml>";
-            NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付请求" + sendstr);
+            NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付请求" + requestXml);
             string result = tool.Post(url, sendstr);
             NoPay.Submit.Log("QQPayDegParamsSign", $"{order_id}-支付响应" + result);
             XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
@@ -582,9 +580,9 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             //C10   [1960]|[0.8][0][0]     [现金]|[渠道活动优惠]|[平台活动优惠]
             string[] arr = pay.Element("C10").Value.Trim().Split('|');
             string detail = "";
-            detail = detail + "{\"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)double.Parse(arr[0].TrimStart('[')) * 1).ToString("F0") + " }";
-            detail = detail + ",\"1\" : { \"type\" : 1, \"code\" : \"1\", \"name\" : \"平台补贴金额\", \"money\" : " + ((int)double.Parse(arr[2]) * 1).ToString("F0") + "  }";
-            detail = detail + ",\"2\" : { \"type\" : 2, \"code\" : \"2\", \"name\" : \"商户补贴金额\", \"money\" : " + ((int)double.Parse(arr[1]) * 1).ToString("F0") + "  }";
+            detail = detail + "{\"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((int)Math.Round(double.Parse(arr[0].TrimStart('[')) * 100)).ToString("F0") + " }";
+            detail = detail + ",\"1\" : { \"type\" : 1, \"code\" : \"1\", \"name\" : \"平台补贴金额\", \"money\" : " + ((int)Math.Round(double.Parse(arr[2]) * 100)).ToString("F0") + "  }";
+            detail = detail + ",\"2\" : { \"type\" : 2, \"code\" : \"2\", \"name\" : \"商户补贴金额\", \"money\" : " + ((int)Math.Round(double.Parse(arr[1]) * 100)).ToString("F0") + "  }";
             if (string.Empty != detail)
             {
                 detail += "}";
@@ -618,7 +616,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             }
             if (string.Empty != goodDetail)
             {
-                goodDetail = "{" + goodDetail.TrimEnd(',') + "}";
+                goodDetail = "{" + goodDetail.TrimEnd(',', ' ') + "}";
             }
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
@@ -686,13 +684,20 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 return xDoc;
             }
             string payType = pay.Element("C2").Value.Trim();
-            // Every non-PAYSUCCESS state, including PAYWAIT, marks the record SUCCESS_FAIL. Pay's
-            // polling loop detects waiting only from the text in C3/C4.
+            // Every non-PAYSUCCESS state other than PAYWAIT marks the record SUCCESS_FAIL. PAYWAIT
+            // is kept under result_code so Pay's polling loop can detect it.
             if (payType != "PAYSUCCESS")
             {
                 body.Add(new XElement("return_code", pay.Element("C3").Value.Trim()));
                 body.Add(new XElement("MESSAGE", pay.Element("C4").Value.Trim()));
-                pr.Stt = Enum_PayStatuss.SUCCESS_FAIL;
+                if (payType == "PAYWAIT")
+                {
+                    body.Add(new XElement("result_code", payType));
+                }
+                else
+                {
+                    pr.Stt = Enum_PayStatuss.SUCCESS_FAIL;
+                }
             }
             else
             {
@@ -714,9 +719,9 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 // Here amounts are multiplied by 100 and rounded. For example, a discount
                 // part of "0.8" becomes 80. The first part only has its leading "[" trimmed.
                 string detail = "{";
-                detail = detail + "{ \"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((arr[0] == null) ? "0" : ((int)Math.Round(double.Parse((arr[0]).TrimStart('[')) * 100)).ToString("F0")) + " }";
-                detail = detail + ",{ \"1\" : { \"type\" : 2, \"code\" : \"1\", \"name\" : \"商户优惠金额\", \"money\" : " + ((arr[1] == null) ? "0" : ((int)Math.Round(double.Parse(arr[1]) * 100)).ToString("F0")) + "  }";
-                detail = detail + ",{ \"2\" : { \"type\" : 3, \"code\" : \"2\", \"name\" : \"平台优惠金额\", \"money\" : " + ((arr[2] == null) ? "0" : ((int)Math.Round(double.Parse(arr[2]) * 100)).ToString("F0")) + "  }";
+                detail = detail + "\"0\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + ((arr[0] == null) ? "0" : ((int)Math.Round(double.Parse((arr[0]).TrimStart('[')) * 100)).ToString("F0")) + " }";
+                detail = detail + ",\"1\" : { \"type\" : 2, \"code\" : \"1\", \"name\" : \"商户优惠金额\", \"money\" : " + ((arr[1] == null) ? "0" : ((int)Math.Round(double.Parse(arr[1]) * 100)).ToString("F0")) + "  }";
+                detail = detail + ",\"2\" : { \"type\" : 3, \"code\" : \"2\", \"name\" : \"平台优惠金额\", \"money\" : " + ((arr[2] == null) ? "0" : ((int)Math.Round(double.Parse(arr[2]) * 100)).ToString("F0")) + "  }";
                 if (string.Empty != detail)
                 {
                     detail += "}";
@@ -749,7 +754,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 }
                 if (string.Empty != goods)
                 {
-                    goods = "{" + goods.TrimEnd(',') + "}";
+                    goods = "{" + goods.TrimEnd(',', ' ') + "}";
                 }
                 body.Add(new XElement("pay_goods_detail", goods));
             }
