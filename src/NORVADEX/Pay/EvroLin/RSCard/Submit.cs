@@ -504,7 +504,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
                 //处理退款已申请过了
                 if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
-                    return RefundInquire(refund_id, "", auth_type, rec_organ);
+                    return RefundInquire(refund_id, order_id, auth_type, rec_organ);
                 }
 
 
@@ -562,7 +562,7 @@ namespace NORVADEX.Pay.EvroLin.RSCard
                     }
                     else if (respSale?.data?.refundStatus == "wait_refund")
                     {
-                        return RefundInquire(refund_id, respSale?.data?.tradeNo, auth_type, rec_organ);
+                        return RefundInquire(refund_id, order_id, auth_type, rec_organ);
                     }
                     else
                     {
