@@ -378,7 +378,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                 string signMsg = WebUtil.createSign(prk, message);
                 dic.Add("sign", signMsg);
                 NoPay.Submit.Log("BMPPayRSA_Echase", order_id + "====查询请求参数:" + JsonConvert.SerializeObject(dic));
-                while (loopTimes-- > 0)
+                while (loopTimes > 0)
                 {
                     result = WebUtil.PostForEntity($"{api}orderquery", JsonConvert.SerializeObject(dic));
                     NoPay.Submit.Log("BMPPayRSA_Echase", order_id + "====查询响应参数:" + result);
@@ -430,7 +430,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                 string signMsg = WebUtil.createSign(prk, message);
                 dic.Add("sign", signMsg);
                 NoPay.Submit.Log("BMPPayRSA_Echase", out_refund_no + "====退款查询请求参数:" + JsonConvert.SerializeObject(dic));
-                while (loopTimes-- > 0)
+                while (loopTimes > 0)
                 {
                     result = WebUtil.PostForEntity($"{api}refundquery", JsonConvert.SerializeObject(dic));
                     NoPay.Submit.Log("BMPPayRSA_Echase", out_refund_no + "====退款查询响应参数:" + result);

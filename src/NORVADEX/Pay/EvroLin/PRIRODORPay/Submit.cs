@@ -659,8 +659,8 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
         private XElement Query(string order_id, string TranType)
         {
 
-            // Up to LMPollingTimes rounds are allowed, 45 by default. Each waiting round uses two
-            // counts and sleeps 10 s, so the default allows about 23 waits, roughly 4 minutes.
+            // Up to LMPollingTimes rounds are allowed, 45 by default. Each waiting round uses one
+            // count and sleeps 10 s.
             int times = Convert.ToInt32(ConfigurationManager.AppSettings["LMPollingTimes"] ?? "45");
 
 
@@ -725,7 +725,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
                 // Any final state other than PROCESS or INITIAL, such as SUCCESS or FAILURE, ends
                 // the loop and is returned as is.
-                while (times-- > 0)
+                while (times > 0)
                 {
                     response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
                     var tranState = response.Element("Body").Element("TranState").Value;
@@ -819,7 +819,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                     times = -1;//当查询支付失败直接终止轮训
                 }
 
-                while (times-- > 0)
+                while (times > 0)
                 {
                     response = PRIRODORPayHttp(order_id, signed.Substring(8), 2);
                     var tranState = response.Element("Body").Element("TranState").Value;
