@@ -312,14 +312,14 @@ namespace PayBLL
                 }
                 #endregion
                 #region 支付宝支付
-                else if ("25,26,30,32".IndexOf(authype_1 + ",") != -1)
+                else if ("25,26,30,32,".IndexOf(authype_1 + ",") != -1)
                 {
                     auth_type = "0100102000";
                     result_1 = PayLogHelper.QRcodeSkipAliPay(IsOnline, Auth_code, Money.ToString(), Rec_organ, Rec_device, Rec_man, "钱柜支付", OrderId, NotifyURL, Goods_info, CpnId, Area, ref actid, ref bancrd, ref pr, ref cpnMchinAcctRlt);
                 }
                 #endregion
                 #region 龙支付
-                else if ("50,51,52,53".IndexOf(authype_1 + ",") != -1)
+                else if ("50,51,52,53,".IndexOf(authype_1 + ",") != -1)
                 {
                     auth_type = Auth_type;
                     result_1 = PayLogHelper.PayResult(IsOnline, Auth_code, OrderId, Money.ToString(), Rec_organ, Rec_device, DiscountableMoney.ToString(), Subject, Goods_info, null, auth_type, NotifyURL, null, "", CpnId, Area, isasyn, paykey, payRcdjson, certificateID, null, ref pr, ref cpnMchinAcctRlt);

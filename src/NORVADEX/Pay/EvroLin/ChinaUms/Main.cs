@@ -38,7 +38,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUms
         public string Pay(string orderid, string subject, string authCode, long money, string opuser,
             string organ, string device, int count, string detail, string authType, ref PayRecord.PayRecord pr)
         {
-            if (this.config.codetype == "1" && authCode.Length != 19 && "62,63".IndexOf(authCode.Substring(0, 2) + ",") == -1)
+            if (this.config.codetype == "1" && authCode.Length != 19 && "62,63,".IndexOf(authCode.Substring(0, 2) + ",") == -1)
             {
                 throw new Exception("当前支付只限用银联云闪付,请出示银联付款码");
             }

@@ -48,7 +48,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
             // Rejects the code only when codetype is "1", the code is not 19 characters long and
             // its first two characters are neither "62" nor "63". If the code is shorter than two
             // characters, Substring throws before any request is sent.
-            if (this.config.codetype == "1" && authCode.Length != 19 && "62,63".IndexOf(authCode.Substring(0, 2) + ",") == -1)
+            if (this.config.codetype == "1" && authCode.Length != 19 && "62,63,".IndexOf(authCode.Substring(0, 2) + ",") == -1)
             {
                 throw new Exception("当前支付只限用银联云闪付,请出示银联付款码");
             }
