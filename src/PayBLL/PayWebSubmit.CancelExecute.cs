@@ -426,7 +426,7 @@ namespace PayBLL
                             result = new NORVADEX.Pay.EvroLin.QrCodePay.Main(actCfg).Cancel(aps.app.OrderId, aps.app.Pay_nd, aps.app.Rec_device);
                             break;
                         case Enum_ChannelType.建设银行:
-                            result = new NORVADEX.Pay.EvroLin.CCBPay.Main(actCfg).Cancel(pr.AuthCode, aps.app.OrderId, aps.cpnMchinAcctRlt.PayTyp, "", aps.app.Rec_organ);
+                            result = new NORVADEX.Pay.EvroLin.CCBPay.Main(actCfg).Cancel(pr.AuthCode, aps.app.OrderId, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_device, aps.app.Rec_organ);
                             break;
                         case Enum_ChannelType.PlutusPay:
                             result = new NORVADEX.Pay.EvroLin.PlutusPay.Submit(actCfg).Cancel(aps.app.OrderId, aps.app.Rec_organ, aps.app.Rec_device).InnerXml;
