@@ -265,7 +265,7 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
 
                 if (!IsSuccess(response) || response.data == null)
                 {
-                    return PlatformFailure(response.message);
+                    return PlatformFailure(response?.message);
                 }
 
                 if (!string.Equals(response.data.orderStatus, "PAID", StringComparison.OrdinalIgnoreCase))
@@ -305,7 +305,7 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
 
                 if (!IsSuccess(response) || response.data == null)
                 {
-                    return PlatformFailure(response.message);
+                    return PlatformFailure(response?.message);
                 }
 
                 // REFUNDING after all attempts are used is reported as a failure, even though the
