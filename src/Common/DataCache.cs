@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Common
 {
@@ -72,6 +73,16 @@ namespace Common
             {
                 _cache.TryRemove(key, out item);
             }
+        }
+
+        private static readonly ConcurrentDictionary<string, X509Certificate2> _certs = new ConcurrentDictionary<string, X509Certificate2>();
+
+        /// <summary>
+        /// 取证书：按文件、密码、标志和文件修改时间只加载一次（MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件）
+        /// </summary>
+        public static X509Certificate2 GetCertificate(string path, string password, X509KeyStorageFlags flags)
+        {
+            return _certs.GetOrAdd(path + "|" + password + "|" + flags + "|" + System.IO.File.GetLastWriteTimeUtc(path).Ticks, k => new X509Certificate2(path, password, flags));
         }
 
         private static void Set(string key, object value, DateTime? expire)

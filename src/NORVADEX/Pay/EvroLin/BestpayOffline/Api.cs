@@ -28,8 +28,6 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         private readonly string _terminalCode;
         private readonly string _baseUrl;
         private X509Certificate2 _cert;
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
         private readonly HttpClient _httpClient;
 
         /// <summary>
@@ -60,7 +58,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 // MachineKeySet with PersistKeySet keeps the private key in the machine store, so
                 // it stays usable under an application pool identity without a loaded user
                 // profile.
-                _cert = certs.GetOrAdd(certPath + "|" + certPassword + "|" + System.IO.File.GetLastWriteTimeUtc(certPath).Ticks, k => new X509Certificate2(certPath, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet));
+                _cert = Common.DataCache.GetCertificate(certPath, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             catch (Exception ex)
             {

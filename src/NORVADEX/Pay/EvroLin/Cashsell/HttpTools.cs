@@ -304,9 +304,6 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
             return respStr;
         }
 
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
-
         /// <summary>
         /// 创建X509Certificate2
         /// </summary>
@@ -317,7 +314,7 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
             try
             {
                 // Demo为C#加载证书示例，MachineKeySet与PersistKeySet两个参数缺一不可，否则将会报证书过期、不受信任、无效等错误
-                x509 = certs.GetOrAdd(certFilePath + "|" + certFilePwd + "|" + File.GetLastWriteTimeUtc(certFilePath).Ticks, k => new X509Certificate2(certFilePath, certFilePwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet));
+                x509 = Common.DataCache.GetCertificate(certFilePath, certFilePwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                
                 // 创建证书回调函数，如果返回false，请求会立刻终止，无法发起HTTP请求
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ServerCertificateValidationCallback);

@@ -359,9 +359,6 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
             return errors == SslPolicyErrors.None;
         }
 
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
-
         public string Post(string xml, string url, bool isUseCert, int timeout)
         {
             string result = "";//返回结果
@@ -404,9 +401,8 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
                 {
                     // Needs an HTTP context: the certificate path is joined to the web app's
                     // physical path, so a call outside a request throws.
-                    string certPath = HttpContext.Current.Request.PhysicalApplicationPath + SSLCERT_PATH;
-                    X509Certificate2 cert = certs.GetOrAdd(certPath + "|" + this.SSLCERT_PASSWORD + "|" + File.GetLastWriteTimeUtc(certPath).Ticks, k => new X509Certificate2(certPath, this.SSLCERT_PASSWORD,
-                        X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet));
+                    X509Certificate2 cert = Common.DataCache.GetCertificate(HttpContext.Current.Request.PhysicalApplicationPath + SSLCERT_PATH, this.SSLCERT_PASSWORD,
+                        X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
 
                     request.ClientCertificates.Add(cert);
                 }

@@ -346,8 +346,6 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
             return retDoc;
         }
 
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
 
         private string Remote(string address, WxPayData payData)
         {
@@ -392,8 +390,7 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
                 if (address.StartsWith("secapi/"))
                 {
                     // 设置https验证方式
-                    string certPath = HttpContext.Current.Request.PhysicalApplicationPath + _sslcert;
-                    var certificate = certs.GetOrAdd(certPath + "|" + _mchid + "|" + File.GetLastWriteTimeUtc(certPath).Ticks, k => new X509Certificate2(certPath, _mchid, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet));
+                    var certificate = Common.DataCache.GetCertificate(HttpContext.Current.Request.PhysicalApplicationPath + _sslcert, _mchid, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                     request.ClientCertificates.Add(certificate);
                 }
 

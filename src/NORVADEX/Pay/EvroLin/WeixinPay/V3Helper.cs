@@ -322,9 +322,6 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
             return xml.ToString(SaveOptions.DisableFormatting);
         }
 
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
-
         /// <summary>
         /// 补齐公共参数、签名并提交；通信失败时返回 return_code=FAIL 的应答
         /// </summary>
@@ -369,7 +366,7 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
                     string cert = Path.IsPathRooted(config.SSLCERT_PATH) ? config.SSLCERT_PATH : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, config.SSLCERT_PATH);
                     if (File.Exists(cert))
                     {
-                        http.ClientCertificates.Add(certs.GetOrAdd(cert + "|" + config.SSLCERT_PASSWORD + "|" + File.GetLastWriteTimeUtc(cert).Ticks, k => new X509Certificate2(cert, config.SSLCERT_PASSWORD, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet)));
+                        http.ClientCertificates.Add(Common.DataCache.GetCertificate(cert, config.SSLCERT_PASSWORD, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet));
                     }
                     else
                     {

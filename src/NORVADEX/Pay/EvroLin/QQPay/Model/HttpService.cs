@@ -19,9 +19,6 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
             return errors == System.Net.Security.SslPolicyErrors.None;
         }
 
-        // 证书按文件、密码和修改时间只加载一次：MachineKeySet|PersistKeySet 每加载一次就在机器密钥库留下一个私钥文件
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> certs = new System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2>();
-
         public static string Post(string xml, string url, bool isUseCert, int timeout, string SSLCERT_PATH, string SSLCERT_PASSWORD)
         {
 
@@ -59,8 +56,9 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
                     // The certificate path is built from HttpContext.Current, so this needs a live
                     // ASP.NET request. MachineKeySet and PersistKeySet keep the private key in the
                     // machine store.
-                    string certPath = System.Web.HttpContext.Current.Request.PhysicalApplicationPath + SSLCERT_PATH;
-                    request.ClientCertificates.Add(certs.GetOrAdd(certPath + "|" + SSLCERT_PASSWORD + "|" + File.GetLastWriteTimeUtc(certPath).Ticks, k => new X509Certificate2(certPath, SSLCERT_PASSWORD, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable)));
+                    X509Certificate2 cer = Common.DataCache.GetCertificate(System.Web.HttpContext.Current.Request.PhysicalApplicationPath + SSLCERT_PATH, SSLCERT_PASSWORD, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+
+                    request.ClientCertificates.Add(cer);
                 }
                 Stream postStream = request.GetRequestStream();
                 postStream.Write(postBytes, 0, postBytes.Length);
