@@ -23,7 +23,7 @@ namespace ZalsaRio.sm2
         {
             var inputBytes = StringUtils.Str2Bytes(input);
             byte[] c1, kdf, c3;
-            ECPoint c2;
+            ECPoint x2y2;
             // A fresh random k is drawn until the derived key stream is not all zero, since an
             // all-zero stream would leave the plaintext unmasked.
             do
@@ -35,9 +35,9 @@ namespace ZalsaRio.sm2
                 // Rejects a public key whose multiple by the cofactor is the point at infinity.
                 if (h != null && publicKey.Multiply(h).IsInfinity) throw new Exception();
 
-                c2 = publicKey.Multiply(k).Normalize();
+                x2y2 = publicKey.Multiply(k).Normalize();
 
-                var z = c2.GetEncoded(false);
+                var z = x2y2.GetEncoded(false);
                 kdf = KDF(z, inputBytes.Length);
             } while (AllZero(kdf));
 
@@ -47,7 +47,7 @@ namespace ZalsaRio.sm2
 
             // C3 hashes x2, the plaintext and y2; Decrypt rebuilds the same byte form, so both
             // sides must keep the same coordinate encoding.
-            c3 = Sm3Hash(c2.XCoord.ToBigInteger().ToByteArray(), inputBytes, c2.YCoord.ToBigInteger().ToByteArray());
+            c3 = Sm3Hash(x2y2.XCoord.ToBigInteger().ToByteArray(), inputBytes, x2y2.YCoord.ToBigInteger().ToByteArray());
 
             var bytes = new byte[c1.Length + c2Bytes.Length + c3.Length];
             Array.Copy(c1, 0, bytes, 0, c1.Length);
@@ -72,28 +72,28 @@ namespace ZalsaRio.sm2
             var h = EccBcSpec.H;
             if (h != null && c1.Multiply(h).IsInfinity) throw new Exception();
 
-            ECPoint c2C1 = c1.Multiply(privateKey).Normalize();
+            ECPoint x2y2 = c1.Multiply(privateKey).Normalize();
 
-            var encodedC2 = c2C1.GetEncoded(false);
+            var z = x2y2.GetEncoded(false);
 
             // Plaintext length is the total minus 65 bytes of C1 and 32 of C3; for 120 bytes of
             // input, C2 is 23 bytes.
             var c2Len = encryptData.Length - 65 - DigestLength;
-            byte[] kdf = KDF(encodedC2, c2Len);
+            byte[] kdf = KDF(z, c2Len);
             // Unlike Encrypt there is no new k to draw, so an all-zero key stream can only fail.
             if (AllZero(kdf)) throw new Exception("All zero");
 
-            byte[] c2 = new byte[c2Len];
-            for (int i = 0; i < c2.Length; i++)
-                c2[i] = (byte)(encryptData[c1Bytes.Length + i] ^ kdf[i]);
+            byte[] plainBytes = new byte[c2Len];
+            for (int i = 0; i < plainBytes.Length; i++)
+                plainBytes[i] = (byte)(encryptData[c1Bytes.Length + i] ^ kdf[i]);
 
             byte[] c3Bytes = new byte[DigestLength];
             Array.Copy(encryptData, encryptData.Length - DigestLength, c3Bytes, 0, DigestLength);
 
-            if (!Sm3Hash(c2C1.XCoord.ToBigInteger().ToByteArray(), c2, c2C1.YCoord.ToBigInteger().ToByteArray()).SequenceEqual(c3Bytes))
+            if (!Sm3Hash(x2y2.XCoord.ToBigInteger().ToByteArray(), plainBytes, x2y2.YCoord.ToBigInteger().ToByteArray()).SequenceEqual(c3Bytes))
                 return null;
 
-            return StringUtils.Bytes2Str(c2);
+            return StringUtils.Bytes2Str(plainBytes);
         }
 
         /// <summary>
