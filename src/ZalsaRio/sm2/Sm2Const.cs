@@ -27,7 +27,7 @@ namespace ZalsaRio.sm2
         protected static readonly ECDomainParameters EccBcSpec = new ECDomainParameters(curve, G, N);
         protected static readonly SecureRandom SecureRandom = new SecureRandom();
         private static readonly int W = (int)Math.Ceiling(N.BitLength / 2d) - 1;
-        public static readonly BigInteger _2W = new BigInteger("2").Pow(W);
+        public static readonly BigInteger _2W = BigInteger.Two.Pow(W);
 
         protected const int DigestLength = 32;
 

@@ -20,7 +20,7 @@ namespace ZalsaRio.sm2
         {
             // Random draws below n - 1, so the private key stays out of the range where 1 + d
             // would equal n.
-            var privateKey = Random(N.Subtract(new BigInteger("1")));
+            var privateKey = Random(N.Subtract(BigInteger.One));
             var publicKey = G.Multiply(privateKey).Normalize();
             var sm2KeyPair = new Sm2KeyPair(publicKey, privateKey);
             if (!CheckPublicKey(sm2KeyPair.GetPublicKey())) return null;
@@ -63,10 +63,10 @@ namespace ZalsaRio.sm2
         /// </summary>
         private static ECPoint GetCandidatePubKeyFromHexString(string hexString)
         {
-            var xHex = new BigInteger(hexString.Substring(2, 64), 16);
-            var yHex = new BigInteger(hexString.Substring(66), 16);
+            var x = new BigInteger(hexString.Substring(2, 64), 16);
+            var y = new BigInteger(hexString.Substring(66), 16);
 
-            return curve.CreatePoint(xHex, yHex);
+            return curve.CreatePoint(x, y);
         }
 
         public static bool Between(BigInteger param, BigInteger min, BigInteger max)
@@ -82,7 +82,7 @@ namespace ZalsaRio.sm2
 
             var x = publicKey.XCoord.ToBigInteger();
             var y = publicKey.YCoord.ToBigInteger();
-            if (Between(x, new BigInteger("0"), P) && Between(y, new BigInteger("0"), P))
+            if (Between(x, BigInteger.Zero, P) && Between(y, BigInteger.Zero, P))
             {
                 BigInteger x3 = x.Pow(3).Add(a.Multiply(x)).Add(b).Mod(P);
                 if (y.Pow(2).Mod(P).Equals(x3) && publicKey.Multiply(N).IsInfinity)
