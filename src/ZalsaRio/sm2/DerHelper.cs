@@ -97,18 +97,18 @@ namespace ZalsaRio.sm2
             for (int i = 0; i < 2; i++)
             {
                 byte vlength = buffer[position];
-                byte[] reset = new byte[32];
+                byte[] valueBytes = new byte[32];
 
                 if (vlength > 32)
                 {
-                    Array.Copy(buffer, position + 1 + vlength - 32, reset, 0, 32);
+                    Array.Copy(buffer, position + 1 + vlength - 32, valueBytes, 0, 32);
                 }
                 else
                 {
-                    Array.Copy(buffer, position + 1, reset, 32 - vlength, vlength);
+                    Array.Copy(buffer, position + 1, valueBytes, 32 - vlength, vlength);
                 }
 
-                bigInteger[i] = new BigInteger(StringUtils.Bytes2Hex(reset), 16);
+                bigInteger[i] = new BigInteger(StringUtils.Bytes2Hex(valueBytes), 16);
                 position = position + 2 + vlength;
             }
 
