@@ -16,9 +16,9 @@ namespace ZalsaRio.common.util
         public static string Sign(string src, string priKey)
         {
             // The public key half of the pair is derived from the hex private key on every call.
-            var generatePubKeyByPriKey = sm2.Sm2Util.GeneratePubKeyByPriKey(priKey);
+            var pubKey = sm2.Sm2Util.GeneratePubKeyByPriKey(priKey);
             var priBigInteger = new BigInteger(priKey, 16);
-            var keyPair = new sm2.Sm2KeyPair(generatePubKeyByPriKey, priBigInteger);
+            var keyPair = new sm2.Sm2KeyPair(pubKey, priBigInteger);
             return Sm2.SignWithEncode(src, keyPair);
         }
 
