@@ -30,7 +30,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
             int timeout=10;
             try
             {
-                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut")); ;
+                timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
 
             }
             catch
