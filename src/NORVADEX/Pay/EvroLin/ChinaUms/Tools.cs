@@ -181,7 +181,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUms
         public static string EncryptToSHA1(string str)
         {
             // The 20-byte SHA-1 digest becomes 40 uppercase hex characters.
-            var sha1 = new SHA1CryptoServiceProvider(); ;
+            var sha1 = new SHA1CryptoServiceProvider();
             var bytes = Encoding.UTF8.GetBytes(str);
             var computedBytes = sha1.ComputeHash(bytes);
             sha1.Clear();
@@ -247,10 +247,9 @@ namespace NORVADEX.Pay.EvroLin.ChinaUms
             catch { }
 
             req.Timeout = i * 1000;
-            var para = param;
 
 
-            var reqBytes = System.Text.Encoding.UTF8.GetBytes(para);
+            var reqBytes = System.Text.Encoding.UTF8.GetBytes(param);
             // ContentLength must equal the byte count, not the string length, because multi-byte
             // UTF-8 characters make them differ.
             req.ContentLength = reqBytes.Length;
