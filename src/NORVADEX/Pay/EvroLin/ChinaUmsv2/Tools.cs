@@ -300,8 +300,7 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
                 // every HTTPS request in the application and not only this one.
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
             }
-            string paraUrlCoded = param;
-            byte[] payload = System.Text.Encoding.UTF8.GetBytes(paraUrlCoded);
+            byte[] payload = System.Text.Encoding.UTF8.GetBytes(param);
             // ContentLength must be the byte count and not the character count, because multi-byte
             // UTF-8 characters make the two differ.
             request.ContentLength = payload.Length;
