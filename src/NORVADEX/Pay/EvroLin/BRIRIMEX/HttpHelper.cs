@@ -117,8 +117,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                 // connection failures are rethrown instead.
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    string resString = responseFromServer;
-                    NoPay.Submit.Log("BRIRIMEX", "======http请求异常：" + resString);
+                    NoPay.Submit.Log("BRIRIMEX", "======http请求异常：" + responseFromServer);
                 }
                 else
                 {
