@@ -75,8 +75,6 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                             throw new Exception("前置机未找到当前门店 " + recorgan + " 的商户配置信息,请检查支付配置");
                         }
                         merchantNo = code.merchantNo;
-                        p12Key = p12Key;
-                        privateKeyPath = privateKeyPath;
                     }
 
                 }
@@ -127,7 +125,7 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
 
             string param_json = JsonConvert.SerializeObject(param);
             NoPay.Submit.Log("BestPayYF", order_id + "======终端信息收集请求报文：" + param_json);
-            string response = HttpHelper.PostMoths(url + "/o2o/terminalPlatform/services/collectInformation", param_json); ;
+            string response = HttpHelper.PostMoths(url + "/o2o/terminalPlatform/services/collectInformation", param_json);
             NoPay.Submit.Log("BestPayYF", order_id + "======终端信息收集响应报文：" + response);
 
             // A null or non-JSON response makes this object null and the property access below
@@ -145,21 +143,21 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                 // merchant takes at least 2 seconds longer.
                 Thread.Sleep(2000);
 
-                Dictionary<string, string> mater = new Dictionary<string, string>();
-                mater.Add("agreeId", "AGREE_ID_PLACEHOLDER"); // 25 字节	 翼支付分配的数字证书使用方标识
-                mater.Add("signType", "S002");//签名方式
-                mater.Add("signMerchantNo", merchantNo);//商户编号
-                mater.Add("outTradeNo", order_id); //32字节  商户交易流水号  由商户系统生成并保证唯一
-                mater.Add("merchantCode", merchantNo); //32字节  翼支付商户号
-                mater.Add("terminalCode", merchantNo); //32 字节  翼支付商户平台终端设备编码
-                mater.Add("traceNo", order_id); //32字节  数字证书流水号，非必填字段，可以固定的值进行填充
-                param_src = getParamSrc(mater);
+                Dictionary<string, string> reportQueryParam = new Dictionary<string, string>();
+                reportQueryParam.Add("agreeId", "AGREE_ID_PLACEHOLDER"); // 25 字节	 翼支付分配的数字证书使用方标识
+                reportQueryParam.Add("signType", "S002");//签名方式
+                reportQueryParam.Add("signMerchantNo", merchantNo);//商户编号
+                reportQueryParam.Add("outTradeNo", order_id); //32字节  商户交易流水号  由商户系统生成并保证唯一
+                reportQueryParam.Add("merchantCode", merchantNo); //32字节  翼支付商户号
+                reportQueryParam.Add("terminalCode", merchantNo); //32 字节  翼支付商户平台终端设备编码
+                reportQueryParam.Add("traceNo", order_id); //32字节  数字证书流水号，非必填字段，可以固定的值进行填充
+                param_src = getParamSrc(reportQueryParam);
                 trans_sign = Sign(param_src, privateKeyPath, p12Key);
-                mater.Add("sign", trans_sign);//多字节  
-                param_json = JsonConvert.SerializeObject(mater);
+                reportQueryParam.Add("sign", trans_sign);//多字节  
+                param_json = JsonConvert.SerializeObject(reportQueryParam);
 
                 NoPay.Submit.Log("BestPayYF", order_id + "======终端信息结果查询请求报文：" + param_json);
-                response = HttpHelper.PostMoths(url + "/o2o/terminalPlatform/services/queryTerminalBankReportResult", param_json); ;
+                response = HttpHelper.PostMoths(url + "/o2o/terminalPlatform/services/queryTerminalBankReportResult", param_json);
                 NoPay.Submit.Log("BestPayYF", order_id + "======终端信息结果查询响应报文：" + response);
 
                 var QueryTerminalBankReportResult = JsonConvert.DeserializeObject<QueryTerminalBankReportResult>(response);
