@@ -48,7 +48,7 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                 ServicePointManager.ServerCertificateValidationCallback = CheckValidationResult;
 
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
-                string url1 = Url;
+                string requestUrl = Url;
                 if (parameters != null && parameters.Count != 0)
                 {
                     StringBuilder buffers = new StringBuilder();
@@ -74,10 +74,10 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                         }
                     }
                     // If every value was skipped the URL still ends with a bare "?".
-                    url1 = Url + "?" + buffers.ToString();
+                    requestUrl = Url + "?" + buffers.ToString();
                 }
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url1);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUrl);
                 request.Method = "POST";
                 int time = 20;
                 try
