@@ -723,11 +723,11 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
         }
         private string GetPayType(string payType)
         {
-            string fdSth = "乾元恒福";
+            string shortName = "乾元恒福";
             if (isacronym == "0")
-                return "示例" + fdSth;
+                return "示例" + shortName;
             else if (isacronym == "1")
-                return fdSth;
+                return shortName;
             else if (isacronym == "2")
                 return "示例预付卡";
             else
