@@ -72,8 +72,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                     _isupload = key_info.Element("isupload") != null ? key_info.Element("isupload").Value.Trim() : "1";
                     // CodeRelation holds a JSON array of Code/ShopNum/MachineNum entries. If the
                     // element is missing, this throws before any store lookup.
-                    var settextArray = JsonConvert.DeserializeObject<List<CodeRelation>>(key_info.Element("CodeRelation").Value.Trim());
-                    var codeRelation = settextArray.FirstOrDefault(x => x.Code == rec_organ);
+                    var codeRelations = JsonConvert.DeserializeObject<List<CodeRelation>>(key_info.Element("CodeRelation").Value.Trim());
+                    var codeRelation = codeRelations.FirstOrDefault(x => x.Code == rec_organ);
                     if (codeRelation == null)
                     {
                         throw new Exception("前置机未找到当前门店" + rec_organ + "配置信息,请检查");
