@@ -119,26 +119,26 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
                 {
                     //调查询处理结果
 
-                    var result1 = Query(order_id, "", JsonConvert.SerializeObject(payRcdjson), true);
-                    if (result1.rspData?.rspCode == "SUC0000")
+                    var queryResult = Query(order_id, "", JsonConvert.SerializeObject(payRcdjson), true);
+                    if (queryResult.rspData?.rspCode == "SUC0000")
                     {
-                        if (result1.rspData?.origRspCode == "SUC0000")
+                        if (queryResult.rspData?.origRspCode == "SUC0000")
                         {
                             xe_payData.Add(new XElement("return_code", "SUCCESS"));
                             xe_payData.Add(new XElement("MESSAGE", ""));
-                            xe_payData.Add(new XElement("order_id", result1.rspData.merchantSerialNo));
-                            xe_payData.Add(new XElement("pay_nd", result1.rspData.bankSerialNo));
+                            xe_payData.Add(new XElement("order_id", queryResult.rspData.merchantSerialNo));
+                            xe_payData.Add(new XElement("pay_nd", queryResult.rspData.bankSerialNo));
                             xe_payData.Add(new XElement("money_type", "CNY"));
                             // Example: amount "12.34" becomes 1234.00, because multiplying a
                             // decimal by 100 keeps its scale.
-                            xe_payData.Add(new XElement("money", (Convert.ToDecimal(result1.rspData.amount) * 100).ToString()));
+                            xe_payData.Add(new XElement("money", (Convert.ToDecimal(queryResult.rspData.amount) * 100).ToString()));
                             xe_payData.Add(new XElement("pay_info", "招行支付"));
                             xe_payData.Add(new XElement("payment", "招行支付"));
-                            if (result1.rspData.discountFlag == "Y")
+                            if (queryResult.rspData.discountFlag == "Y")
                             {
-                                NoPay.Submit.Log("CmbchinaPay", " " + order_id + " ==== amount:" + result1.rspData.amount + " discountAmount:" + result1.rspData.discountAmount);
-                                string cscBoosDetail = Getpaydetail(Convert.ToDecimal(result1.rspData.amount).ToString(), result1.rspData.discountAmount);
-                                xe_payData.Add(new XElement("pay_detail", cscBoosDetail));
+                                NoPay.Submit.Log("CmbchinaPay", " " + order_id + " ==== amount:" + queryResult.rspData.amount + " discountAmount:" + queryResult.rspData.discountAmount);
+                                string payDetail = Getpaydetail(Convert.ToDecimal(queryResult.rspData.amount).ToString(), queryResult.rspData.discountAmount);
+                                xe_payData.Add(new XElement("pay_detail", payDetail));
                             }
 
                         }
@@ -146,14 +146,14 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
                         {
                             // The rebuilt document has an empty BODY with no RETURN_DATA, so the
                             // cashier sees the failure only in HEAD.
-                            xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + result1.rspData?.rspMsg + result1.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + queryResult.rspData?.rspMsg + queryResult.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
 
 
                     }
                     else
                     {
-                        xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + result1.rspData?.rspMsg + result1.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + queryResult.rspData?.rspMsg + queryResult.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                 }
                 else
@@ -195,36 +195,36 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
 
             try
             {
-                var result1 = Query(order_id, pay_nd, payRcdjson, isFor);
-                if (result1.rspData?.rspCode == "SUC0000")
+                var queryResult = Query(order_id, pay_nd, payRcdjson, isFor);
+                if (queryResult.rspData?.rspCode == "SUC0000")
                 {
-                    if (result1.rspData?.origRspCode == "SUC0000")
+                    if (queryResult.rspData?.origRspCode == "SUC0000")
                     {
                         xe_payData.Add(new XElement("return_code", "SUCCESS"));
                         xe_payData.Add(new XElement("MESSAGE", ""));
-                        xe_payData.Add(new XElement("order_id", result1.rspData.merchantSerialNo));
-                        xe_payData.Add(new XElement("pay_nd", result1.rspData.bankSerialNo));
+                        xe_payData.Add(new XElement("order_id", queryResult.rspData.merchantSerialNo));
+                        xe_payData.Add(new XElement("pay_nd", queryResult.rspData.bankSerialNo));
                         xe_payData.Add(new XElement("money_type", "CNY"));
-                        xe_payData.Add(new XElement("money", (Convert.ToDecimal(result1.rspData.amount) * 100).ToString()));
+                        xe_payData.Add(new XElement("money", (Convert.ToDecimal(queryResult.rspData.amount) * 100).ToString()));
                         xe_payData.Add(new XElement("pay_info", "招行支付"));
                         xe_payData.Add(new XElement("payment", "招行支付"));
-                        if (result1.rspData.discountFlag == "Y")
+                        if (queryResult.rspData.discountFlag == "Y")
                         {
-                            NoPay.Submit.Log("CmbchinaPay", " " + order_id + " ==== amount:" + result1.rspData.amount + " discountAmount:" + result1.rspData.discountAmount);
-                            string cscBoosDetail = Getpaydetail(Convert.ToDecimal(result1.rspData.amount).ToString(), result1.rspData.discountAmount);
-                            xe_payData.Add(new XElement("pay_detail", cscBoosDetail));
+                            NoPay.Submit.Log("CmbchinaPay", " " + order_id + " ==== amount:" + queryResult.rspData.amount + " discountAmount:" + queryResult.rspData.discountAmount);
+                            string payDetail = Getpaydetail(Convert.ToDecimal(queryResult.rspData.amount).ToString(), queryResult.rspData.discountAmount);
+                            xe_payData.Add(new XElement("pay_detail", payDetail));
                         }  
                         }
                         else
                         {
-                            xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + result1.rspData?.rspMsg + result1.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + queryResult.rspData?.rspMsg + queryResult.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         }
 
 
                     }
                     else
                     {
-                        xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + result1.rspData?.rspMsg + result1.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>远程返回：" + queryResult.rspData?.rspMsg + queryResult.rspData?.origRspMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
             }
                 catch (WebException wex)
@@ -405,9 +405,9 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
                 reqData.Add("origDate", cas.dt);
 
                 reqData.Add("agrNo", cas.agrNo);
-                string sign1 = SignUtil.GetsignSHA256WithRSA(reqData, sMerchantKey);
-                SortedDictionary<string, Object> publicReq1 = GetBaseParms(sign1, reqData);
-                string jsonRequestData = Newtonsoft.Json.JsonConvert.SerializeObject(publicReq1);
+                string sign = SignUtil.GetsignSHA256WithRSA(reqData, sMerchantKey);
+                SortedDictionary<string, Object> publicReq = GetBaseParms(sign, reqData);
+                string jsonRequestData = Newtonsoft.Json.JsonConvert.SerializeObject(publicReq);
                 NoPay.Submit.Log("CmbchinaPay",order_id+ " 查询======请求报文：" + jsonRequestData);
                 Dictionary<string, string> getdic = new Dictionary<string, string>();
                 getdic.Add("jsonRequestData", jsonRequestData);
@@ -488,15 +488,15 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay
             int supperAmount = 0;
             int accAmount = Convert.ToInt32(decimal.Parse(discountAmount) * 100);
             int tradeamount = Convert.ToInt32(Convert.ToDecimal(amount) * 100) - accAmount;
-            string cscBoosDetail = "";
-            cscBoosDetail += "{ \"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + tradeamount + " }";
-            cscBoosDetail += ",\"1\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"平台补贴金额\", \"money\" : " + accAmount + " }";//平台承担
+            string payDetail = "";
+            payDetail += "{ \"0\" : { \"type\" : 0, \"code\" : \"0\", \"name\" : \"现金\", \"money\" : " + tradeamount + " }";
+            payDetail += ",\"1\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"平台补贴金额\", \"money\" : " + accAmount + " }";//平台承担
             if (supperAmount > 0)
             {
-                cscBoosDetail += ",\"2\" : { \"type\" : 2, \"code\" : \"0\", \"name\" : \"商户补贴金额\", \"money\" : " + supperAmount + " }";//商户承担
+                payDetail += ",\"2\" : { \"type\" : 2, \"code\" : \"0\", \"name\" : \"商户补贴金额\", \"money\" : " + supperAmount + " }";//商户承担
             }
-            cscBoosDetail += "}";
-            return cscBoosDetail;
+            payDetail += "}";
+            return payDetail;
         }
 
        
