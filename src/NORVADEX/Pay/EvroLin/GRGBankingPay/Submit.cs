@@ -184,13 +184,13 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     rec_device = order_id.Substring(0, substringlength);
                     if (!dictionry.ContainsKey(rec_device))
                     {
-                        Entity.Relations relations2 = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
-                        if (relations2 == null || string.IsNullOrEmpty(relations2.acTermCode) || string.IsNullOrEmpty(relations2.acAddition))
+                        Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
+                        if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
                         {
                             throw new Exception("找不到对应的配置，请修改配置");
                         }
-                        acTermCode = relations2.acTermCode;
-                        acAddition = relations2.acAddition;
+                        acTermCode = relations.acTermCode;
+                        acAddition = relations.acAddition;
                         if (PostSignin(rec_device))
                             @public = dictionry[rec_device];
                         else
@@ -198,13 +198,13 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     else
                     {
-                        Entity.Relations relations3 = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
-                        if (relations3 == null || string.IsNullOrEmpty(relations3.acTermCode) || string.IsNullOrEmpty(relations3.acAddition))
+                        Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
+                        if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
                         {
 
                             rec_device = order_id.Substring(0, substringlength);
-                            relations3 = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
-                            if (relations3 == null || string.IsNullOrEmpty(relations3.acTermCode) || string.IsNullOrEmpty(relations3.acAddition))
+                            relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
+                            if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
                             {
                                 throw new Exception("找不到对应的配置，请修改配置");
                             }
