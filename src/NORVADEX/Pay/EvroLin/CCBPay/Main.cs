@@ -189,8 +189,8 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                         // The payment channel for goods detail comes from the code prefix, not
                         // from authType. A code can therefore be sent with ticketType from
                         // authType and detail shaped for a different wallet.
-                        var payType1 = AuthTypeHelper.GetPayType(authCode);
-                        if (payType1 == Enum_AuthType.WEIXIN)
+                        var codePayType = AuthTypeHelper.GetPayType(authCode);
+                        if (codePayType == Enum_AuthType.WEIXIN)
                         {
                             foreach (var tmp in payGoods)
                             {
@@ -217,7 +217,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                                 sourceStringDic.Add("detail", JsonConvert.SerializeObject(uploadData));
                             }
                         }
-                        else if (payType1 == Enum_AuthType.ALIPAY)
+                        else if (codePayType == Enum_AuthType.ALIPAY)
                         {
                             foreach (var tmp in payGoods)
                             {
