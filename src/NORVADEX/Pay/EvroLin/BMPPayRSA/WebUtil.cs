@@ -21,23 +21,23 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
         /// </summary>
         public static String PostForEntity(String url, String param)
         {
-            HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(url);
-            request1.Method = "POST";
-            request1.ContentType = "application/json;charset=UTF-8";
-            byte[] b1 = Encoding.UTF8.GetBytes(param);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "POST";
+            request.ContentType = "application/json;charset=UTF-8";
+            byte[] bytes = Encoding.UTF8.GetBytes(param);
             // ContentLength must be the byte count, not the character count, because multibyte
             // UTF-8 characters would otherwise truncate the body.
-            request1.ContentLength = b1.Length;
+            request.ContentLength = bytes.Length;
             String strResult = "";
 
             try
             {
-                System.IO.Stream newStream = request1.GetRequestStream();
-                newStream.Write(b1, 0, b1.Length);
+                System.IO.Stream newStream = request.GetRequestStream();
+                newStream.Write(bytes, 0, bytes.Length);
                 newStream.Close();
 
-                using (HttpWebResponse response1 = (HttpWebResponse)request1.GetResponse())
-                using (System.IO.Stream responseStream = response1.GetResponseStream())
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (System.IO.Stream responseStream = response.GetResponseStream())
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(responseStream, System.Text.Encoding.UTF8))
                 {
                     String res = "";
