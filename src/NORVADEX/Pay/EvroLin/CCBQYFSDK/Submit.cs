@@ -1153,38 +1153,38 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
         /// </summary>
         private string GetPayType(string payType)
         {
-            string actourPayName = "";
+            string payName = "";
             switch (payType)
             {
                 case "3":
-                    actourPayName = "微信";
+                    payName = "微信";
                     break;
                 case "2":
-                    actourPayName = "支付宝";
+                    payName = "支付宝";
                     break;
                 case "4":
-                    actourPayName = "龙支付二维码";
+                    payName = "龙支付二维码";
                     break;
                 case "5":
-                    actourPayName = "银联二维码";
+                    payName = "银联二维码";
                     break;
 				  case "6":
-                    actourPayName = "数字人民币";
+                    payName = "数字人民币";
                     break;
                 default:
-                    actourPayName = "其他";
+                    payName = "其他";
                     break;
             }
             if (isacronym== "0") {
                 // The "dcep" value never matches any case above, so it returns "其他" without the
                 // prefix.
                 if (payType== "dcep") {
-                    return actourPayName;
+                    return payName;
                 }
-              return  "建行" + actourPayName;
+              return  "建行" + payName;
             }
             else if (isacronym == "1") 
-                return actourPayName;
+                return payName;
             else if (isacronym == "2")
                 return "建行支付";
 
