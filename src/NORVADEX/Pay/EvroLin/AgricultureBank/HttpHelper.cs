@@ -157,12 +157,12 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                 }
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
 
-                StreamReader streamReader = new StreamReader(stream2, Encoding.GetEncoding("utf-8"));
+                StreamReader streamReader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
                 string strResult = streamReader.ReadToEnd();
                 streamReader.Close();
-                stream2.Close();
+                responseStream.Close();
                 GC.Collect();
                 return strResult;
             }
