@@ -183,18 +183,18 @@ namespace NORVADEX.Pay.EvroLin.GFPay
             }
             catch (System.Net.WebException ex)
             {
-                string str2 = ex.Message;
+                string errorText = ex.Message;
                 // On an HTTP error status the body is read from ex.Response; this text is returned
                 // undecrypted.
-                using (System.Net.WebResponse response2 = ex.Response)
+                using (System.Net.WebResponse response = ex.Response)
                 {
-                    if (response2 != null)
+                    if (response != null)
                     {
-                        using (System.IO.Stream stream = response2.GetResponseStream())
+                        using (System.IO.Stream stream = response.GetResponseStream())
                         {
                             using (System.IO.StreamReader reader = new System.IO.StreamReader(stream))
                             {
-                                str2 = reader.ReadToEnd();
+                                errorText = reader.ReadToEnd();
                             }
                         }
                     }
@@ -205,8 +205,8 @@ namespace NORVADEX.Pay.EvroLin.GFPay
                 {
                     throw;
                 }
-                NoPay.Submit.Log("GFPay", "======http请求异常：" + str2);
-                return str2;
+                NoPay.Submit.Log("GFPay", "======http请求异常：" + errorText);
+                return errorText;
             }
             catch (Exception ex)
             {
