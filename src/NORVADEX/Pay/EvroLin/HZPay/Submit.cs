@@ -141,8 +141,8 @@ namespace NORVADEX.Pay.EvroLin.HZPay
         public XmlDocument Pay(string auth_type, string order_id, string subject, Int32 money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord.PayRecord pr)
         {
             XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            XElement xx = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xx));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
 
             string responseData = "";
             try
@@ -225,8 +225,8 @@ namespace NORVADEX.Pay.EvroLin.HZPay
         public XmlDocument Inquire(string order_id, string pay_nd, string auth_type, string rec_organ, bool isFor = false)
         {
             XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            XElement xx = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xx));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
 
             string responseData = "";
             try
@@ -271,18 +271,18 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                                 new CsRedisHelper(13).StringSet(order_id + "_HZPay", model?.origRespTxnTime);
                             }
                             xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                            xx = new XElement("RETURN_DATA");
-                            xdoc.Root.Add(new XElement("BODY", xx));
+                            returnData = new XElement("RETURN_DATA");
+                            xdoc.Root.Add(new XElement("BODY", returnData));
 
-                            xx.Add(new XElement("return_code", "SUCCESS"));
-                            xx.Add(new XElement("return_msg", ""));
-                            xx.Add(new XElement("order_id", order_id));
-                            xx.Add(new XElement("pay_detail", ""));
-                            xx.Add(new XElement("pay_nd", model?.origRespTxnSsn));
-                            xx.Add(new XElement("money_type", "CNY"));
-                            xx.Add(new XElement("money", orig_txn_amt));
-                            xx.Add(new XElement("pay_info", "杭州银行_查询"));
-                            xx.Add(new XElement("payment", GetPayType(model?.txnType)));
+                            returnData.Add(new XElement("return_code", "SUCCESS"));
+                            returnData.Add(new XElement("return_msg", ""));
+                            returnData.Add(new XElement("order_id", order_id));
+                            returnData.Add(new XElement("pay_detail", ""));
+                            returnData.Add(new XElement("pay_nd", model?.origRespTxnSsn));
+                            returnData.Add(new XElement("money_type", "CNY"));
+                            returnData.Add(new XElement("money", orig_txn_amt));
+                            returnData.Add(new XElement("pay_info", "杭州银行_查询"));
+                            returnData.Add(new XElement("payment", GetPayType(model?.txnType)));
 
                             pollingTimes = -1;
                         }
@@ -331,8 +331,8 @@ namespace NORVADEX.Pay.EvroLin.HZPay
         public XmlDocument Refund(string refund_id, string order_id, string pay_nd, int money, Int32 refund_fee, string auth_type, string rec_organ, string rec_device, string rec_man, string reason)
         {
             XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" /></WU_ROOT>");
-            XElement xx = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xx));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
             string responseData = "";
             try
             {
@@ -372,14 +372,14 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                 payResponse model = JsonConvert.DeserializeObject<payResponse>(responseData);
                 if (model?.respCode == "0000")
                 {
-                    xx.Add(new XElement("return_code", "SUCCESS"));
-                    xx.Add(new XElement("return_msg", ""));
-                    xx.Add(new XElement("order_id", order_id));
-                    xx.Add(new XElement("refund_id", refund_id));
-                    xx.Add(new XElement("pay_nd", pay_nd));
-                    xx.Add(new XElement("money_type", "CNY"));
-                    xx.Add(new XElement("money", refund_fee.ToString()));
-                    xx.Add(new XElement("pay_info", "杭州银行_退款"));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("return_msg", ""));
+                    returnData.Add(new XElement("order_id", order_id));
+                    returnData.Add(new XElement("refund_id", refund_id));
+                    returnData.Add(new XElement("pay_nd", pay_nd));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", refund_fee.ToString()));
+                    returnData.Add(new XElement("pay_info", "杭州银行_退款"));
                 }
                 else
                 {
@@ -414,8 +414,8 @@ namespace NORVADEX.Pay.EvroLin.HZPay
         public XmlDocument Cancel(string auth_type, string order_id, string rec_organ, string rec_device, string rec_man, string pay_nd, string cancel_Id, Int32 money)
         {
             XDocument xdoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-            XElement xx = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xx));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
 
 
             XmlDocument xml = new XmlDocument();
