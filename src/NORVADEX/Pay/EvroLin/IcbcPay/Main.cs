@@ -60,8 +60,7 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
             var flag = Tools.CheckSign(info["response_biz_content"].ToString(), config.PublicKey, info["sign"].ToString());//验签
             if (!flag)
             {
-                var ndd = new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" };
-                return Tools.BuildResult(ndd);
+                return Tools.BuildResult(new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" });
             }
             else
             {
@@ -97,8 +96,7 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
             var flag = Tools.CheckSign(info["response_biz_content"].ToString(), config.PublicKey, info["sign"].ToString());//验签
             if (!flag)
             {
-                var ndd = new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" };
-                return Tools.BuildResult(ndd);
+                return Tools.BuildResult(new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" });
             }
             else
             {
@@ -133,8 +131,7 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
             var flag = Tools.CheckSign(info["response_biz_content"].ToString(), config.PublicKey, info["sign"].ToString());//验签
             if (!flag)
             {
-                var ndd = new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" };
-                return Tools.BuildResult(ndd);
+                return Tools.BuildResult(new Entities.ResultInfo { order_id = OrderId, pay_nd = "", company = "工商银行", return_code = "FAIL", return_msg = "验签未通过" });
             }
             else
             {
