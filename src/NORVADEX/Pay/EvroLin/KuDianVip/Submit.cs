@@ -268,9 +268,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         item_body.Add(new XElement("money", result.fee));//金额
                         item_body.Add(new XElement("pay_info", "支付"));
 
-                        string wxzf = GetPayType(result.payment);
-
-                        item_body.Add(new XElement("payment", wxzf));
+                        item_body.Add(new XElement("payment", GetPayType(result.payment)));
                     }
                     else
                     {
@@ -419,8 +417,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                     item_body.Add(new XElement("money_type", "CNY"));
                     item_body.Add(new XElement("money", result.fee));//金额
                     item_body.Add(new XElement("pay_info", "支付"));
-                    string wxzf = GetPayType(result.payment);
-                    item_body.Add(new XElement("payment", wxzf));
+                    item_body.Add(new XElement("payment", GetPayType(result.payment)));
                 }
                 else
                 {
@@ -483,8 +480,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         item_body.Add(new XElement("money_type", "CNY"));
                         item_body.Add(new XElement("money", rqres.fee));//金额
                         item_body.Add(new XElement("pay_info", "退款"));                
-                        string wxzf = GetPayType(rqres.payment);
-                        item_body.Add(new XElement("payment", wxzf));
+                        item_body.Add(new XElement("payment", GetPayType(rqres.payment)));
                     }
                     else
                     {
@@ -537,8 +533,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         item_body.Add(new XElement("money_type", "CNY"));
                         item_body.Add(new XElement("money", rqres.fee));//金额
                         item_body.Add(new XElement("pay_info", "退款"));
-                        string wxzf = GetPayType(rqres.payment);
-                        item_body.Add(new XElement("payment", wxzf));
+                        item_body.Add(new XElement("payment", GetPayType(rqres.payment)));
                     }
                     else
                     {
@@ -778,23 +773,23 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
         {
             // An unknown or null payment type gives an empty name. With isacronym "0" the till
             // then sees only the "酷点" prefix.
-            var wxzf = "";
+            var payName = "";
             switch (payType)
             {
                 case "WXPAY": //微信支付
-                    wxzf = "微信"; break;
+                    payName = "微信"; break;
                 case "ALIPAY": //支付宝支付
-                    wxzf = "支付宝"; break;
+                    payName = "支付宝"; break;
                 case "UNIONPAY": //云闪付
-                    wxzf = "云闪付"; break;
+                    payName = "云闪付"; break;
                 // CASH and ECNY are both shown as digital RMB.
                 case "CASH":
                 case "ECNY"://数字人名币
-                    wxzf = "数字人民币"; break;
+                    payName = "数字人民币"; break;
                 case "ANTCREDIT":    //花呗
-                    wxzf = "花呗"; break;
+                    payName = "花呗"; break;
                 default:
-                    wxzf = "";
+                    payName = "";
                     break;
             }
             // isacronym "0" or empty adds the "酷点" prefix to the channel name, "1" shows only the
@@ -802,11 +797,11 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             // name.
             if (isacronym == "0" || string.IsNullOrEmpty(isacronym))
             {
-                return "酷点" + wxzf;
+                return "酷点" + payName;
             }
             else if (isacronym == "1")
             {
-                return wxzf;
+                return payName;
             }
             else if (isacronym == "2")
             {
