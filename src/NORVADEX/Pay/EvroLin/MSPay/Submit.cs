@@ -402,17 +402,17 @@ namespace NORVADEX.Pay.EvroLin.MSPay
             string s = "";  // 返回值
             try
             {
-                int reO = 1;
+                int attemptsLeft = 1;
                 if (isFor)
                 {
                     // LMPollingTimes sets the attempt count when polling; 45 is used when it is
                     // unset. A non-numeric value throws and lands in the general catch.
-                    string leave = ConfigurationManager.AppSettings["LMPollingTimes"];
+                    string pollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
                     // With 45 attempts and a 2 second sleep after each pending reply, polling
                     // lasts at least 90 seconds.
-                    reO = Convert.ToInt32(string.IsNullOrEmpty(leave) ? "45" : leave);
+                    attemptsLeft = Convert.ToInt32(string.IsNullOrEmpty(pollingTimes) ? "45" : pollingTimes);
                 }
-                while (reO > 0)
+                while (attemptsLeft > 0)
                 {
                     var dictionary = new Dictionary<string, string>();
                     dictionary.Add("version", "");
@@ -438,9 +438,9 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                     if (string.IsNullOrWhiteSpace(businessContext))
                     {
                         XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付内部错误</TITLE><MESSAGE>签名加密失败！</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        // Setting reO to -1 alongside break marks the loop as finished on every
+                        // Setting attemptsLeft to -1 alongside break marks the loop as finished on every
                         // terminal path.
-                        reO = -1;
+                        attemptsLeft = -1;
                         break;
                     }
                     dictionary.Add("businessContext", businessContext);
@@ -455,7 +455,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         // This reply is labelled as a refund failure even when a payment is being
                         // queried.
                         XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + response?.gateReturnMessage + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        reO = -1;
+                        attemptsLeft = -1;
                         break;
                     }
 
@@ -478,21 +478,21 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                         dataNode.Add(new XElement("money", returnSignData.amount.ToString()));
                         dataNode.Add(new XElement("pay_info", "民生_查询"));
                         dataNode.Add(new XElement("payment", GetPayType(auth_type)));
-                        reO = -1;
+                        attemptsLeft = -1;
                         break;
                     }
                     else if (returnSignData?.tradeStatus == "R")
                     {
                         // Each pending reply uses one attempt; when attempts run out, the last
                         // pending error document is returned.
-                        reO--;
+                        attemptsLeft--;
                         XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.gateReturnMessage + "_" + response?.transCode + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         System.Threading.Thread.Sleep(2000);
                     }
                     else
                     {
                         XmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + returnSignData?.remark + "_" + response?.gateReturnMessage + ";" + returnSignData?.tradeStatus + "_" + response?.transCode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        reO = -1;
+                        attemptsLeft = -1;
                         break;
                     }
                 }
