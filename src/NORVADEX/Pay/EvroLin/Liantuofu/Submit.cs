@@ -117,7 +117,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     codeRelations = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Model.CodeRelation>>(xelem.Element("CodeRelation").Value.Trim());
                     // A missing type defaults to "0", meaning merchant codes are looked up by
                     // store number rather than by register number.
-                    type = (xelem.Element("type") == null) ? "0" : xelem.Element("type").Value.ToString();
+                    type = (xelem.Element("type") == null) ? "0" : xelem.Element("type").Value;
                     // A missing or empty isSend defaults to "0". With "0", Pay sends every item
                     // line with a positive quantity, not only the discounted ones.
                     isSend = (xelem.Element("isSend") == null || xelem.Element("isSend").Value == "") ? "0" : xelem.Element("isSend").Value.Trim();
@@ -194,9 +194,9 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                             }
                         });
                     }
-                    var bhy = Newtonsoft.Json.JsonConvert.SerializeObject(goodinfos);
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Liantuofu", "单品优惠：" + bhy);
-                    dir.Add("goodsDetail", bhy);
+                    var goodsDetail = Newtonsoft.Json.JsonConvert.SerializeObject(goodinfos);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Liantuofu", "单品优惠：" + goodsDetail);
+                    dir.Add("goodsDetail", goodsDetail);
                 }
                 else
                 {
