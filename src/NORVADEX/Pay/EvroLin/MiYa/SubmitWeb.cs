@@ -141,7 +141,6 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 List<string> values = actGoods.Split(',').ToList();
                 if (values != null && values.Count > 0)
                 {
-                    List<string> good1s = new List<string>(values);
                     foreach (var item in postGoods)
                     {
                         if (values.Exists(i => i == item.goods_id))
@@ -319,7 +318,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
             //微信为"微信";支付宝为"支付宝";京东为"京东" ; QQ钱包为"QQ钱包",中间用逗号分割，如：微信,支付宝
-            string payTypes = GetPayType(pay.Element("C8").Value?.ToString());
+            string payTypes = GetPayType(pay.Element("C8").Value);
             body.Add(new XElement("payment", payTypes));
             return xDoc;
             #endregion
@@ -447,7 +446,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             Dictionary<string, string> signParams = new Dictionary<string, string>();
             Dictionary<string, string> requestParams = new Dictionary<string, string>();
             Dictionary<string, string> dataParams = new Dictionary<string, string>();
-            List<PostGood> dxxList = JsonConvert.DeserializeObject<List<PostGood>>(goods_info);
+            List<PostGood> goodsInfoList = JsonConvert.DeserializeObject<List<PostGood>>(goods_info);
 
             var postGoods = new List<Common.PostGoods>();
             var actGoods = pr.ActGoods;
@@ -461,7 +460,6 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 List<string> values = actGoods.Split(',').ToList();
                 if (values != null && values.Count > 0)
                 {
-                    List<string> good1s = new List<string>(values);
                     foreach (var item in postGoods)
                     {
                         if (values.Exists(i => i == item.goods_id))
@@ -620,7 +618,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             }
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
-            string payTypes = GetPayType(pay.Element("C8").Value?.ToString());
+            string payTypes = GetPayType(pay.Element("C8").Value);
             body.Add(new XElement("payment", payTypes));
             return xDoc;
             #endregion
@@ -711,7 +709,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 //金额
                 body.Add(new XElement("money", pay.Element("C7").Value.Trim()));
                 body.Add(new XElement("pay_info", ""));
-                string payTypes = GetPayType(pay.Element("C8").Value?.ToString());
+                string payTypes = GetPayType(pay.Element("C8").Value);
                 body.Add(new XElement("payment", payTypes));
                 //现金金额通道优惠活动金额平台优惠活动金额
                 //C10   [1960]|[0.8][0][0]     [现金]|[渠道活动优惠]|[平台活动优惠]
@@ -839,7 +837,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             body.Add(new XElement("money_type", "CNY"));
             // The refund reply carries the channel code in C10, whereas payment and query replies
             // use C8.
-            string payTypes = GetPayType(pay.Element("C10").Value?.ToString());
+            string payTypes = GetPayType(pay.Element("C10").Value);
             body.Add(new XElement("payment", payTypes));
             // refund_fee echoes the requested amount, not a value from the reply.
             body.Add(new XElement("refund_fee", refund_fee.ToString()));
