@@ -45,7 +45,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     url = xconfig.Element("url")?.Value;
                     externalId = xconfig.Element("externalId")?.Value;
                     Privatekey = xconfig.Element("Privatekey")?.Value;
-                    ConfigType = xconfig.Element("ConfigType")?.Value?.ToString();
+                    ConfigType = xconfig.Element("ConfigType")?.Value;
                     string strCodeRelation = xconfig.Element("CodeRelation")?.Value.Trim();
                     if (!string.IsNullOrEmpty(strCodeRelation))
                     {
@@ -132,7 +132,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     decimal allMoney = 0;
                     decimal TotalMoney = 0;
                     decimal convertMoney = Convert.ToDecimal(money) / 100;
-                    var CountMoney = goods_list.Count();
+                    var lineCount = goods_list.Count();
                     int i = 0;
                     foreach (var item in goods_list)
                     {
@@ -150,27 +150,27 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         i++;
                         // Each line's share is rounded to cents; e.g. price 3.30 x 2 x 0.90 =
                         // 5.94 stays 5.94.
-                        var sone = Math.Round(item.price * item.quantity * percentValue, 2);
-                        allMoney += sone;
+                        var lineShare = Math.Round(item.price * item.quantity * percentValue, 2);
+                        allMoney += lineShare;
                         // Only the last line absorbs the rounding difference, so the product
                         // prices sum exactly to the paid amount; e.g. shares 5.94 + 84.06 = 90.00
                         // against 90.00 paid leave nothing to adjust, while 5.94 + 85.06 would
                         // take 1.00 off the last line.
-                        if (i == CountMoney)
+                        if (i == lineCount)
                         {
                             if (allMoney > convertMoney)
                             {
-                                sone = sone - (allMoney - convertMoney);
+                                lineShare = lineShare - (allMoney - convertMoney);
                             }
                             if (allMoney < convertMoney)
                             {
-                                sone = sone + (convertMoney - allMoney);
+                                lineShare = lineShare + (convertMoney - allMoney);
                             }
                         }
                         Dictionary<string, string> product = new Dictionary<string, string>
                         {
                             { "productId", item.goods_Id },
-                            { "productPrice",sone.ToString()},
+                            { "productPrice",lineShare.ToString()},
                             { "productQuantity", "1" },
                             { "productName",item.goods_Name},
                         };
@@ -416,7 +416,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         decimal allMoney = 0;
                         decimal TotalMoney = 0;
                         decimal convertMoney = Convert.ToDecimal(refund_fee) / 100;
-                        var CountMoney = goods_list.Count();
+                        var lineCount = goods_list.Count();
                         int i = 0;
                         foreach (var item in goods_list)
                         {
@@ -427,23 +427,23 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         foreach (var item in goods_list)
                         {
                             i++;
-                            var sone = Math.Round(item.price * item.quantity * percentValue, 2);
-                            allMoney += sone;
-                            if (i == CountMoney)
+                            var lineShare = Math.Round(item.price * item.quantity * percentValue, 2);
+                            allMoney += lineShare;
+                            if (i == lineCount)
                             {
                                 if (allMoney > convertMoney)
                                 {
-                                    sone = sone - (allMoney - convertMoney);
+                                    lineShare = lineShare - (allMoney - convertMoney);
                                 }
                                 if (allMoney < convertMoney)
                                 {
-                                    sone = sone + (convertMoney - allMoney);
+                                    lineShare = lineShare + (convertMoney - allMoney);
                                 }
                             }
                             Dictionary<string, string> product = new Dictionary<string, string>
                         {
                             { "refundProductId", item.goods_Id },
-                            { "refundProductPrice",sone.ToString()},
+                            { "refundProductPrice",lineShare.ToString()},
                             { "refundProductQuantity", "1" }
                         };
                             productList.Add(product);
