@@ -238,14 +238,14 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
             result.Root.Add(new XElement("BODY", returnData));
             try
             {
-                var resolve = Common.DataCache.GetCache(out_trade_no);
-                if (resolve == null)
+                var receiptCode = Common.DataCache.GetCache(out_trade_no);
+                if (receiptCode == null)
                 {
                     throw new Exception($"当前订单已过查询期限,仅支持当日查询");
                 }
 
                 var dic = BaseParms();
-                dic.Add("receipt_code", resolve.ToString());
+                dic.Add("receipt_code", receiptCode.ToString());
                 dic.Add("open_shop_uuid", open_shop_uuid);
                 string sign = MeituanMD5.GenerateSign(dic, secret, "MD5");
                 dic.Add("sign", sign);
@@ -297,8 +297,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 var split = pay_nd.Split(new char[] { '_' });
 
                 var dic = BaseParms();
-                dic.Add("app_deal_id", split[0].ToString());
-                dic.Add("receipt_code", split[1].ToString());
+                dic.Add("app_deal_id", split[0]);
+                dic.Add("receipt_code", split[1]);
                 dic.Add("app_shop_account", app_shop_account);
                 dic.Add("app_shop_accountname", app_shop_accountname);
                 dic.Add("open_shop_uuid", open_shop_uuid);
