@@ -303,7 +303,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 LMPollingTimes = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
             }
 
-            Model.PayResponse code = new PayResponse();
+            Model.PayResponse response = new PayResponse();
 
             try
             {
@@ -318,9 +318,9 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                     NXRequestModel jsonRe = Tools.getJsonParam(sPara);
                     string Res = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
                     NoPay.Submit.Log("HNNXPay", "======" + orderno + "查询响应：" + Res);
-                    code = JsonConvert.DeserializeObject<NORVADEX.Pay.EvroLin.HNNXPay.Model.PayResponse>(Res);
-                    var pay = JsonConvert.DeserializeObject<Dictionary<string, string>>(code.payload);
-                    if (code.code == "000000")
+                    response = JsonConvert.DeserializeObject<NORVADEX.Pay.EvroLin.HNNXPay.Model.PayResponse>(Res);
+                    var pay = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.payload);
+                    if (response.code == "000000")
                     {
                         // Only TransStatus 5 (processing) keeps the loop going, and only when code
                         // is 000000; any other status or code ends polling, and the last response
@@ -345,7 +345,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 NoPay.Submit.Log("查询异常", "异常：" + e.InnerException?.Message + e.Message);
                 throw e;
             }
-            return code;
+            return response;
         }
         /// <summary>
         /// 查询退款
@@ -358,7 +358,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
             // Only a null setting falls back to 45 here. An empty RFDLMPollingTimes value throws
             // FormatException, which Refund reports as an internal error.
             int LMPollingTimes = Convert.ToInt32(res == null ? "45" : res);
-            Model.PayResponse code = new PayResponse();
+            Model.PayResponse response = new PayResponse();
 
             try
             {
@@ -373,9 +373,9 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                     NXRequestModel jsonRe = Tools.getJsonParam(sPara);
                     string Res = new HttpUtil().HttpPost(req_url, jsonRe.body, jsonRe.header);
                     NoPay.Submit.Log("HNNXPay", "======" + orderno + "查询响应：" + Res);
-                    code = JsonConvert.DeserializeObject<NORVADEX.Pay.EvroLin.HNNXPay.Model.PayResponse>(Res);
-                    var pay = JsonConvert.DeserializeObject<Dictionary<string, string>>(code.payload);
-                    if (code.code == "000000")
+                    response = JsonConvert.DeserializeObject<NORVADEX.Pay.EvroLin.HNNXPay.Model.PayResponse>(Res);
+                    var pay = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.payload);
+                    if (response.code == "000000")
                     {
                         // Refund polling also keeps waiting on status 9 (timeout), as well as on 5
                         // (processing).
@@ -395,7 +395,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 NoPay.Submit.Log("查询异常", "异常：" + e.InnerException?.Message + e.Message);
                 throw e;
             }
-            return code;
+            return response;
         }
         /// <summary>
         /// 退款
