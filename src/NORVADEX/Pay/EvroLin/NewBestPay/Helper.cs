@@ -85,8 +85,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
             request.Timeout = TimeOut * 1000;
             request.Method = "POST";
             request.ContentType = "application/json";
-            string body = param;
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(body);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(param);
             request.ContentLength = data.Length;
             Stream stream = request.GetRequestStream();
             stream.Write(data, 0, data.Length);
