@@ -89,7 +89,7 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     Termno_URL = root.Element("Termno_URL")?.Value;
                     term_no = root.Element("term_no")?.Value;
                     braCode = root.Element("braCode")?.Value;
-                    ConfigType = root.Element("ConfigType")?.Value?.ToString();
+                    ConfigType = root.Element("ConfigType")?.Value;
                     // The value "1" makes Pay upload goods details even when the PayRecord does
                     // not ask for it.
                     _isupload = root.Element("_isupload") != null ? root.Element("_isupload").Value.Trim() : "0";

@@ -73,7 +73,7 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     developerId = xml_config.Element("developerId")?.Value.Trim();
                     eId = xml_config.Element("eId")?.Value.Trim();
                     eName = xml_config.Element("eName")?.Value.Trim();
-                    ConfigType = xml_config.Element("ConfigType")?.Value?.ToString();
+                    ConfigType = xml_config.Element("ConfigType")?.Value;
                     appAuthToken = xml_config.Element("appAuthToken")?.Value.Trim();
                     var coderelation = xml_config.Element("CodeRelation")?.Value.Trim();
                     // When a CodeRelation list is configured, the per-store access token from the
