@@ -135,12 +135,12 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 // signed string and the sent request will disagree.
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====支付请求参数:" + JsonConvert.SerializeObject(orderMap));
-                string reqSignature = string.Empty;
-                // A non-empty reqSignature means signing reported an error. No request is sent in
+                string signError = string.Empty;
+                // A non-empty signError means signing reported an error. No request is sent in
                 // that case.
-                var sign = SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
+                var sign = SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
                 //请求签名错误
-                if (!string.IsNullOrEmpty(reqSignature))
+                if (!string.IsNullOrEmpty(signError))
                 {
                     _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付异常</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
@@ -174,11 +174,11 @@ namespace NORVADEX.Pay.EvroLin.Platform
                     body.Add("reqSysId", this.ReqSysId);
                     body.Add("certNum", this.Public_Key);
                     body.Add("isSign", "1");
-                    // goods_info must be a JSON array. A JSON null makes gycs null, and ForEach
+                    // goods_info must be a JSON array. A JSON null makes erpGoods null, and ForEach
                     // then throws, which lands in the general catch.
-                    List<YGoodsInfo> gycs = JsonConvert.DeserializeObject<List<YGoodsInfo>>(goods_info);
+                    List<YGoodsInfo> erpGoods = JsonConvert.DeserializeObject<List<YGoodsInfo>>(goods_info);
                     List<GoodsInfo> goodinfos = new List<GoodsInfo>();
-                    gycs.ToList().ForEach(x =>
+                    erpGoods.ToList().ForEach(x =>
                     {
                         goodinfos.Add(new GoodsInfo()
                         {
@@ -231,26 +231,26 @@ namespace NORVADEX.Pay.EvroLin.Platform
                         {
                             //这里主动查询，如果邮储查询不到流水。无纪录，就返回“未支行成功”。这里如果不主动查询。会错误的返回成功。
 
-                            var _refd = Query(order_id, _payRsp.orderNo);
+                            var _query = Query(order_id, _payRsp.orderNo);
 
-                            if (_refd!=null&&_refd.txnSta == "03")
+                            if (_query!=null&&_query.txnSta == "03")
                             {
                                 _Body.Add(new XElement("return_code", "SUCCESS"));
                                 _Body.Add(new XElement("MESSAGE", ""));
-                                _Body.Add(new XElement("order_id", _refd.orgReqTraceID));
-                                _Body.Add(new XElement("pay_nd", _refd.orderNo));
+                                _Body.Add(new XElement("order_id", _query.orgReqTraceID));
+                                _Body.Add(new XElement("pay_nd", _query.orderNo));
                                 _Body.Add(new XElement("money_type", "CNY"));
                                 // The amount is taken from the payment reply, while the order id,
                                 // pay number and pay type are taken from the query reply.
                                 _Body.Add(new XElement("money", _payRsp.txnAMT));
                                 _Body.Add(new XElement("pay_info", "邮储支付"));
-                                _Body.Add(new XElement("payment", this.GetPayType(_refd.extPayType)));
+                                _Body.Add(new XElement("payment", this.GetPayType(_query.extPayType)));
                             }
                             else
                             {
                                 // This covers both a query that returned null and a final status
                                 // other than "03". In the null case the status text is left empty.
-                                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,支付状态： :" + _refd?.txnSta + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                                _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,支付状态： :" + _query?.txnSta + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             }
                         }
                         else
@@ -338,11 +338,11 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 var txnTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
                 var orderMap = new Dictionary<string, string>() { { "txnCode", "8005" }, { "platformID", this.platformID }, { "reqTraceID", refund_id }, { "reqDate", txnTime }, { "txnAMT", string.Format("{0:F}", current_fee) }, { "mchtNo", this.PId } };
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
-                string reqSignature = string.Empty;
-                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
-                if (!string.IsNullOrEmpty(reqSignature))
+                string signError = string.Empty;
+                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
+                if (!string.IsNullOrEmpty(signError))
                 {
-                    _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败 :" + reqSignature + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    _Return_Data = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败 :" + signError + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
 
                 }
                 else
@@ -458,12 +458,12 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 //签名
                 var orderMap = new Dictionary<string, string>() { { "txnCode", "8006" }, { "platformID", this.platformID }, { "reqTraceID", order_id }, { "reqDate", txnTime }, { "mchtNo", this.PId } };
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
-                string reqSignature = string.Empty;
-                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
-                if (!string.IsNullOrEmpty(reqSignature))
+                string signError = string.Empty;
+                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
+                if (!string.IsNullOrEmpty(signError))
                 {
 
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====查询签名:" + reqSignature);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====查询签名:" + signError);
                 }
                 else
                 {
@@ -533,12 +533,12 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 //签名
                 var orderMap = new Dictionary<string, string>() { { "txnCode", "8006" }, { "platformID", this.platformID }, { "reqTraceID", order_id }, { "reqDate", txnTime }, { "mchtNo", this.PId } };
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
-                string reqSignature = string.Empty;
-                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
-                if (!string.IsNullOrEmpty(reqSignature))
+                string signError = string.Empty;
+                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
+                if (!string.IsNullOrEmpty(signError))
                 {
 
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====查询签名:" + reqSignature);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====查询签名:" + signError);
                 }
                 else
                 {
@@ -598,11 +598,11 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 //签名
                 var orderMap = new Dictionary<string, string>() { { "mchtNo", this.PId }, { "txnCode", "8009" }, { "platformlD", this.platformID }, { "reqTraceID", order_id },  { "reqDate", txnTime } };
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
-                string reqSignature = string.Empty;
-                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
-                if (!string.IsNullOrEmpty(reqSignature))
+                string signError = string.Empty;
+                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
+                if (!string.IsNullOrEmpty(signError))
                 {
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====退款查询签名:" + reqSignature);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====退款查询签名:" + signError);
                 }
                 else
                 {
@@ -668,11 +668,11 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 //签名
                 var orderMap = new Dictionary<string, string>() { { "txnCode", "8019" },  { "platformID", this.platformID }, { "reqTraceID", order_id }, { "reqDate", txnTime }};
                 var orderStr = LamicHelper.OrderDictionary(orderMap);
-                string reqSignature = string.Empty;
-                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out reqSignature);
-                if (!string.IsNullOrEmpty(reqSignature))
+                string signError = string.Empty;
+                var sign = NORVADEX.Pay.EvroLin.Security.SignHeper.SM2Sign(this.Private_Key, orderStr, out signError);
+                if (!string.IsNullOrEmpty(signError))
                 {
-                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====设备报备签名:" + reqSignature);
+                    NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Platform", order_id + "====设备报备签名:" + signError);
                     return null;
                 }
                 // The signature is computed over the first four fields only. The fields added
