@@ -177,8 +177,8 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
             var jsonData = obj.ToString(Formatting.None);
             request.sSignature = this.SignRequest(jsonData);
             var data = Common.DictionaryHelper.GetDictionary(request, false, false);
-            var resposeStr = PayBLL._Base.HttpLogHelper.ExecuteRequest<Dictionary<string, object>>("PINGAN", operationName, orderId, this.api_url, data);
-            return JsonConvert.DeserializeObject<TResponse>(JsonConvert.SerializeObject(resposeStr));
+            var responseData = PayBLL._Base.HttpLogHelper.ExecuteRequest<Dictionary<string, object>>("PINGAN", operationName, orderId, this.api_url, data);
+            return JsonConvert.DeserializeObject<TResponse>(JsonConvert.SerializeObject(responseData));
         }
     }
 

@@ -143,8 +143,8 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         {
             // The supplied signature must be Base64 of the 64-byte r||s layout that signing
             // produces.
-            var privateKeyParameters = GetPublicKeyFromD(publicKey);
-            return VerifySm3WithSm2(System.Text.Encoding.UTF8.GetBytes(msg), Encoding.UTF8.GetBytes(userId), Convert.FromBase64String(rs), privateKeyParameters);
+            var publicKeyParameters = GetPublicKeyFromD(publicKey);
+            return VerifySm3WithSm2(System.Text.Encoding.UTF8.GetBytes(msg), Encoding.UTF8.GetBytes(userId), Convert.FromBase64String(rs), publicKeyParameters);
         }
 
         /// <summary>
