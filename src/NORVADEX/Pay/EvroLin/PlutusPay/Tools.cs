@@ -98,9 +98,8 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             {
                 request.Timeout = timeout;
             }
-            string paraUrlCoded = param;
 
-            byte[] payload = System.Text.Encoding.UTF8.GetBytes(paraUrlCoded);
+            byte[] payload = System.Text.Encoding.UTF8.GetBytes(param);
 
             request.ContentLength = payload.Length;
 
@@ -110,14 +109,14 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             writer.Dispose();
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             Stream s = response.GetResponseStream();
-            string StrDate = "";
+            string line = "";
             string strValue = "";
             StreamReader Reader = new StreamReader(s, Encoding.UTF8); //解决Post提交参数是的乱码问题
             // ReadLine strips line breaks, so a multi-line reply comes back joined without
             // separators.
-            while ((StrDate = Reader.ReadLine()) != null)
+            while ((line = Reader.ReadLine()) != null)
             {
-                strValue += StrDate;
+                strValue += line;
             }
             Reader.Close();
             Reader.Dispose();
