@@ -249,7 +249,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
                     Dictionary<String, String> resultMap = (Dictionary<String, String>)JsonConvert.DeserializeObject(map["content"], typeof(Dictionary<String, String>));
                     if (resultMap["status"].ToString() == "1")
                     {
-                        pr.Stt = Common.Enums.Enum_PayStatuss.SUCCESS; ;
+                        pr.Stt = Common.Enums.Enum_PayStatuss.SUCCESS;
                         new PayLogHelper().UpdateOrderstate(order_id, Common.Enums.Enum_PayStatuss.SUCCESS);
                         temp_Data.Add(new XElement("return_code", "SUCCESS"));
                         temp_Data.Add(new XElement("MESSAGE", "支付成功"));
@@ -266,7 +266,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
                     }
                     else if (resultMap["status"].ToString() == "0")
                     {
-                        pr.Stt = Common.Enums.Enum_PayStatuss.UNKNOWN; ;
+                        pr.Stt = Common.Enums.Enum_PayStatuss.UNKNOWN;
                         temp_Data.Add(new XElement("return_code", "USER_PAYING"));
                         temp_Data.Add(new XElement("MESSAGE", "需要查询"));
                         temp_Data.Add(new XElement("pay_nd", resultMap["tradeId"].ToString()));
@@ -281,7 +281,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
                     }
                     else
                     {
-                        pr.Stt = Common.Enums.Enum_PayStatuss.NOTSEND; ;
+                        pr.Stt = Common.Enums.Enum_PayStatuss.NOTSEND;
                         new PayLogHelper().UpdateOrderstate(order_id, Common.Enums.Enum_PayStatuss.NOTSEND);
                         temp_Data.Add(new XElement("return_code", "FAIL"));
                         temp_Data.Add(new XElement("MESSAGE", resultMap["remark"].ToString()));
@@ -657,10 +657,10 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             Dictionary<String, String> map = (Dictionary<String, String>)JsonConvert.DeserializeObject(responseData, typeof(Dictionary<String, String>));
             if ("0".Equals(map["code"]))
             {
-                String sign2 = map["signature"];
+                String signature = map["signature"];
                 String content = map["content"];
                 map.Remove("signature");
-                if (Tools.VerifySign(Convert.FromBase64String(content), Convert.FromBase64String(sign2), PubKey, "SHA256"))
+                if (Tools.VerifySign(Convert.FromBase64String(content), Convert.FromBase64String(signature), PubKey, "SHA256"))
                 {
                     var plainContent = AesDecrypt(Convert.FromBase64String(content), strToHexByte(aesKey));
                     map["content"] = Encoding.UTF8.GetString(plainContent);
