@@ -83,7 +83,7 @@ namespace NORVADEX.Pay.EvroLin.QinGJPay
             // Same joining rule as Sign, so the body holds exactly the signed fields. Values are
             // URL-encoded.
             var postString = string.Join("&", dictionary.Where(p => !string.IsNullOrEmpty(p.Value)).Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)).ToArray());
-            byte[] postData = Encoding.UTF8.GetBytes(postString); ;
+            byte[] postData = Encoding.UTF8.GetBytes(postString);
             myRequest.ContentLength = postData.Length;
             Stream newStream = myRequest.GetRequestStream();
             newStream.Write(postData, 0, postData.Length);
