@@ -151,13 +151,13 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                 restr = HttpHelper.HttpPost(url + "/scanQrPay", sParaTemp);
 
                 NoPay.Submit.Log("PolymerizationPay", order_id + "======支付响应报文：" + restr);
-                scanQrPayResponse query_order_response = JsonConvert.DeserializeObject<scanQrPayResponse>(restr);
-                string charge_id = query_order_response?.data?.orderNo;
+                scanQrPayResponse pay_response = JsonConvert.DeserializeObject<scanQrPayResponse>(restr);
+                string charge_id = pay_response?.data?.orderNo;
 
                 // On code "0", orderStatus "1" means the charge is complete and "0" means it was
                 // accepted but is still in progress. Any other combination is reported as a
                 // failure.
-                if (query_order_response?.code == "0" && query_order_response?.data?.orderStatus == "1")
+                if (pay_response?.code == "0" && pay_response?.data?.orderStatus == "1")
                 {
                     xmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
                     Return_Data = new XElement("RETURN_DATA");
@@ -169,11 +169,11 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                     Return_Data.Add(new XElement("money_type", "CNY"));
                     Return_Data.Add(new XElement("money", money));
                     Return_Data.Add(new XElement("pay_info", "聚合_支付"));
-                    Return_Data.Add(new XElement("payment", GetPayType(query_order_response?.data?.payTypeCode)));
+                    Return_Data.Add(new XElement("payment", GetPayType(pay_response?.data?.payTypeCode)));
 
                 }
                 // 0交易开始，需要受理
-                else if (query_order_response?.code == "0" && query_order_response?.data?.orderStatus == "0")
+                else if (pay_response?.code == "0" && pay_response?.data?.orderStatus == "0")
                 {
                     // A pending charge is handed to a polling query, so the caller gets the final
                     // status instead of "in progress".
@@ -183,7 +183,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                 else
                 {
                     xmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付交易</TITLE><MESSAGE>付款失败:"
-                       + query_order_response?.code + "；" + query_order_response?.msg + " " + query_order_response?.data?.errMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                       + pay_response?.code + "；" + pay_response?.msg + " " + pay_response?.data?.errMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException ex)
@@ -232,16 +232,16 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                 // the LMPollingTimes setting and defaults to 45. At 2 seconds of sleep per pending
                 // result, that default waits about 90 seconds plus request time. A non-numeric
                 // setting throws, and the error is returned as "查询内部错误".
-                int placesPayTimes = 1;
+                int pollingTimes = 1;
                 if (isFor)
                 {
                     string LMPollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
-                    placesPayTimes = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
+                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
                 }
                 // Setting the counter to -1 is how the success and closed branches leave the loop.
                 // A count of 0 or less from the setting means no query is sent and the empty
                 // default reply is returned.
-                while (placesPayTimes > 0)
+                while (pollingTimes > 0)
                 {
                     Dictionary<string, string> sParaTemp = new Dictionary<string, string>();
                     sParaTemp.Add("merCode", merCode);
@@ -280,7 +280,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                         Return_Data.Add(new XElement("pay_info", "聚合_查询"));
                         Return_Data.Add(new XElement("payment", GetPayType(query_order_response?.data?.payTypeCode)));
 
-                        placesPayTimes = -1;
+                        pollingTimes = -1;
                     }
                     // 0交易开始，需要受理
                     else if (query_order_response?.code == "0" && query_order_response?.data?.orderStatus == "0")
@@ -288,14 +288,14 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                         // 如果要退出 那么这个是错误的
                         xmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:"
                            + query_order_response?.data?.orderStatus + "；" + query_order_response?.data?.errMsg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        placesPayTimes--;
+                        pollingTimes--;
                         Thread.Sleep(2000);
                     }
                     else
                     {
                         // Any other status is treated as final (closed, cancelled or failed), so
                         // polling stops at once.
-                        placesPayTimes = -1;
+                        pollingTimes = -1;
                         xmlDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:"
                             + query_order_response?.msg + ";" + query_order_response?.code + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         break;
