@@ -573,7 +573,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                                         var tb_str = billLine.Replace("\t", ",");
                                         bcPaydata.Add(tb_str);
 
-                                        var rcds = new OthpayRecord
+                                        var record = new OthpayRecord
                                         {
                                             Dt = Convert.ToDateTime(Convert.ToDateTime(endTime).ToString("yyyy-MM-dd HH:mm:ss")),
                                             ReqDt = DateTime.ParseExact(columns[5], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
@@ -595,23 +595,23 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                                         // not SUCCESS keeps the default Typ and Stt.
                                         if (((columns.Length > 2 ? columns[2] : "").Trim() == "PAY") && (status.Trim() == "SUCCESS"))
                                         {
-                                            rcds.Typ = (int)PayTransType.Sale;
-                                            rcds.Stt = 1;
+                                            record.Typ = (int)PayTransType.Sale;
+                                            record.Stt = 1;
                                         }
                                         else if (status.Trim() == "SUCCESS")
                                         {
-                                            rcds.Typ = (int)PayTransType.Reverse;
-                                            rcds.Stt = 2;
+                                            record.Typ = (int)PayTransType.Reverse;
+                                            record.Stt = 2;
                                         }
                                         // The fee keeps its sign, so a returned fee becomes
                                         // negative cents.
-                                        rcds.ServiceCharge = columns.Length > 7 ? Convert.ToInt32(Convert.ToDecimal(columns[7]) * 100) : 0;
+                                        record.ServiceCharge = columns.Length > 7 ? Convert.ToInt32(Convert.ToDecimal(columns[7]) * 100) : 0;
 
 
 
 
 
-                                        datas.Add(rcds);
+                                        datas.Add(record);
                                     }
                                 }
                         }
@@ -631,14 +631,13 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 }
 
 
-                var RecModeldatas = new PayBLL.PRIRODORPay.Model.RecModel
+                re.data = new PayBLL.PRIRODORPay.Model.RecModel
                 {
                     Act = MerPtcId,
                     CpnId = Cpnid,
                     Rcdata = datas,
                     BcPaydata = bcPaydata
                 };
-                re.data = RecModeldatas;
                 // Success is true only when the catch block did not set Message.
                 re.Success = string.IsNullOrEmpty(re.Message);
                 return Newtonsoft.Json.JsonConvert.SerializeObject(re);
@@ -973,10 +972,10 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
         {
             try
             {
-                string strCPay = Model.Utils.UrlEncode(requestXml, Encoding.GetEncoding("utf-8"));
-                string strBPayN = ("RSASignData=" + strCPay);
+                string encodedRequest = Model.Utils.UrlEncode(requestXml, Encoding.GetEncoding("utf-8"));
+                string postBody = ("RSASignData=" + encodedRequest);
                 var url = URL;
-                string strBPay = "";
+                string bankReply = "";
 
 
                 HttpWebRequest myReq = null;
@@ -993,16 +992,16 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 myReq.Timeout = TimeOut * 1000;
                 myReq.Method = "POST";
                 myReq.ContentType = "application/x-www-form-urlencoded";
-                byte[] postData = System.Text.Encoding.UTF8.GetBytes(strBPayN);
+                byte[] postData = System.Text.Encoding.UTF8.GetBytes(postBody);
                 myReq.ContentLength = postData.Length;
                 Stream newStream = myReq.GetRequestStream();
                 newStream.Write(postData, 0, postData.Length);
                 newStream.Close();
                 // The reply is decoded as GB2312, not UTF-8.
-                using (WebResponse res = myReq.GetResponse()) strBPay = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding("GB2312")).ReadToEnd().Trim();
+                using (WebResponse res = myReq.GetResponse()) bankReply = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding("GB2312")).ReadToEnd().Trim();
                 // The length header here is the UTF-8 byte count of the reply plus 14 for
                 // "AttachedVerify", as the signing frames do.
-                int lenth = System.Text.Encoding.GetEncoding("utf-8").GetBytes(strBPay).Length + 14;
+                int lenth = System.Text.Encoding.GetEncoding("utf-8").GetBytes(bankReply).Length + 14;
                 var l = 8 - lenth.ToString().Length;
                 string strLen = "";
                 for (int i = 0; i < l; i++)
@@ -1010,7 +1009,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                     strLen += "0";
                 }
                 strLen += lenth.ToString();
-                var rspStr = SocketTest.Send("127.0.0.1", Port, strLen + "AttachedVerify" + strBPay);
+                var rspStr = SocketTest.Send("127.0.0.1", Port, strLen + "AttachedVerify" + bankReply);
                 NoPay.Submit.Log("PRIRODORPay", " " + (typ == 2 ? "查询" : (typ == 1 ? "支付" : "退款")) + "===" + order_id + "银行返回明文:" + rspStr);
 
 
