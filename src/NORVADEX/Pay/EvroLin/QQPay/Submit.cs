@@ -95,29 +95,29 @@ namespace NORVADEX.Pay.EvroLin.QQPay
             // There are two status levels: return_code for the call itself and result_code for the
             // business outcome. A business failure is written as result_code holding err_code, so
             // that RETURN_DATA has no return_code element.
-            XElement reqData = XDocument.Parse(resp).Root;
-            if (reqData.Element("return_code").Value.Trim() != "SUCCESS")
+            XElement respData = XDocument.Parse(resp).Root;
+            if (respData.Element("return_code").Value.Trim() != "SUCCESS")
             {
-                RETURN_DATA.Add(new XElement("return_code", reqData.Element("return_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("return_msg").Value.Trim()));
+                RETURN_DATA.Add(new XElement("return_code", respData.Element("return_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("return_msg").Value.Trim()));
 
                 return xd;
             }
 
-            if (reqData.Element("result_code").Value.Trim() != "SUCCESS")
+            if (respData.Element("result_code").Value.Trim() != "SUCCESS")
             {
-                RETURN_DATA.Add(new XElement("result_code", reqData.Element("err_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("err_code_des").Value.Trim()));
+                RETURN_DATA.Add(new XElement("result_code", respData.Element("err_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("err_code_des").Value.Trim()));
 
                 return xd;
             }
 
             // An order that is not paid is written as result_code holding its trade_state.
-            string trade_state = ((string)reqData.Element("trade_state") ?? "").Trim();
+            string trade_state = ((string)respData.Element("trade_state") ?? "").Trim();
             if (trade_state != "SUCCESS")
             {
                 RETURN_DATA.Add(new XElement("result_code", trade_state));
-                RETURN_DATA.Add(new XElement("MESSAGE", ((string)reqData.Element("trade_state_desc") ?? "").Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", ((string)respData.Element("trade_state_desc") ?? "").Trim()));
 
                 return xd;
             }
@@ -127,9 +127,9 @@ namespace NORVADEX.Pay.EvroLin.QQPay
             RETURN_DATA.Add(new XElement("order_id", order_id));
             // pay_nd is the platform transaction_id, and money is the cash_fee the platform
             // reports, not the requested amount.
-            RETURN_DATA.Add(new XElement("pay_nd", reqData.Element("transaction_id").Value.Trim()));
+            RETURN_DATA.Add(new XElement("pay_nd", respData.Element("transaction_id").Value.Trim()));
             RETURN_DATA.Add(new XElement("money_type", "CNY"));
-            RETURN_DATA.Add(new XElement("money", reqData.Element("cash_fee").Value.Trim()));
+            RETURN_DATA.Add(new XElement("money", respData.Element("cash_fee").Value.Trim()));
             RETURN_DATA.Add(new XElement("pay_info", ""));
             RETURN_DATA.Add(new XElement("payment", "QQ钱包"));
             return xd;
@@ -186,26 +186,26 @@ namespace NORVADEX.Pay.EvroLin.QQPay
                 return xd;
             }
 
-            XElement reqData = XDocument.Parse(resp).Root;
-            if (reqData.Element("return_code").Value.Trim() != "SUCCESS")
+            XElement respData = XDocument.Parse(resp).Root;
+            if (respData.Element("return_code").Value.Trim() != "SUCCESS")
             {
-                RETURN_DATA.Add(new XElement("return_code", reqData.Element("return_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("return_msg").Value.Trim()));
+                RETURN_DATA.Add(new XElement("return_code", respData.Element("return_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("return_msg").Value.Trim()));
 
                 return xd;
             }
 
             // The payment outcome is not final here. SYSTEMERROR is answered with one order query.
             // USERPAYING polls the order while the customer confirms.
-            if (reqData.Element("result_code").Value.Trim() != "SUCCESS")
+            if (respData.Element("result_code").Value.Trim() != "SUCCESS")
             {
                 #region QQ等待用户输入密码状态
                 NORVADEX.Pay.EvroLin.PayRecord.QueryRecord par = new NORVADEX.Pay.EvroLin.PayRecord.QueryRecord();
-                if (reqData.Element("err_code").Value.Trim() == "SYSTEMERROR")
+                if (respData.Element("err_code").Value.Trim() == "SYSTEMERROR")
                 {
                     return this.Inquire(string.Empty, order_id, string.Empty, rec_organ, ref par);
                 }
-                if (reqData.Element("err_code").Value.Trim() == "USERPAYING")
+                if (respData.Element("err_code").Value.Trim() == "USERPAYING")
                 {
                     // The poll count comes from LMPollingTimes and falls back to 10 when missing
                     // or not a number. With the 2 s pause, 10 polls wait about 20 s plus request
@@ -239,17 +239,17 @@ namespace NORVADEX.Pay.EvroLin.QQPay
 
                 // This is reached for other err_codes, or when polling ran out. It reports the
                 // original pay error, not the last query.
-                RETURN_DATA.Add(new XElement("result_code", reqData.Element("err_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("err_code_des").Value.Trim()));
+                RETURN_DATA.Add(new XElement("result_code", respData.Element("err_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("err_code_des").Value.Trim()));
                 return xd;
             }
 
             RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
             RETURN_DATA.Add(new XElement("MESSAGE", ""));
             RETURN_DATA.Add(new XElement("order_id", order_id));
-            RETURN_DATA.Add(new XElement("pay_nd", reqData.Element("transaction_id").Value.Trim()));
+            RETURN_DATA.Add(new XElement("pay_nd", respData.Element("transaction_id").Value.Trim()));
             RETURN_DATA.Add(new XElement("money_type", "CNY"));
-            RETURN_DATA.Add(new XElement("money", reqData.Element("cash_fee").Value.Trim()));
+            RETURN_DATA.Add(new XElement("money", respData.Element("cash_fee").Value.Trim()));
             RETURN_DATA.Add(new XElement("pay_info", ""));
             RETURN_DATA.Add(new XElement("payment", "QQ钱包"));
 
@@ -303,26 +303,26 @@ namespace NORVADEX.Pay.EvroLin.QQPay
                 RETURN_DATA.Add(new XElement("MESSAGE", "获得支付结果失败"));
                 return xd;
             }
-            XElement reqData = XDocument.Parse(resp).Root;
-            if (reqData.Element("return_code").Value.Trim() != "SUCCESS")
+            XElement respData = XDocument.Parse(resp).Root;
+            if (respData.Element("return_code").Value.Trim() != "SUCCESS")
             {
-                RETURN_DATA.Add(new XElement("return_code", reqData.Element("return_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("return_msg").Value.Trim()));
+                RETURN_DATA.Add(new XElement("return_code", respData.Element("return_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("return_msg").Value.Trim()));
                 return xd;
             }
 
             // SYSTEMERROR is reported as the refund error. USERPAYING is handled as in Pay; the
             // document returned then comes from an order query on order_id and describes the order, not the refund.
-            if (reqData.Element("result_code").Value.Trim() != "SUCCESS")
+            if (respData.Element("result_code").Value.Trim() != "SUCCESS")
             {
                 NORVADEX.Pay.EvroLin.PayRecord.QueryRecord par = new NORVADEX.Pay.EvroLin.PayRecord.QueryRecord();
-                if (reqData.Element("err_code").Value.Trim() == "SYSTEMERROR")
+                if (respData.Element("err_code").Value.Trim() == "SYSTEMERROR")
                 {
-                    RETURN_DATA.Add(new XElement("result_code", reqData.Element("err_code").Value.Trim()));
-                    RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("err_code_des").Value.Trim()));
+                    RETURN_DATA.Add(new XElement("result_code", respData.Element("err_code").Value.Trim()));
+                    RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("err_code_des").Value.Trim()));
                     return xd;
                 }
-                else if (reqData.Element("err_code").Value.Trim() == "USERPAYING")
+                else if (respData.Element("err_code").Value.Trim() == "USERPAYING")
                 {
                     int times = 10;
                     try
@@ -346,8 +346,8 @@ namespace NORVADEX.Pay.EvroLin.QQPay
                     }
                 }
 
-                RETURN_DATA.Add(new XElement("result_code", reqData.Element("err_code").Value.Trim()));
-                RETURN_DATA.Add(new XElement("MESSAGE", reqData.Element("err_code_des").Value.Trim()));
+                RETURN_DATA.Add(new XElement("result_code", respData.Element("err_code").Value.Trim()));
+                RETURN_DATA.Add(new XElement("MESSAGE", respData.Element("err_code_des").Value.Trim()));
 
                 return xd;
             }
@@ -355,9 +355,9 @@ namespace NORVADEX.Pay.EvroLin.QQPay
             RETURN_DATA.Add(new XElement("return_code", "SUCCESS"));
             RETURN_DATA.Add(new XElement("MESSAGE", ""));
             RETURN_DATA.Add(new XElement("order_id", order_id));
-            RETURN_DATA.Add(new XElement("pay_nd", reqData.Element("transaction_id").Value.Trim()));
+            RETURN_DATA.Add(new XElement("pay_nd", respData.Element("transaction_id").Value.Trim()));
             RETURN_DATA.Add(new XElement("money_type", "CNY"));
-            RETURN_DATA.Add(new XElement("money", reqData.Element("cash_fee").Value.Trim()));
+            RETURN_DATA.Add(new XElement("money", respData.Element("cash_fee").Value.Trim()));
             RETURN_DATA.Add(new XElement("pay_info", ""));
             RETURN_DATA.Add(new XElement("payment", "QQ钱包"));
 
