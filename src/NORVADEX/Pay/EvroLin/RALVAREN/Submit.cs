@@ -110,7 +110,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 badic.Add("terminal_serialno", order_id);
                 // money is in fen and is divided as a decimal so cents are kept, e.g. 1234 becomes
                 // "12.34".
-                badic.Add("amount", Convert.ToDecimal(Convert.ToDecimal(money) / 100).ToString());
+                badic.Add("amount", (Convert.ToDecimal(money) / 100).ToString());
                 badic.Add("auth_code", authCode);
                 ///字段拼接
                 String signinfobig = Model.Tcp.GetsignSHA256WithRSA(badic, "");
@@ -125,14 +125,14 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     slenstr += "0";
                 }
                 slenstr += gbkStr.Length.ToString();
-                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr.ToString());
-                NoPay.Submit.Log("RALVAREN", "======" + order_id + "支付报文：" + slenstr + gbkStr.ToString());
+                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
+                NoPay.Submit.Log("RALVAREN", "======" + order_id + "支付报文：" + slenstr + gbkStr);
                 byte[] buf = new byte[6024];
                 // This is cached before sending so that a pay that times out or stays pending can
                 // still be queried. Query takes countno from this entry and refuses the order once
                 // the entry is gone after three days.
                 Common.DataCache.SetCache(order_id, countno, TimeSpan.FromDays(3));
-                string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
+                string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
                 NoPay.Submit.Log("RALVAREN", "======" + order_id + "支付响应：" + recData);
                 // This strips the six-character length prefix. A reply shorter than that throws
                 // and ends in the internal-error envelope.
@@ -267,7 +267,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     { "terminal_serialno",refund_id }
                 };
                 // refund_fee is in fen like money, e.g. 500 becomes "5".
-                badic.Add("amount", Convert.ToDecimal((refund_fee / 100)).ToString());
+                badic.Add("amount", (refund_fee / 100).ToString());
                 badic.Add("orderid", pay_nd);
                 String signinfobig = Model.Tcp.GetsignSHA256WithRSA(badic, "");
                 badic.Add("macdata", signinfobig);
@@ -279,10 +279,10 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     slenstr += "0";
                 }
                 slenstr += gbkStr.Length.ToString();
-                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr.ToString());
-                NoPay.Submit.Log("RALVAREN", "======" + order_id + "退款报文：" + slenstr + gbkStr.ToString());
+                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
+                NoPay.Submit.Log("RALVAREN", "======" + order_id + "退款报文：" + slenstr + gbkStr);
                 byte[] buf = new byte[6024];
-                string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
+                string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
                 string json = recData.Substring(6);
                 NoPay.Submit.Log("RALVAREN", "======" + order_id + "退款响应：" + recData);
                 RequestRoot rootdata = JsonConvert.DeserializeObject<RequestRoot>(json);
@@ -375,14 +375,14 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     slenstr += "0";
                 }
                 slenstr += gbkStr.Length.ToString();
-                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr.ToString());
-                NoPay.Submit.Log("RALVAREN", "======" + orderno + "查询报文：" + slenstr + gbkStr.ToString());
+                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
+                NoPay.Submit.Log("RALVAREN", "======" + orderno + "查询报文：" + slenstr + gbkStr);
                 byte[] buf = new byte[6024];
                 // The loop sleeps two seconds after each NP or RB reply, and any other code ends
                 // it. The last reply is returned even if it is still pending.
                 while (LMPollingTimes > 0)
                 {
-                    string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
+                    string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
                     string json = recData.Substring(6);
                     NoPay.Submit.Log("RALVAREN", "======" + orderno + "查询响应：" + recData);
                     rootdata = JsonConvert.DeserializeObject<RequestRoot>(json);
@@ -432,12 +432,12 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     slenstr += "0";
                 }
                 slenstr += gbkStr.Length.ToString();
-                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr.ToString());
-                NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询报文：" + slenstr + gbkStr.ToString());
+                Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
+                NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询报文：" + slenstr + gbkStr);
                 byte[] buf = new byte[6024];
                 while (RFDLMPollingTimes > 0)
                 {
-                    string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr.ToString());
+                    string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
                     string json = recData.Substring(6);
                     NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询响应：" + recData);
                     rootdata = JsonConvert.DeserializeObject<RequestRoot>(json);

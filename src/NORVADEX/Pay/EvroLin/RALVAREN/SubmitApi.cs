@@ -117,7 +117,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             try
             {    
                 //分
-                string _money = string.Format("{0:F}", Convert.ToDecimal(Convert.ToDecimal(money)/100) );
+                string _money = string.Format("{0:F}", Convert.ToDecimal(money)/100 );
                 SortedDictionary<string, string> dic = new SortedDictionary<string, string>();
                 dic.Add("paymode", "2");//2:农行扫码；3：农行二维码网银支付
                 dic.Add("transtype", "1");//1：消费；3：退货；4：预授权；5：应答查询
@@ -276,7 +276,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
             try
             {
                 // For example, a refund_fee of 250 becomes "2.50".
-                string _refund_fee = string.Format("{0:F}", Convert.ToDecimal(Convert.ToDecimal(refund_fee) / 100));
+                string _refund_fee = string.Format("{0:F}", refund_fee / 100);
                   
                 SortedDictionary<string, string> dic = new SortedDictionary<string, string>();
                 dic.Add("paymode", "2");//2:农行扫码；3：农行二维码网银支付
@@ -308,7 +308,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                     RETURN_DATA.Add(new XElement("money_type", "CNY"));
                     // Both money and refund_money echo refund_fee as passed in, in fen, not the
                     // gateway's amount.
-                    RETURN_DATA.Add(new XElement("money", Convert.ToDecimal(refund_fee).ToString()));
+                    RETURN_DATA.Add(new XElement("money", refund_fee.ToString()));
                     RETURN_DATA.Add(new XElement("refund_money", refund_fee));
                     RETURN_DATA.Add(new XElement("pay_info", ( "农行_退款")));
                     RETURN_DATA.Add(new XElement("payment", GetPayType(serializeRet.channelno)));
@@ -386,7 +386,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 dic.Add("terminal_serialno", orderno);//消费流水
                 // Queries sign with type "5" and a fixed amount of "0.00", because the request
                 // carries no amount.
-                var macdata = Model.Tcp.GetsignSHA256WithRSA("5" + "0.00".ToString() +orderno, publickey);
+                var macdata = Model.Tcp.GetsignSHA256WithRSA("5" + "0.00" +orderno, publickey);
                 dic.Add("macdata", macdata);
                 var xieyi = BseParms();
                 var sendPackage = Convert.ToBase64String(Encoding.UTF8.GetBytes("0004" + JsonConvert.SerializeObject(dic)));
@@ -435,7 +435,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 dic.Add("countno", countno);//终端计数器(N..21)//终端计数器:交易验证串：交易金额+交易参考号
                 dic.Add("countseq", "0");//8位终端流水(N.8)
                 dic.Add("terminal_serialno", orderno);//消费流水
-                var macdata = Model.Tcp.GetsignSHA256WithRSA("5" + "0.00".ToString() + orderno, publickey);
+                var macdata = Model.Tcp.GetsignSHA256WithRSA("5" + "0.00" + orderno, publickey);
                 dic.Add("macdata", macdata);
 
                 var xieyi = BseParms();
