@@ -124,18 +124,18 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
                 if (result["return_code"].ToString() == "SUCCESS" && result["result_code"].ToString() == "SUCCESS")
                 {
                     xd = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-                    XElement head = new XElement("RETURN_DATA");
-                    xd.Root.Add(new XElement("BODY", head));
-                    head.Add(new XElement("return_code", "SUCCESS"));
-                    head.Add(new XElement("MESSAGE", ""));
+                    XElement body = new XElement("RETURN_DATA");
+                    xd.Root.Add(new XElement("BODY", body));
+                    body.Add(new XElement("return_code", "SUCCESS"));
+                    body.Add(new XElement("MESSAGE", ""));
                     // On success the provider's transaction_id is returned as pay_nd.
-                    head.Add(new XElement("pay_nd", result["transaction_id"].ToString()));
-                    head.Add(new XElement("payment", "微信"));
-                    head.Add(new XElement("money_type", "CNY"));
-                    head.Add(new XElement("money", money));
-                    head.Add(new XElement("refund_fee", refund_fee));
+                    body.Add(new XElement("pay_nd", result["transaction_id"].ToString()));
+                    body.Add(new XElement("payment", "微信"));
+                    body.Add(new XElement("money_type", "CNY"));
+                    body.Add(new XElement("money", money));
+                    body.Add(new XElement("refund_fee", refund_fee));
 
-                    head.Add(new XElement("refund_info", ""));
+                    body.Add(new XElement("refund_info", ""));
                 } else
                 {
                     // Provider text is joined into the XML unescaped; a missing err_code_des key
@@ -496,8 +496,8 @@ namespace NORVADEX.Pay.EvroLin.RefundSpecial
             }
             string returnSign = dictionary["sign"].ToString();
             //内部再次生成sign
-            string cRsign = MakeSign(dictionary);
-            if (cRsign == returnSign)
+            string calSign = MakeSign(dictionary);
+            if (calSign == returnSign)
             {
                 return true;
             }
