@@ -741,10 +741,10 @@ namespace NORVADEX.Pay.EvroLin.RSCard
             // exact ordering.
             var objDicOrder = paramsMap.OrderBy(objDic => objDic.Key);
             StringBuilder prestr = new StringBuilder();
-            foreach (var objUrl in objDicOrder)
+            foreach (var pair in objDicOrder)
             {
-                var strPara = objUrl.Key;
-                var strArgs = objUrl.Value.ToString();
+                var strPara = pair.Key;
+                var strArgs = pair.Value.ToString();
                 prestr.Append(strPara + "=" + strArgs + "&");
             }
             // Drops the trailing "&": "a=1&b=2&" becomes "a=1&b=2".
