@@ -435,12 +435,12 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
         {
             // A plain call sends one query. With isFor the call polls up to LMPollingTimes rounds,
             // or 45 when that setting is empty. A non-numeric setting makes Convert.ToInt32 throw.
-            int nTimeout = 1;
+            int pollingTimes = 1;
             if (isFor)
             {
                 //轮询次数
                 string LMPollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
-                nTimeout = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
+                pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
             }
             var dic = BaseParams();
             dic.Add("service", "query_order_service");
@@ -452,9 +452,9 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
             dic.Add("sign", sign);
             ResposeModelQuery model = null;
             // The body and sign are built once before the loop and resent unchanged on every
-            // round. Setting nTimeout to -1 ends the loop on the first state other than "3". If
+            // round. Setting pollingTimes to -1 ends the loop on the first state other than "3". If
             // every round still returns "3", that last pending model is returned to the caller.
-            while (nTimeout-- > 0)
+            while (pollingTimes-- > 0)
             {
                 Stopwatch watch = new Stopwatch();
                 watch.Start();
@@ -471,7 +471,7 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
                     System.Threading.Thread.Sleep(2000);
                     continue;
                 }
-                nTimeout = -1;
+                pollingTimes = -1;
             }
             return model;
         }

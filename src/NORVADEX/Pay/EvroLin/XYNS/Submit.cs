@@ -268,8 +268,8 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             var responseString = "";
             try
             {
-                var timeOut = ConfigurationManager.AppSettings["LMPollingTimes"];
-                int count = Convert.ToInt32(string.IsNullOrEmpty(timeOut) ? "45" : timeOut);
+                var times = ConfigurationManager.AppSettings["LMPollingTimes"];
+                int count = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
                 while (count > 0)
                 {
                     Dictionary<string, string> ParamDict = new Dictionary<string, string>
