@@ -72,13 +72,13 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                         Token = GetToken();
                     }
                     string url = config.url + "/" + config.version + "/corporate-wallet/no/pass/consume";
-                    Dictionary<string, object> Tongji = new Dictionary<string, object>();
-                    Tongji.Add("transType", "upsp.pay");
-                    Tongji.Add("mchntOrderNo", order_id);
-                    Tongji.Add("mchntNoIn", config.mchntNoIn);
-                    Tongji.Add("transAmt", money);
-                    Tongji.Add("termNoIn", config.termNoIn);
-                    Tongji.Add("bizType", 0);
+                    Dictionary<string, object> paymap = new Dictionary<string, object>();
+                    paymap.Add("transType", "upsp.pay");
+                    paymap.Add("mchntOrderNo", order_id);
+                    paymap.Add("mchntNoIn", config.mchntNoIn);
+                    paymap.Add("transAmt", money);
+                    paymap.Add("termNoIn", config.termNoIn);
+                    paymap.Add("bizType", 0);
                     List<PostGoods> goodslist = new List<PostGoods>();
                     var act = ((PayRecordHelp)pr).ActGoods;
                     var isup = new GoodSHelper().Isup(goods_info, act, ref goodslist);
@@ -100,22 +100,22 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                             orderInfo = new UnOrderInfo { title = subject, description = subject },
                             goods = goodsl
                         };
-                        Tongji.Add("acqAddnData", Common.DESEncrypt.EncryptBase64(JsonConvert.SerializeObject(payinfo)));
+                        paymap.Add("acqAddnData", Common.DESEncrypt.EncryptBase64(JsonConvert.SerializeObject(payinfo)));
                     }
                     Dictionary<string, string> paramsMap = new Dictionary<string, string>();
                     paramsMap.Add("sourceIP", ip);
                     paramsMap.Add("deviceLocation", "+37.12/-121.23");
                     paramsMap.Add("deviceName", "iPhone");
                     string riskinfo = Common.DESEncrypt.EncryptBase64("{" + getParamSrc(paramsMap) + "}");//风控
-                    Tongji.Add("riskInfo", riskinfo);
+                    paymap.Add("riskInfo", riskinfo);
                     Dictionary<string, object> paramsMapEncrypt = new Dictionary<string, object>();
                     paramsMapEncrypt.Add("payToken", paytoken);
                     paramsMapEncrypt.Add("certNo", carno);
                     paramsMapEncrypt.Add("userName", username);
                     string encryptData = RSAUtil.Encrypt(JsonConvert.SerializeObject(paramsMapEncrypt), Convert.FromBase64String(config.publicKey));
-                    Tongji.Add("encryptData", encryptData);
+                    paymap.Add("encryptData", encryptData);
 
-                    string reqparams = JsonConvert.SerializeObject(Tongji);
+                    string reqparams = JsonConvert.SerializeObject(paymap);
                     NoPay.Submit.Log("UnionPayOCPay", order_id + "======支付请求riskInfo报文：" + JsonConvert.SerializeObject(paramsMap));
                     NoPay.Submit.Log("UnionPayOCPay", order_id + "======支付请求encryptData报文：" + encryptData);
                     NoPay.Submit.Log("UnionPayOCPay", order_id + "======支付请求报文：" + reqparams);
@@ -154,13 +154,13 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             string querymsg = "";
             try
             {
-                int timeout = 1;
+                int pollingTimes = 1;
                 if (isFor)
                 {
                     string times = ConfigurationManager.AppSettings["LMPollingTimes"];
-                    timeout = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
+                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
                 }
-                while (timeout > 0)
+                while (pollingTimes > 0)
                 {
                     if (string.IsNullOrEmpty(Token))
                     {
@@ -193,7 +193,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                                 if (upDiscountAmt > 0)
                                 {
                                     paydetail = paydetail + ",\"1\" : { \"type\" : 1, \"code\" : \"0\", \"name\" : \"平台补贴金额\", \"money\" : " + ((int)Decimal.Parse((upDiscountAmt).ToString())).ToString("F0") + " }";
-                                };
+                                }
                                 decimal merDiscountAmt = 0;
                                 if (!string.IsNullOrWhiteSpace(promotion.merDiscountAmt))
                                 {
@@ -202,7 +202,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                                 if (merDiscountAmt > 0)
                                 {
                                     paydetail = paydetail + ",\"2\" : { \"type\" : 2, \"code\" : \"0\", \"name\" : \"商户补贴金额\", \"money\" : " + ((int)Decimal.Parse((merDiscountAmt).ToString())).ToString("F0") + " }";
-                                };
+                                }
                                 paydetail = paydetail + "}";
                             }
                         }
@@ -219,16 +219,16 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
                         returnData.Add(new XElement("money", (Convert.ToDecimal(response?.amount) / 100).ToString()));
                         returnData.Add(new XElement("pay_info", "银联一码付_查询"));
                         returnData.Add(new XElement("payment", GetPayType()));
-                        timeout = -1;
+                        pollingTimes = -1;
                     }
                     else if (response?.respCode == "000000" && response?.orderStatus == "1")
                     {
                         xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.orderStatus + "；" + response?.respDesc + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        timeout = -1;
+                        pollingTimes = -1;
                     }
                     else
                     {
-                        timeout -= 5;
+                        pollingTimes -= 5;
                         xDoc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.respDesc + @";" + response?.respCode + "-" + response?.orderStatus + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         System.Threading.Thread.Sleep(2000);
                     }
@@ -363,8 +363,7 @@ namespace NORVADEX.Pay.EvroLin.UnionPayOCPay
             }
             System.Numerics.BigInteger tmp_num = System.Numerics.BigInteger.Parse(num);
             System.Numerics.BigInteger tmp = tmp_num - tmp_time;
-            string michengResult = preStr + tmp.ToString().PadLeft(num.Length - tmp_num.ToString().Length + tmp.ToString().Length, '0');
-            return michengResult;
+            return preStr + tmp.ToString().PadLeft(num.Length - tmp_num.ToString().Length + tmp.ToString().Length, '0');
         }
         /// <summary>
         /// 获取用户信息
