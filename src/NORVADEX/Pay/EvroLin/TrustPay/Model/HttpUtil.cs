@@ -40,15 +40,15 @@ namespace NORVADEX.Pay.EvroLin.TrustPay.Model
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Url);
 
-                int speroid = 20;
+                int timeOut = 20;
                 try
                 {
                     // Seconds from the "TimeOut" app setting; if it is absent or not a number the
                     // default of 20 stays.
-                    speroid = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
+                    timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
                 }
                 catch { }
-                req.Timeout = speroid * 1000;
+                req.Timeout = timeOut * 1000;
               
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded";

@@ -33,16 +33,16 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant.Model
             var ret = "";
             var req = (HttpWebRequest)WebRequest.Create(url);
 
-            var speroid = 20;
+            var timeOut = 20;
             try
             {
                 // Seconds from the "TimeOut" app setting; a missing or non-numeric value keeps the
                 // 20-second default.
-                speroid = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
+                timeOut = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
             }
             catch { }
             // HttpWebRequest wants milliseconds, so 20 becomes 20000.
-            req.Timeout = speroid * 1000;
+            req.Timeout = timeOut * 1000;
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
 
