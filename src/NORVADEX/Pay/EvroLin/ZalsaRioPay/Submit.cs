@@ -246,9 +246,9 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                     + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
-            XmlDocument ali = new XmlDocument();
-            ali.LoadXml(xd.ToString());
-            return ali;
+            XmlDocument ro = new XmlDocument();
+            ro.LoadXml(xd.ToString());
+            return ro;
         }
 
         /// <summary>
@@ -374,9 +374,9 @@ namespace NORVADEX.Pay.EvroLin.ZalsaRioPay
                     + "<MESSAGE>" + System.Security.SecurityElement.Escape(e.Message + e.InnerException?.Message + result) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
 
-            XmlDocument abc = new XmlDocument();
-            abc.LoadXml(xd.ToString());
-            return abc;
+            XmlDocument ro = new XmlDocument();
+            ro.LoadXml(xd.ToString());
+            return ro;
         }
 
         /// <summary>
