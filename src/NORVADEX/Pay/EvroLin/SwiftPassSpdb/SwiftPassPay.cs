@@ -231,11 +231,11 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + apiget) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             //返回数据
-            XmlDocument ret2 = new XmlDocument();
+            XmlDocument ret = new XmlDocument();
             // Every outcome, including errors, is returned as XML; errors use TYPE REMOTEACCESS
             // with CODE 200 and a title telling them apart.
-            ret2.LoadXml(doc.ToString());
-            return ret2;
+            ret.LoadXml(doc.ToString());
+            return ret;
         }
 
         /// <summary>

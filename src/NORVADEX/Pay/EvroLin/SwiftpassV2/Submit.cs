@@ -274,9 +274,9 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
             }
             // The LINQ document is serialized and reloaded, because the public methods return
             // System.Xml's XmlDocument.
-            XmlDocument ret_2 = new XmlDocument();
-            ret_2.LoadXml(doc.ToString());
-            return ret_2;
+            XmlDocument ret = new XmlDocument();
+            ret.LoadXml(doc.ToString());
+            return ret;
         }
         #endregion
         #region 查询
@@ -325,9 +325,9 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
-            XmlDocument ret_2 = new XmlDocument();
-            ret_2.LoadXml(doc.ToString());
-            return ret_2;
+            XmlDocument ret = new XmlDocument();
+            ret.LoadXml(doc.ToString());
+            return ret;
         }
         #endregion
         #region 退款
@@ -425,9 +425,9 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
-            XmlDocument ret_2 = new XmlDocument();
-            ret_2.LoadXml(doc.ToString());
-            return ret_2;
+            XmlDocument ret = new XmlDocument();
+            ret.LoadXml(doc.ToString());
+            return ret;
         }
         #endregion
         #region 撤销
@@ -514,9 +514,9 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>撤销内部错误</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex?.ToString() + ex.InnerException?.Message + ex_res) + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-TFBankPay", doc.ToString());
             }
-            XmlDocument ret_2 = new XmlDocument();
-            ret_2.LoadXml(doc.ToString());
-            return ret_2;
+            XmlDocument ret = new XmlDocument();
+            ret.LoadXml(doc.ToString());
+            return ret;
         }
         #endregion
         #region
