@@ -301,7 +301,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                 // sent as "1234".
                 int refundAmountCent = (int)refund_amount;
 
-                string terminalId2 = TerminalId;
+                string terminalId = TerminalId;
 
                 // 重复发起退款处理：首次发起后写入标记，重复发起则跳过退款API，通过退款查询确认
                 string cacheKey = "XYSQB_Refund_" + refund_id;
@@ -315,7 +315,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                 {
                     // 发现退款标记：可能是退款API在超时前已到达收钱吧，重新发起退款会报"重复lo_sn"
                     // 通过退款查询确认原始退款状态
-                    XYSQBResponse queryResult = PollRefundQuery(cachedTradeId, refund_id, channel, terminalId2);
+                    XYSQBResponse queryResult = PollRefundQuery(cachedTradeId, refund_id, channel, terminalId);
                     if (queryResult != null && queryResult.IsRefunded)
                     {
                         NoPay.Submit.Log("XYSQB", $"{refund_id} ======重复发起退款,退款查询确认已退款成功");
@@ -346,7 +346,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                     bizContent["order_id"] = refund_id;
                     bizContent["trade_id"] = pay_nd;
                     bizContent["amount"] = refundAmountCent.ToString();
-                    bizContent["terminal_id"] = terminalId2;
+                    bizContent["terminal_id"] = terminalId;
                     bizContent["business_format"] = BusinessFormat;
                     bizContent["organ_code"] = (!string.IsNullOrEmpty(OrganCode) ? OrganCode : rec_organ);
                     bizContent["operator_id"] = rec_man;
@@ -383,7 +383,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                     else if (resp.IsPending)
                     {
                         // 退款为 SECURITY_CHECK 进行中，需轮询退款查询确认最终状态
-                        XYSQBResponse refundQuery = PollRefundQuery(resp.TradeId, refund_id, channel, terminalId2);
+                        XYSQBResponse refundQuery = PollRefundQuery(resp.TradeId, refund_id, channel, terminalId);
                         if (refundQuery != null && refundQuery.IsRefunded)
                         {
                             BuildRefundSuccessXml(xe, refund_id, refundQuery);
