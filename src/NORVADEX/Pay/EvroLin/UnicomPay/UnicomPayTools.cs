@@ -172,8 +172,7 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             request.Timeout = oTimeOut * 1000;
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            string poststr = param;
-            byte[] postdatabyte = Encoding.Default.GetBytes(poststr);
+            byte[] postdatabyte = Encoding.Default.GetBytes(param);
             request.ContentLength = postdatabyte.Length;
 
             Stream stream;
@@ -234,8 +233,7 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             request.Timeout = oTimeOut * 1000;
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
-            string poststr = param;
-            byte[] postdatabyte = Encoding.UTF8.GetBytes(poststr);
+            byte[] postdatabyte = Encoding.UTF8.GetBytes(param);
             request.ContentLength = postdatabyte.Length;
                 
             Stream stream;

@@ -171,8 +171,7 @@ namespace NORVADEX.Pay.EvroLin.UnionWest
             request.Timeout = timeOut * 1000;
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            string paraUrlCoded = param;
-            byte[] payload = System.Text.Encoding.UTF8.GetBytes(paraUrlCoded);
+            byte[] payload = System.Text.Encoding.UTF8.GetBytes(param);
             request.ContentLength = payload.Length;
             Stream writer = request.GetRequestStream();
             writer.Write(payload, 0, payload.Length);

@@ -121,8 +121,7 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
             hwRequest.ContentType = "application/x-www-form-urlencoded";
             hwRequest.Headers.Add("x-apsignature", sign);
             hwRequest.Headers.Add("x-bankMchtId", merno);
-            string strBuff = param;
-            byte[] byteData = Encoding.UTF8.GetBytes(strBuff);
+            byte[] byteData = Encoding.UTF8.GetBytes(param);
             hwRequest.ContentLength = byteData.Length;
             Stream stPost = hwRequest.GetRequestStream();
             stPost.Write(byteData, 0, byteData.Length);

@@ -94,8 +94,7 @@ namespace NORVADEX.Pay.EvroLin.YouBabePay
             request.Timeout = timeout * 1000;
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            string para = param;
-            var payload = Encoding.UTF8.GetBytes(para);
+            var payload = Encoding.UTF8.GetBytes(param);
             request.ContentLength = payload.Length;
             Stream writer = request.GetRequestStream();
             writer.Write(payload, 0, payload.Length);
