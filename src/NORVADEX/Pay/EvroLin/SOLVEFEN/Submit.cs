@@ -68,7 +68,7 @@ namespace NORVADEX.Pay.EvroLin.SOLVEFEN
                 {
                     api_url = xml.Element("url")?.Value.Trim();
                     storeIdInfos = xml.Element("storeIdInfos")?.Value.Trim();
-                    privateKey = xml.Element("privateKey")?.Value.Trim(); ;
+                    privateKey = xml.Element("privateKey")?.Value.Trim();
                     publicKey = xml.Element("publicKey")?.Value.Trim();
 
                     // A null or empty JSON array leaves the merchant fields unset, which fails the

@@ -183,7 +183,7 @@ namespace NORVADEX.Pay.EvroLin.YSTPay
                 XmlDocument xd = new XmlDocument();
 
                 string errxml = "<RESPONSE>";
-                errxml = errxml + "<return_code>SYSTEM_ERROR</return_code>"; ;
+                errxml = errxml + "<return_code>SYSTEM_ERROR</return_code>";
                 errxml = errxml + "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE>";
                 errxml = errxml + "</RESPONSE>";
 

@@ -81,7 +81,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
 
                 //处理商品信息
                 List<UnGoodDetail> ylgoodinfosdetial = new List<UnGoodDetail>();
-                GoodsDetail zfbgoodDetail = new GoodsDetail(); ;
+                GoodsDetail zfbgoodDetail = new GoodsDetail();
                 List<GoodsInfo> aligoodinfos = new List<GoodsInfo>();
                 //处理 deail 商品信息
                 string actgoods = string.IsNullOrEmpty(Gds) ? pr.ActGoods : Gds;

@@ -25,7 +25,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay.Model
             }
             catch
             {
-            };
+            }
 
             // The setting is in seconds; 30 in config becomes 30000 ms here.
             request.Timeout = nTimeOutSecs * 1000; //设置连接超时时间
