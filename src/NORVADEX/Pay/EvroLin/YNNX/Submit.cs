@@ -138,7 +138,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 dicpay.Add("notifyUrl", "127.0.0.1");
 
 
-                string str = JsonConvert.SerializeObject(new ck<SortedDictionary<string, string>>(dicpay));
+                string str = JsonConvert.SerializeObject(new YNNXRequestRoot<SortedDictionary<string, string>>(dicpay));
                 //生成sign：使用SM2sign方法
                 string sign = SM2Util.Sign(str, prbk).ToUpper(); // 消息签名（使用私钥）
                 NoPay.Submit.Log("YNNXPay", order_id + "======支付报文：" + str + ",ip:" + Common.IPHelper.GetPid());
@@ -324,7 +324,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 dicpay.Add("ccy", "156");
                 dicpay.Add("notifyUrl", "127.0.0.1");
 
-                string str = JsonConvert.SerializeObject(new ck<SortedDictionary<string, string>>(dicpay));
+                string str = JsonConvert.SerializeObject(new YNNXRequestRoot<SortedDictionary<string, string>>(dicpay));
                 //生成sign：使用SM2sign方法
                 string sign = SM2Util.Sign(str, prbk).ToUpper(); // 消息签名
                 NoPay.Submit.Log("YNNXPay", order_id + "======退款报文：" + str);
@@ -408,7 +408,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 dicpay.Add("originTradeNo", order_id);
                 dicpay.Add("orderId", pay_nd);
                 dicpay.Add("totalAmt", money.ToString());
-                string str = JsonConvert.SerializeObject(new ck<SortedDictionary<string, string>>(dicpay));
+                string str = JsonConvert.SerializeObject(new YNNXRequestRoot<SortedDictionary<string, string>>(dicpay));
                 //生成sign：使用SM2sign方法
                 string sign = SM2Util.Sign(str, prbk).ToUpper(); // 消息签名
                 NoPay.Submit.Log("YNNXPay", order_id + "======撤销报文：" + str);
@@ -468,7 +468,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
             }
             SortedDictionary<string, string> dicpay = BaseParams("QueryTrxState", "050003");
             dicpay.Add("tradeNo", orderno);
-            string str = JsonConvert.SerializeObject(new ck<SortedDictionary<string, string>>(dicpay));
+            string str = JsonConvert.SerializeObject(new YNNXRequestRoot<SortedDictionary<string, string>>(dicpay));
             //生成sign：使用SM2sign方法
             string sign = SM2Util.Sign(str, prbk).ToUpper(); // 消息签名
             YNNXRoot resobj = new YNNXRoot();
@@ -521,7 +521,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
             int submitTimes = Convert.ToInt32(string.IsNullOrEmpty(times) ? "10" : times);
             SortedDictionary<string, string> dicpay = BaseParams("RefundQuery", "050003");
             dicpay.Add("tradeNo", orderno);
-            string str = JsonConvert.SerializeObject(new ck<SortedDictionary<string, string>>(dicpay));
+            string str = JsonConvert.SerializeObject(new YNNXRequestRoot<SortedDictionary<string, string>>(dicpay));
             //生成sign：使用SM2sign方法
             string sign = SM2Util.Sign(str, prbk).ToUpper(); // 消息签名
             YNNXRoot resobj = new YNNXRoot();

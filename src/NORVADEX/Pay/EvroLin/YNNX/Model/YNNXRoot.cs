@@ -3,9 +3,9 @@ namespace NORVADEX.Pay.EvroLin.YNNX.Model
     /// <summary>
     /// 请求报文外层：{"request":{...}}
     /// </summary>
-    public class ck<T>
+    public class YNNXRequestRoot<T>
     {
-        public ck(T request)
+        public YNNXRequestRoot(T request)
         {
             this.request = request;
         }
