@@ -278,7 +278,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     RETURN_DATA.Add(new XElement("payment",GetType(crdInfo_return.FirstOrDefault()?.AccType)));
                     RETURN_DATA.Add(new XElement("cardface", cardInfopwd.CardFace));
                    
-                    string blalance = string.Empty;
+                    string balance = string.Empty;
                     var xml_return = BalanceQuery(order_id,rec_device, crdType+"|"+cardid, oldpwd);
                     XmlNode returnCode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
                     if (returnCode != null && returnCode.InnerText == "SUCCESS")
@@ -286,10 +286,10 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
                         {
-                            blalance = moneynode.InnerText;
+                            balance = moneynode.InnerText;
                         }
                     }
-                    RETURN_DATA.Add(new XElement("balance",blalance));
+                    RETURN_DATA.Add(new XElement("balance",balance));
                 }
                 else
                 {
@@ -528,7 +528,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     RETURN_DATA.Add(new XElement("payment", GetType(crdInfo_return.FirstOrDefault()?.AccType)));
                     RETURN_DATA.Add(new XElement("cardface", cardInfopwd.CardFace));
 
-                    string blalance = string.Empty;
+                    string balance = string.Empty;
                     var xml_return = BalanceQuery(order_id, rec_device, crdType + "|" + cardid, oldpwd);
                     XmlNode returnCode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/return_code");
                     if (returnCode != null && returnCode.InnerText == "SUCCESS")
@@ -536,10 +536,10 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
                         {
-                            blalance = moneynode.InnerText;
+                            balance = moneynode.InnerText;
                         }
                     }
-                    RETURN_DATA.Add(new XElement("balance", blalance));
+                    RETURN_DATA.Add(new XElement("balance", balance));
 
                 }
                 else
@@ -871,7 +871,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                     RETURN_DATA.Add(new XElement("money", refund_fee));
                     RETURN_DATA.Add(new XElement("pay_info", "提货卡_退款"));
                     RETURN_DATA.Add(new XElement("payment", GetType(accobjlst.FirstOrDefault()?.AccType)));
-                    string blalance = string.Empty;
+                    string balance = string.Empty;
                     var cardId = string.Empty;
                     if(pay_nd.Contains(":"))
                     {
@@ -885,10 +885,10 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                         XmlNode moneynode = xml_return.SelectSingleNode("/WU_ROOT/BODY/RETURN_DATA/money");
                         if (moneynode != null)
                         {
-                            blalance = moneynode.InnerText;
+                            balance = moneynode.InnerText;
                         }
                     }
-                    RETURN_DATA.Add(new XElement("balance", blalance));
+                    RETURN_DATA.Add(new XElement("balance", balance));
                 }
                 else
                 {
