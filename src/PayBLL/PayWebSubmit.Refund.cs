@@ -73,40 +73,40 @@ namespace PayBLL
 
                 Goods_info = "[]";
             }
-            var aes = CustomParameterHelper.PayUrl ?? "";
-            if (this.Yun == "1" && !string.IsNullOrEmpty(aes))
+            var payUrl = CustomParameterHelper.PayUrl ?? "";
+            if (this.Yun == "1" && !string.IsNullOrEmpty(payUrl))
             {
                 var retrn_result = "";
-                Stopwatch tw = new Stopwatch();
-                tw.Start();
-                var redr = new TipResult().RunWithTry(x =>
+                Stopwatch sw = new Stopwatch();
+                sw.Start();
+                var remoteResult = new TipResult().RunWithTry(x =>
                 {
-                    var ssob = new SortedDictionary<string, string>();
+                    var sortedSN = new SortedDictionary<string, string>();
 
-                    ssob.Add("refund_id", Refund_id);
-                    ssob.Add("order_id", OrderId);
-                    ssob.Add("pay_nd", Pay_nd);
-                    ssob.Add("money", Money.ToString());
-                    ssob.Add("refund_fee", Refund_fee.ToString());
-                    ssob.Add("auth_type", Auth_type);
-                    ssob.Add("rec_organ", Rec_organ);
-                    ssob.Add("rec_device", Rec_device);
-                    ssob.Add("rec_man", Rec_man);
-                    ssob.Add("reason", Reason);
-                    ssob.Add("rfkey", Rfkey);
-                    ssob.Add("cpnId", CpnId);
-                    ssob.Add("area", Area);
+                    sortedSN.Add("refund_id", Refund_id);
+                    sortedSN.Add("order_id", OrderId);
+                    sortedSN.Add("pay_nd", Pay_nd);
+                    sortedSN.Add("money", Money.ToString());
+                    sortedSN.Add("refund_fee", Refund_fee.ToString());
+                    sortedSN.Add("auth_type", Auth_type);
+                    sortedSN.Add("rec_organ", Rec_organ);
+                    sortedSN.Add("rec_device", Rec_device);
+                    sortedSN.Add("rec_man", Rec_man);
+                    sortedSN.Add("reason", Reason);
+                    sortedSN.Add("rfkey", Rfkey);
+                    sortedSN.Add("cpnId", CpnId);
+                    sortedSN.Add("area", Area);
 
-                    retrn_result = new HttpHander().HttpGet(ssob, "Refund");
+                    retrn_result = new HttpHander().HttpGet(sortedSN, "Refund");
                 });
-                tw.Stop();
+                sw.Stop();
                 LoggerHelper.PayLog("Refund_Out_OnLine：" , Refund_id + "--OrderId：" + OrderId + "--Pay_nd:" + Pay_nd +
                  "--Money:" + Money +
                  "--Refund_fee:" + Refund_fee +
                  "--device:" + Rec_device +
                  "--man;" + Rec_man +
                  "--organ:" + Rec_organ
-                 + "---\n result:" + retrn_result + "\n" + redr.Message);
+                 + "---\n result:" + retrn_result + "\n" + remoteResult.Message);
                 return retrn_result;
             }
 
@@ -354,13 +354,13 @@ namespace PayBLL
                                         pr.Typ = Enum_PayTyp.REFUND;
                                         pr.TransID = "";
                                         pr.OrgID = Rec_organ;
-                                        var block = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode);
+                                        var defActMchin = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode);
                                         Enum_AuthType paytype = (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), Auth_type.Substring(7, 3));
                                         if (paytype != Enum_AuthType.WECHAT_JSAPI)
                                         {
-                                            block = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == paytype);
+                                            defActMchin = modelcache.cpnActMchinRcd.FirstOrDefault(a => a.PayChannel == paychannlcode && a.PayTyp == paytype);
                                         }
-                                        if (block == null)
+                                        if (defActMchin == null)
                                         {
                                             var channelRules = modelcache.actChannelCfgRul;
                                             DynamoDB.ActChannelCfgRul channelRule = null;
@@ -372,7 +372,7 @@ namespace PayBLL
                                                 }
                                                 if (channelRule != null)
                                                 {
-                                                    block = new DynamoDB.CpnActMchinRcd()
+                                                    defActMchin = new DynamoDB.CpnActMchinRcd()
                                                     {
                                                         PayChannel = channelRule.PayChannel,
                                                         PayTyp = channelRule.PayTyp,
@@ -380,7 +380,7 @@ namespace PayBLL
                                                         ActCfg = channelRule.ActCfg,
                                                     };
                                                 }
-                                                if (block == null)
+                                                if (defActMchin == null)
                                                 {
                                                     throw new Exception(OrderId + "当前订单无可用查询活动支付通道,无法进行退款操作");
                                                 }
@@ -393,10 +393,10 @@ namespace PayBLL
                                         }
                                         cpnMchinAcctRlt = new CpnActMchinRcd()
                                         {
-                                            PayTyp = block.PayTyp.GetValueToString(3),
+                                            PayTyp = defActMchin.PayTyp.GetValueToString(3),
                                             PayChannel = paychannlcode,
-                                            ActCfg = block.ActCfg,
-                                            Act = block.Act
+                                            ActCfg = defActMchin.ActCfg,
+                                            Act = defActMchin.Act
                                         };
                                     }
                                 }
@@ -429,8 +429,8 @@ namespace PayBLL
                                     pr.ERPCpnId = CpnId;
                                     pr.TransID = paymodel.TransID;
                                     pr.GodsInfo = Goods_info;
-                                    var combin = GetCpnActMchinRcd(paymodel.Act);
-                                    if (combin == null)  //当为活动配置时走以下分支
+                                    var actcfg = GetCpnActMchinRcd(paymodel.Act);
+                                    if (actcfg == null)  //当为活动配置时走以下分支
                                     {
                                         CpnActMchinRcd channelRcd = GetCpnActMchinRcdCh(paymodel.PayChannel, paymodel.PayTyp);
                                         if (channelRcd == null) //当为活动配置且活动失效或不存在时
@@ -450,9 +450,9 @@ namespace PayBLL
                                         cpnMchinAcctRlt = new CpnActMchinRcd()
                                         {
                                             PayTyp = paymodel.PayTyp,
-                                            PayChannel = combin.PayChannel,
-                                            ActCfg = combin.ActCfg,
-                                            Act = combin.Act
+                                            PayChannel = actcfg.PayChannel,
+                                            ActCfg = actcfg.ActCfg,
+                                            Act = actcfg.Act
                                         };
                                     }
                                 }
