@@ -116,7 +116,7 @@ namespace PayBLL
 
             var webresult = "";
 
-            QueryRecord prrx = null;
+            QueryRecord queryRecord = null;
             XmlDocument doc = new XmlDocument();
             System.Diagnostics.Stopwatch stopwatchx = new System.Diagnostics.Stopwatch();
             stopwatchx.Start(); //  开始监视代码运行时间
@@ -134,7 +134,7 @@ namespace PayBLL
 
                 //商户银行账户匹配
                 cpnmchinacctrlt = webres.cpnMchinAcctRlt;
-                prrx = webres.PrQueryRecord;
+                queryRecord = webres.PrQueryRecord;
                 filemingcg = webres.filename;
                 webresult = webres.result;
 
@@ -169,17 +169,17 @@ namespace PayBLL
             });
             stopwatchx.Stop(); //  停止监视
 
-            // prrx is assigned inside the delegate; if WxPay throws before that assignment, prrx
-            // is still null here and the record fields are skipped.
-            if (prrx != null)
+            // queryRecord is assigned inside the delegate; if WxPay throws before that assignment,
+            // queryRecord is still null here and the record fields are skipped.
+            if (queryRecord != null)
             {
-                prrx.ResTimes = Convert.ToInt32(stopwatchx.ElapsedMilliseconds);
+                queryRecord.ResTimes = Convert.ToInt32(stopwatchx.ElapsedMilliseconds);
                 //保存支付记录
-                prrx.Stt = resultMessx.Success ? prrx.Stt : Enum_PayStatuss.Exception;
+                queryRecord.Stt = resultMessx.Success ? queryRecord.Stt : Enum_PayStatuss.Exception;
                 // On success an existing record message is kept and the raw result fills it only when
                 // empty; on failure the captured error message replaces it.
-                prrx.Msg = resultMessx.Success ? (String.IsNullOrEmpty(prrx.Msg) ? webresult : prrx.Msg) : resultMessx?.Message;
-                prrx.ActCfg = filemingcg;
+                queryRecord.Msg = resultMessx.Success ? (String.IsNullOrEmpty(queryRecord.Msg) ? webresult : queryRecord.Msg) : resultMessx?.Message;
+                queryRecord.ActCfg = filemingcg;
             }
 
             var result = "";
@@ -189,8 +189,8 @@ namespace PayBLL
 
             if (resultMessx.Success) //没有异常
             {
-                prrx.Payinfo = GetXmlNode(webresult, "pay_info");
-                prrx.Payment = GetXmlNode(webresult, "payment");
+                queryRecord.Payinfo = GetXmlNode(webresult, "pay_info");
+                queryRecord.Payment = GetXmlNode(webresult, "payment");
                 result = webresult;
             }
             else
