@@ -100,8 +100,8 @@ namespace PayBLL
                                 var cpnmc = actCfg.cpnActMchinRcd.FirstOrDefault(a => a.Act == payjson.AC);
                                 if (cpnmc == null) //说明是活动支付的订单
                                 {
-                                    var actcahge = actCfg.actChannelCfgRul.FirstOrDefault(a => a.Act == payjson.AC);
-                                    if (actcahge != null)
+                                    var jsonRule = actCfg.actChannelCfgRul.FirstOrDefault(a => a.Act == payjson.AC);
+                                    if (jsonRule != null)
                                     {
                                         // The pay type and channel come from the polling JSON (EA
                                         // padded to 3 chars, EC). Only ActCfg and Act come from
@@ -110,8 +110,8 @@ namespace PayBLL
                                         {
                                             PayTyp = payjson.EA.GetValueToString(3),
                                             PayChannel = payjson.EC,
-                                            ActCfg = actcahge.ActCfg,
-                                            Act = actcahge.Act
+                                            ActCfg = jsonRule.ActCfg,
+                                            Act = jsonRule.Act
                                         };
                                     }
                                     else {
