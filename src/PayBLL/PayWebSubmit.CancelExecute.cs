@@ -44,8 +44,8 @@ namespace PayBLL
                     if (localRecord == null)
                     {
                         //先读取本地库再读取mysql
-                        string actCofgaid = "";
-                        var p = new PayLogHelper().RedActToMysql(aps.app.OrderId, aps.app.CpnId, aps.app.Area, ref actCofgaid);
+                        string msg = "";
+                        var p = new PayLogHelper().RedActToMysql(aps.app.OrderId, aps.app.CpnId, aps.app.Area, ref msg);
                         if (p == null)
                         {
                             var ch = new AcctHelper().GetPayChannel(aps.app.CpnId, aps.app.Area, aps.app.OrderId);
