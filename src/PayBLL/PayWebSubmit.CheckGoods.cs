@@ -323,27 +323,27 @@ namespace PayBLL
                             var indexarrs = new CsRedisHelper(13).StringGet<List<int>>(rdHashtable);
                             if (indexarrs == null) indexarrs = new List<int>();
                             //查询下标数组
-                            var agg = cpnActMchinRcds.Count();
+                            var accountCount = cpnActMchinRcds.Count();
                             {
                                 var rds = new Random();
-                                // A fresh queue gets distinct random indexes from 1 to agg-1 in
-                                // random order, with 0 always appended last. Stopping once agg-1
-                                // entries exist ensures the loop ends, because index 0 is never
-                                // drawn.
+                                // A fresh queue gets distinct random indexes from 1 to
+                                // accountCount-1 in random order, with 0 always appended last.
+                                // Stopping once accountCount-1 entries exist ensures the loop
+                                // ends, because index 0 is never drawn.
                                 if (indexarrs.Count == 0)
                                 {
                                     var indexit = 0;
                                     //随机生成下标数量--防止循环!
-                                    while (indexarrs.Count < agg)
+                                    while (indexarrs.Count < accountCount)
                                     {
-                                        var nValue = rds.Next(agg);
+                                        var nValue = rds.Next(accountCount);
                                         if (!indexarrs.Exists(x => x == nValue) && nValue != 0)
                                         {
                                             indexarrs.Add(nValue);
                                         }
                                         else
                                         {
-                                            if (indexarrs.Count >= agg - 1)
+                                            if (indexarrs.Count >= accountCount - 1)
                                                 break;
                                         }
                                         indexit++;
