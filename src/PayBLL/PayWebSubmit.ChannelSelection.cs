@@ -153,8 +153,8 @@ namespace PayBLL
                     // any 微支付 row at all counts together with any 银联二维码 row.
                     if (cpnActMchinRcdlist.FirstOrDefault((CpnActMchinRcd x) => x.PayTyp == Enum_AuthType.微支付) != null && cpnActMchinRcdlist.FirstOrDefault((CpnActMchinRcd x) => x.PayTyp == Enum_AuthType.银联二维码) != null)
                     {
-                        CsRedisHelper csRedisHelper2 = new CsRedisHelper(13);
-                        csRedisHelper2.KeyDelete(CpnId + "_" + Area);
+                        CsRedisHelper csRedisHelper = new CsRedisHelper(13);
+                        csRedisHelper.KeyDelete(CpnId + "_" + Area);
                         throw new Exception("无法同时支持京东支付或者银联支付,请前往支付平台进行处理");
                     }
                     if (cpnActMchinRcdlist.FirstOrDefault((CpnActMchinRcd x) => x.PayTyp == Enum_AuthType.微支付) != null)
@@ -186,8 +186,8 @@ namespace PayBLL
                     // corrected.
                     if (cpnActMchinRcdlist.Where((CpnActMchinRcd x) => x.PayTyp == paytype).Count() >= 2)
                     {
-                        CsRedisHelper csRedisHelper3 = new CsRedisHelper(13);
-                        csRedisHelper3.KeyDelete(CpnId + "_" + Area);
+                        CsRedisHelper csRedisHelper = new CsRedisHelper(13);
+                        csRedisHelper.KeyDelete(CpnId + "_" + Area);
                         throw new Exception("当前使用的是自主选择通道,无法同时支持多通道,请前往支付平台进行处理");
                     }
                     cpnActMchinRcd = cpnActMchinRcdlist.FirstOrDefault((CpnActMchinRcd x) => x.PayTyp == paytype);
