@@ -197,8 +197,8 @@ namespace PayBLL
 				// Random.Next(1, 10) gives an expiry of 1 to 9 whole minutes, because the upper
 				// bound is exclusive. Cache failures are ignored, so payment does not depend on
 				// Redis being available.
-				Utility.StackExchangeRedis.CsRedisHelper hh = new Utility.StackExchangeRedis.CsRedisHelper(13);
-				hh.StringSet<NORVADEX.Pay.EvroLin.PayRecord.PayRecordHelp>(pr.PayID, pr, TimeSpan.FromMinutes(new Random().Next(1, 10)));
+				Utility.StackExchangeRedis.CsRedisHelper redisHelper = new Utility.StackExchangeRedis.CsRedisHelper(13);
+				redisHelper.StringSet<NORVADEX.Pay.EvroLin.PayRecord.PayRecordHelp>(pr.PayID, pr, TimeSpan.FromMinutes(new Random().Next(1, 10)));
 			}
 			catch (Exception)
 			{
