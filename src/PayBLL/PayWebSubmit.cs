@@ -621,8 +621,8 @@ namespace PayBLL
         {
             // The first three characters of the enum's string value are compared against the
             // whitelist.
-            var _hex = Common.EnumHelper.GetValueToString(paytype, 3);
-            return _hex == "001" || _hex == "002" || _hex == "003" || _hex == "005";
+            var payTypeCode = Common.EnumHelper.GetValueToString(paytype, 3);
+            return payTypeCode == "001" || payTypeCode == "002" || payTypeCode == "003" || payTypeCode == "005";
         }
         #endregion
         #region 刷脸入口
