@@ -209,7 +209,7 @@ namespace PayBLL
                     webconfig = sw.ToString();
                 }
             }
-            catch (Exception ss)
+            catch (Exception ex)
             {
 
 
@@ -223,8 +223,7 @@ namespace PayBLL
                 if (CacheList != null)
                 {
                     var CacheLists = (List<PayMachineRcdACT>)CacheList;
-                    List<PayMachineRcdACT> ListModelNew = CacheLists;
-                    if (!ListModelNew.Exists(p => p.CpnId == CpnId && p.Port == Area))
+                    if (!CacheLists.Exists(p => p.CpnId == CpnId && p.Port == Area))
                     {
                         CacheLists.Add(new PayMachineRcdACT()
                         {
