@@ -189,7 +189,7 @@ namespace PayBLL
                 // before the cloud check sees it.
                 if (this.Auth_type != "0100065018" && this.Auth_type != "0100015000")
                 {
-                    this.Goods_info = System.Text.RegularExpressions.Regex.Replace(this.Goods_info, @"(?<=(goods_name))[.\s\S]*?(?=(price))", "\":\"商品名称\", \"", System.Text.RegularExpressions.RegexOptions.Singleline); ;
+                    this.Goods_info = System.Text.RegularExpressions.Regex.Replace(this.Goods_info, @"(?<=(goods_name))[.\s\S]*?(?=(price))", "\":\"商品名称\", \"", System.Text.RegularExpressions.RegexOptions.Singleline);
                 }
                 PayModel.ActCfg actCfg = new PayModel.ActCfg();
                 // The cloud goods check is tried first. A non-null result marks the order with
@@ -517,8 +517,7 @@ namespace PayBLL
                         result = new NORVADEX.Pay.EvroLin.Witeoff.Submit(rec_organ, file).Prepare(auth_code, phone, money, auth_type, remrk).InnerXml;
                         break;
                     default:
-                        string strResult = "当前支付代码--" + auth_type + "--不支持,系统暂未对接该支付代码渠道,或前置机版本未升级,请联系支付管理员";
-                        throw new Exception(strResult);
+                        throw new Exception("当前支付代码--" + auth_type + "--不支持,系统暂未对接该支付代码渠道,或前置机版本未升级,请联系支付管理员");
                 }
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("GetPrepare_Params_OutStr", "auth_type:" + auth_type + "auth_code:" + auth_code + "rec_organ:" + rec_organ + "--cpnId:" + cpnId + "--area:" + area + "--auth_type:" + auth_type + "result:" + result);
                 return result;
