@@ -488,7 +488,7 @@ namespace PayBLL.NXPay
             @params.put("orderAmt", "0.01");
             @params.put("orderDesc", "测试");
             @params.put("notifyUrl", "http://testpay.test.cn/mvc/test.do");
-            @params.put("reqTime", "20200712103647"); ;
+            @params.put("reqTime", "20200712103647");
             ScrcuRequest scrcuRequest = new ScrcuRequest(@params);// 交易请求参数放置
             Submit.Log("NXPay", " 支付请求报文：" + JsonConvert.SerializeObject(@params));
             scrcuRequest.setRequestParam(scrcuRequest, "devFpId", "12345678900987654321123456789009");
