@@ -382,19 +382,19 @@ namespace PayBLL.NXPay
                 hashtable.Add("origReqTime", "");//可选
                 hashtable.Add("reqTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
 
-                NXRequestModel nXRequestModels = Tools.getJsonParam(hashtable, appId, appSecret);
-                Tuple<string, string> tuple1 = Tools.GetBody_fmkey(nXRequestModels.body, pubk, prik);
+                NXRequestModel nXRequestModel = Tools.getJsonParam(hashtable, appId, appSecret);
+                Tuple<string, string> tuple = Tools.GetBody_fmkey(nXRequestModel.body, pubk, prik);
 
-                nXRequestModels.body = tuple1.Item1;
-                nXRequestModels.header.Add("fmKey", tuple1.Item2);
-                string signData1 = Tools.GetSignData(nXRequestModels.header, tuple1.Item1, signPubk, signPrik);
-                nXRequestModels.header.Add("signData", signData1);
+                nXRequestModel.body = tuple.Item1;
+                nXRequestModel.header.Add("fmKey", tuple.Item2);
+                string signData = Tools.GetSignData(nXRequestModel.header, tuple.Item1, signPubk, signPrik);
+                nXRequestModel.header.Add("signData", signData);
                 // The same signed request (same reqSsn, reqTime, fmKey and signData) is posted on
                 // every round. A header errorCode other than "0000000000" neither sleeps nor stops
                 // the loop, so the next attempt follows at once.
                 while (executeTimes-- > 0)
                 {
-                    string res = HttpUtil.HttpPost(apiurl + query_url, JsonConvert.SerializeObject(nXRequestModels));
+                    string res = HttpUtil.HttpPost(apiurl + query_url, JsonConvert.SerializeObject(nXRequestModel));
                     NoPaySubmit.Log("NXPay", origReqSsn + "查询响应：" + res);
                     JObject response = JObject.Parse(res);
                     if (response["header"]["errorCode"].ToString() == "0000000000")
