@@ -291,12 +291,9 @@ namespace PayBLL
         {
 
             // 获取账户文件
-            Enum_ChannelType channelType = (Enum_ChannelType)Enum.Parse(typeof(Enum_ChannelType), "00052");
-            // The channel is parsed from the fixed string "00052" just above. Enum.Parse reads an
-            // all-digit string as the underlying number, so leading zeros do not matter; the
-            // account is looked up by that channel together with the COUPON auth type.
-            Enum_AuthType authtype = Enum_AuthType.COUPON;
-            cpnMchinAcctRlt = GetCpnActMchinRcd(authtype, channelType);
+            Enum_ChannelType channelType = Enum_ChannelType.XYPay;
+            // The account is looked up by the XYPay channel together with the COUPON auth type.
+            cpnMchinAcctRlt = GetCpnActMchinRcd(Enum_AuthType.COUPON, channelType);
             // ActCfg is the account configuration file name handed to XYPay.Submit. The record
             // itself is also returned through the out parameter.
             return cpnMchinAcctRlt.ActCfg;
