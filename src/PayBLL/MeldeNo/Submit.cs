@@ -128,8 +128,7 @@ namespace PayBLL.MeldeNo
                     // request carries no goods field at all.
                     if (goodinfos.Count > 0)
                     {
-                        string gj = JsonConvert.SerializeObject(goodinfos);
-                        NoPaySubmit.Log("RenlaVan", order_id + "单品优惠：" + gj);
+                        NoPaySubmit.Log("RenlaVan", order_id + "单品优惠：" + JsonConvert.SerializeObject(goodinfos));
                         posData.Add("goods_detail", goodinfos);
                     }
                 }
