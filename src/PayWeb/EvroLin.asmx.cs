@@ -212,9 +212,9 @@ namespace PayWeb
             }
             catch (Exception ex)
             {
-                string str2 = @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
+                string str = @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Systemerrorlog", order_id + "--系统异常：" + ex.Message + ex.InnerException?.Message);
-                return str2;
+                return str;
             }
         }
 
@@ -235,9 +235,9 @@ namespace PayWeb
             }
             catch (Exception ex)
             {
-                string str2 = @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
+                string str = @"<WU_ROOT><BODY><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + ex.InnerException?.Message + @"</MESSAGE></HEAD></BODY></WU_ROOT>";
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("Systemerrorlog", order_id + "--系统异常：" + ex.Message + ex.InnerException?.Message);
-                return str2;
+                return str;
             }
         }
 
