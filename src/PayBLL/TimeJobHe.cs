@@ -80,20 +80,20 @@ namespace PayBLL
 
                 try
                 {
-                    HttpWebRequest Ac = (HttpWebRequest)WebRequest.Create(url);
-                    Ac.Method = "POST";
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                    request.Method = "POST";
 
-                    Ac.ContentType = "application/json; charset=utf-8";
-                    Ac.Timeout = 5000;
-                    Ac.ReadWriteTimeout = 5000;
+                    request.ContentType = "application/json; charset=utf-8";
+                    request.Timeout = 5000;
+                    request.ReadWriteTimeout = 5000;
                     string data = JsonConvert.SerializeObject(body);
                     byte[] bytes = Encoding.UTF8.GetBytes(data);
-                    Ac.ContentLength = bytes.Length;
-                    using (Stream stream = Ac.GetRequestStream())
+                    request.ContentLength = bytes.Length;
+                    using (Stream stream = request.GetRequestStream())
                     {
                         stream.Write(bytes, 0, bytes.Length);
                     }
-                    using (HttpWebResponse response = (HttpWebResponse)Ac.GetResponse())
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
                         Stream responseStream = response.GetResponseStream();
                         StreamReader streamReader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
@@ -123,9 +123,9 @@ namespace PayBLL
                         LoggerHelper.Log("调用中央控制器失败：" + JsonConvert.SerializeObject(ex));
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    LoggerHelper.Log("注册请求异常：" + JsonConvert.SerializeObject(ex2));
+                    LoggerHelper.Log("注册请求异常：" + JsonConvert.SerializeObject(ex));
                 }
             }
             catch (Exception e)
