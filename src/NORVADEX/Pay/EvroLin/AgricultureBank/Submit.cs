@@ -213,9 +213,9 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                     NoPay.Submit.Log("AgricultureBank", order_id + "======查询请求报文：" + jsonstr);
                     returnStr = HttpHelper.HttpPost(url + "/orderquery", jsonstr);
                     NoPay.Submit.Log("AgricultureBank", order_id + "======查询响应报文：" + returnStr);
-                    queryResponse payInfo1 = JsonConvert.DeserializeObject<queryResponse>(returnStr);
+                    queryResponse payInfo = JsonConvert.DeserializeObject<queryResponse>(returnStr);
                     //成功
-                    if (payInfo1?.code == "SUCCESS" && payInfo1?.is_need_query == "N" && payInfo1?.trade_state == "SUCCESS")
+                    if (payInfo?.code == "SUCCESS" && payInfo?.is_need_query == "N" && payInfo?.trade_state == "SUCCESS")
                     {
                         doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
                         data = new XElement("RETURN_DATA");
@@ -224,29 +224,29 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                         data.Add(new XElement("return_msg", ""));
                         data.Add(new XElement("order_id", order_id));
                         data.Add(new XElement("pay_detail", ""));
-                        data.Add(new XElement("pay_nd", payInfo1?.transaction_id)); //交易流水号
+                        data.Add(new XElement("pay_nd", payInfo?.transaction_id)); //交易流水号
                         data.Add(new XElement("money_type", "CNY"));
-                        data.Add(new XElement("money", payInfo1?.total_fee));
+                        data.Add(new XElement("money", payInfo?.total_fee));
                         data.Add(new XElement("pay_info", "农行_查询"));
-                        data.Add(new XElement("payment", GetPayType(payInfo1?.trade_type)));
+                        data.Add(new XElement("payment", GetPayType(payInfo?.trade_type)));
                         // Setting -1 ends the while loop, because the loop only runs while times
                         // is above zero.
                         times = -1;
                     }
-                    else if (payInfo1?.code == "SUCCESS" && payInfo1?.is_need_query == "Y" && payInfo1?.trade_state == "PROCESSING")
+                    else if (payInfo?.code == "SUCCESS" && payInfo?.is_need_query == "Y" && payInfo?.trade_state == "PROCESSING")
                     {
                         //继续查询
                         times--;
                         // The pending message is written on every round. If all rounds run out
                         // while the order is still PROCESSING, this is the reply the caller gets.
-                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:{payInfo1?.message}_；{payInfo1?.code}_:交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:{payInfo?.message}_；{payInfo?.code}_:交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         // Fixed 2 second gap between status queries. This blocks the calling
                         // thread.
                         System.Threading.Thread.Sleep(2000);
                     }
                     else
                     {
-                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:{payInfo1?.message}_；{payInfo1?.code}_</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:{payInfo?.message}_；{payInfo?.code}_</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         times = -1;
                     }
                 }
@@ -292,9 +292,9 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                     NoPay.Submit.Log("AgricultureBank", order_id + "======退款查询请求报文：" + jsonstr);
                     returnStr = HttpHelper.HttpPost(url + "/refundquery", jsonstr);
                     NoPay.Submit.Log("AgricultureBank", order_id + "======退款查询响应报文：" + returnStr);
-                    queryrefundResponse payInfo1 = JsonConvert.DeserializeObject<queryrefundResponse>(returnStr);
+                    queryrefundResponse payInfo = JsonConvert.DeserializeObject<queryrefundResponse>(returnStr);
                     //成功
-                    if (payInfo1?.code == "SUCCESS" && payInfo1?.trade_state == "SUCCESS")
+                    if (payInfo?.code == "SUCCESS" && payInfo?.trade_state == "SUCCESS")
                     {
                         doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
                         data = new XElement("RETURN_DATA");
@@ -305,21 +305,21 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                         data.Add(new XElement("pay_detail", ""));
                         data.Add(new XElement("pay_nd", ""));
                         data.Add(new XElement("money_type", "CNY"));
-                        data.Add(new XElement("money", payInfo1?.refund_id));
+                        data.Add(new XElement("money", payInfo?.refund_id));
                         data.Add(new XElement("pay_info", "农行_退款查询"));
-                        data.Add(new XElement("payment", GetPayType(payInfo1?.trade_type)));
+                        data.Add(new XElement("payment", GetPayType(payInfo?.trade_type)));
                         times = -1;
                     }
-                    else if (payInfo1?.code == "SUCCESS" && payInfo1?.trade_state == "PROCESSING")
+                    else if (payInfo?.code == "SUCCESS" && payInfo?.trade_state == "PROCESSING")
                     {
                         //继续查询
                         times--;
-                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:{payInfo1?.message}_；{payInfo1?.code}_:交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:{payInfo?.message}_；{payInfo?.code}_:交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         System.Threading.Thread.Sleep(2000);
                     }
                     else
                     {
-                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:{payInfo1?.message}_；{payInfo1?.code}_</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                        doc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>查询失败:{payInfo?.message}_；{payInfo?.code}_</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         // The break leaves the loop at once. Setting times to -1 would also end it
                         // on the next check.
                         times = -1; break;
@@ -481,10 +481,10 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
             Dictionary<string, string> sPara = new Dictionary<string, string>();
             // Keys are sorted with the default string comparer so the signed text follows one
             // fixed key order, whatever order the caller added the entries in.
-            var b = param.OrderBy(s => s.Key);
+            var sortedParams = param.OrderBy(s => s.Key);
             StringBuilder prestr = new StringBuilder();
             bool hasParam = false;
-            foreach (var item in b)
+            foreach (var item in sortedParams)
             {
                 string key = item.Key;
                 string value = item.Value;
