@@ -116,8 +116,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
                         // becomes 12.34. A null total_fee converts to 0.
                         bodyxe.Add(new XElement("money", Convert.ToDecimal(responseRoot.total_fee) / 100));
                         bodyxe.Add(new XElement("pay_info", "农行_支付"));
-                        var payname = GetPayType(responseRoot.trade_type);
-                        bodyxe.Add(new XElement("payment", payname));
+                        bodyxe.Add(new XElement("payment", GetPayType(responseRoot.trade_type)));
                     }
                     else
                     {
@@ -194,8 +193,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
                         bodyxe.Add(new XElement("money_type", "CNY"));
                         bodyxe.Add(new XElement("money", Convert.ToDecimal(responseRoot.total_fee) / 100));
                         bodyxe.Add(new XElement("pay_info", "农行_支付"));
-                        var payname = GetPayType(responseRoot.trade_type);
-                        bodyxe.Add(new XElement("payment", payname));
+                        bodyxe.Add(new XElement("payment", GetPayType(responseRoot.trade_type)));
                     }
                     else
                     { 
@@ -281,8 +279,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPay
                         // from the response. It is in fen, so 500 is reported as 5.
                         bodyxe.Add(new XElement("money", Convert.ToDecimal(refund_fee) / 100));
                         bodyxe.Add(new XElement("pay_info", "农行_支付"));
-                        var payname = GetPayType(responseRoot.trade_type);
-                        bodyxe.Add(new XElement("payment", payname));
+                        bodyxe.Add(new XElement("payment", GetPayType(responseRoot.trade_type)));
                     }
                     else
                     {

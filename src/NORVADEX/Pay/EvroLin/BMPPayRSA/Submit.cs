@@ -135,8 +135,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", Convert.ToDecimal(resp.total_fee) / 100));
                         body.Add(new XElement("pay_info", "邮储_支付"));
-                        string payType = GetPayType(resp.trade_type);
-                        body.Add(new XElement("payment", payType));
+                        body.Add(new XElement("payment", GetPayType(resp.trade_type)));
                     }
                     else if (resp.trade_state == "PROCESSING")
                     {
@@ -209,8 +208,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", Convert.ToDecimal(resp.total_fee) / 100));
                         body.Add(new XElement("pay_info", "农行_支付"));
-                        string payType = GetPayType(resp.trade_type);
-                        body.Add(new XElement("payment", payType));
+                        body.Add(new XElement("payment", GetPayType(resp.trade_type)));
 
                     }
                     else
@@ -300,8 +298,7 @@ namespace NORVADEX.Pay.EvroLin.BMPPayRSA
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", Convert.ToDecimal(refund_fee) / 100));
                         body.Add(new XElement("pay_info", "农行_支付"));
-                        string payType = GetPayType(refundQuery.trade_type);
-                        body.Add(new XElement("payment", payType));
+                        body.Add(new XElement("payment", GetPayType(refundQuery.trade_type)));
                     }
                     else
                     {
