@@ -138,14 +138,14 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                     cacheRedis.StringSet($"{order_id}_BOCPay", DateTime.Now.ToString("yyyyMMdd"));
                 }
                 var path = "/api/pmssMpng/MPNG210002/v1";
-                Dictionary<string, string> requestDate = new Dictionary<string, string>();
-                requestDate.Add("app_id", appid);
+                Dictionary<string, string> requestParams = new Dictionary<string, string>();
+                requestParams.Add("app_id", appid);
                 // msg_id is the Unix time in whole seconds, so two requests in the same second
                 // carry the same value.
-                requestDate.Add("msg_id", GetTimeStamp());
-                requestDate.Add("fmt_type", "JSON");
-                requestDate.Add("charset", "UTF-8");
-                requestDate.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                requestParams.Add("msg_id", GetTimeStamp());
+                requestParams.Add("fmt_type", "JSON");
+                requestParams.Add("charset", "UTF-8");
+                requestParams.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 Dictionary<string, object> biz_content = new Dictionary<string, object>();
                 Dictionary<string, string> req_head = new Dictionary<string, string>();
                 req_head.Add("trans_time", DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -171,14 +171,14 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                 biz_content.Add("req_body", req_body);
                 // biz_content must be serialized before signing, because the signature covers its
                 // exact JSON text. Changing it after signing would make the signature invalid.
-                requestDate.Add("biz_content", JsonConvert.SerializeObject(biz_content));
-                string param = getParamSrc(path, requestDate);
+                requestParams.Add("biz_content", JsonConvert.SerializeObject(biz_content));
+                string param = getParamSrc(path, requestParams);
                 // The sign entry is added only after the parameter string is built, so the
                 // signature never covers itself.
-                requestDate.Add("sign", Sign(param, Privatekey, "UTF-8"));
-                var requestData = JsonConvert.SerializeObject(requestDate);
+                requestParams.Add("sign", Sign(param, Privatekey, "UTF-8"));
+                var requestData = JsonConvert.SerializeObject(requestParams);
                 NoPay.Submit.Log("BOCPay", $"{order_id}======支付请求报文：{requestData}");
-                respon = HttpHelper.HttpPost(url + path, requestDate);
+                respon = HttpHelper.HttpPost(url + path, requestParams);
                 NoPay.Submit.Log("BOCPay", $"{order_id}======支付响应报文：{respon}");
                 var payRes = JsonConvert.DeserializeObject<Model.payResponseData>(respon);
                 // response_status describes the call, and biz_state describes the payment. Success
@@ -300,12 +300,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                 while (number > 0)
                 {
                     var path = "/api/pmssMpng/MPNG020702/v1";
-                    Dictionary<string, string> requestDate = new Dictionary<string, string>();
-                    requestDate.Add("app_id", appid);
-                    requestDate.Add("msg_id", GetTimeStamp());
-                    requestDate.Add("fmt_type", "JSON");
-                    requestDate.Add("charset", "UTF-8");
-                    requestDate.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    Dictionary<string, string> requestParams = new Dictionary<string, string>();
+                    requestParams.Add("app_id", appid);
+                    requestParams.Add("msg_id", GetTimeStamp());
+                    requestParams.Add("fmt_type", "JSON");
+                    requestParams.Add("charset", "UTF-8");
+                    requestParams.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     Dictionary<string, object> biz_content = new Dictionary<string, object>();
                     Dictionary<string, string> req_head = new Dictionary<string, string>();
                     req_head.Add("trans_time", DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -317,12 +317,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                     req_body.Add("tran_scene", "B2C-API-SCANCODE");
                     req_body.Add("mer_ptc_id", mer_ptc_id);
                     biz_content.Add("req_body", req_body);
-                    requestDate.Add("biz_content", JsonConvert.SerializeObject(biz_content));
-                    string param = getParamSrc(path, requestDate);
-                    requestDate.Add("sign", Sign(param, Privatekey, "UTF-8"));
-                    var requestData = JsonConvert.SerializeObject(requestDate);
+                    requestParams.Add("biz_content", JsonConvert.SerializeObject(biz_content));
+                    string param = getParamSrc(path, requestParams);
+                    requestParams.Add("sign", Sign(param, Privatekey, "UTF-8"));
+                    var requestData = JsonConvert.SerializeObject(requestParams);
                     NoPay.Submit.Log("BOCPay", $"{order_id}======查询请求报文：{requestData}");
-                    respon = HttpHelper.HttpPost(url + path, requestDate);
+                    respon = HttpHelper.HttpPost(url + path, requestParams);
                     NoPay.Submit.Log("BOCPay", $"{order_id}======查询响应报文：{respon}");
                     var query = JsonConvert.DeserializeObject<Model.queryResponseData>(respon);
                     // Only PAIED together with biz_state "S" counts as paid. Setting number to -1
@@ -416,12 +416,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                 while (number > 0)
                 {
                     var path = "/api/pmssMpng/MPNG020703/v1";
-                    Dictionary<string, string> requestDate = new Dictionary<string, string>();
-                    requestDate.Add("app_id", appid);
-                    requestDate.Add("msg_id", GetTimeStamp());
-                    requestDate.Add("fmt_type", "JSON");
-                    requestDate.Add("charset", "UTF-8");
-                    requestDate.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    Dictionary<string, string> requestParams = new Dictionary<string, string>();
+                    requestParams.Add("app_id", appid);
+                    requestParams.Add("msg_id", GetTimeStamp());
+                    requestParams.Add("fmt_type", "JSON");
+                    requestParams.Add("charset", "UTF-8");
+                    requestParams.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     Dictionary<string, object> biz_content = new Dictionary<string, object>();
                     Dictionary<string, string> req_head = new Dictionary<string, string>();
                     req_head.Add("trans_time", DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -433,12 +433,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                     req_body.Add("tran_scene", "B2C-API-SCANCODE");
                     req_body.Add("mer_ptc_id", mer_ptc_id);
                     biz_content.Add("req_body", req_body);
-                    requestDate.Add("biz_content", JsonConvert.SerializeObject(biz_content));
-                    string param = getParamSrc(path, requestDate);
-                    requestDate.Add("sign", Sign(param, Privatekey, "UTF-8"));
-                    var requestData = JsonConvert.SerializeObject(requestDate);
+                    requestParams.Add("biz_content", JsonConvert.SerializeObject(biz_content));
+                    string param = getParamSrc(path, requestParams);
+                    requestParams.Add("sign", Sign(param, Privatekey, "UTF-8"));
+                    var requestData = JsonConvert.SerializeObject(requestParams);
                     NoPay.Submit.Log("BOCPay", $"{order_id}======退款查询请求报文：{requestData}");
-                    respon = HttpHelper.HttpPost(url + path, requestDate);
+                    respon = HttpHelper.HttpPost(url + path, requestParams);
                     NoPay.Submit.Log("BOCPay", $"{order_id}======退款查询响应报文：{respon}");
                     var refundQurey = JsonConvert.DeserializeObject<Model.queryrefundResponseData>(respon);
 
@@ -533,12 +533,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                     cacheRedis.StringSet($"{refund_id}_BOCPay", DateTime.Now.ToString("yyyyMMdd"));
                 }
                 var path = "/api/pmssMpng/MPNG020701/v2";
-                Dictionary<string, string> requestDate = new Dictionary<string, string>();
-                requestDate.Add("app_id", appid);
-                requestDate.Add("msg_id", GetTimeStamp());
-                requestDate.Add("fmt_type", "JSON");
-                requestDate.Add("charset", "UTF-8");
-                requestDate.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                Dictionary<string, string> requestParams = new Dictionary<string, string>();
+                requestParams.Add("app_id", appid);
+                requestParams.Add("msg_id", GetTimeStamp());
+                requestParams.Add("fmt_type", "JSON");
+                requestParams.Add("charset", "UTF-8");
+                requestParams.Add("timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 Dictionary<string, object> biz_content = new Dictionary<string, object>();
                 Dictionary<string, string> req_head = new Dictionary<string, string>();
                 req_head.Add("trans_time", DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -558,12 +558,12 @@ namespace NORVADEX.Pay.EvroLin.BOCPay
                 req_body.Add("mer_refund_time", DateTime.Now.ToString("HHmmss"));
                 req_body.Add("mer_refund_date", DateTime.Now.ToString("yyyyMMdd"));
                 biz_content.Add("req_body", req_body);
-                requestDate.Add("biz_content", JsonConvert.SerializeObject(biz_content));
-                string param = getParamSrc(path, requestDate);
-                requestDate.Add("sign", Sign(param, Privatekey, "UTF-8"));
-                var requestData = JsonConvert.SerializeObject(requestDate);
+                requestParams.Add("biz_content", JsonConvert.SerializeObject(biz_content));
+                string param = getParamSrc(path, requestParams);
+                requestParams.Add("sign", Sign(param, Privatekey, "UTF-8"));
+                var requestData = JsonConvert.SerializeObject(requestParams);
                 NoPay.Submit.Log("BOCPay", $"{order_id}======退款请求报文：{requestData}");
-                respon = HttpHelper.HttpPost(url + path, requestDate);
+                respon = HttpHelper.HttpPost(url + path, requestParams);
                 NoPay.Submit.Log("BOCPay", $"{order_id}======退款响应报文：{respon}");
                 var refund = JsonConvert.DeserializeObject<Model.refundRelationData>(respon);
                 if (refund?.rsp_biz_content?.rsp_head?.response_status == "S")
