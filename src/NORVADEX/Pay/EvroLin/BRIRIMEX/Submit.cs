@@ -248,7 +248,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
             {
                 NoPay.Submit.Log("XYYFKRSA_Echase", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
                 QueryRecord qrd = new QueryRecord();
-                var resultStr = Inquire(order_id, "", auth_type, rec_organ, rec_man, channel, JsonConvert.SerializeObject(new PayRcdjson
+                return Inquire(order_id, "", auth_type, rec_organ, rec_man, channel, JsonConvert.SerializeObject(new PayRcdjson
                 {
                     EA = Common.Enums.Enum_AuthType.主扫,
                     EC = Common.Enums.Enum_ChannelType.招商银行支付,
@@ -256,7 +256,6 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                     AC = "",
                     Mk = pr.MK
                 }), true);
-                return resultStr;
 
             }
             catch (Exception ex)
@@ -657,7 +656,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                 builder.Append(k + "=" + v + "&");
             }
             string prestr = builder.ToString();
-            prestr = prestr.Substring(0, prestr.ToString().Length - 1);
+            prestr = prestr.Substring(0, prestr.Length - 1);
             return prestr;
         }
 
