@@ -55,11 +55,11 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                         {
                             if (i > 0)
                             {
-                                buffer.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                buffer.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }
