@@ -56,7 +56,7 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                     termId = root.Element("termId")?.Value;
                     merId = root.Element("merId")?.Value;
                     PublicKey = root.Element("PublicKey")?.Value;
-                    ConfigType = root.Element("ConfigType")?.Value?.ToString();
+                    ConfigType = root.Element("ConfigType")?.Value;
                     // CodeRelation holds a JSON list mapping store or till codes to their own
                     // merchant settings. When it is present, the matching entry's termId, merId
                     // and PublicKey replace the top-level values read above.
@@ -119,16 +119,16 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                 // deviceType is fixed at "11" for every payment.
                 var body = JsonConvert.SerializeObject(new Dictionary<string, string> {{ "merId", merId },{"termId",termId},{"tranAmt",money.ToString()},
                 {"merOrderNo",order_id },{"authCode",auth_code},{ "deviceType","11"}});
-                Dictionary<string, string> respHeader = new Dictionary<string, string>();
-                respHeader.Add("MerchantId", merId);
-                respHeader.Add("TranType", "RSA_CONSUMPTION_PAYMENT_V200");
+                Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+                requestHeaders.Add("MerchantId", merId);
+                requestHeaders.Add("TranType", "RSA_CONSUMPTION_PAYMENT_V200");
                 // The request body is encrypted with the merchant's public key. The reply is
                 // decrypted with that same key, so both directions depend on PublicKey being the
                 // key for this merchant.
                 var req = RSAUtil.Encrypt(body, PublicKey);
                 NoPay.Submit.Log("BYZNPos", $"{order_id}======支付请求报文：" + body);
 
-                resContent = HttpHelper.HttpPost(url, req, respHeader, out string RespMsg);
+                resContent = HttpHelper.HttpPost(url, req, requestHeaders, out string RespMsg);
                 NoPay.Submit.Log("BYZNPos", $"{order_id}======支付响应报文：" + resContent);
                 // An empty body together with a message from HttpPost means the request failed at
                 // the HTTP level. The message is reported as the failure and no decryption is
@@ -214,24 +214,24 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                 int pollingTimes = 1;
                 if (isFor)
                 {
-                    string PollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
+                    string pollingSetting = ConfigurationManager.AppSettings["LMPollingTimes"];
                     // LMPollingTimes sets how many queries are sent when polling, and 45 is used
                     // when it is missing or empty. A value that is not a number makes
                     // Convert.ToInt32 throw, which gives the internal-error reply. Zero or a
                     // negative value sends no query and returns an empty BODY. Without isFor,
                     // exactly one query is sent.
-                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(PollingTimes) ? "45" : PollingTimes);
+                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(pollingSetting) ? "45" : pollingSetting);
                 }
                 while (pollingTimes > 0)
                 {
                     var body = JsonConvert.SerializeObject(new Dictionary<string, string> { { "merId", merId }, { "termId", termId }, { "oldMerOrderNo", order_id } });
-                    Dictionary<string, string> respHeader = new Dictionary<string, string>();
-                    respHeader.Add("MerchantId", merId);
-                    respHeader.Add("TranType", "RSA_CONSUMPTION_QUERY_V200");
+                    Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+                    requestHeaders.Add("MerchantId", merId);
+                    requestHeaders.Add("TranType", "RSA_CONSUMPTION_QUERY_V200");
                     var req = RSAUtil.Encrypt(body, PublicKey);
                     NoPay.Submit.Log("BYZNPos", $"{order_id}======查询请求报文：" + body);
 
-                    resContent = HttpHelper.HttpPost(url, req, respHeader, out string RespMsg);
+                    resContent = HttpHelper.HttpPost(url, req, requestHeaders, out string RespMsg);
                     NoPay.Submit.Log("BYZNPos", $"{order_id}======查询响应报文：" + resContent);
                     if (string.IsNullOrWhiteSpace(resContent) && !string.IsNullOrWhiteSpace(RespMsg))
                     {
@@ -318,19 +318,19 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                 int pollingTimes = 1;
                 if (isFor)
                 {
-                    string PollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
-                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(PollingTimes) ? "45" : PollingTimes);
+                    string pollingSetting = ConfigurationManager.AppSettings["LMPollingTimes"];
+                    pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(pollingSetting) ? "45" : pollingSetting);
                 }
                 while (pollingTimes > 0)
                 {
                     var body = JsonConvert.SerializeObject(new Dictionary<string, string> { { "merId", merId }, { "termId", termId }, { "oldMerOrderNo", order_id } });
-                    Dictionary<string, string> respHeader = new Dictionary<string, string>();
-                    respHeader.Add("MerchantId", merId);
-                    respHeader.Add("TranType", "RSA_CONSUMPTION_REVERSE_QUERY");
+                    Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+                    requestHeaders.Add("MerchantId", merId);
+                    requestHeaders.Add("TranType", "RSA_CONSUMPTION_REVERSE_QUERY");
                     var req = RSAUtil.Encrypt(body, PublicKey);
                     NoPay.Submit.Log("BYZNPos", $"{order_id}======退款撤销查询请求报文：" + body);
 
-                    resContent = HttpHelper.HttpPost(url, req, respHeader, out string RespMsg);
+                    resContent = HttpHelper.HttpPost(url, req, requestHeaders, out string RespMsg);
                     NoPay.Submit.Log("BYZNPos", $"{order_id}======退款撤销查询响应报文：" + resContent);
                     if (string.IsNullOrWhiteSpace(resContent) && !string.IsNullOrWhiteSpace(RespMsg))
                     {
@@ -426,12 +426,12 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                 // from the bank's refundAmt.
                 var body = JsonConvert.SerializeObject(new Dictionary<string, string> {{ "merId", merId },{"termId",termId},{"merOrderNo",refund_id },
                 {"refundAmt",refund_fee.ToString()},{"oldMerOrderNo",order_id } });
-                Dictionary<string, string> respHeader = new Dictionary<string, string>();
-                respHeader.Add("MerchantId", merId);
-                respHeader.Add("TranType", "RSA_CONSUMPTION_REFUND");
+                Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+                requestHeaders.Add("MerchantId", merId);
+                requestHeaders.Add("TranType", "RSA_CONSUMPTION_REFUND");
                 var req = RSAUtil.Encrypt(body, PublicKey);
                 NoPay.Submit.Log("BYZNPos", $"{order_id}======退款请求报文：" + body);
-                resContent = HttpHelper.HttpPost(url, req, respHeader, out string RespMsg);
+                resContent = HttpHelper.HttpPost(url, req, requestHeaders, out string RespMsg);
                 NoPay.Submit.Log("BYZNPos", $"{order_id}======退款响应报文：" + resContent);
 
                 if (string.IsNullOrWhiteSpace(resContent) && !string.IsNullOrWhiteSpace(RespMsg))
@@ -510,12 +510,12 @@ namespace NORVADEX.Pay.EvroLin.BYZNPos
                 // come back as an internal cancel error and are not polled.
                 var body = JsonConvert.SerializeObject(new Dictionary<string, string> {{ "merId", merId },{"termId",termId},{"merOrderNo",cancel_Id },
                 {"oldMerOrderNo",order_id }});
-                Dictionary<string, string> respHeader = new Dictionary<string, string>();
-                respHeader.Add("MerchantId", merId);
-                respHeader.Add("TranType", "RSA_CONSUMPTION_REFUND");
+                Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+                requestHeaders.Add("MerchantId", merId);
+                requestHeaders.Add("TranType", "RSA_CONSUMPTION_REFUND");
                 var req = RSAUtil.Encrypt(body, PublicKey);
                 NoPay.Submit.Log("SXXHPay", $"{order_id}======撤销请求报文：" + body);
-                resContent = HttpHelper.HttpPost(url, req, respHeader, out string RespMsg);
+                resContent = HttpHelper.HttpPost(url, req, requestHeaders, out string RespMsg);
                 NoPay.Submit.Log("SXXHPay", $"{order_id}======撤销响应报文：" + resContent);
                 if (string.IsNullOrWhiteSpace(resContent) && !string.IsNullOrWhiteSpace(RespMsg))
                 {
