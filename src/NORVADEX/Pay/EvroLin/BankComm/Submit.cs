@@ -378,8 +378,8 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             int iPollingTimes = Convert.ToInt32(string.IsNullOrEmpty(sPollingTimes) ? "45" : sPollingTimes);
             BankReponse bankRes =new BankReponse();
             string CommandRefId = "";
-            string ExternalRefNumber2 = "";
-            string ErrorDescription1 = "";
+            string ExternalRefNumber = "";
+            string ErrorDescription = "";
             try
             {
                
@@ -428,7 +428,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             }
             catch (Exception ex)
             {
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber2 + ErrorDescription1);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber + ErrorDescription);
                 // The original exception type is lost here. A WebException reaches callers as a
                 // plain Exception.
                 throw new Exception("查询异常" + ex.Message + CommandRefId);
@@ -443,8 +443,8 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             int iPollingTimes = 1;
             BankReponse bankRes = new BankReponse();
             string CommandRefId = "";
-            string ExternalRefNumber2 = "";
-            string ErrorDescription1 = "";
+            string ExternalRefNumber = "";
+            string ErrorDescription = "";
             try
             {
 
@@ -482,7 +482,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             }
             catch (Exception ex)
             {
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber2 + ErrorDescription1);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber + ErrorDescription);
                 throw new Exception("查询异常" + ex.Message + CommandRefId);
             }
         }
@@ -493,8 +493,8 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             int iPollingTimes = Convert.ToInt32(string.IsNullOrEmpty(sPollingTimes) ? "45" : sPollingTimes);
             BankReponse bankRes = new BankReponse();
             string CommandRefId = "";
-            string ExternalRefNumber2 = "";
-            string ErrorDescription1 = "";
+            string ExternalRefNumber = "";
+            string ErrorDescription = "";
             try
             {
 
@@ -533,7 +533,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
             }
             catch (Exception ex)
             {
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber2 + ErrorDescription1);
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-BankComm", "查询异常" + ex.Message + CommandRefId + ExternalRefNumber + ErrorDescription);
                 throw new Exception("查询异常" + ex.Message + CommandRefId);
             }
         }
@@ -546,7 +546,7 @@ namespace NORVADEX.Pay.EvroLin.BankComm
         {
             // timestamp and msg_id are regenerated on every call. msg_id is a dash-free GUID of 32
             // hex characters, unique per request.
-            var param = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                  {"app_id",this.appid},
                  {"charset","UTF-8"},
@@ -554,7 +554,6 @@ namespace NORVADEX.Pay.EvroLin.BankComm
                  {"timestamp",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")},//调用发出时间，取值范围：yyyy-MM-dd HH:mm:ss
                 {"msg_id",Guid.NewGuid().ToString().Replace("-","")}//请求报文交易流水,Unique Id，确保每次请求唯一
             };
-            return param;
         }
         /// <summary>
         /// biz参数
@@ -562,11 +561,10 @@ namespace NORVADEX.Pay.EvroLin.BankComm
         /// <returns></returns>
         private Dictionary<string, object> BaseParmsBiz()
         {
-            var param = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 {"req_head",new ReqHead(DateTime.Now.ToString("yyyyMMddHHmmss"),Guid.NewGuid().ToString().Replace("-","").Substring(0,27)+new Random().Next(10).ToString())}
             };
-            return param;
         }
 
         /// <summary>
