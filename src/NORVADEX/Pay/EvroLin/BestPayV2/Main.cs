@@ -43,11 +43,11 @@ namespace NORVADEX.Pay.EvroLin.BestPayV2
             // below are turned away before any request is sent.
             if (config.IsBsetPay)
             {
-                var IsBestPay = new string[] { "10", "11", "12", "13", "14", "15", "25", "26", "27", "28", "29", "30" };
+                var rejectedPrefixes = new string[] { "10", "11", "12", "13", "14", "15", "25", "26", "27", "28", "29", "30" };
                 // This throws if authCode is null or shorter than two characters, because
                 // Substring needs at least two characters.
                 var Scantype = authCode.Substring(0, 2);
-                if (IsBestPay.ToList().Contains(Scantype))
+                if (rejectedPrefixes.ToList().Contains(Scantype))
                 {
                     return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "ERROR", return_msg = "仅支持翼支付" });
                 }
@@ -76,28 +76,28 @@ namespace NORVADEX.Pay.EvroLin.BestPayV2
             dic.Add("sign", sign);
             // Parse throws if the reply is not JSON. The indexers below return null for a missing
             // field, and calling ToString on that null throws.
-            JObject htmlText = JObject.Parse(Helper.PostMoths(config.Url, dic));
+            JObject reply = JObject.Parse(Helper.PostMoths(config.Url, dic));
             // Any non-zero code is a gateway-level failure, reported as ERROR with the mapped
             // message and no trade id.
-            if (htmlText["code"].ToString() != "0")
+            if (reply["code"].ToString() != "0")
             {
-                return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(htmlText["code"].ToString()) });
+                return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(reply["code"].ToString()) });
             }
             else
             {
                 // trade_state "1" means paid and "0" means the customer is still paying. Every
                 // other state is FAIL, with the text from Helper.TradeContent.
-                if (htmlText["trade_state"].ToString() == "1")
+                if (reply["trade_state"].ToString() == "1")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = reply["trade_id"].ToString() });
                 }
-                else if (htmlText["trade_state"].ToString() == "0")
+                else if (reply["trade_state"].ToString() == "0")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = reply["trade_id"].ToString() });
                 }
                 else
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(htmlText["trade_state"].ToString()), pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(reply["trade_state"].ToString()), pay_nd = reply["trade_id"].ToString() });
                 }
             }
         }
@@ -119,24 +119,24 @@ namespace NORVADEX.Pay.EvroLin.BestPayV2
             // The signature is computed over the five parameters before "sign" is added.
             var sign = Helper.Sign(dic, config.appsecret);
             dic.Add("sign", sign);
-            JObject htmlText = JObject.Parse(Helper.PostMoths(config.Url, dic));
-            if (htmlText["code"].ToString() != "0")
+            JObject reply = JObject.Parse(Helper.PostMoths(config.Url, dic));
+            if (reply["code"].ToString() != "0")
             {
-                return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(htmlText["code"].ToString()) });
+                return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(reply["code"].ToString()) });
             }
             else
             {
-                if (htmlText["trade_state"].ToString() == "1")
+                if (reply["trade_state"].ToString() == "1")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = reply["trade_id"].ToString() });
                 }
-                else if (htmlText["trade_state"].ToString() == "0")
+                else if (reply["trade_state"].ToString() == "0")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = reply["trade_id"].ToString() });
                 }
                 else
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(htmlText["trade_state"].ToString()), pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", order_id = orderId, payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(reply["trade_state"].ToString()), pay_nd = reply["trade_id"].ToString() });
                 }
 
             }
@@ -170,28 +170,28 @@ namespace NORVADEX.Pay.EvroLin.BestPayV2
             // added.
             var sign = Helper.Sign(dic, config.appsecret);
             dic.Add("sign", sign);
-            JObject htmlText = JObject.Parse(Helper.PostMoths(config.Url, dic));
-            if (htmlText["code"].ToString() != "0")
+            JObject reply = JObject.Parse(Helper.PostMoths(config.Url, dic));
+            if (reply["code"].ToString() != "0")
             {
                 // Refund results carry no order_id, so the caller has to match them by refundId
                 // itself.
-                return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(htmlText["code"].ToString()) });
+                return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "ERROR", return_msg = Helper.CodeToMessage(reply["code"].ToString()) });
             }
             else
             {
                 // A refund reply is mapped with the same trade_state rules as a payment: "1" is
                 // SUCCESS, "0" is USER_PAYING, and anything else is FAIL.
-                if (htmlText["trade_state"].ToString() == "1")
+                if (reply["trade_state"].ToString() == "1")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "SUCCESS", return_msg = "支付成功", pay_nd = reply["trade_id"].ToString() });
                 }
-                else if (htmlText["trade_state"].ToString() == "0")
+                else if (reply["trade_state"].ToString() == "0")
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "USER_PAYING", return_msg = "等待支付", pay_nd = reply["trade_id"].ToString() });
                 }
                 else
                 {
-                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(htmlText["trade_state"].ToString()), pay_nd = htmlText["trade_id"].ToString() });
+                    return Helper.BuildResult(new ResultInfo { company = "翼支付", payment = "翼支付", return_code = "FAIL", return_msg = Helper.TradeContent(reply["trade_state"].ToString()), pay_nd = reply["trade_id"].ToString() });
                 }
             }
         }
