@@ -64,11 +64,11 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                             // still leaves the first written pair without a leading "&".
                             if (i > 0)
                             {
-                                buffers.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffers.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                buffers.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffers.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }
@@ -138,11 +138,8 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
             request.Method = "POST";
             request.ContentType = "application/json";
 
-            //Json:--------
-            string strValue = param;
-            //Json:--------
             //Byte数组:--------
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(strValue);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(param);
             request.ContentLength = bytes.Length;
             //Byte数组:--------
             //GetRequestStream:返回用于写入请求数据的 Stream。
@@ -224,10 +221,10 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
         {
             // Seconds since the Unix epoch in UTC; Convert.ToInt64 rounds the fractional seconds
             // to the nearest whole second instead of truncating.
-            DateTime c = DateTime.UtcNow; //当前时间
-            DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            TimeSpan e = c - d;
-            return Convert.ToInt64(e.TotalSeconds).ToString();
+            DateTime now = DateTime.UtcNow; //当前时间
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            TimeSpan elapsed = now - epoch;
+            return Convert.ToInt64(elapsed.TotalSeconds).ToString();
         }
         
 
