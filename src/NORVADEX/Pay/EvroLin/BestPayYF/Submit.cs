@@ -98,10 +98,10 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
             // registration requests.
             var cacheKey = "BestPayYF_" + merchantNo;
             var csRedis = new Utility.StackExchangeRedis.CsRedisHelper(13);
-            var key = csRedis.StringGet(cacheKey);
-            if (!string.IsNullOrWhiteSpace(key))
+            var cachedTerminalCode = csRedis.StringGet(cacheKey);
+            if (!string.IsNullOrWhiteSpace(cachedTerminalCode))
             {
-                return key;
+                return cachedTerminalCode;
             }
 
             Dictionary<string, string> param = new Dictionary<string, string>();
