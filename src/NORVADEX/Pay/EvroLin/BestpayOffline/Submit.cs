@@ -144,7 +144,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                         var response = _api.TradeQuery(order_id);
                         if (response.Success && response.Result?.TradeStatus == "SUCCESS")
                         {
-                            var res = XMLResult.Success(new XMLResData
+                            return XMLResult.Success(new XMLResData
                             {
                                 order_id = order_id,
                                 pay_nd = response.Result.TradeNo,
@@ -152,7 +152,6 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                                 payment = GetPayType(response.Result.TradeType),
                                 pay_info = "翼支付线下"
                             }, "");
-                            return res;
                         }
                         else if (response.Result?.TradeStatus == "WAITFORPAY")
                         {
@@ -171,7 +170,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                     var response = _api.TradeQuery(order_id);
                     if (response.Success && response.Result?.TradeStatus == "SUCCESS")
                     {
-                        var res = XMLResult.Success(new XMLResData
+                        return XMLResult.Success(new XMLResData
                         {
                             order_id = order_id,
                             pay_nd = response.Result.TradeNo,
@@ -179,7 +178,6 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                             payment = GetPayType(response.Result.TradeType),
                             pay_info = "翼支付线下"
                         }, "");
-                        return res;
                     }
                     return XMLResult.Faild(response?.ErrorCode + "-" + response?.ErrorMsg, "查询失败");
                 }
@@ -202,7 +200,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                     var result = response.Result.FirstOrDefault();
                     if (response.Success && result?.TradeStatus == "SUCCESS")
                     {
-                        var res = XMLResult.Success(new XMLResData
+                        return XMLResult.Success(new XMLResData
                         {
                             order_id = order_id,
                             pay_nd = result.TradeNo,
@@ -210,7 +208,6 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                             payment = GetPayType(result.TradeType),
                             pay_info = "翼支付线下"
                         }, "");
-                        return res;
                     }
                     else if (result?.TradeStatus == "WAITFORPAY")
                     {
