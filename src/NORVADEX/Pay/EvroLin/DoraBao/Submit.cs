@@ -99,8 +99,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
         public XmlDocument Pay(string order_id, string subject, decimal money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord.PayRecord pr)
         {
             XDocument xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement xBODYLR = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xBODYLR));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
             string result = "";
             try
             {
@@ -167,17 +167,16 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                     }
                     else if (obj.data.status == "SUCCESS")
                     {
-                        xBODYLR.Add(new XElement("return_code", "SUCCESS"));
-                        xBODYLR.Add(new XElement("MESSAGE", ""));
-                        xBODYLR.Add(new XElement("order_id", obj.data.requestNum));
-                        xBODYLR.Add(new XElement("pay_nd", obj.data.orderNum));
-                        xBODYLR.Add(new XElement("money_type", "CNY"));
-                        xBODYLR.Add(new XElement("money", obj.data.orderAmount));
-                        xBODYLR.Add(new XElement("pay_info", "哆啦宝_支付"));
+                        returnData.Add(new XElement("return_code", "SUCCESS"));
+                        returnData.Add(new XElement("MESSAGE", ""));
+                        returnData.Add(new XElement("order_id", obj.data.requestNum));
+                        returnData.Add(new XElement("pay_nd", obj.data.orderNum));
+                        returnData.Add(new XElement("money_type", "CNY"));
+                        returnData.Add(new XElement("money", obj.data.orderAmount));
+                        returnData.Add(new XElement("pay_info", "哆啦宝_支付"));
                         // Only the first pay record decides the wallet. A missing or unknown
                         // payWay maps to 其他.
-                        string payment = GetPayType(obj.data.payRecordList.FirstOrDefault()?.payWay);
-                        xBODYLR.Add(new XElement("payment", payment));
+                        returnData.Add(new XElement("payment", GetPayType(obj.data.payRecordList.FirstOrDefault()?.payWay)));
                     }
                     else
                     {
@@ -208,8 +207,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
         public XmlDocument Inquire(string out_trade_no, string pay_no, ref QueryRecord pr)
         {
             XDocument xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement xBODYLR = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xBODYLR));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
             try
             {
                 string timestamp = new HttpUtil().GetTimeStamp();
@@ -233,15 +232,14 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 }
                 else if (obj.data != null && obj.data.status == "SUCCESS")
                 {
-                    xBODYLR.Add(new XElement("return_code", "SUCCESS"));
-                    xBODYLR.Add(new XElement("MESSAGE", ""));
-                    xBODYLR.Add(new XElement("order_id", obj.data.requestNum));
-                    xBODYLR.Add(new XElement("pay_nd", obj.data.orderNum));
-                    xBODYLR.Add(new XElement("money_type", "CNY"));
-                    xBODYLR.Add(new XElement("money", obj.data.orderAmount));
-                    xBODYLR.Add(new XElement("pay_info", "哆啦宝_查询"));
-                    string payment = GetPayType(obj.data.payRecordList.FirstOrDefault()?.payWay);
-                    xBODYLR.Add(new XElement("payment", payment));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", obj.data.requestNum));
+                    returnData.Add(new XElement("pay_nd", obj.data.orderNum));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", obj.data.orderAmount));
+                    returnData.Add(new XElement("pay_info", "哆啦宝_查询"));
+                    returnData.Add(new XElement("payment", GetPayType(obj.data.payRecordList.FirstOrDefault()?.payWay)));
                 }
                 else
                 {
@@ -265,8 +263,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
         public XmlDocument Refund(string out_trade_no, string refund_id,int money, decimal refund_amount, ref RefundRecord pr)
         {
             XDocument xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement xBODYLR = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xBODYLR));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
             try
             {
                 Dictionary<string, string> dic = new Dictionary<string, string>();
@@ -274,7 +272,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 dic.Add("machineNum", MachineNum);
                 dic.Add("shopNum", ShopNum);
                 dic.Add("requestNum", out_trade_no);
-                dic.Add("refundPartAmount", Convert.ToDecimal(refund_amount/100).ToString());
+                dic.Add("refundPartAmount", (refund_amount/100).ToString());
                 dic.Add("refundRequestNum", refund_id);
                 string par = JsonConvert.SerializeObject(dic);
                 string timestamp = new HttpUtil().GetTimeStamp();
@@ -290,16 +288,16 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 }
                 else
                 {
-                    xBODYLR.Add(new XElement("return_code", "SUCCESS"));
-                    xBODYLR.Add(new XElement("MESSAGE", ""));
-                    xBODYLR.Add(new XElement("order_id", obj.data.refundRequestNum));
-                    xBODYLR.Add(new XElement("pay_nd", obj.data.orderNum));
-                    xBODYLR.Add(new XElement("money_type", "CNY"));
-                    xBODYLR.Add(new XElement("money", obj.data.refundAmount));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", obj.data.refundRequestNum));
+                    returnData.Add(new XElement("pay_nd", obj.data.orderNum));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", obj.data.refundAmount));
                     // money and refund_money both carry the refundAmount from the reply.
-                    xBODYLR.Add(new XElement("refund_money", obj.data.refundAmount));
-                    xBODYLR.Add(new XElement("pay_info", "哆啦宝_退款"));
-                    xBODYLR.Add(new XElement("payment", "哆啦宝"));
+                    returnData.Add(new XElement("refund_money", obj.data.refundAmount));
+                    returnData.Add(new XElement("pay_info", "哆啦宝_退款"));
+                    returnData.Add(new XElement("payment", "哆啦宝"));
                 }
             }
             catch (Exception ex)
@@ -320,8 +318,8 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
         public XmlDocument Cancel(string out_trade_no,string pay_nd)
         {
             XDocument xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement xBODYLR = new XElement("RETURN_DATA");
-            xdoc.Root.Add(new XElement("BODY", xBODYLR));
+            XElement returnData = new XElement("RETURN_DATA");
+            xdoc.Root.Add(new XElement("BODY", returnData));
             try
             {
                 Dictionary<string, string> dic = new Dictionary<string, string>();
@@ -342,15 +340,15 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 }
                 else
                 {
-                    xBODYLR.Add(new XElement("return_code", "SUCCESS"));
-                    xBODYLR.Add(new XElement("MESSAGE", ""));
-                    xBODYLR.Add(new XElement("order_id", obj.data.refundRequestNum));
-                    xBODYLR.Add(new XElement("pay_nd", obj.data.orderNum));
-                    xBODYLR.Add(new XElement("money_type", "CNY"));
-                    xBODYLR.Add(new XElement("money", obj.data.refundAmount));
-                    xBODYLR.Add(new XElement("refund_money", obj.data.refundAmount));
-                    xBODYLR.Add(new XElement("pay_info", "哆啦宝_撤销"));
-                    xBODYLR.Add(new XElement("payment", "哆啦宝"));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", obj.data.refundRequestNum));
+                    returnData.Add(new XElement("pay_nd", obj.data.orderNum));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", obj.data.refundAmount));
+                    returnData.Add(new XElement("refund_money", obj.data.refundAmount));
+                    returnData.Add(new XElement("pay_info", "哆啦宝_撤销"));
+                    returnData.Add(new XElement("payment", "哆啦宝"));
                 }
             }
             catch (Exception ex)
@@ -370,10 +368,10 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
         /// </summary>
         private PayResponse Query(string timestamp, string requestNum,string orderNum="",bool isFor=false)
         {
-            int sum = 1;
+            int pollingTimes = 1;
             if (isFor)
             {
-                sum = 60;
+                pollingTimes = 60;
             }
             string result = "";
             try
@@ -387,7 +385,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                 {{"customerNum",CustomerNum},{"shopNum",ShopNum},{"requestNum",requestNum}});
                 string token = Gettokenget(par, payresult_url, timestamp);
                 NoPay.Submit.Log("DoraBao", "Query--"+requestNum+"----");
-                while (sum-- > 0)
+                while (pollingTimes-- > 0)
                 {
                     result = new HttpUtil().HttpGet(Api_url + payresult_url, timestamp, AccessKey, token,par);
                     NoPay.Submit.Log("DoraBao", requestNum+"查询结果" + result);
@@ -402,7 +400,7 @@ namespace NORVADEX.Pay.EvroLin.DoraBao
                     {
                         stopwatch.Stop();
                         NoPay.Submit.Log("DoraBao", requestNum+"----" + stopwatch.ElapsedMilliseconds.ToString());
-                        sum = -1;
+                        pollingTimes = -1;
                         return obj;
                     }
                 }
