@@ -424,8 +424,8 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                     elem.Add(new XElement("certificate_code", DESEncrypt.EncryptBase64(JsonConvert.SerializeObject(certificates))));
                     elem.Add(new XElement("certificate_count", certificate_count));//团购套餐,N选M，传此字段为2 （1:普通团购，2:团购套餐，3:次卡，5:酒店券，6:电影票券团购, 8:权益券:首期版上线）
                     elem.Add(new XElement("certificatesList", JsonConvert.SerializeObject(certificatesList)));//券规格
-                    elem.Add(new XElement("pay_amount", Convert.ToDecimal((platform_discount_amount + coupon_pay_amount) / 100)));
-                    elem.Add(new XElement("user_pay_amount", Convert.ToDecimal(pay_amount / 100)));
+                    elem.Add(new XElement("pay_amount", (platform_discount_amount + coupon_pay_amount) / 100));
+                    elem.Add(new XElement("user_pay_amount", pay_amount / 100));
                     elem.Add(new XElement("sku_id", firstobj.sku.sku_id));
                     elem.Add(new XElement("pay_info", "抖音_验券"));
                     elem.Add(new XElement("payment", "抖音券"));
@@ -665,11 +665,11 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                         {
                             pay_nd.Split(',').ToList().ForEach(x =>
                             {
-                                var day = x.Split('_');
+                                var ids = x.Split('_');
                                 MK.Add(new VerifyRootCache
                                 {
-                                    verify_id = day[0],
-                                    certificate_id = day[1]
+                                    verify_id = ids[0],
+                                    certificate_id = ids[1]
                                 });
                             });
                         }
@@ -695,11 +695,11 @@ namespace NORVADEX.Pay.EvroLin.DouYin
                         }
                         else
                         {
-                            var day = pay_nd.Split('_');
+                            var ids = pay_nd.Split('_');
                             MK.Add(new VerifyRootCache
                             {
-                                verify_id = day[0],
-                                certificate_id = day[1]
+                                verify_id = ids[0],
+                                certificate_id = ids[1]
                             });
                         }
                     }
