@@ -116,7 +116,7 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
                         // The gateway returns yuan and the POS expects cents, e.g. 12.34 becomes
                         // 1234.00. The decimal scale is kept, so the string may carry trailing
                         // ".00".
-                        merdatabody.Add(new XElement("money", (Convert.ToDecimal(encryptDataRootMData.transAccount) * 100).ToString()));
+                        merdatabody.Add(new XElement("money", (encryptDataRootMData.transAccount * 100).ToString()));
                         merdatabody.Add(new XElement("pay_info", "信和支付_支付"));
                         merdatabody.Add(new XElement("payment", GetPayType(auth_type)));
                     }
@@ -179,7 +179,7 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
                     merdatabody.Add(new XElement("order_id", order_id));
                     merdatabody.Add(new XElement("pay_nd", encryptDataRootData.serverOrderNumber));
                     merdatabody.Add(new XElement("money_type", "CNY"));
-                    merdatabody.Add(new XElement("money", (Convert.ToDecimal(encryptDataRootData.transAccount) * 100).ToString()));
+                    merdatabody.Add(new XElement("money", (encryptDataRootData.transAccount * 100).ToString()));
                     merdatabody.Add(new XElement("pay_info", "信和支付_查询"));
                     merdatabody.Add(new XElement("payment", GetPayType(auth_type)));
                 }
@@ -254,7 +254,7 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
                         merdatabody.Add(new XElement("order_id", order_id));
                         merdatabody.Add(new XElement("pay_nd", encryptDataRootMData.serverOrderNumber));
                         merdatabody.Add(new XElement("money_type", "CNY"));
-                        merdatabody.Add(new XElement("money", (Convert.ToDecimal(encryptDataRootMData.transAccount) * 100).ToString()));
+                        merdatabody.Add(new XElement("money", (encryptDataRootMData.transAccount * 100).ToString()));
                         merdatabody.Add(new XElement("pay_info", "信和支付_退款"));
                         merdatabody.Add(new XElement("payment", GetPayType(auth_type)));
                     }
@@ -313,13 +313,12 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
             var encryptData = Model.SignUtil.EncryptByRSABypublickey(Newtonsoft.Json.JsonConvert.SerializeObject(sParams));
             //加签
             string sign = SignUtil.GetsignSHA256WithRSA(SignUtil.base64Eecode(Encoding.GetEncoding("UTF-8"), encryptData));
-            SortedDictionary<string, string> Validationdic = new SortedDictionary<string, string> {
+            return new SortedDictionary<string, string> {
                   {"channelId",channelId},
                   {"merchantNo",merchantNo},
                   {"encryptData",encryptData},
                   {"signData",sign}
         };
-            return Validationdic;
         }
 
         #endregion
@@ -391,31 +390,31 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay
         {
             // Both the 42xxx code and the short 0xx code map to the same name. Unmatched codes
             // return 未知.
-            string paytype = "未知";
+            string payName = "未知";
             switch (payType)
             {
                 case "42001":
                 case "001":
-                    paytype = "微信";
+                    payName = "微信";
                     break;
                 case "42002":
                 case "002":
-                    paytype = "支付宝";
+                    payName = "支付宝";
                     break;
                 case "42003":
                 case "003":
-                    paytype = "翼支付";
+                    payName = "翼支付";
                     break;
                 case "42004":
                 case "004":
-                    paytype = "京东支付";
+                    payName = "京东支付";
                     break;
                 case "42005":
                 case "005":
-                    paytype = "银联";
+                    payName = "银联";
                     break;
             }
-            return paytype;
+            return payName;
         }
         #endregion
     }
