@@ -73,13 +73,13 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay.Model
             // ExportParameters(true) throws.
             var cert = new X509Certificate2(privateKeyPath, privateKeyPassword, X509KeyStorageFlags.Exportable);
             var privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
-            var newprivateKeyasByte = new RSACryptoServiceProvider();
+            var rsaProvider = new RSACryptoServiceProvider();
             // The key is copied into a fresh provider, and SignData with "SHA256" is called on
             // that copy with the copied parameters.
-            newprivateKeyasByte.ImportParameters(privateKey.ExportParameters(true));
+            rsaProvider.ImportParameters(privateKey.ExportParameters(true));
             byte[] bytesForParms = System.Text.Encoding.UTF8.GetBytes(signparms);
             // The result is the PKCS#1 v1.5 signature over the UTF-8 bytes, encoded as Base64.
-            return Convert.ToBase64String(newprivateKeyasByte.SignData(bytesForParms, "SHA256"));
+            return Convert.ToBase64String(rsaProvider.SignData(bytesForParms, "SHA256"));
         }
         /// <summary>
         /// 此方法不排序 原样签名
@@ -92,10 +92,10 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay.Model
             // with no sorting or filtering.
             var cert = new X509Certificate2(privateKeyPath, privateKeyPassword, X509KeyStorageFlags.Exportable);
             var privateKey = (RSACryptoServiceProvider)cert.PrivateKey;
-            var newprivateKeyasByte = new RSACryptoServiceProvider();
-            newprivateKeyasByte.ImportParameters(privateKey.ExportParameters(true));
+            var rsaProvider = new RSACryptoServiceProvider();
+            rsaProvider.ImportParameters(privateKey.ExportParameters(true));
             byte[] bytesForParms = System.Text.Encoding.UTF8.GetBytes(str);
-            return Convert.ToBase64String(newprivateKeyasByte.SignData(bytesForParms, "SHA256"));
+            return Convert.ToBase64String(rsaProvider.SignData(bytesForParms, "SHA256"));
 
         }
 
@@ -301,11 +301,11 @@ namespace NORVADEX.Pay.EvroLin.ExternalPay.Model
             // An empty dictionary returns an empty string; empty values are skipped, and keys go
             // in the dictionary's sort order.
             if (@params.Count == 0) return sortStr;
-            foreach (string var in @params.Keys)
+            foreach (string key in @params.Keys)
             {
-                if (!string.IsNullOrEmpty(@params[var]))
+                if (!string.IsNullOrEmpty(@params[key]))
                 {
-                    sortStr += var + "=" + HttpUtility.UrlEncode(@params[var]) + "&";
+                    sortStr += key + "=" + HttpUtility.UrlEncode(@params[key]) + "&";
                 }
             }
             // Removes only the trailing separator; if every value was empty the result is empty.
