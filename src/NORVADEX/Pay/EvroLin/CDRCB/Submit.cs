@@ -120,9 +120,9 @@ namespace NORVADEX.Pay.EvroLin.CDRCB
                     { "Data", data }
                 };
 
-                string request_xml = JsonConvert.SerializeObject(request);
-                NoPay.Submit.Log("CDRCB", order_id + "======支付请求报文：" + request_xml);
-                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdPymtCdPay", request_xml, new Dictionary<string, string>());
+                string requestJson = JsonConvert.SerializeObject(request);
+                NoPay.Submit.Log("CDRCB", order_id + "======支付请求报文：" + requestJson);
+                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdPymtCdPay", requestJson, new Dictionary<string, string>());
                 NoPay.Submit.Log("CDRCB", order_id + "======支付响应报文：" + response);
 
                 JObject json = JObject.Parse(response);
@@ -251,9 +251,9 @@ namespace NORVADEX.Pay.EvroLin.CDRCB
                         { "Data", data }
                     };
 
-                    string request_xml = JsonConvert.SerializeObject(request);
-                    NoPay.Submit.Log("CDRCB", order_id + "======查询请求报文：" + request_xml);
-                    response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdOrdQry", request_xml, new Dictionary<string, string>());
+                    string requestJson = JsonConvert.SerializeObject(request);
+                    NoPay.Submit.Log("CDRCB", order_id + "======查询请求报文：" + requestJson);
+                    response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdOrdQry", requestJson, new Dictionary<string, string>());
                     NoPay.Submit.Log("CDRCB", order_id + "======查询响应报文：" + response);
 
                     JObject json = JObject.Parse(response);
@@ -358,9 +358,9 @@ namespace NORVADEX.Pay.EvroLin.CDRCB
                     { "Data", data }
                 };
 
-                string request_xml = JsonConvert.SerializeObject(request);
-                NoPay.Submit.Log("CDRCB", order_id + "======退款查询请求报文：" + request_xml);
-                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdRefundQry", request_xml, new Dictionary<string, string>());
+                string requestJson = JsonConvert.SerializeObject(request);
+                NoPay.Submit.Log("CDRCB", order_id + "======退款查询请求报文：" + requestJson);
+                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdRefundQry", requestJson, new Dictionary<string, string>());
                 NoPay.Submit.Log("CDRCB", order_id + "======退款查询响应报文：" + response);
 
                 JObject json = JObject.Parse(response);
@@ -381,7 +381,7 @@ namespace NORVADEX.Pay.EvroLin.CDRCB
                         msg = string.Format("{0}:{1}", json["Data"]["RspCd"], json["Data"]["RspDesc"]);
                     }
 
-                    xdoc = xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>" + msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款查询</TITLE><MESSAGE>" + msg + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
                 else
                 {
@@ -467,9 +467,9 @@ namespace NORVADEX.Pay.EvroLin.CDRCB
                     { "Data", data }
                 };
 
-                string request_xml = JsonConvert.SerializeObject(request);
-                NoPay.Submit.Log("CDRCB", order_id + "======退款请求报文：" + request_xml);
-                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdRefundApply", request_xml, new Dictionary<string, string>());
+                string requestJson = JsonConvert.SerializeObject(request);
+                NoPay.Submit.Log("CDRCB", order_id + "======退款请求报文：" + requestJson);
+                response = HttpHelper.HttpPost($"{Url}/baseapi/ItgMall/iabpQRCdRefundApply", requestJson, new Dictionary<string, string>());
                 NoPay.Submit.Log("CDRCB", order_id + "======退款响应报文：" + response);
 
                 JObject json = JObject.Parse(response);
