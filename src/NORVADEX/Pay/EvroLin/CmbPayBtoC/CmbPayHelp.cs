@@ -736,7 +736,7 @@ namespace NORVADEX.Pay.EvroLin.CmbPayBtoC
             }
             // 0 招行支付方式 1 只有支付方式 2 只有招行 其他 自定义名称
             if (isacronym == "0" || string.IsNullOrEmpty(isacronym)) { p = "招行" + p; }
-            else if (isacronym == "1") { p = p; }
+            else if (isacronym == "1") { }
             else if (isacronym == "2") { p = "招行"; }
             else { p = isacronym; }
             return p;
