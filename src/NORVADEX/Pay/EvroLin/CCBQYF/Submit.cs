@@ -531,7 +531,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
         /// <returns></returns>
         public string MispayActive()
         {
-            string Indebtedness = "[";
+            string activatedMchtNos = "[";
             string result = "";
             try
             {
@@ -554,20 +554,20 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
                     Params.Add("companyToken", CompanyToken);
                     string paramSrc = getParamSrc(dataMap) + "&companyToken=" + CompanyToken;
                     Params.Add("sign", Sign(paramSrc, "", "UTF-8").ToUpper());//签名
-                    string voidJson = JsonConvert.SerializeObject(Params);
-                    NoPay.Submit.Log("CCBQYF", string.Format("{0}======商户号激活请求报文：{1}", "", MaskToken(voidJson)));
-                    result = HttpHelper.HttpPost(url + "ccbMispayActive", voidJson, Params);
+                    string activeJson = JsonConvert.SerializeObject(Params);
+                    NoPay.Submit.Log("CCBQYF", string.Format("{0}======商户号激活请求报文：{1}", "", MaskToken(activeJson)));
+                    result = HttpHelper.HttpPost(url + "ccbMispayActive", activeJson, Params);
                     NoPay.Submit.Log("CCBQYF", string.Format("{0}======商户号激活响应报文：{1}", "", result));
                     ccbMispayActiveResponse ret = JsonConvert.DeserializeObject<ccbMispayActiveResponse>(result);
                     if (ret?.retCode == "00")
                     {
-                        Indebtedness += ret?.mchtNo + ",";
+                        activatedMchtNos += ret?.mchtNo + ",";
                     }
                     else
                     {
                         // A rejected entry is only logged and the loop goes on to the next
                         // terminal.
-                        NoPay.Submit.Log("CCBQYF", string.Format("{0}======商户号激活失败报文：{1}", "", MaskToken(voidJson) + result));
+                        NoPay.Submit.Log("CCBQYF", string.Format("{0}======商户号激活失败报文：{1}", "", MaskToken(activeJson) + result));
                     }
                 }
             }
@@ -579,7 +579,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
             {
                 NoPay.Submit.Log("CCBQYFPayRSA_Echase", string.Format("{0}======商户号激活内部错误：{1}{2}", "", ex.Message, ex.InnerException?.Message + result));
             }
-            return Indebtedness + "]";
+            return activatedMchtNos + "]";
         }
         /// <summary>
         /// 获取时间戳
@@ -652,29 +652,29 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
         /// </summary>
         private string GetPayType(string payType)
         {
-            string hopePayType = "";
+            string payName = "";
             switch (payType)
             {
-                case "3": hopePayType = "微信"; break;
-                case "2": hopePayType = "支付宝"; break;
-                case "4": hopePayType = "银联二维码"; break;
+                case "3": payName = "微信"; break;
+                case "2": payName = "支付宝"; break;
+                case "4": payName = "银联二维码"; break;
                 // Codes "4" and "5" both map to the same name.
-                case "5": hopePayType = "银联二维码"; break;
-                case "6": hopePayType = "数字人民币"; break;
-                default: hopePayType = "其他"; break;
+                case "5": payName = "银联二维码"; break;
+                case "6": payName = "数字人民币"; break;
+                default: payName = "其他"; break;
             }
             if (isacronym == "0")
             {
                 //数字人民币 
                 if (payType == "dcep")
                 {
-                    return hopePayType;
+                    return payName;
                 }
-                return "建行" + hopePayType;
+                return "建行" + payName;
             }
             else if (isacronym == "1")
             {
-                return hopePayType;
+                return payName;
             }
             else if (isacronym == "2")
             {
