@@ -125,7 +125,7 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                     this.AuthCode = config.Element("AuthCode")?.Value;
                     this.GPS = config.Element("GPS")?.Value;
                     this.url = config.Element("url")?.Value;
-                    this.ConfigType = config.Element("ConfigType")?.Value?.ToString();
+                    this.ConfigType = config.Element("ConfigType")?.Value;
                     string coderelation = config.Element("CodeRelation")?.Value.Trim();
                     if (!string.IsNullOrEmpty(coderelation))
                     {
@@ -165,8 +165,8 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
             string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord pr)
         {
             XDocument xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-            XElement element2 = new XElement("RETURN_DATA");
-            xmlBody.Root.Add(new XElement("BODY", element2));
+            XElement element = new XElement("RETURN_DATA");
+            xmlBody.Root.Add(new XElement("BODY", element));
             string r = "";
             try
             {
@@ -208,18 +208,18 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                     // data is the fallback.
                     string pay_nd = !string.IsNullOrWhiteSpace(rspBody.traceNo) ? rspBody.traceNo : rspData?.transData?.refNo;
                     xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-                    element2 = new XElement("RETURN_DATA");
-                    xmlBody.Root.Add(new XElement("BODY", element2));
-                    element2.Add(new XElement("return_code", "SUCCESS"));
-                    element2.Add(new XElement("return_msg", ""));
-                    element2.Add(new XElement("order_id", order_id));
-                    element2.Add(new XElement("pay_nd", pay_nd));
-                    element2.Add(new XElement("money_type", "CNY"));
+                    element = new XElement("RETURN_DATA");
+                    xmlBody.Root.Add(new XElement("BODY", element));
+                    element.Add(new XElement("return_code", "SUCCESS"));
+                    element.Add(new XElement("return_msg", ""));
+                    element.Add(new XElement("order_id", order_id));
+                    element.Add(new XElement("pay_nd", pay_nd));
+                    element.Add(new XElement("money_type", "CNY"));
                     // The amount is echoed in fen from the request, whereas Inquire returns the
                     // bank's amt as sent back.
-                    element2.Add(new XElement("money", money));
-                    element2.Add(new XElement("pay_info", "建行轻易付_支付"));
-                    element2.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
+                    element.Add(new XElement("money", money));
+                    element.Add(new XElement("pay_info", "建行轻易付_支付"));
+                    element.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
                 }
                 else if (rspBody?.retCode == "02")
                 {
@@ -255,10 +255,10 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                             "</WU_ROOT>");
             }
 
-            XmlDocument api = new XmlDocument();
-            api.LoadXml(xmlBody.ToString());
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlBody.ToString());
 
-            return api;
+            return xmlDoc;
         }
 
         /// <summary>
@@ -272,8 +272,8 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
         public XmlDocument Inquire(string order_id, string pay_nd, string auth_type, string rec_organ, bool isFor = false)
         {
             XDocument xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-            XElement element2 = new XElement("RETURN_DATA");
-            xmlBody.Root.Add(new XElement("BODY", element2));
+            XElement element = new XElement("RETURN_DATA");
+            xmlBody.Root.Add(new XElement("BODY", element));
             string r = "";
             try
             {
@@ -322,16 +322,16 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                         if (rspData?.transData?.statusCode == "00")
                         {
                             xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-                            element2 = new XElement("RETURN_DATA");
-                            xmlBody.Root.Add(new XElement("BODY", element2));
-                            element2.Add(new XElement("return_code", "SUCCESS"));
-                            element2.Add(new XElement("return_msg", ""));
-                            element2.Add(new XElement("order_id", order_id));
-                            element2.Add(new XElement("pay_nd", pay_nd));
-                            element2.Add(new XElement("money_type", "CNY"));
-                            element2.Add(new XElement("money", rspData?.transData?.amt));
-                            element2.Add(new XElement("pay_info", "建行轻易付_查询"));
-                            element2.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
+                            element = new XElement("RETURN_DATA");
+                            xmlBody.Root.Add(new XElement("BODY", element));
+                            element.Add(new XElement("return_code", "SUCCESS"));
+                            element.Add(new XElement("return_msg", ""));
+                            element.Add(new XElement("order_id", order_id));
+                            element.Add(new XElement("pay_nd", pay_nd));
+                            element.Add(new XElement("money_type", "CNY"));
+                            element.Add(new XElement("money", rspData?.transData?.amt));
+                            element.Add(new XElement("pay_info", "建行轻易付_查询"));
+                            element.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
                             flag = -1;
                         }
                         else if (rspData?.transData?.statusCode == "02")
@@ -398,10 +398,10 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                     "</WU_ROOT>");
             }
 
-            XmlDocument api = new XmlDocument();
-            api.LoadXml(xmlBody.ToString());
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlBody.ToString());
 
-            return api;
+            return xmlDoc;
         }
 
         /// <summary>
@@ -424,8 +424,8 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                 string auth_type, string rec_organ, string rec_device, string rec_man, string reason)
         {
             XDocument xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-            XElement element2 = new XElement("RETURN_DATA");
-            xmlBody.Root.Add(new XElement("BODY", element2));
+            XElement element = new XElement("RETURN_DATA");
+            xmlBody.Root.Add(new XElement("BODY", element));
             string r = "";
             try
             {
@@ -469,18 +469,18 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
 
                     pay_nd = !string.IsNullOrWhiteSpace(rspBody.traceNo) ? rspBody.traceNo : rspData?.transData?.refNo;
                     xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-                    element2 = new XElement("RETURN_DATA");
-                    xmlBody.Root.Add(new XElement("BODY", element2));
-                    element2.Add(new XElement("return_code", "SUCCESS"));
-                    element2.Add(new XElement("return_msg", ""));
-                    element2.Add(new XElement("order_id", order_id));
-                    element2.Add(new XElement("pay_nd", pay_nd));
-                    element2.Add(new XElement("money_type", "CNY"));
+                    element = new XElement("RETURN_DATA");
+                    xmlBody.Root.Add(new XElement("BODY", element));
+                    element.Add(new XElement("return_code", "SUCCESS"));
+                    element.Add(new XElement("return_msg", ""));
+                    element.Add(new XElement("order_id", order_id));
+                    element.Add(new XElement("pay_nd", pay_nd));
+                    element.Add(new XElement("money_type", "CNY"));
                     // The money echoed back is the original order amount passed in, not
                     // refund_fee.
-                    element2.Add(new XElement("money", money));
-                    element2.Add(new XElement("pay_info", "建行轻易付_退款"));
-                    element2.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
+                    element.Add(new XElement("money", money));
+                    element.Add(new XElement("pay_info", "建行轻易付_退款"));
+                    element.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
                 }
                 else if (rspBody?.retCode == "02")
                 {
@@ -515,10 +515,10 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                     "</WU_ROOT>");
             }
 
-            XmlDocument api = new XmlDocument();
-            api.LoadXml(xmlBody.ToString());
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlBody.ToString());
 
-            return api;
+            return xmlDoc;
         }
 
         /// <summary>
@@ -531,8 +531,8 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
         public XmlDocument RefundInquire(string refund_id, string orderNo, string auth_type, string rec_organ)
         {
             XDocument xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-            XElement element2 = new XElement("RETURN_DATA");
-            xmlBody.Root.Add(new XElement("BODY", element2));
+            XElement element = new XElement("RETURN_DATA");
+            xmlBody.Root.Add(new XElement("BODY", element));
             string r = "";
             try
             {
@@ -578,18 +578,18 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                         if (rspData?.transData?.statusCode == "00")
                         {
                             xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-                            element2 = new XElement("RETURN_DATA");
-                            xmlBody.Root.Add(new XElement("BODY", element2));
-                            element2.Add(new XElement("return_code", "SUCCESS"));
-                            element2.Add(new XElement("return_msg", ""));
-                            element2.Add(new XElement("order_id", orderNo));
+                            element = new XElement("RETURN_DATA");
+                            xmlBody.Root.Add(new XElement("BODY", element));
+                            element.Add(new XElement("return_code", "SUCCESS"));
+                            element.Add(new XElement("return_msg", ""));
+                            element.Add(new XElement("order_id", orderNo));
                             // pay_nd here is the bank's refNo. The traceNo-preferring value
                             // computed above is not used.
-                            element2.Add(new XElement("pay_nd", rspData?.transData.refNo));
-                            element2.Add(new XElement("money_type", "CNY"));
-                            element2.Add(new XElement("money", rspData?.transData?.amt));
-                            element2.Add(new XElement("pay_info", "建行轻易付_查询"));
-                            element2.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
+                            element.Add(new XElement("pay_nd", rspData?.transData.refNo));
+                            element.Add(new XElement("money_type", "CNY"));
+                            element.Add(new XElement("money", rspData?.transData?.amt));
+                            element.Add(new XElement("pay_info", "建行轻易付_查询"));
+                            element.Add(new XElement("payment", GetPayType(rspData?.transData?.transType)));
                             flag = -1;
                         }
                         else if (rspData?.transData?.statusCode == "02")
@@ -655,10 +655,10 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
                     "<BODY />" +
                     "</WU_ROOT>");
             }
-            XmlDocument api = new XmlDocument();
-            api.LoadXml(xmlBody.ToString());
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlBody.ToString());
 
-            return api;
+            return xmlDoc;
         }
         /// <summary>
         /// 撤销
@@ -676,11 +676,11 @@ namespace NORVADEX.Pay.EvroLin.CCBQYFSDK
             Cancel(string auth_type, string order_id, string rec_organ, string rec_device, string rec_man, string pay_nd, string cancel_Id, int money)
         {
             XDocument xmlBody = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" /></WU_ROOT>");
-            XElement element2 = new XElement("RETURN_DATA");
-            xmlBody.Root.Add(new XElement("BODY", element2));
-            XmlDocument api = new XmlDocument();
-            api.LoadXml(xmlBody.ToString());
-            return api;
+            XElement element = new XElement("RETURN_DATA");
+            xmlBody.Root.Add(new XElement("BODY", element));
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.LoadXml(xmlBody.ToString());
+            return xmlDoc;
         }
 
 
