@@ -968,8 +968,8 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
             {
                 // RETURN_CODE is read without a null check, so a TX node without it throws to the
                 // caller.
-                string returntCode = xn.SelectSingleNode("RETURN_CODE").InnerText;
-                if (returntCode == "000000")
+                string returnCode = xn.SelectSingleNode("RETURN_CODE").InnerText;
+                if (returnCode == "000000")
                 {
                     return Tools.BuildResult(new ResultInfo() { company = "建行", payment = GetPayType(payType), return_msg = "退款成功", return_code = "SUCCESS", order_id = order_id });
                 }
@@ -979,7 +979,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                     Submit.Log("CBBPay", order_id + "---退款响应：" + responseXml);
                     // When this return code appears with a refund number longer than 30
                     // characters, the message adds the length as a hint.
-                    if (returntCode == "0130Z1101003" && refund_id.Length > 30)
+                    if (returnCode == "0130Z1101003" && refund_id.Length > 30)
                     {
                         return Tools.BuildResult(new ResultInfo() { company = "建行", return_msg = string.Format("退款失败,{0}(退款单号长度:{1})", returnMsg, refund_id.Length), return_code = "FAIL", order_id = order_id });
                     }
@@ -1033,10 +1033,10 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 // unreachable.
                 throw new Exception("无法链接到建行外联客户端平台,请检查外联平台是否启动");
             }
-            catch (Exception uriError)
+            catch (Exception ex)
             {
 
-                throw uriError;
+                throw ex;
             }
 
         }
