@@ -591,9 +591,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 HttpWebResponse HttpWResp = (HttpWebResponse)myReq.GetResponse();
                 Stream myStream = HttpWResp.GetResponseStream();
                 StreamReader reader = new StreamReader(myStream, Encoding.GetEncoding("GB2312"));
-                string responseValue = reader.ReadToEnd().Trim();
-
-                return responseValue;
+                return reader.ReadToEnd().Trim();
             }
             catch (WebException)
             {
@@ -612,10 +610,10 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
         /// </summary>
         private string GetPayType(string payType)
         {
-            string Txnptcd = "";
+            string payName = "";
             if (config.isacronym == "0")
             {
-                Txnptcd = "数字货币";
+                payName = "数字货币";
             }
             else if (config.isacronym == "1")
             {
@@ -633,7 +631,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 }
 
             }
-            return Txnptcd;
+            return payName;
         }
     }
 }
