@@ -33,7 +33,7 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 throw new Exception("加载配置出错,请检查配置文件" + filename);
             }
             Func<string, string> get = name => xe.Element(name)?.Value.Trim();
-            Model.Config c = new Model.Config
+            return new Model.Config
             {
                 URL = get("URL"),
                 MERCHANTID = get("MERCHANTID"),
@@ -61,7 +61,6 @@ namespace NORVADEX.Pay.EvroLin.CCBPay
                 isacronym = string.IsNullOrEmpty(get("isacronym")) ? "0" : get("isacronym"),
                 isupload = string.IsNullOrEmpty(get("isupload")) ? "1" : get("isupload")
             };
-            return c;
         }
 
         /// <summary>
