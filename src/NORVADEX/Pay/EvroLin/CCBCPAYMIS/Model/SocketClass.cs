@@ -80,10 +80,10 @@ namespace NORVADEX.Pay.EvroLin.CCBCPAYMIS.Model
                     s.Send(data);
                     str = socket_rev();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
 
-                    throw ex1;
+                    throw ex;
                 }
             }
             return str;
