@@ -89,7 +89,7 @@ namespace NORVADEX.Pay.EvroLin.CQPay
 
         public Dictionary<string, string> BaseParms()
         {
-            Dictionary<string, string> dict = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
             {
                 {"_MCHTimestamp",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") },
                 {"_ChannelJnlNo",$"oop{DateTime.Now.ToString("yyyyMMddHHmmss")}" },
@@ -102,7 +102,6 @@ namespace NORVADEX.Pay.EvroLin.CQPay
                 {"_PreCheck", "false"},
                 {"Content-Type", "application/json" }
             };
-            return dict;
         }
 
         public XmlDocument Pay(string auth_type, string order_id, string subject, int money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device,
@@ -617,7 +616,7 @@ namespace NORVADEX.Pay.EvroLin.CQPay
                             BODY.Add(new XElement("pay_detail", ""));
                             BODY.Add(new XElement("pay_nd", _refundInquireRelation?.RefundSourceId));
                             BODY.Add(new XElement("money_type", "CNY"));
-                            BODY.Add(new XElement("money", (_refundInquireRelation?.RefundAmt == null ? money : _refundInquireRelation?.RefundAmt?.ToString())));
+                            BODY.Add(new XElement("money", (_refundInquireRelation?.RefundAmt == null ? money : _refundInquireRelation?.RefundAmt)));
                             BODY.Add(new XElement("pay_info", "重庆银行_退款查询"));
                             BODY.Add(new XElement("payment", GetPayType(_refundInquireRelation?.TranType)));
                             times = -1;
