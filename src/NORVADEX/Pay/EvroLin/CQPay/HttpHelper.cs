@@ -58,11 +58,11 @@ namespace NORVADEX.Pay.EvroLin.CQPay
                             {
                                 // Only values are URL-encoded as UTF-8; keys are appended
                                 // unchanged.
-                                buffer.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                buffer.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }

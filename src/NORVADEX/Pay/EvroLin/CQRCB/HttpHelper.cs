@@ -64,12 +64,12 @@ namespace NORVADEX.Pay.EvroLin.CQRCB
                         {
                             if (i > 0)
                             {
-                                queryString.AppendFormat("&{0}={1}", paramName, System.Web.HttpUtility.UrlEncode(parameters[paramName].ToString(), Encoding.GetEncoding("UTF-8")));
+                                queryString.AppendFormat("&{0}={1}", paramName, System.Web.HttpUtility.UrlEncode(parameters[paramName], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
 
-                                queryString.AppendFormat("{0}={1}", paramName, System.Web.HttpUtility.UrlEncode(parameters[paramName].ToString(), Encoding.GetEncoding("UTF-8")));
+                                queryString.AppendFormat("{0}={1}", paramName, System.Web.HttpUtility.UrlEncode(parameters[paramName], Encoding.GetEncoding("UTF-8")));
 
                             }
                             i++;
