@@ -86,9 +86,7 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
 
             var request = CreateHttpRequest(url, "GET", isLoadCert);
 
-            var respJson = CreateHttpResponse(request);
-
-            return respJson;
+            return CreateHttpResponse(request);
 
         }
 
@@ -129,9 +127,7 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
                 this.AddHttpRequestParams(request, sendMsg);
             }
 
-            var respJson = CreateHttpResponse(request);
-
-            return respJson;
+            return CreateHttpResponse(request);
         }
 
         /// <summary>
@@ -151,9 +147,7 @@ namespace NORVADEX.Pay.EvroLin.Cashsell
                 this.AddHttpRequestParams(request, sendMsg);
             }
 
-            var respJson = CreateHttpResponse(request);
-
-            return respJson;
+            return CreateHttpResponse(request);
         }
 
         /// <summary>
