@@ -674,42 +674,42 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
             // A null name is treated as empty, so it maps to "其他" instead of throwing.
             typename = typename ?? "";
 
-            string typeName = "";
+            string payName = "";
             // The first match wins, so the order of these checks matters for any name that
             // contains more than one keyword.
             if (typename.Contains("微信"))
             {
-                typeName = "微信";
+                payName = "微信";
             }
             else if (typename.Contains("银联"))
             {
-                typeName = "银联";
+                payName = "银联";
             }
             else if (typename.Contains("支付宝"))
             {
-                typeName = "支付宝";
+                payName = "支付宝";
             }
             else if (typename.Contains("数字货币"))
             {
-                typeName = "数字货币";
+                payName = "数字货币";
             }
             else if (typename.Contains("云闪付"))
             {
-                typeName = "云闪付";
+                payName = "云闪付";
             }
             else
             {
-                typeName = "其他";
+                payName = "其他";
             }
             // isacronym "0" adds the 银联 prefix, so "微信支付" becomes "银联微信". "1" returns the bare
             // type and "2" returns a fixed label.
             if (config.isacronym == "0")
             {
-                return "银联"+ typeName;
+                return "银联"+ payName;
             }
             if (config.isacronym == "1")
             {
-                return typeName;
+                return payName;
             }
             if (config.isacronym == "2")
             {
