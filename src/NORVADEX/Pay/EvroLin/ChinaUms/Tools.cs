@@ -49,25 +49,25 @@ namespace NORVADEX.Pay.EvroLin.ChinaUms
             // "v2".
             Entity.Config payconfig = new Entity.Config
             {
-                AppId = xe.Element("AppId").Value.ToString(),
-                Key = xe.Element("Key").Value.ToString(),
-                merchantCode = xe.Element("merchantCode").Value.ToString(),
-                terminalCode = xe.Element("terminalCode").Value.ToString(),
-                payMode = xe.Element("payMode").Value.ToString(),
-                url = xe.Element("url").Value.ToString(),
+                AppId = xe.Element("AppId").Value,
+                Key = xe.Element("Key").Value,
+                merchantCode = xe.Element("merchantCode").Value,
+                terminalCode = xe.Element("terminalCode").Value,
+                payMode = xe.Element("payMode").Value,
+                url = xe.Element("url").Value,
 
-                ChimsGds = xe.Element("ChimsGds") == null ? "" : xe.Element("ChimsGds").Value.ToString(),
-                Isup = xe.Element("Isup") == null ? "" : xe.Element("Isup").Value.ToString(),
+                ChimsGds = xe.Element("ChimsGds") == null ? "" : xe.Element("ChimsGds").Value,
+                Isup = xe.Element("Isup") == null ? "" : xe.Element("Isup").Value,
 
-                type = xe.Element("type") == null ? "0" : xe.Element("type").Value.ToString(),
-                codetype = xe.Element("codetype") == null ? "0" : xe.Element("codetype").Value.ToString(),
-                IsPy = xe.Element("IsPy") == null ? "0" : xe.Element("IsPy").Value.ToString(),
-                version = xe.Element("version") == null ? "v2" : xe.Element("version").Value.ToString(),
+                type = xe.Element("type") == null ? "0" : xe.Element("type").Value,
+                codetype = xe.Element("codetype") == null ? "0" : xe.Element("codetype").Value,
+                IsPy = xe.Element("IsPy") == null ? "0" : xe.Element("IsPy").Value,
+                version = xe.Element("version") == null ? "v2" : xe.Element("version").Value,
                 /*****大连银商新增字段******start*******/
-                detailtyp = xe.Element("detailtyp") == null ? "0" : xe.Element("detailtyp").Value.ToString(),
-                longitude = xe.Element("longitude") == null ? "" : xe.Element("longitude").Value.ToString(),
-                latitude = xe.Element("latitude") == null ? "" : xe.Element("latitude").Value.ToString(),
-                IP = xe.Element("IP") == null ? "" : xe.Element("IP").Value.ToString(),
+                detailtyp = xe.Element("detailtyp") == null ? "0" : xe.Element("detailtyp").Value,
+                longitude = xe.Element("longitude") == null ? "" : xe.Element("longitude").Value,
+                latitude = xe.Element("latitude") == null ? "" : xe.Element("latitude").Value,
+                IP = xe.Element("IP") == null ? "" : xe.Element("IP").Value,
                 /*****大连银商新增字段******end*********/
             };
             // The merchild element holds a JSON array of mer objects. An absent or blank element

@@ -75,19 +75,19 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
             // them.
             Config config = new Config()
             {
-                AppId = element.Element("AppId").Value.ToString(),
-                Key = element.Element("Key").Value.ToString(),
-                terminalCode = element.Element("terminalCode") == null ? "" : element.Element("terminalCode").Value.ToString(),
-                payMode = element.Element("payMode").Value.ToString(),
-                url = element.Element("url").Value.ToString(),
-                ChimsGds = element.Element("ChimsGds") == null ? "" : element.Element("ChimsGds").Value.ToString(),
-                Isup = element.Element("Isup") == null ? "" : element.Element("Isup").Value.ToString(),
-                type = element.Element("type") == null ? "0" : element.Element("type").Value.ToString(),
-                codetype = element.Element("codetype") == null ? "0" : element.Element("codetype").Value.ToString(),
-                IsPy = element.Element("IsPy") == null ? "1" : element.Element("IsPy").Value.ToString(),
-                veriosn = element.Element("veriosn") == null ? "v2" : element.Element("veriosn").Value.ToString(),
-                fjzty = element.Element("fjzty") == null ? "false" : element.Element("fjzty").Value.ToString(),
-                detailtyp = element.Element("detailtyp") == null ? "0" : element.Element("detailtyp").Value.ToString(),
+                AppId = element.Element("AppId").Value,
+                Key = element.Element("Key").Value,
+                terminalCode = element.Element("terminalCode") == null ? "" : element.Element("terminalCode").Value,
+                payMode = element.Element("payMode").Value,
+                url = element.Element("url").Value,
+                ChimsGds = element.Element("ChimsGds") == null ? "" : element.Element("ChimsGds").Value,
+                Isup = element.Element("Isup") == null ? "" : element.Element("Isup").Value,
+                type = element.Element("type") == null ? "0" : element.Element("type").Value,
+                codetype = element.Element("codetype") == null ? "0" : element.Element("codetype").Value,
+                IsPy = element.Element("IsPy") == null ? "1" : element.Element("IsPy").Value,
+                veriosn = element.Element("veriosn") == null ? "v2" : element.Element("veriosn").Value,
+                fjzty = element.Element("fjzty") == null ? "false" : element.Element("fjzty").Value,
+                detailtyp = element.Element("detailtyp") == null ? "0" : element.Element("detailtyp").Value,
 
             };
             // merchild holds a JSON array of mer objects; when it is absent or blank the list is
