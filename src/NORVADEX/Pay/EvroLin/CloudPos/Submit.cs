@@ -59,7 +59,7 @@ namespace NORVADEX.Pay.EvroLin.CloudPos
                     key = pars.Element("key")?.Value;
                     // ConfigType is required. A missing element throws here, and the catch below
                     // reports it as a config load error.
-                    ConfigType = pars.Element("ConfigType").Value.ToString();
+                    ConfigType = pars.Element("ConfigType").Value;
                     var relationlist = pars.Element("CodeRelation")?.Value.Trim();
                     if (!string.IsNullOrEmpty(relationlist))
                     {
