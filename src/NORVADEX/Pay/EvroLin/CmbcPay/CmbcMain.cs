@@ -421,7 +421,7 @@ namespace NORVADEX.Pay.EvroLin.CmbcPay
             IntPtr ppszBase64CMSEnvelope = IntPtr.Zero;
             byte[] requestByte = Encoding.UTF8.GetBytes(jsonData);
             int nSourceSize = requestByte.Length;
-            string text2 = "";
+            string text = "";
             byte[] myByte = null;
             int plainDataSize = 0;
             string encrpytionData = "";
@@ -438,8 +438,8 @@ namespace NORVADEX.Pay.EvroLin.CmbcPay
                 {
                     return "获取签名失败";
                 }
-                text2 = JsonConvert.SerializeObject(new { sen = Marshal.PtrToStringAnsi(ppszBase64PKCS1Signature), requestContext = jsonData });
-                myByte = Encoding.UTF8.GetBytes(text2);
+                text = JsonConvert.SerializeObject(new { sen = Marshal.PtrToStringAnsi(ppszBase64PKCS1Signature), requestContext = jsonData });
+                myByte = Encoding.UTF8.GetBytes(text);
                 plainDataSize = myByte.Length;
                 int encryptResult = EncryptDataToCMSEnvelope("SM2", myByte, plainDataSize, PublicCertificateHeard, "SM4", ref ppszBase64CMSEnvelope);
                 if (encryptResult != 0)
