@@ -30,11 +30,11 @@ namespace NORVADEX.Pay.EvroLin.CmbchinaPay.Model
 
             // The hash is taken over the UTF-8 bytes, so non-ASCII values hash differently under
             // any other encoding.
-            byte[] Bytes_Sign1 = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(sinurl.ToString());
+            byte[] Bytes_Sign = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(sinurl);
 
             //SHA256签名
             SHA256CryptoServiceProvider signprovider = new SHA256CryptoServiceProvider();
-            byte[] bt = signprovider.ComputeHash(Bytes_Sign1);
+            byte[] bt = signprovider.ComputeHash(Bytes_Sign);
             // SHA-256 yields 32 bytes, so the result is always 64 upper-case hex characters.
             return HexString(bt);
         }
