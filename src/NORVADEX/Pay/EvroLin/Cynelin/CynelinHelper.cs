@@ -43,13 +43,13 @@ namespace NORVADEX.Pay.EvroLin.Cynelin
             // parms is appended as a path segment after "/", not as a query string. Empty parms
             // requests Url alone.
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url + (parms == "" ? "" : "/") + parms);
-            int times = 20;
+            int timeOut = 20;
             try
             {
-                times = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
+                timeOut = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
             }
             catch { }
-            request.Timeout = times * 1000;
+            request.Timeout = timeOut * 1000;
             request.Method = "GET";
             request.ContentType = "application/json";
             Stream stream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
