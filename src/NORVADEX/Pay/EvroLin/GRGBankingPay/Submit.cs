@@ -19,11 +19,11 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
         private string acTermCode;
         private List<Entity.Relations> Relations;
         /// <summary>
-        /// dictionry is static, so session keys are shared by every Submit instance and keyed only
+        /// workKeys is static, so session keys are shared by every Submit instance and keyed only
         /// by device. PostSignin writes to it under the static lock, but the reads in Pay, Inquire,
         /// Cancel and Refund take no lock.
         /// </summary>
-        private static Dictionary<string, string> dictionry = new Dictionary<string, string>();
+        private static Dictionary<string, string> workKeys = new Dictionary<string, string>();
         private static object obj = new object();
         private int InquireCount = 6;
         private int substringlength { get; set; }
@@ -66,11 +66,11 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
             xDocument.Root.Add(new XElement("BODY", xElement));
             try
             {
-                string @public;
+                string workKey;
                 // Any device that has a cached session key skips sign-in. The relation lookup only
                 // refreshes acTermCode and acAddition, which are shared instance fields, so
                 // concurrent calls on one Submit can see each other's values.
-                if (dictionry.ContainsKey(rec_device))
+                if (workKeys.ContainsKey(rec_device))
                 {
                     Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
                     if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
@@ -79,10 +79,10 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     acTermCode = relations.acTermCode;
                     acAddition = relations.acAddition;
-                    @public = dictionry[rec_device];
+                    workKey = workKeys[rec_device];
                 }
                 else if(PostSignin(rec_device))
-                  @public = dictionry[rec_device];
+                  workKey = workKeys[rec_device];
                 else
                 {
                     xElement.Add(new XElement("return_code", "FAIL"));
@@ -105,7 +105,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                 NoPay.Submit.Log("GRGBankingPayerror", "Pay---请求报文：" + JsonConvert.SerializeObject(request));
                 // A return value of 0 means only that the exchange completed. The outcome is still
                 // decided by the response code.
-                if (Tools.iPostMicropay(ref request, @public, URL,10000) == 0)
+                if (Tools.iPostMicropay(ref request, workKey, URL,10000) == 0)
                 {
                     NoPay.Submit.Log("GRGBankingPayerror", "Pay---响应报文" + JsonConvert.SerializeObject(request));
                     if (request.m_acRespCode == "00")
@@ -167,8 +167,8 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                 // order id starting "ABC1234..." signs in and looks up relations for device
                 // "ABC1234".
                 rec_device=order_id.Substring(0, substringlength);
-                string @public;
-                if (dictionry.ContainsKey(rec_device))
+                string workKey;
+                if (workKeys.ContainsKey(rec_device))
                 {
                     Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
                     if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
@@ -177,12 +177,12 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     acTermCode = relations.acTermCode;
                     acAddition = relations.acAddition;
-                    @public = dictionry[rec_device];
+                    workKey = workKeys[rec_device];
                 }
                 else
                 {
                     rec_device = order_id.Substring(0, substringlength);
-                    if (!dictionry.ContainsKey(rec_device))
+                    if (!workKeys.ContainsKey(rec_device))
                     {
                         Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
                         if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
@@ -192,7 +192,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                         acTermCode = relations.acTermCode;
                         acAddition = relations.acAddition;
                         if (PostSignin(rec_device))
-                            @public = dictionry[rec_device];
+                            workKey = workKeys[rec_device];
                         else
                             throw new Exception("签到失败");
                     }
@@ -210,7 +210,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                             }
                         }
                         if (PostSignin(rec_device))
-                            @public = dictionry[rec_device];
+                            workKey = workKeys[rec_device];
                         else
                         {
                             xElement.Add(new XElement("return_code", "FAIL"));
@@ -236,7 +236,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     m_acTraceSerial = (DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds.ToString().Substring(7, 6).PadLeft(6, '0')
                 };
                 NoPay.Submit.Log("GRGBankingPayerror", order_id + "Inquire---请求报文：" + JsonConvert.SerializeObject(request));
-                if (Tools.iPostOrderQuery(ref request, @public, URL,10000) == 0)
+                if (Tools.iPostOrderQuery(ref request, workKey, URL,10000) == 0)
                 {
                     NoPay.Submit.Log("GRGBankingPayerror", order_id + "Inquire---响应报文" + JsonConvert.SerializeObject(request));
                     // Success here is judged on m_acPrivate, not on m_acRespCode as in Pay, Cancel
@@ -315,8 +315,8 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
             xDocument.Root.Add(new XElement("BODY", xElement));
             try
             {
-                string @public;
-                if (dictionry.ContainsKey(rec_device))
+                string workKey;
+                if (workKeys.ContainsKey(rec_device))
                 {
                     Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
                     if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
@@ -325,10 +325,10 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     acTermCode = relations.acTermCode;
                     acAddition = relations.acAddition;
-                    @public = dictionry[rec_device];
+                    workKey = workKeys[rec_device];
                 }else
                     if(PostSignin(rec_device))
-                       @public = dictionry[rec_device];
+                       workKey = workKeys[rec_device];
                 else
                 {
                     xElement.Add(new XElement("return_code", "FAIL"));
@@ -348,7 +348,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     m_acTraceSerial = order_id.Substring(order_id.Length - 18, 6)
                 };
                 NoPay.Submit.Log("GRGBankingPayerror", "Cancel---请求报文：" + JsonConvert.SerializeObject(request));
-                if (Tools.iPostRefund(ref request, @public, URL,10000) == 0)
+                if (Tools.iPostRefund(ref request, workKey, URL,10000) == 0)
                 {
                     // Unlike Pay, the response is not logged on a return value of 0 unless the
                     // cancel fails.
@@ -409,8 +409,8 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
             xDocument.Root.Add(new XElement("BODY", xElement));
             try
             {
-                string @public;
-                if (dictionry.ContainsKey(rec_device))
+                string workKey;
+                if (workKeys.ContainsKey(rec_device))
                 {
                     Entity.Relations relations = Relations.FirstOrDefault((Entity.Relations t) => t.device == rec_device);
                     if (relations == null || string.IsNullOrEmpty(relations.acTermCode) || string.IsNullOrEmpty(relations.acAddition))
@@ -419,10 +419,10 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     acTermCode = relations.acTermCode;
                     acAddition = relations.acAddition;
-                    @public = dictionry[rec_device];
+                    workKey = workKeys[rec_device];
                 }
                 else if(PostSignin(rec_device))
-                    @public = dictionry[rec_device];
+                    workKey = workKeys[rec_device];
                 else
                 {
                     xElement.Add(new XElement("return_code", "FAIL"));
@@ -441,7 +441,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     m_acTraceSerial = order_id.Substring(order_id.Length - 18, 6)
                 };
                 NoPay.Submit.Log("GRGBankingPayerror", "Refund---请求报文：" + JsonConvert.SerializeObject(request));
-                if (Tools.iPostRefundOther(ref request, @public, URL,10000) == 0)
+                if (Tools.iPostRefundOther(ref request, workKey, URL,10000) == 0)
                 {
                     if (request.m_acRespCode == "00")
                     {
@@ -689,13 +689,13 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                 {   
                     // The value is overwritten rather than added again, so signing in a second
                     // time replaces the old key instead of throwing on a duplicate.
-                    if (dictionry.ContainsKey(rec_device))
+                    if (workKeys.ContainsKey(rec_device))
                     {
-                        dictionry[rec_device]= request.m_acAddition;
+                        workKeys[rec_device]= request.m_acAddition;
                     }
                     else
                     {
-                        dictionry.Add(rec_device, request.m_acAddition);
+                        workKeys.Add(rec_device, request.m_acAddition);
                     }
                     return true;
                 }
