@@ -547,9 +547,9 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
 
             byte[] buffer = Encoding.UTF8.GetBytes(signSrc);
             //生成的对象是摘要算法对象，它不产生公钥和私钥；
-            SHA256CryptoServiceProvider sha1 = new SHA256CryptoServiceProvider();
+            SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
             //调用用此对象的摘要函数，加密消息参数
-            byte[] data = sha1.ComputeHash(buffer);
+            byte[] data = sha256.ComputeHash(buffer);
             //把摘要信息转换为十六进制并填充
             StringBuilder sub = new StringBuilder();
             // Each hash byte becomes two lowercase hex characters, so the 32-byte SHA-256 digest
@@ -562,9 +562,7 @@ namespace NORVADEX.Pay.EvroLin.GTXYPay
             // The hex digest is encrypted with the store's RSA public key from the configuration
             // file. RSAPubKey is static, so the key loaded by the most recently constructed Submit
             // is the one every instance signs with.
-            var dd = RSAFromPkcs8.EncryptByRSABypublickey(RSAPubKey, sub.ToString());
-
-            return dd;
+            return RSAFromPkcs8.EncryptByRSABypublickey(RSAPubKey, sub.ToString());
         }
 
         private string isacronym { get; set; } = "1";
