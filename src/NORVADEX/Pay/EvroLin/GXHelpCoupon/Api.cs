@@ -64,7 +64,7 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
                 appSecret = appSecret
             };
 
-            BaseResponse<AccessTokenData> response = ExecuteWithErrorBodyFallback(() => HttpLogHelper.ExecuteRequest<AccessTokenRequest, BaseResponse<AccessTokenData>>(
+            return ExecuteWithErrorBodyFallback(() => HttpLogHelper.ExecuteRequest<AccessTokenRequest, BaseResponse<AccessTokenData>>(
                 LogTag,
                 "获取accessToken",
                 appId,
@@ -74,8 +74,6 @@ namespace NORVADEX.Pay.EvroLin.GXHelpCoupon
                 null,
                 HttpMethodEnums.POST,
                 ContentType.JSON));
-
-            return response;
         }
 
         /// <summary>
