@@ -60,13 +60,13 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
                     string relation = config.Element("CodeRelation")?.Value.Trim();
                     if (!string.IsNullOrEmpty(relation))
                     {
-                        var tm = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == code);
-                        if (tm == null)
+                        var codeRelation = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == code);
+                        if (codeRelation == null)
                         {
                             throw new Exception("前置机未找到" + code + "的商户配置信息");
                         }
-                        merchantId = tm.merchantId;
-                        termId = string.IsNullOrEmpty(tm.termId) ? termId : tm.termId;
+                        merchantId = codeRelation.merchantId;
+                        termId = string.IsNullOrEmpty(codeRelation.termId) ? termId : codeRelation.termId;
                     }
                 }
             }

@@ -79,20 +79,20 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                         {
                             // Only the first mapping with a matching Code is used. With no match,
                             // the SubMerchantId and Equipid from the config file stay in effect.
-                            var tm = JsonConvert.DeserializeObject<List<CodeRelation>>(req.Element("CodeRelation").Value.Trim()).FirstOrDefault(x => x.Code == rec_organ);
-                            if (tm != null)
+                            var codeRelation = JsonConvert.DeserializeObject<List<CodeRelation>>(req.Element("CodeRelation").Value.Trim()).FirstOrDefault(x => x.Code == rec_organ);
+                            if (codeRelation != null)
                             {
-                                SubMerchantId = tm.SubMerchantId;
-                                Equipid = tm.Equipid;
+                                SubMerchantId = codeRelation.SubMerchantId;
+                                Equipid = codeRelation.Equipid;
                             }
                         }
                         else
                         {
-                            var tm = JsonConvert.DeserializeObject<List<CodeRelation>>(req.Element("CodeRelation").Value.Trim()).FirstOrDefault(x => x.Code == rec_devices);
-                            if (tm != null)
+                            var codeRelation = JsonConvert.DeserializeObject<List<CodeRelation>>(req.Element("CodeRelation").Value.Trim()).FirstOrDefault(x => x.Code == rec_devices);
+                            if (codeRelation != null)
                             {
-                                SubMerchantId = tm.SubMerchantId;
-                                Equipid = tm.Equipid;
+                                SubMerchantId = codeRelation.SubMerchantId;
+                                Equipid = codeRelation.Equipid;
                             }
                         }
                     }

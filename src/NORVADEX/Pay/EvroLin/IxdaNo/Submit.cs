@@ -50,10 +50,10 @@ namespace NORVADEX.Pay.EvroLin.IxdaNo
                     string relation = config.Element("CodeRelation")?.Value.Trim();
                     if (!string.IsNullOrEmpty(relation))
                     {
-                        var tm = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == rec_organ);
-                        if (tm != null)
+                        var codeRelation = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == rec_organ);
+                        if (codeRelation != null)
                         {
-                            merchant_no = tm.merchant_no;
+                            merchant_no = codeRelation.merchant_no;
                         }
                     }
                 }

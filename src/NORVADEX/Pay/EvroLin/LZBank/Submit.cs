@@ -86,13 +86,13 @@ namespace NORVADEX.Pay.EvroLin.LZBank
             string relation = config.Element("CodeRelation")?.Value.Trim();
             if (rec_organ != null && !string.IsNullOrEmpty(relation))
             {
-                var tm = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == rec_organ);
-                if (tm == null)
+                var codeRelation = JsonConvert.DeserializeObject<List<CodeRelation>>(relation).FirstOrDefault(x => x.Code == rec_organ);
+                if (codeRelation == null)
                 {
                     throw new Exception("前置机未找到当前门店" + rec_organ + "配置信息");
                 }
-                mch_id = tm.mch_id;
-                term_id = string.IsNullOrEmpty(tm.term_id) ? term_id : tm.term_id;
+                mch_id = codeRelation.mch_id;
+                term_id = string.IsNullOrEmpty(codeRelation.term_id) ? term_id : codeRelation.term_id;
             }
         }
 
