@@ -72,24 +72,24 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
             // Whitespace in the Base64 text is ignored, so wrapped signatures still decode;
             // invalid characters throw.
             FromBase64Transform transform = new FromBase64Transform(FromBase64TransformMode.IgnoreWhiteSpaces);
-            byte[] inputArray = new byte[transform.OutputBlockSize];
+            byte[] outputBlock = new byte[transform.OutputBlockSize];
             byte[] bytes = Encoding.UTF8.GetBytes(inFileName);
             MemoryStream ms = new MemoryStream(bytes.Length);
             int inputOffset = 0;
             int inputCount = 4;
             while (bytes.Length - inputOffset > inputCount)
             {
-                int bytesWritten = transform.TransformBlock(bytes, inputOffset, inputCount, inputArray, 0);
+                int bytesWritten = transform.TransformBlock(bytes, inputOffset, inputCount, outputBlock, 0);
                 inputOffset += inputCount;
                 if (bytesWritten > 0)
                 {
-                    ms.Write(inputArray, 0, bytesWritten);
+                    ms.Write(outputBlock, 0, bytesWritten);
                 }
             }
             // The last group of at most four characters goes through the final block, which
             // handles padding.
-            inputArray = transform.TransformFinalBlock(bytes, inputOffset, bytes.Length - inputOffset);
-            ms.Write(inputArray, 0, inputArray.Length);
+            outputBlock = transform.TransformFinalBlock(bytes, inputOffset, bytes.Length - inputOffset);
+            ms.Write(outputBlock, 0, outputBlock.Length);
             transform.Clear();
             ms.Position = 0;
             byte[] tempByte = new byte[ms.Length];
@@ -113,9 +113,9 @@ namespace NORVADEX.Pay.EvroLin.HHAPAY
             {
                 SignedCms cms;
                 byte[] inputArray = Encoding.UTF8.GetBytes(msg);
-                byte[] tempByte = DecodeSign(sig);
+                byte[] signatureBytes = DecodeSign(sig);
                 cms = new SignedCms(new ContentInfo(inputArray), true);
-                cms.Decode(tempByte);
+                cms.Decode(signatureBytes);
                 // True skips certificate chain validation and checks only the signature; trust
                 // comes instead from comparing with the local HHAPAY.cer key below.
                 cms.CheckSignature(true);
