@@ -50,29 +50,29 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     if (!string.IsNullOrEmpty(strCodeRelation))
                     {
                         List<CodeRelation> CodeRelationList = JsonConvert.DeserializeObject<List<CodeRelation>>(strCodeRelation);
-                        CodeRelation CodeRelations = new CodeRelation();
+                        CodeRelation codeRelation = new CodeRelation();
                         // ConfigType "1" picks merchant settings per till device, any other value
                         // per store; a missing match stops construction.
                         if (ConfigType == "1")
                         {
-                            CodeRelations = CodeRelationList.FirstOrDefault(x => x.Code == device);
-                            if (CodeRelations == null)
+                            codeRelation = CodeRelationList.FirstOrDefault(x => x.Code == device);
+                            if (codeRelation == null)
                             {
                                 throw new Exception("前置机未找到当前收银机 " + device + " 的商户配置信息,请检查支付配置");
                             }
                         }
                         else
                         {
-                            CodeRelations = CodeRelationList.FirstOrDefault(x => x.Code == recorgan);
-                            if (CodeRelations == null)
+                            codeRelation = CodeRelationList.FirstOrDefault(x => x.Code == recorgan);
+                            if (codeRelation == null)
                             {
                                 throw new Exception("前置机未找到当前门店 " + recorgan + " 的商户配置信息,请检查支付配置");
                             }
                         }
                         // The matched relation overrides the appid and externalId read from the
                         // file's top level.
-                        appid = CodeRelations.appid;
-                        externalId = CodeRelations.externalId;
+                        appid = codeRelation.appid;
+                        externalId = codeRelation.externalId;
                     }
                 }
             }
@@ -278,7 +278,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                     dic.Add("sign", GenerateRsaSign(dic, Privatekey));
                     string strData = JsonConvert.SerializeObject(dic);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======查询请求报文：" + strData);
-                    responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/getOrderStatus", strData, null, out string strMessage11);
+                    responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/getOrderStatus", strData, null, out string strMessage);
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======查询响应报文：" + responseStr);
                     Response<queryResponse> response = JsonConvert.DeserializeObject<Response<queryResponse>>(responseStr);
                     // For refunds (type 1) statuses "8" and "14" count as done; these two checks
@@ -309,14 +309,14 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         if (response?.code == "200" && (response?.data?.status == "1" || response?.data?.status == "3"))
                         {
                             n--;
-                            m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.msg + "_" + response?.message + "；" + response?.code + "_" + strMessage11 + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.msg + "_" + response?.message + "；" + response?.code + "_" + strMessage + ":交易关闭，包括主动取消，超时未支付关闭，交易失败关闭</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             System.Threading.Thread.Sleep(2000);
                         }
                         else
                         {
                             // Any other answer, including an unparsable one, stops polling
                             // immediately with a failure reply.
-                            m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.msg + "_" + response?.message + response?.code + "_" + strMessage11 + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                            m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + response?.msg + "_" + response?.message + response?.code + "_" + strMessage + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                             n = -1;
                         }
                     }
@@ -357,7 +357,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                 dic.Add("sign", GenerateRsaSign(dic, Privatekey));
                 string strData = JsonConvert.SerializeObject(dic);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======余额查询请求报文：" + strData);
-                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/getUserBalance", strData, null, out string strMessage11);
+                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/getUserBalance", strData, null, out string strMessage);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======余额查询响应报文：" + responseStr);
                 // The balance reply is read with the query response shape; a missing data block
                 // throws and is reported with the raw response text.
@@ -456,7 +456,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                 dic.Add("sign", GenerateRsaSign(dic, Privatekey));
                 string strData = JsonConvert.SerializeObject(dic);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======退款请求报文：" + strData);
-                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/orderRefund", strData, null, out string strMessage11);
+                responseStr = NORVADEX.Pay.EvroLin.HRZF.HttpHelper.HttpPost(url + "/api/admin/open/writeOff/orderRefund", strData, null, out string strMessage);
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("HRZF", order_id + "======退款响应报文：" + responseStr);
                 Response<refundRelation> response = JsonConvert.DeserializeObject<Response<refundRelation>>(responseStr);
                 if (response?.code == "200" && (response?.data?.status == "8" || response?.data?.status == "14"))
@@ -484,7 +484,7 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                 }
                 else
                 {
-                    m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款交易</TITLE><MESSAGE>退款失败:" + response?.msg + "_" + response?.code + "；" + response?.message + "_" + strMessage11 + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    m_xcdReturn = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款交易</TITLE><MESSAGE>退款失败:" + response?.msg + "_" + response?.code + "；" + response?.message + "_" + strMessage + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (WebException webEx)
