@@ -57,11 +57,11 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                         {
                             if (i > 0)
                             {
-                                buffer.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                buffer.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                buffer.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }
@@ -92,11 +92,11 @@ namespace NORVADEX.Pay.EvroLin.HRZF
                 }
                 //响应内容
                 HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-                Stream stream1 = resp.GetResponseStream();
-                StreamReader reader = new StreamReader(stream1, Encoding.GetEncoding("utf-8"));
+                Stream responseStream = resp.GetResponseStream();
+                StreamReader reader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
                 string restr = reader.ReadToEnd();
                 reader.Close();
-                stream1.Close();
+                responseStream.Close();
                 System.GC.Collect();
                 return restr;
             }
@@ -172,11 +172,11 @@ namespace NORVADEX.Pay.EvroLin.HRZF
             request.Headers["token"] = token;
             //响应内容
             HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
-            Stream stream1 = resp.GetResponseStream();
-            StreamReader reader = new StreamReader(stream1, Encoding.GetEncoding("utf-8"));
+            Stream responseStream = resp.GetResponseStream();
+            StreamReader reader = new StreamReader(responseStream, Encoding.GetEncoding("utf-8"));
             string restr = reader.ReadToEnd();
             reader.Close();
-            stream1.Close();
+            responseStream.Close();
             return restr;
         }
 
