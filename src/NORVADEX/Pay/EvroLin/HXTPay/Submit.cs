@@ -97,8 +97,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 sParaTemp.Add("serial", order_id);
                 sParaTemp.Add("store", rec_organ);
                 sParaTemp.Add("remark", rec_organ);
-                var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                sParaTemp.Add("sign", requestStr);
+                sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                 var sHtml = JsonConvert.SerializeObject(sParaTemp);
                 NoPay.Submit.Log("HXTPay", order_id + "======支付请求参数：" + sHtml);
                 var postResult = HtptHeleper.HttpPost(url + "/pay/qrcode", sHtml);
@@ -203,8 +202,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 sParaTemp.Add("amount", money);
                 sParaTemp.Add("store", rec_organ);
                 sParaTemp.Add("remark", rec_organ);
-                var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                sParaTemp.Add("sign", requestStr);
+                sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                 var sHtml = JsonConvert.SerializeObject(sParaTemp);
                 NoPay.Submit.Log("HXTPay", order_id + "======刷卡支付请求：" + HidePassword(sHtml, password));
                 var postResult = HtptHeleper.HttpPost(url + "/pay/card", sHtml);
@@ -328,8 +326,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 sParaTemp.Add("cardNo", CardId);
                 string password = Sm4Sign.EncryptECB(new Sm4Sign(mk, Sm4CryptoEnum.ENCRYPT, true, OldPwd));
                 sParaTemp.Add("password", password);
-                var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                sParaTemp.Add("sign", requestStr);
+                sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                 var sHtml = JsonConvert.SerializeObject(sParaTemp);
                 NoPay.Submit.Log("HXTPay", order_id + "======余额查询请求：" + HidePassword(sHtml, password));
                 var postResult = HtptHeleper.HttpPost(url + "/pay/cardBalance", sHtml);
@@ -371,8 +368,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                 sParaTemp.Add("cardNo", CardId);
                 string password = Sm4Sign.EncryptECB(new Sm4Sign(mk, Sm4CryptoEnum.ENCRYPT, true, OldPwd));
                 sParaTemp.Add("password", password);
-                var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                sParaTemp.Add("sign", requestStr);
+                sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                 var sHtml = JsonConvert.SerializeObject(sParaTemp);
                 NoPay.Submit.Log("HXTPay", order_id + "======GetBalance余额查询请求：" + HidePassword(sHtml, password));
                 var postResult = HtptHeleper.HttpPost(url + "/pay/cardBalance", sHtml);
@@ -402,8 +398,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
             try
             {
                 #region 隔日退款
-                bool bcheck = RefundCache.GetRefundRedis(refund_id, order_id, pay_nd);
-                if (bcheck)
+                if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
                     XmlDocument ref_idoc_hall = new XmlDocument();
                     var resultbak_hall = Query(order_id, 1);
@@ -511,8 +506,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                     sParaTemp.Add("cardNo", CardInfo.cardNo);
                     sParaTemp.Add("password", CardInfo.password);
                     sParaTemp.Add("originalSerial", order_id);
-                    var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                    sParaTemp.Add("sign", requestStr);
+                    sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                     var sHtml = JsonConvert.SerializeObject(sParaTemp);
                     NoPay.Submit.Log("HXTPay", order_id + "======退款请求：" + HidePassword(sHtml, CardInfo.password));
                     var postResult = HtptHeleper.HttpPost(url + "/pay/cardReverse", sHtml);
@@ -556,8 +550,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                     sParaTemp.Add("originalSerial", order_id);
                     sParaTemp.Add("amount", refund_fee);
                     sParaTemp.Add("remark", "退款");
-                    var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                    sParaTemp.Add("sign", requestStr);
+                    sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                     var sHtml = JsonConvert.SerializeObject(sParaTemp);
                     NoPay.Submit.Log("HXTPay", order_id + "======退款请求：" + sHtml);
                     var postResult = HtptHeleper.HttpPost(url + "/pay/reverse", sHtml);
@@ -627,8 +620,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                     sParaTemp.Add("merchant", merchant);
                     sParaTemp.Add("serial", Guid.NewGuid().ToString().Replace("-","") + new Random().Next(0, 99));
                     sParaTemp.Add("platformSerial", orderid);
-                    var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                    sParaTemp.Add("sign", requestStr);
+                    sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                     var sHtml = JsonConvert.SerializeObject(sParaTemp);
                     NoPay.Submit.Log("HXTPay", orderid + "======查询请求：" + sHtml);
                     req = HtptHeleper.HttpPost(url + "/pay/query", sHtml);
@@ -684,8 +676,7 @@ namespace NORVADEX.Pay.EvroLin.HXTPay
                     sParaTemp.Add("merchant", merchant);
                     sParaTemp.Add("serial", Guid.NewGuid().ToString().Replace("-", "") + new Random().Next(0, 99));
                     sParaTemp.Add("platformSerial", orderid);
-                    var requestStr = SignHelper.SM3Sign(sParaTemp, token);
-                    sParaTemp.Add("sign", requestStr);
+                    sParaTemp.Add("sign", SignHelper.SM3Sign(sParaTemp, token));
                     var sHtml = JsonConvert.SerializeObject(sParaTemp);
                     NoPay.Submit.Log("HXTPay", orderid + "======查询请求：" + sHtml);
                     req = HtptHeleper.HttpPost(url + "/pay/query", sHtml);
