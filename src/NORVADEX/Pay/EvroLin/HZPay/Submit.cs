@@ -264,7 +264,7 @@ namespace NORVADEX.Pay.EvroLin.HZPay
                     {
                         if (model?.origRespCode == "0000" && model?.orderStat == "00" || (model?.origRespCode == "00" && model?.orderStat == "00" || (model?.origRespCode == "0001" && model?.orderStat == "01")))
                         {
-                            string orig_txn_amt = model?.txnType != "1027" ? model?.origSettleAmt?.ToString() : model?.origTxnAmt?.ToString();
+                            string orig_txn_amt = model?.txnType != "1027" ? model?.origSettleAmt : model?.origTxnAmt;
 
                             if (string.IsNullOrWhiteSpace(new CsRedisHelper(13).StringGet(order_id + "_HZPay")))
                             {
@@ -337,8 +337,7 @@ namespace NORVADEX.Pay.EvroLin.HZPay
             try
             {
                 #region 相同退款单号跳过调用接口
-                bool is_success = RefundCache.GetRefundRedis(refund_id, order_id, pay_nd);
-                if (is_success)
+                if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))
                 {
                     return Inquire(refund_id, pay_nd, auth_type, "", false);
                 }
