@@ -44,12 +44,12 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
         /// <returns></returns>
         public static bool CheckSign(string data, string key, string sign)
         {
-            RSACryptoServiceProvider dsa = new RSACryptoServiceProvider();
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             // The key is in RSA XML format with public parameters only.
-            dsa.FromXmlString(key);
+            rsa.FromXmlString(key);
             SHA256CryptoServiceProvider shaM = new SHA256CryptoServiceProvider();
             // Throws FormatException if sign is not valid Base64.
-            return dsa.VerifyData(Encoding.UTF8.GetBytes(data), shaM, Convert.FromBase64String(sign));
+            return rsa.VerifyData(Encoding.UTF8.GetBytes(data), shaM, Convert.FromBase64String(sign));
         }
 
         /// <summary>
@@ -104,9 +104,8 @@ namespace NORVADEX.Pay.EvroLin.IcbcPay
 
             #region 写入参数
             //创建数据请求并且用POST方法来写入
-            string strPost = param;
             // ContentLength must be the UTF-8 byte count, not the character count.
-            byte[] postData = Encoding.UTF8.GetBytes(strPost);
+            byte[] postData = Encoding.UTF8.GetBytes(param);
 
             //输入数据的长度
             webrequest.ContentLength = postData.Length;
