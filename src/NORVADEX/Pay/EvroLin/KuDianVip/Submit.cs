@@ -215,9 +215,9 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                             });
                         }
                     });
-                    string specail = JsonConvert.SerializeObject(goodinfos);
-                    transaction.Add("goods_detail", specail);
-                    NoPay.Submit.Log("KuDianVip", "单品优惠" + specail);
+                    string goodsDetail = JsonConvert.SerializeObject(goodinfos);
+                    transaction.Add("goods_detail", goodsDetail);
+                    NoPay.Submit.Log("KuDianVip", "单品优惠" + goodsDetail);
                 }
                 else if (!string.IsNullOrEmpty(goods_tag))
                 {
@@ -619,13 +619,13 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
         /// <returns></returns>
         private ResultRoot Query(string order_id, string orderNum = "", bool isFor = false)
         {
-            int timeout = 1;
+            int pollingTimes = 1;
             if (isFor)
             {
                 // LMPollingTimes must be an integer if it is set. An empty or missing value means
                 // 45 attempts, and a non-numeric value throws here, before the try block.
                 var lMPollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
-                timeout = Convert.ToInt32(string.IsNullOrEmpty(lMPollingTimes) ? "45" : lMPollingTimes);
+                pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(lMPollingTimes) ? "45" : lMPollingTimes);
             }
             string respinfo = "";
             try
@@ -648,10 +648,10 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                 baseParam.Add("sign", sign);
                 baseParam.Add("content", JsonConvert.SerializeObject(content));
 
-                // timeout counts attempts, not seconds. Each pending answer waits 2 s, so the
+                // pollingTimes counts attempts, not seconds. Each pending answer waits 2 s, so the
                 // default of 45 attempts polls for about 90 s plus the request time. When isFor is
                 // false, only one request is made.
-                while (timeout-- > 0)
+                while (pollingTimes-- > 0)
                 {
                     var body = JsonConvert.SerializeObject(baseParam);
                     NoPay.Submit.Log("KuDianVip", order_id + "======查询请求参数：" + body);
@@ -673,7 +673,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         }
                         else
                         {
-                            timeout = -1;
+                            pollingTimes = -1;
                             return result;
                         }
                     }
@@ -682,7 +682,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         // A nonzero response code stops polling at once. The method then returns
                         // an empty ResultRoot, whose status is its default value, and the caller
                         // reports that as a failed query.
-                        timeout = -1;
+                        pollingTimes = -1;
                     }
                 }
                 return new ResultRoot();
@@ -704,7 +704,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
             // Refund queries always poll, using the same attempt count as payment queries with
             // isFor true.
             var lMPollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
-            int timeout = Convert.ToInt32(string.IsNullOrEmpty(lMPollingTimes) ? "45" : lMPollingTimes);
+            int pollingTimes = Convert.ToInt32(string.IsNullOrEmpty(lMPollingTimes) ? "45" : lMPollingTimes);
             string respinfo = "";
             try
             {
@@ -725,7 +725,7 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                 baseParam.Add("sign", sign);
                 baseParam.Add("content", JsonConvert.SerializeObject(content));
 
-                while (timeout-- > 0)
+                while (pollingTimes-- > 0)
                 {
                     var body = JsonConvert.SerializeObject(baseParam);
                     NoPay.Submit.Log("KuDianVip", order_id + "======退款查询请求参数：" + body);
@@ -744,13 +744,13 @@ namespace NORVADEX.Pay.EvroLin.KuDianVip
                         }
                         else
                         {
-                            timeout = -1;
+                            pollingTimes = -1;
                             return result;
                         }
                     }
                     else
                     {
-                        timeout = -1;
+                        pollingTimes = -1;
                     }
                 }
                 return new ResultRoot();
