@@ -74,7 +74,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
             {
 
                 // Sorted so the parameters reach LamicHelper.ParseDictionary in key order.
-                SortedDictionary<string, string> bll = new SortedDictionary<string, string>
+                SortedDictionary<string, string> bizParams = new SortedDictionary<string, string>
                 {
                     { "out_trade_no", order_id },
                     { "pay_type", "7" },
@@ -120,16 +120,16 @@ namespace NORVADEX.Pay.EvroLin.Lamic
 
                     });
                     var goods_detail = JsonConvert.SerializeObject(goods_infos);
-                    bll.Add("goods_detail", goods_detail);
+                    bizParams.Add("goods_detail", goods_detail);
 
                     NoPay.Submit.Log("Lamic", "单品优惠"+goods_detail);
                 }
                 else
                 {
-                    bll.Add("goods_detail", "[]");
+                    bizParams.Add("goods_detail", "[]");
                 }
-                string _param = LamicHelper.ParseDictionary(bll);
-                NoPay.Submit.Log("Lamic-request", order_id + "----" + JsonConvert.SerializeObject(bll));
+                string _param = LamicHelper.ParseDictionary(bizParams);
+                NoPay.Submit.Log("Lamic-request", order_id + "----" + JsonConvert.SerializeObject(bizParams));
                 //创建交易
                 string resultMsg = SdkCSharp.Invoke("trade.create", _param, uidparm);
                 NoPay.Submit.Log("Lamic-response", order_id
@@ -171,8 +171,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
                         // Amount is reported in fen: 12.34 yuan becomes 1234.
                         return_data.Add(new XElement("money", Convert.ToInt32(money * 100)));
                         return_data.Add(new XElement("pay_info", "莱米支付_支付"));
-                        string payment = GetPayment(querymodel.pay_type);
-                        return_data.Add(new XElement("payment", payment));
+                        return_data.Add(new XElement("payment", GetPayment(querymodel.pay_type)));
                     }
                     else if (querymodel.trade_status != trade_status.PaySuccess)
                     {
@@ -226,8 +225,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
                     // to fen; an empty value throws.
                     return_data.Add(new XElement("money", Convert.ToInt32(Convert.ToDecimal(querymodel.user_pay_amount) * 100)));
                     return_data.Add(new XElement("pay_info", "莱米支付_查询"));
-                    string payment = GetPayment(querymodel.pay_type);
-                    return_data.Add(new XElement("payment", payment));
+                    return_data.Add(new XElement("payment", GetPayment(querymodel.pay_type)));
 
                 }
                 else
@@ -264,17 +262,17 @@ namespace NORVADEX.Pay.EvroLin.Lamic
             try
             {
 
-                SortedDictionary<string, string> bll = new SortedDictionary<string, string>();
+                SortedDictionary<string, string> bizParams = new SortedDictionary<string, string>();
                 //订单号
-                bll.Add("out_trade_no", out_trade_no);
+                bizParams.Add("out_trade_no", out_trade_no);
                 //退款金额
-                bll.Add("refund_amount", refund_amount.ToString());
-                bll.Add("refund_pwd", refund_pwd);
+                bizParams.Add("refund_amount", refund_amount.ToString());
+                bizParams.Add("refund_pwd", refund_pwd);
           
-                string _param = LamicHelper.ParseDictionary(bll);
+                string _param = LamicHelper.ParseDictionary(bizParams);
                 // A copy is logged with the password masked so the real value never reaches the
                 // request log.
-                SortedDictionary<string, string> logParams = new SortedDictionary<string, string>(bll);
+                SortedDictionary<string, string> logParams = new SortedDictionary<string, string>(bizParams);
                 logParams["refund_pwd"] = "******";
                 NoPay.Submit.Log("Lamic-request", out_trade_no
                     + "----" + JsonConvert.SerializeObject(logParams));
@@ -300,8 +298,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
                     // server.
                     return_data.Add(new XElement("money", Convert.ToInt32(Convert.ToDecimal(refund_amount) * 100)));
                     return_data.Add(new XElement("pay_info", "莱米支付_退款"));
-                    string payment = GetPayment(model.pay_type);
-                    return_data.Add(new XElement("payment", payment));
+                    return_data.Add(new XElement("payment", GetPayment(model.pay_type)));
                 }
 
             }
@@ -329,11 +326,11 @@ namespace NORVADEX.Pay.EvroLin.Lamic
             returndoc.Root.Add(new XElement("BODY", return_data));
             try
             {
-                SortedDictionary<string, string> bll = new SortedDictionary<string, string>();
-                bll.Add("out_trade_no", out_trade_no);
-                bll.Add("user_credit", "true");
-                bll.Add("auth_pwd", refund_pwd);
-                string _param = LamicHelper.ParseDictionary(bll);
+                SortedDictionary<string, string> bizParams = new SortedDictionary<string, string>();
+                bizParams.Add("out_trade_no", out_trade_no);
+                bizParams.Add("user_credit", "true");
+                bizParams.Add("auth_pwd", refund_pwd);
+                string _param = LamicHelper.ParseDictionary(bizParams);
              
                 string resultMsg = SdkCSharp.Invoke("trade.close", _param, uidparm);
               
@@ -355,8 +352,7 @@ namespace NORVADEX.Pay.EvroLin.Lamic
                     // Reports the order's total_amount in fen.
                     return_data.Add(new XElement("money", Convert.ToInt32(Convert.ToDecimal(model.total_amount) * 100)));
                     return_data.Add(new XElement("pay_info", "莱米支付_撤销"));
-                    string payment = GetPayment(model.pay_type);
-                    return_data.Add(new XElement("payment", payment));
+                    return_data.Add(new XElement("payment", GetPayment(model.pay_type)));
 
                 }
             }
@@ -388,9 +384,9 @@ namespace NORVADEX.Pay.EvroLin.Lamic
             querytemsg querymodel = new querytemsg();
             try
             {
-                SortedDictionary<string, string> bll = new SortedDictionary<string, string>();
-                bll.Add("out_trade_no", out_trade_no);
-                string _param = LamicHelper.ParseDictionary(bll);
+                SortedDictionary<string, string> bizParams = new SortedDictionary<string, string>();
+                bizParams.Add("out_trade_no", out_trade_no);
+                string _param = LamicHelper.ParseDictionary(bizParams);
                 while (times-- > 0)
                 {
                     // Uses the parent uid from the config file instead of uidparm, with the
