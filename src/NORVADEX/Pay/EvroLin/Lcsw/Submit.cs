@@ -138,12 +138,12 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
 
                 PayAuthCode faceInfo = JsonConvert.DeserializeObject<PayAuthCode>(auth_code);
 
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
                 // Resolves the terminal id and signing key for this organisation or device. It
                 // throws when no matching device entry exists, and that exception ends up in the
                 // catch block below as an internal-error document.
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
                 DataCache.SetCache(order_id + "pay", rec_device);
                 //装载请求数据
                 Dictionary<string, string> dic_pay = new Dictionary<string, string>()
@@ -154,7 +154,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"merchant_no",merchantno},//商户号
                     {"terminal_trace",order_id},//终端跟踪号
                     {"terminal_time",time},//终端交易时间
-                    {"terminal_id",_merchantno},//终端设备号
+                    {"terminal_id",terminalId},//终端设备号
                     {"auth_no",faceInfo.face_code},//授权码
                     {"out_trade_no",faceInfo.out_trand_no},//外部订单号
                     {"open_id",faceInfo.open_id},//支付平台（微信、支付宝）用户标识
@@ -197,8 +197,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                                     body_data.Add(new XElement("money", rModel.total_fee));
                                     body_data.Add(new XElement("pay_info", "扫呗_支付"));
                                     //交易状态设置支付方式             
-                                    string payment = GetPayType(rModel.pay_type);
-                                    body_data.Add(new XElement("payment", payment));
+                                    body_data.Add(new XElement("payment", GetPayType(rModel.pay_type)));
                                 }
                                 #endregion
                                 else
@@ -277,9 +276,9 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                         }
                 }
 
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
                 string time = DateTime.Now.ToString("yyyyMMddHHmmss");
                 // Each credential request gets its own fresh trace number, because it is not tied
                 // to the checkout order id.
@@ -290,7 +289,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"pay_ver","120"},
                     {"pay_type",type},
                     {"merchant_no",merchantno},//商户号
-                    {"terminal_no",_merchantno},//终端设备号
+                    {"terminal_no",terminalId},//终端设备号
                     {"rawdata",auth_code},//原始授权码信息
                     { "trace_no" , trace_no},//交易凭证号
                     {"terminal_time",time},//终端交易时间
@@ -316,8 +315,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                         // sub_mchid_info is passed back to the caller together with authinfo.
                         body_data.Add(new XElement("sub_mchid_info", rModel.sub_mchid_info));
                         //交易状态设置支付方式             
-                        string payment = GetPayType(rModel.pay_type);
-                        body_data.Add(new XElement("payment", payment));
+                        body_data.Add(new XElement("payment", GetPayType(rModel.pay_type)));
                     }
                     else
                     {
@@ -420,9 +418,9 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
             string result = "";
             try
             {
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
                 // Records which device started this order so that a later Inquire for the same
                 // order_id can resolve the same terminal and key. This is stored before the remote
                 // call, so it is also present when the payment fails.
@@ -434,7 +432,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"pay_type","000"},
                     {"service_id","010"},//扫码支付
                     {"merchant_no",merchantno},//商户号
-                    {"terminal_id",_merchantno},//终端设备号
+                    {"terminal_id",terminalId},//终端设备号
                     {"terminal_trace",order_id},//终端跟踪号
                     {"terminal_time",time},//终端交易时间
                     {"auth_no",auth_code},//授权码
@@ -511,8 +509,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                                     body_data.Add(new XElement("money", rModel.total_fee));
                                     body_data.Add(new XElement("pay_info", "扫呗_支付"));
                                     //交易状态设置支付方式             
-                                    string payment = GetPayType(rModel.pay_type);
-                                    body_data.Add(new XElement("payment", payment));
+                                    body_data.Add(new XElement("payment", GetPayType(rModel.pay_type)));
                                 }
                                 #endregion
                                 else
@@ -577,7 +574,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
             string result = "";
             try
             {
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
                 // Uses the device cached by Pay for this order. When nothing is cached and lookup
                 // is by device, the first configkey entry's oran stands in as the device.
@@ -586,7 +583,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                 {
                     rec_device = configkey.FirstOrDefault().oran;
                 }
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
                 // The query has its own new trace number. The order being asked about is
                 // identified by pay_trace, which is set to order_id.
                 string terminal_trace = System.Guid.NewGuid().ToString("N");
@@ -597,7 +594,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"pay_type","000"},
                     {"service_id","020"},//查询
                     {"merchant_no",merchantno},//商户号
-                    {"terminal_id",_merchantno},//终端设备号
+                    {"terminal_id",terminalId},//终端设备号
                     {"terminal_trace",terminal_trace},//终端流水号
                     {"terminal_time",terminal_time},//发送时间
                     {"pay_trace",order_id},//支付跟踪号
@@ -756,11 +753,11 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
             string result = "";
             try
             {
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
                 // Unlike Inquire, Refund does not read the device cached by Pay. rec_device must
                 // be supplied when lookup is by device.
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
 
                 string terminal_trace = System.Guid.NewGuid().ToString("N");
                 string terminal_time = DateTime.Now.ToString("yyyyMMddHHmmss");
@@ -770,7 +767,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"pay_type","000"},
                     {"service_id","030"},//退款
                     {"merchant_no",merchantno},//商户号
-                    {"terminal_id",_merchantno},//终端设备号
+                    {"terminal_id",terminalId},//终端设备号
                     {"terminal_trace",terminal_trace},//终端流水号
                     {"terminal_time",terminal_time},//发送时间
                     {"pay_trace",order_id},//支付跟踪号
@@ -832,9 +829,9 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
             string result = "";
             try
             {
-                string _merchantno = string.Empty;
+                string terminalId = string.Empty;
                 string key = string.Empty;
-                GetConfig(rec_organ, rec_device, out _merchantno, out key);
+                GetConfig(rec_organ, rec_device, out terminalId, out key);
 
                 string terminal_trace = System.Guid.NewGuid().ToString("N");
                 string terminal_time = DateTime.Now.ToString("yyyyMMddHHmmss");
@@ -844,7 +841,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                     {"pay_type","000"},
                     {"service_id","040"},//撤销
                     {"merchant_no",merchantno},//商户号
-                    {"terminal_id",_merchantno},//终端设备号
+                    {"terminal_id",terminalId},//终端设备号
                     {"terminal_trace",terminal_trace},//终端流水号
                     {"terminal_time",terminal_time},//发送时间
                     {"pay_trace",order_id},//支付跟踪号
