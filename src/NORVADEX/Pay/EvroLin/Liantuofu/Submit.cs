@@ -263,8 +263,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                     body.Add(new XElement("money_type", "RMB"));
                     body.Add(new XElement("money", money));
                     body.Add(new XElement("pay_info", "联拓富_支付"));
-                    string paytype = GetPayType(paySuccess.payType);
-                    body.Add(new XElement("payment", paytype));
+                    body.Add(new XElement("payment", GetPayType(paySuccess.payType)));
                 }
                 else if (pay.subCode== "USER_PAYING")
                 {
@@ -296,8 +295,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                             // register. For example, 12.5 becomes 1250.
                             body.Add(new XElement("money", Convert.ToInt32(queryPay.totalAmount * 100)));
                             body.Add(new XElement("pay_info", "联拓富_支付"));
-                            string paytype = GetPayType(queryPay.payType);
-                            body.Add(new XElement("payment", paytype));
+                            body.Add(new XElement("payment", GetPayType(queryPay.payType)));
 
                         }
                         else
@@ -405,9 +403,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                         body.Add(new XElement("money", Convert.ToInt32(queryPay.totalAmount * 100)));
                         body.Add(new XElement("pay_info", "联拓富支付_查询"));
 
-                        string paytype = GetPayType(queryPay.payType);
-
-                        body.Add(new XElement("payment", paytype));
+                        body.Add(new XElement("payment", GetPayType(queryPay.payType)));
                     }
                     else
                     {
@@ -475,8 +471,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
 
                 // Checks whether this refund_id was already submitted. If it was, a second refund
                 // request is not sent, and only the refund status is polled.
-                var ok = Common.RefundCache.GetRefundRedis(refund_id, order_id,pay_nd);
-                if (ok)
+                if (Common.RefundCache.GetRefundRedis(refund_id, order_id,pay_nd))
                 {
                     GetmerchantCode(rec_organ, rec_device);
                     //已经退款   查询退款
@@ -505,8 +500,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                         body.Add(new XElement("pay_info", "联拓富支付_退款"));
 
 
-                        string paytype = GetPayType(payquery.payType);
-                        body.Add(new XElement("payment", paytype));
+                        body.Add(new XElement("payment", GetPayType(payquery.payType)));
 
                     }
                     else
@@ -577,8 +571,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                             body.Add(new XElement("pay_info", "联拓富支付_退款"));
 
 
-                            string paytype = GetPayType(payquery.payType);
-                            body.Add(new XElement("payment", paytype));
+                            body.Add(new XElement("payment", GetPayType(payquery.payType)));
                         }
                         else
                         {
@@ -631,8 +624,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                         body.Add(new XElement("refund_money", refund_fee));
                         body.Add(new XElement("pay_info", "联拓富支付_退款"));
 
-                        string paytype = GetPayType(payquery.payType);
-                        body.Add(new XElement("payment", paytype));
+                        body.Add(new XElement("payment", GetPayType(payquery.payType)));
                     }
                     else
                     {
@@ -654,8 +646,7 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                             body.Add(new XElement("refund_money", refund_fee));
                             body.Add(new XElement("pay_info", "联拓富支付_退款"));
 
-                            string paytype = GetPayType(payquery.payType);
-                            body.Add(new XElement("payment", paytype));
+                            body.Add(new XElement("payment", GetPayType(payquery.payType)));
                         }
                         else
                         {
@@ -716,11 +707,11 @@ namespace NORVADEX.Pay.EvroLin.Liantuofu
                 };
                 Dictionary<string, object> headers = new Dictionary<string, object>();
                 string httpStatusCode = "0";
-                string responseMsg = "支付异常";
-                string msg = "";
-                LiantuofuHelper.Doing(Api_url + _cancel, dic, key, ref httpStatusCode, ref headers, ref responseMsg, ref msg, 15000);
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", order_id + "撤销响应：" + msg);
-                Model.PayResponse pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(msg);
+                string msg = "支付异常";
+                string responseMsg = "";
+                LiantuofuHelper.Doing(Api_url + _cancel, dic, key, ref httpStatusCode, ref headers, ref msg, ref responseMsg, 15000);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("LiantuofuPay", order_id + "撤销响应：" + responseMsg);
+                Model.PayResponse pay = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PayResponse>(responseMsg);
                 if (pay.code == "SUCCESS")
                 {
                     body.Add(new XElement("return_code", "SUCCESS"));
