@@ -45,10 +45,10 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                 // connection limit affect every request in the AppDomain, http or https.
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
-                string postorg = Url;
+                string requestUrl = Url;
                 if (parameters != null && parameters.Count != 0)
                 {
-                    StringBuilder url = new StringBuilder();
+                    StringBuilder queryString = new StringBuilder();
 
                     int i = 0;
                     foreach (var key in parameters.Keys)
@@ -61,11 +61,11 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                             {
                                 // Only values are URL-encoded in UTF-8; keys go in as given. For
                                 // example, "a b" becomes "a+b".
-                                url.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                queryString.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                url.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key].ToString(), Encoding.GetEncoding("UTF-8")));
+                                queryString.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
 
                             }
                             i++;
@@ -73,10 +73,10 @@ namespace NORVADEX.Pay.EvroLin.JDDPay
                     }
                     // The dictionary goes into the query string, while parms is sent as the JSON
                     // body.
-                    postorg = Url + "?" + url.ToString();
+                    requestUrl = Url + "?" + queryString.ToString();
                 }
 
-                var req = (HttpWebRequest)WebRequest.Create(postorg);
+                var req = (HttpWebRequest)WebRequest.Create(requestUrl);
                 req.Method = "POST";
                 int timeout = 20;
                 try
