@@ -35,13 +35,13 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                 {
                     ServicePointManager.ServerCertificateValidationCallback = CheckValidationResult;
                 }
-                string postorg = Url;
+                string requestUrl = Url;
                 if (parameters != null && parameters.Count != 0)
                 {
-                    postorg = Url + "?" + string.Join("&", parameters.Where(x => !string.IsNullOrEmpty(x.Value))
+                    requestUrl = Url + "?" + string.Join("&", parameters.Where(x => !string.IsNullOrEmpty(x.Value))
                         .Select(x => x.Key + "=" + System.Web.HttpUtility.UrlEncode(x.Value, Encoding.UTF8)));
                 }
-                return Common.HttpHelper.PostText(postorg, parms, "application/json; charset=UTF-8", headers);
+                return Common.HttpHelper.PostText(requestUrl, parms, "application/json; charset=UTF-8", headers);
             }
             catch (Exception ex)
             {
