@@ -61,20 +61,19 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     PRIVATE_KEY = xmlRoot.Element("PRIVATE_KEY")?.Value;
                     SM2PRIVATE_KEY = xmlRoot.Element("SM2PRIVATE_KEY")?.Value;
                     Termno_URL = xmlRoot.Element("Termno_URL")?.Value;
-                    Termno_URL = xmlRoot.Element("Termno_URL")?.Value;
-                    var CodeRelation = xmlRoot.Element("CodeRelation")?.Value.Trim();
+                    var codeRelationJson = xmlRoot.Element("CodeRelation")?.Value.Trim();
                     // When CodeRelation is present, the store's entry replaces the top-level
                     // org_code and mch_id. A store code with no entry stops construction, so no
                     // request is ever sent under the wrong merchant.
-                    if (!string.IsNullOrEmpty(CodeRelation))
+                    if (!string.IsNullOrEmpty(codeRelationJson))
                     {
-                        List<CodeRelation> relations = JsonConvert.DeserializeObject<List<CodeRelation>>(CodeRelation);
+                        List<CodeRelation> relations = JsonConvert.DeserializeObject<List<CodeRelation>>(codeRelationJson);
                         this.CodeRelationList = relations;
-                        var Redata = relations.FirstOrDefault(x => x.Code == recorgan);
-                        if (Redata == null)
+                        var codeRelation = relations.FirstOrDefault(x => x.Code == recorgan);
+                        if (codeRelation == null)
                             throw new Exception("前置机未找到当前门店 " + recorgan + " 的商户配置信息,请检查支付配置");
-                        org_code = Redata.org_code;
-                        mch_id = Redata.mch_id;
+                        org_code = codeRelation.org_code;
+                        mch_id = codeRelation.mch_id;
                     }
                     // With orgtype "1" the terminal number comes from the store's CodeRelation
                     // entry. Any other value resolves it through the cache, the local file or
@@ -131,20 +130,20 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                         // HttpPost below. Both are serialized from the same dictionary, so the key
                         // order comes out the same.
                         string prestr = "POST\n" + "/open/merch/access/device/add\n" + timestamp + "\n" + nonceStr + "\n" + JsonConvert.SerializeObject(bizContent) + "\n";
-                        string sginStr = GetSM3WithSM2WithDer(prestr);
+                        string signStr = GetSM3WithSM2WithDer(prestr);
                         Dictionary<string, string> dicHeader = new Dictionary<string, string>
                         {
                             ["x-jlpay-appid"] = appid,
                             ["x-jlpay-nonce"] = nonceStr,
                             ["x-jlpay-timestamp"] = timestamp,
                             ["x-jlpay-sign-alg"] = "SM3WithSM2WithDer",
-                            ["x-jlpay-sign"] = sginStr
+                            ["x-jlpay-sign"] = signStr
                         };
                         var body = JsonConvert.SerializeObject(bizContent);
                         EvroLin.NoPay.Submit.Log("JLPay", "终端加机请求报文：" + body);
-                        var retrunJson = HttpHelper.HttpPost(Termno_URL, body, null, dicHeader);
-                        EvroLin.NoPay.Submit.Log("JLPay", "终端加机响应报文：" + retrunJson);
-                        var deviceResponse = JsonConvert.DeserializeObject<deviceResponse>(retrunJson);
+                        var returnJson = HttpHelper.HttpPost(Termno_URL, body, null, dicHeader);
+                        EvroLin.NoPay.Submit.Log("JLPay", "终端加机响应报文：" + returnJson);
+                        var deviceResponse = JsonConvert.DeserializeObject<deviceResponse>(returnJson);
                         // Only "00000" counts as success here, five zeros. The pay API below uses
                         // "00".
                         if (deviceResponse?.ret_code == "00000")
