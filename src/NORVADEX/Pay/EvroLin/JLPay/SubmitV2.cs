@@ -273,9 +273,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + payResponse?.msg + "_" + payResponse?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
+                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
                 QueryRecord qr = new QueryRecord();
                 return Inquire(order_id, "", auth_type, "", true);
             }
@@ -356,9 +356,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付</TITLE><MESSAGE>支付失败:" + payResponse?.msg + "_" + payResponse?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex1.Message + ex1.InnerException?.Message);
+                NoPay.Submit.Log("JLPayV2RSA_Echase", order_id + "======客户端网络异常：" + ex.Message + ex.InnerException?.Message);
                 QueryRecord qr = new QueryRecord();
                 return Inquire(order_id, "", auth_type, "", true);
             }
@@ -455,9 +455,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     }
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex1.Message + ex1.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
@@ -540,9 +540,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     }
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex1.Message + ex1.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
@@ -635,9 +635,9 @@ namespace NORVADEX.Pay.EvroLin.JLPay
                     xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款失败:" + refundRelation?.msg + "_" + refundRelation?.code + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex1.Message + ex1.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                xdoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema'><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>客户端网络异常</TITLE><MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message + ex.InnerException?.Message + retMsg) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
             }
             catch (Exception ex)
             {
@@ -682,15 +682,15 @@ namespace NORVADEX.Pay.EvroLin.JLPay
             // Keys are ordered with CompareOrdinal, so uppercase letters sort before lowercase
             // ones and the order does not depend on culture: "amount", "authCode", "braCode",
             // "merCode", "merOrderNo".
-            IDictionary<string, string> dic1 = new Dictionary<string, string>();
+            IDictionary<string, string> dic = new Dictionary<string, string>();
             string[] arr = sArray.Keys.ToArray();
             Array.Sort(arr, (x, y) => { return string.CompareOrdinal(x, y); });
             foreach (string k in arr)
             {
                 var value = sArray[k];
-                dic1.Add(k, value);
+                dic.Add(k, value);
             }
-            return dic1;
+            return dic;
         }
         #endregion
 
