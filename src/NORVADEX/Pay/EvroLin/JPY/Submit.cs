@@ -96,7 +96,7 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 NoPay.Submit.Log("JPY", order_id + " ======支付请求报文：" + Newtonsoft.Json.JsonConvert.SerializeObject(dict));
                 var resultJson = JPYClient.Post(Url, dict);
                 var resp = PayResponse.FromJson(resultJson);
-                NoPay.Submit.Log("JPY", order_id + " ======支付响应报文：" + resultJson.ToString());
+                NoPay.Submit.Log("JPY", order_id + " ======支付响应报文：" + resultJson);
                 if (resp.IsSuccess)
                 {
                     BuildSuccessXml(xe, order_id, resp);
@@ -217,7 +217,7 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 NoPay.Submit.Log("JPY", out_trade_no + " ======退款请求报文：" + Newtonsoft.Json.JsonConvert.SerializeObject(dict));
                 var resultJson = JPYClient.Post(Url, dict);
                 var resp = PayResponse.FromJson(resultJson);
-                NoPay.Submit.Log("JPY", out_trade_no + " ======退款响应报文：" + resultJson.ToString());
+                NoPay.Submit.Log("JPY", out_trade_no + " ======退款响应报文：" + resultJson);
 
                 if (resp.IsSuccess)
                 {
@@ -278,7 +278,7 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 NoPay.Submit.Log("JPY", out_trade_no + " ======取消请求报文：" + Newtonsoft.Json.JsonConvert.SerializeObject(dict));
                 var resultJson = JPYClient.Post(Url, dict);
                 var resp = PayResponse.FromJson(resultJson);
-                NoPay.Submit.Log("JPY", out_trade_no + " ======取消响应报文：" + resultJson.ToString());
+                NoPay.Submit.Log("JPY", out_trade_no + " ======取消响应报文：" + resultJson);
                 if (resp.IsSuccess)
                 {
                     xe.Add(new XElement("return_code", "SUCCESS"));
@@ -345,7 +345,7 @@ namespace NORVADEX.Pay.EvroLin.JPY
                 lastResp = PayResponse.FromJson(resultJson);
                 if (isPolling)
                 {
-                    NoPay.Submit.Log("JPY", orderNum + " ======查询响应报文：" + resultJson.ToString());
+                    NoPay.Submit.Log("JPY", orderNum + " ======查询响应报文：" + resultJson);
                 }
 
                 if (lastResp.IsSuccess)
