@@ -170,8 +170,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 // The response data is decrypted with the same key.
                 string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
                 param.Add("data", encryptedData);
-                string s = SignUtil.Sha1Sign(param);
-                param.Add("sign", s);
+                param.Add("sign", SignUtil.Sha1Sign(param));
                 string str = SignUtil.GetParamSrc(param);
                 // The log serializes a copy with open_key masked. The param that is actually sent
                 // keeps the real value.
@@ -196,8 +195,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", droot.trade_amount));
                         body.Add(new XElement("pay_info", "农商支付_支付"));
-                        string pay_type = GetPayType(droot.pmt_tag);
-                        body.Add(new XElement("payment", pay_type));
+                        body.Add(new XElement("payment", GetPayType(droot.pmt_tag)));
                     }
                     else
                     {
@@ -269,8 +267,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", droot.trade_amount));
                         body.Add(new XElement("pay_info", "农商支付_查询"));
-                        string pay_type = GetPayType(droot.pmt_tag);
-                        body.Add(new XElement("payment", pay_type));
+                        body.Add(new XElement("payment", GetPayType(droot.pmt_tag)));
                     }
                     else
                     {
@@ -317,8 +314,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 data.Add("shop_pass", SignUtil.Sha1SignPwd(shop_pass));
                 string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
                 param.Add("data", encryptedData);
-                string s = SignUtil.Sha1Sign(param);
-                param.Add("sign", s);
+                param.Add("sign", SignUtil.Sha1Sign(param));
                 string str = SignUtil.GetParamSrc(param);
                 NoPay.Submit.Log("JXNSH", out_trade_no + " ======退款请求报文：data:" + JsonConvert.SerializeObject(new Dictionary<string, string>(data) { ["shop_pass"] = "***" }) + ",base:" + JsonConvert.SerializeObject(new SortedDictionary<string, object>(param) { ["open_key"] = "***" }) + "");
                 string result = HttpWebUtil.PostForEntity(url + "/payrefund", str, null);
@@ -347,8 +343,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                         body.Add(new XElement("money_type", "CNY"));
                         body.Add(new XElement("money", droot.trade_amount));
                         body.Add(new XElement("pay_info", "农商支付_退款"));
-                        string pay_type = GetPayType(detailroot.pmt_tag);
-                        body.Add(new XElement("payment", pay_type));
+                        body.Add(new XElement("payment", GetPayType(detailroot.pmt_tag)));
                     }
                     else
                     {
@@ -407,8 +402,7 @@ namespace NORVADEX.Pay.EvroLin.JXNSH
                 data.Add("ord_no", "");
                 string encryptedData = Common_AES.AES.AESEncryptNOtbase(JsonConvert.SerializeObject(data), open_key);
                 param.Add("data", encryptedData);
-                string s = SignUtil.Sha1Sign(param);
-                param.Add("sign", s);
+                param.Add("sign", SignUtil.Sha1Sign(param));
                 string str = SignUtil.GetParamSrc(param);
                 NoPay.Submit.Log("JXNSH", requestNum + " ======查询请求报文：data:" + JsonConvert.SerializeObject(data) + ",base:" + JsonConvert.SerializeObject(new SortedDictionary<string, object>(param) { ["open_key"] = "***" }) + "");
                 while (count > 0)
