@@ -181,8 +181,8 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 // discountableMoney is also in cents. With money 1000 and discountableMoney 800,
                 // unpaidAmount is "8" and offlineDiscountsAmount is "2". Decimal division gives no
                 // trailing zeros here.
-                param.Add("unpaidAmount", (Convert.ToDecimal(discountableMoney) / 100).ToString());
-                param.Add("offlineDiscountsAmount", (Convert.ToDecimal(Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
+                param.Add("unpaidAmount", (discountableMoney / 100).ToString());
+                param.Add("offlineDiscountsAmount", ((Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
                 var requestJson = JsonConvert.SerializeObject(param);
                 var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
@@ -306,8 +306,8 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                 // The raw scanned text is sent as staticQr. No prefix check or decoding is done on
                 // this path.
                 param.Add("staticQr", auth_code);
-                param.Add("unpaidAmount", (Convert.ToDecimal(discountableMoney) / 100).ToString());
-                param.Add("offlineDiscountsAmount", (Convert.ToDecimal(Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
+                param.Add("unpaidAmount", (discountableMoney / 100).ToString());
+                param.Add("offlineDiscountsAmount", ((Convert.ToDecimal(money) - discountableMoney) / 100).ToString());
                 var requestJson = JsonConvert.SerializeObject(param);
                 var bodyEncrypt = AES.Encrypt(requestJson, pdk);
                 var header = new Dictionary<string, string> { };
