@@ -53,20 +53,20 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 {
                     var builder = new StringBuilder();
                     var i = 0;
-                    foreach (var pair in parameters.Keys)
+                    foreach (var key in parameters.Keys)
                     {
                         // Null and empty values are skipped, and the separator counter only
                         // advances for values actually written. This means the first kept pair
                         // never gets a leading "&".
-                        if (parameters[pair] != null && !parameters[pair].Equals(""))
+                        if (parameters[key] != null && !parameters[key].Equals(""))
                         {
                             if (i > 0)
                             {
-                                builder.AppendFormat("&{0}={1}", pair, HttpUtility.UrlEncode(parameters[pair].ToString(), Encoding.GetEncoding("UTF-8")));
+                                builder.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                builder.AppendFormat("{0}={1}", pair, HttpUtility.UrlEncode(parameters[pair].ToString(), Encoding.GetEncoding("UTF-8")));
+                                builder.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }
@@ -149,17 +149,17 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 {
                     var builder = new StringBuilder();
                     var i = 0;
-                    foreach (var pair in parameters.Keys)
+                    foreach (var key in parameters.Keys)
                     {
-                        if (parameters[pair] != null && !parameters[pair].Equals(""))
+                        if (parameters[key] != null && !parameters[key].Equals(""))
                         {
                             if (i > 0)
                             {
-                                builder.AppendFormat("&{0}={1}", pair, HttpUtility.UrlEncode(parameters[pair], Encoding.GetEncoding("UTF-8")));
+                                builder.AppendFormat("&{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             else
                             {
-                                builder.AppendFormat("{0}={1}", pair, HttpUtility.UrlEncode(parameters[pair], Encoding.GetEncoding("UTF-8")));
+                                builder.AppendFormat("{0}={1}", key, HttpUtility.UrlEncode(parameters[key], Encoding.GetEncoding("UTF-8")));
                             }
                             i++;
                         }
