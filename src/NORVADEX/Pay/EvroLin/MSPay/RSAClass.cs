@@ -151,14 +151,14 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                             // must be copied out before ptrSig is freed below.
                             signature = Marshal.PtrToStringAnsi(ptrSig);
 
-                            var keyvalueignidata = new Dictionary<string, string>()
+                            var signAndBody = new Dictionary<string, string>()
                             {
                                 {"sign",signature},
                                 {"body",data }
                             };
                             // The peer expects exactly the keys "sign" and "body", and the body is
                             // the same string that was signed.
-                            string signdata = JsonConvert.SerializeObject(keyvalueignidata);
+                            string signdata = JsonConvert.SerializeObject(signAndBody);
                             plainBytes = Encoding.UTF8.GetBytes(signdata);
                             code = RSAClass.EncryptDataToCMSEnvelope("SM2", plainBytes, plainBytes.Length, pszBase64CertEncryptContent, "SM4", ref ptrEnv);//加密
                             if (code == 0)
@@ -205,7 +205,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
             {
                 var code = -1;
                 var pnPlainDataSize = 0;
-                var strget = "";
+                var plainText = "";
                 try
                 {
                     byte[] plainBytes = Encoding.UTF8.GetBytes(data);
@@ -231,7 +231,7 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                             // string.
                             byte[] buf = new byte[pnPlainDataSize];//保存解密返回明文
                             Marshal.Copy(ppbyPlainData, buf, 0, pnPlainDataSize);
-                            strget = Encoding.UTF8.GetString(buf);
+                            plainText = Encoding.UTF8.GetString(buf);
                             //释放解密返回空间
                             RSAClass.FreeMemory(ppbyPlainData);
                         }
@@ -255,9 +255,9 @@ namespace NORVADEX.Pay.EvroLin.MSPay
                 catch (Exception e)
                 {
                     NoPay.Submit.Log("MSPay", order_id + "======解密失败，异常：" + JsonConvert.SerializeObject(e));
-                    return strget;
+                    return plainText;
                 }
-                return strget;
+                return plainText;
             }
         }
         #endregion
