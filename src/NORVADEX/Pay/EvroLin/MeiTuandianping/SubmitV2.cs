@@ -116,8 +116,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
         public XmlDocument Pay(string order_id, string subject, decimal money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, string vercertificate_count, ref PayRecord.PayRecord pr)
         {
             XDocument retDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retElem_RetrunData = new XElement("RETURN_DATA");
-            retDoc.Root.Add(new XElement("BODY", retElem_RetrunData));
+            XElement returnData = new XElement("RETURN_DATA");
+            retDoc.Root.Add(new XElement("BODY", returnData));
          
             try
             {
@@ -174,16 +174,16 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     // Redis database 13; Refund and Inquire later find the vouchers only through
                     // this key.
                     new CsRedisHelper(13).StringSet("MeiTuandianpingV2_" + order_id, Newtonsoft.Json.JsonConvert.SerializeObject(verifyReqRFDs));
-                    retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
-                    retElem_RetrunData.Add(new XElement("MESSAGE", ""));
-                    retElem_RetrunData.Add(new XElement("order_id", order_id));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", order_id));
                     // Only the first result's orderId is reported as pay_nd, even when several
                     // vouchers were redeemed together.
-                    retElem_RetrunData.Add(new XElement("pay_nd", payResult.data.result.FirstOrDefault().orderId));
-                    retElem_RetrunData.Add(new XElement("money_type", "CNY"));
-                    retElem_RetrunData.Add(new XElement("money", money));
-                    retElem_RetrunData.Add(new XElement("pay_info", "美团_核销"));
-                    retElem_RetrunData.Add(new XElement("payment", GetPayType()));
+                    returnData.Add(new XElement("pay_nd", payResult.data.result.FirstOrDefault().orderId));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", money));
+                    returnData.Add(new XElement("pay_info", "美团_核销"));
+                    returnData.Add(new XElement("payment", GetPayType()));
                 }
                 else
                 {                    
@@ -209,8 +209,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
         public XmlDocument Prepare(string auth_code)
         {
             XDocument retDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retElem_RetrunData = new XElement("RETURN_DATA");
-            retDoc.Root.Add(new XElement("BODY", retElem_RetrunData));
+            XElement returnData = new XElement("RETURN_DATA");
+            retDoc.Root.Add(new XElement("BODY", returnData));
 
             try
             {
@@ -236,24 +236,24 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                     verreq.receipt_code = prepareResult?.data?.receiptCode;
                     verreq.sku_id = prepareResult.data?.dealId;
 
-                    retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
-                    retElem_RetrunData.Add(new XElement("MESSAGE", ""));
-                    retElem_RetrunData.Add(new XElement("order_id", ""));
-                    retElem_RetrunData.Add(new XElement("pay_nd", ""));
-                    retElem_RetrunData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", ""));
+                    returnData.Add(new XElement("pay_nd", ""));
+                    returnData.Add(new XElement("money_type", "CNY"));
                  
                     // The market price and the deal price are both multiplied by the voucher
                     // count; with dealMarketPrice 89, dealPrice 44.5 and count 2, money is 178 and
                     // pay_amount is 89.
-                    retElem_RetrunData.Add(new XElement("money", Convert.ToDecimal(prepareResult.data.dealMarketPrice) * prepareResult.data.count));
+                    returnData.Add(new XElement("money", Convert.ToDecimal(prepareResult.data.dealMarketPrice) * prepareResult.data.count));
               
-                    retElem_RetrunData.Add(new XElement("certificate_code", Common.DESEncrypt.EncryptBase64(Newtonsoft.Json.JsonConvert.SerializeObject(verreq))));
-                    retElem_RetrunData.Add(new XElement("pay_amount", prepareResult?.data?.dealPrice * prepareResult.data.count));
+                    returnData.Add(new XElement("certificate_code", Common.DESEncrypt.EncryptBase64(Newtonsoft.Json.JsonConvert.SerializeObject(verreq))));
+                    returnData.Add(new XElement("pay_amount", prepareResult?.data?.dealPrice * prepareResult.data.count));
                     // sku_id is reported from dealGroupId, while the certificate carries dealId.
-                    retElem_RetrunData.Add(new XElement("sku_id", prepareResult.data?.dealGroupId));
-                    retElem_RetrunData.Add(new XElement("certificate_count", prepareResult.data.count));
-                    retElem_RetrunData.Add(new XElement("pay_info", "美团_验券"));
-                    retElem_RetrunData.Add(new XElement("payment", "美团券"));
+                    returnData.Add(new XElement("sku_id", prepareResult.data?.dealGroupId));
+                    returnData.Add(new XElement("certificate_count", prepareResult.data.count));
+                    returnData.Add(new XElement("pay_info", "美团_验券"));
+                    returnData.Add(new XElement("payment", "美团券"));
                 }
                 else
                 {
@@ -281,8 +281,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
         public XmlDocument Refund(string OrderId, string refund_id, string pay_nd, int money,decimal refund_amount)
         {
             XDocument retDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retElem_RetrunData = new XElement("RETURN_DATA");
-            retDoc.Root.Add(new XElement("BODY", retElem_RetrunData));
+            XElement returnData = new XElement("RETURN_DATA");
+            retDoc.Root.Add(new XElement("BODY", returnData));
             try
             {
                 // A missing cache entry is reported as the refund window having passed, so the
@@ -327,14 +327,14 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 var remoteResult = Newtonsoft.Json.JsonConvert.DeserializeObject<ReverseConsume>(result);
                 if (remoteResult.code == "OP_SUCCESS")
                 {
-                    retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
-                    retElem_RetrunData.Add(new XElement("MESSAGE", ""));
-                    retElem_RetrunData.Add(new XElement("order_id", OrderId));                    
-                    retElem_RetrunData.Add(new XElement("pay_nd", ""));
-                    retElem_RetrunData.Add(new XElement("money_type", "CNY"));
-                    retElem_RetrunData.Add(new XElement("money", money));                
-                    retElem_RetrunData.Add(new XElement("pay_info", "美团_退款"));
-                    retElem_RetrunData.Add(new XElement("payment", GetPayType()));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", OrderId));                    
+                    returnData.Add(new XElement("pay_nd", ""));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", money));                
+                    returnData.Add(new XElement("pay_info", "美团_退款"));
+                    returnData.Add(new XElement("payment", GetPayType()));
                 }
                 else
                 {
@@ -360,8 +360,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
         public XmlDocument Inquire(string out_trade_no, string pay_no)
         {
             XDocument retDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement retElem_RetrunData = new XElement("RETURN_DATA");
-            retDoc.Root.Add(new XElement("BODY", retElem_RetrunData));
+            XElement returnData = new XElement("RETURN_DATA");
+            retDoc.Root.Add(new XElement("BODY", returnData));
             try
             {
                 string verreqStr = new CsRedisHelper(13).StringGet("MeiTuandianpingV2_" + out_trade_no);
@@ -386,14 +386,14 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
                 var remoteResult = Newtonsoft.Json.JsonConvert.DeserializeObject<GetConsumed>(result);
                 if (remoteResult.code == "OP_SUCCESS")
                 {
-                    retElem_RetrunData.Add(new XElement("return_code", "SUCCESS"));
-                    retElem_RetrunData.Add(new XElement("MESSAGE", ""));
-                    retElem_RetrunData.Add(new XElement("order_id", out_trade_no));                    
-                    retElem_RetrunData.Add(new XElement("pay_nd", ""));
-                    retElem_RetrunData.Add(new XElement("money_type", "CNY"));
-                    retElem_RetrunData.Add(new XElement("money", remoteResult?.data?.dealPrice));                
-                    retElem_RetrunData.Add(new XElement("pay_info", "美团_核销"));
-                    retElem_RetrunData.Add(new XElement("payment", GetPayType()));
+                    returnData.Add(new XElement("return_code", "SUCCESS"));
+                    returnData.Add(new XElement("MESSAGE", ""));
+                    returnData.Add(new XElement("order_id", out_trade_no));                    
+                    returnData.Add(new XElement("pay_nd", ""));
+                    returnData.Add(new XElement("money_type", "CNY"));
+                    returnData.Add(new XElement("money", remoteResult?.data?.dealPrice));                
+                    returnData.Add(new XElement("pay_info", "美团_核销"));
+                    returnData.Add(new XElement("payment", GetPayType()));
                 }
                 else
                 {
@@ -423,8 +423,8 @@ namespace NORVADEX.Pay.EvroLin.MeiTuandianping
         {
             XDocument retDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
 
-            XElement retElem_RetrunData = new XElement("RETURN_DATA");
-            retDoc.Root.Add(new XElement("BODY", retElem_RetrunData));
+            XElement returnData = new XElement("RETURN_DATA");
+            retDoc.Root.Add(new XElement("BODY", returnData));
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(retDoc.ToString());
             return xmlDoc;
