@@ -99,15 +99,15 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             // characters. Multi-byte text in the reply shifts every later field.
             string resData = Encoding.Default.GetString(outData);
             XDocument resultInfo = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement head = new XElement("RETURN_DATA");
-            resultInfo.Root.Add(new XElement("BODY", head));
+            XElement returnData = new XElement("RETURN_DATA");
+            resultInfo.Root.Add(new XElement("BODY", returnData));
             // GetString over the full 4096-byte buffer always returns 4096 characters, even when
             // the buffer is all zeros. This check therefore never fires, and an untouched buffer
             // reaches MiYaRes as NUL characters.
             if (resData != null && string.IsNullOrEmpty(resData))
             {
-                head.Add(new XElement("return_code", "SYSTEM_ERROR"));
-                head.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
+                returnData.Add(new XElement("return_code", "SYSTEM_ERROR"));
+                returnData.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
                 return resultInfo;
             }
 
@@ -116,28 +116,28 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             // parsed in this case.
             if (res.ReturnCode != "000000")
             {
-                head.Add(new XElement("return_code", res.ReturnCode));
-                head.Add(new XElement("MESSAGE", res.ReturnDescription));
+                returnData.Add(new XElement("return_code", res.ReturnCode));
+                returnData.Add(new XElement("MESSAGE", res.ReturnDescription));
                 return resultInfo;
             }
             if (res.OrderStatus == "PAYSUCCESS")
             {
-                head.Add(new XElement("return_code", "SUCCESS"));
-                head.Add(new XElement("MESSAGE", res.OrderStatusDescription));
-                head.Add(new XElement("order_id", order_id));
-                head.Add(new XElement("pay_nd", res.TransactionNo));
-                head.Add(new XElement("money_type", "CNY"));
+                returnData.Add(new XElement("return_code", "SUCCESS"));
+                returnData.Add(new XElement("MESSAGE", res.OrderStatusDescription));
+                returnData.Add(new XElement("order_id", order_id));
+                returnData.Add(new XElement("pay_nd", res.TransactionNo));
+                returnData.Add(new XElement("money_type", "CNY"));
                 // Here ToolType 2 maps to Alipay, while Pay and Refund map 3 instead. Any unlisted
                 // value shows the service's own label.
-                head.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "2" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
+                returnData.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "2" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
                 // int.Parse accepts only an integer string. A decimal amount such as "0.01" or an
                 // empty field throws FormatException.
-                head.Add(new XElement("money", int.Parse(res.TransactionAmount)));
+                returnData.Add(new XElement("money", int.Parse(res.TransactionAmount)));
             }
             else
             {
-                head.Add(new XElement("return_code", res.OrderStatus));
-                head.Add(new XElement("MESSAGE", res.OrderStatusDescription));
+                returnData.Add(new XElement("return_code", res.OrderStatus));
+                returnData.Add(new XElement("MESSAGE", res.OrderStatusDescription));
                 return resultInfo;
             }
             return resultInfo;
@@ -183,8 +183,8 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             PayTrans(inData, outData);
 
             XDocument resultInfo = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement head = new XElement("RETURN_DATA");
-            resultInfo.Root.Add(new XElement("BODY", head));
+            XElement returnData = new XElement("RETURN_DATA");
+            resultInfo.Root.Add(new XElement("BODY", returnData));
 
             string resData = Encoding.Default.GetString(outData);
             if (resData != null && string.IsNullOrEmpty(resData))
@@ -192,16 +192,16 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 // Commas become full-width and newlines become spaces before the text is stored in
                 // pr.Msg. The raw text stays in the XML.
                 pr.Msg = "网络异常，请检查网络配置后，更换外部订单号重试".Replace(',', '，').Replace('\n', ' ');
-                head.Add(new XElement("return_code", "SYSTEM_ERROR"));
-                head.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
+                returnData.Add(new XElement("return_code", "SYSTEM_ERROR"));
+                returnData.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
                 return resultInfo;
             }
             MiYaRes res = new MiYaRes(resData);
             if (res.ReturnCode != "000000")
             {
                 pr.Msg = res.ReturnDescription.Replace(',', '，').Replace('\n', ' ');
-                head.Add(new XElement("return_code", res.ReturnCode));
-                head.Add(new XElement("MESSAGE", res.ReturnDescription));
+                returnData.Add(new XElement("return_code", res.ReturnCode));
+                returnData.Add(new XElement("MESSAGE", res.ReturnDescription));
                 return resultInfo;
             }
             // Only PAYSUCCESS sets pr.TransID. Any other status is returned as return_code,
@@ -209,19 +209,19 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             if (res.OrderStatus == "PAYSUCCESS")
             {
                 pr.TransID = res.TransactionNo;
-                head.Add(new XElement("return_code", "SUCCESS"));
-                head.Add(new XElement("MESSAGE", res.OrderStatusDescription));
-                head.Add(new XElement("order_id", order_id));
-                head.Add(new XElement("pay_nd", res.TransactionNo));
-                head.Add(new XElement("money_type", "CNY"));
-                head.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "3" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
-                head.Add(new XElement("money", int.Parse(res.TransactionAmount)));
+                returnData.Add(new XElement("return_code", "SUCCESS"));
+                returnData.Add(new XElement("MESSAGE", res.OrderStatusDescription));
+                returnData.Add(new XElement("order_id", order_id));
+                returnData.Add(new XElement("pay_nd", res.TransactionNo));
+                returnData.Add(new XElement("money_type", "CNY"));
+                returnData.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "3" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
+                returnData.Add(new XElement("money", int.Parse(res.TransactionAmount)));
             }
             else
             {
                 pr.Msg = res.OrderStatusDescription.Replace(',', '，').Replace('\n', ' ');
-                head.Add(new XElement("return_code", res.OrderStatus));
-                head.Add(new XElement("MESSAGE", res.OrderStatusDescription));
+                returnData.Add(new XElement("return_code", res.OrderStatus));
+                returnData.Add(new XElement("MESSAGE", res.OrderStatusDescription));
                 return resultInfo;
             }
             return resultInfo;
@@ -267,13 +267,13 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             string resData = Encoding.Default.GetString(outData);
 
             XDocument resultInfo = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement head = new XElement("RETURN_DATA");
-            resultInfo.Root.Add(new XElement("BODY", head));
+            XElement returnData = new XElement("RETURN_DATA");
+            resultInfo.Root.Add(new XElement("BODY", returnData));
             if (resData != null && string.IsNullOrEmpty(resData))
             {
                 pr.Msg = "网络异常，请检查网络配置后，更换外部订单号重试".Replace(',', '，').Replace('\n', ' ');
-                head.Add(new XElement("return_code", "SYSTEM_ERROR"));
-                head.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
+                returnData.Add(new XElement("return_code", "SYSTEM_ERROR"));
+                returnData.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后，更换外部订单号重试"));
                 return resultInfo;
             }
             MiYaRes res = new MiYaRes(resData);
@@ -282,16 +282,16 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             if (res.ReturnCode != "000000")
             {
                 pr.Msg = res.ReturnDescription.Replace(',', '，').Replace('\n', ' ');
-                head.Add(new XElement("return_code", res.ReturnCode));
-                head.Add(new XElement("MESSAGE", res.ReturnDescription));
+                returnData.Add(new XElement("return_code", res.ReturnCode));
+                returnData.Add(new XElement("MESSAGE", res.ReturnDescription));
                 return resultInfo;
             }
             pr.TransID = res.TransactionNo;
-            head.Add(new XElement("return_code", "SUCCESS"));
-            head.Add(new XElement("pay_nd", res.TransactionNo));
-            head.Add(new XElement("money_type", "CNY"));
-            head.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "3" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
-            head.Add(new XElement("refund_fee", refund_fee.ToString()));
+            returnData.Add(new XElement("return_code", "SUCCESS"));
+            returnData.Add(new XElement("pay_nd", res.TransactionNo));
+            returnData.Add(new XElement("money_type", "CNY"));
+            returnData.Add(new XElement("payment", res.ToolType == "1" ? "微信" : (res.ToolType == "3" ? "支付宝" : (res.ToolType == "5" ? "翼支付" : "(米雅)"))));
+            returnData.Add(new XElement("refund_fee", refund_fee.ToString()));
             return resultInfo;
         }
         /// <summary>
@@ -300,8 +300,8 @@ namespace NORVADEX.Pay.EvroLin.MiYa
         public XDocument Cancel(string order_id, string organ, string device, string man, int depth = 0)
         {
             XDocument outXML = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
-            XElement head = new XElement("RETURN_DATA");
-            outXML.Root.Add(new XElement("BODY", head));
+            XElement returnData = new XElement("RETURN_DATA");
+            outXML.Root.Add(new XElement("BODY", returnData));
 
             string storeno = organ;
             #region 使用传入的openid，否则从配置文件里面获取openid
@@ -337,22 +337,22 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             // As in the other operations, this check never fires for a 4096-byte buffer.
             if (resData != null && string.IsNullOrEmpty(resData))
             {
-                head.Add(new XElement("return_code", "SYSTEM_ERROR"));
-                head.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后重试"));
+                returnData.Add(new XElement("return_code", "SYSTEM_ERROR"));
+                returnData.Add(new XElement("MESSAGE", "网络异常，请检查网络配置后重试"));
                 return outXML;
             }
             MiYaRes res = new MiYaRes(resData);
             if (res.ReturnCode != "000000")
             {
-                head.Add(new XElement("return_code", res.ReturnCode));
-                head.Add(new XElement("MESSAGE", res.ReturnDescription));
+                returnData.Add(new XElement("return_code", res.ReturnCode));
+                returnData.Add(new XElement("MESSAGE", res.ReturnDescription));
                 return outXML;
             }
             // Success depends only on the return code, and OrderStatus is ignored here.
-            head.Add(new XElement("return_code", "SUCCESS"));
-            head.Add(new XElement("MESSAGE", res.ReturnDescription));
-            head.Add(new XElement("pay_nd", res.TransactionNo));
-            head.Add(new XElement("order_id", order_id));
+            returnData.Add(new XElement("return_code", "SUCCESS"));
+            returnData.Add(new XElement("MESSAGE", res.ReturnDescription));
+            returnData.Add(new XElement("pay_nd", res.TransactionNo));
+            returnData.Add(new XElement("order_id", order_id));
             return outXML;
         }
     }
