@@ -74,17 +74,17 @@ namespace NORVADEX.Pay.EvroLin.MiYa
 			string str = "";
 			StreamWriter writer = null;
 			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
-			int num = 20;
+			int timeout = 20;
 			try
 			{
-				num = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
+				timeout = int.Parse(ConfigurationManager.AppSettings.Get("TimeOut"));
 			}
 			catch
 			{
 			}
 			// The TimeOut setting is in seconds and is multiplied to milliseconds; if it is
 			// missing or not a number, 20 seconds is used.
-			webRequest.Timeout = num * 0x3e8;
+			webRequest.Timeout = timeout * 0x3e8;
 			webRequest.Method = "POST";
 			webRequest.ContentType = "text/xml";
 			try
