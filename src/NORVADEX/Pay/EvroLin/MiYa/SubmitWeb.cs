@@ -223,12 +223,12 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 body.Add(new XElement("MESSAGE", pay.Element("C4")?.Value.Trim()));
                 return xDoc;
             }
-            string payType = pay.Element("C2").Value.Trim();
-            if (payType != "PAYSUCCESS")
+            string tradeState = pay.Element("C2").Value.Trim();
+            if (tradeState != "PAYSUCCESS")
             {
                 // PAYWAIT means the customer has not confirmed yet. The order is queried up to 12
                 // times, 5 seconds apart, so this call can block about 60 seconds.
-                if (payType == "PAYWAIT")
+                if (tradeState == "PAYWAIT")
                 {
                     PayRecord.QueryRecord queryRecord = new PayRecord.QueryRecord();
                     for (int i = 0; i < 12; i++)
@@ -318,8 +318,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
             //微信为"微信";支付宝为"支付宝";京东为"京东" ; QQ钱包为"QQ钱包",中间用逗号分割，如：微信,支付宝
-            string payTypes = GetPayType(pay.Element("C8").Value);
-            body.Add(new XElement("payment", payTypes));
+            body.Add(new XElement("payment", GetPayType(pay.Element("C8").Value)));
             return xDoc;
             #endregion
         }
@@ -412,8 +411,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 decimal chk = Convert.ToDecimal(code.Substring(code.Length - 13, 10));//校验
                 decimal difference = num - chk;
                 // The result is padded with zeros back to the length of iso.
-                int m = iso.Length;
-                return difference.ToString().PadLeft(m, '0').Substring(erpCode.Length);
+                return difference.ToString().PadLeft(iso.Length, '0').Substring(erpCode.Length);
             }
             catch (Exception)
             {
@@ -540,10 +538,10 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 body.Add(new XElement("return_msg", pay.Element("C4").Value.Trim()));
                 return xDoc;
             }
-            string payType = pay.Element("C2").Value.Trim();
-            if (payType != "PAYSUCCESS")
+            string tradeState = pay.Element("C2").Value.Trim();
+            if (tradeState != "PAYSUCCESS")
             {
-                if (payType == "PAYWAIT")
+                if (tradeState == "PAYWAIT")
                 {
                     PayRecord.QueryRecord queryRecord = new PayRecord.QueryRecord();
                     for (int i = 0; i < 12; i++)
@@ -618,8 +616,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             }
             body.Add(new XElement("pay_goods_detail", goodDetail));
             body.Add(new XElement("pay_info", ""));
-            string payTypes = GetPayType(pay.Element("C8").Value);
-            body.Add(new XElement("payment", payTypes));
+            body.Add(new XElement("payment", GetPayType(pay.Element("C8").Value)));
             return xDoc;
             #endregion
         }
@@ -681,16 +678,16 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 body.Add(new XElement("MESSAGE", pay.Element("C4")?.Value.Trim()));
                 return xDoc;
             }
-            string payType = pay.Element("C2").Value.Trim();
+            string tradeState = pay.Element("C2").Value.Trim();
             // Every non-PAYSUCCESS state other than PAYWAIT marks the record SUCCESS_FAIL. PAYWAIT
             // is kept under result_code so Pay's polling loop can detect it.
-            if (payType != "PAYSUCCESS")
+            if (tradeState != "PAYSUCCESS")
             {
                 body.Add(new XElement("return_code", pay.Element("C3").Value.Trim()));
                 body.Add(new XElement("MESSAGE", pay.Element("C4").Value.Trim()));
-                if (payType == "PAYWAIT")
+                if (tradeState == "PAYWAIT")
                 {
-                    body.Add(new XElement("result_code", payType));
+                    body.Add(new XElement("result_code", tradeState));
                 }
                 else
                 {
@@ -709,8 +706,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
                 //金额
                 body.Add(new XElement("money", pay.Element("C7").Value.Trim()));
                 body.Add(new XElement("pay_info", ""));
-                string payTypes = GetPayType(pay.Element("C8").Value);
-                body.Add(new XElement("payment", payTypes));
+                body.Add(new XElement("payment", GetPayType(pay.Element("C8").Value)));
                 //现金金额通道优惠活动金额平台优惠活动金额
                 //C10   [1960]|[0.8][0][0]     [现金]|[渠道活动优惠]|[平台活动优惠]
                 string[] arr = pay.Element("C10").Value.Trim().Split('|');
@@ -837,8 +833,7 @@ namespace NORVADEX.Pay.EvroLin.MiYa
             body.Add(new XElement("money_type", "CNY"));
             // The refund reply carries the channel code in C10, whereas payment and query replies
             // use C8.
-            string payTypes = GetPayType(pay.Element("C10").Value);
-            body.Add(new XElement("payment", payTypes));
+            body.Add(new XElement("payment", GetPayType(pay.Element("C10").Value)));
             // refund_fee echoes the requested amount, not a value from the reply.
             body.Add(new XElement("refund_fee", refund_fee.ToString()));
             #endregion
