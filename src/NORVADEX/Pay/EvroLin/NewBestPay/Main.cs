@@ -68,7 +68,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 // The date is read through LitJson to keep its raw text. Newtonsoft would turn it
                 // into a DateTime and reformat it, and then the rebuilt signed text would not
                 // match.
-                string TradeValue = JsonMapper.ToObject(Result)["result"]?["tradeFinishedDate"]?.ToString();
+                string tradeFinishedDate = JsonMapper.ToObject(Result)["result"]?["tradeFinishedDate"]?.ToString();
                 SortedDictionary<string, Object> resultDic = JsonConvert.DeserializeObject<SortedDictionary<string, Object>>(Result);
                 if (!resultDic.ContainsKey("sign"))
                 {
@@ -81,7 +81,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 }
                 // Newtonsoft reads the boolean as True, and the signed text needs lowercase true.
                 resultDic["success"] = resultDic["success"].ToString().ToLower();
-                string validateDate = string.Empty;
+                string signedText = string.Empty;
                 // Rebuilds the signed text from every field but sign, in sorted key order, with
                 // null written as the word null and the result object written as JSON.
                 foreach (var kvp in resultDic)
@@ -90,21 +90,21 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                     {
                         if (kvp.Value == null)
                         {
-                            validateDate += kvp.Key + "=null&";
+                            signedText += kvp.Key + "=null&";
                         }
                         else if (kvp.Key == "result")
                         {
                             var value = kvp.Value as JObject;
-                            value["tradeFinishedDate"] = TradeValue;
-                            validateDate += kvp.Key + "=" + value.ToString() + "&";
+                            value["tradeFinishedDate"] = tradeFinishedDate;
+                            signedText += kvp.Key + "=" + value.ToString() + "&";
                         }
                         else
                         {
-                            validateDate += kvp.Key + "=" + kvp.Value.ToString() + "&";
+                            signedText += kvp.Key + "=" + kvp.Value.ToString() + "&";
                         }
                     }
                 }
-                 if (!NORVADEX.Pay.EvroLin.NewBestPay.Helper.Verify(validateDate.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
+                 if (!NORVADEX.Pay.EvroLin.NewBestPay.Helper.Verify(signedText.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
                 {
                     return NORVADEX.Pay.EvroLin.NewBestPay.Helper.BuildResult(new Entity.ResultInfo()
                     {
@@ -183,8 +183,8 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 JsonData jsonresult = JsonMapper.ToObject(Result);
                 // Both date fields are taken as raw text, for the same signature-matching reason
                 // as in Pay.
-                string TradeValue = jsonresult["result"]?["tradeFinishedDate"]?.ToString();
-                string PayValue = jsonresult["result"]?["payFinishedDate"]?.ToString();
+                string tradeFinishedDate = jsonresult["result"]?["tradeFinishedDate"]?.ToString();
+                string payFinishedDate = jsonresult["result"]?["payFinishedDate"]?.ToString();
                 SortedDictionary<string, Object> resultDic = JsonConvert.DeserializeObject<SortedDictionary<string, Object>>(Result);
                 if (!resultDic.ContainsKey("sign"))
                 {
@@ -196,30 +196,30 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                     });
                 }
                 resultDic["success"] = resultDic["success"].ToString().ToLower();
-                string validateDate = string.Empty;
+                string signedText = string.Empty;
                 foreach (var kvp in resultDic)
                 {
                     if (kvp.Key != "sign")
                     {
                         if (kvp.Value == null)
                         {
-                            validateDate += kvp.Key + "=null&";
+                            signedText += kvp.Key + "=null&";
                         }
                         else if (kvp.Key == "result")
                         {
 
                             var value = kvp.Value as JObject;
-                            value["tradeFinishedDate"] = TradeValue;
-                            value["payFinishedDate"] = PayValue;
-                            validateDate += kvp.Key + "=" + value.ToString() + "&";
+                            value["tradeFinishedDate"] = tradeFinishedDate;
+                            value["payFinishedDate"] = payFinishedDate;
+                            signedText += kvp.Key + "=" + value.ToString() + "&";
                         }
                         else
                         {
-                            validateDate += kvp.Key + "=" + kvp.Value.ToString() + "&";
+                            signedText += kvp.Key + "=" + kvp.Value.ToString() + "&";
                         }
                     }
                 }
-                if (!Helper.Verify(validateDate.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
+                if (!Helper.Verify(signedText.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
                 {
                     return Helper.BuildResult(new Entity.ResultInfo()
                     {
@@ -322,7 +322,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 JsonData jsonresult = JsonMapper.ToObject(Result);
                 // refundDate is kept as raw text so the rebuilt signed text matches the gateway's
                 // form.
-                string TradeValue = jsonresult["result"]?["refundDate"].ToString();
+                string refundDate = jsonresult["result"]?["refundDate"].ToString();
                 SortedDictionary<string, Object> resultDic = JsonConvert.DeserializeObject<SortedDictionary<string, Object>>(Result);
                 if (!resultDic.ContainsKey("sign"))
                 {
@@ -334,28 +334,28 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                     });
                 }
                 resultDic["success"] = resultDic["success"].ToString().ToLower();
-                string validateDate = string.Empty;
+                string signedText = string.Empty;
                 foreach (var kvp in resultDic)
                 {
                     if (kvp.Key != "sign")
                     {
                         if (kvp.Value == null)
                         {
-                            validateDate += kvp.Key + "=null&";
+                            signedText += kvp.Key + "=null&";
                         }
                         else if (kvp.Key == "result")
                         {
                             var value = kvp.Value as JObject;
-                            value["refundDate"] = TradeValue;
-                            validateDate += kvp.Key + "=" + value.ToString() + "&";
+                            value["refundDate"] = refundDate;
+                            signedText += kvp.Key + "=" + value.ToString() + "&";
                         }
                         else
                         {
-                            validateDate += kvp.Key + "=" + kvp.Value.ToString() + "&";
+                            signedText += kvp.Key + "=" + kvp.Value.ToString() + "&";
                         }
                     }
                 }
-                if (!Helper.Verify(validateDate.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
+                if (!Helper.Verify(signedText.TrimEnd('&'), resultDic["sign"].ToString(), config.publicKeyPath))
                 {
                     return Helper.BuildResult(new Entity.ResultInfo()
                     {
