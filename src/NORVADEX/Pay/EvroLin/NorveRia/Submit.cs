@@ -62,7 +62,7 @@ namespace NORVADEX.Pay.EvroLin.NorveRia
                     this.amoType = _amo_type;
                     this.salesType = sales_type;
                     this.processType = process_type;
-                };
+                }
                 // The Api is built before validation, so it may hold null or empty settings when
                 // the exception below is thrown.
                 api = new Api(api_url, appId, secrectKey);
