@@ -115,8 +115,8 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                 paramsPOST.Add("description", "描述");
 
                 string src = getParamSrc(paramsPOST);
-                var s = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
-                paramsPOST.Add("sign", s);
+                var sign = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
+                paramsPOST.Add("sign", sign);
 
                 var poststr = JsonConvert.SerializeObject(paramsPOST);
                 NoPay.Submit.Log("PAYCOOPLUS", order_id + "======支付请求报文：" + poststr);
@@ -215,8 +215,8 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                     paramsPOST.Add("out_order_no", order_id);
 
                     string src = getParamSrc(paramsPOST);
-                    var s = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
-                    paramsPOST.Add("sign", s);
+                    var sign = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
+                    paramsPOST.Add("sign", sign);
 
                     var poststr = JsonConvert.SerializeObject(paramsPOST);
                     NoPay.Submit.Log("PAYCOOPLUS", order_id + "======查询请求报文：" + poststr);
@@ -323,8 +323,8 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                 paramsPOST.Add("refund_amount", (Convert.ToDecimal(refund_fee) / 100).ToString());
 
                 string src = getParamSrc(paramsPOST);
-                var s = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
-                paramsPOST.Add("sign", s);
+                var sign = RSAFromPkcs8.signWithRSASHA256(src, MY_PRIVATE_KEY, "UTF-8");
+                paramsPOST.Add("sign", sign);
 
                 var poststr = JsonConvert.SerializeObject(paramsPOST);
                 NoPay.Submit.Log("PAYCOOPLUS", order_id + "======退款请求报文：" + poststr);
