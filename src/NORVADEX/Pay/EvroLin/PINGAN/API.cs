@@ -52,8 +52,8 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         /// <returns></returns>
         private string SignRequest(string jsonData)
         {
-            var encryptedDigest = SmUtil.GenerateSM3Digest(jsonData);
-            return SmUtil.SignSm3WithSm2(encryptedDigest, this.certId, this.priKey);
+            var digest = SmUtil.GenerateSM3Digest(jsonData);
+            return SmUtil.SignSm3WithSm2(digest, this.certId, this.priKey);
         }
 
         /// <summary>
