@@ -143,7 +143,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         {
             // The supplied signature must be Base64 of the 64-byte r||s layout that signing
             // produces.
-            var publicKeyParameters = GetPublicKeyFromD(publicKey);
+            var publicKeyParameters = GetPublicKeyFromPoint(publicKey);
             return VerifySm3WithSm2(System.Text.Encoding.UTF8.GetBytes(msg), Encoding.UTF8.GetBytes(userId), Convert.FromBase64String(rs), publicKeyParameters);
         }
 
@@ -165,7 +165,7 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
         /// </summary>
         /// <param name="pubKey"></param>
         /// <returns></returns>
-        private static ECPublicKeyParameters GetPublicKeyFromD(String pubKey)
+        private static ECPublicKeyParameters GetPublicKeyFromPoint(String pubKey)
         {
             // DecodePoint needs the 0x04 uncompressed-point prefix; keys stored as bare X||Y hex
             // get it added here.
