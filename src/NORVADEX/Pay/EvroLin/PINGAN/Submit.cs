@@ -244,7 +244,6 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
             {
                 DateTime currentTime = DateTime.Now;
                 string sTransDate = currentTime.ToString("yyyyMMddHHmmss");
-                string ExpQueryTime = currentTime.ToString("HHmmss");
                 var queryResponse = api.Query(sTransDate, order_id, ssn);
 
                 if (queryNum > 0)
@@ -319,7 +318,6 @@ namespace NORVADEX.Pay.EvroLin.PINGAN
             {
                 DateTime currentTime = DateTime.Now;
                 string sTransDate = currentTime.ToString("yyyyMMddHHmmss");
-                string ExpQueryTime = currentTime.ToString("HHmmss");
                 var queryResponse = api.Query(sTransDate, refund_id, ssn);
 
                 if (queryNum > 0)
