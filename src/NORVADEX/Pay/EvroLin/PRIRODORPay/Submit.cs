@@ -120,7 +120,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 #region 准备支付
                 XmlDocument xmlDoc = new XmlDocument();
 
-                var body1 = BasaParms("MAPIPY5113", ref xmlDoc);
+                var requestRoot = BasaParms("MAPIPY5113", ref xmlDoc);
                 Dictionary<string, string> dic = new Dictionary<string, string>
                  {
 
@@ -161,7 +161,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                         node.AppendChild(node1);
                     }
                 }
-                body1.AppendChild(tran);
+                requestRoot.AppendChild(tran);
 
                 string s = xmlDoc.InnerXml;
 
@@ -364,7 +364,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                 #region 准备支付
                 XmlDocument xmlDoc = new XmlDocument();
 
-                var body1 = BasaParms("MAPIPY5107", ref xmlDoc);
+                var requestRoot = BasaParms("MAPIPY5107", ref xmlDoc);
 
                 XmlElement tran = xmlDoc.CreateElement("Body");
                 foreach (string k in dic.Keys)
@@ -389,7 +389,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                         node.AppendChild(node1);
                     }
                 }
-                body1.AppendChild(tran);
+                requestRoot.AppendChild(tran);
 
                 string s = xmlDoc.InnerXml;
 
@@ -520,7 +520,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
 
                     #region 交易查询
                     XmlDocument xmlDoc = new XmlDocument();
-                    var body1 = BasaParms("MAPIPY5197", ref xmlDoc);
+                    var requestRoot = BasaParms("MAPIPY5197", ref xmlDoc);
                     Dictionary<string, string> dic = new Dictionary<string, string>
                 {
 
@@ -536,7 +536,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                         tran.AppendChild(node);
 
                     }
-                    body1.AppendChild(tran);
+                    requestRoot.AppendChild(tran);
 
                     string s = xmlDoc.InnerXml;
 
@@ -669,7 +669,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             {
                 XmlDocument xmlDoc = new XmlDocument();
 
-                var body1 = BasaParms("MAPIPY5192", ref xmlDoc);
+                var requestRoot = BasaParms("MAPIPY5192", ref xmlDoc);
 
                 Dictionary<string, string> dic = new Dictionary<string, string>
                  {
@@ -693,7 +693,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                         node.AppendChild(node1);
                     }
                 }
-                body1.AppendChild(tran);
+                requestRoot.AppendChild(tran);
 
                 string s = xmlDoc.InnerXml;
 
@@ -769,7 +769,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             {
                 XmlDocument xmlDoc = new XmlDocument();
 
-                var body1 = BasaParms("MAPIPY5192", ref xmlDoc);
+                var requestRoot = BasaParms("MAPIPY5192", ref xmlDoc);
 
                 Dictionary<string, string> dic = new Dictionary<string, string>
                  {
@@ -793,7 +793,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
                         node.AppendChild(node1);
                     }
                 }
-                body1.AppendChild(tran);
+                requestRoot.AppendChild(tran);
 
                 string s = xmlDoc.InnerXml;
 
@@ -859,7 +859,7 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             xmlDoc.AppendChild(xmlElem);
 
             XmlNode root = xmlDoc.SelectSingleNode("Document");
-            XmlElement xe1 = xmlDoc.CreateElement("Head");
+            XmlElement head = xmlDoc.CreateElement("Head");
 
 
             Dictionary<string, string> dic = new Dictionary<string, string>
@@ -873,10 +873,10 @@ namespace NORVADEX.Pay.EvroLin.PRIRODORPay
             {
                 XmlElement node = xmlDoc.CreateElement(k);
                 node.InnerText = dic[k];
-                xe1.AppendChild(node);
+                head.AppendChild(node);
             }
 
-            root.AppendChild(xe1);
+            root.AppendChild(head);
 
             return root;
         }
