@@ -271,7 +271,6 @@ namespace NORVADEX.Pay.EvroLin.PayRecord
                 // the search-log write below runs either way.
                 if (!string.IsNullOrEmpty(CpnID) && !string.IsNullOrEmpty(Area))
                 {
-                    int hour = DateTime.Now.Hour;
                     var key = "orders";
                     CsRedisHelper redisHelper = new CsRedisHelper(13);
                     // Cached under PayID for a random 1 to 9 minutes (Random.Next's upper bound is
