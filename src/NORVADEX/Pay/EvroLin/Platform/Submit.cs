@@ -188,12 +188,12 @@ namespace NORVADEX.Pay.EvroLin.Platform
                             price = Convert.ToInt32(x.price * 100)
                         });
                     });
-                    var Goods = new GoodsDetail()
+                    var goodsDetail = new GoodsDetail()
                     {
                         cost_price = money,
                         goods_detail = goodinfos
                     };
-                    var goods = JsonConvert.SerializeObject(Goods);
+                    var goods = JsonConvert.SerializeObject(goodsDetail);
                     //上传商品，判断是否需要上传商品明细
                     if (pr.IsUpGoods)
                     {
@@ -731,7 +731,7 @@ namespace NORVADEX.Pay.EvroLin.Platform
                 default:
                     payDesc = "支付宝";
                     break;
-            };
+            }
             // An empty or "0" isacronym gives "邮储" plus the type, "1" gives the type alone, and
             // "2" gives "邮储" alone. Any other value is returned as the text itself.
             return string.IsNullOrEmpty(this.isacronym) || this.isacronym == "0" ? "邮储" + payDesc : (this.isacronym == "1" ? payDesc : (this.isacronym == "2" ? "邮储" : this.isacronym));
