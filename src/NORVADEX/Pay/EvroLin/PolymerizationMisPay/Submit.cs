@@ -63,7 +63,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationMisPay
 
                     // Unlike the other fields this has no null check, so a config without
                     // ConfigType throws here and surfaces as a load error.
-                    ConfigType = root.Element("ConfigType").Value.ToString();
+                    ConfigType = root.Element("ConfigType").Value;
                     string CodeRelation = root.Element("CodeRelation")?.Value.Trim();
 
                     // Without a CodeRelation list the file-level merCode and terminalCode stay in
@@ -241,9 +241,9 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationMisPay
                     contentBody.Add("signType", "RSA");
                     contentBody.Add("sign", AppUtil.signParam(contentBody, cusRsaPrivateKey));
 
-                    string s = Newtonsoft.Json.JsonConvert.SerializeObject(contentBody);
+                    string req = Newtonsoft.Json.JsonConvert.SerializeObject(contentBody);
 
-                    NoPay.Submit.Log("PolymerizationMisPay", order_id + "======查询请求报文：" + s);
+                    NoPay.Submit.Log("PolymerizationMisPay", order_id + "======查询请求报文：" + req);
                     //发送请求
                     responseXml = HttpHelper.HttpPost(url + "/misOrderQuery", contentBody);
                     NoPay.Submit.Log("PolymerizationMisPay", order_id + "======查询响应报文：" + responseXml);
