@@ -53,7 +53,7 @@ namespace NORVADEX.Pay.EvroLin.PolymerizationPay
                     url = xe.Element("url")?.Value.Trim();
                     // Only the exact value "1" selects matching by till (device); any other value,
                     // including a missing element, matches by store (recorgan).
-                    ConfigType = xe.Element("ConfigType")?.Value.ToString();
+                    ConfigType = xe.Element("ConfigType")?.Value;
                     string CodeRelation = xe.Element("CodeRelation")?.Value.Trim();
                     // Without a CodeRelation list, the top-level merCode and terminalCode are used
                     // for every store and till. With a list, the matched entry overrides them. The
