@@ -39,14 +39,14 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
                 }
                 request = WebRequest.Create(url) as HttpWebRequest;
                 request.Method = "POST";
-                int times = 20;
+                int timeoutSeconds = 20;
                 try
                 {
-                    times = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
+                    timeoutSeconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
                 }
                 catch { }
                 // The timeout comes from the TimeOut setting in seconds, default 20.
-                request.Timeout = times * 1000;
+                request.Timeout = timeoutSeconds * 1000;
                 request.ContentType = "text/xml";
                 byte[] postBytes = Encoding.UTF8.GetBytes(xml);
                 request.ContentLength = postBytes.Length;
@@ -127,13 +127,13 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
 
                 request = WebRequest.Create(url) as HttpWebRequest;
 
-                int times = 20;
+                int timeoutSeconds = 20;
                 try
                 {
-                    times = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
+                    timeoutSeconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
                 }
                 catch { }
-                request.Timeout = times * 1000;
+                request.Timeout = timeoutSeconds * 1000;
 
                 request.Method = "GET";
                 response = request.GetResponse() as HttpWebResponse;

@@ -107,14 +107,14 @@ namespace NORVADEX.Pay.EvroLin.QQPay.Model
             HttpWebRequest _Request = (HttpWebRequest)WebRequest.Create(url);
             // The timeout is read from the TimeOut setting in seconds. It stays 20 if the setting
             // is missing or not a number.
-            int times = 20;
+            int timeoutSeconds = 20;
 
             try
             {
-                times = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
+                timeoutSeconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("TimeOut"));
             }
             catch { }
-            _Request.Timeout = times * 1000;
+            _Request.Timeout = timeoutSeconds * 1000;
             _Request.Method = "POST";
             _Request.ContentType = "application/x-www-form-urlencoded";
 
