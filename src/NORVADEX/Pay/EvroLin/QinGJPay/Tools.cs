@@ -41,11 +41,11 @@ namespace NORVADEX.Pay.EvroLin.QinGJPay
 
             return new Entities.Config()
             {
-                account = element.Element("account").Value.ToString(),
-                activation_Code = element.Element("activation_Code").Value.ToString(),
-                pwd = element.Element("pwd").Value.ToString(),
-                os_info = element.Element("os_info").Value.ToString(),
-                url = element.Element("url").Value.ToString()
+                account = element.Element("account").Value,
+                activation_Code = element.Element("activation_Code").Value,
+                pwd = element.Element("pwd").Value,
+                os_info = element.Element("os_info").Value,
+                url = element.Element("url").Value
             };
         }
 
@@ -150,7 +150,7 @@ namespace NORVADEX.Pay.EvroLin.QinGJPay
                     string s = "";
                     while ((s = stream.ReadLine()) != null)
                     {
-                        sbContent.Append(s.ToString());      //将内容追加到StringBuilder里
+                        sbContent.Append(s);      //将内容追加到StringBuilder里
                     }
                 }
             }
