@@ -177,8 +177,8 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                         {
                             goods_id = a.goods_id,
                             goods_name = a.goods_name,
-                            quantity = Convert.ToInt32((Convert.ToDecimal(a.quantity) * 10000) / 10000),
-                            price = Convert.ToInt32(Convert.ToDecimal(a.price) * 100)
+                            quantity = Convert.ToInt32((a.quantity * 10000) / 10000),
+                            price = Convert.ToInt32(a.price * 100)
                         };
                         newgoods.Add(icbcgood);
                     });
@@ -192,13 +192,13 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                 }
                 // Elapsed milliseconds are logged with the response so slow gateway calls can be
                 // traced per order.
-                System.Diagnostics.Stopwatch watch2 = new System.Diagnostics.Stopwatch();
-                watch2.Start();
+                System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+                watch.Start();
                 NoPay.Submit.Log("QrCodePayICBC", order_id + "," + _pay + "支付请求：" + JsonConvert.SerializeObject(biz));
 
                 BaseResponse response = ICBCHeleper.ICBCPost<sdk_cop.BaseResponse>(Api_url + _pay, APP_ID, MY_PRIVATE_KEY, APIGW_PUBLIC_KEY, new QrcodePayRequestV2(), biz);
-                watch2.Stop();
-                NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},支付响应：{1}{2},响应时间：{3}", order_id, JsonConvert.SerializeObject(response), response?.respnosestr, watch2.ElapsedMilliseconds));
+                watch.Stop();
+                NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},支付响应：{1}{2},响应时间：{3}", order_id, JsonConvert.SerializeObject(response), response?.respnosestr, watch.ElapsedMilliseconds));
                 // A zero return code only means the gateway accepted the call. The business result
                 // is read from return_code and pay_status in the response body.
                 if (response.getReturnCode() == 0)
@@ -313,12 +313,12 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                 // reply, as the order total.
                 biz.setReject_amt(refund_fee.ToString());
                 biz.setOper_id(rec_man);
-                System.Diagnostics.Stopwatch watch2 = new System.Diagnostics.Stopwatch();
-                watch2.Start();
+                System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+                watch.Start();
                 NoPay.Submit.Log("QrCodePayICBC", order_id + ",退款请求：" + JsonConvert.SerializeObject(biz));
 
                 BaseResponse response = ICBCHeleper.ICBCPost<sdk_cop.BaseResponse>(Api_url + _refund, APP_ID, MY_PRIVATE_KEY, APIGW_PUBLIC_KEY, new QrcodePayRequestV2(), biz);
-                watch2.Stop();
+                watch.Stop();
                 NoPay.Submit.Log("QrCodePayICBC", order_id + ",退款响应：" + JsonConvert.SerializeObject(response) + response?.respnosestr);
                 if (response.getReturnCode() == 0)
                 {
@@ -368,10 +368,10 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                 biz.setOrder_id(pay_nd);
                 biz.setReject_no(cancel_Id);
                 biz.setOper_id(rec_man);
-                System.Diagnostics.Stopwatch watch2 = new System.Diagnostics.Stopwatch();
-                watch2.Start();
+                System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+                watch.Start();
                 BaseResponse response = ICBCHeleper.ICBCPost<sdk_cop.BaseResponse>(Api_url + _cancel, APP_ID, MY_PRIVATE_KEY, APIGW_PUBLIC_KEY, new QrcodePayRequestV2(), biz);
-                watch2.Stop();
+                watch.Stop();
                 NoPay.Submit.Log("QrCodePayICBC", order_id + ",撤销响应：" + JsonConvert.SerializeObject(response) + response?.respnosestr);
                 if (response.getReturnCode() == 0)
                 {
@@ -422,11 +422,11 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                 // times to -1 ends the loop after the current pass.
                 while (times-- > 0)
                 {
-                    System.Diagnostics.Stopwatch watch2 = new System.Diagnostics.Stopwatch();
-                    watch2.Start();
+                    System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+                    watch.Start();
                     BaseResponse response = ICBCHeleper.ICBCPost<BaseResponse>(Api_url + _query, APP_ID, MY_PRIVATE_KEY, APIGW_PUBLIC_KEY, new QrcodePayRequestV2(), biz);
-                    watch2.Stop();
-                    NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},{1}-查询响应：{2}{3},响应时间：{4}", out_trade_no, _query, JsonConvert.SerializeObject(response), response?.respnosestr, watch2.ElapsedMilliseconds));
+                    watch.Stop();
+                    NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},{1}-查询响应：{2}{3},响应时间：{4}", out_trade_no, _query, JsonConvert.SerializeObject(response), response?.respnosestr, watch.ElapsedMilliseconds));
                     if (response.getReturnCode() == 0)
                     {
                         r = JsonConvert.DeserializeObject<QrcodePayResponseV2>(response.respnosestr);
@@ -445,7 +445,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                         // never see it as paid or pending.
                         r = new QrcodePayResponseV2() { return_code = "-1", return_msg = response.getReturnMsg() };
                     }
-                };
+                }
             }
             catch (Exception ex)
             {
@@ -469,11 +469,11 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                 biz.setOutTradeNo(out_trade_no);
                 while (times-- > 0)
                 {
-                    System.Diagnostics.Stopwatch watch2 = new System.Diagnostics.Stopwatch();
-                    watch2.Start();
+                    System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+                    watch.Start();
                     BaseResponse response = ICBCHeleper.ICBCPost<BaseResponse>(Api_url + _query, APP_ID, MY_PRIVATE_KEY, APIGW_PUBLIC_KEY, new QrcodePayRequestV2(), biz);
-                    watch2.Stop();
-                    NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},{1}-查询响应：{2}{3},响应时间：{4}", out_trade_no, _query, JsonConvert.SerializeObject(response), response?.respnosestr, watch2.ElapsedMilliseconds));
+                    watch.Stop();
+                    NoPay.Submit.Log("QrCodePayICBC", string.Format("{0},{1}-查询响应：{2}{3},响应时间：{4}", out_trade_no, _query, JsonConvert.SerializeObject(response), response?.respnosestr, watch.ElapsedMilliseconds));
                     if (response.getReturnCode() == 0)
                     {
                         r = JsonConvert.DeserializeObject<QrcodePayResponseV2>(response.respnosestr);
@@ -492,7 +492,7 @@ namespace NORVADEX.Pay.EvroLin.QrCodePayICBC
                         times = -1;
                         r = new QrcodePayResponseV2() { return_code = "-1", return_msg = response.getReturnMsg() };
                     }
-                };
+                }
             }
             catch (Exception ex)
             {
