@@ -127,7 +127,6 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 slenstr += gbkStr.Length.ToString();
                 Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
                 NoPay.Submit.Log("RALVAREN", "======" + order_id + "支付报文：" + slenstr + gbkStr);
-                byte[] buf = new byte[6024];
                 // This is cached before sending so that a pay that times out or stays pending can
                 // still be queried. Query takes countno from this entry and refuses the order once
                 // the entry is gone after three days.
@@ -281,7 +280,6 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 slenstr += gbkStr.Length.ToString();
                 Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
                 NoPay.Submit.Log("RALVAREN", "======" + order_id + "退款报文：" + slenstr + gbkStr);
-                byte[] buf = new byte[6024];
                 string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
                 string json = recData.Substring(6);
                 NoPay.Submit.Log("RALVAREN", "======" + order_id + "退款响应：" + recData);
@@ -377,7 +375,6 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 slenstr += gbkStr.Length.ToString();
                 Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
                 NoPay.Submit.Log("RALVAREN", "======" + orderno + "查询报文：" + slenstr + gbkStr);
-                byte[] buf = new byte[6024];
                 // The loop sleeps two seconds after each NP or RB reply, and any other code ends
                 // it. The last reply is returned even if it is still pending.
                 while (LMPollingTimes > 0)
@@ -434,7 +431,6 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN
                 slenstr += gbkStr.Length.ToString();
                 Byte[] bytes = Encoding.GetEncoding("GBK").GetBytes(slenstr + gbkStr);
                 NoPay.Submit.Log("RALVAREN", "======" + orderno + "退款查询报文：" + slenstr + gbkStr);
-                byte[] buf = new byte[6024];
                 while (RFDLMPollingTimes > 0)
                 {
                     string recData = new SocketClass(req_url, prot).SocketSend(slenstr + gbkStr);
