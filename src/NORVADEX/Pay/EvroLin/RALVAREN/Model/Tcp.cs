@@ -30,7 +30,6 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
                 // send.Length.
                 clientSocket.Send(send, sendLen, SocketFlags.None);
                 //等待服务器返回消息  
-                var buffer = new byte[2 * 1024];
                 bytes = clientSocket.Receive(recv);
                 string str = Encoding.UTF8.GetString(recv, 0, bytes);
                 return bytes;
@@ -52,7 +51,7 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
         public static string GetsignSHA256WithRSA(SortedDictionary<string, string> parms, string sMerchantKey)
         {
             string paramsrc = GetParamSrc(parms);
-            byte[] signSourceData = Encoding.GetEncoding("UTF-8").GetBytes(paramsrc.ToString());
+            byte[] signSourceData = Encoding.GetEncoding("UTF-8").GetBytes(paramsrc);
             SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
             return HexString(sha256.ComputeHash(signSourceData));
         }
@@ -111,10 +110,10 @@ namespace NORVADEX.Pay.EvroLin.RALVAREN.Model
         {
             var keys = paramsMap.OrderBy(objDic => objDic.Key);
             StringBuilder paramsrc = new StringBuilder();
-            foreach (var d1 in keys)
+            foreach (var pair in keys)
             {
-                var key = d1.Key;
-                var value = d1.Value.ToString();
+                var key = pair.Key;
+                var value = pair.Value.ToString();
                 paramsrc.Append(key + "=" + value + "&");
             }
             return paramsrc.ToString().Substring(0, paramsrc.ToString().Length - 1);
