@@ -421,12 +421,12 @@ namespace NORVADEX.Pay.EvroLin.RSCard
                             nodeReturn.Add(new XElement("money_type", "CNY"));
 							if (auth_type != "019")
 							{
-								string code = DataCache.GetCache(order_id)?.ToString();
+								string cardNo = DataCache.GetCache(order_id)?.ToString();
 								// This is a second signed request, to the balance endpoint. A
 								// network error inside it is absorbed by BalanceQuery, and a
 								// missing balance node gives an empty balance element rather than
 								// an error.
-								nodeReturn.Add(new XElement("balance", BalanceQuery(order_id, rec_organ, code, "").SelectSingleNode("//balance")?.InnerText));
+								nodeReturn.Add(new XElement("balance", BalanceQuery(order_id, rec_organ, cardNo, "").SelectSingleNode("//balance")?.InnerText));
 							}
                             // totalAmount comes back in yuan and is reported in fen: "19.99"
                             // becomes "1999.00", with the decimal places kept. An absent amount
