@@ -263,8 +263,8 @@ namespace NORVADEX.Pay.EvroLin.SXXHPay
 
             try
             {
-                var ht = Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd);
-                if (ht)
+                var repeat = Common.RefundCache.GetRefundRedis(refund_id, order_id, pay_nd);
+                if (repeat)
                 {
                     return Inquire(refund_id, "", auth_type, "", false, "02");
                 }
@@ -403,7 +403,7 @@ namespace NORVADEX.Pay.EvroLin.SXXHPay
                 if (!string.IsNullOrWhiteSpace(data))
                 {
                     //1.转换json
-                    string str_josn = "{";
+                    string str_json = "{";
                     string[] arr_request = data.Split('&');
                     for (int i = 0; i < arr_request.Length; i++)
                     {
@@ -411,18 +411,18 @@ namespace NORVADEX.Pay.EvroLin.SXXHPay
                         for (int j = 0; j < arr_parameters.Length; j++)
                         {
                             string str_temp = arr_parameters[j].Replace("\"", "'");
-                            str_josn += "\"" + str_temp + "\"";
+                            str_json += "\"" + str_temp + "\"";
                             if (j == 0)
-                                str_josn = str_josn + ":";
+                                str_json = str_json + ":";
                             if (j == 1)
                             {
                                 if (i != arr_request.Length - 1)
-                                    str_josn = str_josn + ",";
+                                    str_json = str_json + ",";
                             }
                         }
                     }
-                    str_josn += "}";
-                    return JsonConvert.DeserializeObject<T>(str_josn);
+                    str_json += "}";
+                    return JsonConvert.DeserializeObject<T>(str_json);
                 }
             }
             catch (Exception ex)
