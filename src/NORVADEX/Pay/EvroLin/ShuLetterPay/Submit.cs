@@ -112,7 +112,7 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
                                 goodsNo = x.goods_id,
                                 goodsName = x.goods_name,
                                 goodsNum = Convert.ToInt32(x.quantity * 10000 / 10000).ToString(),
-                                goodsPrice = Convert.ToDecimal(x.price).ToString(),
+                                goodsPrice = x.price.ToString(),
                                 goodsBody = subject
 
                             });
@@ -375,8 +375,8 @@ namespace NORVADEX.Pay.EvroLin.ShuLetterPay
             {               
                 while (times-- > 0)
                 {
-                    string resInfoByte = HtptHeleper.HttpGet(req_url + "info", data);
-                    Dictionary<string, object> res = JsonConvert.DeserializeObject<Dictionary<string, object>>(resInfoByte);
+                    string responseText = HtptHeleper.HttpGet(req_url + "info", data);
+                    Dictionary<string, object> res = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                     resData = res["encryptData"].ToString();
                     resData = SignUtil.base64Decode(resData);
 
