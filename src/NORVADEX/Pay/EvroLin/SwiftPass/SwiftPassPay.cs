@@ -219,8 +219,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                         bodynode.Add(new XElement("money_type", "RMB"));
                         bodynode.Add(new XElement("money", TotleMoney.ToString()));
                         bodynode.Add(new XElement("pay_info", "威富通_支付"));
-                        var str = GetPayMent(t["trade_type"].ToString());
-                        bodynode.Add(new XElement("payment", str));
+                        bodynode.Add(new XElement("payment", GetPayMent(t["trade_type"].ToString())));
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(ray_doc.ToString());
                         return doc;
@@ -560,8 +559,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                             bodynode.Add(new XElement("money_type", "RMB"));
                             bodynode.Add(new XElement("money", int.Parse(t["total_fee"].ToString())));
                             bodynode.Add(new XElement("pay_info", "威富通_支付"));
-                            var str = GetPayMent(t["trade_type"].ToString());
-                            bodynode.Add(new XElement("payment", str));
+                            bodynode.Add(new XElement("payment", GetPayMent(t["trade_type"].ToString())));
                             XmlDocument doc = new XmlDocument();
                             doc.LoadXml(ray_doc.ToString());
                             return doc;
