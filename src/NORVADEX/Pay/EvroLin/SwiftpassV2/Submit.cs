@@ -144,7 +144,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                     resHandler.setContent(pay.getResContent());
                     resHandler.setKey(key);
                     Hashtable ht = resHandler.getAllParameters();
-                    string respone = JsonConvert.SerializeObject(ht);
+                    string response = JsonConvert.SerializeObject(ht);
                     string ErrInfo = "";
                     NoPay.Submit.Log("SwiftpassV2", order_id + "支付响应：" + JsonConvert.SerializeObject(ht));
                     // If the signature check fails, doc stays the initial skeleton with an empty
@@ -216,7 +216,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                             else
                             {
                                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                               "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>下单成功</TITLE><MESSAGE>" + respone + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                               "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>下单成功</TITLE><MESSAGE>" + response + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                             }
                         }
 
@@ -246,13 +246,13 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                             else
                             {
                                 doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                               "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + respone + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                               "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + response + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                             }
                         }
                         else
                         {
                             doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
-                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + respone + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
+                                "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付失败</TITLE><MESSAGE>" + response + "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                         }
                     }
                 }
@@ -367,7 +367,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                 requestmgs.Add("data", data);//提交参数
                 //发送请求
                 pay.setReqContent(requestmgs);
-                String respone = "";
+                String response = "";
                 string ErrInfo = "";
                 if (pay.call())
                 {
@@ -375,8 +375,8 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                     resHandler.setKey(key);
 
                     Hashtable ht = resHandler.getAllParameters();
-                    respone = JsonConvert.SerializeObject(ht);
-                    NoPay.Submit.Log("SwiftpassV2", order_id + "退款响应：" + respone);
+                    response = JsonConvert.SerializeObject(ht);
+                    NoPay.Submit.Log("SwiftpassV2", order_id + "退款响应：" + response);
                     if (resHandler.isTenpaySign())
                     {
                         if (int.Parse(ht["status"].ToString()) == 0 && int.Parse(ht["result_code"].ToString()) == 0)
@@ -399,7 +399,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                         {
                             doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" +
-                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), respone) +
+                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), response) +
                                 "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                         }
                     }
@@ -407,7 +407,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                     {
                         doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" +
-                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), respone) +
+                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), response) +
                                 "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                     }
                 }
@@ -415,7 +415,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftpassV2
                 {
                     doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">" +
                                 "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款失败</TITLE><MESSAGE>" +
-                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), respone) +
+                                string.Format("错误代码：{0},错误信息：{1}", pay.getResponseCode(), response) +
                                 "</MESSAGE>" + "</HEAD><BODY/></WU_ROOT>");
                 }
             }
