@@ -160,7 +160,7 @@ namespace NORVADEX.Pay.EvroLin.TFBankPay
                                         goods_id = x.goods_id,
                                         goods_name = x.goods_name,
                                         quantity = Convert.ToInt32((x.quantity * 10000) / 10000),
-                                        price = Convert.ToDecimal(x.price)
+                                        price = x.price
                                     });
                                 }
                             });

@@ -160,8 +160,8 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 string accXml = "";
                 if (crdType == "1")
                 {
-                    decimal sumcash = accobjlst.Where(a => a.AccType == 4).Sum(x => Convert.ToDecimal(x.CashBala));
-                    decimal sumToken = accobjlst.Where(a => a.AccType == 4).Sum(x => Convert.ToDecimal(x.TokenBala));
+                    decimal sumcash = accobjlst.Where(a => a.AccType == 4).Sum(x => x.CashBala);
+                    decimal sumToken = accobjlst.Where(a => a.AccType == 4).Sum(x => x.TokenBala);
                     NoPay.Submit.Log("VellelixPosCard", string.Format("支付金额：{0},{1}卡号现金余额：{2},券余额：{3}", money, cardid, sumcash, sumToken));
 
                     if (money > sumcash + sumToken)
@@ -409,8 +409,8 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
                 string accXml = "";
                 if (crdType == "1")
                 {
-                    decimal sumcash = accobjlst.Where(a => a.AccType == 4).Sum(x => Convert.ToDecimal(x.CashBala));
-                    decimal sumToken = accobjlst.Where(a => a.AccType == 4).Sum(x => Convert.ToDecimal(x.TokenBala));
+                    decimal sumcash = accobjlst.Where(a => a.AccType == 4).Sum(x => x.CashBala);
+                    decimal sumToken = accobjlst.Where(a => a.AccType == 4).Sum(x => x.TokenBala);
                     NoPay.Submit.Log("VellelixPosCard", string.Format("支付金额：{0},{1}卡号现金余额：{2},券余额：{3}", MONEY, cardid, sumcash, sumToken));
 
                    
