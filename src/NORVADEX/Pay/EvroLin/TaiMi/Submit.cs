@@ -156,8 +156,8 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
                         goods_detail = goodinfos
                     };
                     var strDetail = JsonConvert.SerializeObject(goodsDetail);
-                    // The object itself is added, not strJson, so doPost2 and getAsciiSort2 decide
-                    // how it is written into the signature and body.
+                    // The object itself is added, not strDetail, so doPost2 and getAsciiSort2
+                    // decide how it is written into the signature and body.
                     dic.Add("detail", goodsDetail);
                 }
 
@@ -519,7 +519,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
             body.Add("sign", sign);
           
 
-            var Xml = JsonUtils.toJsonString(body, false);
+            var json = JsonUtils.toJsonString(body, false);
 
 
             byte[] responseData;
@@ -528,7 +528,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
                  
                 StringBuilder sb = new StringBuilder(apiurl);
                 sb.Append(url);
-                responseData = wc.UploadData(sb.ToString(), "POST", encoding.GetBytes(Xml));
+                responseData = wc.UploadData(sb.ToString(), "POST", encoding.GetBytes(json));
 
             }
             catch (WebException ex)
@@ -566,7 +566,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
             var sign = Md5Utils.getMD5Code(StringUtils.getAsciiSort2(body) + "&key=" + SIGNKEY).ToUpper();
             body.Add("sign", sign);
              
-            var Xml = JsonUtils.toJsonString(body, false);
+            var json = JsonUtils.toJsonString(body, false);
 
 
             byte[] responseData;
@@ -576,7 +576,7 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
 
                 StringBuilder sb = new StringBuilder(apiurl);
                 sb.Append(url);
-                responseData = wc.UploadData(sb.ToString(), "POST", encoding.GetBytes(Xml));
+                responseData = wc.UploadData(sb.ToString(), "POST", encoding.GetBytes(json));
 
             }
             catch (WebException ex)
