@@ -152,9 +152,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
         /// <returns></returns>
         public XmlDocument Pay(string order_id, string subject, decimal money, decimal discountableMoney, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, ref PayRecord.PayRecord pr)
         {
-            XDocument str = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
+            XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
-            str.Root.Add(new XElement("BODY", xe));
+            xDoc.Root.Add(new XElement("BODY", xe));
             var Result = "";
             try
             {
@@ -303,16 +303,16 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                         // this one.
                         return Inquire(order_id, "", true);
                     }
-                    str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,{Root.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>支付失败,{Root.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message + Result)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message + Result)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", xDoc.ToString());
             }
             var doc = new XmlDocument();
-            doc.LoadXml(str.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
 
@@ -325,9 +325,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
         /// <returns></returns>
         public XmlDocument Inquire(string out_trade_no, string pay_no, bool isFor = false)
         {
-            XDocument str = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
+            XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
-            str.Root.Add(new XElement("BODY", xe));
+            xDoc.Root.Add(new XElement("BODY", xe));
             try
             {
 
@@ -347,16 +347,16 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 {
                     // When result is null, result.msg throws here, and the catch below builds the
                     // error document instead.
-                    str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败,{result.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>查询失败,{result.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>查询方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", xDoc.ToString());
             }
             var doc = new XmlDocument();
-            doc.LoadXml(str.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
 
@@ -370,9 +370,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
         /// <returns></returns>
         public XmlDocument Refund(string out_trade_no, string refund_id, int money, decimal refund_amount, string CpnId, string Area, string payRcdjson)
         {
-            XDocument str = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
+            XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
-            str.Root.Add(new XElement("BODY", xe));
+            xDoc.Root.Add(new XElement("BODY", xe));
             var Result = "";
 
             // The card data for a refund is taken from the local pay log first, then from the
@@ -440,7 +440,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
 
             }
             var redeemInfos = JsonConvert.SerializeObject(new List<object> {
-                             new {   cardNo = cardNo ,redeemAmount=Convert.ToDecimal(refund_amount/100)}});
+                             new {   cardNo = cardNo ,redeemAmount=refund_amount/100}});
 
 
 
@@ -454,7 +454,7 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 { "v","1"},
                 { "refundOrderId",refund_id},//退款订单号
                 { "orderId",out_trade_no},//外部订单号
-                { "totalAmount",Convert.ToDecimal(refund_amount/100).ToString()},//退款金额
+                { "totalAmount",(refund_amount/100).ToString()},//退款金额
                 { "merId",merId},//商户
                 { "terminal",termino}, //终端号
                 { "userId",issuerid}
@@ -506,18 +506,18 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
                 }
                 else
                 {
-                    str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{Root.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                    xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>远程错误</TITLE><MESSAGE>退款失败,{Root.msg}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                 }
 
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", str.ToString());
+                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款方法内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString())}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-UNBankMerchant", xDoc.ToString());
             }
 
             var doc = new XmlDocument();
-            doc.LoadXml(str.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
 
@@ -528,11 +528,11 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
         /// <returns></returns>
         public XmlDocument Cancel(string out_trade_no, string pay_nd)
         {
-            XDocument str = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
+            XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
-            str.Root.Add(new XElement("BODY", xe));
+            xDoc.Root.Add(new XElement("BODY", xe));
             var doc = new XmlDocument();
-            doc.LoadXml(str.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
 
@@ -546,9 +546,9 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
         /// <returns></returns>
         public XmlDocument BalanceQuery(string order_id, string rec_organ, string CardId, string OldPwd)
         {
-            XDocument str = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
+            XDocument xDoc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
-            str.Root.Add(new XElement("BODY", xe));
+            xDoc.Root.Add(new XElement("BODY", xe));
             string Result = "";
 
             try
@@ -610,11 +610,11 @@ namespace NORVADEX.Pay.EvroLin.UNBankMerchant
             }
             catch (Exception ex)
             {
-                str = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", str.ToString());
+                xDoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>余额查询内部错误</TITLE><MESSAGE>{System.Security.SecurityElement.Escape(ex.Message + ex.ToString() + ex.InnerException?.Message)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
+                WeixinPay.WeixinPayApiV3.Log.Error2("MicroPay-VellelixPosCardError", xDoc.ToString());
             }
             var doc = new XmlDocument();
-            doc.LoadXml(str.ToString());
+            doc.LoadXml(xDoc.ToString());
             return doc;
         }
         #region 查询下
