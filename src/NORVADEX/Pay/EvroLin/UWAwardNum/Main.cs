@@ -69,7 +69,7 @@ namespace NORVADEX.Pay.EvroLin.UWAwardNum
                 return JsonConvert.SerializeObject(new { r = false, c = 0, n = new List<string>() });
             }
 
-            return JsonConvert.SerializeObject(new { r = true, c = awardNums.Count, n = string.Join("|", awardNums.Select(p=>p.ToString())) });
+            return JsonConvert.SerializeObject(new { r = true, c = awardNums.Count, n = string.Join("|", awardNums) });
         }
 
 
