@@ -76,12 +76,12 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             dictiont.Add("backParam", "");
             try
             {
-                var sing = UnicomPayTools.GetSign(dictiont);
-                var a = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
-                var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), sing);
+                var signContent = UnicomPayTools.GetSign(dictiont);
+                var merchantCert = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
+                var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), signContent);
 
                 dictiont.Add("merchantSign", signing.ToUpper());
-                dictiont.Add("merchantCert", a.ToUpper());
+                dictiont.Add("merchantCert", merchantCert.ToUpper());
                 requestXML = UnicomPayTools.BuildRequest("", dictiont);
                 Submit.Log("UnicomPay沃支付", "request--" + orderNum + "----" + Newtonsoft.Json.JsonConvert.SerializeObject(dictiont) + "+" + requestXML);
                 Dictionary<string, string> result = UnicomPayTools.PostMothsDic(url, requestXML);
@@ -160,12 +160,12 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             dictiont.Add("orderTime",DateTime.Now.ToString("yyyyMMddHHmmss")); 
             try
             {
-                var sing = UnicomPayTools.GetSign(dictiont);
-                var a = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
-                var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), sing);
+                var signContent = UnicomPayTools.GetSign(dictiont);
+                var merchantCert = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
+                var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), signContent);
 
                 dictiont.Add("merchantSign", signing.ToUpper());
-                dictiont.Add("merchantCert", a.ToUpper());
+                dictiont.Add("merchantCert", merchantCert.ToUpper());
                 requestXML = UnicomPayTools.BuildRequest("", dictiont);
                 Dictionary<string, string> result = UnicomPayTools.PostMothsDic(url, requestXML);
                 if (result["rspCode"] == "000000")
@@ -231,7 +231,6 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             string requestXML = "";
            
         
-           string ordt=oldorderiddate;
             //报文
             dictiont.Add("charset", "02");
             dictiont.Add("version", "1.0");
@@ -240,16 +239,16 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             dictiont.Add("requestId", refundID);
             dictiont.Add("merchantId", MerNo);
             dictiont.Add("orderId", orderid);
-            dictiont.Add("orderTime", ordt);
+            dictiont.Add("orderTime", oldorderiddate);
             dictiont.Add("refundAmount", money.ToString()); 
             dictiont.Add("storeId",reason);
-            var sing = UnicomPayTools.GetSign( dictiont);
-            var a = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
-            var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), sing);
+            var signContent = UnicomPayTools.GetSign( dictiont);
+            var merchantCert = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
+            var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), signContent);
             try
             {
                 dictiont.Add("merchantSign", signing.ToUpper());
-                dictiont.Add("merchantCert", a.ToUpper());
+                dictiont.Add("merchantCert", merchantCert.ToUpper());
                 requestXML = UnicomPayTools.BuildRequest("", dictiont);
                 Dictionary<string, string> result = UnicomPayTools.PostMothsDic(url, requestXML);
                
