@@ -131,9 +131,7 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             StringBuilder sb = new StringBuilder();
             foreach (KeyValuePair<string, string> p in diction)
             {
-                var value = p.Value;
-
-                sb.Append(string.Format("{0}={1}&", p.Key, value));
+                sb.Append(string.Format("{0}={1}&", p.Key, p.Value));
             }
             sb.Remove(sb.ToString().LastIndexOf('&'),1);
             return sb.ToString();
