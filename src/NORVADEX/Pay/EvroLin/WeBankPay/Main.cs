@@ -46,7 +46,7 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
         {
             string request = string.Empty;
             string SubMermer = string.Empty;
-            string respose = string.Empty;
+            string response = string.Empty;
             if (config == null)
             {
                 return Helper.BuildResult(new PayModel.ResultInfo()
@@ -103,11 +103,11 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
 
                 Submit.Log("WebBankPay", "request--" + request);
 
-                respose = Helper.PostMoths(config.Url + "/cbats_epre/order/pay", request, config.P12Path, config.Password);
+                response = Helper.PostMoths(config.Url + "/cbats_epre/order/pay", request, config.P12Path, config.Password);
 
-                Submit.Log("WebBankPay", "response--" + respose);
+                Submit.Log("WebBankPay", "response--" + response);
 
-                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
                 // Only "N" is treated as a business failure; any other value goes on to read
                 // result.data.
@@ -168,7 +168,7 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                 result1.return_code = "EXCEPTION";
                 // Any exception, including a null result or null data, returns the full exception
                 // text plus the raw request and response.
-                result1.return_msg = " " + ex.ToString() + "+" + request + "+" + respose;
+                result1.return_msg = " " + ex.ToString() + "+" + request + "+" + response;
                 return Helper.BuildResult(result1);
             }
         }
@@ -206,12 +206,12 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                 request = Helper.BuildRequest(parms);
                 Submit.Log("WebBankPay", request);
 
-                string respose = Helper.PostMoths(config.Url + "/cbats_epre/order/query", request, config.P12Path, config.Password);
+                string response = Helper.PostMoths(config.Url + "/cbats_epre/order/query", request, config.P12Path, config.Password);
 
-                Submit.Log("WebBankPay", respose);
+                Submit.Log("WebBankPay", response);
 
 
-                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
                 if (result.is_success == "N")
                 {
@@ -309,12 +309,12 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                 request = Helper.BuildRequest(parms);
                 Submit.Log("WebBankPay", request);
 
-                string respose = Helper.PostMoths(config.Url + "/cbats_epre/order/refund", request, config.P12Path, config.Password);
+                string response = Helper.PostMoths(config.Url + "/cbats_epre/order/refund", request, config.P12Path, config.Password);
 
-                Submit.Log("WebBankPay", respose);
+                Submit.Log("WebBankPay", response);
 
 
-                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
                 if (result.is_success == "N")
                 {
@@ -400,9 +400,9 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
             parms.Add("sign", sign);
             request = Helper.BuildRequest(parms);
 
-            string respose = Helper.PostMoths(config.Url + "/cbats_epre/order/pay", request, config.P12Path, config.Password);
+            string response = Helper.PostMoths(config.Url + "/cbats_epre/order/pay", request, config.P12Path, config.Password);
 
-            PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+            PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
             if (result.is_success == "N")
             {
@@ -458,12 +458,12 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                 request = Helper.BuildRequest(parms);
                 Submit.Log("WebBankPay", request);
 
-                string respose = Helper.PostMoths(config.Url + "/cbats_epre/phone/query", request, config.P12Path, config.Password);
+                string response = Helper.PostMoths(config.Url + "/cbats_epre/phone/query", request, config.P12Path, config.Password);
 
-                Submit.Log("WebBankPay", respose);
+                Submit.Log("WebBankPay", response);
 
 
-                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
                 if (result.is_success == "N")
                 {
@@ -529,12 +529,12 @@ namespace NORVADEX.Pay.EvroLin.WeBankPay
                 request = Helper.BuildRequest(parms);
                 Submit.Log("WebBankPay", request);
 
-                string respose = Helper.PostMoths(config.Url + "/cbats_epre/order/cancel", request, config.P12Path, config.Password);
+                string response = Helper.PostMoths(config.Url + "/cbats_epre/order/cancel", request, config.P12Path, config.Password);
 
-                Submit.Log("WebBankPay", respose);
+                Submit.Log("WebBankPay", response);
 
 
-                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(respose);
+                PayModel.WebBankPayModel.ResultModel result = Newtonsoft.Json.JsonConvert.DeserializeObject<PayModel.WebBankPayModel.ResultModel>(response);
 
                 if (result.is_success == "N")
                 {
