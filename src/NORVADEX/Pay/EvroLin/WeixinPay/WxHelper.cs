@@ -34,7 +34,7 @@ namespace NORVADEX.Pay.EvroLin.WeixinPay
             }
             if(!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["domainname"]))
             {
-                return System.Configuration.ConfigurationManager.AppSettings["domainname"].ToString();
+                return System.Configuration.ConfigurationManager.AppSettings["domainname"];
             }
             return domainname;
         }
