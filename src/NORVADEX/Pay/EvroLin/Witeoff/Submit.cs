@@ -122,25 +122,25 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
 
                 NoPay.Submit.Log("Witeoff", "验券请求--" + json_str + "----");
 
-                var reponse = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket",json_str,token_hdir);
+                var response = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket",json_str,token_hdir);
 
-                NoPay.Submit.Log("Witeoff", "验券请求响应--" + reponse + "----");
+                NoPay.Submit.Log("Witeoff", "验券请求响应--" + response + "----");
 
                 // The service signals an expired token by this text in the body rather than by
                 // status, so the request is retried once with a fresh login. A second failure is
                 // not retried.
-                if (reponse.Contains("权限验证失败"))
+                if (response.Contains("权限验证失败"))
                 {
                     token = Gettoken();
                     token_hdir = new Dictionary<string, string>();
                     token_hdir.Add("Authorization", $"Bearer {token}");
-                    reponse = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket", json_str, token_hdir);
-                    NoPay.Submit.Log("Witeoff", "token重新验券请求响应--" + reponse + "----");
+                    response = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket", json_str, token_hdir);
+                    NoPay.Submit.Log("Witeoff", "token重新验券请求响应--" + response + "----");
                 }
 
                 // If the response does not deserialize to an object, query_data is null and the
                 // catch below returns a system-error document.
-                var query_data = JsonConvert.DeserializeObject<PrepareRootRes>(reponse);
+                var query_data = JsonConvert.DeserializeObject<PrepareRootRes>(response);
 
                 //验券结果
                 List<VerifyRootCache> verifyRootCaches = new List<VerifyRootCache>();
@@ -324,11 +324,11 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
 
                 NoPay.Submit.Log("Witeoff", "查询验券请求--" + json_str + "----");
 
-                var reponse = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket-search", json_str, token_hdir);
+                var response = new HttpUtil().Post($"{httpurl}/api/v1/writeoff/ticket-search", json_str, token_hdir);
 
-                NoPay.Submit.Log("Witeoff", "查询验券响应--" + reponse + "----");
+                NoPay.Submit.Log("Witeoff", "查询验券响应--" + response + "----");
 
-                var data = JsonConvert.DeserializeObject<PrepareRootRes>(reponse);
+                var data = JsonConvert.DeserializeObject<PrepareRootRes>(response);
                 // A null data or query also ends in the catch, which logs the error document.
                 if (data.result == 1)
                 {
