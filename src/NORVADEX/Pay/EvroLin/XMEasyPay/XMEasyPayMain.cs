@@ -46,7 +46,7 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
 
             // Holds the merchant account for the organ passed in. Resolved only after authtype is
             // known to be supported.
-            Account merno = null;
+            Account account = null;
             switch (authtype)
             {
                 case "96001":
@@ -78,8 +78,8 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
             }
             // config.merno is a JSON array of Account entries, read again on every call. The first
             // entry whose organ matches wins, so a duplicate organ entry is ignored.
-            merno = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
-            if (merno == null)
+            account = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
+            if (account == null)
             {
                 return XMEasyPayTools.BuildResult(new XMEasyPayEntity.ResultInfo { return_msg = "初始化配置失败", return_code = "FAIL" });
             }
@@ -116,7 +116,7 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
             string outSign;
             // The merchant number and signature travel in headers. The gateway's own signature
             // comes back through outSign.
-            string result = XMEasyPayTools.HttpPost(config.url, string.Format("params={0}",tosign), merno.merno, sign, out outSign);
+            string result = XMEasyPayTools.HttpPost(config.url, string.Format("params={0}",tosign), account.merno, sign, out outSign);
 
             Submit.Log("XMEasyPay", "response--" + result);
             // The reply is also an array and only its first element is read. An empty array or
@@ -168,13 +168,13 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
         /// <returns></returns>
         public string Serch(string orderid, string paynd, string deviceId, string operatorId, string authtype, string organ)
         {
-            Account merno = null;
+            Account account = null;
             if (config == null)
             {
                 return XMEasyPayTools.BuildResult(new XMEasyPayEntity.ResultInfo { return_msg = "初始化配置失败", return_code = "FAIL" });
             }
-            merno = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
-            if (merno == null)
+            account = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
+            if (account == null)
             {
                 return XMEasyPayTools.BuildResult(new XMEasyPayEntity.ResultInfo { return_msg = "初始化配置失败", return_code = "FAIL" });
             }
@@ -196,7 +196,7 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
             string tosign = string.Format("[{0}]", jsonStr);
             string sign = XMEasyPayTools.Sign(tosign, config.privatekey);
             Submit.Log("XMEasyPay", JsonConvert.SerializeObject(reqdata));
-            string result = XMEasyPayTools.HttpPost(config.url, string.Format("params={0}", tosign), merno.merno, sign, out outSign);
+            string result = XMEasyPayTools.HttpPost(config.url, string.Format("params={0}", tosign), account.merno, sign, out outSign);
             Submit.Log("XMEasyPay", result);
             XMEasyPayEntity.PayRoot res = JsonConvert.DeserializeObject<List<XMEasyPayEntity.PayRoot>>(result)[0];
             if (res.responseCode == "00")
@@ -236,13 +236,13 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
         /// </summary>
         public string Refund(string orderid, string refundid, int money, string paynd, string deviceid, string operatorId, string organ)
         {
-            Account merno = null;
+            Account account = null;
             if (config == null)
             {
                 return XMEasyPayTools.BuildResult(new XMEasyPayEntity.ResultInfo { return_msg = "初始化配置失败", return_code = "FAIL" });
             }
-            merno = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
-            if (merno == null)
+            account = JsonConvert.DeserializeObject<List<Account>>(config.merno).Where(p => p.organ == organ).FirstOrDefault();
+            if (account == null)
             {
                 return XMEasyPayTools.BuildResult(new XMEasyPayEntity.ResultInfo { return_msg = "初始化配置失败", return_code = "FAIL" });
             }
@@ -265,7 +265,7 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
             string tosign = string.Format("[{0}]",jsonStr);
             string sign = XMEasyPayTools.Sign(tosign, config.privatekey);
             Submit.Log("XMEasyPay", JsonConvert.SerializeObject(reqdata));
-            string result = XMEasyPayTools.HttpPost(config.url,string.Format("params={0}",tosign),merno.merno,sign,out outSign);
+            string result = XMEasyPayTools.HttpPost(config.url,string.Format("params={0}",tosign),account.merno,sign,out outSign);
             Submit.Log("XMEasyPay",result);
             XMEasyPayEntity.PayRoot res =JsonConvert.DeserializeObject<List<XMEasyPayEntity.PayRoot>>(result)[0];
             if (res.responseCode == "00")
