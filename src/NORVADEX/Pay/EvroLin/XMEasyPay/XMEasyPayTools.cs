@@ -101,11 +101,10 @@ namespace NORVADEX.Pay.EvroLin.XMEasyPay
         {
             // Stays empty when the reply has no x-apsignature header.
             outsign = string.Empty;
-            string ApiUrl = url;
             // This assignment changes the protocol for every request made by the process, not just
             // this one.
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            System.Net.HttpWebRequest hwRequest = (HttpWebRequest)WebRequest.Create(ApiUrl);
+            System.Net.HttpWebRequest hwRequest = (HttpWebRequest)WebRequest.Create(url);
 
             int timeout = 20;
             try
