@@ -99,9 +99,9 @@ namespace NORVADEX.Pay.EvroLin.XYNS
                 ParamDict.Add("signature", RsaUtil.GetSign(ParamDict, PrivateKey));
 
                 var status = "";
-                string params2 = JsonConvert.SerializeObject(ParamDict);
-                NoPay.Submit.Log($"XYNX", order_id + "======支付请求报文：" + params2);
-                responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/qrCodePay", params2, new Dictionary<string, string>());
+                string requestJson = JsonConvert.SerializeObject(ParamDict);
+                NoPay.Submit.Log($"XYNX", order_id + "======支付请求报文：" + requestJson);
+                responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/qrCodePay", requestJson, new Dictionary<string, string>());
                 // The order is mapped to the device for one day, written right after the post and
                 // before the reply is parsed. It is written even if the payment then fails.
                 Common.DataCache.SetCache(order_id, rec_device, TimeSpan.FromDays(1));
@@ -166,16 +166,16 @@ namespace NORVADEX.Pay.EvroLin.XYNS
             var responseString = "";
             try
             {
-                var Flag = 1;
+                var count = 1;
                 if (isFor)
                 {
                     var times = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
                     // A non-numeric LMPollingTimes throws inside the try and is reported as an
                     // internal query error. Zero or a negative value skips the loop and returns
                     // the empty success skeleton.
-                    Flag = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
+                    count = Convert.ToInt32(string.IsNullOrEmpty(times) ? "45" : times);
                 }
-                while (Flag > 0)
+                while (count > 0)
                 {
                     // Rebuilt and re-signed on every pass, so each poll is signed on its own.
                     Dictionary<string, string> ParamDict = new Dictionary<string, string>
@@ -188,9 +188,9 @@ namespace NORVADEX.Pay.EvroLin.XYNS
 
                     var status = "";
                     var order_no = "";
-                    string params2 = JsonConvert.SerializeObject(ParamDict);
-                    NoPay.Submit.Log($"XYNX", order_id + "======查询请求报文：" + params2);
-                    responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeStatus", params2, new Dictionary<string, string>());
+                    string requestJson = JsonConvert.SerializeObject(ParamDict);
+                    NoPay.Submit.Log($"XYNX", order_id + "======查询请求报文：" + requestJson);
+                    responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeStatus", requestJson, new Dictionary<string, string>());
                     NoPay.Submit.Log($"XYNX", order_id + "======查询响应报文：" + responseString);
 
                     JObject res = JObject.Parse(responseString);
@@ -199,7 +199,7 @@ namespace NORVADEX.Pay.EvroLin.XYNS
                         RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败：{res["code"].ToString()}；{res["message"].ToString()}</MESSAGE></HEAD><BODY/></WU_ROOT>");
                         // Setting the counter to -1 is how the loop ends on a final answer. It
                         // also skips the sleep at the bottom.
-                        Flag = -1;
+                        count = -1;
                     }
                     else
                     {
@@ -221,11 +221,11 @@ namespace NORVADEX.Pay.EvroLin.XYNS
                             rd.Add(new XElement("money", ""));
                             rd.Add(new XElement("pay_info", "信阳农信_查询"));
                             rd.Add(new XElement("payment", GetPayTypeName(auth_type)));
-                            Flag = -1;
+                            count = -1;
                         }
                         else if (status == "07"|| status == "05") //进行中07
                         {
-                            Flag -= 1;
+                            count -= 1;
                             // After the last pending pass this message is what gets returned, so
                             // the caller sees the pending state, not success.
                             RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>支付状态:{status};{GetStatus(status)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
@@ -233,11 +233,11 @@ namespace NORVADEX.Pay.EvroLin.XYNS
                         else   //失败
                         {
                             RtXmlDoc = XDocument.Parse($@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>支付状态:{ status};{GetStatus(status)}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                            Flag = -1;
+                            count = -1;
                         }
                     }
                     // No sleep after the final pass, so the wait adds only between queries.
-                    if (Flag > 0)
+                    if (count > 0)
                         Thread.Sleep(2000);
                 }
             }
@@ -282,9 +282,9 @@ namespace NORVADEX.Pay.EvroLin.XYNS
 
                     var status = "";
                     var order_no = "";
-                    string params2 = JsonConvert.SerializeObject(ParamDict);
-                    NoPay.Submit.Log($"XYNX", order_id + "======查询请求报文：" + params2);
-                    responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeStatus", params2, new Dictionary<string, string>());
+                    string requestJson = JsonConvert.SerializeObject(ParamDict);
+                    NoPay.Submit.Log($"XYNX", order_id + "======查询请求报文：" + requestJson);
+                    responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeStatus", requestJson, new Dictionary<string, string>());
                     NoPay.Submit.Log($"XYNX", order_id + "======查询响应报文：" + responseString);
 
                     JObject res = JObject.Parse(responseString);
@@ -374,9 +374,9 @@ namespace NORVADEX.Pay.EvroLin.XYNS
 
                 var status = "";
                 var order_no = "";
-                string params2 = JsonConvert.SerializeObject(ParamDict);
-                NoPay.Submit.Log($"XYNX", order_id + "======退款请求报文：" + params2);
-                responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeReturn", params2, new Dictionary<string, string>());
+                string requestJson = JsonConvert.SerializeObject(ParamDict);
+                NoPay.Submit.Log($"XYNX", order_id + "======退款请求报文：" + requestJson);
+                responseString = HttpHelper.HttpPost(Url + "/api/pay/v3/tradeReturn", requestJson, new Dictionary<string, string>());
                 NoPay.Submit.Log($"XYNX", order_id + "======退款响应报文：" + responseString);
 
                 JObject res = JObject.Parse(responseString);
