@@ -137,12 +137,12 @@ namespace NORVADEX.Pay.EvroLin.YSTPay
 
                             int k = 1;
 
-                            foreach (var i in listdetail)
+                            foreach (var detail in listdetail)
                             {
                                 // Promotion amounts arrive in yuan and are converted to fen with
                                 // rounding, for example "1.50" becomes 150. Type "d" maps to 2
                                 // and everything else to 3. id and name are inserted unescaped.
-                                js_detail.Append(", \"" + k.ToString() + "\" : { \"type\" : " + (i.type.ToLower().Equals("d") ? "2" : "3") + ", \"code\" : \"" + i.id + "\", \"name\" : \"" + i.name + "\", \"money\" : " + ((int)Math.Round(double.Parse(i.amount) * 100)).ToString() + " } ");
+                                js_detail.Append(", \"" + k.ToString() + "\" : { \"type\" : " + (detail.type.ToLower().Equals("d") ? "2" : "3") + ", \"code\" : \"" + detail.id + "\", \"name\" : \"" + detail.name + "\", \"money\" : " + ((int)Math.Round(double.Parse(detail.amount) * 100)).ToString() + " } ");
                                 k++;
                             }
 
@@ -187,7 +187,7 @@ namespace NORVADEX.Pay.EvroLin.YSTPay
                 errxml = errxml + "<MESSAGE>" + System.Security.SecurityElement.Escape(ex.Message) + "</MESSAGE>";
                 errxml = errxml + "</RESPONSE>";
 
-                xd.LoadXml(errxml.ToString());
+                xd.LoadXml(errxml);
                 return xd;
 
             }
