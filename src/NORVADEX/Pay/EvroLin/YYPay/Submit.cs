@@ -527,9 +527,7 @@ namespace NORVADEX.Pay.EvroLin.YYPay
             StringBuilder sb = new StringBuilder();
             foreach (var kvp in sortedParams)
             {
-                string value = kvp.Value;
-                string key = kvp.Key;
-                sb.Append(key + "=" + value + "&");
+                sb.Append(kvp.Key + "=" + kvp.Value + "&");
             }
             return sb.ToString().Substring(0, sb.ToString().Length - 1);
         }
