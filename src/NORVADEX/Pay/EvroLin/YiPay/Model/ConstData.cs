@@ -27,16 +27,14 @@ namespace NORVADEX.Pay.EvroLin.YiPay.Model
             StringBuilder sb = new StringBuilder();
             foreach (var item in oDic)
             {
-                string key = item.Key;
-                string val = item.Value;
                 // Every pair keeps its trailing "&", which is why appsecret can be appended
                 // straight after the loop.
-                sb.Append(key + "=" + val + "&");
+                sb.Append(item.Key + "=" + item.Value + "&");
             }
-            string a = sb.ToString() + "appsecret=" + appsecret;
+            string signSource = sb.ToString() + "appsecret=" + appsecret;
             // The secret is masked in the log; only the sorted parameter part is written out.
             NoPay.Submit.Log("YIPayDegParamsSign", sb.ToString() + "appsecret=***");
-            return GetMD5(a).ToUpper();
+            return GetMD5(signSource).ToUpper();
         }
 
         private string GetMD5(string myString)
