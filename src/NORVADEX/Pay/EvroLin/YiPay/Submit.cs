@@ -182,7 +182,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay
             // trade_state, such as "0" for unpaid, and the Pay polling loop relies on that.
             if (record.trade_state == TradeState.PaymentSuccess.GetHashCode().ToString())
             {
-                string payment = GetType(record.pay_type);
+                string payment = GetPayType(record.pay_type);
                 body.Add(new XElement("return_code", "SUCCESS"));
                 body.Add(new XElement("MESSAGE", record.err_msg));
                 body.Add(new XElement("order_id", order_id));
@@ -372,7 +372,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay
             {
                 pr.TransID = record.trade_id;
 
-                string payment = GetType(record.pay_type);
+                string payment = GetPayType(record.pay_type);
                 body.Add(new XElement("return_code", "SUCCESS"));
                 body.Add(new XElement("MESSAGE", record.err_msg));
                 body.Add(new XElement("order_id", order_id));
@@ -391,12 +391,12 @@ namespace NORVADEX.Pay.EvroLin.YiPay
                 // a minute.
                 if (record.trade_state == TradeState.Unpaid.GetHashCode().ToString())
                 {
-                    QueryRecord prr = new QueryRecord();
+                    QueryRecord queryRecord = new QueryRecord();
                     string times = ConfigurationManager.AppSettings["LMPollingTimes"];
                     int maxTimes = Convert.ToInt32(string.IsNullOrEmpty(times) ? "60" : times);
                     for (int i = 0; i < maxTimes; i++)
                     {
-                        var queryDoc = Inquire(String.Empty, order_id, string.Empty, rec_organ, ref prr);
+                        var queryDoc = Inquire(String.Empty, order_id, string.Empty, rec_organ, ref queryRecord);
 
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.LoadXml(queryDoc.ToString());
@@ -526,7 +526,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay
             }
             // On success, TransID holds the service's refund id, not the payment id.
             pr.TransID = record.haipay_refund_id;
-            string payment = GetType(record.pay_type);
+            string payment = GetPayType(record.pay_type);
 
             body.Add(new XElement("return_code", "SUCCESS"));
             body.Add(new XElement("pay_nd", record.haipay_refund_id));
@@ -620,7 +620,7 @@ namespace NORVADEX.Pay.EvroLin.YiPay
         /// prefix. "1" gives the bare name. "2" gives a fixed brand label. Any other value is
         /// returned as the label itself. Type "8" skips the prefix and the brand label.
         /// </summary>
-        private string GetType(string pay_type)
+        private string GetPayType(string pay_type)
         {
             string payType = "";
             // An unknown pay_type leaves the name empty, so mode "0" returns just "电信".
