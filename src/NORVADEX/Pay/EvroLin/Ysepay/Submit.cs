@@ -170,7 +170,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                                 {
                                     // Unlike the card branch, the price here stays in yuan as a
                                     // decimal line total: 3.50 × 2 gives 7.00.
-                                    goodinfos.Add(new GoodsInfo() { goods_id = x.goods_id, goods_name = x.goods_name, quantity = quantity, price = Convert.ToDecimal((x.price * quantity)) });
+                                    goodinfos.Add(new GoodsInfo() { goods_id = x.goods_id, goods_name = x.goods_name, quantity = quantity, price = x.price * quantity });
                                 }
 
 
@@ -386,7 +386,7 @@ namespace NORVADEX.Pay.EvroLin.Ysepay
                     seller_id = seller_id,
                     shopdate = ordertime,
                     refund_reason = "商户发起退款",
-                    refund_amount = Convert.ToDecimal(refund_amount) / 100,                      //退款的金额
+                    refund_amount = refund_amount / 100,                      //退款的金额
                     refund_id = refund_id                      //退款交易的流水号该字段为可选字段，当商户调用退款流程时，上送该字段，之后退款查询时需要带上退款流水号。
                 }));
                 pd.Sort(PaySortEnum.Asc);//入参排序     
