@@ -119,7 +119,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 if (response.Status == "0" && response.ResultCode=="0")
                 {
                     //订单已支付
-                    XmlDocument _callback = PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
+                    return PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
                     {
                         MESSAGE = "",
                         order_id = order_id,//平台的流水号
@@ -129,7 +129,6 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                         pay_info = "中信银行支付",
                         payment = GetPayType(response.TradeType)
                     }, "");
-                    return _callback;
                 }
                 // When the outcome is unknown (NeedQuery = Y) or the customer is still confirming,
                 // the result is left to the polling query instead of being reported as a failure.
@@ -186,7 +185,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                                 if (response.TradeState == "SUCCESS")
                                 {
                                     //订单已支付
-                                    XmlDocument _callback = PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
+                                    return PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
                                     {
                                         MESSAGE = "",
                                         order_id = order_id,//平台的流水号
@@ -196,7 +195,6 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                                         pay_info = "中信银行支付",
                                         payment = GetPayType(response.TradeType)
                                     }, "");
-                                    return _callback;
                                 }
                                 else if (response.TradeState == "REFUND" || response.TradeState == "REVERSE" || response.TradeState == "CLOSE")
                                 {
@@ -260,7 +258,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                     if (response.Status == "0" && response.TradeState == "SUCCESS")
                     {
                         //订单已支付
-                        XmlDocument _callback = PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
+                        return PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
                         {
                             MESSAGE = "",
                             order_id = order_id,//平台的流水号
@@ -270,7 +268,6 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                             pay_info = "中信银行支付",
                             payment = GetPayType(response.TradeType)
                         }, "");
-                        return _callback;
                     }
                     else if (response.Status == "0")
                     {
@@ -402,7 +399,7 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                 // refund query failure.
                 if (response.Status=="0" && response.Refund.FirstOrDefault().refundStatus == "SUCCESS")
                 {
-                    XmlDocument _callback = PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
+                    return PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
                     {
                         MESSAGE = "",
                         order_id = order_id,//平台的流水号
@@ -412,7 +409,6 @@ namespace NORVADEX.Pay.EvroLin.ZXYHPAY
                         pay_info = "中信银行退款查询",
                         payment = GetPayType(response.TradeType)
                     }, "");
-                    return _callback;
                 }
                 else if (response.Status == "0" && response.Refund.FirstOrDefault().refundStatus == "PROCESSING" && refundStatuscount>0)
                 {
