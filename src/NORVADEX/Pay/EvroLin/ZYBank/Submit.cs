@@ -85,7 +85,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                 message.EncAlg = SecureMessage.EncAlgAesECBPKCS7Padding;
                 message.HashAlg = SecureMessage.HashAlgMD5;
                 message.Sender = Sender;
-                message.Content = JsonConvert.SerializeObject(tp).ToString();
+                message.Content = JsonConvert.SerializeObject(tp);
                 message.Version = Version;
                 message.Timestamp = GetTimeStampNew();
                 message.Subject ="TradePayment";
@@ -111,23 +111,23 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                 }
                 else if (paymentBack.State == 0)
                 {
-                    PayMentBackData paymentQueryResBuild = Query(order_id, "", true);
-                    if (paymentQueryResBuild.State == 1)
+                    PayMentBackData paymentQueryRes = Query(order_id, "", true);
+                    if (paymentQueryRes.State == 1)
                     {
                         returnData.Add(new XElement("return_code", "SUCCESS"));
                         returnData.Add(new XElement("MESSAGE", ""));
                         returnData.Add(new XElement("order_id", order_id));
-                        returnData.Add(new XElement("pay_nd", paymentQueryResBuild.ChannelTradeId));
+                        returnData.Add(new XElement("pay_nd", paymentQueryRes.ChannelTradeId));
                         returnData.Add(new XElement("money_type", "CNY"));
-                        returnData.Add(new XElement("money", paymentQueryResBuild.Amount));
+                        returnData.Add(new XElement("money", paymentQueryRes.Amount));
                         returnData.Add(new XElement("pay_info", "河南中原银行"));
-                        string payment = GetPayType(paymentQueryResBuild.Payway);
+                        string payment = GetPayType(paymentQueryRes.Payway);
                         returnData.Add(new XElement("payment", payment));
                     }
                     else
                     {
                         result = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
-                                                 + string.Format("<TYPE>REMOTEACCESS</TYPE><CODE>{0}</CODE><TITLE>{1}</TITLE><MESSAGE>{2}</MESSAGE>", "200", "远程错误", $"支付失败,{paymentQueryResBuild.State}")
+                                                 + string.Format("<TYPE>REMOTEACCESS</TYPE><CODE>{0}</CODE><TITLE>{1}</TITLE><MESSAGE>{2}</MESSAGE>", "200", "远程错误", $"支付失败,{paymentQueryRes.State}")
                                                  + "</HEAD><BODY/></WU_ROOT>");
                     }
                 }
@@ -229,7 +229,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                 message.EncAlg = SecureMessage.EncAlgAesECBPKCS7Padding;
                 message.HashAlg = SecureMessage.HashAlgMD5;
                 message.Sender = Sender;
-                message.Content = JsonConvert.SerializeObject(refund).ToString();
+                message.Content = JsonConvert.SerializeObject(refund);
                 message.Version = Version;
                 message.Timestamp = GetTimeStampNew();
                 message.Subject = "TradeRefund";
@@ -339,7 +339,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                 message.EncAlg = SecureMessage.EncAlgAesECBPKCS7Padding;
                 message.HashAlg = SecureMessage.HashAlgMD5;
                 message.Sender = Sender;
-                message.Content = JsonConvert.SerializeObject(paymentQuery).ToString();
+                message.Content = JsonConvert.SerializeObject(paymentQuery);
                 message.Version = Version;
                 message.Timestamp = GetTimeStampNew();
                 message.Subject = "TradePaymentQuery";
@@ -402,7 +402,7 @@ namespace NORVADEX.Pay.EvroLin.ZYBank
                 message.HashAlg = SecureMessage.HashAlgMD5;
                 message.Sender = Sender;
                 message.Version = Version;
-                message.Content = JsonConvert.SerializeObject(paymentQuery).ToString();
+                message.Content = JsonConvert.SerializeObject(paymentQuery);
                 message.Timestamp = GetTimeStampNew();
                 message.Subject = "TradeRefundQuery";
                 message.EncryptContentByAes(HongshRsa);
