@@ -452,15 +452,15 @@ namespace PayBLL
             try
             {
                 string old = "</MESSAGE>";
-                string withNull = "</MESSAGE><return_msg></return_msg>";
+                string replacement = "</MESSAGE><return_msg></return_msg>";
                 // Replacement applies to every occurrence. A reply with several MESSAGE nodes gets
                 // a return_msg after each one.
-                result = result.Replace(old, withNull);
+                result = result.Replace(old, replacement);
                 if (!string.IsNullOrEmpty(Act) && !string.IsNullOrEmpty(banck) && result.Contains("order_id"))
                 {
                     old = "</order_id>";
-                    withNull = "</order_id><Act>" + Act + "</Act><bancrd>" + banck + "</bancrd>";
-                    result = result.Replace(old, withNull);
+                    replacement = "</order_id><Act>" + Act + "</Act><bancrd>" + banck + "</bancrd>";
+                    result = result.Replace(old, replacement);
                 }
                 // The self-closing form is handled only when the first replace added nothing.
                 if (!result.Contains("return_msg"))
@@ -470,12 +470,12 @@ namespace PayBLL
                 if (!string.IsNullOrEmpty(payRcdjson))
                 {
                     old = "<RETURN_DATA>";
-                    withNull = "<RETURN_DATA><payRcdjson>" + payRcdjson + "</payRcdjson>";
-                    result = result.Replace(old, withNull);
+                    replacement = "<RETURN_DATA><payRcdjson>" + payRcdjson + "</payRcdjson>";
+                    result = result.Replace(old, replacement);
                 }
                 old = "<MESSAGE>";
-                withNull = "<MESSAGE>【" + channelname + "】";
-                result = result.Replace(old, withNull);
+                replacement = "<MESSAGE>【" + channelname + "】";
+                result = result.Replace(old, replacement);
             }
             catch (Exception ex)
             {
