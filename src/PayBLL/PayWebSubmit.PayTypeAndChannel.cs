@@ -66,11 +66,11 @@ namespace PayBLL
                     // with "00" or "01" are always UPCPOS, whatever their length. The "624" check
                     // must stay ahead of the 19-digit "62,63,64" rule, or those codes would be
                     // classed as BXLP instead of UPCPOS_BXLP.
-                    if (this.Auth_code.ToString().StartsWith("01") || this.Auth_code.ToString().StartsWith("00"))//银联
+                    if (this.Auth_code.StartsWith("01") || this.Auth_code.StartsWith("00"))//银联
                     {
                         return Enum_AuthType.UPCPOS;//银联POS
                     }
-                    else if (this.Auth_code.ToString().StartsWith("624"))
+                    else if (this.Auth_code.StartsWith("624"))
                     {
                          return Enum_AuthType.UPCPOS_BXLP; //银联_百信联票务
                     }
@@ -609,8 +609,8 @@ namespace PayBLL
             // application settings. This replaces any area that was passed in.
             if (string.IsNullOrEmpty(cpnId))
             {
-                cpnId = ConfigurationManager.AppSettings["ErpCpnId"]?.ToString();
-                area = ConfigurationManager.AppSettings["Area"]?.ToString();
+                cpnId = ConfigurationManager.AppSettings["ErpCpnId"];
+                area = ConfigurationManager.AppSettings["Area"];
             }
 
             XDocument doc = null;
