@@ -31,8 +31,8 @@ namespace PayBLL
             // supplied area is then overwritten, even if it is not empty.
             if (string.IsNullOrEmpty(cpnId))
             {
-                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"]?.ToString();
-                area = System.Configuration.ConfigurationManager.AppSettings["Area"]?.ToString();
+                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"];
+                area = System.Configuration.ConfigurationManager.AppSettings["Area"];
             }
             XDocument doc = null;
             doc = XDocument.Parse("<WU_ROOT>" + "<HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />" + "</WU_ROOT>");
@@ -104,8 +104,8 @@ namespace PayBLL
         {
             if (string.IsNullOrEmpty(cpnId))
             {
-                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"]?.ToString();
-                area = System.Configuration.ConfigurationManager.AppSettings["Area"]?.ToString();
+                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"];
+                area = System.Configuration.ConfigurationManager.AppSettings["Area"];
             }
             switch (type)
             {
@@ -139,8 +139,8 @@ namespace PayBLL
             // When no company is passed, both the company and the area come from app settings.
             if (string.IsNullOrEmpty(cpnId))
             {
-                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"]?.ToString();
-                area = System.Configuration.ConfigurationManager.AppSettings["Area"]?.ToString();
+                cpnId = System.Configuration.ConfigurationManager.AppSettings["ErpCpnId"];
+                area = System.Configuration.ConfigurationManager.AppSettings["Area"];
             }
             if (type.StartsWith("99"))
             {
@@ -559,16 +559,16 @@ namespace PayBLL
                 result = new PayBLL.XYPay.Submit(XmlFileName).Pay(order_id, money, auth_code).InnerXml;
             });
             stopwatchPay.Stop();
-            string errmsg = "";
+            string reply = "";
             if (tipResult.Success)
             {
-                errmsg = result;
+                reply = result;
             }
             else
             {
                 // In this error shape, HEAD sits inside BODY, unlike the other error answers in
                 // this class. Callers parsing it must look there.
-                errmsg = "<WU_ROOT>" +
+                reply = "<WU_ROOT>" +
                             "<BODY><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + tipResult.Message + "</MESSAGE></HEAD>" +
                             "</BODY>" +
                         "</WU_ROOT>";
@@ -577,8 +577,8 @@ namespace PayBLL
             // call together.
             Common.LoggerHelper.PayLog("PayV2_Result_OutStr", "orderid:" + order_id
                 + "--money:" + money.ToString() + "--auth_code:" + auth_code
-                + "---\n result:" + errmsg + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
-            return errmsg;
+                + "---\n result:" + reply + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
+            return reply;
         }
         /// <summary>
         /// Queries a member-balance transaction. It has the same guard, error shape and timing log
@@ -601,21 +601,21 @@ namespace PayBLL
                 result = new PayBLL.XYPay.Submit(XmlFileName).Inquire(orderId, mobile, logMonth, balanceType).InnerXml;
             });
             stopwatchPay.Stop();
-            string errmsg = "";
+            string reply = "";
             if (tipResult.Success)
             {
-                errmsg = result;
+                reply = result;
             }
             else
             {
-                errmsg = "<WU_ROOT>" +
+                reply = "<WU_ROOT>" +
                             "<BODY><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + tipResult.Message + "</MESSAGE></HEAD>" +
                             "</BODY>" +
                         "</WU_ROOT>";
             }
             Common.LoggerHelper.PayLog("Inquire_Result_OutStr", "orderid:" + orderId + "--mobile:" + mobile + "--logMonth:" + logMonth + "--balanceType:" + balanceType
-                + "---\n result:" + errmsg + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
-            return errmsg;
+                + "---\n result:" + reply + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
+            return reply;
         }
         /// <summary>
         /// Refunds a member-balance payment. It has the same guard, error shape and timing log as
@@ -638,22 +638,22 @@ namespace PayBLL
                 result = new PayBLL.XYPay.Submit(XmlFileName).Refund(orderId, amount, mobile, sourceId).InnerXml;
             });
             stopwatchPay.Stop();
-            string errmsg = "";
+            string reply = "";
             if (tipResult.Success)
             {
-                errmsg = result;
+                reply = result;
             }
             else
             {
-                errmsg = "<WU_ROOT>" +
+                reply = "<WU_ROOT>" +
                             "<BODY><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统错误</TITLE><MESSAGE>" + tipResult.Message + "</MESSAGE></HEAD>" +
                             "</BODY>" +
                         "</WU_ROOT>";
             }
             // The logged elapsed time is labelled as pay time even though this is a refund.
             Common.LoggerHelper.PayLog("Refund_Result_OutStr", "orderid:" + orderId + "--mobile:" + mobile + "--amount:" + amount.ToString() + "--sourceId:" + sourceId
-                + "---\n result:" + errmsg + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
-            return errmsg;
+                + "---\n result:" + reply + "\n" + tipResult.Message + "\n支付时间：" + stopwatchPay.ElapsedMilliseconds.ToString());
+            return reply;
         }
     }
 }
