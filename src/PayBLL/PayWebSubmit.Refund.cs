@@ -145,17 +145,17 @@ namespace PayBLL
                 && refundCache.order_id == OrderId && refundCache.stt == 1)
             {
                 var xdr = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                var xtheader = new XElement("RETURN_DATA");
-                xdr.Root.Add(new XElement("BODY", xtheader));
-                xtheader.Add(new XElement("return_code", "SUCCESS"));
-                xtheader.Add(new XElement("MESSAGE", ""));
-                xtheader.Add(new XElement("order_id", refundCache.order_id));
-                xtheader.Add(new XElement("pay_nd", refundCache.pay_nd));
-                xtheader.Add(new XElement("money_type", "CNY"));
-                xtheader.Add(new XElement("money", Money));
-                xtheader.Add(new XElement("refund_money", Refund_fee));
-                xtheader.Add(new XElement("pay_info", refundCache.pay_info));
-                xtheader.Add(new XElement("payment", refundCache.payment));
+                var returnData = new XElement("RETURN_DATA");
+                xdr.Root.Add(new XElement("BODY", returnData));
+                returnData.Add(new XElement("return_code", "SUCCESS"));
+                returnData.Add(new XElement("MESSAGE", ""));
+                returnData.Add(new XElement("order_id", refundCache.order_id));
+                returnData.Add(new XElement("pay_nd", refundCache.pay_nd));
+                returnData.Add(new XElement("money_type", "CNY"));
+                returnData.Add(new XElement("money", Money));
+                returnData.Add(new XElement("refund_money", Refund_fee));
+                returnData.Add(new XElement("pay_info", refundCache.pay_info));
+                returnData.Add(new XElement("payment", refundCache.payment));
 
                 var xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(xdr.ToString());
@@ -170,17 +170,17 @@ namespace PayBLL
                     if (Refund_fee == Money && refundCache2.stt == 1)
                     {
                         var xdr = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                        var xtheader = new XElement("RETURN_DATA");
-                        xdr.Root.Add(new XElement("BODY", xtheader));
-                        xtheader.Add(new XElement("return_code", "SUCCESS"));
-                        xtheader.Add(new XElement("MESSAGE", ""));
-                        xtheader.Add(new XElement("order_id", refundCache2.order_id));
-                        xtheader.Add(new XElement("pay_nd", refundCache2.pay_nd));
-                        xtheader.Add(new XElement("money_type", "CNY"));
-                        xtheader.Add(new XElement("money", Money));
-                        xtheader.Add(new XElement("refund_money", Refund_fee));
-                        xtheader.Add(new XElement("pay_info", refundCache2.pay_info));
-                        xtheader.Add(new XElement("payment", refundCache2.payment));
+                        var returnData = new XElement("RETURN_DATA");
+                        xdr.Root.Add(new XElement("BODY", returnData));
+                        returnData.Add(new XElement("return_code", "SUCCESS"));
+                        returnData.Add(new XElement("MESSAGE", ""));
+                        returnData.Add(new XElement("order_id", refundCache2.order_id));
+                        returnData.Add(new XElement("pay_nd", refundCache2.pay_nd));
+                        returnData.Add(new XElement("money_type", "CNY"));
+                        returnData.Add(new XElement("money", Money));
+                        returnData.Add(new XElement("refund_money", Refund_fee));
+                        returnData.Add(new XElement("pay_info", refundCache2.pay_info));
+                        returnData.Add(new XElement("payment", refundCache2.payment));
 
                         var xmlDoc = new XmlDocument();
                         xmlDoc.LoadXml(xdr.ToString());
@@ -190,17 +190,17 @@ namespace PayBLL
                     else if (Refund_fee != Money && refundCache2.stt != 1)
                     {
                         var xdr = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                        var xtheader = new XElement("RETURN_DATA");
-                        xdr.Root.Add(new XElement("BODY", xtheader));
-                        xtheader.Add(new XElement("return_code", "FAIL"));
-                        xtheader.Add(new XElement("MESSAGE", $"相同订单已发生过退款操作,不允许重复执行,请确认顾客手机端是否收到退款!"));
-                        xtheader.Add(new XElement("order_id", ""));
-                        xtheader.Add(new XElement("pay_nd", ""));
-                        xtheader.Add(new XElement("money_type", "CNY"));
-                        xtheader.Add(new XElement("money", Money));
-                        xtheader.Add(new XElement("refund_money", Refund_fee));
-                        xtheader.Add(new XElement("pay_info", ""));
-                        xtheader.Add(new XElement("payment", ""));
+                        var returnData = new XElement("RETURN_DATA");
+                        xdr.Root.Add(new XElement("BODY", returnData));
+                        returnData.Add(new XElement("return_code", "FAIL"));
+                        returnData.Add(new XElement("MESSAGE", $"相同订单已发生过退款操作,不允许重复执行,请确认顾客手机端是否收到退款!"));
+                        returnData.Add(new XElement("order_id", ""));
+                        returnData.Add(new XElement("pay_nd", ""));
+                        returnData.Add(new XElement("money_type", "CNY"));
+                        returnData.Add(new XElement("money", Money));
+                        returnData.Add(new XElement("refund_money", Refund_fee));
+                        returnData.Add(new XElement("pay_info", ""));
+                        returnData.Add(new XElement("payment", ""));
 
                         var xmlDoc = new XmlDocument();
                         xmlDoc.LoadXml(xdr.ToString());
@@ -533,16 +533,16 @@ namespace PayBLL
                         var channelType = (Enum_ChannelType)System.Enum.Parse(typeof(Enum_ChannelType), oldorder.PayChannel);
                         var authType = (Enum_AuthType)Enum.Parse(typeof(Enum_AuthType), oldorder.PayTyp);
                         var relt = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""/></WU_ROOT>");
-                        var theader = new XElement("RETURN_DATA");
-                        relt.Root.Add(new XElement("BODY", theader));
-                        theader.Add(new XElement("return_code", "SUCCESS"));
-                        theader.Add(new XElement("MESSAGE", ""));
-                        theader.Add(new XElement("order_id", oldorder.PayID));
-                        theader.Add(new XElement("pay_nd", oldorder.TransID));
-                        theader.Add(new XElement("money_type", "CNY"));
-                        theader.Add(new XElement("money", oldorder.Amt));
-                        theader.Add(new XElement("pay_info", oldorder.Payinfo ?? ""));
-                        theader.Add(new XElement("payment", oldorder.Payment ?? ""));
+                        var returnData = new XElement("RETURN_DATA");
+                        relt.Root.Add(new XElement("BODY", returnData));
+                        returnData.Add(new XElement("return_code", "SUCCESS"));
+                        returnData.Add(new XElement("MESSAGE", ""));
+                        returnData.Add(new XElement("order_id", oldorder.PayID));
+                        returnData.Add(new XElement("pay_nd", oldorder.TransID));
+                        returnData.Add(new XElement("money_type", "CNY"));
+                        returnData.Add(new XElement("money", oldorder.Amt));
+                        returnData.Add(new XElement("pay_info", oldorder.Payinfo ?? ""));
+                        returnData.Add(new XElement("payment", oldorder.Payment ?? ""));
                         ls_xmlslm.LoadXml(relt.ToString());
                         result = ls_xmlslm.InnerXml;
                         LoggerHelper.PayLog("Refund_Out_CacheAgain："  , result);
