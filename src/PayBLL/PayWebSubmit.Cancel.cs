@@ -328,20 +328,20 @@ namespace PayBLL
                                 {
                                     throw new Exception("支付方式:" + EnumHelper.GetDescription(paytype) + ",未在当前企业:" + CpnId + ",区域:" + Area + "配置任何银联/京东支付通道");
                                 }
-                                var random = items;
+                                var candidates = items;
                                 try
                                 {
                                     var avail = items.Where(x => ChannelCircuitBreaker.IsChannelAvailable(this.CpnId, this.Area, x.PayChannel)).ToList();
                                     // Falls back to the full JD plus UnionPay list when no channel
                                     // is available or the breaker throws, so a tripped breaker
                                     // never leaves this path without a channel.
-                                    if (avail.Count > 0) random = avail;
+                                    if (avail.Count > 0) candidates = avail;
                                 }
                                 catch { }
                                 // Next(n) returns 0 to n-1, so with 3 candidates the index is 0, 1
                                 // or 2; the list is non-empty here because the empty case threw
                                 // above.
-                                _cpnActMchinRcd = random[_random.Next(random.Count)];
+                                _cpnActMchinRcd = candidates[_random.Next(candidates.Count)];
                                 LoggerHelper.PayLog("AutoChannel", "企业:" + CpnId + ",区域:" + Area + ",指定通道:" + EnumHelper.GetDescription(paychannel) + "不存在,自主选择通道:" + EnumHelper.GetDescription(_cpnActMchinRcd.PayChannel) + ",支付方式:" + EnumHelper.GetDescription(_cpnActMchinRcd.PayTyp));
                                 sw.Stop();
                                 return _cpnActMchinRcd;
