@@ -36,7 +36,7 @@ namespace PayBLL
                 List<Com.Alipay.Model.GoodsInfo> goodList = JsonConvert.DeserializeObject<List<Com.Alipay.Model.GoodsInfo>>(goods_info);
                 ActCfg modelcache = PayLogHelper.GetActCfg(CpnId, Area, IsOnline);
 
-                List<ActChannelCfg> wx = modelcache.actChannelCfg;
+                List<ActChannelCfg> actChannelCfgs = modelcache.actChannelCfg;
                 actCfg = modelcache;
 
                 #region  获取当前 活动列表 活动渠道
@@ -46,7 +46,7 @@ namespace PayBLL
                 DateTime now = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd"));
 
                 //process Act list
-                var availablechannels = wx.Where(x => ((x.ActStdt <= now && x.ActEdt >= now)) || (x.ActStdt == null));
+                var availablechannels = actChannelCfgs.Where(x => ((x.ActStdt <= now && x.ActEdt >= now)) || (x.ActStdt == null));
 
                 // Grouping uses only the currently active channels.
                 var dataGroup = availablechannels.GroupBy(a => a.ActTyp).ToList(); // 按活动类型分组
@@ -147,9 +147,9 @@ namespace PayBLL
                             // goods_id appears in it adds one candidate. Whitespace and newlines
                             // around IDs in the rule are ignored, but the goods_id itself is
                             // compared as-is.
-                            foreach (var item6 in goodList)
+                            foreach (var goods in goodList)
                             {
-                                if (guiz.Exists(i => i.Trim().Replace("\n", "") == item6.goods_id))
+                                if (guiz.Exists(i => i.Trim().Replace("\n", "") == goods.goods_id))
                                 {
                                     listchannels.Add(new CpnActMchinRcd()
                                     {
@@ -160,7 +160,7 @@ namespace PayBLL
                                         IsUpGoods = true,
                                         ActGoods = item.Rule,
                                         Port = modelcache.Port,
-                                        Price = item6.price * item6.quantity,
+                                        Price = goods.price * goods.quantity,
                                     });
                                 }
                             }
@@ -265,11 +265,11 @@ namespace PayBLL
                                     conts = modelcache.cpnActMchinRcd.ToList();
                                 }
                                 contCount = conts.Count();
-                                var value3 = 100 - rulAddall;
+                                var remainingPercent = 100 - rulAddall;
 
-                                //( Convert.ToDecimal(value3)/ 100 / contCount) --- 上线比例
+                                //( Convert.ToDecimal(remainingPercent)/ 100 / contCount) --- 上线比例
                                 // 池子容量 X 上线比例 = 需要对应的分账数量 通道配置
-                                decimal value = contCount > 0 ? nowCont * (Convert.ToDecimal(value3) / 100 / (decimal)contCount) : 0;
+                                decimal value = contCount > 0 ? nowCont * (remainingPercent / 100 / (decimal)contCount) : 0;
                                 for (int i = 0; i < value; i++)
                                 {
                                     list.AddRange(conts);
@@ -498,8 +498,8 @@ namespace PayBLL
                     if (IsSwitchablePayType() && cpnActMchinRcd != null && !ChannelCircuitBreaker.IsChannelAvailable(CpnId, Area, cpnActMchinRcd.PayChannel))
                     {
                         // 收集所有同类型账户(商户账户/活动规则账户)
-                        var mmhConts = modelcache.cpnActMchinRcd.Where(x => x.PayChannel != Enum_ChannelType.NONE && x.PayTyp == paytype).ToList();
-                        var wechatConts = modelcache.actChannelCfgRul
+                        var merchantAccounts = modelcache.cpnActMchinRcd.Where(x => x.PayChannel != Enum_ChannelType.NONE && x.PayTyp == paytype).ToList();
+                        var ruleAccounts = modelcache.actChannelCfgRul
                             .Where(x => x.PayChannel != Enum_ChannelType.NONE && x.PayTyp == paytype)
                             .Select(a => new CpnActMchinRcd
                             {
@@ -512,9 +512,9 @@ namespace PayBLL
                             }).ToList();
 
                         // 阶段1: 优先匹配商户配置的可用账户
-                        var healthyPriority = mmhConts.Where(x => ChannelCircuitBreaker.IsChannelAvailable(CpnId, Area, x.PayChannel)).ToList();
+                        var healthyPriority = merchantAccounts.Where(x => ChannelCircuitBreaker.IsChannelAvailable(CpnId, Area, x.PayChannel)).ToList();
                         // 阶段2: 若无可用商户账户,从活动规则账户中随机选择
-                        var healthyRotation = wechatConts.Where(x => ChannelCircuitBreaker.IsChannelAvailable(CpnId, Area, x.PayChannel)).ToList();
+                        var healthyRotation = ruleAccounts.Where(x => ChannelCircuitBreaker.IsChannelAvailable(CpnId, Area, x.PayChannel)).ToList();
 
                         CpnActMchinRcd rotatedChannel = null;
                         if (healthyPriority.Count > 0)
@@ -530,7 +530,7 @@ namespace PayBLL
                             // When no candidate is healthy, the breaker's own list of available
                             // channels picks the first matching candidate. If it returns none, the
                             // original account is kept.
-                            var allCandidates = mmhConts.Concat(wechatConts).ToList();
+                            var allCandidates = merchantAccounts.Concat(ruleAccounts).ToList();
                             var candidateChannels = allCandidates.Select(x => x.PayChannel).ToList();
                             var rotationChannels = ChannelCircuitBreaker.GetAvailableChannels(CpnId, Area, candidateChannels);
                             rotatedChannel = allCandidates.FirstOrDefault(x => rotationChannels.Contains(x.PayChannel));
