@@ -261,16 +261,16 @@ namespace PayBLL
                             var actcfg = GetCpnActMchinRcd(orderPayInfo.Act);
                             if (actcfg == null)
                             {
-                                var actcfg2 = GetCpnActMchinRcdCh(orderPayInfo.PayChannel, orderPayInfo.PayTyp);
+                                var channelRcd = GetCpnActMchinRcdCh(orderPayInfo.PayChannel, orderPayInfo.PayTyp);
                                 // Neither the Act nor the channel/type pair is configured on this
                                 // front end, so there is nothing to query with.
-                                if (actcfg2 == null) throw new Exception(orderPayInfo.PayChannel + ",当前前置机不存在该通道支付,请检查支付配置或分账");
+                                if (channelRcd == null) throw new Exception(orderPayInfo.PayChannel + ",当前前置机不存在该通道支付,请检查支付配置或分账");
                                 cpnMchinAcctRlt = new PayModel.DBPayModel.CpnActMchinRcd()
                                 {
                                     PayTyp = orderPayInfo.PayTyp,
-                                    PayChannel = actcfg2.PayChannel,
-                                    ActCfg = actcfg2.ActCfg,
-                                    Act = actcfg2.Act
+                                    PayChannel = channelRcd.PayChannel,
+                                    ActCfg = channelRcd.ActCfg,
+                                    Act = channelRcd.Act
                                 };
                             }
                             else
@@ -735,10 +735,10 @@ namespace PayBLL
 
                     #region 苏州米雅
                     case Enum_ChannelType.苏州米雅:
-                        XDocument myresult1 = new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr);
-                        XmlDocument xmldoc1 = new XmlDocument();
-                        xmldoc1.LoadXml(myresult1.ToString());
-                        result = xmldoc1.InnerXml;
+                        XDocument miyaXml = new NORVADEX.Pay.EvroLin.MiYa.SubmitWeb(filename).Inquire(cpnMchinAcctRlt.PayTyp, OrderId, Pay_nd, Rec_organ, ref pr);
+                        XmlDocument miyaResult = new XmlDocument();
+                        miyaResult.LoadXml(miyaXml.ToString());
+                        result = miyaResult.InnerXml;
                         break;
                     #endregion
 
