@@ -61,7 +61,7 @@ namespace PayBLL
             var autype = Auth_type.Substring(0, 2);
 
             //添加支付配置文件名
-            var filemingcg = "";
+            var filename = "";
 
             CpnActMchinRcd cpnmchinacctrlt = null;
 
@@ -135,7 +135,7 @@ namespace PayBLL
                 //商户银行账户匹配
                 cpnmchinacctrlt = webres.cpnMchinAcctRlt;
                 queryRecord = webres.PrQueryRecord;
-                filemingcg = webres.filename;
+                filename = webres.filename;
                 webresult = webres.result;
 
                 // The null check comes after webres has already been dereferenced above, so a null
@@ -179,7 +179,7 @@ namespace PayBLL
                 // On success an existing record message is kept and the raw result fills it only when
                 // empty; on failure the captured error message replaces it.
                 queryRecord.Msg = resultMessx.Success ? (String.IsNullOrEmpty(queryRecord.Msg) ? webresult : queryRecord.Msg) : resultMessx?.Message;
-                queryRecord.ActCfg = filemingcg;
+                queryRecord.ActCfg = filename;
             }
 
             var result = "";
