@@ -262,9 +262,9 @@ namespace PayWeb
         public string FaceInfo(string order_id, string subject, int money, int discountableMoney, string auth_type, string auth_code, string rec_organ, string rec_device, string rec_man, string goods_info, string cpnId, string area)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            string strReslut = string.Empty;
+            string strResult = string.Empty;
             NORVADEX.Pay.EvroLin.NoPay.Submit.Log("FaceInfo", "orderid:" + order_id + "--subject:" + subject + "--money:" + money + "--discountableMoney:" + discountableMoney
-                 + "--authtype:" + auth_type + "--auth_code:" + auth_code + "--organ:" + rec_organ + "--rec_device:" + rec_device + "--rec_man:" + rec_man + "--goods_info:" + goods_info + "---\n result:" + strReslut);
+                 + "--authtype:" + auth_type + "--auth_code:" + auth_code + "--organ:" + rec_organ + "--rec_device:" + rec_device + "--rec_man:" + rec_man + "--goods_info:" + goods_info + "---\n result:" + strResult);
 
             try
             {
@@ -272,10 +272,10 @@ namespace PayWeb
             }
             catch (Exception ex)
             {
-                strReslut = @"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + "InnerException:" + ex.InnerException?.Message + @"</MESSAGE></HEAD><BODY/></WU_ROOT>";
+                strResult = @"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>系统异常</TITLE><MESSAGE>" + ex.Message + "InnerException:" + ex.InnerException?.Message + @"</MESSAGE></HEAD><BODY/></WU_ROOT>";
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("FaceInfo_Result_OutStr", "orderid:" + order_id + "--subject:" + subject + "--money:" + money + "--discountableMoney:" + discountableMoney
-                    + "--authtype:" + auth_type + "--auth_code:" + auth_code + "--organ:" + rec_organ + "--rec_device:" + rec_device + "--rec_man:" + rec_man + "--goods_info:" + goods_info + "---\n result:" + strReslut);
-                return strReslut;
+                    + "--authtype:" + auth_type + "--auth_code:" + auth_code + "--organ:" + rec_organ + "--rec_device:" + rec_device + "--rec_man:" + rec_man + "--goods_info:" + goods_info + "---\n result:" + strResult);
+                return strResult;
             }
         }
         /// <summary>
@@ -346,7 +346,7 @@ namespace PayWeb
 
             if (IsOnline == "1")
             {
-                var strbuidvalue = DeviceNo + "_" + Organ + "_" + OrderNo + "_" + rfkey;
+                var keyInfo = DeviceNo + "_" + Organ + "_" + OrderNo + "_" + rfkey;
                 if (string.IsNullOrEmpty(rfkey))
                 {
                     throw new Exception("退款失败,未传递退款key");
@@ -354,7 +354,7 @@ namespace PayWeb
                 var keyvalue = DESEncrypt.EncryptByBase64(DeviceNo + "_" + Organ + "_" + OrderNo, ConfigurationManager.AppSettings.Get("deskey"), null);
                 if (rfkey != keyvalue)
                 {
-                    throw new Exception("签名错误,请联系收银机处理," + strbuidvalue);
+                    throw new Exception("签名错误,请联系收银机处理," + keyInfo);
                 }
                 if (AuthType == "00201")
                 {
@@ -384,7 +384,7 @@ namespace PayWeb
                 }
                 else
                 {
-                    string strbuidvalue = DeviceNo + "_" + Organ + "_" + OrderNo + "_" + rfkey;
+                    string keyInfo = DeviceNo + "_" + Organ + "_" + OrderNo + "_" + rfkey;
                     if (string.IsNullOrEmpty(rfkey))
                     {
                         throw new Exception("退款失败,未传递退款key");
@@ -392,7 +392,7 @@ namespace PayWeb
                     var keyvalue = DESEncrypt.EncryptByBase64(DeviceNo + "_" + Organ + "_" + OrderNo, ConfigurationManager.AppSettings.Get("deskey"), null);
                     if (rfkey != keyvalue)
                     {
-                        throw new Exception("签名错误,请联系收银机处理," + strbuidvalue);
+                        throw new Exception("签名错误,请联系收银机处理," + keyInfo);
                     }
                     if (AuthType == "00201")
                     {
