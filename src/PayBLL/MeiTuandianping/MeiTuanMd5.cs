@@ -56,9 +56,9 @@ namespace PayBLL.MeiTuandianping
                 return "";
             }
             List<string> keysList = new List<string>();
-            foreach (var keys in param)
+            foreach (var pair in param)
             {
-                keysList.Add(keys.Key);
+                keysList.Add(pair.Key);
             }
             // 第一步：按参数名字母升序排序
             keysList.Sort();
@@ -100,15 +100,15 @@ namespace PayBLL.MeiTuandianping
         public static string ByteArrayToHex(byte[] bytes)
         {
             // Null input gives "", not an exception.
-            string szStringbuilder = "";
+            string hex = "";
             if (bytes != null)
             {
                 for (int i = 0; i < bytes.Length; i++)
                 {
-                    szStringbuilder += bytes[i].ToString("x2");
+                    hex += bytes[i].ToString("x2");
                 }
             }
-            return szStringbuilder;
+            return hex;
         }
         
     }
