@@ -71,7 +71,7 @@ namespace PayBLL.XYPay
                 + "</WU_ROOT>");
             body = new XElement("RETURN_DATA");
             doc.Root.Add(new XElement("BODY", body));
-            string reseponse = string.Empty;
+            string response = string.Empty;
             try
             {
                 XYRequestModel xrm = new XYRequestModel();
@@ -85,11 +85,11 @@ namespace PayBLL.XYPay
                 body_pay.Add("amount", Convert.ToDecimal(money) / 100);
                 xrm.body = body_pay;
                 HttpUtil http = new HttpUtil();
-                reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
                 // The raw reply is logged before it is parsed, so the log still holds it when
                 // deserialization or a missing field throws below.
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", order_id + "支付响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", order_id + "支付响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 // Only code "200" counts as success. Any other code, including a null code, takes
                 // the remote-error layout.
                 if (rm.code == "200")
@@ -176,9 +176,9 @@ namespace PayBLL.XYPay
                 body_pay.Add("balanceType", balanceType);
                 xrm.body = body_pay;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", orderId + "查询响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", orderId + "查询响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     JObject jdata = JObject.Parse(rm.data.ToString());
@@ -247,16 +247,16 @@ namespace PayBLL.XYPay
                 XYRequestModel xrm = new XYRequestModel();
                 xrm.function = refund_url;
                 xrm.key = key;
-                Dictionary<string, object> body_rufund = new Dictionary<string, object>();
-                body_rufund.Add("orderId", orderId);
-                body_rufund.Add("mobile", mobile);
-                body_rufund.Add("amount", Convert.ToDecimal(amount) / 100);
-                body_rufund.Add("sourceId", sourceId);
-                xrm.body = body_rufund;
+                Dictionary<string, object> body_refund = new Dictionary<string, object>();
+                body_refund.Add("orderId", orderId);
+                body_refund.Add("mobile", mobile);
+                body_refund.Add("amount", Convert.ToDecimal(amount) / 100);
+                body_refund.Add("sourceId", sourceId);
+                xrm.body = body_refund;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", orderId + "退款响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", orderId + "退款响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     body.Add(new XElement("return_code", "SUCCESS"));
@@ -326,9 +326,9 @@ namespace PayBLL.XYPay
                 body_query.Add("mobile", mobile);
                 xrm.body = body_query;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", mobile + "余额查询响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", mobile + "余额查询响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     JObject jdata = JObject.Parse(rm.data.ToString());
@@ -407,9 +407,9 @@ namespace PayBLL.XYPay
                 body_query.Add("store_id", organ);
                 xrm.body = body_query;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券核销响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券核销响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     JObject jdata = JObject.Parse(rm.data.ToString());
@@ -485,10 +485,10 @@ namespace PayBLL.XYPay
                 // be traced with its inputs.
                 NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay-优惠券校验-参数", String.Format("code：{0}，channel：{1}", code, channel));
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
 
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券校验响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券校验响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券校验响应data：" + rm.data.ToString());
@@ -596,9 +596,9 @@ namespace PayBLL.XYPay
                 body_query.Add("operator", operat);
                 xrm.body = body_query;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券退回响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", code + "优惠券退回响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     body.Add(new XElement("return_code", "SUCCESS"));
@@ -608,7 +608,7 @@ namespace PayBLL.XYPay
                     body.Add(new XElement("money_type", "CNY"));
                     body.Add(new XElement("money", ""));
                     // couponCalc holds the whole raw reply text, not just its data part.
-                    body.Add(new XElement("couponCalc", (reseponse)));
+                    body.Add(new XElement("couponCalc", (response)));
                     body.Add(new XElement("pay_info", "西亚支付_优惠券退回"));
                     body.Add(new XElement("payment", "西亚会员"));
                 }
@@ -676,8 +676,8 @@ namespace PayBLL.XYPay
                         xyGoodsList.Add(new XYgoods()
                         {
                             code = x.goods_id,
-                            qty = Convert.ToDecimal(x.quantity),
-                            price = Convert.ToDecimal(x.price)
+                            qty = x.quantity,
+                            price = x.price
                         });
                     });
                 }
@@ -696,9 +696,9 @@ namespace PayBLL.XYPay
                 body_query.Add("channel", "3");
                 xrm.body = body_query;
                 HttpUtil http = new HttpUtil();
-                var reseponse = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
-                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", "优惠券计算响应：" + reseponse);
-                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(reseponse);
+                var response = http.HttpPost(apiurl, JsonConvert.SerializeObject(xrm));
+                NORVADEX.Pay.EvroLin.NoPay.Submit.Log("XYPay", "优惠券计算响应：" + response);
+                RetrunModel rm = JsonConvert.DeserializeObject<RetrunModel>(response);
                 if (rm.code == "200")
                 {
                     body.Add(new XElement("return_code", "SUCCESS"));
@@ -707,7 +707,7 @@ namespace PayBLL.XYPay
                     body.Add(new XElement("order_id", ""));
                     // couponCalc carries the whole raw reply, so callers read the calculated
                     // prices from it.
-                    body.Add(new XElement("couponCalc", (reseponse)));
+                    body.Add(new XElement("couponCalc", (response)));
                     body.Add(new XElement("money_type", "CNY"));
                     body.Add(new XElement("money", ""));
                     body.Add(new XElement("pay_info", "西亚支付_优惠券计算"));
