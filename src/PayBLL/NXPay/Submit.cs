@@ -320,7 +320,7 @@ namespace PayBLL.NXPay
                         re.Add(new XElement("order_id", out_trade_no));
                         re.Add(new XElement("pay_nd", nXRequestModel.header["requestId"].ToString()));
                         re.Add(new XElement("money_type", "CNY"));
-                        re.Add(new XElement("money", Convert.ToInt32(Convert.ToDecimal(refund_amount) * 100)));
+                        re.Add(new XElement("money", Convert.ToInt32(refund_amount * 100)));
                         re.Add(new XElement("pay_info", "农信支付_退款"));
                         re.Add(new XElement("payment", GetPayment(pay_typ)));
                     }

@@ -329,7 +329,7 @@ namespace PayBLL.NXPay
                         BODY.Add(new XElement("money_type", "CNY"));
                         // refund_amount is already decimal. It is reported in fen, so 5.5 becomes
                         // 550.
-                        BODY.Add(new XElement("money", Convert.ToInt32(Convert.ToDecimal(refund_amount) * 100)));
+                        BODY.Add(new XElement("money", Convert.ToInt32(refund_amount * 100)));
                         BODY.Add(new XElement("pay_info", "农信支付_退款"));
                         BODY.Add(new XElement("payment", GetPayment(payType)));
                     }
