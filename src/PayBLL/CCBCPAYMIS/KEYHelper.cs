@@ -137,13 +137,10 @@ namespace PayBLL.CCBCPAYMIS
                 using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Read))
                 {
                     // gb2312 decoding; see the UTF-8 note in Sendkey.
-                    using (StreamReader writer = new StreamReader(fs, System.Text.Encoding.GetEncoding("gb2312")))
+                    using (StreamReader reader = new StreamReader(fs, System.Text.Encoding.GetEncoding("gb2312")))
                     {
                         // Only the first line counts; an empty file gives null.
-                        string strPsd = writer.ReadLine();
-
-
-                        return strPsd;
+                        return reader.ReadLine();
                     }
                 }
 
