@@ -261,24 +261,21 @@ namespace PayBLL
                     pr = ClassHelper.TransExpV2<NORVADEX.Pay.EvroLin.PayRecord.PayRecord, NORVADEX.Pay.EvroLin.PayRecord.CancelRecord>.Trans(localRecord);
                 }
 
-                if (aps.app.Rfkey != "-1")
+                #region 加密字验证
+                string keyInfo = $"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}_{aps.app.Rfkey}";
+                if (string.IsNullOrEmpty(aps.app.Rfkey)) throw new Exception($"撤销失败,未传递撤销key");
+                string key = DESEncrypt.EncryptByBase64($"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}", act?.Deskey);
+                #region 临时兼容
+                if (aps.app.Rfkey != key)
                 {
-                    #region 加密字验证
-                    string keyInfo = $"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}_{aps.app.Rfkey}";
-                    if (string.IsNullOrEmpty(aps.app.Rfkey)) throw new Exception($"撤销失败,未传递撤销key");
-                    string key = DESEncrypt.EncryptByBase64($"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}", act?.Deskey);
-                    #region 临时兼容
-                    if (aps.app.Rfkey != key)
-                    {
-                        key = DESEncrypt.EncryptByBase64($"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}", act?.Deskey.ToLower());
-                    }
-                    #endregion
-                    if (aps.app.Rfkey != key)
-                    {
-                        throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致,{keyInfo},[收银机Rfkey：{aps.app.Rfkey}]");
-                    }
-                    #endregion
+                    key = DESEncrypt.EncryptByBase64($"{aps.reqRec_device}_{aps.app.Rec_organ}_{aps.app.OrderId}", act?.Deskey.ToLower());
                 }
+                #endregion
+                if (aps.app.Rfkey != key)
+                {
+                    throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致,{keyInfo},[收银机Rfkey：{aps.app.Rfkey}]");
+                }
+                #endregion
 
                 pr.ID = $"{pr.CpnID}{Guid.NewGuid().ToString("N")}";
                 pr.Typ = Enum_PayTyp.撤销;

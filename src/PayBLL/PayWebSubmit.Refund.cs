@@ -120,23 +120,20 @@ namespace PayBLL
             stopwatch.Start();
 
             ActCfg modelcache = PayLogHelper.GetActCfg(this.CpnId, Area, IsOnline);
-            if (Rfkey != "-1")
+            var keyInfo = reqRec_device + "_" + Rec_organ + "_" + OrderId + "_" + Rfkey;
+            if (string.IsNullOrEmpty(Rfkey))
             {
-                var keyInfo = reqRec_device + "_" + Rec_organ + "_" + OrderId + "_" + Rfkey;
-                if (string.IsNullOrEmpty(Rfkey))
-                {
-                    throw new Exception("退款失败,未传递退款key");
-                }
-                string key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey);
+                throw new Exception("退款失败,未传递退款key");
+            }
+            string key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey);
+            if (Rfkey != key)
+            {
+                key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey.ToLower());
                 if (Rfkey != key)
                 {
-                    key = DESEncrypt.EncryptByBase64(reqRec_device + "_" + Rec_organ + "_" + OrderId, modelcache?.Deskey.ToLower());
-                    if (Rfkey != key)
-                    {
-                        throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致," +
-                            $"{keyInfo}," +
-                            $"[收银机Rfkey：{Rfkey}]");
-                    }
+                    throw new Exception($"加密字不匹配,请检查收银机加密字是否和前置机配置一致," +
+                        $"{keyInfo}," +
+                        $"[收银机Rfkey：{Rfkey}]");
                 }
             }
 

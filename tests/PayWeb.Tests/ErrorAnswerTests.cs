@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PayWeb.Tests
 {
-    /// <summary>收银机收到的错误报文（EvroLin.asmx）：空付款码、不匹配的退款加密字</summary>
+    /// <summary>收银机收到的错误报文（EvroLin.asmx）：空付款码、不匹配的退款、撤销加密字</summary>
     public class ErrorAnswerTests
     {
         [Fact]
@@ -21,6 +21,9 @@ namespace PayWeb.Tests
             string xml = Service.Call("Refund", ("refund_id", "E1"), ("order_id", "E1"), ("pay_nd", "SJ1"), ("money", 1), ("refund_fee", 1), ("auth_type", "0100082001"),
                 ("rec_organ", "0001"), ("rec_device", "0101"), ("rec_man", "001"), ("reason", "t"), ("rfkey", "bad"), ("cpnId", "8001"), ("area", "01"));
             Assert.Equal("系统异常", Service.Field(xml, "TITLE"));
+            Assert.StartsWith("加密字不匹配", Service.Field(xml, "MESSAGE"));
+            xml = Service.Call("Cancel", ("auth_type", "0100082001"), ("order_id", "E1"), ("rec_organ", "0001"), ("rec_device", "0101"), ("rec_man", "001"),
+                ("pay_nd", "SJ1"), ("cancel_Id", "XE1"), ("money", 1), ("rfkey", "-1"), ("cpnId", "8001"), ("area", "01"));
             Assert.StartsWith("加密字不匹配", Service.Field(xml, "MESSAGE"));
         }
     }
