@@ -331,6 +331,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 string Sign = "";
                 responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                 NoPay.Submit.Log("YNNXPay", order_id + "======退款响应：" + responseStr);
+                SM2Util.verifySign(responseStr, Sign, pubk);//客户端响应验签
                 YNNXRoot resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
                 if (resobj.response.code == "000000" && (resobj.response.state == "0" || resobj.response.state == "1"))
                 {
@@ -415,6 +416,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                 string Sign = "";
                 responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                 NoPay.Submit.Log("YNNXPay", order_id + "======撤销响应：" + responseStr);
+                SM2Util.verifySign(responseStr, Sign, pubk);//客户端响应验签
                 YNNXRoot resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
                 if (resobj.response.code == "000000" && resobj.response.state == "1")
                 {
@@ -482,6 +484,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                         string Sign = "";
                         responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                         NoPay.Submit.Log("YNNXPay", orderno + "======查询响应：" + responseStr + ",ip:" + Common.IPHelper.GetPid());
+                        SM2Util.verifySign(responseStr, Sign, pubk);//客户端响应验签
                         resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
                         if (resobj.response.state != "0")//状态：0受理中，1成功，2.失败，3.已关闭
                         {
@@ -533,6 +536,7 @@ namespace NORVADEX.Pay.EvroLin.YNNX
                     string Sign = "";
                     responseStr = HtptHeleper.HttpGet(req_url, str, ref Sign, sign, cert);
                     NoPay.Submit.Log("YNNXPay", orderno + "======退款查询响应：" + responseStr);
+                    SM2Util.verifySign(responseStr, Sign, pubk);//客户端响应验签
                     resobj = JsonConvert.DeserializeObject<YNNXRoot>(responseStr);
                     if (resobj.response.state != "0")//状态：0受理中，1成功，2.失败，3.已关闭
                     {
