@@ -303,9 +303,9 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank
                         data.Add(new XElement("return_msg", ""));
                         data.Add(new XElement("order_id", order_id));
                         data.Add(new XElement("pay_detail", ""));
-                        data.Add(new XElement("pay_nd", ""));
+                        data.Add(new XElement("pay_nd", payInfo?.refund_id));
                         data.Add(new XElement("money_type", "CNY"));
-                        data.Add(new XElement("money", payInfo?.refund_id));
+                        data.Add(new XElement("money", payInfo?.refund_fee));
                         data.Add(new XElement("pay_info", "农行_退款查询"));
                         data.Add(new XElement("payment", GetPayType(payInfo?.trade_type)));
                         times = -1;

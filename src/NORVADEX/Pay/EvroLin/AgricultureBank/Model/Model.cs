@@ -46,6 +46,7 @@ namespace NORVADEX.Pay.EvroLin.AgricultureBank.Model
         public string message { get; set; }
         public string trade_state { get; set; }
         public string refund_id { get; set; }
+        public string refund_fee { get; set; }
         public string trade_type { get; set; }
     }
 
