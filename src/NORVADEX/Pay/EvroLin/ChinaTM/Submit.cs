@@ -460,21 +460,20 @@ namespace NORVADEX.Pay.EvroLin.ChinaTM
 
                     if (recontent?.errCode == "00")
                     {
-                        // For refunds these codes stop polling at once with a failure. Payment
-                        // queries treat the same codes as pending.
+                        // As in payment queries, these codes are still pending: the refund is
+                        // queried again until the rounds run out.
                         if (recontent?.queryResCode == "1" || recontent?.queryResCode == "5" ||
                           recontent?.queryResCode == "FF")
                         {
                             #region 退款失败
                             doc = XDocument.Parse(@"<WU_ROOT><HEAD xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退货查询</TITLE><MESSAGE>查询失败:" + System.Security.SecurityElement.Escape(recontent?.errInfo + "；" + recontent.errCode) + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                            num = -1;
+                            num--;
                             #endregion
                             continue;
                         }
                     }
-                    // Every other non-success reply uses up one round and tries again. So a refund
-                    // that keeps failing is queried for the full count of rounds.
-                    num--;
+                    // Every other non-success reply ends the polling at once with a failure.
+                    num = -1;
                     #region 退款失败
                     // errInfo and errCode are read without a null check here. A reply that
                     // deserializes to null therefore throws, and the general catch handles it.
