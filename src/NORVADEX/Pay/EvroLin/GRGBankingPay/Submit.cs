@@ -20,10 +20,10 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
         private List<Entity.Relations> Relations;
         /// <summary>
         /// workKeys is static, so session keys are shared by every Submit instance and keyed only
-        /// by device. PostSignin writes to it under the static lock, but the reads in Pay, Inquire,
-        /// Cancel and Refund take no lock.
+        /// by device. PostSignin writes to it under the static lock, while Pay, Inquire, Cancel
+        /// and Refund read it without one, so it is a concurrent dictionary.
         /// </summary>
-        private static Dictionary<string, string> workKeys = new Dictionary<string, string>();
+        private static System.Collections.Concurrent.ConcurrentDictionary<string, string> workKeys = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
         private static object obj = new object();
         private int InquireCount = 6;
         private int substringlength { get; set; }
@@ -695,7 +695,7 @@ namespace NORVADEX.Pay.EvroLin.GRGBankingPay
                     }
                     else
                     {
-                        workKeys.Add(rec_device, request.m_acAddition);
+                        workKeys.TryAdd(rec_device, request.m_acAddition);
                     }
                     return true;
                 }
