@@ -586,17 +586,17 @@ namespace NORVADEX.Pay.EvroLin.JYPay
                     {"transactionToken",transactionToken},
                     {"transactionId",order_id},
                     {"refundId",refund_id},
-                    {"refundType","full"},
+                    {"refundType",refund_fee == money ? "full" : "partial"},
                 };
-                // The refund is sent as type "full" with an amount taken from money, which is in
-                // cents. refund_fee is not used in this request.
-                param.Add("refundAmount", (Convert.ToDecimal(money) / 100).ToString());
+                // The refund amount is refund_fee, in cents; the type is "full" only when that is
+                // the whole order amount.
+                param.Add("refundAmount", (Convert.ToDecimal(refund_fee) / 100).ToString());
                 param.Add("refundReason","退款");
 
                 var productList = new List<Dictionary<string, string>>() { new Dictionary<string, string> {
                     { "productId","1"},
                     { "productName","1"},
-                    { "price",(Convert.ToDecimal(money)/100).ToString()},
+                    { "price",(Convert.ToDecimal(refund_fee)/100).ToString()},
                     { "quantity","1"},
                     { "productCategory","1"},
                     { "unit","1"},
