@@ -95,7 +95,7 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
         /// <summary>
         /// Face payment. auth_code here is not a scanned code but a JSON object that is
         /// deserialized into PayAuthCode, and it carries the face code, out_trade_no and open_id.
-        /// Only auth_type "8901"/"001" and "8902"/"002" get past the channel check.
+        /// Only auth_type "8901"/"001"/"009" and "8902"/"002" get past the channel check.
         /// </summary>
         public XmlDocument FacePay(string order_id, string subject, decimal money, decimal discountableMoney, string auth_code,
         string rec_organ, string rec_device, string rec_man, string goods_info, string auth_type, ref PayRecord.PayRecord pr)
@@ -113,14 +113,15 @@ namespace NORVADEX.Pay.EvroLin.Lcsw
                 string type = string.Empty;
                 string time = DateTime.Now.ToString("yyyyMMddHHmmss");
                 // Maps the checkout's channel code, or the 3-digit pay type of the account that
-                // FaceInfo passes, to the provider's pay_type: "8901"/"001" becomes "010" and
-                // "8902"/"002" becomes "020". Any other value returns an error document at
-                // once, before any configuration lookup or remote call.
+                // FaceInfo passes, to the provider's pay_type: "8901"/"001"/"009" (WxSmall)
+                // becomes "010" and "8902"/"002" becomes "020". Any other value returns an error
+                // document at once, before any configuration lookup or remote call.
                 switch (auth_type)
                 {
                     //微信
                     case "8901":
                     case "001":
+                    case "009":
                         type = "010";
                         break;
                     //支付宝
