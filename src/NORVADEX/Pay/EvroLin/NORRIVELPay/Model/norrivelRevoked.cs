@@ -8,7 +8,7 @@ namespace NORVADEX.Pay.EvroLin.NORRIVELPay.Model
         public string code { get; set; }
         public string msg { get; set; }
         public string resp_time { get; set; }
-        public Refund resp_data { get; set; }
+        public Revoked resp_data { get; set; }
     }
 
     /// <summary>
