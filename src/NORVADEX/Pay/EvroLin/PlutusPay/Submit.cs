@@ -446,7 +446,7 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             {
                 if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))//判断是否存在退的单子
                 {
-                    return refundQuery(rec_device,refund_id);
+                    return refundQuery(string.IsNullOrEmpty(rec_device) ? order_id.Substring(0, 8) : rec_device, refund_id);
                 }
                 if (string.IsNullOrEmpty(rec_device))
                 {
