@@ -484,7 +484,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
             }
             else
             {
-                lunxun = lunxun--;
+                lunxun--;
 
             }
             System.Xml.Linq.XDocument ray_doc = null;
@@ -564,7 +564,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                             doc.LoadXml(ray_doc.ToString());
                             return doc;
                         }
-                        else if (t["trade_state"].ToString() == "USERPAYING")
+                        else if (t["trade_state"].ToString() == "USERPAYING" && lunxun > 0)
                         {
                             System.Threading.Thread.Sleep(3000);
                             return SerchPayOrder(tbout_trade_no, tbtransaction_id, IsCz, organ, false, ref qr);
@@ -581,7 +581,7 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                     }
                     else
                     {
-                        if (t["need_query"].ToString() == "Y" || t["need_query"].ToString() == "")
+                        if ((t["need_query"].ToString() == "Y" || t["need_query"].ToString() == "") && lunxun > 0)
                         {
                             System.Threading.Thread.Sleep(3000);
                             return SerchPayOrder(tbout_trade_no, tbtransaction_id, IsCz, organ, false, ref qr);
