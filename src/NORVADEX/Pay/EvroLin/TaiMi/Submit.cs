@@ -260,11 +260,11 @@ namespace NORVADEX.Pay.EvroLin.TaiMi
                     else
                     {
                         //重试
-                        if (response?.tradeInfo?.payStatus == "NOTPAY" || response?.tradeInfo?.payStatus == "USERPAYING")
+                        if (!isFor && (response?.tradeInfo?.payStatus == "NOTPAY" || response?.tradeInfo?.payStatus == "USERPAYING"))
                         {
-                            // Still pending after polling runs out: this calls itself again with
-                            // polling on. It recurses with no depth limit until the status
-                            // changes.
+                            // Still pending after a single query: this calls itself once with
+                            // polling on; if polling runs out still pending, the failure below
+                            // is returned.
                             return Inquire(out_trade_no, "", true);
                         }
                         else
