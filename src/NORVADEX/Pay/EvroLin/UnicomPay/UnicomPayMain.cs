@@ -242,11 +242,11 @@ namespace NORVADEX.Pay.EvroLin.UnicomPay
             dictiont.Add("orderTime", oldorderiddate);
             dictiont.Add("refundAmount", money.ToString()); 
             dictiont.Add("storeId",reason);
-            var signContent = UnicomPayTools.GetSign( dictiont);
-            var merchantCert = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
-            var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), signContent);
             try
             {
+                var signContent = UnicomPayTools.GetSign( dictiont);
+                var merchantCert = UnicomPayTools.byteToHexStr(UnicomPayTools.File2Bytes(cerpath));
+                var signing = UnicomPayTools.SignatureFormatter(RSAKeyConvert.RSAPrivateKeyJava2DotNet(key), signContent);
                 dictiont.Add("merchantSign", signing.ToUpper());
                 dictiont.Add("merchantCert", merchantCert.ToUpper());
                 requestXML = UnicomPayTools.BuildRequest("", dictiont);
