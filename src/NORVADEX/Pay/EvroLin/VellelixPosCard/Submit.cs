@@ -509,7 +509,7 @@ namespace NORVADEX.Pay.EvroLin.VellelixPosCard
 
                 //保存Accxml
                 Common.DataCache.SetCache(order_id + "_accinfo", tmpAccInfoXml);
-                if (rescode == 1)
+                if (rescode == 0)
                 {
                     string headerXml = DesHelper.DecryptByBase64(tmpHeaderXml, BASE64_KEY, Encoding.Default);
                     XmlUtil xmlUtil = new XmlUtil();
