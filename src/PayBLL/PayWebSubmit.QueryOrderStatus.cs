@@ -970,7 +970,7 @@ namespace PayBLL
                     #endregion
                     #region 翼支付线下
                     case Enum_ChannelType.翼支付线下:
-                        result = new NORVADEX.Pay.EvroLin.BestpayOffline.Submit(filename, Rec_organ, Rec_device).Inquire(OrderId, Pay_nd, Rec_organ, Ispolling).InnerXml;
+                        result = new NORVADEX.Pay.EvroLin.BestpayOffline.Submit(filename, Rec_organ, Rec_device, payRcdjson).Inquire(OrderId, Pay_nd, Rec_organ, Ispolling).InnerXml;
                         break;
                     #endregion
                     #region 建行移动支付平台

@@ -1136,7 +1136,7 @@ namespace PayBLL
                                 OrderId, (decimal)Money, (decimal)Refund_fee, ref pr).InnerXml;
                             break;
                         case Enum_ChannelType.BESTPAYSQB: //翼支付固码
-                            result = new WWPAY.BestpayOffline.Submit(filename, Rec_organ, Rec_device).Refund(Refund_id,
+                            result = new WWPAY.BestpayOffline.Submit(filename, Rec_organ, Rec_device, payRcdjson).Refund(Refund_id,
                                 OrderId, Pay_nd, Money, Refund_fee, Auth_type, Rec_organ, Rec_device, Rec_man, Reason).InnerXml; break;
                         case Enum_ChannelType.JYHLBC://向日葵
                             result = new WWPAY.SOLVEFEN.Submit(filename, Rec_organ).Refund(Refund_id,

@@ -148,7 +148,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         /// <summary>
         /// 支付订单查询
         /// </summary>
-        public TradeQueryResponse TradeQuery(string outTradeNo)
+        public TradeQueryResponse TradeQuery(string outTradeNo, DateTime tradeDate)
         {
             string api = "aggregate/aggregatepay/tradeQuery";
             string url = _baseUrl + api;
@@ -158,7 +158,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 { "merchantNo", _merchantNo },
                 { "institutionCode", _institutionCode },
                 { "outTradeNo", outTradeNo },
-                { "tradeDate", DateTime.Now.ToString("yyyy-MM-dd 00:00:00") },
+                { "tradeDate", tradeDate.ToString("yyyy-MM-dd 00:00:00") },
                 { "signType", _signType },
                 { "signMerchantNo", _signMerchantNo }
             };
@@ -170,7 +170,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         /// <summary>
         /// 线下退款
         /// </summary>
-        public RefundResponse Refund(string outTradeNo, string outRequestNo, long refundAmt, string refundCause)
+        public RefundResponse Refund(string outTradeNo, string outRequestNo, long refundAmt, string refundCause, DateTime originalTradeDate)
         {
             string api = "o2o/aggregatePay/services/offlineRefund";
             string url = _baseUrl + api;
@@ -184,7 +184,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 { "outRequestNo", outRequestNo },
                 { "refundAmt", refundAmt.ToString() },
                 { "requestDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") },
-                { "originalTradeDate", DateTime.Now.ToString("yyyy-MM-dd 00:00:00") },
+                { "originalTradeDate", originalTradeDate.ToString("yyyy-MM-dd 00:00:00") },
                 { "refundCause", refundCause },
                 { "operator", "01" },
                 { "signType", _signType },
@@ -198,7 +198,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         /// <summary>
         /// 退款订单查询
         /// </summary>
-        public RefundQueryResponse RefundQuery(string outTradeNo)
+        public RefundQueryResponse RefundQuery(string outTradeNo, DateTime originTradeDate)
         {
             string api = "aggregate/aggregatepay/refundQuery";
             string url = _baseUrl + api;
@@ -209,7 +209,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 { "institutionCode", _institutionCode },
                 { "outTradeNo", outTradeNo },
                 { "refundDate", DateTime.Now.ToString("yyyy-MM-dd 00:00:00") },
-                { "originTradeDate", DateTime.Now.ToString("yyyy-MM-dd 00:00:00") },
+                { "originTradeDate", originTradeDate.ToString("yyyy-MM-dd 00:00:00") },
                 { "signType", _signType },
                 { "signMerchantNo", _signMerchantNo }
             };

@@ -22,6 +22,11 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         /// construction.
         /// </summary>
         private Api _api;
+        /// <summary>
+        /// Day the order was paid, sent as its trade date: the Dt (yyyyMMdd) of the pay record JSON
+        /// the till hands back, or without one the day this instance is made (the day of a Pay).
+        /// </summary>
+        private DateTime _tradeDate = DateTime.Today;
         private bool _isProduction;
         private string _outTradeNoForRefund;
         string signType = "S002";
@@ -31,7 +36,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
         /// </summary>
         string isacronym = "";
 
-        public Submit(string filename, string rec_organ, string rec_device)
+        public Submit(string filename, string rec_organ, string rec_device, string payRcdjson = null)
         {
             try
             {
@@ -73,6 +78,8 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 }
 
                 _api = new Api(merchantNo, institutionCode, certPath, certPassword, signMerchantNo, signType, rec_device, baseUrl);
+                var dt = string.IsNullOrEmpty(payRcdjson) ? null : JsonConvert.DeserializeObject<PayRecord.PayRcdjson>(payRcdjson)?.Dt;
+                if (!string.IsNullOrEmpty(dt)) _tradeDate = DateTime.ParseExact(dt, "yyyyMMdd", null);
             }
             catch (Exception ex)
             {
@@ -141,7 +148,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                     int i = Convert.ToInt32(string.IsNullOrEmpty(ConfigurationManager.AppSettings["LMPollingTimes"]) ? "45" : ConfigurationManager.AppSettings["LMPollingTimes"]);
                     while (i > 0)
                     {
-                        var response = _api.TradeQuery(order_id);
+                        var response = _api.TradeQuery(order_id, _tradeDate);
                         if (response.Success && response.Result?.TradeStatus == "SUCCESS")
                         {
                             return XMLResult.Success(new XMLResData
@@ -167,7 +174,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 }
                 else
                 {
-                    var response = _api.TradeQuery(order_id);
+                    var response = _api.TradeQuery(order_id, _tradeDate);
                     if (response.Success && response.Result?.TradeStatus == "SUCCESS")
                     {
                         return XMLResult.Success(new XMLResData
@@ -195,7 +202,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 int i = Convert.ToInt32(string.IsNullOrEmpty(ConfigurationManager.AppSettings["LMPollingTimes"]) ? "45" : ConfigurationManager.AppSettings["LMPollingTimes"]);
                 while (i > 0)
                 {
-                    var response = _api.RefundQuery(order_id);
+                    var response = _api.RefundQuery(order_id, _tradeDate);
                     // A null Result list throws here; the catch reports that as an internal error.
                     var result = response.Result.FirstOrDefault();
                     if (response.Success && result?.TradeStatus == "SUCCESS")
@@ -233,7 +240,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
             {
                 // refund_id is sent as outRequestNo, the per-refund request number, while order_id
                 // names the original payment.
-                var response = _api.Refund(order_id, refund_id, (long)refund_fee, reason);
+                var response = _api.Refund(order_id, refund_id, (long)refund_fee, reason, _tradeDate);
 
                 if (response == null)
                 {
