@@ -516,7 +516,7 @@ namespace PayBLL
                             result = new NORVADEX.Pay.EvroLin.PRIRODORPay.Submit(actCfg, aps.app.Rec_organ).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, (decimal)aps.app.Money, Convert.ToDecimal(aps.app.Money) / 100m, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;
                             break;
                         case Enum_ChannelType.HNNXPay:
-                            result = new NORVADEX.Pay.EvroLin.HNNXPay.Submit(actCfg, aps.app.Rec_organ, aps.app.Rec_device).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, (decimal)aps.app.Money, Convert.ToDecimal(aps.app.Money) / 100m, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;
+                            result = new NORVADEX.Pay.EvroLin.HNNXPay.Submit(actCfg, aps.app.Rec_organ, aps.app.Rec_device).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, (decimal)aps.app.Money, Convert.ToDecimal(aps.app.Money) / 100m, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason, aps.app.payRcdjson).InnerXml;
                             break;
                         case Enum_ChannelType.TrustPay:
                             result = new NORVADEX.Pay.EvroLin.TrustPay.Submit(actCfg, aps.app.Rec_organ).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, Convert.ToDecimal(aps.app.Money) / 100m, Convert.ToDecimal(aps.app.Money) / 100m, aps.cpnMchinAcctRlt.PayTyp, aps.app.Rec_organ, aps.app.Rec_device, aps.app.Rec_man, aps.app.Reason).InnerXml;

@@ -1036,7 +1036,7 @@ namespace PayBLL
                             result = new WWPAY.HNNXPay.Submit(filename, Rec_organ, Rec_device).Refund(Refund_id, OrderId,
                             Pay_nd, Money, Convert.ToDecimal(Refund_fee) / 100,
                             cpnMchinAcctRlt.PayTyp, Rec_organ, Rec_device,
-                            Rec_man, Reason).InnerXml;
+                            Rec_man, Reason, payRcdjson).InnerXml;
                             break;
                         case Enum_ChannelType.ZFB_XTF:
                             result = new WWPAY.TrustPay.Submit(filename, Rec_organ).Refund(Refund_id, OrderId,

@@ -411,7 +411,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
         /// <param name="rec_man"></param>
         /// <param name="reason"></param>
         /// <returns></returns>
-        public XmlDocument Refund(string refund_id, string order_id, string pay_nd, decimal money, decimal refund_fee, string auth_type, string rec_organ, string rec_device, string rec_man, string reason)
+        public XmlDocument Refund(string refund_id, string order_id, string pay_nd, decimal money, decimal refund_fee, string auth_type, string rec_organ, string rec_device, string rec_man, string reason, string payRcdjson = null)
         {
             XDocument doc = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"/></WU_ROOT>");
             XElement xe = new XElement("RETURN_DATA");
@@ -458,11 +458,13 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
 
                 sPara.Add("MerNbr", MerNbr);
                 // The refund is identified to the bank by refund_id, both as merchant and
-                // sub-merchant sequence number. Original-order fields carry order_id.
+                // sub-merchant sequence number. Original-order fields carry order_id and the day it
+                // was paid: the Dt (yyyyMMdd) of the pay record JSON the till hands back, else today.
+                var origDate = (string.IsNullOrEmpty(payRcdjson) ? null : JsonConvert.DeserializeObject<PayRcdjson>(payRcdjson)?.Dt) ?? DateTime.Now.ToString("yyyyMMdd");
                 sPara.Add("MerSeqNbr", refund_id);
                 sPara.Add("MerTransDateTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 sPara.Add("OrigMerSeqNbr", order_id);
-                sPara.Add("OrigMerDate", DateTime.Now.ToString("yyyyMMdd"));
+                sPara.Add("OrigMerDate", origDate);
                 sPara.Add("OrigTransAmt", money.ToString());
 
                 sPara.Add("SubMerchantId", SubMerchantId);
@@ -470,7 +472,7 @@ namespace NORVADEX.Pay.EvroLin.HNNXPay
                 sPara.Add("SubMerDateTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
                 sPara.Add("SubTransAmt", refund_fee.ToString());
                 sPara.Add("OrigSubMerSeqNo", order_id);
-                sPara.Add("OrigSubMerDate", DateTime.Now.ToString("yyyyMMdd"));
+                sPara.Add("OrigSubMerDate", origDate);
 
                 sPara.Add("OrderNbr", order_id);
                 NXRequestModel jsonRe = Tools.getJsonParam(sPara);
