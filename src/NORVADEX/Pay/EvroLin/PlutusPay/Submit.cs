@@ -444,13 +444,13 @@ namespace NORVADEX.Pay.EvroLin.PlutusPay
             xdoc.Root.Add(new XElement("BODY", temp_Data));
             try
             {
-                if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))//判断是否存在退的单子
-                {
-                    return refundQuery(string.IsNullOrEmpty(rec_device) ? order_id.Substring(0, 8) : rec_device, refund_id);
-                }
                 if (string.IsNullOrEmpty(rec_device))
                 {
                     rec_device = order_id.Substring(0, 8);
+                }
+                if (RefundCache.GetRefundRedis(refund_id, order_id, pay_nd))//判断是否存在退的单子
+                {
+                    return refundQuery(rec_device,refund_id);
                 }
                 var model = Relations.FirstOrDefault(t => t.device == rec_device);
                 if (model == null)
