@@ -195,7 +195,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
             }
         }
 
-        public XmlDocument RefundInquire(string order_id)
+        public XmlDocument RefundInquire(string order_id, string tradeNo)
         {
             try
             {
@@ -204,7 +204,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                 {
                     var response = _api.RefundQuery(order_id, _tradeDate);
                     // A null Result list throws here; the catch reports that as an internal error.
-                    var result = response.Result.FirstOrDefault();
+                    var result = response.Result.FirstOrDefault(r => r.TradeNo == tradeNo);
                     if (response.Success && result?.TradeStatus == "SUCCESS")
                     {
                         return XMLResult.Success(new XMLResData
@@ -263,7 +263,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline
                     }
                     else if (response.Result.TradeStatus == "WAITFORPAY")
                     {
-                        return RefundInquire(order_id);
+                        return RefundInquire(order_id, response.Result.TradeNo);
                     }
                 }
 

@@ -74,7 +74,7 @@ namespace NORVADEX.Pay.EvroLin.BestpayOffline.Model
     public class RefundQueryResponse : BestpayOfflineResponse
     {
         /// <summary>
-        /// Refund queries return a list; only the first entry is examined.
+        /// Refund queries return a list; the entry whose TradeNo is the refund's is examined.
         /// </summary>
         public List<RefundResultQury> Result { get; set; }
     }
