@@ -26,5 +26,14 @@ namespace PayWeb.Tests
                 ("pay_nd", "SJ1"), ("cancel_Id", "XE1"), ("money", 1), ("rfkey", "-1"), ("cpnId", "8001"), ("area", "01"));
             Assert.StartsWith("加密字不匹配", Service.Field(xml, "MESSAGE"));
         }
+
+        /// <summary>银商 v2 的应答文本带 &amp; 与 &lt;：仍是可读的 XML，原文不变</summary>
+        [Fact]
+        public void GatewayTextWithMarkupStaysReadable()
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(NORVADEX.Pay.EvroLin.ChinaUmsv2.Tools.BuildResult(new NORVADEX.Pay.EvroLin.ChinaUmsv2.Entity.ResultInfo { return_code = "FAIL", return_msg = "A&B <已关闭>" }));
+            Assert.Equal("A&B <已关闭>", doc.SelectSingleNode("//return_msg").InnerText);
+        }
     }
 }

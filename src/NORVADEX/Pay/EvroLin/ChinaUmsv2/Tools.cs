@@ -335,14 +335,14 @@ namespace NORVADEX.Pay.EvroLin.ChinaUmsv2
             xmlBuild.Append("<HEAD xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"></HEAD>");
             xmlBuild.Append("<BODY>");
             xmlBuild.Append("<RETURN_DATA>");
-            xmlBuild.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : result.company));
-            xmlBuild.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : result.payment));
-            xmlBuild.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : result.pay_nd));
-            xmlBuild.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : result.return_code));
-            xmlBuild.Append(string.Format("<return_msg>{0}</return_msg>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : result.return_msg));
-            xmlBuild.Append(string.Format("<pay_detail>{0}</pay_detail>", string.IsNullOrEmpty(result.pay_detail) ? string.Empty : result.pay_detail));
-            xmlBuild.Append(string.Format("<pay_goods_detail>{0}</pay_goods_detail>", string.IsNullOrEmpty(result.pay_goods_detail) ? string.Empty : result.pay_goods_detail));
-            xmlBuild.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : result.order_id));
+            xmlBuild.Append(string.Format("<company>{0}</company>", string.IsNullOrEmpty(result.company) ? string.Empty : System.Security.SecurityElement.Escape(result.company)));
+            xmlBuild.Append(string.Format("<payment>{0}</payment>", string.IsNullOrEmpty(result.payment) ? string.Empty : System.Security.SecurityElement.Escape(result.payment)));
+            xmlBuild.Append(string.Format("<pay_nd>{0}</pay_nd>", string.IsNullOrEmpty(result.pay_nd) ? string.Empty : System.Security.SecurityElement.Escape(result.pay_nd)));
+            xmlBuild.Append(string.Format("<return_code>{0}</return_code>", string.IsNullOrEmpty(result.return_code) ? string.Empty : System.Security.SecurityElement.Escape(result.return_code)));
+            xmlBuild.Append(string.Format("<return_msg>{0}</return_msg>", string.IsNullOrEmpty(result.return_msg) ? string.Empty : System.Security.SecurityElement.Escape(result.return_msg)));
+            xmlBuild.Append(string.Format("<pay_detail>{0}</pay_detail>", string.IsNullOrEmpty(result.pay_detail) ? string.Empty : System.Security.SecurityElement.Escape(result.pay_detail)));
+            xmlBuild.Append(string.Format("<pay_goods_detail>{0}</pay_goods_detail>", string.IsNullOrEmpty(result.pay_goods_detail) ? string.Empty : System.Security.SecurityElement.Escape(result.pay_goods_detail)));
+            xmlBuild.Append(string.Format("<order_id>{0}</order_id>", string.IsNullOrEmpty(result.order_id) ? string.Empty : System.Security.SecurityElement.Escape(result.order_id)));
 
 
             xmlBuild.Append("</RETURN_DATA>");
