@@ -355,7 +355,9 @@ namespace NORVADEX.Pay.EvroLin.PAYCOOPLUS
                     }
                     else if (status == "PREORDER" || status == "PROCESSING")
                     {
-                        return Inquire(order_id, trade_no, auth_type, "", true);
+                        xRoot = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">"
+                                        + "<TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>退款</TITLE><MESSAGE>退款处理中:" + status + ",请稍后重试"
+                                        + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
                     }
                     else
                     {
