@@ -49,6 +49,16 @@ namespace PayWeb.Tests
             Assert.Equal("REVERSED", (string)Service.StandIn("orders").First(x => (string)x["OrderId"] == "SP20250101000001")["Status"]);
         }
 
+        /// <summary>威富通查询未知订单：错误应答（无 need_query）答出错误码</summary>
+        [Fact]
+        public void SwiftPassQueryOfAnUnknownOrderAnswersTheError()
+        {
+            string cfg = PayBLL.PayLogHelper.GetActCfg("8001", "01", "1").cpnActMchinRcd.First(r => r.PayChannel == Common.Enums.Enum_ChannelType.MYT).ActCfg;
+            var qr = new NORVADEX.Pay.EvroLin.PayRecord.QueryRecord();
+            string xml = new NORVADEX.Pay.EvroLin.SwiftPass.SwiftPassPay(cfg).SerchPayOrder(NewOrder("SQ"), "", false, "0001", false, ref qr).InnerXml;
+            Assert.Equal("ORDERNOTEXIST", Service.Field(xml, "return_code"));
+        }
+
         [Fact]
         public void GetPayChanneActChoosesTheChannelAccount()
         {

@@ -581,14 +581,14 @@ namespace NORVADEX.Pay.EvroLin.SwiftPass
                     }
                     else
                     {
-                        if ((t["need_query"].ToString() == "Y" || t["need_query"].ToString() == "") && lunxun > 0)
+                        if ((t["need_query"]?.ToString() == "Y" || t["need_query"]?.ToString() == "") && lunxun > 0)
                         {
                             System.Threading.Thread.Sleep(3000);
                             return SerchPayOrder(tbout_trade_no, tbtransaction_id, IsCz, organ, false, ref qr);
                         }
                         JObject obj = JObject.Parse(JsonConvert.SerializeObject(t));
-                        bodynode.Add(new System.Xml.Linq.XElement("return_code", obj["err_code"].ToString()));
-                        bodynode.Add(new System.Xml.Linq.XElement("MESSAGE", obj["err_msg"].ToString()));
+                        bodynode.Add(new System.Xml.Linq.XElement("return_code", obj["err_code"]?.ToString()));
+                        bodynode.Add(new System.Xml.Linq.XElement("MESSAGE", obj["err_msg"]?.ToString()));
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(ray_doc.ToString());
                         return doc;
