@@ -340,6 +340,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                 if (needRefundApi)
                 {
                     // 写入退款标记，防止后续重复发起退款
+                    // A refund the gateway refuses drops the mark so it can be sent again.
                     Common.DataCache.SetCache(cacheKey, "", RefundMarkExpirationMinutes);
 
                     var bizContent = new JObject();
@@ -378,6 +379,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
 
                     if (!resp.IsSuccess)
                     {
+                        Common.DataCache.RemoveCache(cacheKey);
                         xdoc = BuildErrorXml("远程错误", $"退款失败,{resp.ErrorMessage}");
                     }
                     else if (resp.IsPending)
@@ -400,6 +402,7 @@ namespace NORVADEX.Pay.EvroLin.XYSQB
                     else
                     {
                         string failReason = !string.IsNullOrEmpty(resp.Reason) ? resp.Reason : resp.Status;
+                        Common.DataCache.RemoveCache(cacheKey);
                         xdoc = BuildErrorXml("远程错误", $"退款失败,{failReason}");
                     }
                 }
