@@ -237,9 +237,9 @@ namespace NORVADEX.Pay.EvroLin.YouLian
         }
 
         /// <summary>
-        /// This returns the last response seen. paystatus 0 tries again immediately, with no delay
-        /// between requests. paystatus 2 with status "3040" ends the inner loop early, and any
-        /// other result is returned at once.
+        /// This returns the last response seen. paystatus 0 tries again after two seconds.
+        /// paystatus 2 with status "3040" ends the inner loop early, and any other result is
+        /// returned at once.
         /// </summary>
         public PayResponse OrderQuery(string order_id, string auth_type, bool isFor = false)
         {
@@ -299,6 +299,7 @@ namespace NORVADEX.Pay.EvroLin.YouLian
                     result = JsonConvert.DeserializeObject<PayResponse>(response);
                     if (result.paystatus == 0)
                     {
+                        System.Threading.Thread.Sleep(2000);
                         continue;
                     }
                     if (result.paystatus == 2 && result.status == "3040")
