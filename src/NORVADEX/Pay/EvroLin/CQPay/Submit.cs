@@ -668,7 +668,7 @@ namespace NORVADEX.Pay.EvroLin.CQPay
 
                 //业务数据
                 Dictionary<string, string> dict2 = new Dictionary<string, string>();
-                dict2.Add("ServiceType", "unified.trade.refundquery");
+                dict2.Add("ServiceType", "unified.micropay.reverse");
                 dict2.Add("MerchantNo", MerchantNo);
                 dict2.Add("Str", Guid.NewGuid().ToString("N"));
                 dict2.Add("TradeNo", order_id);
