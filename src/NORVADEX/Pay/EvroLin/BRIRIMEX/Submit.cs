@@ -621,7 +621,7 @@ namespace NORVADEX.Pay.EvroLin.BRIRIMEX
                     else
                     {
                         dom = XDocument.Parse("<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:" + presult?.errmsg + "；" + presult?.errcode + "</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        pollingTimes = -1;
+                        if (--pollingTimes > 0) System.Threading.Thread.Sleep(2000);
 
                     }
                     #endregion

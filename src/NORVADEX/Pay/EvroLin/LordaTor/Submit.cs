@@ -318,8 +318,8 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                     string LMPollingTimes = System.Configuration.ConfigurationManager.AppSettings["LMPollingTimes"];
                     pollCount = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
                 }
-                // Both branches below set pollCount to -1, so the loop ends after one request
-                // whatever the setting.
+                // A paid reply ends the loop; any other reply is retried every two seconds until
+                // the count runs out, and the last failure reply is returned.
                 for (int i = 1; i <= pollCount; i++)
                 {
                     var request = new QueryOrderRequest
@@ -363,7 +363,7 @@ namespace NORVADEX.Pay.EvroLin.LordaTor
                     else
                     {
                         xdoc = XDocument.Parse($"<WU_ROOT><HEAD xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><TYPE>REMOTEACCESS</TYPE><CODE>200</CODE><TITLE>支付查询</TITLE><MESSAGE>查询失败:{response.Message}</MESSAGE></HEAD><BODY/></WU_ROOT>");
-                        pollCount = -1;
+                        if (i < pollCount) System.Threading.Thread.Sleep(2000);
                     }
                 }
             }
