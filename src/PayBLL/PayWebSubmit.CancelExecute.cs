@@ -625,7 +625,7 @@ namespace PayBLL
                             result = new NORVADEX.Pay.EvroLin.QinGJPay.Main(actCfg).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Pay_nd, aps.app.Money);
                             break;
                         case Enum_ChannelType.NewBestPay:
-                            result = new NORVADEX.Pay.EvroLin.NewBestPay.Main(actCfg).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Money, aps.app.Rec_man, aps.app.Rec_organ);
+                            result = new NORVADEX.Pay.EvroLin.NewBestPay.Main(actCfg).Refund(aps.app.Cancel_Id, aps.app.OrderId, aps.app.Money, aps.app.Rec_man, aps.app.Rec_organ, aps.app.payRcdjson);
                             break;
                         case Enum_ChannelType.ZYBank:
                             result = new NORVADEX.Pay.EvroLin.ZYBank.Submit(aps.app.Rec_organ, actCfg).Refund(aps.app.OrderId, aps.app.Cancel_Id, aps.app.Money, (decimal)aps.app.Money).InnerXml;

@@ -1257,7 +1257,7 @@ namespace PayBLL
                             break;
                         case Enum_ChannelType.NEWBESTPAY:
                             result = new WWPAY.NewBestPay.Main(filename).Refund(Refund_id, OrderId,
-                                Money, Rec_man, Rec_organ);
+                                Money, Rec_man, Rec_organ, payRcdjson);
                             break;
                         case Enum_ChannelType.QRCODEPAY:
                             result = new WWPAY.QrCodePay.Main(filename).Refund(Refund_id, OrderId,

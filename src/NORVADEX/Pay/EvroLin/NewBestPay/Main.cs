@@ -290,7 +290,7 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
         /// refundId is sent as outRequestNo and identifies this refund request apart from the
         /// original order.
         /// </summary>
-        public string Refund(string refundId, string orderNO, int money, string recMan, string recOrgan)
+        public string Refund(string refundId, string orderNO, int money, string recMan, string recOrgan, string payRcdjson = null)
         {
             try
             {
@@ -301,9 +301,10 @@ namespace NORVADEX.Pay.EvroLin.NewBestPay
                 param.Add("outTradeNo", orderNO);
                 param.Add("refundAmt", money.ToString());
                 param.Add("requestDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                // originalTradeDate is filled with the current time, not the date of the original
-                // payment.
-                param.Add("originalTradeDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                // originalTradeDate is the day the order was paid: the Dt (yyyyMMdd) of the pay
+                // record JSON the till hands back, else the current time.
+                var dt = string.IsNullOrEmpty(payRcdjson) ? null : JsonConvert.DeserializeObject<PayRecord.PayRcdjson>(payRcdjson)?.Dt;
+                param.Add("originalTradeDate", string.IsNullOrEmpty(dt) ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : DateTime.ParseExact(dt, "yyyyMMdd", null).ToString("yyyy-MM-dd HH:mm:ss"));
                 param.Add("tradeChannel", "APP");
                 param.Add("accessCode", "EXTERNAL_PAYMENT");
                 param.Add("ccy","156");
