@@ -334,11 +334,26 @@ namespace NORVADEX.Pay.EvroLin.SOLVEFEN
             {
                 WeixinPayApiV3.Log.Error2("SOLVEFEN", $"{calcelId}======撤销请求网络异常：{wex.Status}");
                 System.Threading.Thread.Sleep(3000);
-                // After a network error only one order query is made, and its result reports the
-                // order's payment state, not the reversal.
+                // After a network error the reversal's outcome is read from the order: still paid
+                // or paying means it did not take, any other state means it stands reversed.
                 try
                 {
-                    return QueryOrder(orderId, pay_nd);
+                    var query = api.OrderQuery(new OrderQueryRequest { mch_id = mch_id, mch_emp_id = mch_emp_id, out_trade_no = orderId, nonce_str = RandomHelper.GetRandomNumber(32) });
+                    if (query == null || query.code != "SUCCESS" || query.trade_state == TradeStateEnums.SUCCESS.ToString() || query.trade_state == TradeStateEnums.PROCESSING.ToString())
+                    {
+                        return PayBLL._Base.XMLResult.Faild($"撤销结果未确认,状态码:{query?.code},信息:{query?.message},交易状态:{query?.trade_state}", "远程错误");
+                    }
+                    return PayBLL._Base.XMLResult.Success(new PayBLL._Base.XMLResData()
+                    {
+                        MESSAGE = "",
+                        order_id = calcelId,
+                        pay_detail = "",
+                        pay_nd = calcelId,
+                        money_type = "CNY",
+                        money = GetMoney(query.pay_fee),
+                        pay_info = GetTradeTypeName(query.trade_type) + "撤销",
+                        payment = payment
+                    });
                 }
                 catch (Exception qex)
                 {
