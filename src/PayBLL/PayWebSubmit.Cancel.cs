@@ -106,7 +106,7 @@ namespace PayBLL
                 }
 
             }));
-            if (pr == null)
+            if (string.IsNullOrEmpty(pr.PayID))
             {
                 pr = new CancelRecord();
                 pr.Dt = DateTime.Now;

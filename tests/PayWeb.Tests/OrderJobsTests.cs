@@ -101,6 +101,16 @@ namespace PayWeb.Tests
             Assert.Contains("交易已撤销", Service.Field(Inquire(order, payNd), "MESSAGE"));
         }
 
+        /// <summary>撤销在找通道前就失败（轮询撤销的支付代码不对）：撤销记录仍带订单号上传云端</summary>
+        [Fact]
+        public void CancelThatFailsEarlyIsStillRecorded()
+        {
+            string order = NewOrder("OE");
+            Assert.NotEqual("SUCCESS", Service.Field(Cancel("Cancelpolling", "01ABCDEXYZ", order, "", 2), "return_code"));
+            for (int i = 0; i < 20 && !Service.StandIn("cloud")["records"].Any(r => (string)r["PayID"] == order); i++) Thread.Sleep(250);
+            Assert.Contains(Service.StandIn("cloud")["records"], r => (string)r["PayID"] == order);
+        }
+
         [Fact]
         public void CancelRefundRestoresTheCard()
         {
