@@ -451,9 +451,10 @@ namespace PayBLL
 
                                     // money is in hundredths. Example: 1250 adds 12.50 to the
                                     // stored total.
+                                    // The add is made in Redis itself, so payments made at the same
+                                    // time each count.
                                     decimal addMny = Convert.ToDecimal(money) / 100;
-                                    value += addMny;
-                                    new CsRedisHelper(13).StringSet(hashlimit, value);
+                                    value = new CsRedisHelper(13).StringIncrement(hashlimit, addMny);
                                     Submit.Log("Systemerrorlog-CK", $"分账信息:   {OrderId}----{Area},{cpnActMchinRcd.Act}---已经缓存上线金额:{value},设置的上线金额{allranulLimMny},开始选择支付");
                                 }
                                 else

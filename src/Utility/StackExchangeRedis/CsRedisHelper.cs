@@ -77,6 +77,14 @@ namespace Utility.StackExchangeRedis
         }
 
         /// <summary>
+        /// 原子地把数值加到键上(INCRBYFLOAT)，不存在按 0，返回加后的值
+        /// </summary>
+        public decimal StringIncrement(string key, decimal value)
+        {
+            return (decimal)_db.StringIncrement(key, (double)value);
+        }
+
+        /// <summary>
         /// 删除键
         /// </summary>
         public bool KeyDelete(string key)
