@@ -142,10 +142,10 @@ namespace NORVADEX.Pay.EvroLin.KeeperClient
     public class Submit
     {
         /// <summary>
-        /// The library is loaded from a fixed absolute path and called with stdcall and ANSI
-        /// strings.
+        /// The library is loaded by bare name (beside the application or on the search path) and
+        /// called with stdcall and ANSI strings.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("E:\\Ver3.0.3.9\\KeeperClient.dll", EntryPoint = "misposTrans", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        [System.Runtime.InteropServices.DllImport("KeeperClient.dll", EntryPoint = "misposTrans", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private static extern int misposTrans(InputStruct inputStruct, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.VBByRefStr)]ref OutStruct outStruct);
 
          public string Pay()
