@@ -399,10 +399,9 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
 
         /// <summary>
         /// Logs in and stores the token in Redis with no expiry. It returns "" on any failure, and
-        /// callers then send "Bearer ". Result 101 retries by recursion with no limit, so a service
-        /// stuck on 101 overflows the stack.
+        /// callers then send "Bearer ". Result 101 is retried up to three times.
         /// </summary>
-        private string Gettoken()
+        private string Gettoken(int retry = 3)
         {
             string token = "";
             try
@@ -428,9 +427,9 @@ namespace NORVADEX.Pay.EvroLin.Witeoff
                     }
                     else
                     {
-                        if ((int)o["result"] == 101)
+                        if ((int)o["result"] == 101 && retry > 0)
                         {
-                            return Gettoken();
+                            return Gettoken(retry - 1);
                         }
                         else
                         {
