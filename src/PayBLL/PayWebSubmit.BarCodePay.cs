@@ -75,8 +75,9 @@ namespace PayBLL
                 // the method name.
                 throw new System.Exception("ReadAutoFacePay()" + ex.Message);
             }
-            // The returned result is always the Success = true object. The service's reply in
-            // retrn_result is never read.
+            // The service's reply decides Success and is handed back in Data.
+            x.Success = this.IsBsinessSuccess(retrn_result);
+            x.Data = retrn_result;
             return x;
         }
 
@@ -316,8 +317,8 @@ namespace PayBLL
                 sortedSN.Add("rec_organ", Rec_organ);
                 sortedSN.Add("cpnId", CpnId);
                 sortedSN.Add("area", Area);
-                // Inquire sends the order, the pay number and the company/area context. The same
-                // Success-only result is returned whatever the service answers.
+                // Inquire sends the order, the pay number and the company/area context. The
+                // service's reply decides Success and is handed back in Data.
                 retrn_result = sc.HttpGet(sortedSN, "Inquire");
 
             }
@@ -325,6 +326,8 @@ namespace PayBLL
             {
                 throw new System.Exception("Inquire()" + ex.Message);
             }
+            x.Success = this.IsBsinessSuccess(retrn_result);
+            x.Data = retrn_result;
             return x;
         }
 
