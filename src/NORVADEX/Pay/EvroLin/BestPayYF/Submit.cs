@@ -424,13 +424,8 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
 
             try
             {
-                // The date lookup is keyed by pay_nd. Refund passes its order_id in that position,
-                // so the cached payment date is found.
-                string tradeDate = new Utility.StackExchangeRedis.CsRedisHelper(13).StringGet(pay_nd + "_BestPayYF");
-                if (string.IsNullOrWhiteSpace(tradeDate))
-                {
-                    tradeDate = DateTime.Now.ToString("yyyy-MM-dd 00:00:00");
-                }
+                // The refund's date, today, is sent as refundDate.
+                string refundDate = DateTime.Now.ToString("yyyy-MM-dd 00:00:00");
                 string LMPollingTimes = ConfigurationManager.AppSettings["LMPollingTimes"];
                 int times = Convert.ToInt32(string.IsNullOrEmpty(LMPollingTimes) ? "45" : LMPollingTimes);
                 while (times > 0)
@@ -440,7 +435,7 @@ namespace NORVADEX.Pay.EvroLin.BestPayYF
                     param.Add("outRefundNo", refund_id);
                     param.Add("merchantNo", merchantNo);
                     param.Add("institutionCode", merchantNo);
-                    param.Add("refundDate", tradeDate);
+                    param.Add("refundDate", refundDate);
                     param.Add("signMerchantNo", merchantNo);//商户编号
                     param.Add("agreeId", "AGREE_ID_PLACEHOLDER"); // 25 字节	 翼支付分配的数字证书使用方标识
                     param.Add("signType", "S002");
