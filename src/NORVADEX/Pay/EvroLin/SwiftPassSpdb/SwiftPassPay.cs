@@ -343,13 +343,13 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                 Submit.Log("SwiftPassSpdb", tbout_trade_no + "======退款响应：" + result.ResDecryBody);
                 SpdbRoot rootData = Newtonsoft.Json.JsonConvert.DeserializeObject<SpdbRoot>(result.ResDecryBody);
 
-                // 05 (refund in progress) and 00 are accepted along with 03 and 04, but success is
-                // decided only by the single query that follows, so a refund still at 05 at that
-                // moment is reported as failed.
+                // 05 (refund in progress) and 00 are accepted along with 03 and 04; the original
+                // order is then polled until it shows 03 or 04 or the polling count runs out, and
+                // only 03 or 04 counts as a successful refund.
                 if (rootData.ordrSt == "05" || rootData.ordrSt == "00" || rootData.ordrSt == "03" || rootData.ordrSt == "04")
                 {
                     //退款后查询原订单
-                    SpdbRoot serchRoot = Query(tbout_trade_no,true);
+                    SpdbRoot serchRoot = Query(tbout_trade_no,true,true);
 
                     //退款成功
                     if (serchRoot.ordrSt == "03" || serchRoot.ordrSt == "04")
@@ -442,8 +442,9 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
         /// </summary>
         /// <param name="tbout_trade_no"></param>
         /// <param name="isFor"></param>
+        /// <param name="refund"></param>
         /// <returns></returns>
-        private SpdbRoot Query(string tbout_trade_no,bool isFor=false)
+        private SpdbRoot Query(string tbout_trade_no,bool isFor=false,bool refund=false)
         {
             int realTimes = 1;
             if (isFor)
@@ -507,9 +508,10 @@ namespace NORVADEX.Pay.EvroLin.SwiftPassSpdb
                     rootData = Newtonsoft.Json.JsonConvert.DeserializeObject<SpdbRoot>(result.ResDecryBody);
                     Submit.Log("SwiftPassSpdb", tbout_trade_no + "======查询响应：" + result.ResDecryBody);
 
-                    // 00, 01, 03 and 04 count as final states and end the loop; any other status,
-                    // such as 09 still paying, keeps polling until the count runs out.
-                    if (rootData.ordrSt == "00" || rootData.ordrSt == "01" || rootData.ordrSt == "03" || rootData.ordrSt == "04")
+                    // 00, 01, 03 and 04 count as final states and end the loop, except that with
+                    // refund set 00 (still paid, refund not yet applied) keeps polling; any other
+                    // status, such as 09 still paying, keeps polling until the count runs out.
+                    if ((rootData.ordrSt == "00" && !refund) || rootData.ordrSt == "01" || rootData.ordrSt == "03" || rootData.ordrSt == "04")
                     {
                         // Setting the counter to -1 ends the loop after this pass, but the
                         // two-second sleep below still runs once after a final state is seen.
