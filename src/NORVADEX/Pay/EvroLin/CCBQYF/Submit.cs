@@ -292,9 +292,9 @@ namespace NORVADEX.Pay.EvroLin.CCBQYF
                                 element.Add(new XElement("order_id", order_id));
                                 element.Add(new XElement("pay_nd", ret?.traceNo));
                                 element.Add(new XElement("money_type", "CNY"));
-                                // Here money is the amt string from the service, in yuan, unlike
-                                // Pay, which returns cents.
-                                element.Add(new XElement("money", ret?.data?.transData?.amt));
+                                // The service's amt is in yuan; it is turned back into cents, as
+                                // Pay returns.
+                                element.Add(new XElement("money", (Convert.ToDecimal(ret?.data?.transData?.amt) * 100).ToString("0")));
                                 element.Add(new XElement("pay_info", "建行轻易付_查询"));
                                 element.Add(new XElement("payment", GetPayType(transType)));
                                 Polling = -1;
