@@ -67,8 +67,8 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
             xXmlXDocument.Root.Add(new XElement("BODY", data));
             #region 支付宝，微信，百度
             // The checks run in this order, so when authType holds more than one code, the last
-            // match wins ("77" over "99" over "88"). The "ico" entry below always gets "baidu",
-            // whatever ico holds.
+            // match wins ("77" over "99" over "88"). The "ico" entry below gets ico, or "baidu"
+            // when authType holds none of these codes.
             if (authType.Contains("88"))
             {
                 ico = "baidu";
@@ -82,7 +82,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
                 ico = "zhifubao";
             }
             #endregion
-            dictionary.Add("ico", "baidu");
+            dictionary.Add("ico", ico ?? "baidu");
             dictionary.Add("deviceId", deviceId);
             dictionary.Add("psersonId", psersonId);
             dictionary.Add("operateType", operateType);
@@ -151,7 +151,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
                 ico = "zhifubao";
             }
             #endregion
-            dictionary.Add("ico", "baidu");
+            dictionary.Add("ico", ico ?? "baidu");
             dictionary.Add("deviceId", deviceId);
             dictionary.Add("psersonId", psersonId);
             dictionary.Add("operateType", operateType);
@@ -226,7 +226,7 @@ namespace NORVADEX.Pay.EvroLin.WeiZhongPay
                 ico = "zhifubao";
             }
             #endregion
-            dictionary.Add("ico", "baidu");
+            dictionary.Add("ico", ico ?? "baidu");
             dictionary.Add("deviceId", deviceId);
             dictionary.Add("psersonId", psersonId);
             dictionary.Add("operateType", operateType);
